@@ -1,8 +1,6 @@
 using System.ComponentModel;
 using System.Text.Json;
 using Spanner2;
-using Spanner2.CommandSegments;
-using Spanner2.ViewModels;
 
 namespace Spanner2
 {

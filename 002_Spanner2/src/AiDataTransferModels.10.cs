@@ -8,7 +8,7 @@ namespace Spanner2
         /// Records give value equality, so two templates with the same values compare equal even
         /// when held in different instances.
         /// </summary>
-        public record SalesDataImportTemplate(
+        public partial record SalesDataImportTemplate(
             string TemplateName,
             string FilePath,
             string ProductIDCode,
@@ -48,6 +48,6 @@ namespace Spanner2
         /// Every member has a default, so an empty filter is valid; UnmatchedToReturn alone
         /// defaults to the text "0 to 99" rather than null.
         /// </summary>
-        public record SalesDataUnmatchedFilter(List<string>? SpannerPositionFilter = null, List<ClassificationFilter>? SpannerClassificationFilters = null, string? FilterByMeasure = null, string? FilterByOutlet = null, string? FilterByTime = null, double? MinSalesValue = null, double? MaxSalesValue = null, string? UnmatchedToReturn = "0 to 99");
+        public partial record SalesDataUnmatchedFilter(List<string>? SpannerPositionFilter = null, List<ClassificationFilter>? SpannerClassificationFilters = null, string? FilterByMeasure = null, string? FilterByOutlet = null, string? FilterByTime = null, double? MinSalesValue = null, double? MaxSalesValue = null, string? UnmatchedToReturn = "0 to 99");
     }
 }

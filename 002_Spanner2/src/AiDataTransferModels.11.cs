@@ -1,6 +1,4 @@
 using System.Text.Json;
-using static Spanner2.AiReports;
-using static Spanner2.DataTransferModels;
 
 namespace Spanner2;
 

@@ -7,7 +7,7 @@ namespace Spanner2;
 /// </summary>
 public static partial class AiDataTransferModels
 {
-    public record SearchDirectoryRequest(
+    public partial record SearchDirectoryRequest(
         string Folder,
         string Pattern,
         bool Subfolders);
@@ -60,7 +60,7 @@ public static partial class AiDataTransferModels
     /// Criteria, Commands, PresetType and Properties are optional, so one entry shape serves
     /// settings that need only some of them.
     /// </summary>
-    public record SettingEntry(
+    public partial record SettingEntry(
         string Name,
         string? Criteria = null,
         List<AutomationCommand>? Commands = null,

@@ -9,7 +9,7 @@ public static partial class AiDataTransferModels
     /// returnResults defaults to "tree" when the caller omits it; positionOrders holds one entry
     /// per fitting, each listing position IDs in their wanted order.
     /// </summary>
-    public record ReorderPositions (List<FittingPositionOrder> positionOrders, string returnResults = "tree");
+    public partial record ReorderPositions (List<FittingPositionOrder> positionOrders, string returnResults = "tree");
     public record FittingPositionOrder (string FittingID, List<string> OrderedPositionIDs);
     public record IDValuePair (string ID, string Value);
     /// <summary>
@@ -25,7 +25,7 @@ public static partial class AiDataTransferModels
     /// returnResults and Method default to null when omitted, unlike ReorderPositions, which
     /// defaults returnResults to "tree".
     /// </summary>
-    public record ShelvesFaceUpRequest(
+    public partial record ShelvesFaceUpRequest(
         List<ShelFaceUp> TargetSpaceByShelf,
         string returnResults = null,
         string Method = null);

@@ -8,7 +8,7 @@ public static partial class AiDataTransferModels
     /// Either ProductLibraryName or LibraryDefinition may be given; both default to null, so a
     /// request with neither names no library.
     /// </summary>
-    public record CloneProductsRequest(
+    public partial record CloneProductsRequest(
         List<ProductClone> Clones,
         bool Unverified = false,
         string ProductLibraryName = null,

@@ -48,7 +48,7 @@ namespace Spanner2
 		/// Unlike the classifications request, save has no default here, so every caller must pass
 		/// it explicitly; ProductMatchFile is the only optional trailing argument.
 		/// </summary>
-		public record CreateSalesDataImportTemplateRequest(
+		public partial record CreateSalesDataImportTemplateRequest(
 			SalesDataImportTemplate TemplateDefinition,
 			List<string>? ExecutionStages,
 			SalesDataUnmatchedFilter? UnmatchedFilter,

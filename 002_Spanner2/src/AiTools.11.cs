@@ -11,7 +11,6 @@ using System.Text.Json.Serialization;
 using Path = System.IO.Path;
 using static Spanner2.AiTools;
 using static Spanner2.AiDataTransferModels;
-using static Spanner2.Shapes;
 
 namespace Spanner2
 {

@@ -4,8 +4,6 @@ using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Windows.Media;
-using Spanner2.Data_Models;
-using Spanner2.ViewModels;
 using static Spanner2.AiDataTransferModels;
 
 namespace Spanner2;

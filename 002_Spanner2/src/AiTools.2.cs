@@ -1,4 +1,3 @@
-using AiDataTransferModels;
 using System;
 using System.Collections.Generic;
 using System.Linq;

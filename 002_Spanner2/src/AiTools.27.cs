@@ -1,7 +1,6 @@
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
-using Spanner2.AiDataTransferModels;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,4 +1,3 @@
-using AI;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -10,7 +9,6 @@ using System.Reflection;
 using System.Security.Policy;
 using System.Text.Json;
 using System.Windows;
-using static Spanner.VitalityReports;
 
 namespace Spanner2
 {

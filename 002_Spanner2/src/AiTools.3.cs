@@ -10,8 +10,6 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Windows;
-using static Spanner2.DocumentCodes;
-using static Spanner2.DocumentFormats;
 using System.Data.Common;
 using System.Windows.Controls;
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using static Spanner2.AiPrompts;
 using static Spanner2.AiDataTransferModels;
 
 namespace Spanner2

@@ -1,4 +1,3 @@
-using myPaths;
 using Spanner2.Properties;
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Windows;
 using System.Windows.Data;
-using VRPlanograms;
 
 namespace Spanner2
 {

@@ -1,4 +1,3 @@
-using SpannerFunctions;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 

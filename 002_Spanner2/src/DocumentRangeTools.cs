@@ -31,7 +31,6 @@ using System.Windows.Data;
 using Point = System.Windows.Point;
 using Size = System.Windows.Size;
 using static NumberObj;
-using static Spanner2.DocumentPowerpoint;
 using System.Windows.Automation;
 using MathNet.Numerics.Distributions;
 using System.Windows.Forms;

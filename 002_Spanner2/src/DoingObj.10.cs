@@ -5,10 +5,7 @@ using System.Windows;
 using System.Xml.Linq;
 using System.Collections.Generic;
 
-using OpenTK.Graphics.OpenGL;
 
-using static Spanner2.DelegateDo;
-using static Spanner2.Functions;
 
 using static System.Math;
 

@@ -1,4 +1,3 @@
-using Spanner2.Annotations;
 using System;
 using System.Collections.Generic;
 using System.Drawing.Printing;

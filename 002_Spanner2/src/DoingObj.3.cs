@@ -2,23 +2,17 @@ using DocumentFormat.OpenXml.Drawing;
 using DocumentFormat.OpenXml.Office2013.Word;
 using DocumentFormat.OpenXml.Spreadsheet;
 using LiveChartsCore.Kernel.Sketches;
-using OpenTK.Audio.OpenAL;
-using Sheeter.Wpf.Designer.Explorer;
 using SkiaSharp;
 using SkiaSharp.HarfBuzz;
-using SkiaSharp.Views.Desktop;
 using System;
 using System.Collections.Generic;
 using System.Data.OleDb;
 using System.Drawing;
-using System.DrawingCore.Drawing2D;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Xml.Linq;
-using static OpenTK.Audio.OpenAL.AL;
-using static OpenTK.Graphics.OpenGL.GL;
 using static Spanner2.DocumentObj;
 
 namespace Spanner2

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Media3D;
-using Spanner;
 using System.Reflection;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media.Animation;

@@ -10,7 +10,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media.Imaging;
 using Spanner2;
-using Spanner2.WPF;
 
 namespace Spanner2 {
   public partial class DoingObj {

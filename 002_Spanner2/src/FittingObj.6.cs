@@ -1,6 +1,5 @@
 using Microsoft.Data.Sqlite;
 using SkiaSharp;
-using SpannerCase;
 using System;
 using System.Linq;
 using System.Text.Encodings.Web;

@@ -9,7 +9,6 @@ using System.Numerics;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
-using VRPlanograms;
 using DiffuseMaterial = System.Windows.Media.Media3D.DiffuseMaterial;
 using Point = System.Windows.Point;
 using Point3D = System.Windows.Media.Media3D.Point3D;

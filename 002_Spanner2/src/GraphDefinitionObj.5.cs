@@ -19,7 +19,6 @@ using LiveChartsCore.SkiaSharpView.Painting;
 using LiveChartsCore.SkiaSharpView.VisualElements;
 using LiveChartsCore.SkiaSharpView.WPF;
 using SkiaSharp;
-using Spanner;
 
 namespace Spanner2
 {

@@ -10,8 +10,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using static System.Net.Mime.MediaTypeNames;
 using static System.Runtime.CompilerServices.RuntimeHelpers;
-using static Spanner2.HexFunctions;
-using static Spanner2.Spanner3.Gatherables;
 
 namespace Spanner2
 {

@@ -12,11 +12,6 @@ using System.Windows.Documents;
 using System.Windows.Media.Media3D;
 using System.Windows.Resources;
 using System.Windows.Threading;
-using Windows.Storage.FileProperties;
-using static Spanner.Constants;
-using static Spanner.Functions;
-using static Spanner.JsonHandler;
-using static Spanner.SerialisableObjects;
 
 namespace Spanner2
 {

@@ -7,16 +7,10 @@ using System.Windows.Controls.Primitives; // TextAlignment
 using System.Windows.Documents; // FlowDocument & Run
 using System.Windows.Input;
 using static Spanner2.AppObj;
-using static Spanner2.Utility;
-using static Spanner2.MyExtensions;
 using Microsoft.Win32; // OpenFileDialog & SaveFileDialog
 using LiveChartsCore;
-using Spanner2.LiveCharts;
 using static System.Collections.Specialized.BitVector32;
-using static Spanner2.ExportObj;
 using System.Text.Json;
-using Microsoft.Graph.Shares.Item.Drive.Root.Search;
-using static Spanner2.SpannerObj;
 using Microsoft.Identity.Client;
 using Microsoft.Graph;
 using Microsoft.Graph.Models;

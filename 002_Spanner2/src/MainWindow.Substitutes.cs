@@ -3,7 +3,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Threading;
 using static Spanner2.MainWindow;
-using static Spanner2.MyExtensions;
 
 namespace Spanner2
 {

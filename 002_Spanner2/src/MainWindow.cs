@@ -1,4 +1,3 @@
-using Spanner2.API;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.IO;
@@ -10,7 +9,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Threading;
 using TextBox = System.Windows.Controls.TextBox;
-using System.Runtime.InteropServices.WindowsRuntime;
 using Wpc = System.Windows.Controls;
 using LiveChartsCore.SkiaSharpView.WPF;
 using SkiaSharp;

@@ -1,4 +1,3 @@
-using LiveChartsCore.Drawing.Padding;
 using LiveChartsCore.Kernel;
 using LiveChartsCore.SkiaSharpView;
 using LiveChartsCore.SkiaSharpView.Drawing;
@@ -32,9 +31,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Media3D;
 using System.Windows.Media.TextFormatting;
 using System.Windows.Threading;
-using OpenTK.Graphics.OpenGL;
-using static Spanner2.SpannerGlobal;
-using static Spanner2.Window2_RegionalNavigator;
 
 namespace Spanner2;
 

@@ -1,4 +1,3 @@
-using Spanner2.Readers;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

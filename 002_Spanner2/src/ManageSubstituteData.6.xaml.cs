@@ -12,7 +12,6 @@ using System.Security.Cryptography;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
-using static Spanner2.ManageAttributeGroupData;
 
 
 namespace Spanner2

@@ -25,8 +25,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using OpenTK.Graphics.ES11;
-using OpenTK.Graphics.OpenGL;
 using DataTable = System.Data.DataTable;
 using DataTableExtensions = System.Data.DataTableExtensions;
 using Ellipse = System.Windows.Shapes.Ellipse;

@@ -1,7 +1,5 @@
 using SkiaSharp;
 using SkiaSharp.HarfBuzz;
-using Spanner2.ResultPages;
-using SpannerAI.Services;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

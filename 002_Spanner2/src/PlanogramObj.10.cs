@@ -1,12 +1,9 @@
 using LiveChartsCore;
 using Microsoft.VisualBasic;
-using Spanner.Services.DesignË;
-using SpannerModel;
 using System.ComponentModel;
 using System.Data;
 using System.Runtime.InteropServices.JavaScript;
 using System.Windows;
-using static Spanner.Services.Norms.NormsManager;
 
 namespace Spanner2
 {

@@ -1,4 +1,3 @@
-using Spanner.Resources.SpannerGraphics;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -1,5 +1,4 @@
 using PdfSharp.Fonts;
-using Spanner2.Resources;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

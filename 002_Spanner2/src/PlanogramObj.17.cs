@@ -14,8 +14,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using DocumentFormat.OpenXml.Spreadsheet;
 using Microsoft.Win32;
-using Spanner.Service;
-using Spanner2.Simulation;
 using SharpGLTF.Schema2;
 using System.Windows.Documents;
 

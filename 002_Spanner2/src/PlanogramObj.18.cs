@@ -1,4 +1,3 @@
-using Spanner.Services;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

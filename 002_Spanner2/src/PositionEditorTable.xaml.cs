@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Data;
-using Spanner.Data;
 using System.Collections.ObjectModel;
 
 namespace Spanner2

@@ -1,5 +1,3 @@
-using OpenTK;
-using OpenTK.Graphics.OpenGL4;
 using SkiaSharp;
 using System;
 using System.Collections.Generic;

@@ -18,8 +18,6 @@ using System.Windows;
 using System.Windows.Documents;
 using System.Windows.Media.Media3D;
 using Microsoft.Win32;
-using Spanner;
-using WinRT.Interop;
 using DocumentFormat.OpenXml.Drawing;
 using CellValues = DocumentFormat.OpenXml.Spreadsheet.CellValues;
 using CellFormula = DocumentFormat.OpenXml.Spreadsheet.CellFormula;

@@ -15,7 +15,6 @@ using System.Text.RegularExpressions;
 using DocumentFormat.OpenXml.Packaging;
 using System.Linq;
 using System.Windows.Media;
-using static Spanner.ProductsWindow;
 
 namespace Spanner2
 {

@@ -3,8 +3,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using static Spanner2.Module1;
-using static Spanner2.Tables;
 
 #nullable enable
 

@@ -1,5 +1,3 @@
-using Spanner2.Controls;
-using Spanner2.Services.ThreeD;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

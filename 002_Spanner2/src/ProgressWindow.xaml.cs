@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using static Spanner2.Module1;
 
 namespace Spanner2
 {

@@ -1,11 +1,3 @@
-using Spanner.CustomControls;
-using Spanner.CustomObjects;
-using Spanner.CustomWindows;
-using Spanner.Objects;
-using Spanner.Resources;
-using Spanner.StatusBar.CustomControls.StatusHolder;
-using Spanner.StatusBar.CustomControls.Utilities;
-using Spanner.UserValues;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -1,6 +1,3 @@
-using Spanner2.Models;
-using Spanner2.Services.DataForge;
-using Spanner2.Services.SyncData;
 using System.Collections.ObjectModel;
 using System.Data;
 using System.Data.Common;

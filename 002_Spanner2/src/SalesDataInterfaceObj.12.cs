@@ -6,7 +6,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using DocumentFormat.OpenXml.Packaging;
 using Microsoft.Win32;
-using Windows.System;
 using DocumentFormat.OpenXml.Spreadsheet;
 using System.Data;
 using Color = System.Windows.Media.Color;
@@ -16,7 +15,6 @@ using SkiaSharp;
 using Point = System.Windows.Point;
 using Pen = System.Windows.Media.Pen;
 using Brush = System.Windows.Media.Brush;
-using Windows.Foundation;
 using Path = System.IO.Path;
 
 namespace Spanner2

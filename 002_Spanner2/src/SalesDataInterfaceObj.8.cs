@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Threading;
-using static Spanner2.DocHeader;
 
 namespace Spanner2
 {

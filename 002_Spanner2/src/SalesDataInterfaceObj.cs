@@ -8,11 +8,8 @@ using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
-using static Map;
 using static OutletCategory;
 using static SkiaSharp.HarfBuzz.SKShaper;
-using static SpannerFunctions;
-using static SpannerSerializer;
 
 namespace Spanner2
 {

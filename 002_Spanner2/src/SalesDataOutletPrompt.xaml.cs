@@ -1,6 +1,3 @@
-using Accounting;
-using Spanner.Models;
-using Spanner.Serialization;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -9,8 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Media;
-using static Spanner.clsSalesDataImport;
-using SnappableTypes;
 
 namespace Spanner2
 {

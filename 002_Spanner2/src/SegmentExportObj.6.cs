@@ -9,7 +9,6 @@ using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Presentation;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
-using Spanner;
 
 
 namespace Spanner2 {

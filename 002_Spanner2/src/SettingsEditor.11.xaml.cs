@@ -15,8 +15,6 @@ using System.Windows.Data;
 using System.Windows.Documents;
 using System.Windows.Shapes;
 
-using static Galaxy_Workbook.CustomFilterWindow;
-using Spanner2.Visualisation;
 
 using Azure.Core;
 

@@ -1,13 +1,9 @@
-using AIMerchandising.classes;
 using DocumentFormat.OpenXml.Drawing;
 using DocumentFormat.OpenXml.InkML;
 using DocumentFormat.OpenXml.Presentation;
 using DocumentFormat.OpenXml.Wordprocessing;
 using LiveChartsCore.SkiaSharpView.Drawing;
-using Spanner.Services.Advisor;
 using Spanner2.Properties;
-using Spanner2.Windows;
-using SpannerSync;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -1,6 +1,5 @@
 using DocumentFormat.OpenXml.Drawing;
 using DocumentFormat.OpenXml.ExtendedProperties;
-using DocumentFormat.OpenXml.ExtendedProperties.DigSig;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
@@ -17,7 +16,6 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.TextFormatting;
-using static Spanner2.PsaAllocationElements;
 using static Spanner2.SalesDataInterfaceObj;
 
 namespace Spanner2

@@ -13,8 +13,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media.Media3D;
 using Microsoft.Win32;
 using SkiaSharp;
-using static SpannerAutomationPanel;
-using static SpannerDecision.Product;
 
 namespace Spanner2 {
     /// <summary>

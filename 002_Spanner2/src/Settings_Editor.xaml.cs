@@ -1,4 +1,3 @@
-using OpenTK.Graphics.ES20;
 using SharpGLTF.Scenes;
 using SkiaSharp;
 using SkiaSharp.HarfBuzz;

@@ -1,6 +1,3 @@
-using TELRIREX.CommunicationData;
-using TELRIREX.DSM1;
-using TELRIREX.IO;
 using LiveChartsCore;
 using LiveChartsCore.Kernel;
 using LiveChartsCore.Kernel.Events;

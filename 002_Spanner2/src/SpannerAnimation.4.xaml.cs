@@ -17,7 +17,6 @@ using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using System.Windows.Resources;
 using System.Windows.Shapes;
-using Windows.Media.Protection.PlayReady;
 using static System.Collections.Specialized.BitVector32;
 using Pen = System.Drawing.Pen;
 using Point = System.Windows.Point;

@@ -2,14 +2,12 @@ using MathNet.Numerics;
 using MathNet.Numerics.LinearAlgebra;
 using Microsoft.Win32;
 using SkiaSharp;
-using Spanner2.UtilityFunctions;
 using System.ComponentModel.Design;
 using System.Globalization;
 using System.IO;
 using System.Runtime.Intrinsics.X86;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using static Spanner2.GPSTrack;
 
 namespace Spanner2
 {

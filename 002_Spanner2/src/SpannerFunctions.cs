@@ -7,7 +7,7 @@ namespace Spanner2
   /// a hint for Parameter1, a hint for Parameter2, a description, the effect, and optionally the
   /// interactive flag and the permissions it needs.
   /// </summary>
-  public static class SpannerFunctions
+  public static partial class SpannerFunctions
   {
     /// <summary>
     /// Builds the list again on every call, so callers get their own list and can change it without

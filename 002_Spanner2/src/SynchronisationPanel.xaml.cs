@@ -1,6 +1,4 @@
 using FFMpegCore;
-using Spanner2.BIM;
-using Spanner2.GraphWindows;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -10,7 +10,6 @@ using System.Windows.Shapes;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using MadWorldNL.EarCut.Logic;
-using MadWorldNL.EarCut.Logic.Serialization;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -7,8 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
-using OpenTK.Graphics.ES20;
-using WEC;
 
 namespace Spanner2 {
     /// <summary>

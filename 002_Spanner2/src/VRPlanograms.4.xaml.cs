@@ -15,8 +15,6 @@ using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Markup;
-using Windows.Gaming.Input;
-using Windows.Graphics.Printing;
 
 namespace Spanner2
 {

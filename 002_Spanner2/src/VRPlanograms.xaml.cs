@@ -1,8 +1,4 @@
 using HarfBuzzSharp;
-using Shapes3D;
-using Spanner2.Controls;
-using SpannerCommon;
-using SpannerWPF;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using OpenTK.Graphics.ES11;
 using PdfSharp.Pdf;
 using SharpGLTF.Scenes;
 using SharpGLTF.Validation;

@@ -13,7 +13,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
-using Windows.UI.ViewManagement;
 using Microsoft.Win32;
 using SharpGLTF.Schema2;
 using SkiaSharp;

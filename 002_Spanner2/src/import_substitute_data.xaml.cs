@@ -15,7 +15,6 @@ using DocumentFormat.OpenXml.Packaging;
 
 using Microsoft.Win32;
 
-using XlToolkit;
 
 namespace Spanner2
 {
