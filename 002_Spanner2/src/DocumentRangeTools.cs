@@ -30,7 +30,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using Point = System.Windows.Point;
 using Size = System.Windows.Size;
-using static NumberObj;
 using System.Windows.Automation;
 using MathNet.Numerics.Distributions;
 using System.Windows.Forms;

@@ -8,7 +8,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
-using static OutletCategory;
 using static SkiaSharp.HarfBuzz.SKShaper;
 
 namespace Spanner2

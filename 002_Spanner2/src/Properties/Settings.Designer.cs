@@ -3,6 +3,15 @@ namespace Spanner2.Properties {
     
     internal sealed partial class Settings : global::System.Configuration.ApplicationSettingsBase {
         
+        private static Settings defaultInstance = ((Settings)(global::System.Configuration.ApplicationSettingsBase.Synchronized(new Settings())));
+        
+        public static Settings Default {
+            get {
+                return defaultInstance;
+            }
+        }
+        
+        
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<ArrayOfString xmlns:xsd=\"http://www.w3." +
@@ -324,5 +333,1688 @@ namespace Spanner2.Properties {
                 this["Tables"] = value;
             }
         }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute(@"<?xml version=""1.0"" encoding=""utf-16""?>
+<ArrayOfString xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"">
+  <string>Standard Export by Bay|PPT|16:9|1|17|Rect|0|100|0|100|2|Outline|DimGray|Thickness|0.5|Rect|0|100|0|5|3|Outline|DimGray|Thickness|0.2|Fill|#F8F8F8|Text|2|13|0|5|2|Text|[Planogram]|TextAlignment|Right|Text|14|16|0|5|1|Text|:|Name|18|48|0|5|1|TextAlignment|Left|Text|52|63|0|5|2|Text|[Bays]|TextAlignment|Right|Text|64|66|0|5|1|Text|:|BaysDescription|68|98|0|5|1|TextAlignment|Left|Rect|0|100|95|100|3|Outline|DimGray|Thickness|0.2|Fill|#F8F8F8|FileNameAndPath|0|75|95|100|2|Wrap||FontSize|10|Date|75|100|95|100|0||Rect|0|35|5|95|2|Outline|DimGray|Thickness|0.2|Text|0|35|6|8|1|Text|[Side] [View]|Rect|35|100|5|95|2|Outline|DimGray|Thickness|0.2|Text|35|100|6|8|1|Text|[Front] [View]|Bays|37.5|97.5|10|92|1|Bays|1|SideView|2.5|32.5|10|92|0|</string>
+  <string>Standard Export by Bay|PDF|A4|1|17|Rect|0|100|0|100|2|Outline|DimGray|Thickness|0.5|Rect|0|100|0|5|3|Outline|DimGray|Thickness|0.2|Fill|#F8F8F8|Text|2|13|0|5|2|Text|[Planogram]|TextAlignment|Right|Text|14|16|0|5|1|Text|:|Name|18|48|0|5|1|TextAlignment|Left|Text|52|63|0|5|2|Text|[Bays]|TextAlignment|Right|Text|64|66|0|5|1|Text|:|BaysDescription|68|98|0|5|1|TextAlignment|Left|Rect|0|100|95|100|3|Outline|DimGray|Thickness|0.2|Fill|#F8F8F8|FileNameAndPath|0|75|95|100|2|Wrap||FontSize|10|Date|75|100|95|100|0||Rect|0|35|5|95|2|Outline|DimGray|Thickness|0.2|Text|0|35|6|8|1|Text|[Side] [View]|Rect|35|100|5|95|2|Outline|DimGray|Thickness|0.2|Text|35|100|6|8|1|Text|[Front] [View]|Bays|37.5|97.5|10|92|1|Bays|1|SideView|2.5|32.5|10|92|0|</string>
+  <string>Standard Export by Bay - No Images|PPT|16:9|1|17|Rect|0|100|0|100|2|Outline|DimGray|Thickness|0.5|Rect|0|100|0|5|3|Outline|DimGray|Thickness|0.2|Fill|#F8F8F8|Text|2|13|0|5|2|Text|[Planogram]|TextAlignment|Right|Text|14|16|0|5|1|Text|:|Name|18|48|0|5|1|TextAlignment|Left|Text|52|63|0|5|2|Text|[Bays]|TextAlignment|Right|Text|64|66|0|5|1|Text|:|BaysDescription|68|98|0|5|1|TextAlignment|Left|Rect|0|100|95|100|3|Outline|DimGray|Thickness|0.2|Fill|#F8F8F8|FileNameAndPath|0|75|95|100|2|Wrap||FontSize|10|Date|75|100|95|100|0||Rect|0|35|5|95|2|Outline|DimGray|Thickness|0.2|Text|0|35|6|8|1|Text|[Side] [View]|Rect|35|100|5|95|2|Outline|DimGray|Thickness|0.2|Text|35|100|6|8|1|Text|[Front] [View]|Bays|37.5|97.5|10|92|2|Bays|1|NoPositionImages||SideView|2.5|32.5|10|92|0|</string>
+  <string>Standard Export by Bay - No Images|PDF|A4|1|17|Rect|0|100|0|100|2|Outline|DimGray|Thickness|0.5|Rect|0|100|0|5|3|Outline|DimGray|Thickness|0.2|Fill|#F8F8F8|Text|2|13|0|5|2|Text|[Planogram]|TextAlignment|Right|Text|14|16|0|5|1|Text|:|Name|18|48|0|5|1|TextAlignment|Left|Text|52|63|0|5|2|Text|[Bays]|TextAlignment|Right|Text|64|66|0|5|1|Text|:|BaysDescription|68|98|0|5|1|TextAlignment|Left|Rect|0|100|95|100|3|Outline|DimGray|Thickness|0.2|Fill|#F8F8F8|FileNameAndPath|0|75|95|100|2|Wrap||FontSize|10|Date|75|100|95|100|0||Rect|0|35|5|95|2|Outline|DimGray|Thickness|0.2|Text|0|35|6|8|1|Text|[Side] [View]|Rect|35|100|5|95|2|Outline|DimGray|Thickness|0.2|Text|35|100|6|8|1|Text|[Front] [View]|Bays|37.5|97.5|10|92|2|Bays|1|NoPositionImages||SideView|2.5|32.5|10|92|0|</string>
+  <string>Standard Export by Bay With Position List - 2D|PPT|16:9|2|17|Rect|0|100|0|100|2|Outline|DimGray|Thickness|0.5|Rect|0|100|0|5|3|Outline|DimGray|Thickness|0.2|Fill|#F8F8F8|Text|2|13|0|5|2|Text|[Planogram]|TextAlignment|Right|Text|14|16|0|5|1|Text|:|Name|18|48|0|5|1|TextAlignment|Left|Text|52|63|0|5|2|Text|[Bays]|TextAlignment|Right|Text|64|66|0|5|1|Text|:|BaysDescription|68|98|0|5|1|TextAlignment|Left|Rect|0|100|95|100|3|Outline|DimGray|Thickness|0.2|Fill|#F8F8F8|FileNameAndPath|0|75|95|100|2|Wrap||FontSize|10|Date|75|100|95|100|0||Rect|0|35|5|95|2|Outline|DimGray|Thickness|0.2|Text|0|35|6|8|1|Text|[Side] [View]|Rect|35|100|5|95|2|Outline|DimGray|Thickness|0.2|Text|35|100|6|8|1|Text|[Front] [View]|Bays|37.5|97.5|10|92|1|Bays|1|SideView|2.5|32.5|10|92|0||13|Rect|0|100|0|100|2|Outline|DimGray|Tickness|0.5|Rect|0|100|0|5|3|Outline|DimGray|Thickness|0.2|Fill|#F8F8F8|Text|2|13|0|5|2|Text|[Planogram]|TextAlignment|Right|Text|14|16|0|5|1|Text|:|Name|18|48|0|5|1|TextAlignment|Left|Text|52|63|0|5|2|Text|[Bays]|TextAlignment|Right|Text|64|66|0|5|1|Text|:|BaysDescription|68|98|0|5|1|TextAlignment|Left|Rect|0|100|95|100|3|Outline|DimGray|Thickness|0.2|Fill|#F8F8F8|FileNameAndPath|0|75|95|100|2|Wrap||FontSize|10|Date|75|100|95|100|0||Text|3|95|5|10|3|Text|[Positions]|FonSize|12|TextAlignment|Left|Positions|3|97|10|90|7|FontSize|10|ID|15|UPC|10|Name|40|LinearFacings:Facings|5|MerchStyleDescription:Merch|5|NonStandardFacings:Other|19</string>
+  <string>Standard Export by Bay With Position List - with 3D|PPT|16:9|3|7|Rect|0|100|0|100|2|Outline|DimGray|Thickness|0.5|Rect|0|100|0|5|3|Outline|DimGray|Thickness|0.2|Fill|#F8F8F8|Name|0|100|0|5|0||Rect|0|100|95|100|3|Outline|DimGray|Thickness|0.2|Fill|#F8F8F8|FileNameAndPath|0|75|95|100|2|Wrap||FontSize|10|Date|75|100|95|100|0||3DView|5|95|10|90|0||17|Rect|0|100|0|100|2|Outline|DimGray|Thickness|0.5|Rect|0|100|0|5|3|Outline|DimGray|Thickness|0.2|Fill|#F8F8F8|Text|2|13|0|5|2|Text|[Planogram]|TextAlignment|Right|Text|14|16|0|5|1|Text|:|Name|18|48|0|5|1|TextAlignment|Left|Text|52|63|0|5|2|Text|[Bays]|TextAlignment|Right|Text|64|66|0|5|1|Text|:|BaysDescription|68|98|0|5|1|TextAlignment|Left|Rect|0|100|95|100|3|Outline|DimGray|Thickness|0.2|Fill|#F8F8F8|FileNameAndPath|0|75|95|100|2|Wrap||FontSize|10|Date|75|100|95|100|0||Rect|0|35|5|95|2|Outline|DimGray|Thickness|0.2|Text|0|35|6|8|1|Text|[Side] [View]|Rect|35|100|5|95|2|Outline|DimGray|Thickness|0.2|Text|35|100|6|8|1|Text|[Front] [View]|Bays|37.5|97.5|10|92|1|Bays|1|SideView|2.5|32.5|10|92|0||13|Rect|0|100|0|100|2|Outline|DimGray|Tickness|0.5|Rect|0|100|0|5|3|Outline|DimGray|Thickness|0.2|Fill|#F8F8F8|Text|2|13|0|5|2|Text|[Planogram]|TextAlignment|Right|Text|14|16|0|5|1|Text|:|Name|18|48|0|5|1|TextAlignment|Left|Text|52|63|0|5|2|Text|[Bays]|TextAlignment|Right|Text|64|66|0|5|1|Text|:|BaysDescription|68|98|0|5|1|TextAlignment|Left|Rect|0|100|95|100|3|Outline|DimGray|Thickness|0.2|Fill|#F8F8F8|FileNameAndPath|0|75|95|100|2|Wrap||FontSize|10|Date|75|100|95|100|0||Text|3|95|5|10|3|Text|[Positions]|FonSize|12|TextAlignment|Left|Positions|3|97|10|90|7|FontSize|10|ID|15|UPC|10|Name|40|LinearFacings:Facings|5|MerchStyleDescription:Merch|5|NonStandardFacings:Other|19</string>
+  <string>Standard Export by Bay With Position List - 2D|PDF|A4|2|17|Rect|0|100|0|100|2|Outline|DimGray|Thickness|0.5|Rect|0|100|0|5|3|Outline|DimGray|Thickness|0.2|Fill|#F8F8F8|Text|2|13|0|5|2|Text|[Planogram]|TextAlignment|Right|Text|14|16|0|5|1|Text|:|Name|18|48|0|5|1|TextAlignment|Left|Text|52|63|0|5|2|Text|[Bays]|TextAlignment|Right|Text|64|66|0|5|1|Text|:|BaysDescription|68|98|0|5|1|TextAlignment|Left|Rect|0|100|95|100|3|Outline|DimGray|Thickness|0.2|Fill|#F8F8F8|FileNameAndPath|0|75|95|100|2|Wrap||FontSize|10|Date|75|100|95|100|0||Rect|0|35|5|95|2|Outline|DimGray|Thickness|0.2|Text|0|35|6|8|1|Text|[Side] [View]|Rect|35|100|5|95|2|Outline|DimGray|Thickness|0.2|Text|35|100|6|8|1|Text|[Front] [View]|Bays|37.5|97.5|10|92|1|Bays|1|SideView|2.5|32.5|10|92|0||13|Rect|0|100|0|100|2|Outline|DimGray|Tickness|0.5|Rect|0|100|0|5|3|Outline|DimGray|Thickness|0.2|Fill|#F8F8F8|Text|2|13|0|5|2|Text|[Planogram]|TextAlignment|Right|Text|14|16|0|5|1|Text|:|Name|18|48|0|5|1|TextAlignment|Left|Text|52|63|0|5|2|Text|[Bays]|TextAlignment|Right|Text|64|66|0|5|1|Text|:|BaysDescription|68|98|0|5|1|TextAlignment|Left|Rect|0|100|95|100|3|Outline|DimGray|Thickness|0.2|Fill|#F8F8F8|FileNameAndPath|0|75|95|100|2|Wrap||FontSize|10|Date|75|100|95|100|0||Text|3|95|5|10|3|Text|[Positions]|FonSize|12|TextAlignment|Left|Positions|3|97|10|90|7|FontSize|8|ID|15|UPC|11|Name|40|LinearFacings:Facings|4|MerchStyleDescription:Merch|5|NonStandardFacings:Other|19</string>
+  <string>Standard Export by Bay With Position List - with 3D|PDF|A4|3|7|Rect|0|100|0|100|2|Outline|DimGray|Thickness|0.5|Rect|0|100|0|5|3|Outline|DimGray|Thickness|0.2|Fill|#F8F8F8|Name|0|100|0|5|0||Rect|0|100|95|100|3|Outline|DimGray|Thickness|0.2|Fill|#F8F8F8|FileNameAndPath|0|75|95|100|2|Wrap||FontSize|10|Date|75|100|95|100|0||3DView|5|95|10|90|0||17|Rect|0|100|0|100|2|Outline|DimGray|Thickness|0.5|Rect|0|100|0|5|3|Outline|DimGray|Thickness|0.2|Fill|#F8F8F8|Text|2|13|0|5|2|Text|[Planogram]|TextAlignment|Right|Text|14|16|0|5|1|Text|:|Name|18|48|0|5|1|TextAlignment|Left|Text|52|63|0|5|2|Text|[Bays]|TextAlignment|Right|Text|64|66|0|5|1|Text|:|BaysDescription|68|98|0|5|1|TextAlignment|Left|Rect|0|100|95|100|3|Outline|DimGray|Thickness|0.2|Fill|#F8F8F8|FileNameAndPath|0|75|95|100|2|Wrap||FontSize|10|Date|75|100|95|100|0||Rect|0|35|5|95|2|Outline|DimGray|Thickness|0.2|Text|0|35|6|8|1|Text|[Side] [View]|Rect|35|100|5|95|2|Outline|DimGray|Thickness|0.2|Text|35|100|6|8|1|Text|[Front] [View]|Bays|37.5|97.5|10|92|1|Bays|1|SideView|2.5|32.5|10|92|0||13|Rect|0|100|0|100|2|Outline|DimGray|Tickness|0.5|Rect|0|100|0|5|3|Outline|DimGray|Thickness|0.2|Fill|#F8F8F8|Text|2|13|0|5|2|Text|[Planogram]|TextAlignment|Right|Text|14|16|0|5|1|Text|:|Name|18|48|0|5|1|TextAlignment|Left|Text|52|63|0|5|2|Text|[Bays]|TextAlignment|Right|Text|64|66|0|5|1|Text|:|BaysDescription|68|98|0|5|1|TextAlignment|Left|Rect|0|100|95|100|3|Outline|DimGray|Thickness|0.2|Fill|#F8F8F8|FileNameAndPath|0|75|95|100|2|Wrap||FontSize|10|Date|75|100|95|100|0||Text|3|95|5|10|3|Text|[Positions]|FonSize|12|TextAlignment|Left|Positions|3|97|10|90|7|FontSize|8|ID|15|UPC|11|Name|40|LinearFacings:Facings|4|MerchStyleDescription:Merch|5|NonStandardFacings:Other|19</string>
+  <string>Standard Export by Bay With Position List - No Images|PPT|16:9|2|17|Rect|0|100|0|100|2|Outline|DimGray|Thickness|0.5|Rect|0|100|0|5|3|Outline|DimGray|Thickness|0.2|Fill|#F8F8F8|Text|2|13|0|5|2|Text|[Planogram]|TextAlignment|Right|Text|14|16|0|5|1|Text|:|Name|18|48|0|5|1|TextAlignment|Left|Text|52|63|0|5|2|Text|[Bays]|TextAlignment|Right|Text|64|66|0|5|1|Text|:|BaysDescription|68|98|0|5|1|TextAlignment|Left|Rect|0|100|95|100|3|Outline|DimGray|Thickness|0.2|Fill|#F8F8F8|FileNameAndPath|0|75|95|100|2|Wrap||FontSize|10|Date|75|100|95|100|0||Rect|0|35|5|95|2|Outline|DimGray|Thickness|0.2|Text|0|35|6|8|1|Text|[Side] [View]|Rect|35|100|5|95|2|Outline|DimGray|Thickness|0.2|Text|35|100|6|8|1|Text|[Front] [View]|Bays|37.5|97.5|10|92|2|Bays|1|NoPositionImages||SideView|2.5|32.5|10|92|0||13|Rect|0|100|0|100|2|Outline|DimGray|Tickness|0.5|Rect|0|100|0|5|3|Outline|DimGray|Thickness|0.2|Fill|#F8F8F8|Text|2|13|0|5|2|Text|[Planogram]|TextAlignment|Right|Text|14|16|0|5|1|Text|:|Name|18|48|0|5|1|TextAlignment|Left|Text|52|63|0|5|2|Text|[Bays]|TextAlignment|Right|Text|64|66|0|5|1|Text|:|BaysDescription|68|98|0|5|1|TextAlignment|Left|Rect|0|100|95|100|3|Outline|DimGray|Thickness|0.2|Fill|#F8F8F8|FileNameAndPath|0|75|95|100|2|Wrap||FontSize|10|Date|75|100|95|100|0||Text|3|95|5|10|3|Text|[Positions]|FonSize|12|TextAlignment|Left|Positions|3|97|10|90|7|ID|15|UPC|10|Name|40|LinearFacings:Facings|5|MerchStyleDescription:Merch|5|NonStandardFacings:Other|19|FontSize|10</string>
+  <string>Standard Export by Bay With Position List - No Images|PDF|A4|2|17|Rect|0|100|0|100|2|Outline|DimGray|Thickness|0.5|Rect|0|100|0|5|3|Outline|DimGray|Thickness|0.2|Fill|#F8F8F8|Text|2|13|0|5|2|Text|[Planogram]|TextAlignment|Right|Text|14|16|0|5|1|Text|:|Name|18|48|0|5|1|TextAlignment|Left|Text|52|63|0|5|2|Text|[Bays]|TextAlignment|Right|Text|64|66|0|5|1|Text|:|BaysDescription|68|98|0|5|1|TextAlignment|Left|Rect|0|100|95|100|3|Outline|DimGray|Thickness|0.2|Fill|#F8F8F8|FileNameAndPath|0|75|95|100|2|Wrap||FontSize|10|Date|75|100|95|100|0||Rect|0|35|5|95|2|Outline|DimGray|Thickness|0.2|Text|0|35|6|8|1|Text|[Side] [View]|Rect|35|100|5|95|2|Outline|DimGray|Thickness|0.2|Text|35|100|6|8|1|Text|[Front] [View]|Bays|37.5|97.5|10|92|2|Bays|1|NoPositionImages||SideView|2.5|32.5|10|92|0||13|Rect|0|100|0|100|2|Outline|DimGray|Tickness|0.5|Rect|0|100|0|5|3|Outline|DimGray|Thickness|0.2|Fill|#F8F8F8|Text|2|13|0|5|2|Text|[Planogram]|TextAlignment|Right|Text|14|16|0|5|1|Text|:|Name|18|48|0|5|1|TextAlignment|Left|Text|52|63|0|5|2|Text|[Bays]|TextAlignment|Right|Text|64|66|0|5|1|Text|:|BaysDescription|68|98|0|5|1|TextAlignment|Left|Rect|0|100|95|100|3|Outline|DimGray|Thickness|0.2|Fill|#F8F8F8|FileNameAndPath|0|75|95|100|2|Wrap||FontSize|10|Date|75|100|95|100|0||Text|3|95|5|10|3|Text|[Positions]|FonSize|12|TextAlignment|Left|Positions|3|97|10|90|7|ID|15|UPC|11|Name|40|LinearFacings:Facings|4|MerchStyleDescription:Merch|5|NonStandardFacings:Other|19|FontSize|8</string>
+  <string>Standard Export by Planogram - 2D|PPT|16:9|1|7|Rect|0|100|0|100|2|Outline|DimGray|Thickness|0.5|Rect|0|100|0|5|3|Outline|DimGray|Thickness|0.2|Fill|#F8F8F8|Name|0|100|0|5|0||Rect|0|100|95|100|3|Outline|DimGray|Thickness|0.2|Fill|#F8F8F8|FileNameAndPath|0|75|95|100|2|Wrap||FontSize|10|Date|75|100|95|100|0||2DView|5|95|10|90|1|Bays|1</string>
+  <string>Standard Export by Planogram - 3D|PPT|16:9|1|7|Rect|0|100|0|100|2|Outline|DimGray|Thickness|0.5|Rect|0|100|0|5|3|Outline|DimGray|Thickness|0.2|Fill|#F8F8F8|Name|0|100|0|5|0||Rect|0|100|95|100|3|Outline|DimGray|Thickness|0.2|Fill|#F8F8F8|FileNameAndPath|0|75|95|100|2|Wrap||FontSize|10|Date|75|100|95|100|0||3DView|5|95|10|90|0|</string>
+  <string>Standard Export by Planogram - 2D|PDF|A4|1|7|Rect|0|100|0|100|2|Outline|DimGray|Thickness|0.5|Rect|0|100|0|5|3|Outline|DimGray|Thickness|0.2|Fill|#F8F8F8|Name|0|100|0|5|0||Rect|0|100|95|100|3|Outline|DimGray|Thickness|0.2|Fill|#F8F8F8|FileNameAndPath|0|75|95|100|2|Wrap||FontSize|10|Date|75|100|95|100|0||2DView|5|95|10|90|1|Bays|1</string>
+  <string>Standard Export by Planogram - 3D|PDF|A4|1|7|Rect|0|100|0|100|2|Outline|DimGray|Thickness|0.5|Rect|0|100|0|5|3|Outline|DimGray|Thickness|0.2|Fill|#F8F8F8|Name|0|100|0|5|0||Rect|0|100|95|100|3|Outline|DimGray|Thickness|0.2|Fill|#F8F8F8|FileNameAndPath|0|75|95|100|2|Wrap||FontSize|10|Date|75|100|95|100|0||3DView|5|95|10|90|0|</string>
+  <string>Standard Export by Planogram - No Images|PPT|16:9|1|7|Rect|0|100|0|100|2|Outline|DimGray|Thickness|0.5|Rect|0|100|0|5|3|Outline|DimGray|Thickness|0.2|Fill|#F8F8F8|Name|0|100|0|5|0||Rect|0|100|95|100|3|Outline|DimGray|Thickness|0.2|Fill|#F8F8F8|FileNameAndPath|0|75|95|100|2|Wrap||FontSize|10|Date|75|100|95|100|0||2DView|5|95|10|90|4|Bays|1|NoPositionImages||NoBayImages||NoFittingImages|</string>
+  <string>Standard Export by Planogram - No Images|PDF|A4|1|7|Rect|0|100|0|100|2|Outline|DimGray|Thickness|0.5|Rect|0|100|0|5|3|Outline|DimGray|Thickness|0.2|Fill|#F8F8F8|Name|0|100|0|5|0||Rect|0|100|95|100|3|Outline|DimGray|Thickness|0.2|Fill|#F8F8F8|FileNameAndPath|0|75|95|100|2|Wrap||FontSize|10|Date|75|100|95|100|0||2DView|5|95|10|90|4|Bays|1|NoPositionImages||NoBayImages||NoFittingImages|</string>
+</ArrayOfString>")]
+        public global::System.Collections.Specialized.StringCollection VisualExports {
+            get {
+                return ((global::System.Collections.Specialized.StringCollection)(this["VisualExports"]));
+            }
+            set {
+                this["VisualExports"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string LicenceFile {
+            get {
+                return ((string)(this["LicenceFile"]));
+            }
+            set {
+                this["LicenceFile"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string LicencesDefinitionCode {
+            get {
+                return ((string)(this["LicencesDefinitionCode"]));
+            }
+            set {
+                this["LicencesDefinitionCode"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute(@"<?xml version=""1.0"" encoding=""utf-16""?>
+<ArrayOfString xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" />")]
+        public global::System.Collections.Specialized.StringCollection Sync {
+            get {
+                return ((global::System.Collections.Specialized.StringCollection)(this["Sync"]));
+            }
+            set {
+                this["Sync"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("1")]
+        public int SyncOnStart {
+            get {
+                return ((int)(this["SyncOnStart"]));
+            }
+            set {
+                this["SyncOnStart"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute(@"<?xml version=""1.0"" encoding=""utf-16""?>
+<ArrayOfString xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" />")]
+        public global::System.Collections.Specialized.StringCollection CustomClassificationHighlights {
+            get {
+                return ((global::System.Collections.Specialized.StringCollection)(this["CustomClassificationHighlights"]));
+            }
+            set {
+                this["CustomClassificationHighlights"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("150000")]
+        public int LargeImagePixels {
+            get {
+                return ((int)(this["LargeImagePixels"]));
+            }
+            set {
+                this["LargeImagePixels"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("5")]
+        public int AutoSaveMins {
+            get {
+                return ((int)(this["AutoSaveMins"]));
+            }
+            set {
+                this["AutoSaveMins"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string AutoUpdateSettings {
+            get {
+                return ((string)(this["AutoUpdateSettings"]));
+            }
+            set {
+                this["AutoUpdateSettings"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("850000")]
+        public int MonitorAdjustment {
+            get {
+                return ((int)(this["MonitorAdjustment"]));
+            }
+            set {
+                this["MonitorAdjustment"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute(@"<?xml version=""1.0"" encoding=""utf-16""?>
+<ArrayOfString xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" />")]
+        public global::System.Collections.Specialized.StringCollection RecentFiles {
+            get {
+                return ((global::System.Collections.Specialized.StringCollection)(this["RecentFiles"]));
+            }
+            set {
+                this["RecentFiles"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://docs.example/Spanner2Help.html")]
+        public string Help {
+            get {
+                return ((string)(this["Help"]));
+            }
+            set {
+                this["Help"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute(@"<?xml version=""1.0"" encoding=""utf-16""?>
+<ArrayOfString xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"">
+  <string>VALUE|Ou|T1|La|80</string>
+  <string>VALROSW|Ou|T2|La|70</string>
+  <string>WTD|Ou|T2|La|60</string>
+</ArrayOfString>")]
+        public global::System.Collections.Specialized.StringCollection ProdNavSalesData {
+            get {
+                return ((global::System.Collections.Specialized.StringCollection)(this["ProdNavSalesData"]));
+            }
+            set {
+                this["ProdNavSalesData"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("68 25 12 13 Pbgra32 jpg")]
+        public string HardwareAdjustment {
+            get {
+                return ((string)(this["HardwareAdjustment"]));
+            }
+            set {
+                this["HardwareAdjustment"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("Xk12ampua2tza3ETV1-DWHlViF42NYxLdiiRVpJQjUSUUEQIRh2XOp9CkUGiRIw")]
+        public string debugFolder {
+            get {
+                return ((string)(this["debugFolder"]));
+            }
+            set {
+                this["debugFolder"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string vrPlanograms {
+            get {
+                return ((string)(this["vrPlanograms"]));
+            }
+            set {
+                this["vrPlanograms"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<ArrayOfString xmlns:xsd=\"http://www.w" +
+            "3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" />")]
+        public global::System.Collections.Specialized.StringCollection folderPaths {
+            get {
+                return ((global::System.Collections.Specialized.StringCollection)(this["folderPaths"]));
+            }
+            set {
+                this["folderPaths"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("True")]
+        public bool UpgradeRequired {
+            get {
+                return ((bool)(this["UpgradeRequired"]));
+            }
+            set {
+                this["UpgradeRequired"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<ArrayOfString xmlns:xsd=\"http://www.w" +
+            "3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" />")]
+        public global::System.Collections.Specialized.StringCollection DemandModels {
+            get {
+                return ((global::System.Collections.Specialized.StringCollection)(this["DemandModels"]));
+            }
+            set {
+                this["DemandModels"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("-1")]
+        public int DefaultDemandModel {
+            get {
+                return ((int)(this["DefaultDemandModel"]));
+            }
+            set {
+                this["DefaultDemandModel"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<ArrayOfString xmlns:xsd=\"http://www.w" +
+            "3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" />")]
+        public global::System.Collections.Specialized.StringCollection CoverageDemandModels {
+            get {
+                return ((global::System.Collections.Specialized.StringCollection)(this["CoverageDemandModels"]));
+            }
+            set {
+                this["CoverageDemandModels"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("-1")]
+        public int DefaultCoverageDemandModel {
+            get {
+                return ((int)(this["DefaultCoverageDemandModel"]));
+            }
+            set {
+                this["DefaultCoverageDemandModel"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<ArrayOfString xmlns:xsd=\"http://www.w" +
+            "3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" />")]
+        public global::System.Collections.Specialized.StringCollection SpaceModels {
+            get {
+                return ((global::System.Collections.Specialized.StringCollection)(this["SpaceModels"]));
+            }
+            set {
+                this["SpaceModels"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("-1")]
+        public int DefaultSpaceModel {
+            get {
+                return ((int)(this["DefaultSpaceModel"]));
+            }
+            set {
+                this["DefaultSpaceModel"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute(@"<?xml version=""1.0"" encoding=""utf-16""?>
+<ArrayOfString xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"">
+  <string>Type=Planogram Summary</string>
+  <string>Property=ProductsCount</string>
+  <string>Singular Suffix=product</string>
+  <string>Plural Suffix=products</string>
+  <string>Foreground=Blue</string>
+  <string>Font Size=16</string>
+  <string>Property=BaysCount</string>
+  <string>Singular Suffix=bay</string>
+  <string>Plural Suffix=bays</string>
+  <string>Type=Products Changed</string>
+  <string>Type=Product Details</string>
+  <string>Property=Name</string>
+  <string>Header=Product</string>
+  <string>Width=300</string>
+  <string>Background=DimGray</string>
+  <string>Foreground=White</string>
+  <string>Property=Planogram_ComparisonToSelectedAddRetainRemove</string>
+  <string>Header=Change</string>
+  <string>Width=66</string>
+  <string>String Colour Criteria=Add</string>
+  <string>String Colour Value=Green</string>
+  <string>String Colour Criteria=Remove</string>
+  <string>String Colour Value=Red</string>
+  <string>String Colour Criteria=Retain</string>
+  <string>String Colour Value=Blue</string>
+  <string>Background=Silver</string>
+  <string>Property=VALROSW_OU_2_TY</string>
+  <string>Width=70</string>
+  <string>Header=Rate of Sale</string>
+  <string>Background=#FFFFFFD0</string>
+  <string>Number Format=VALROSW</string>
+  <string>Property=WTD_OU_2_TY</string>
+  <string>Header=Distribution</string>
+  <string>Number Format=WTD</string>
+  <string>Width=68</string>
+  <string>Background=#FFFFFFD0</string>
+  <string>Property=Planogram_ComparisonLocation</string>
+  <string>Header=pre-Location</string>
+  <string>Width=120</string>
+  <string>Property=Planogram_SelectedLocation</string>
+  <string>Header=post-Location</string>
+  <string>Width=120</string>
+  <string>Property=Planogram_ComparisonUnitLinearFacings</string>
+  <string>Header=pre Unit Lin. f</string>
+  <string>Width=80</string>
+  <string>Background=#FFF3FBD4</string>
+  <string>Property=Planogram_SelectedUnitLinearFacings</string>
+  <string>Header=post Unit Lin. f</string>
+  <string>Width=85</string>
+  <string>Background=#FFF3FBD4</string>
+  <string>Property=Planogram_ComparisonLinearSpace</string>
+  <string>Header=pre Lin. Space</string>
+  <string>Width=85</string>
+  <string>Background=#FFFAF0D4</string>
+  <string>Property=Planogram_SelectedLinearSpace</string>
+  <string>Header=post Lin. Space</string>
+  <string>Width=87</string>
+  <string>Background=#FFFAF0D4</string>
+  <string>Property=Planogram_SelectedLinearSpace - Planogram_ComparisonLinearSpace</string>
+  <string>Header=Δ Lin. Space</string>
+  <string>Width=80</string>
+  <string>Number Format=Linear</string>
+  <string>String Colour Criteria=&gt;0</string>
+  <string>String Colour Value=Green</string>
+  <string>String Colour Criteria=&lt;0</string>
+  <string>String Colour Value=Red</string>
+  <string>Background=#FFFAF0D4</string>
+  <string>Property=Planogram_ComparisonAreaSpace</string>
+  <string>Header=pre Area Space</string>
+  <string>Width=86</string>
+  <string>Number Format=Area</string>
+  <string>Background=#FFFFE8E8</string>
+  <string>Property=Planogram_SelectedAreaSpace</string>
+  <string>Header=post Area Space</string>
+  <string>Width=92</string>
+  <string>Number Format=Area</string>
+  <string>Background=#FFFFE8E8</string>
+  <string>Property=Planogram_SelectedAreaSpace - Planogram_ComparisonAreaSpace</string>
+  <string>Header=Δ Area Space</string>
+  <string>Width=80</string>
+  <string>Number Format=Area</string>
+  <string>String Colour Criteria=&gt;0</string>
+  <string>String Colour Value=Green</string>
+  <string>String Colour Criteria=&lt;0</string>
+  <string>String Colour Value=Red</string>
+  <string>Background=#FFFFE8E8</string>
+  <string>Type=Classification Summary</string>
+  <string>Property=Planogram_ComparisonLinearSpace</string>
+  <string>Header=pre Lin Space</string>
+  <string>Width=85</string>
+  <string>Background=#FFFAF0D4</string>
+  <string>Property=Planogram_SelectedLinearSpace</string>
+  <string>Width=88</string>
+  <string>Header=post Lin Space</string>
+  <string>Background=#FFFAF0D4</string>
+  <string>Property=Get Planogram_SelectedLinearSpace Subtract Planogram_ComparisonLinearSpace Divide Planogram_ComparisonLinearSpace</string>
+  <string>Number Format=P1</string>
+  <string>Header=Lin. Space Δ%</string>
+  <string>Width=80</string>
+  <string>String Colour Criteria=&gt;0</string>
+  <string>String Colour Value=Green</string>
+  <string>String Colour Criteria=&lt;0</string>
+  <string>String Colour Value=Red</string>
+  <string>Background=#FFFAF0D4</string>
+  <string>Property=Planogram_ComparisonLinearSpace</string>
+  <string>Header=pre Share Lin. Sp.</string>
+  <string>Width=98</string>
+  <string>Display As=Percent 1DP</string>
+  <string>Background=#FFFAF0D4</string>
+  <string>Property=Planogram_SelectedLinearSpace</string>
+  <string>Header=Post Share Lin. Sp.</string>
+  <string>Width=102</string>
+  <string>Display As=Percent 1DP</string>
+  <string>Background=#FFFAF0D4</string>
+  <string>Property=Planogram_ComparisonAreaSpace</string>
+  <string>Number Format=Area</string>
+  <string>Header=pre Area Space</string>
+  <string>Width=87</string>
+  <string>Background=#FFFFE8E8</string>
+  <string>Property=Planogram_SelectedAreaSpace</string>
+  <string>Number Format=Area</string>
+  <string>Width=93</string>
+  <string>Header=post Area Space</string>
+  <string>Background=#FFFFE8E8</string>
+  <string>Property=Get Planogram_ComparisonAreaSpace Store 0 Get Planogram_SelectedAreaSpace SubtractStoreValue 0 DivideStoreValue 0</string>
+  <string>Width=87</string>
+  <string>Header=Area Space Δ%</string>
+  <string>String Colour Criteria=&gt;0</string>
+  <string>String Colour Value=Green</string>
+  <string>String Colour Criteria=&lt;0</string>
+  <string>String Colour Value=Red</string>
+  <string>Number Format=P1</string>
+  <string>Background=#FFFFE8E8</string>
+  <string>Property=Planogram_ComparisonAreaSpace</string>
+  <string>Header=pre Share Area Sp.</string>
+  <string>Width=105</string>
+  <string>Display As=Percent 1DP</string>
+  <string>Background=#FFFFE8E8</string>
+  <string>Property=Planogram_SelectedAreaSpace</string>
+  <string>Header=post Share Area Sp.</string>
+  <string>Width=110</string>
+  <string>Display As=Percent 1DP</string>
+  <string>Background=#FFFFE8E8</string>
+</ArrayOfString>")]
+        public global::System.Collections.Specialized.StringCollection Comparison {
+            get {
+                return ((global::System.Collections.Specialized.StringCollection)(this["Comparison"]));
+            }
+            set {
+                this["Comparison"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<ArrayOfString xmlns:xsd=\"http://www.w" +
+            "3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" />")]
+        public global::System.Collections.Specialized.StringCollection AutoPlanogramBuild {
+            get {
+                return ((global::System.Collections.Specialized.StringCollection)(this["AutoPlanogramBuild"]));
+            }
+            set {
+                this["AutoPlanogramBuild"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<ArrayOfString xmlns:xsd=\"http://www." +
+            "w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\">\r\n " +
+            " <string>Name=Selected Planogram Space|LegendPositionIndex=0|DataType=Classifi" +
+            "cation|Title=&lt;SELECTEDPLANOGRAM&gt; [Linear] [Space]|TitleTextSize=28|TitleTe" +
+            "xtColour=#FF102030|BoldTitle=True|XTitle=&lt;ROWVIEW&gt;|XTitleTextSize=20|XTit" +
+            "leTextColour=#FF102030|XBoldTitle=True|XLabelTextSize=12|XLabelTextColour=#FF1" +
+            "02030|XBoldLabel=False|XTickColour=#FF000000|XTickSize=0.5|XGridColour=#FFC0C0" +
+            "C0|XGridSize=0|XAxisColour=#FF102030|XAxisSize=2|XCrossAt=Zero|XMinSetting=NUL" +
+            "L|XStepSetting=AAAAAAAA8D8=|XMaxSetting=AAAAAAAAIUA=|YTitle=[Linear] [Space]|YT" +
+            "itleTextSize=20|YTitleTextColour=#FF102030|YBoldTitle=True|YLabelTextSize=11|Y" +
+            "LabelTextColour=#FF102030|YBoldLabel=False|YTickColour=#FF102030|YTickSize=1|YG" +
+            "ridColour=#FFDCDCDC|YGridSize=0.5|YAxisColour=#FF102030|YAxisSize=1|YCrossAt=Ze" +
+            "ro|YMinSetting=AAAAAAAAAAA=|YStepSetting=NULL|YMaxSetting=NULL|Sort=Planogram_S" +
+            "electedLinearSpace Descending|Filters=Product Filter NonZero|Buttons=Linear-Area" +
+            " Row-Column Value-%|DisplayCriteria=|PanelColour=#FFFDFDF2|PanelOutlineColour=#" +
+            "FFDCDCDC|PanelOutlineThickness=0.5|GraphItem|Item.Header=&lt;SELECTEDPLANOGRAM&gt;" +
+            "|Item.Code=Planogram_SelectedLinearSpace|Item.Aggregate=Sum|Item.AxisIndex=1|Ite" +
+            "m.GroupDisplay=1|Item.NumberFormat=Linear|Item.Colour=#FFE39A51|Item.ColourOverr" +
+            "ide=|Item.PointSize=10|Item.LineColour=Black|Item.LineThickness=0.5|Item.ValueSt" +
+            "yleIndex=0|Item.Type=0</string>\r\n  <string>Name=Selected vs Comparison Space|Leg" +
+            "endPositionIndex=3|DataType=Classification|Title=[Linear] [Space] [Comparison] &lt;SELE" +
+            "CTEDPLANOGRAM&gt; vs &lt;COMPARISONPLAN&gt;|TitleTextSize=28|TitleTextColour=#FF102030" +
+            "|BoldTitle=True|XTitle=&lt;ROWVIEW&gt;|XTitleTextSize=20|XTitleTextColour=#FF102030" +
+            "|XBoldTitle=True|XLabelTextSize=12|XLabelTextColour=#FF102030|XBoldLabel=False|XT" +
+            "ickColour=#FF000000|XTickSize=0.5|XGridColour=#FFC0C0C0|XGridSize=0|XAxisColour=" +
+            "#FF102030|XAxisSize=2|XCrossAt=Zero|XMinSetting=NULL|XStepSetting=AAAAAAAA8D8=|XM" +
+            "axSetting=AAAAAAAAIUA=|YTitle=[Linear] [Space]|YTitleTextSize=20|YTitleTextColour" +
+            "=#FF102030|YBoldTitle=True|YLabelTextSize=11|YLabelTextColour=#FF102030|YBoldLabel" +
+            "=False|YTickColour=#FF102030|YTickSize=1|YGridColour=#FFDCDCDC|YGridSize=0.5|YAxi" +
+            "sColour=#FF102030|YAxisSize=1|YCrossAt=Zero|YMinSetting=AAAAAAAAAAA=|YStepSetting" +
+            "=NULL|YMaxSetting=NULL|Sort=Get Planogram_ComparisonLinearSpace Add Planogram_Sele" +
+            "ctedLinearSpace Descending|Filters=Product Filter NonZero|Buttons=Linear-Area Row-" +
+            "Column Value-%|DisplayCriteria=|PanelColour=#FFFDFDF3|PanelOutlineColour=#FFDCDCDC" +
+            "|PanelOutlineThickness=0.5|GraphItem|Item.Header=&lt;COMPARISONPLAN&gt; [Linear] [Sp" +
+            "ace]|Item.Code=Planogram_ComparisonLinearSpace|Item.Aggregate=Sum|Item.AxisIndex=" +
+            "1|Item.GroupDisplay=1|Item.NumberFormat=Linear|Item.Colour=#FFE3C8A9|Item.ColourO" +
+            "verride=|Item.PointSize=10|Item.LineColour=Black|Item.LineThickness=0.5|Item.Value" +
+            "StyleIndex=0|Item.Type=0|GraphItem|Item.Header=&lt;SELECTEDPLANOGRAM&gt; [Linear] [Sp" +
+            "ace]|Item.Code=Planogram_SelectedLinearSpace|Item.Aggregate=Sum|Item.AxisIndex=1|" +
+            "Item.GroupDisplay=2|Item.NumberFormat=Linear|Item.Colour=#FFE39A51|Item.ColourOver" +
+            "ride=|Item.PointSize=10|Item.LineColour=Black|Item.LineThickness=0.5|Item.ValueSty" +
+            "leIndex=0|Item.Type=0</string>\r\n  <string>Name=Distribution vs Rate of Sale for S" +
+            "elected Planogram|LegendPositionIndex=3|DataType=Product|Title=&lt;VALROSW&gt; vs &lt;W" +
+            "TD&gt; [Distribution] for &lt;SELECTEDPLANOGRAM&gt;|TitleTextSize=24|TitleTextColour=" +
+            "#FF102030|BoldTitle=True|XTitle=&lt;OUTLET&gt; &lt;WTD&gt; [Distribution] &lt;TIME2&gt;|XTi" +
+            "tleTextSize=18|XTitleTextColour=#FF102030|XBoldTitle=True|XLabelTextSize=12|XLabel" +
+            "TextColour=#FF000000|XBoldLabel=False|XTickColour=#FF000000|XTickSize=0.5|XGridCol" +
+            "our=#FFC0C000|XGridSize=0.25|XAxisColour=#FF000000|XAxisSize=1|XCrossAt=Zero|XMinS" +
+            "etting=NULL|XStepSetting=NULL|XMaxSetting=NULL|YTitle=&lt;OUTLET&gt; &lt;VALROSW&gt; &lt;T" +
+            "IME2&gt;|YTitleTextSize=18|YTitleTextColour=#FF102030|YBoldTitle=True|YLabelTextSize" +
+            "=12|YLabelTextColour=#FF000000|YBoldLabel=False|YTickColour=#FF000000|YTickSize=0." +
+            "5|YGridColour=#FFC0C000|YGridSize=0.25|YAxisColour=#FF000000|YAxisSize=1|YCrossAt=" +
+            "Zero|YMinSetting=NULL|YStepSetting=NULL|YMaxSetting=NULL|Sort=|Filters=Product Fil" +
+            "ter NonZero|Buttons=Time1-Time2 ChangeItems|DisplayCriteria=WTD_OU_2_TY+Planogram_S" +
+            "electedPositions+Planogram_ComparisonPositions &gt; 0|PanelColour=#FFFDFDF2|PanelOu" +
+            "tlineColour=#FFDCDCDC|PanelOutlineThickness=0.5|GraphItem|Item.Header=&lt;OUTLET&gt; " +
+            "&lt;VALROSW&gt; &lt;TIME2&gt;|Item.Code=VALROSW_OU_2_TY|Item.Aggregate=Sum|Item.AxisInde" +
+            "x=1|Item.GroupDisplay=1|Item.NumberFormat=VALROSW|Item.Colour=Red|Item.ColourOverrid" +
+            "e=|Item.PointSize=10|Item.LineColour=Black|Item.LineThickness=0.5|Item.ValueStyleIn" +
+            "dex=0|Item.Type=3|GraphItem|Item.Header=&lt;OUTLET&gt; &lt;VALROSN&gt; &lt;TIME2&gt;|Item.C" +
+            "ode=VALROSN_OU_2_TY|Item.Aggregate=Sum|Item.AxisIndex=1|Item.GroupDisplay=1|Item.Nu" +
+            "mberFormat=VALROSN|Item.Colour=Red|Item.ColourOverride=|Item.PointSize=10|Item.Line" +
+            "Colour=Black|Item.LineThickness=0.5|Item.ValueStyleIndex=0|Item.Type=3|GraphItem|It" +
+            "em.Header=&lt;OUTLET&gt; &lt;VOLROSW&gt; &lt;TIME2&gt;|Item.Code=VOLROSW_OU_2_TY|Item.Aggreg" +
+            "ate=Sum|Item.AxisIndex=1|Item.GroupDisplay=1|Item.NumberFormat=VOLROSW|Item.Colour=R" +
+            "ed|Item.ColourOverride=|Item.PointSize=10|Item.LineColour=Black|Item.LineThickness=" +
+            "0.5|Item.ValueStyleIndex=0|Item.Type=3|GraphItem|Item.Header=&lt;OUTLET&gt; &lt;VOLROSN&gt;" +
+            " &lt;TIME2&gt;|Item.Code=VOLROSN_OU_2_TY|Item.Aggregate=Sum|Item.AxisIndex=1|Item.Grou" +
+            "pDisplay=1|Item.NumberFormat=VOLROSN|Item.Colour=Red|Item.ColourOverride=|Item.Poin" +
+            "tSize=10|Item.LineColour=Black|Item.LineThickness=0.5|Item.ValueStyleIndex=0|Item.T" +
+            "ype=3|GraphItem|Item.Header=&lt;OUTLET&gt; &lt;UNTROSW&gt; &lt;TIME2&gt;|Item.Code=UNTROSW_OU" +
+            "_2_TY|Item.Aggregate=Sum|Item.AxisIndex=1|Item.GroupDisplay=1|Item.NumberFormat=UNTRO" +
+            "SW|Item.Colour=Red|Item.ColourOverride=|Item.PointSize=10|Item.LineColour=Black|Item" +
+            ".LineThickness=0.5|Item.ValueStyleIndex=0|Item.Type=3|GraphItem|Item.Header=&lt;OUTLET&" +
+            "gt; &lt;UNTROSN&gt; &lt;TIME2&gt;|Item.Code=UNTROSN_OU_2_TY|Item.Aggregate=Sum|Item.AxisInd" +
+            "ex=1|Item.GroupDisplay=1|Item.NumberFormat=UNTROSN|Item.Colour=Red|Item.ColourOverri" +
+            "de=|Item.PointSize=10|Item.LineColour=Black|Item.LineThickness=0.5|Item.ValueStyleIn" +
+            "dex=0|Item.Type=3|GraphItem|Item.Header=&lt;WTD&gt;|Item.Code=WTD_OU_2_TY|Item.Aggregate=" +
+            "Sum|Item.AxisIndex=0|Item.GroupDisplay=1|Item.NumberFormat=WTD|Item.Colour=Red|Item.C" +
+            "olourOverride=|Item.PointSize=10|Item.LineColour=Black|Item.LineThickness=0.5|Item.V" +
+            "alueStyleIndex=0|Item.Type=3|GraphItem|Item.Header=&lt;NUM&gt;|Item.Code=NUM_OU_2_TY|Ite" +
+            "m.Aggregate=Sum|Item.AxisIndex=0|Item.GroupDisplay=1|Item.NumberFormat=NUM|Item.Col" +
+            "our=Red|Item.ColourOverride=|Item.PointSize=10|Item.LineColour=Black|Item.LineThickn" +
+            "ess=0.5|Item.ValueStyleIndex=0|Item.Type=3|GraphItem|Item.Header=&lt;STORES&gt;|Item.Co" +
+            "de=STORES_OU_2_TY|Item.Aggregate=Sum|Item.AxisIndex=0|Item.GroupDisplay=1|Item.Numbe" +
+            "rFormat=STORES|Item.Colour=Red|Item.ColourOverride=|Item.PointSize=10|Item.LineColo" +
+            "ur=Black|Item.LineThickness=0.5|Item.ValueStyleIndex=0|Item.Type=3|GraphItem|Item.He" +
+            "ader=On Planogram|Item.Code=OnSelectedPlanogram|Item.Aggregate=Sum|Item.AxisIndex=4" +
+            "|Item.GroupDisplay=1|Item.NumberFormat=N0|Item.Colour=Red|Item.ColourOverride=0 Red" +
+            " Not&lt;sp&gt;on&lt;sp&gt;&lt;SELECTEDPLANOGRAM&gt; 1 Green On&lt;sp&gt;&lt;SELECTEDPLANOGRAM&gt;|Item.P" +
+            "ointSize=10|Item.LineColour=Black|Item.LineThickness=0.5|Item.ValueStyleIndex=0|Item" +
+            ".Type=3</string>\r\n  <string>Name=Distribution vs Rate of Sale for Selected Plano" +
+            "gram vs Comparison Plan|LegendPositionIndex=3|DataType=Product|Title=&lt;VALROSW&gt; vs " +
+            "&lt;WTD&gt; [Distribution] for &lt;SELECTEDPLANOGRAM&gt;|TitleTextSize=24|TitleTextColour" +
+            "=#FF102030|BoldTitle=True|XTitle=&lt;OUTLET&gt; &lt;WTD&gt; &lt;TIME2&gt;|XTitleTextSize=18|XT" +
+            "itleTextColour=#FF102030|XBoldTitle=True|XLabelTextSize=12|XLabelTextColour=#FF0000" +
+            "00|XBoldLabel=False|XTickColour=#FF000000|XTickSize=0.5|XGridColour=#FFC0C000|XGrid" +
+            "Size=0.25|XAxisColour=#FF000000|XAxisSize=1|XCrossAt=Zero|XMinSetting=NULL|XStepSet" +
+            "ting=NULL|XMaxSetting=NULL|YTitle=&lt;OUTLET&gt; &lt;VALROSW&gt; &lt;TIME2&gt;|YTitleTextSiz" +
+            "e=18|YTitleTextColour=#FF102030|YBoldTitle=True|YLabelTextSize=12|YLabelTextColour=#" +
+            "FF000000|YBoldLabel=False|YTickColour=#FF000000|YTickSize=0.5|YGridColour=#FFC0C000" +
+            "|YGridSize=0.25|YAxisColour=#FF000000|YAxisSize=1|YCrossAt=Zero|YMinSetting=NULL|YS" +
+            "tepSetting=NULL|YMaxSetting=NULL|Sort=|Filters=Product Filter NonZero|Buttons=Tim" +
+            "e1-Time2 ChangeItems|DisplayCriteria=WTD_OU_2_TY+Planogram_SelectedPositions+Plano" +
+            "gram_ComparisonPositions &gt; 0|PanelColour=#FFFDFDF2|PanelOutlineColour=#FFDCDCDC|Pa" +
+            "nelOutlineThickness=0.5|GraphItem|Item.Header=&lt;OUTLET&gt; &lt;VALROSW&gt; &lt;TIME2&gt;|" +
+            "Item.Code=VALROSW_OU_2_TY|Item.Aggregate=Sum|Item.AxisIndex=1|Item.GroupDisplay=1|It" +
+            "em.NumberFormat=VALROSW|Item.Colour=Red|Item.ColourOverride=|Item.PointSize=10|Item." +
+            "LineColour=Black|Item.LineThickness=0.5|Item.ValueStyleIndex=0|Item.Type=3|GraphItem" +
+            "|Item.Header=&lt;OUTLET&gt; &lt;VALROSN&gt; &lt;TIME2&gt;|Item.Code=VALROSN_OU_2_TY|Item.Aggr" +
+            "egate=Sum|Item.AxisIndex=1|Item.GroupDisplay=1|Item.NumberFormat=VALROSN|Item.Colour=" +
+            "Red|Item.ColourOverride=|Item.PointSize=10|Item.LineColour=Black|Item.LineThickness=" +
+            "0.5|Item.ValueStyleIndex=0|Item.Type=3|GraphItem|Item.Header=&lt;OUTLET&gt; &lt;VOLROSW&gt" +
+            "; &lt;TIME2&gt;|Item.Code=VOLROSW_OU_2_TY|Item.Aggregate=Sum|Item.AxisIndex=1|Item.Grou" +
+            "pDisplay=1|Item.NumberFormat=VOLROSW|Item.Colour=Red|Item.ColourOverride=|Item.Poin" +
+            "tSize=10|Item.LineColour=Black|Item.LineThickness=0.5|Item.ValueStyleIndex=0|Item.T" +
+            "ype=3|GraphItem|Item.Header=&lt;OUTLET&gt; &lt;VOLROSN&gt; &lt;TIME2&gt;|Item.Code=VOLROSN_O" +
+            "U_2_TY|Item.Aggregate=Sum|Item.AxisIndex=1|Item.GroupDisplay=1|Item.NumberFormat=VOLR" +
+            "OSN|Item.Colour=Red|Item.ColourOverride=|Item.PointSize=10|Item.LineColour=Black|It" +
+            "em.LineThickness=0.5|Item.ValueStyleIndex=0|Item.Type=3|GraphItem|Item.Header=&lt;OUTL" +
+            "ET&gt; &lt;UNTROSW&gt; &lt;TIME2&gt;|Item.Code=UNTROSW_OU_2_TY|Item.Aggregate=Sum|Item.Axis" +
+            "Index=1|Item.GroupDisplay=1|Item.NumberFormat=UNTROSW|Item.Colour=Red|Item.ColourOve" +
+            "rride=|Item.PointSize=10|Item.LineColour=Black|Item.LineThickness=0.5|Item.ValueSty" +
+            "leIndex=0|Item.Type=3|GraphItem|Item.Header=&lt;OUTLET&gt; &lt;UNTROSN&gt; &lt;TIME2&gt;|Item" +
+            ".Code=UNTROSN_OU_2_TY|Item.Aggregate=Sum|Item.AxisIndex=1|Item.GroupDisplay=1|Item.N" +
+            "umberFormat=UNTROSN|Item.Colour=Red|Item.ColourOverride=|Item.PointSize=10|Item.Line" +
+            "Colour=Black|Item.LineThickness=0.5|Item.ValueStyleIndex=0|Item.Type=3|GraphItem|Ite" +
+            "m.Header=&lt;WTD&gt;|Item.Code=WTD_OU_2_TY|Item.Aggregate=Sum|Item.AxisIndex=0|Item.Grou" +
+            "pDisplay=1|Item.NumberFormat=WTD|Item.Colour=Red|Item.ColourOverride=|Item.PointSize" +
+            "=10|Item.LineColour=Black|Item.LineThickness=0.5|Item.ValueStyleIndex=0|Item.Type=3|" +
+            "GraphItem|Item.Header=&lt;NUM&gt;|Item.Code=NUM_OU_2_TY|Item.Aggregate=Sum|Item.AxisInde" +
+            "x=0|Item.GroupDisplay=1|Item.NumberFormat=NUM|Item.Colour=Red|Item.ColourOverride=|I" +
+            "tem.PointSize=10|Item.LineColour=Black|Item.LineThickness=0.5|Item.ValueStyleIndex=0" +
+            "|Item.Type=3|GraphItem|Item.Header=&lt;STORES&gt;|Item.Code=STORES_OU_2_TY|Item.Aggregat" +
+            "e=Sum|Item.AxisIndex=0|Item.GroupDisplay=1|Item.NumberFormat=STORES|Item.Colour=Red|" +
+            "Item.ColourOverride=|Item.PointSize=10|Item.LineColour=Black|Item.LineThickness=0.5|" +
+            "Item.ValueStyleIndex=0|Item.Type=3|GraphItem|Item.Header=Status|Item.Code=OnSelected" +
+            "AndComparisonIndex|Item.Aggregate=Sum|Item.AxisIndex=4|Item.GroupDisplay=1|Item.Numb" +
+            "erFormat=N0|Item.Colour=Red|Item.ColourOverride=0 Gainsboro None 1 Red [Removed] 2 #" +
+            "00E000 [Added] 3 Blue [Retained]|Item.PointSize=10|Item.LineColour=Black|Item.LineTh" +
+            "ickness=0.5|Item.ValueStyleIndex=0|Item.Type=3</string>\r\n  <string>Name=Selected Pl" +
+            "anogram vs Comparison Plan Space and Change of Space by Classification|LegendPosition" +
+            "Index=3|DataType=Classification|Title=[Space] [Change] [for] &lt;SELECTEDPLANOGRAM&gt; v" +
+            "s &lt;COMPARISONPLAN&gt;|TitleTextSize=24|TitleTextColour=#FF102030|BoldTitle=True|XTit" +
+            "le=&lt;COMPARISONPLAN&gt; [to] &lt;SELECTEDPLANOGRAM&gt; [Linear] [Space] [Change]|XTitleTe" +
+            "xtSize=14|XTitleTextColour=#FF000000|XBoldTitle=True|XLabelTextSize=12|XLabelTextCo" +
+            "lour=#FF000000|XBoldLabel=False|XTickColour=#FF000000|XTickSize=0.5|XGridColour=#FF" +
+            "DCDCDC|XGridSize=0|XAxisColour=#FF000000|XAxisSize=1|XCrossAt=Zero|XMinSetting=NUL" +
+            "L|XStepSetting=NULL|XMaxSetting=NULL|YTitle=&lt;SELECTEDPLANOGRAM&gt; [Linear] [Space]" +
+            "|YTitleTextSize=14|YTitleTextColour=#FF000000|YBoldTitle=True|YLabelTextSize=12|YLab" +
+            "elTextColour=#FF000000|YBoldLabel=False|YTickColour=#FF000000|YTickSize=0.5|YGridCo" +
+            "lour=#FFDCDCDC|YGridSize=0.5|YAxisColour=#FF000000|YAxisSize=1|YCrossAt=Zero|YMinSe" +
+            "tting=NULL|YStepSetting=NULL|YMaxSetting=NULL|Sort=|Filters=Product Filter NonZero" +
+            "|Buttons=Linear-Area|DisplayCriteria=Top 100 PositionsCount &gt; 0|PanelColour=#FFFD" +
+            "FDF2|PanelOutlineColour=#FFDCDCDC|PanelOutlineThickness=0.5|GraphItem|Item.Header=[Li" +
+            "near] [Space] [Change]|Item.Code=Planogram_ComparisonToSelectedLinearSpaceChange|Ite" +
+            "m.Aggregate=Sum|Item.AxisIndex=0|Item.GroupDisplay=1|Item.NumberFormat=Linear|Item.C" +
+            "olour=Red|Item.ColourOverride=|Item.PointSize=10|Item.LineColour=Black|Item.LineThic" +
+            "kness=0.5|Item.ValueStyleIndex=0|Item.Type=3|GraphItem|Item.Header=&lt;SELECTEDPLANOGRA" +
+            "M&gt; [Linear] [Space]|Item.Code=Planogram_SelectedLinearSpace|Item.Aggregate=Sum|Ite" +
+            "m.AxisIndex=1|Item.GroupDisplay=1|Item.NumberFormat=Linear|Item.Colour=Red|Item.Colo" +
+            "urOverride=|Item.PointSize=10|Item.LineColour=Black|Item.LineThickness=0.5|Item.Valu" +
+            "eStyleIndex=0|Item.Type=3|GraphItem|Item.Header=Colour|Item.Code=GraphRowViewIndex|I" +
+            "tem.Aggregate=First|Item.AxisIndex=4|Item.GroupDisplay=1|Item.NumberFormat=N0|Item.C" +
+            "olour=Red|Item.ColourOverride=RowView|Item.PointSize=10|Item.LineColour=Black|Item.L" +
+            "ineThickness=0.5|Item.ValueStyleIndex=0|Item.Type=3</string>\r\n  <string>Name=Selec" +
+            "ted Planogram vs Comparison Plan Space, Space Change, and Space per Product|LegendPo" +
+            "sitionIndex=3|DataType=Classification|Title=&lt;SELECTEDPLANOGRAM&gt; x &lt;COMPARISONPL" +
+            "AN&gt; [Linear] [Space], [Change] &amp; [Space] / [Product]|TitleTextSize=20|TitleTextC" +
+            "olour=#FF000000|BoldTitle=True|XTitle=[Change] [in] [Linear] [Space] [from] &lt;COMPARIS" +
+            "ONPLAN&gt; [to] &lt;SELECTEDPLANOGRAM&gt;|XTitleTextSize=16|XTitleTextColour=#FF000000|XB" +
+            "oldTitle=True|XLabelTextSize=12|XLabelTextColour=#FF000000|XBoldLabel=False|XTickCol" +
+            "our=#FF000000|XTickSize=0.5|XGridColour=#FFDCDCDC|XGridSize=0|XAxisColour=#FF000000|" +
+            "XAxisSize=1|XCrossAt=Zero|XMinSetting=NULL|XStepSetting=NULL|XMaxSetting=NULL|YTitle" +
+            "=&lt;SELECTEDPLANOGRAM&gt; [Linear] [Space] / [Product]|YTitleTextSize=16|YTitleTextCol" +
+            "our=#FF102030|YBoldTitle=True|YLabelTextSize=12|YLabelTextColour=#FF000000|YBoldLabel" +
+            "=False|YTickColour=#FF000000|YTickSize=0.5|YGridColour=#FFDCDCDC|YGridSize=0.5|YAxis" +
+            "Colour=#FF000000|YAxisSize=1|YCrossAt=Zero|YMinSetting=AAAAAAAAAAA=|YStepSetting=NU" +
+            "LL|YMaxSetting=NULL|Sort=Planogram_SelectedLinearSpace|Filters=Product Filter NonZer" +
+            "o|Buttons=Linear-Area|DisplayCriteria=Top 100 PositionsCount &gt; 0|PanelColour=#FFFD" +
+            "FDF2|PanelOutlineColour=#FFDCDCDC|PanelOutlineThickness=0.5|GraphItem|Item.Header=[Ch" +
+            "ange] [in] [Linear] [Space]|Item.Code=Get Planogram_SelectedLinearSpace - Planogram_C" +
+            "omparisonLinearSpace|Item.Aggregate=Sum|Item.AxisIndex=0|Item.GroupDisplay=1|Item.Num" +
+            "berFormat=Linear|Item.Colour=Red|Item.ColourOverride=|Item.PointSize=60|Item.LineCol" +
+            "our=Black|Item.LineThickness=0.5|Item.ValueStyleIndex=0|Item.Type=4|GraphItem|Item.He" +
+            "ader=[Linear] [Space] / [Product]|Item.Code=Get Planogram_SelectedLinearSpace / Produ" +
+            "ctCount|Item.Aggregate=Sum|Item.AxisIndex=1|Item.GroupDisplay=1|Item.NumberFormat=Lin" +
+            "ear|Item.Colour=Red|Item.ColourOverride=|Item.PointSize=60|Item.LineColour=Black|Item" +
+            ".LineThickness=0.5|Item.ValueStyleIndex=0|Item.Type=4|GraphItem|Item.Header=[Linear] " +
+            "[Space]|Item.Code=Planogram_SelectedLinearSpace|Item.Aggregate=Sum|Item.AxisIndex=3|I" +
+            "tem.GroupDisplay=1|Item.NumberFormat=Linear|Item.Colour=Red|Item.ColourOverride=|Item" +
+            ".PointSize=60|Item.LineColour=Black|Item.LineThickness=0.5|Item.ValueStyleIndex=0|Ite" +
+            "m.Type=4|GraphItem|Item.Header=Colour|Item.Code=GraphRowViewIndex|Item.Aggregate=Firs" +
+            "t|Item.AxisIndex=4|Item.GroupDisplay=1|Item.NumberFormat=N0|Item.Colour=Red|Item.Colo" +
+            "urOverride=RowView|Item.PointSize=60|Item.LineColour=Black|Item.LineThickness=0.5|Ite" +
+            "m.ValueStyleIndex=0|Item.Type=0</string>\r\n  <string>Name=Space by X=Classification" +
+            ", Items=Planogram|LegendPositionIndex=3|DataType=Classification x Planogram|Title=[Lin" +
+            "ear] [Space] [by] &lt;ROWVIEW&gt; [and] [Planogram]|TitleTextSize=28|TitleTextColour=#F" +
+            "F102030|BoldTitle=True|XTitle=&lt;ROWVIEW&gt;|XTitleTextSize=20|XTitleTextColour=#FF10" +
+            "2030|XBoldTitle=True|XLabelTextSize=12|XLabelTextColour=#FF000000|XBoldLabel=False|XT" +
+            "ickColour=#FF000000|XTickSize=0.5|XGridColour=#FFC0C000|XGridSize=0.25|XAxisColour=#" +
+            "FF000000|XAxisSize=1|XCrossAt=Zero|XMinSetting=NULL|XStepSetting=AAAAAAAA8D8=|XMaxSet" +
+            "ting=AAAAAAAAIUA=|YTitle=[Linear] [Space]|YTitleTextSize=20|YTitleTextColour=#FF10203" +
+            "0|YBoldTitle=True|YLabelTextSize=12|YLabelTextColour=#FF000000|YBoldLabel=False|YTick" +
+            "Colour=#FF000000|YTickSize=0.5|YGridColour=#FFC0C000|YGridSize=0.25|YAxisColour=#FF00" +
+            "0000|YAxisSize=1|YCrossAt=Zero|YMinSetting=AAAAAAAAAAA=|YStepSetting=NULL|YMaxSetting" +
+            "=NULL|Sort=|Filters=Product Filter NonZero Planogram Filter|Buttons=Linear-Area Row-C" +
+            "olumn Value-%|DisplayCriteria=|PanelColour=#FFFDFDF2|PanelOutlineColour=#FFDCDCDC|Pan" +
+            "elOutlineThickness=0.5|GraphItem|Item.Header=|Item.Code=Planogram_LinearSpace|Item.Agg" +
+            "regate=Sum|Item.AxisIndex=1|Item.GroupDisplay=|Item.NumberFormat=Linear|Item.Colour=Re" +
+            "d|Item.ColourOverride=|Item.PointSize=10|Item.LineColour=Black|Item.LineThickness=0.5" +
+            "|Item.ValueStyleIndex=0|Item.Type=0</string>\r\n  <string>Name=Space by X=Planogram, " +
+            "Items=Classification|LegendPositionIndex=3|DataType=Planogram x Classification|Title=" +
+            "[Linear] [Space] [by] &lt;ROWVIEW&gt; [and] [Planogram]|TitleTextSize=28|TitleTextColour=" +
+            "#FF102030|BoldTitle=True|XTitle=&lt;ROWVIEW&gt;|XTitleTextSize=20|XTitleTextColour=#FF1" +
+            "02030|XBoldTitle=True|XLabelTextSize=12|XLabelTextColour=#FF000000|XBoldLabel=False|X" +
+            "TickColour=#FF000000|XTickSize=0.5|XGridColour=#FFC0C000|XGridSize=0.25|XAxisColour=#" +
+            "FF000000|XAxisSize=1|XCrossAt=Zero|XMinSetting=NULL|XStepSetting=NULL|XMaxSetting=NUL" +
+            "L|YTitle=[Linear] [Space]|YTitleTextSize=20|YTitleTextColour=#FF102030|YBoldTitle=True" +
+            "|YLabelTextSize=12|YLabelTextColour=#FF000000|YBoldLabel=False|YTickColour=#FF000000|" +
+            "YTickSize=0.5|YGridColour=#FFC0C000|YGridSize=0.25|YAxisColour=#FF000000|YAxisSize=1|" +
+            "YCrossAt=Zero|YMinSetting=AAAAAAAAAAA=|YStepSetting=NULL|YMaxSetting=NULL|Sort=Classi" +
+            "fication=Planogram_LinearSpace Planogram=None|Filters=Product Filter NonZero Planogram" +
+            " Filter|Buttons=Linear-Area Row-Column Value-%|DisplayCriteria=|PanelColour=#FFFDFDF2" +
+            "|PanelOutlineColour=#FFDCDCDC|PanelOutlineThickness=0.5|GraphItem|Item.Header=|Item.Co" +
+            "de=Planogram_LinearSpace|Item.Aggregate=Sum|Item.AxisIndex=1|Item.GroupDisplay=|Item.N" +
+            "umberFormat=Linear|Item.Colour=Red|Item.ColourOverride=|Item.PointSize=10|Item.LineCo" +
+            "lour=Black|Item.LineThickness=0.5|Item.ValueStyleIndex=0|Item.Type=0</string>\r\n  <st" +
+            "ring>Name=Space by Planogram, Classifications Stacked|LegendPositionIndex=3|DataType=" +
+            "Planogram x Classification|Title=[Linear] [Space] [by] &lt;ROWVIEW&gt; [and] [Planogram]" +
+            "|TitleTextSize=28|TitleTextColour=#FF000000|BoldTitle=True|XTitle=&lt;ROWVIEW&gt;|XTitleT" +
+            "extSize=20|XTitleTextColour=#FF102030|XBoldTitle=True|XLabelTextSize=12|XLabelTextCol" +
+            "our=#FF000000|XBoldLabel=False|XTickColour=#FF000000|XTickSize=0.5|XGridColour=#FFC0C0" +
+            "00|XGridSize=0.25|XAxisColour=#FF000000|XAxisSize=1|XCrossAt=Zero|XMinSetting=NULL|XSt" +
+            "epSetting=NULL|XMaxSetting=NULL|YTitle=[Linear] [Space]|YTitleTextSize=20|YTitleTextCo" +
+            "lour=#FF102030|YBoldTitle=True|YLabelTextSize=12|YLabelTextColour=#FF000000|YBoldLabel" +
+            "=False|YTickColour=#FF000000|YTickSize=0.5|YGridColour=#FFC0C000|YGridSize=0.25|YAxisC" +
+            "olour=#FF000000|YAxisSize=1|YCrossAt=Zero|YMinSetting=AAAAAAAAAAA=|YStepSetting=NULL|" +
+            "YMaxSetting=NULL|Sort=Classification=Planogram_LinearSpace Planogram=None Ascending|F" +
+            "ilters=Product Filter NonZero Planogram Filter|Buttons=Linear-Area Row-Column Value-%|" +
+            "DisplayCriteria=|PanelColour=#FFFDFDF2|PanelOutlineColour=#FFDCDCDC|PanelOutlineThickn" +
+            "ess=0.5|GraphItem|Item.Header=|Item.Code=Planogram_LinearSpace|Item.Aggregate=Sum|Item" +
+            ".AxisIndex=1|Item.GroupDisplay=1|Item.NumberFormat=Linear|Item.Colour=Red|Item.ColourO" +
+            "verride=|Item.PointSize=10|Item.LineColour=Black|Item.LineThickness=0.5|Item.ValueStyl" +
+            "eIndex=0|Item.Type=5</string>\r\n  <string>Name=Space Used by Planogram|LegendPositio" +
+            "nIndex=3|DataType=Planogram|Title=[Linear] [Space] Usage|TitleTextSize=28|TitleTextCo" +
+            "lour=#FF102030|BoldTitle=True|XTitle=Planogram|XTitleTextSize=20|XTitleTextColour=#FF1" +
+            "02030|XBoldTitle=True|XLabelTextSize=12|XLabelTextColour=#FF000000|XBoldLabel=False|XT" +
+            "ickColour=#FF000000|XTickSize=0.5|XGridColour=#FFDCDCDC|XGridSize=0|XAxisColour=#FF000" +
+            "000|XAxisSize=1|XCrossAt=Zero|XMinSetting=NULL|XStepSetting=NULL|XMaxSetting=NULL|YTit" +
+            "le=[Linear] [Space]|YTitleTextSize=20|YTitleTextColour=#FF102030|YBoldTitle=True|YLabe" +
+            "lTextSize=12|YLabelTextColour=#FF000000|YBoldLabel=False|YTickColour=#FF000000|YTickSi" +
+            "ze=0.5|YGridColour=#FFDCDCDC|YGridSize=0.5|YAxisColour=#FF000000|YAxisSize=1|YCrossAt=" +
+            "Zero|YMinSetting=NULL|YStepSetting=NULL|YMaxSetting=NULL|Sort=None|Filters=Planogram F" +
+            "ilter NonZero|Buttons=|DisplayCriteria=|PanelColour=#FFFDFDF2|PanelOutlineColour=#FFDCD" +
+            "CDC|PanelOutlineThickness=0.5|GraphItem|Item.Header=Bays|Item.Code=BaysCount|Item.Aggre" +
+            "gate=Sum|Item.AxisIndex=2|Item.GroupDisplay=1|Item.NumberFormat=N0|Item.Colour=#FFFF40" +
+            "FF|Item.ColourOverride=|Item.PointSize=10|Item.LineColour=Black|Item.LineThickness=0.5" +
+            "|Item.ValueStyleIndex=0|Item.Type=0|GraphItem|Item.Header=Fittings|Item.Code=FittingsC" +
+            "ount|Item.Aggregate=Sum|Item.AxisIndex=2|Item.GroupDisplay=2|Item.NumberFormat=N0|Item" +
+            ".Colour=Blue|Item.ColourOverride=|Item.PointSize=10|Item.LineColour=Black|Item.LineThi" +
+            "ckness=0.5|Item.ValueStyleIndex=0|Item.Type=0|GraphItem|Item.Header=Positions|Item.Cod" +
+            "e=PositionsCount|Item.Aggregate=Sum|Item.AxisIndex=2|Item.GroupDisplay=3|Item.NumberFo" +
+            "rmat=N0|Item.Colour=#FF919106|Item.ColourOverride=|Item.PointSize=10|Item.LineColour=B" +
+            "lack|Item.LineThickness=0.5|Item.ValueStyleIndex=0|Item.Type=0|GraphItem|Item.Header=[" +
+            "Linear] [Space]|Item.Code=LinearSpace|Item.Aggregate=Sum|Item.AxisIndex=1|Item.GroupDi" +
+            "splay=4|Item.NumberFormat=Linear|Item.Colour=Green|Item.ColourOverride=|Item.PointSize" +
+            "=10|Item.LineColour=Black|Item.LineThickness=0.5|Item.ValueStyleIndex=0|Item.Type=0|Gr" +
+            "aphItem|Item.Header=[Available] [Space]|Item.Code=AvailableSpace|Item.Aggregate=Sum|It" +
+            "em.AxisIndex=1|Item.GroupDisplay=5|Item.NumberFormat=Linear|Item.Colour=Red|Item.Colour" +
+            "Override=|Item.PointSize=10|Item.LineColour=Black|Item.LineThickness=0.5|Item.ValueSty" +
+            "leIndex=0|Item.Type=0</string>\r\n</ArrayOfString>")]
+        public global::System.Collections.Specialized.StringCollection Graphs {
+            get {
+                return ((global::System.Collections.Specialized.StringCollection)(this["Graphs"]));
+            }
+            set {
+                this["Graphs"] = value;
+            }
+        }
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool AiAddSettings {
+            get {
+                return ((bool)(this["AiAddSettings"]));
+            }
+            set {
+                this["AiAddSettings"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string AICentralLog {
+            get {
+                return ((string)(this["AICentralLog"]));
+            }
+            set {
+                this["AICentralLog"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("60")]
+        public int AiCloudTimeMinsOut {
+            get {
+                return ((int)(this["AiCloudTimeMinsOut"]));
+            }
+            set {
+                this["AiCloudTimeMinsOut"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool AiDeleteFile {
+            get {
+                return ((bool)(this["AiDeleteFile"]));
+            }
+            set {
+                this["AiDeleteFile"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool AiDeleteSettings {
+            get {
+                return ((bool)(this["AiDeleteSettings"]));
+            }
+            set {
+                this["AiDeleteSettings"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("True")]
+        public bool AiDirLocal {
+            get {
+                return ((bool)(this["AiDirLocal"]));
+            }
+            set {
+                this["AiDirLocal"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool AiDirNetwork {
+            get {
+                return ((bool)(this["AiDirNetwork"]));
+            }
+            set {
+                this["AiDirNetwork"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("30")]
+        public int AILogDays {
+            get {
+                return ((int)(this["AILogDays"]));
+            }
+            set {
+                this["AILogDays"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<ArrayOfString xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" />")]
+        public global::System.Collections.Specialized.StringCollection AIMerchandisingRules {
+            get {
+                return ((global::System.Collections.Specialized.StringCollection)(this["AIMerchandisingRules"]));
+            }
+            set {
+                this["AIMerchandisingRules"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("True")]
+        public bool AiReadFile {
+            get {
+                return ((bool)(this["AiReadFile"]));
+            }
+            set {
+                this["AiReadFile"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("True")]
+        public bool AiReadSettings {
+            get {
+                return ((bool)(this["AiReadSettings"]));
+            }
+            set {
+                this["AiReadSettings"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool AiWebSearch {
+            get {
+                return ((bool)(this["AiWebSearch"]));
+            }
+            set {
+                this["AiWebSearch"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool AiWriteFile {
+            get {
+                return ((bool)(this["AiWriteFile"]));
+            }
+            set {
+                this["AiWriteFile"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string aspSite {
+            get {
+                return ((string)(this["aspSite"]));
+            }
+            set {
+                this["aspSite"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<ArrayOfString xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" />")]
+        public global::System.Collections.Specialized.StringCollection AssortmentProductList {
+            get {
+                return ((global::System.Collections.Specialized.StringCollection)(this["AssortmentProductList"]));
+            }
+            set {
+                this["AssortmentProductList"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("1")]
+        public int AutoImageLoad {
+            get {
+                return ((int)(this["AutoImageLoad"]));
+            }
+            set {
+                this["AutoImageLoad"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<ArrayOfString xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" />")]
+        public global::System.Collections.Specialized.StringCollection Automations {
+            get {
+                return ((global::System.Collections.Specialized.StringCollection)(this["Automations"]));
+            }
+            set {
+                this["Automations"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<ArrayOfString xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" />")]
+        public global::System.Collections.Specialized.StringCollection AutoUpdatesLoaded {
+            get {
+                return ((global::System.Collections.Specialized.StringCollection)(this["AutoUpdatesLoaded"]));
+            }
+            set {
+                this["AutoUpdatesLoaded"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("50")]
+        public long BarcodeScanner {
+            get {
+                return ((long)(this["BarcodeScanner"]));
+            }
+            set {
+                this["BarcodeScanner"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<ArrayOfString xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" />")]
+        public global::System.Collections.Specialized.StringCollection Bars {
+            get {
+                return ((global::System.Collections.Specialized.StringCollection)(this["Bars"]));
+            }
+            set {
+                this["Bars"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<ArrayOfString xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" />")]
+        public global::System.Collections.Specialized.StringCollection Bays {
+            get {
+                return ((global::System.Collections.Specialized.StringCollection)(this["Bays"]));
+            }
+            set {
+                this["Bays"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<ArrayOfString xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" />")]
+        public global::System.Collections.Specialized.StringCollection CalculatedClassifications {
+            get {
+                return ((global::System.Collections.Specialized.StringCollection)(this["CalculatedClassifications"]));
+            }
+            set {
+                this["CalculatedClassifications"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<ArrayOfString xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" />")]
+        public global::System.Collections.Specialized.StringCollection CalculatedMeasures {
+            get {
+                return ((global::System.Collections.Specialized.StringCollection)(this["CalculatedMeasures"]));
+            }
+            set {
+                this["CalculatedMeasures"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<ArrayOfString xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" />")]
+        public global::System.Collections.Specialized.StringCollection Chests {
+            get {
+                return ((global::System.Collections.Specialized.StringCollection)(this["Chests"]));
+            }
+            set {
+                this["Chests"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<ArrayOfString xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" />")]
+        public global::System.Collections.Specialized.StringCollection Classifications {
+            get {
+                return ((global::System.Collections.Specialized.StringCollection)(this["Classifications"]));
+            }
+            set {
+                this["Classifications"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<ArrayOfString xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" />")]
+        public global::System.Collections.Specialized.StringCollection ClassificationsImport {
+            get {
+                return ((global::System.Collections.Specialized.StringCollection)(this["ClassificationsImport"]));
+            }
+            set {
+                this["ClassificationsImport"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<ArrayOfString xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" />")]
+        public global::System.Collections.Specialized.StringCollection CurvedShelves {
+            get {
+                return ((global::System.Collections.Specialized.StringCollection)(this["CurvedShelves"]));
+            }
+            set {
+                this["CurvedShelves"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("Hardware")]
+        public string DefaultVisualRender {
+            get {
+                return ((string)(this["DefaultVisualRender"]));
+            }
+            set {
+                this["DefaultVisualRender"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string DocumentsLastDir {
+            get {
+                return ((string)(this["DocumentsLastDir"]));
+            }
+            set {
+                this["DocumentsLastDir"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("1000")]
+        public int FacadePixelsPerMetre {
+            get {
+                return ((int)(this["FacadePixelsPerMetre"]));
+            }
+            set {
+                this["FacadePixelsPerMetre"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<ArrayOfString xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" />")]
+        public global::System.Collections.Specialized.StringCollection FavouriteTables {
+            get {
+                return ((global::System.Collections.Specialized.StringCollection)(this["FavouriteTables"]));
+            }
+            set {
+                this["FavouriteTables"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("Top2Bottom")]
+        public string FittingsNumbering {
+            get {
+                return ((string)(this["FittingsNumbering"]));
+            }
+            set {
+                this["FittingsNumbering"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string guid {
+            get {
+                return ((string)(this["guid"]));
+            }
+            set {
+                this["guid"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("100")]
+        public int HighlightImagesPixels {
+            get {
+                return ((int)(this["HighlightImagesPixels"]));
+            }
+            set {
+                this["HighlightImagesPixels"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("60")]
+        public int HoldLocalAILogs {
+            get {
+                return ((int)(this["HoldLocalAILogs"]));
+            }
+            set {
+                this["HoldLocalAILogs"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<ArrayOfString xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" />")]
+        public global::System.Collections.Specialized.StringCollection ImageSearchMethods {
+            get {
+                return ((global::System.Collections.Specialized.StringCollection)(this["ImageSearchMethods"]));
+            }
+            set {
+                this["ImageSearchMethods"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string InventoryModel {
+            get {
+                return ((string)(this["InventoryModel"]));
+            }
+            set {
+                this["InventoryModel"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<ArrayOfString xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" />")]
+        public global::System.Collections.Specialized.StringCollection LabelCodes {
+            get {
+                return ((global::System.Collections.Specialized.StringCollection)(this["LabelCodes"]));
+            }
+            set {
+                this["LabelCodes"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("0")]
+        public int licencing {
+            get {
+                return ((int)(this["licencing"]));
+            }
+            set {
+                this["licencing"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("mm")]
+        public string Measurement {
+            get {
+                return ((string)(this["Measurement"]));
+            }
+            set {
+                this["Measurement"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<ArrayOfString xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" />")]
+        public global::System.Collections.Specialized.StringCollection Measures {
+            get {
+                return ((global::System.Collections.Specialized.StringCollection)(this["Measures"]));
+            }
+            set {
+                this["Measures"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<ArrayOfString xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" />")]
+        public global::System.Collections.Specialized.StringCollection Movement {
+            get {
+                return ((global::System.Collections.Specialized.StringCollection)(this["Movement"]));
+            }
+            set {
+                this["Movement"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<ArrayOfString xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" />")]
+        public global::System.Collections.Specialized.StringCollection PalletFittings {
+            get {
+                return ((global::System.Collections.Specialized.StringCollection)(this["PalletFittings"]));
+            }
+            set {
+                this["PalletFittings"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<ArrayOfString xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" />")]
+        public global::System.Collections.Specialized.StringCollection Pegboards {
+            get {
+                return ((global::System.Collections.Specialized.StringCollection)(this["Pegboards"]));
+            }
+            set {
+                this["Pegboards"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<ArrayOfString xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" />")]
+        public global::System.Collections.Specialized.StringCollection PointsOfSale {
+            get {
+                return ((global::System.Collections.Specialized.StringCollection)(this["PointsOfSale"]));
+            }
+            set {
+                this["PointsOfSale"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("0")]
+        public int PositionLabelDisplayIndex {
+            get {
+                return ((int)(this["PositionLabelDisplayIndex"]));
+            }
+            set {
+                this["PositionLabelDisplayIndex"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<ArrayOfString xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" />")]
+        public global::System.Collections.Specialized.StringCollection PresetImages {
+            get {
+                return ((global::System.Collections.Specialized.StringCollection)(this["PresetImages"]));
+            }
+            set {
+                this["PresetImages"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<ArrayOfString xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" />")]
+        public global::System.Collections.Specialized.StringCollection PresetPlanograms {
+            get {
+                return ((global::System.Collections.Specialized.StringCollection)(this["PresetPlanograms"]));
+            }
+            set {
+                this["PresetPlanograms"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string PreviousLatest {
+            get {
+                return ((string)(this["PreviousLatest"]));
+            }
+            set {
+                this["PreviousLatest"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<ArrayOfString xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" />")]
+        public global::System.Collections.Specialized.StringCollection ProductLibraries {
+            get {
+                return ((global::System.Collections.Specialized.StringCollection)(this["ProductLibraries"]));
+            }
+            set {
+                this["ProductLibraries"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<ArrayOfString xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" />")]
+        public global::System.Collections.Specialized.StringCollection ProductMatrices {
+            get {
+                return ((global::System.Collections.Specialized.StringCollection)(this["ProductMatrices"]));
+            }
+            set {
+                this["ProductMatrices"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("1")]
+        public int PromptProductLibraryExport {
+            get {
+                return ((int)(this["PromptProductLibraryExport"]));
+            }
+            set {
+                this["PromptProductLibraryExport"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("0")]
+        public int PSACaseUnitCost {
+            get {
+                return ((int)(this["PSACaseUnitCost"]));
+            }
+            set {
+                this["PSACaseUnitCost"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<ArrayOfString xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" />")]
+        public global::System.Collections.Specialized.StringCollection PSAClassificationExportMap {
+            get {
+                return ((global::System.Collections.Specialized.StringCollection)(this["PSAClassificationExportMap"]));
+            }
+            set {
+                this["PSAClassificationExportMap"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string PSAClassificationExportSelection {
+            get {
+                return ((string)(this["PSAClassificationExportSelection"]));
+            }
+            set {
+                this["PSAClassificationExportSelection"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string PSACost {
+            get {
+                return ((string)(this["PSACost"]));
+            }
+            set {
+                this["PSACost"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string PSAMovement {
+            get {
+                return ((string)(this["PSAMovement"]));
+            }
+            set {
+                this["PSAMovement"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string PSAPrice {
+            get {
+                return ((string)(this["PSAPrice"]));
+            }
+            set {
+                this["PSAPrice"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string PSAShare {
+            get {
+                return ((string)(this["PSAShare"]));
+            }
+            set {
+                this["PSAShare"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<ArrayOfString xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" />")]
+        public global::System.Collections.Specialized.StringCollection PSATax {
+            get {
+                return ((global::System.Collections.Specialized.StringCollection)(this["PSATax"]));
+            }
+            set {
+                this["PSATax"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string PSATaxOut {
+            get {
+                return ((string)(this["PSATaxOut"]));
+            }
+            set {
+                this["PSATaxOut"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string response {
+            get {
+                return ((string)(this["response"]));
+            }
+            set {
+                this["response"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<ArrayOfString xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" />")]
+        public global::System.Collections.Specialized.StringCollection SalesDataInterfaces {
+            get {
+                return ((global::System.Collections.Specialized.StringCollection)(this["SalesDataInterfaces"]));
+            }
+            set {
+                this["SalesDataInterfaces"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<ArrayOfString xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" />")]
+        public global::System.Collections.Specialized.StringCollection ScaleColours {
+            get {
+                return ((global::System.Collections.Specialized.StringCollection)(this["ScaleColours"]));
+            }
+            set {
+                this["ScaleColours"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<ArrayOfString xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" />")]
+        public global::System.Collections.Specialized.StringCollection ScorecardExport {
+            get {
+                return ((global::System.Collections.Specialized.StringCollection)(this["ScorecardExport"]));
+            }
+            set {
+                this["ScorecardExport"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string SelectedAssortmentProductList {
+            get {
+                return ((string)(this["SelectedAssortmentProductList"]));
+            }
+            set {
+                this["SelectedAssortmentProductList"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<ArrayOfString xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" />")]
+        public global::System.Collections.Specialized.StringCollection Shapes {
+            get {
+                return ((global::System.Collections.Specialized.StringCollection)(this["Shapes"]));
+            }
+            set {
+                this["Shapes"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<ArrayOfString xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" />")]
+        public global::System.Collections.Specialized.StringCollection ShapesPaths {
+            get {
+                return ((global::System.Collections.Specialized.StringCollection)(this["ShapesPaths"]));
+            }
+            set {
+                this["ShapesPaths"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<ArrayOfString xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" />")]
+        public global::System.Collections.Specialized.StringCollection SharePointSync {
+            get {
+                return ((global::System.Collections.Specialized.StringCollection)(this["SharePointSync"]));
+            }
+            set {
+                this["SharePointSync"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<ArrayOfString xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" />")]
+        public global::System.Collections.Specialized.StringCollection Shelves {
+            get {
+                return ((global::System.Collections.Specialized.StringCollection)(this["Shelves"]));
+            }
+            set {
+                this["Shelves"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string SubstitutesSalesColumn {
+            get {
+                return ((string)(this["SubstitutesSalesColumn"]));
+            }
+            set {
+                this["SubstitutesSalesColumn"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("0.5")]
+        public double SubstitutionShare {
+            get {
+                return ((double)(this["SubstitutionShare"]));
+            }
+            set {
+                this["SubstitutionShare"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string Support {
+            get {
+                return ((string)(this["Support"]));
+            }
+            set {
+                this["Support"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<ArrayOfString xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" />")]
+        public global::System.Collections.Specialized.StringCollection TableFittings {
+            get {
+                return ((global::System.Collections.Specialized.StringCollection)(this["TableFittings"]));
+            }
+            set {
+                this["TableFittings"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string Time1Time2 {
+            get {
+                return ((string)(this["Time1Time2"]));
+            }
+            set {
+                this["Time1Time2"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("50")]
+        public int Undos {
+            get {
+                return ((int)(this["Undos"]));
+            }
+            set {
+                this["Undos"] = value;
+            }
+        }
+        
     }
 }

@@ -1,0 +1,24 @@
+using System.ComponentModel;
+
+namespace Spanner2 {
+    /// <summary>A named way of showing a measure's numbers: a .NET format string and a scale the value is divided by first.</summary>
+    public class NumberFormatObj : INotifyPropertyChanged {
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        private void NotifyPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string propertyName = "") {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        }
+
+        public void CallPropertyChanged(string propertyName) {
+            NotifyPropertyChanged(propertyName);
+        }
+
+        private string description;
+        private string format = "N0";
+        private double scale = 1.0;
+
+        public string Description { get => description; set { description = value; NotifyPropertyChanged(); } }
+        public string Format { get => format; set { format = value; NotifyPropertyChanged(); } }
+        public double Scale { get => scale; set { scale = value; NotifyPropertyChanged(); } }
+    }
+}
