@@ -1,0 +1,358 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Windows;
+using System.Windows.Media.Imaging;
+using System.Windows.Threading;
+using Microsoft.Win32;
+
+namespace Spanner2 {
+    /// <summary>What the main window's menus ask of the app: images, libraries, interfaces, reports, labels, automations,
+    /// synchronisation and the auto save.</summary>
+    public partial class AppObj {
+
+        #region images and files
+
+        /// <summary>Asks for an image file and loads it (null when cancelled or unreadable).</summary>
+        public BitmapSource OpenImage() {
+            OpenFileDialog ofd = new OpenFileDialog { Filter = SpannerLanguage.Image + " " + SpannerLanguage.Files + "|*.png;*.jpg;*.jpeg;*.bmp;*.gif;*.tif;*.tiff" };
+            if (ofd.ShowDialog() != true) return null;
+            try {
+                BitmapImage bmi = new BitmapImage();
+                bmi.BeginInit();
+                bmi.CacheOption = BitmapCacheOption.OnLoad;
+                bmi.UriSource = new Uri(ofd.FileName);
+                bmi.EndInit();
+                bmi.Freeze();
+                return bmi;
+            }
+            catch (Exception ex) { ProcessError(ex, ofd.FileName); return null; }
+        }
+
+        /// <summary>Asks where to save an image and saves it as PNG (or JPEG by the name's extension).</summary>
+        public void SaveImage(BitmapSource image) {
+            if (image == null) return;
+            SaveFileDialog sfd = new SaveFileDialog { Filter = "PNG|*.png|JPEG|*.jpg", DefaultExt = "png", AddExtension = true };
+            if (sfd.ShowDialog() == true) SaveImage(image, sfd.FileName);
+        }
+
+        public void SaveImage(BitmapSource image, string fileName) {
+            if (image == null || string.IsNullOrEmpty(fileName)) return;
+            BitmapEncoder encoder = fileName.EndsWith(".jpg", StringComparison.OrdinalIgnoreCase) || fileName.EndsWith(".jpeg", StringComparison.OrdinalIgnoreCase) ? new JpegBitmapEncoder() : new PngBitmapEncoder();
+            encoder.Frames.Add(BitmapFrame.Create(image));
+            using FileStream fs = new FileStream(fileName, FileMode.Create);
+            encoder.Save(fs);
+        }
+
+        /// <summary>Deletes the files, reporting those that can't be deleted.</summary>
+        public void DeleteFiles(IEnumerable<string> files) {
+            List<string> failed = new List<string>();
+            foreach (string f in files ?? Enumerable.Empty<string>()) {
+                try { if (File.Exists(f)) File.Delete(f); } catch { failed.Add(f); }
+            }
+            if (failed.Count > 0) MessageBox.Show(SpannerLanguage.Delete + " " + SpannerLanguage.Error + ":\r\n" + string.Join("\r\n", failed), "Spanner");
+        }
+
+        /// <summary>Opens the image errors window on the selected document.</summary>
+        public void ImageErrorCheck() {
+            if (SelectedDocument == null) return;
+            new ImageErrors(SelectedDocument) { Owner = Main }.Show();
+        }
+
+        /// <summary>Asks for a facade file (a 3D facade: its faces as text lines) and reads it; null when it can't be read.</summary>
+        public FacadeObj ReadFacadeFile(string fileName) {
+            try {
+                if (!File.Exists(fileName)) return null;
+                return new FacadeObj(File.ReadAllLines(fileName).ToList());
+            }
+            catch (Exception ex) { ProcessError(ex, fileName); return null; }
+        }
+
+        /// <summary>Asks for an image package (a zip of product images) and unpacks it into the first image folder.</summary>
+        public void UnPackImagesFile() {
+            OpenFileDialog ofd = new OpenFileDialog { Filter = SpannerLanguage.Image + " " + SpannerLanguage.Files + "|*.zip" };
+            if (ofd.ShowDialog() != true) return;
+            string folder = ImageSearchMethods.Select(m => SpannerFunctions.FilePathSubstitutions(m.Folder)).FirstOrDefault(Directory.Exists);
+            if (folder == null) { MessageBox.Show(SpannerLanguage.Folder + " " + SpannerLanguage.Not + " " + SpannerLanguage.Found, "Spanner"); return; }
+            System.IO.Compression.ZipFile.ExtractToDirectory(ofd.FileName, folder, true);
+            foreach (DocumentObj doc in Documents) foreach (ProductObj pr in doc.Products) pr.ReloadImages();
+        }
+
+        #endregion
+
+        #region libraries, interfaces, tables
+
+        public void AddNewProductLibrary(string fileName) {
+            ProductLibraryInterfaceObj pli = new ProductLibraryInterfaceObj() { Name = Path.GetFileNameWithoutExtension(fileName), FilePath = fileName };
+            ProductLibraries.Add(pli);
+            Properties.Settings.Default.ProductLibraries ??= new System.Collections.Specialized.StringCollection();
+            Properties.Settings.Default.ProductLibraries.Add(pli.SettingsString());
+            OpenProductLibrary(pli);
+        }
+
+        /// <summary>Reads the library's products into the selected document (a new document when none is open).</summary>
+        public void OpenProductLibrary(ProductLibraryInterfaceObj library) {
+            if (library == null) return;
+            if (SelectedDocument == null) AddNewDocument();
+            library.GetAll(SelectedDocument);
+        }
+
+        public void AddNewSalesDataInterface() {
+            SalesDataInterfaceObj sdi = new SalesDataInterfaceObj();
+            new SalesDataInterface(sdi, SelectedDocument) { Owner = Main }.ShowDialog();
+            if (!string.IsNullOrEmpty(sdi.Name)) {
+                SalesDataInterfaces.Add(sdi);
+                Properties.Settings.Default.SalesDataInterfaces ??= new System.Collections.Specialized.StringCollection();
+                Properties.Settings.Default.SalesDataInterfaces.Add(sdi.SettingsString());
+            }
+        }
+
+        public void OpenSalesDataInterface(SalesDataInterfaceObj sdi) {
+            if (sdi == null) return;
+            new SalesDataInterface(sdi, SelectedDocument) { Owner = Main }.ShowDialog();
+        }
+
+        /// <summary>Imports the sales data of an interface into the selected document.</summary>
+        public void LoadFromSalesDataInterface(SalesDataInterfaceObj sdi) {
+            if (sdi == null || SelectedDocument == null) return;
+            sdi.UpdateData();
+        }
+
+        /// <summary>A new report table, selected in the report tab.</summary>
+        public void AddNewTable() {
+            TableDefinitionObj td = new TableDefinitionObj();
+            Tables.Add(td);
+            SelectedParentTable = td;
+        }
+
+        /// <summary>Refreshes the report tab when it shows.</summary>
+        public void RefreshReportIfShown() {
+            if (Main == null || SelectedDocument == null || SelectedParentTable == null) return;
+            if (Main.TabItem_Report.IsSelected) Main.RefreshReport();
+        }
+
+        public void RefeshProductMatrixIfShown() {
+            if (Main == null || SelectedDocument == null || SelectedProductMatrix == null) return;
+            SelectedProductMatrix.Update(SelectedDocument);
+        }
+
+        /// <summary>Puts the focused report table on the clipboard as tab separated text.</summary>
+        public void CopyReportText() {
+            TableDefinitionObj table = focusTable ?? SelectedParentTable;
+            if (table == null) return;
+            Clipboard.SetText(table.TabText());
+        }
+
+        /// <summary>The scale a library value is multiplied by for a Spanner property: lengths by the micrometres in the user's unit.</summary>
+        public double ValueScale(string property) {
+            if (string.IsNullOrEmpty(property)) return 1;
+            var pi = typeof(ProductObj).GetProperty(property);
+            return pi != null && pi.PropertyType == typeof(long) ? LinearMultiplier : 1;
+        }
+
+        /// <summary>Sets a property of an object by name from its value (the fixture editors' quick edits).</summary>
+        public void UpdateObjectValue(object obj, string property, object value) {
+            if (obj == null || string.IsNullOrEmpty(property)) return;
+            var pi = obj.GetType().GetProperty(property);
+            if (pi == null || !pi.CanWrite) return;
+            object v = value;
+            if (value is string s && pi.PropertyType != typeof(string)) {
+                if (pi.PropertyType == typeof(long)) v = PhysicalMeasurementToSpannerMeasurement(s);
+                else v = Convert.ChangeType(s, pi.PropertyType, CultureInfo.CurrentCulture);
+            }
+            else if (value != null && !pi.PropertyType.IsInstanceOfType(value)) v = Convert.ChangeType(value, pi.PropertyType, CultureInfo.CurrentCulture);
+            pi.SetValue(obj, v);
+        }
+
+        #endregion
+
+        #region labels
+
+        /// <summary>Loads the position label choice (the settings' label codes) and relabels.</summary>
+        public void LoadLabelling() {
+            positionLabelDisplayIndex = Properties.Settings.Default.PositionLabelDisplayIndex;
+            ReLabel();
+        }
+
+        /// <summary>Chooses the position label by its code ("Position Label n" or a label code).</summary>
+        public void ChangePositionLabelling(string labelCode) {
+            if (string.IsNullOrEmpty(labelCode)) return;
+            var codes = Properties.Settings.Default.LabelCodes?.OfType<string>().ToList() ?? new List<string>();
+            int i = codes.FindIndex(c => c == labelCode || c.Split('|')[0] == labelCode);
+            if (i < 0 && labelCode.StartsWith("Position Label ") && int.TryParse(labelCode[15..], out int n)) i = n - 1;
+            if (i < 0) return;
+            Properties.Settings.Default.PositionLabelDisplayIndex = i;
+            PositionLabelDisplayIndex = i;
+        }
+
+        /// <summary>Redraws the labels of the shown planograms.</summary>
+        public void ReLabel() {
+            foreach (DocumentObj doc in Documents) doc.ReLabel();
+        }
+
+        #endregion
+
+        #region automations
+
+        public void RunAutomation(AutomationObj automation) {
+            if (automation == null) return;
+            foreach (StringStringStringObj action in automation.Actions.ToList()) {
+                if (!RunAutomationAction(action)) {
+                    MessageBox.Show(SpannerLanguage.Automation + " " + SpannerLanguage.Error + ": " + action.String1, "Spanner");
+                    break;
+                }
+            }
+        }
+
+        /// <summary>Runs the automation whose actions are on the clipboard (as copied from an automation).</summary>
+        public void RunClipboardAutomation() {
+            if (!Clipboard.ContainsText()) return;
+            RunAutomation(new AutomationObj(Clipboard.GetText()));
+        }
+
+        /// <summary>Asks for one automation command and its parameters, and runs it.</summary>
+        public void RunManualAction() {
+            new InputAutomationCommand() { Owner = Main }.ShowDialog();
+        }
+
+        /// <summary>Runs one automation command (String1 the command, String2 and String3 its parameters). False when the command isn't known.</summary>
+        public bool RunAutomationAction(StringStringStringObj action) {
+            if (action == null || string.IsNullOrEmpty(action.String1)) return false;
+            return AutomationActions.Run(this, action);
+        }
+
+        /// <summary>Where an "Export PPT" or "Export PDF" command writes: its template, its folder and the file. Null when the folder doesn't exist.</summary>
+        public (VisualExportObj template, string folder, string exportFilePath)? AutomationExportTarget(StringStringStringObj command) {
+            string type = command.String1 == "Export PPT" ? "PPT" : "PDF";
+            VisualExportObj template = VisualExports.FirstOrDefault(ve => ve.Type == type && ve.Name == command.String2) ?? VisualExports.FirstOrDefault(ve => ve.Type == type);
+            string target = SpannerFunctions.FilePathSubstitutions(command.String3 ?? string.Empty);
+            string folder = string.IsNullOrEmpty(target) ? Path.GetDirectoryName(SelectedDocument?.filePath ?? string.Empty) : (Directory.Exists(target) ? target : Path.GetDirectoryName(target));
+            if (string.IsNullOrEmpty(folder) || !Directory.Exists(folder)) return null;
+            string file = !string.IsNullOrEmpty(target) && !Directory.Exists(target) ? target : Path.Combine(folder, (SelectedDocument?.Name ?? "Spanner") + (type == "PPT" ? ".pptx" : ".pdf"));
+            return (template, folder, file);
+        }
+
+        /// <summary>The file a "Save Document" command writes: its parameter, or the document's own file.</summary>
+        public static string AutomationSavePath(DocumentObj doc, string parameter) {
+            string p = SpannerFunctions.FilePathSubstitutions(parameter ?? string.Empty);
+            if (string.IsNullOrEmpty(p)) return doc?.filePath;
+            if (Directory.Exists(p)) return Path.Combine(p, (doc?.Name ?? "Spanner") + ".spanner");
+            return p.EndsWith(".spanner", StringComparison.OrdinalIgnoreCase) ? p : p + ".spanner";
+        }
+
+        /// <summary>The file a "Save Image" command writes (a PNG unless named otherwise).</summary>
+        public static string AutomationImagePath(string parameter) {
+            string p = SpannerFunctions.FilePathSubstitutions(parameter ?? string.Empty);
+            if (string.IsNullOrEmpty(p)) return null;
+            return Path.HasExtension(p) ? p : p + ".png";
+        }
+
+        /// <summary>"All" to load every product image, "Missing" to load only those not loaded yet.</summary>
+        public static string AutomationLoadImagesMode(string parameter) {
+            return string.Equals(parameter?.Trim(), "All", StringComparison.OrdinalIgnoreCase) ? "All" : "Missing";
+        }
+
+        #endregion
+
+        #region synchronisation, support, auto save
+
+        public bool HasSharePointSync => Properties.Settings.Default.SharePointSync?.OfType<string>().Any(s => !s.StartsWith("AutoSync:")) == true;
+        public bool SharePointSyncAuto => Properties.Settings.Default.SharePointSync?.OfType<string>().Contains("AutoSync:Y") == true;
+
+        /// <summary>Synchronises the settings and libraries with the SharePoint site set in the settings.</summary>
+        public void SynchroniseSharePoint() {
+            if (!HasSharePointSync) return;
+            new SynchronisationPanel(this) { Owner = Main }.Show();
+        }
+
+        /// <summary>Synchronises the settings that are shared through the Sync setting's files; 'onStart' when Spanner starts.</summary>
+        public void Synchronise(bool onStart) {
+            if (onStart && Properties.Settings.Default.SyncOnStart == 0) return;
+            SynchroniseSharePoint();
+        }
+
+        /// <summary>Opens an email to the support address with the error log attached as text.</summary>
+        public void SendSupportEmail() {
+            string to = Properties.Settings.Default.Support;
+            if (string.IsNullOrEmpty(to)) return;
+            string log = string.Empty;
+            try { log = File.ReadAllText(Path.Combine(SpannerFolder, "spanner error.log")); } catch { }
+            if (log.Length > 1500) log = log[^1500..];
+            Process.Start(new ProcessStartInfo("mailto:" + to + "?subject=" + Uri.EscapeDataString("Spanner support") + "&body=" + Uri.EscapeDataString(log)) { UseShellExecute = true });
+        }
+
+        /// <summary>Offers to open the documents auto saved by a session that didn't close, then deletes those saves.</summary>
+        public void LoadAutoSaveFiles() {
+            string folder = Path.Combine(SpannerFolder, "AutoSave");
+            if (!Directory.Exists(folder)) return;
+            string[] saves = Directory.GetFiles(folder, "*.spanner");
+            if (saves.Length == 0) return;
+            if (MessageBox.Show(SpannerLanguage.Open + " " + saves.Length + " auto saved " + SpannerLanguage.Document + "(s)?", "Spanner", MessageBoxButton.YesNo) == MessageBoxResult.Yes) {
+                foreach (string s in saves) {
+                    DocumentObj doc = OpenDocument(s);
+                    if (doc != null) { doc.filePath = null; doc.IsChanged = true; }
+                }
+            }
+            foreach (string s in saves) { try { File.Delete(s); } catch { } }
+        }
+
+        private DispatcherTimer autoSaveTimer;
+
+        /// <summary>Saves every changed document into the AutoSave folder every AutoSaveMins minutes (none when 0).</summary>
+        public void SetAutoSaveTimer() {
+            autoSaveTimer?.Stop();
+            int mins = Properties.Settings.Default.AutoSaveMins;
+            if (mins <= 0 || Application.Current == null) return;
+            autoSaveTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(mins) };
+            autoSaveTimer.Tick += (s, e) => {
+                string folder = Path.Combine(SpannerFolder, "AutoSave");
+                Directory.CreateDirectory(folder);
+                foreach (DocumentObj doc in Documents.Where(d => d.IsChanged)) {
+                    try { doc.WriteDocumentTo(Path.Combine(folder, "D" + doc.id + ".spanner")); } catch { }
+                }
+            };
+            autoSaveTimer.Start();
+        }
+
+        /// <summary>Notes the time Spanner last ran (the licence checks compare against it).</summary>
+        public void SetLastTime() {
+            Properties.Settings.Default.HardwareAdjustment = DateTime.Now.ToString("s", CultureInfo.InvariantCulture);
+            try { Properties.Settings.Default.Save(); } catch { }
+        }
+
+        /// <summary>Deletes the MCP request and response files left in the automation folder.</summary>
+        public void ClearCommunicationFiles() {
+            string folder = Path.Combine(SpannerFolder, "Automation");
+            if (!Directory.Exists(folder)) return;
+            foreach (string f in Directory.GetFiles(folder, "*.json")) { try { File.Delete(f); } catch { } }
+        }
+
+        /// <summary>Re-merchandises the fittings, each once, then redraws their planograms.</summary>
+        public void ReMerchandiseMany(IEnumerable<FittingObj> fittings) {
+            List<FittingObj> list = fittings?.Where(f => f != null).Distinct().ToList() ?? new List<FittingObj>();
+            foreach (FittingObj f in list) f.ReMerch();
+            foreach (PlanogramObj pln in list.Select(f => f.Planogram).Distinct()) pln.ReDraw();
+        }
+
+        public void OpenAbout() {
+            new AboutX() { Owner = Main }.ShowDialog();
+        }
+
+        /// <summary>Asks for PSA files and opens each.</summary>
+        public void OpenPSA() {
+            OpenFileDialog ofd = new OpenFileDialog { Filter = "PSA|*.psa;*.psd", Multiselect = true };
+            if (ofd.ShowDialog() == true) foreach (string f in ofd.FileNames) OpenDocument(f);
+        }
+
+        /// <summary>Asks for PLNX files and opens each.</summary>
+        public void OpenPLNX() {
+            OpenFileDialog ofd = new OpenFileDialog { Filter = "PLNX|*.plnx", Multiselect = true };
+            if (ofd.ShowDialog() == true) foreach (string f in ofd.FileNames) OpenDocument(f);
+        }
+
+        #endregion
+    }
+}
