@@ -278,10 +278,10 @@ public static class SpannerTools
             }
             if (result.Contains("[MCP_IMAGE:", StringComparison.Ordinal))
             {
-                // The response is enveloped: {"commandName":"…","success":true,"toolResults":"[MCP_IMAGE:...]\n…"}.
-                // Its toolResults are returned as text blocks and image blocks.
+                // The response is enveloped: {"id":"…","command":"…","result":"[MCP_IMAGE:...]\n…"}.
+                // Its result is returned as text blocks and image blocks.
                 using var doc = JsonDocument.Parse(result);
-                if (doc.RootElement.TryGetProperty("toolResults", out var tr) && tr.ValueKind == JsonValueKind.String)
+                if (doc.RootElement.TryGetProperty("result", out var tr) && tr.ValueKind == JsonValueKind.String)
                     return ToContentBlocks(tr.GetString() ?? string.Empty);
             }
             return [new ModelContextProtocol.Protocol.TextContentBlock { Text = result }];
@@ -321,10 +321,10 @@ public static class SpannerTools
         var cmd = new
         {
             type = "SYSTEM",
-            requestId = id,
-            processId = Environment.ProcessId,
-            mcpSessionToken = token,
-            responseFile = resFile
+            id = id,
+            pid = Environment.ProcessId,
+            token = token,
+            respondTo = resFile
         };
 
         // Written under a .tmp name and then renamed, so the watcher only ever sees a complete
@@ -345,12 +345,12 @@ public static class SpannerTools
         var cmd = new
         {
             type = "COMMAND",
-            requestId = id,
-            processId = Environment.ProcessId,
-            mcpSessionToken = token,
+            id = id,
+            pid = Environment.ProcessId,
+            token = token,
             command = commandName,
-            parametersJson = parametersJson,
-            responseFile = resFile
+            parameters = parametersJson,
+            respondTo = resFile
         };
 
         await File.WriteAllTextAsync(tmpFile, JsonSerializer.Serialize(cmd), ct);
@@ -438,11 +438,11 @@ public static class SpannerTools
                 var request = new
                 {
                     type = "PAIR_REQUEST",
-                    requestId = id,
-                    processId = Environment.ProcessId,
+                    id = id,
+                    pid = Environment.ProcessId,
                     clientName,
-                    publicKeyPem = Convert.ToBase64String(_rsa.ExportRSAPublicKey()),
-                    responseFile = resFile
+                    publicKey = Convert.ToBase64String(_rsa.ExportRSAPublicKey()),
+                    respondTo = resFile
                 };
 
                 await File.WriteAllTextAsync(tmpFile, JsonSerializer.Serialize(request), ct);
@@ -471,16 +471,16 @@ public static class SpannerTools
             var root = doc.RootElement;
             // A declined connection: no second request now (it would only re-ask), and no retried
             // pairing behind the user's back; the message carries the user's own reason.
-            if (!root.TryGetProperty("approved", out var approved) || approved.ValueKind != JsonValueKind.True)
+            if (!root.TryGetProperty("pairingApproved", out var approved) || approved.ValueKind != JsonValueKind.True)
             {
-                string? reason = root.TryGetProperty("reason", out var text) && text.ValueKind == JsonValueKind.String ? text.GetString()
+                string? reason = root.TryGetProperty("errorMessage", out var text) && text.ValueKind == JsonValueKind.String ? text.GetString()
                     : root.TryGetProperty("error", out var errorText) && errorText.ValueKind == JsonValueKind.String ? errorText.GetString()
                     : null;
                 string ended = reason is null ? "The user declined this connection in Spanner." : $"Spanner refused the connection: {reason}.";
                 _connectionEnded = ended;
                 throw new BridgeException(reason is null ? "Error: The connection request was declined in Spanner. Commands won't ask again; call get_spanner_tools if the user wants to connect after all." : $"Error: Spanner refused the connection: {reason}");
             }
-            string encryptedToken = root.GetProperty("encryptedToken").GetString()!;
+            string encryptedToken = root.GetProperty("sessionKey").GetString()!;
             // The padding must match what Spanner encrypts with; the key used here is the one
             // whose public half went out with this pending request, since _rsa is replaced only
             // when a new request is written.
