@@ -59,7 +59,7 @@ namespace Spanner2 {
         /// <summary>Opens the image errors window on the selected document.</summary>
         public void ImageErrorCheck() {
             if (SelectedDocument == null) return;
-            new ImageErrors(SelectedDocument) { Owner = Main }.Show();
+            new ImageErrors() { Owner = Main }.Show();
         }
 
         /// <summary>Asks for a facade file (a 3D facade: its faces as text lines) and reads it; null when it can't be read.</summary>
@@ -86,7 +86,8 @@ namespace Spanner2 {
         #region libraries, interfaces, tables
 
         public void AddNewProductLibrary(string fileName) {
-            ProductLibraryInterfaceObj pli = new ProductLibraryInterfaceObj() { Name = Path.GetFileNameWithoutExtension(fileName), FilePath = fileName };
+            // The settings string form: name, file and its type.
+            ProductLibraryInterfaceObj pli = new ProductLibraryInterfaceObj("Name=" + Path.GetFileNameWithoutExtension(fileName).Replace("|", "<PIPE>").Replace("=", "<EQ>") + "|FilePath=" + fileName.Replace("|", "<PIPE>").Replace("=", "<EQ>") + "|FileType=" + Path.GetExtension(fileName).ToLowerInvariant());
             ProductLibraries.Add(pli);
             Properties.Settings.Default.ProductLibraries ??= new System.Collections.Specialized.StringCollection();
             Properties.Settings.Default.ProductLibraries.Add(pli.SettingsString());
@@ -97,12 +98,12 @@ namespace Spanner2 {
         public void OpenProductLibrary(ProductLibraryInterfaceObj library) {
             if (library == null) return;
             if (SelectedDocument == null) AddNewDocument();
-            library.GetAll(SelectedDocument);
+            SelectedDocument.ProductLibraryGetAll(library);
         }
 
         public void AddNewSalesDataInterface() {
             SalesDataInterfaceObj sdi = new SalesDataInterfaceObj();
-            new SalesDataInterface(sdi, SelectedDocument) { Owner = Main }.ShowDialog();
+            new SalesDataInterface() { DataInterface = sdi, Doc = SelectedDocument, Owner = Main }.ShowDialog();
             if (!string.IsNullOrEmpty(sdi.Name)) {
                 SalesDataInterfaces.Add(sdi);
                 Properties.Settings.Default.SalesDataInterfaces ??= new System.Collections.Specialized.StringCollection();
@@ -112,7 +113,7 @@ namespace Spanner2 {
 
         public void OpenSalesDataInterface(SalesDataInterfaceObj sdi) {
             if (sdi == null) return;
-            new SalesDataInterface(sdi, SelectedDocument) { Owner = Main }.ShowDialog();
+            new SalesDataInterface() { DataInterface = sdi, Doc = SelectedDocument, Owner = Main }.ShowDialog();
         }
 
         /// <summary>Imports the sales data of an interface into the selected document.</summary>
@@ -265,7 +266,7 @@ namespace Spanner2 {
         /// <summary>Synchronises the settings and libraries with the SharePoint site set in the settings.</summary>
         public void SynchroniseSharePoint() {
             if (!HasSharePointSync) return;
-            new SynchronisationPanel(this) { Owner = Main }.Show();
+            new SynchronisationPanel(false, (Properties.Settings.Default.Sync?.OfType<string>() ?? Enumerable.Empty<string>()).Select(s => s.Split('|')).Select(p => new StringStringStringObj(p[0], p.ElementAtOrDefault(1) ?? string.Empty, p.ElementAtOrDefault(2) ?? string.Empty)).ToList()) { Owner = Main }.Show();
         }
 
         /// <summary>Synchronises the settings that are shared through the Sync setting's files; 'onStart' when Spanner starts.</summary>

@@ -52,7 +52,7 @@ namespace Spanner2 {
                 BayObj bay => SpannerLanguage.Bay + " " + bay.BayIndex,
                 FittingObj ft => LanguageSubstitution(ft.FittingType),
                 PositionObj psn => psn.Product?.Name ?? SpannerLanguage.Position,
-                PointOfSaleObj => SpannerLanguage.Point + " " + SpannerLanguage.of + " " + SpannerLanguage.Sale,
+                PointOfSaleObj => SpannerLanguage.Point + " " + SpannerLanguage.of + " " + SpannerLanguage.Sales,
                 ProductObj pr => pr.Name,
                 PlanogramObj pln => pln.Name,
                 DocumentObj doc => doc.Name,
@@ -122,14 +122,25 @@ namespace Spanner2 {
                     have.Positions.Clear();
                     added.Add(have);
                 }
+                psn.Product.Positions.Remove(psn);
                 psn.Product = have;
+                if (!have.Positions.Contains(psn)) have.Positions.Add(psn);
             }
             return added;
         }
 
-        private DoingObj PasteProductsDoing(DocumentObj doc) {
+        /// <summary>Pastes copies of the products into the selected document at once ("Cut" takes nothing away: products stay where they are used).</summary>
+        public void PasteProducts(List<ProductObj> products, string mode) {
+            DocumentObj doc = SelectedDocument;
+            if (doc == null || products == null || products.Count == 0) return;
+            doc.AddAndDo(PasteProductsDoing(doc, products));
+        }
+
+        private DoingObj PasteProductsDoing(DocumentObj doc) => PasteProductsDoing(doc, SpannerClipboard.OfType<ProductObj>());
+
+        private DoingObj PasteProductsDoing(DocumentObj doc, IEnumerable<ProductObj> products) {
             var actions = new List<Tuple<ProductObj, string, object>>();
-            foreach (ProductObj pr in SpannerClipboard.OfType<ProductObj>()) {
+            foreach (ProductObj pr in products) {
                 ProductObj clone = pr.Clone(true);
                 clone.Doc = doc;
                 clone.Positions.Clear();

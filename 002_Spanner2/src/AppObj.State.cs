@@ -356,6 +356,31 @@ namespace Spanner2 {
 
         public string HelpLink => string.IsNullOrEmpty(Properties.Settings.Default.Help) ? "https://www.google.com/search?q=Spanner+planogram+help" : Properties.Settings.Default.Help;
 
+        /// <summary>Fittings a product edit queued to be re-merchandised: the selected document's queue, which its next edit's
+        /// AfterDoing empties.</summary>
+        public List<FittingObj> awaitingRemerch => SelectedDocument?.awaitingRemerch ?? new List<FittingObj>();
+
+        /// <summary>True while many changes are made at once, so fittings don't re-merchandise after each.</summary>
+        public bool suppress;
+
+        /// <summary>The screen's scale against the printed size (MonitorAdjustment millionths), for the zoom percentages.</summary>
+        public double montorAdjustment = Properties.Settings.Default.MonitorAdjustment > 0 ? Properties.Settings.Default.MonitorAdjustment / 1000000.0 : 1;
+
+        /// <summary>The plain face brushes of 3D boxes, by side (front, back, left, right, top, bottom).</summary>
+        public List<Brush> standardBrushes = new List<Brush> {
+            new SolidColorBrush(Color.FromRgb(200, 200, 200)), new SolidColorBrush(Color.FromRgb(150, 150, 150)), new SolidColorBrush(Color.FromRgb(175, 175, 175)),
+            new SolidColorBrush(Color.FromRgb(175, 175, 175)), new SolidColorBrush(Color.FromRgb(225, 225, 225)), new SolidColorBrush(Color.FromRgb(120, 120, 120))
+        };
+
+        /// <summary>The preset planograms (the PresetPlanograms setting): name and the automation that builds it.</summary>
+        public List<Tuple<string, string>> SettingsPlanograms => (Properties.Settings.Default.PresetPlanograms?.OfType<string>() ?? Enumerable.Empty<string>())
+            .Select(s => { int bar = s.IndexOf('|'); return bar < 0 ? new Tuple<string, string>(s, string.Empty) : new Tuple<string, string>(s[..bar], s[(bar + 1)..]); }).ToList();
+
+        /// <summary>Layout fields the settings editor names.</summary>
+        public class Layout {
+            public string Dimension { get; set; }
+        }
+
         public int undoLimit = 50;
         public int largeImagePixels = 1000;
         public int highlightImagePixels = 100;
