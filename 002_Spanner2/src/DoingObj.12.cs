@@ -88,7 +88,7 @@ namespace Spanner2
                         doc.unmatchedSubstitutes[index1]
                         .Where(lst => lst.Count > 1 && lst[0] == "TOTALLOST")
                         .GroupBy(lst => lst[0] + "|" + lst[1])
-                        .Select(g => new my<string, List<List<string>>>(g.Key, g.ToList()));
+                        .Select(g => (key: g.Key, records: g.ToList()));
 
                     // Each incoming key group is paired with the existing rows of the same key.
                     // The first record list holds the incoming rows and the second the matching
@@ -97,14 +97,14 @@ namespace Spanner2
                     updates
                     .Where(lst => lst.Count > 1)
                     .GroupBy(lst => lst[0] + "|" + lst[1])
-                    .Select(g => new my<string, List<List<string>>>(g.Key, g.ToList()))
+                    .Select(g => (key: g.Key, records: g.ToList()))
                     .GroupJoin(
                         existing,
                         n => n.key,
                         x => x.key,
-                        (n, x) => new mz<List<List<string>>, List<List<string>>>(
-                            n.records,
-                            x.SelectMany(fn => fn.records).ToList()
+                        (n, x) => (
+                            replacement: n.records,
+                            original: x.SelectMany(fn => fn.records).ToList()
                         )
                     ).ToList();
 
@@ -309,20 +309,20 @@ namespace Spanner2
                                 doc.unmatchedSubstitutes[index1]
                                 .Where(lst => lst.Count > 1)
                                 .GroupBy(lst => lst[0] + "|" + lst[1])
-                                .Select(g => new my<string, List<List<string>>>(g.Key, g.ToList()));
+                                .Select(g => (key: g.Key, records: g.ToList()));
 
                             var grouped =
                             listifying
                             .Where(lst => lst.Count > 1)
                             .GroupBy(lst => lst[0] + "|" + lst[1])
-                            .Select(g => new my<string, List<List<string>>>(g.Key, g.ToList()))
+                            .Select(g => (key: g.Key, records: g.ToList()))
                             .GroupJoin(
                                 existing,
                                 n => n.key,
                                 x => x.key,
-                                (n, x) => new mz<List<List<string>>, List<List<string>>>(
-                                    n.records,
-                                    x.SelectMany(fn => fn.records).ToList()
+                                (n, x) => (
+                                    replacement: n.records,
+                                    original: x.SelectMany(fn => fn.records).ToList()
                                 )
                             ).ToList();
 

@@ -148,7 +148,7 @@ namespace Spanner2
                 // is skipped in that case.
                 try
                 {
-                    Main pMain = POS.Planogram.Doc.App.Main;
+                    MainWindow pMain = POS.Planogram.Doc.App.Main;
                     pMain.PointOfSaleDisAppearViewRefresh();
                 }
                 catch

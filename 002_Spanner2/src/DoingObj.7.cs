@@ -634,7 +634,7 @@ namespace Spanner2
                     }
                 }
 
-                List<gf<FittingObj, PhysicalObj>> lstGyph = pointOfSale.Planogram.Fittings.Where(ft => ft.FittingType == "Shelf").Select(ft => new gf<FittingObj, PhysicalObj>(ft, ft.MerchandisableShelfSpaceObject())).ToList();
+                List<(FittingObj shelf, PhysicalObj obj)> lstGyph = pointOfSale.Planogram.Fittings.Where(ft => ft.FittingType == "Shelf").Select(ft => (shelf: ft, obj: ft.MerchandisableShelfSpaceObject())).ToList();
 
                 lstGyph.ForEach(fn => 
                 { 

@@ -24,6 +24,8 @@ namespace Spanner2 {
         private bool singleSelection = true;
 
         public string Classification { get => classification; set { classification = value; Selections.Clear(); NotifyPropertyChanged(); UpdateOptions(); } }
+        /// <summary>The classification as the user reads it.</summary>
+        public string ClassificationDisplay => Doc?.App != null ? Doc.App.LanguageSubstitution(Doc.App.SpacedName(classification)) : classification;
         public bool InOut { get => inOut; set { inOut = value; NotifyPropertyChanged(); } }
         public bool SingleSelection { get => singleSelection; set { singleSelection = value; NotifyPropertyChanged(); } }
         /// <summary>True when the filter has values picked, so it takes part in filtering.</summary>

@@ -24,7 +24,9 @@ namespace Spanner2 {
         private bool inOut = true;
         private bool singleSelection = true;
 
-        public int ClassificationIndex { get => classificationIndex; set { classificationIndex = value; Selections.Clear(); NotifyPropertyChanged(); UpdateOptions(); } }
+        public int ClassificationIndex { get => classificationIndex; set { classificationIndex = value; Selections.Clear(); NotifyPropertyChanged(); NotifyPropertyChanged(nameof(LevelDescription)); UpdateOptions(); } }
+        /// <summary>The heading of the classification the filter tests.</summary>
+        public string LevelDescription => Doc != null && classificationIndex >= 0 && classificationIndex < Doc.ClassificationHeadings.Count ? Doc.ClassificationHeadings[classificationIndex] : string.Empty;
         public bool InOut { get => inOut; set { inOut = value; NotifyPropertyChanged(); } }
         public bool SingleSelection { get => singleSelection; set { singleSelection = value; NotifyPropertyChanged(); } }
         public ObservableCollection<string> Selections { get; } = new ObservableCollection<string>();
