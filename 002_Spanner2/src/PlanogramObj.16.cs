@@ -13,13 +13,6 @@ namespace Spanner2
     public partial class PlanogramObj : INotifyPropertyChanged
     {
         public string Name { get; set; }
-        public ObservableCollection<List<long>> Rotations { get; set; }
-        public ObservableCollection<List<long>> ViewPoints { get; set; }
-        public ObservableCollection<PointOfSaleObj> PointsOfSale { get; set; }
-        public ObservableCollection<BayObj> Bays { get; set; }
-        public ObservableCollection<FittingObj> Fittings { get; set; }
-        public ObservableCollection<PhysicalObj> SelectedObjects { get; set; }
-        public ObservableCollection<FrontOnDrawingObj> FrontOnDrawings { get; set; }
         /// <summary>
         /// Builds a replayable automation script from the layout. Returns null when there are no
         /// bays, fittings or points of sale, even if rotations or viewpoints exist, so callers must

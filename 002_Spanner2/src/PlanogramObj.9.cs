@@ -10,11 +10,6 @@ namespace Spanner2 {
 
         private long right64;
 
-        public ObservableCollection<PointOfSaleObj> PointsOfSale { get; set; }
-        public ObservableCollection<BayObj> Bays { get; set; }
-        public ObservableCollection<FittingObj> Fittings { get; set; }
-        public ObservableCollection<PhysicalObj> SelectedObjects { get; set; }
-        public ObservableCollection<PhysicalObj> SelectedObject { get; set; }
 
         public void AddPositions(IEnumerable<ProductObj> products, FittingObj fitting) {
             // only products with dimensions are added

@@ -13,6 +13,15 @@ namespace Spanner2
     /// </summary>
     public partial class PlanogramObj : INotifyPropertyChanged
     {
+        public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
+        private void NotifyPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string propertyName = "")
+        {
+            PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(propertyName));
+        }
+        public void CallPropertyChanged(string propertyName)
+        {
+            NotifyPropertyChanged(propertyName);
+        }
         /// <summary>
         /// The maximum descriptive Width of the planogram;
         /// as used for file names e.g. "10 feet 0 inches"

@@ -7,6 +7,15 @@ namespace Spanner2
 {
     public partial class PositionObj : PhysicalObj, INotifyPropertyChanged
     {
+        public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
+        private void NotifyPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string propertyName = "")
+        {
+            PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(propertyName));
+        }
+        public void CallPropertyChanged(string propertyName)
+        {
+            NotifyPropertyChanged(propertyName);
+        }
         /// <summary>
         /// Sets the chosen style field directly, with no undo entry, no redraw, no re-merchandising
         /// and no dimension check. An unrecognised whichMerchStyle falls to the default and sets

@@ -22,6 +22,15 @@ namespace Spanner2
 {
     public partial class ProductObj : INotifyPropertyChanged
     {
+        public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
+        private void NotifyPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string propertyName = "")
+        {
+            PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(propertyName));
+        }
+        public void CallPropertyChanged(string propertyName)
+        {
+            NotifyPropertyChanged(propertyName);
+        }
 
         public int OnSelectedAndComparisonIndex
         {

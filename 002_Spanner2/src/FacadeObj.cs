@@ -1,0 +1,14 @@
+using System;
+
+namespace Spanner2
+{
+    public class FacadeObj
+    {
+        public FacadeObj()
+        {
+        }
+        public FacadeObj(string[] parts)
+        {
+        }
+    }
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace Spanner2
+{
+    public class OverlapProduct
+    {
+    }
+}
