@@ -12,7 +12,7 @@ namespace Spanner2
 {
     public partial class PlanogramObj : INotifyPropertyChanged
     {
-        public string Name { get; set; }
+        public string Name { get { return name; } set { name = value; NotifyPropertyChanged(); } }
         /// <summary>
         /// Builds a replayable automation script from the layout. Returns null when there are no
         /// bays, fittings or points of sale, even if rotations or viewpoints exist, so callers must

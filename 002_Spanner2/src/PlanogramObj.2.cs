@@ -69,14 +69,14 @@ namespace Spanner2
                     newPoint = new PointOfSaleObj(
                         fitting.X, fitting.Y, 0,
                         fitting.Height, fitting.Width, fitting.Depth,
-                        category = fitting.Colour, fitting.BorderColour, fitting.BorderThickness);
+                        fitting.Colour, fitting.BorderColour, fitting.BorderThickness);
                 }
                 else
                 {
                     newPoint = new PointOfSaleObj(
                         fitting.X, fitting.TopOfFitting - Convert.ToInt64(fitting.cosAngleDown * fitting.Height), -Convert.ToInt64(fitting.sinAngleDown * fitting.Height),
                         fitting.Height, fitting.Width, fitting.Depth,
-                        category = fitting.Colour, fitting.BorderColour, fitting.BorderThickness);
+                        fitting.Colour, fitting.BorderColour, fitting.BorderThickness);
                 }
 
 
