@@ -353,5 +353,17 @@ namespace Spanner2
             DoingObj doing = ChangePegboardTypeDoing(newType);
             if (doing != null) { Planogram.Doc.AddAndDo(doing); }
         }
+            public new void ImageContextPropertyChanged(string imageContext)
+        {
+            ImageContextPropertyChanged(ImagesDictionaryIndex(imageContext));
+        }
+        public new void ImageContextPropertyChanged(int indx)
+        {
+            string[] names = { "RiserSideImage", "FrontSideImage", "RightSideImage", "TopSideImage", "BottomSideImage", "LeftSideImage", "BackSideImage" };
+            NotifyPropertyChanged("Images");
+            if (indx >= 0 && indx < names.Length) { NotifyPropertyChanged(names[indx]); }
+            UpdateFrontOnImageSources();
+            if (Planogram != null) { UpdateFaceImageSources(); }
+        }
     }
 }

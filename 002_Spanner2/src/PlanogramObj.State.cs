@@ -163,7 +163,7 @@ namespace Spanner2
         // Offsets that take a front-on drawing's coordinates to the plan canvas.
         public double LeftOffset { get { return -96.0 * left64 / 25400; } }
         private double leftOffset { get { return LeftOffset; } }
-        private double bottomOffset { get { return 96.0 * top64 / 25400; } }
+        private double bottomOffset { get { return -96.0 * bottom64 / 25400; } }
 
         public bool Is3DInitialised { get { return is3DInitialised; } set { is3DInitialised = value; NotifyPropertyChanged(); } }
         public long ViewPointX { get { return viewPointX; } set { viewPointX = value; NotifyPropertyChanged(); } }

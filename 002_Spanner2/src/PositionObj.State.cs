@@ -378,12 +378,47 @@ namespace Spanner2
         {
             return new DoingObj(Planogram.Doc) { doingAction = "Change Position", doingReference = "Z", long1 = Z, long2 = fitting.Z + newValue, targetObject = this };
         }
+        /// <summary>
+        /// Keeps one front-on drawing for each facing type that has facings, plus the label over
+        /// the position, sized to the current layout and showing the product's images.
+        /// </summary>
         public void UpdateFrontOnDrawings()
         {
-            foreach (FrontOnDrawingObj d in NonNullDrawings)
+            if (frontOnDrawings == null) { return; }
+            bool added = false;
+            int[][] blocks = { new[] { 0, linearFacings * verticalFacings }, new[] { 1, capLinearFacings * capVerticalFacings }, new[] { 2, sideCapLinearFacings * sideCapVerticalFacings } };
+            foreach (int[] block in blocks)
+            {
+                FrontOnDrawingObj drawing = frontOnDrawings.FirstOrDefault(fn => fn != null && fn.facingType == block[0] && fn.side == 1);
+                if (block[1] > 0 && drawing == null)
+                {
+                    frontOnDrawings.Add(new FrontOnDrawingObj(this, 1, block[0]));
+                    added = true;
+                }
+                else if (block[1] <= 0 && drawing != null)
+                {
+                    drawing.RemoveFromPlanogram();
+                    frontOnDrawings.Remove(drawing);
+                }
+            }
+            if (!frontOnDrawings.Any(fn => fn != null && fn.facingType == -1 && fn.side >= 0))
+            {
+                frontOnDrawings.Add(new FrontOnDrawingObj(this));
+                added = true;
+            }
+            if (added && product != null)
+            {
+                foreach (string imageKey in product.Images.Keys.ToList())
+                {
+                    ProductImageUpdated(imageKey);
+                }
+            }
+            bool onPlan = fitting != null && Planogram != null && Planogram.Fittings.Contains(fitting) && fitting.Positions.Contains(this);
+            foreach (FrontOnDrawingObj d in NonNullDrawings.ToList())
             {
                 d.UpdateHeightWidthXY();
-                d.UpdateImage();
+                d.UpdatePositionImage(true);
+                if (onPlan) { d.AddToPlanogram(); }
             }
         }
         public object LogicalFixtureData(List<int> classificationIndices)

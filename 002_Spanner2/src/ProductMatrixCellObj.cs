@@ -1,8 +1,22 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace Spanner2
 {
+    /// <summary>
+    /// One cell of the range tools' product matrix: the products whose row and column
+    /// classification values are YHeader and XHeader. A row heading cell has XIndex -1, a column
+    /// heading cell YIndex -1.
+    /// </summary>
     public class ProductMatrixCellObj
     {
+        public int XIndex;
+        public int YIndex;
+        public string XHeader;
+        public string YHeader;
+        public List<Tuple<ProductObj, double>> products = new List<Tuple<ProductObj, double>>();
+        public bool hasData => products.Count > 0;
+        public double Total => products.Where(p => double.IsFinite(p.Item2)).Sum(p => p.Item2);
     }
 }

@@ -308,5 +308,18 @@ namespace Spanner2
             }
             return double.NaN;
         }
+
+        // Views of the product made on first use, one per type (see OverlapProduct).
+        private Dictionary<Type, object> extensions;
+        public T ProductExtension<T>() where T : class
+        {
+            if (extensions == null) { extensions = new Dictionary<Type, object>(); }
+            if (!extensions.TryGetValue(typeof(T), out object extension))
+            {
+                extension = Activator.CreateInstance(typeof(T), this);
+                extensions[typeof(T)] = extension;
+            }
+            return (T)extension;
+        }
     }
 }
