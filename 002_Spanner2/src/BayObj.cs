@@ -182,10 +182,10 @@ namespace Spanner2
         /// <summary>
         /// Fittings that reach over any part of the bay's width.
         /// </summary>
-        public IEnumerable<FittingObj> OverlappingFittings()
+        public List<FittingObj> OverlappingFittings()
         {
-            if (Planogram == null) { return Enumerable.Empty<FittingObj>(); }
-            return Planogram.Fittings.Where(ft => ft.X < X2 && ft.X2 > X);
+            if (Planogram == null) { return new List<FittingObj>(); }
+            return Planogram.Fittings.Where(ft => ft.X < X2 && ft.X2 > X).ToList();
         }
         /// <summary>
         /// The 1-based notch nearest a height; notch i is at NotchOffset + (i - 1) ×

@@ -194,7 +194,7 @@ namespace Spanner2
 		{
 			if (property.PropertyType.Name == "String")
 			{
-				IEnumerable<uo<ProductObj, string>> sorter = products.Select(pr => new uo<ProductObj, string>(pr, (string)property.GetValue(pr)));
+				IEnumerable<(ProductObj pr, string sortBy)> sorter = products.Select(pr => (pr: pr, sortBy: (string)property.GetValue(pr)));
 				if (direction == "A")
 				{
 					return sorter.OrderBy(fn => fn.sortBy).Select(fn => fn.pr).ToList();
@@ -202,7 +202,7 @@ namespace Spanner2
 			}
 			else if (property.PropertyType.Name == "Int32")
 			{
-				IEnumerable<uo<ProductObj, int>> sorter = products.Select(pr => new uo<ProductObj, int>(pr, (int)property.GetValue(pr)));
+				IEnumerable<(ProductObj pr, int sortBy)> sorter = products.Select(pr => (pr: pr, sortBy: (int)property.GetValue(pr)));
 				if (direction == "A")
 				{
 					return sorter.OrderBy(fn => fn.sortBy).Select(fn => fn.pr).ToList();
@@ -210,7 +210,7 @@ namespace Spanner2
 			}
 			else if (property.PropertyType.Name == "Int64")
 			{
-				IEnumerable<uo<ProductObj, long>> sorter = products.Select(pr => new uo<ProductObj, long>(pr, (long)property.GetValue(pr)));
+				IEnumerable<(ProductObj pr, long sortBy)> sorter = products.Select(pr => (pr: pr, sortBy: (long)property.GetValue(pr)));
 				if (direction == "A")
 				{
 					return sorter.OrderBy(fn => fn.sortBy).Select(fn => fn.pr).ToList();
@@ -218,7 +218,7 @@ namespace Spanner2
 			}
 			else if(property.PropertyType.Name == "Double")
 			{
-				IEnumerable<uo<ProductObj, double>> sorter = products.Select(pr => new uo<ProductObj, double>(pr, (double)property.GetValue(pr)));
+				IEnumerable<(ProductObj pr, double sortBy)> sorter = products.Select(pr => (pr: pr, sortBy: (double)property.GetValue(pr)));
 				if (direction == "A")
 				{
 					return sorter.OrderBy(fn => fn.sortBy).Select(fn => fn.pr).ToList();
@@ -375,7 +375,7 @@ namespace Spanner2
 			// cleared.
 			if (document.RowViewIndex >= 0 && document.RowViewIndex < document.ClassificationHeadings.Count)
 			{
-				List<up<string, List<ProductObj>>> groups = uProducts.GroupBy(pr => pr.Classifications[document.RowViewIndex]).Select(g => new up<string, List<ProductObj>>(g.Key, g.ToList())).ToList();
+				List<(string classification, List<ProductObj> products)> groups = uProducts.GroupBy(pr => pr.Classifications[document.RowViewIndex]).Select(g => (classification: g.Key, products: g.ToList())).ToList();
 				// Column width comes from the root mean square of the label lengths plus two, at
 				// 6.5 units per character. With labels of 4 and 10 characters this is
 				// sqrt((36+144)/2) * 6.5 ≈ 61.7.
@@ -402,7 +402,7 @@ namespace Spanner2
 				{
 					Headers.Add(new CompareDisplayCellObj(prop.width, prop.Header) { prop = prop });
 				}
-				foreach (up<string, List<ProductObj>> group in groups)
+				foreach ((string classification, List<ProductObj> products) group in groups)
 				{
 					ObservableCollection<CompareDisplayCellObj> rw = new ObservableCollection<CompareDisplayCellObj>();
 					rw.Add(new CompareDisplayCellObj(width, group.classification) { Background="DimGray", Foreground="White"});
@@ -457,8 +457,8 @@ namespace Spanner2
 					// Rows whose first cell has no text sort as an empty string, so they come
 					// first in ascending order. The first click gives ascending order, and
 					// clicking again on an already ascending table reverses it.
-					List<ObservableCollection<CompareDisplayCellObj>> asc = Cells.Select(rw => new uq<ObservableCollection<CompareDisplayCellObj>,string>(rw,(rw.Count > 0) ? rw[0].Text : string.Empty)).OrderBy(fn => fn.sortBy).Select(fn => fn.row).ToList();
-					List<ObservableCollection<CompareDisplayCellObj>> desc = Cells.Select(rw => new uq<ObservableCollection<CompareDisplayCellObj>, string>(rw, (rw.Count > 0) ? rw[0].Text : string.Empty)).OrderByDescending(fn => fn.sortBy).Select(fn => fn.row).ToList();
+					List<ObservableCollection<CompareDisplayCellObj>> asc = Cells.Select(rw => (row: rw, sortBy: (rw.Count > 0) ? rw[0].Text : string.Empty)).OrderBy(fn => fn.sortBy).Select(fn => fn.row).ToList();
+					List<ObservableCollection<CompareDisplayCellObj>> desc = Cells.Select(rw => (row: rw, sortBy: (rw.Count > 0) ? rw[0].Text : string.Empty)).OrderByDescending(fn => fn.sortBy).Select(fn => fn.row).ToList();
 					if(Cells.SequenceEqual(asc))
 					{
 						Cells.Clear();
@@ -480,12 +480,12 @@ namespace Spanner2
 				// For each row, the cell bound to this property is found by reference, and its raw
 				// value and runtime type are kept. Rows without such a cell, or with a null value,
 				// get a null type.
-				List<us<ObservableCollection<CompareDisplayCellObj>, object, Type>> withType = Cells.Select(rw => new uq<ObservableCollection<CompareDisplayCellObj>, CompareDisplayCellObj>(rw,rw.FirstOrDefault(cll => cll.prop == property))).Select(fn => new ur<ObservableCollection<CompareDisplayCellObj>,object>(fn.row,(fn.sortBy == null)?null:fn.sortBy.val)).Select(fn => new us<ObservableCollection<CompareDisplayCellObj>,object,Type>(fn.row,fn.val,(fn.val == null)?null:fn.val.GetType())).ToList();
+				List<(ObservableCollection<CompareDisplayCellObj> row, object val, Type type)> withType = Cells.Select(rw => (row: rw, sortBy: rw.FirstOrDefault(cll => cll.prop == property))).Select(fn => (row: fn.row, val: (fn.sortBy == null)?null:fn.sortBy.val)).Select(fn => (row: fn.row, val: fn.val, type: (fn.val == null)?null:fn.val.GetType())).ToList();
 				if (withType.Any(fn => fn.type != null))
 				{
 					// The sort key type is the one most rows hold. In a column of mixed types,
 					// values of any other type sort as zero or as an empty string.
-					ul<Type,int>? most = withType.Where(fn => fn.type != null).GroupBy(fn => fn.type).Select(g => new ul<Type,int>(g.Key,g.Count())).OrderByDescending(fn => fn.count).FirstOrDefault();
+					var most = withType.Where(fn => fn.type != null).GroupBy(fn => fn.type).Select(g => new { type = g.Key, count = g.Count() }).OrderByDescending(fn => fn.count).FirstOrDefault();
 					if(most != null)
 					{
 						List<ObservableCollection<CompareDisplayCellObj>>? ascOne = null;

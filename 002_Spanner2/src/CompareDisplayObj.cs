@@ -727,7 +727,7 @@ namespace Spanner2
             // The type that occurs most often among non-null values decides the aggregation.
             // Values of other types are dropped by OfType, so a mix of int and long, for example,
             // aggregates only the majority type.
-            ul<Type, int>? type = vals.Where(obj => obj is not null).Select(obj => obj.GetType()).GroupBy(t => t).Select(g => new ul<Type, int>(g.Key, g.Count())).OrderByDescending(fn => fn.count).FirstOrDefault();
+            var type = vals.Where(obj => obj is not null).Select(obj => obj.GetType()).GroupBy(t => t).Select(g => new { type = g.Key, count = g.Count() }).OrderByDescending(fn => fn.count).FirstOrDefault();
             if (type is null)
             {
                 return null;

@@ -25,7 +25,7 @@ namespace Spanner2
         public long X;
         public long Z;
         public int rotation;
-        public List<Tuple<string, PointOfSaleObj>> Facades = new List<Tuple<string, PointOfSaleObj>>();
+        public System.Collections.ObjectModel.ObservableCollection<Tuple<string, PointOfSaleObj>> Facades = new System.Collections.ObjectModel.ObservableCollection<Tuple<string, PointOfSaleObj>>();
 
         public FacadeObj()
         {

@@ -44,9 +44,9 @@ namespace Spanner2
                 long fixedObstacleSum = pointOfSalesObjs.Sum(fn => fn.encapsulate.X2 - fn.encapsulate.X);
 
                 // Get obstacle gaps
-                // Firstly, foreach obstacle in selectPointofSale create a gl<Long, long> of X co-ords
+                // Firstly, foreach obstacle in selectPointofSale create a pair (X, x2) of X co-ords
 
-                List<gl<long, long>> obstacleGaps = pointOfSalesObjs.OrderBy(fn => fn.encapsulate.X).Select(fn => new gl<long, long>(fn.encapsulate.X, fn.encapsulate.X2)).ToList();
+                List<(long X, long x2)> obstacleGaps = pointOfSalesObjs.OrderBy(fn => fn.encapsulate.X).Select(fn => (X: fn.encapsulate.X, x2: fn.encapsulate.X2)).ToList();
 
 
 
@@ -858,7 +858,7 @@ namespace Spanner2
         public void SqueezePositions(long squeeze)
         {
 
-            List<gt<PositionObj, long, long>> positionSqueeze = Positions.Select(psn => new gt<PositionObj, long, long>(psn, psn.CalcWidth(), (psn.LinearFacings * psn.MaxSqueeze()) + (psn.SideCapLinearFacings * psn.MaxSqueeze(Position.FaceChestSide.CapFace)))).ToList();
+            List<(PositionObj position, long width, long squeeze)> positionSqueeze = Positions.Select(psn => (position: psn, width: psn.CalcWidth(), squeeze: (psn.LinearFacings * psn.MaxSqueeze()) + (psn.SideCapLinearFacings * psn.MaxSqueeze(Position.FaceChestSide.CapFace)))).ToList();
 
             // Total Squeeze possible
             long totalSqueeze = positionSqueeze.Sum(fn => fn.squeeze);

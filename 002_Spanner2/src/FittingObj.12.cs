@@ -36,7 +36,7 @@ namespace Spanner2
                 long sumObjectsObstructingFrontOfShelf = listObstructingFrontOfShelf.Sum((fn) => fn.encapsulate.X2 - fn.encapsulate.X);
                 // These are sorted by left edge, so the spans can be skipped in shelf order during
                 // placement.
-                List<gl<long, long>> listOfIntervalsToExclude = listObstructingFrontOfShelf.OrderBy((fn) => fn.encapsulate.X).Select((fn) => new gl<long, long>(fn.encapsulate.X, fn.encapsulate.X2)).ToList();
+                List<(long X, long x2)> listOfIntervalsToExclude = listObstructingFrontOfShelf.OrderBy((fn) => fn.encapsulate.X).Select((fn) => (X: fn.encapsulate.X, x2: fn.encapsulate.X2)).ToList();
 
                 // This is the total gap between facings, one fewer gap than facings. Example: 5
                 // facings with separation 10 need 40. A separation of zero or less adds nothing.

@@ -253,7 +253,7 @@ public partial class FittingObj : PhysicalObj, INotifyPropertyChanged
 
         orderedPositions.ForEach(pos => 
         {
-            WriteToDebug(pos.prodObj.ProductCode);
+            System.Diagnostics.Debug.WriteLine(pos.Product.ID);
         });
 
         foreach (var position in orderedPositions.Distinct())

@@ -50,9 +50,9 @@ namespace Spanner2
             long totalFrontOfBarPOSCreatersWidth = frontOfBarPOSCreaters.Sum(fn => fn.encapsulate.X2 - fn.encapsulate.X);
 
             // Sorted by left edge, as (X, x2) spans that placement below steps over.
-            List<gl<long, long>> frontOfBarPOSCreatersClashCoords = frontOfBarPOSCreaters
+            List<(long X, long x2)> frontOfBarPOSCreatersClashCoords = frontOfBarPOSCreaters
                 .OrderBy(fn => fn.encapsulate.X)
-                .Select(fn => new gl<long, long>(fn.encapsulate.X, fn.encapsulate.X2)).ToList();
+                .Select(fn => (X: fn.encapsulate.X, x2: fn.encapsulate.X2)).ToList();
 
             //there will need to be an end one and even number of spaces if we are spreading positions across width
             long sepLength = minimumSeparation > 0 ? (Positions.Sum(fn => fn.LinearFacings) - 1) * minimumSeparation : 0;

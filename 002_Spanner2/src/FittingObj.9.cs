@@ -108,14 +108,14 @@ namespace Spanner2
                 }
 
                 // Group positions by row, ordering each group by descending row position.
-                List<go<int, List<PositionObj>>> positionLines = this.Positions
-                    .GroupBy(psn => psn.RowX).Select(g => new go<int, List<PositionObj>>(g.Key, g.OrderByDescending(psn => psn.RowY).ToList())).OrderBy(fn => fn.x).ToList();
+                List<(int x, List<PositionObj> positions)> positionLines = this.Positions
+                    .GroupBy(psn => psn.RowX).Select(g => (x: g.Key, positions: g.OrderByDescending(psn => psn.RowY).ToList())).OrderBy(fn => fn.x).ToList();
 
                 // Allocate x coords.
                 long xMin = this.X + this.leftWall + this.edgeSeparation;
                 long fittingDepth = this.Depth - this.frontWall - this.backWall;
                 // Go through each group in order.
-                foreach (go<int, List<PositionObj>> positionGroup in positionLines)
+                foreach ((int x, List<PositionObj> positions) positionGroup in positionLines)
                 {
                     // Renumber row positions within the group.
                     int m = positionGroup.positions.Count;
@@ -133,9 +133,8 @@ namespace Spanner2
                     xMin += groupWidth + this.minimumSeparation;
 
                     // Add rear facings to fill the depth, starting with one facing each.
-                    List<gq<PositionObj, List<int>, long, List<long>>> positionInfoGroup
-                        = positionGroup.positions.Select(psn => new gq<PositionObj, List<int>, long, List<long>>
-                        (psn, new List<int>() { 1 }, psn.FacingDepth(), new List<long>() { psn.FacingDepth() })).ToList();
+                    List<(PositionObj position, List<int> rear, long facingDepth, List<long> depth)> positionInfoGroup
+                        = positionGroup.positions.Select(psn => (position: psn, rear: new List<int>() { 1 }, facingDepth: psn.FacingDepth(), depth: new List<long>() { psn.FacingDepth() })).ToList();
                     // This can go negative when single facings already overfill the depth; then
                     // nothing is added and each position keeps one rear facing.
                     long spareSpace = fittingDepth - positionInfoGroup.Sum(fn => fn.depth[0]);
@@ -144,7 +143,7 @@ namespace Spanner2
                     while (positionInfoGroup.Any(fn => (fn.position.MaxBack == 0 || fn.rear[0] < fn.position.MaxBack)
                         && !(fn.facingDepth + this.backSeparation > spareSpace)))
                     {
-                        gq<PositionObj, List<int>, long, List<long>> fn = positionInfoGroup
+                        (PositionObj position, List<int> rear, long facingDepth, List<long> depth) fn = positionInfoGroup
                             .Where(fn => (fn.position.MaxBack == 0 || fn.rear[0] < fn.position.MaxBack)
                             && !(fn.facingDepth + this.backSeparation > spareSpace)).OrderBy(fn => fn.depth[0]).First();
                         // Grows the shallowest eligible position first, so rear facings spread

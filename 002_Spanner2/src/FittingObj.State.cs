@@ -222,6 +222,12 @@ namespace Spanner2
                 NotifyPropertyChanged();
             }
         }
+        public double PositionCoverPercent
+        {
+            get { return positionCover / 100.0; }
+            set { PositionCover = Convert.ToInt32(value * 100); NotifyPropertyChanged(); }
+        }
+        public long SpreadFacingsGap { get { return spreadFacingsGap; } }
         public void ChangeMerchandiseAngleAddUndo(int newValue)
         {
             if (Planogram != null && merchandiseAngle != newValue)
@@ -277,7 +283,7 @@ namespace Spanner2
             {
                 BayObj bay = Planogram == null ? null : Bay();
                 if (bay == null) { return 0; }
-                return bay.EnclosedFittings.OrderByDescending(ft => ft.TopOfFitting).ThenBy(ft => ft.X).ToList().IndexOf(this) + 1;
+                return bay.EnclosedFittings().OrderByDescending(ft => ft.TopOfFitting).ThenBy(ft => ft.X).ToList().IndexOf(this) + 1;
             }
         }
         /// <summary>

@@ -116,7 +116,8 @@ namespace Spanner2
         public string SVGColour { get { Color c = ColourColor; return $"#{c.R:X2}{c.G:X2}{c.B:X2}"; } }
         public string SVGBorderColour { get { Color c = BorderColourColor; return $"#{c.R:X2}{c.G:X2}{c.B:X2}"; } }
 
-        public string Label => obj.Label;
+        private string label;
+        public string Label { get { return label ?? obj.Label; } set { label = value; NotifyPropertyChanged(); NotifyPropertyChanged("LabelVisibility"); } }
         /// <summary>
         /// The width a label is wrapped to, in characters of the label font: wide drawings wrap
         /// less.

@@ -2163,10 +2163,10 @@ namespace Spanner2
             {
                 // Each stored image is listed under a readable name, for example "Bay Backboard".
                 // The chosen image is encoded as text and copied to the clipboard.
-                List<gh<int, BitmapSource, string>> imageCodings =
-                    new List<gh<int, BitmapSource, string>>(
+                List<(int key, BitmapSource img, string desc)> imageCodings =
+                    new List<(int key, BitmapSource img, string desc)>(
                         dictionary.Select(kv =>
-                            new gh<int, BitmapSource, string>(kv.Key, kv.Value, DictionaryIndexDescription(kv.Key)))
+                            (key: kv.Key, img: kv.Value, desc: DictionaryIndexDescription(kv.Key)))
                             .ToList());
 
                 ComboChoice imageChoice = new ComboChoice(SpannerLanguage.Select + " " + SpannerLanguage.Image,

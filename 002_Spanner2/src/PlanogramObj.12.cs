@@ -285,10 +285,10 @@ namespace Spanner2 {
                 // Each clashing object is paired with how many times it appears in the ignore
                 // list, matched by reference equality; zero means the clash is with something
                 // other than the dragged fitting or its own positions.
-                List<gd<PhysicalObj, int>> clashingPairs = clashing.GroupJoin(ignoreObjects, 
+                List<(PhysicalObj clash, int ignore)> clashingPairs = clashing.GroupJoin(ignoreObjects, 
                                                                                 cl => cl, 
                                                                                 ig => ig, 
-                                                                                (cl, ig) => new gd<PhysicalObj, int>(cl, ig.Count())).ToList();
+                                                                                (cl, ig) => (clash: cl, ignore: ig.Count())).ToList();
 
                 if (clashingPairs.Any(fn => fn.ignore == 0)) {
                     List<PhysicalObj> notIgnored = clashingPairs.Where(fn => fn.ignore == 0).Select(fn => fn.clash).ToList();

@@ -304,10 +304,10 @@ namespace Spanner2
         /// </summary>
         public List<Tuple<PositionObj, long>> FittingChangeReMerch(FittingObj fittingClone, FittingObj fitting)
         {
-            List<gf<FittingObj, PhysicalObj>> shelfSpaces =
+            List<(FittingObj shelf, PhysicalObj obj)> shelfSpaces =
                 [.. Fittings
                 .Where(ft => ft.FittingType == "Shelf")
-                .Select(ft => new gf<FittingObj, PhysicalObj>(ft,ft.MerchandisableShelfSpaceObject()))];
+                .Select(ft => (shelf: ft, obj: ft.MerchandisableShelfSpaceObject()))];
 
             // Encapsulates are rebuilt first because the clash tests use each shelf space's
             // current bounds.
@@ -335,10 +335,10 @@ namespace Spanner2
         {
             if (pointOfSale.Obstructs)
             {
-                List<gf<FittingObj, PhysicalObj>> shelfSpaces =
+                List<(FittingObj shelf, PhysicalObj obj)> shelfSpaces =
                     [.. Fittings
                     .Where(ft => ft.FittingType == "Shelf")
-                    .Select(ft => new gf<FittingObj, PhysicalObj>(ft,ft.MerchandisableShelfSpaceObject()))];
+                    .Select(ft => (shelf: ft, obj: ft.MerchandisableShelfSpaceObject()))];
 
                 shelfSpaces.ForEach(fn => fn.obj.encapsulate = new EncapsulateObj(fn.obj));
 

@@ -320,7 +320,7 @@ public partial class PlanogramObj : INotifyPropertyChanged
         // Each overlapping fitting becomes (y, d): its distance down from the bay top and its
         // depth, both as fractions of bay height. For each y only the deepest fitting is kept, and
         // the list is sorted by y so the row loop can move forward through the bands.
-        var ysds = ofts.Select(ft => new gg<double, double>(Convert.ToDouble(bay.Height - ft.Y) / bayHeight, ft.Depth / bayHeight)).GroupBy(fn => fn.y).Select(g => g.OrderByDescending(fn => fn.d).First()).OrderBy(fn => fn.y).ToList();   // need them in descneding order to be able to pick out apex of overlaps
+        var ysds = ofts.Select(ft => (y: Convert.ToDouble(bay.Height - ft.Y) / bayHeight, d: ft.Depth / bayHeight)).GroupBy(fn => fn.y).Select(g => g.OrderByDescending(fn => fn.d).First()).OrderBy(fn => fn.y).ToList();   // need them in descneding order to be able to pick out apex of overlaps
 
         var ysdCount = ysds.Count;
         if (ysds.Count < 1) return bitmapSource;

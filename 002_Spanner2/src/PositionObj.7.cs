@@ -184,7 +184,7 @@ namespace Spanner2
                 zIndex = zIndex
             };
 
-            result.ui3D.MouseDown += global::Planogram.Doc.App.ModelUIElement3D_MouseDown;
+            result.ui3D.MouseDown += Planogram.Doc.App.ModelUIElement3D_MouseDown;
 
             threeDModels.Add(result);
 
@@ -211,7 +211,7 @@ namespace Spanner2
                     threeDFaces.Add(fedge);
                 }
 
-                var ui3D = global::Planogram.Doc.App.MakeModelFromFaces(fedge);
+                var ui3D = Planogram.Doc.App.MakeModelFromFaces(fedge);
 
                 var result = new ThreeDModelObj
                 {
@@ -274,7 +274,7 @@ namespace Spanner2
                     // the current appearance.
                     fns.ForEach(mf => UpdateFaceBrush(mf));
 
-                    var ui3D = global::Planogram.Doc.App.MakeModelFromFaces(fns);
+                    var ui3D = Planogram.Doc.App.MakeModelFromFaces(fns);
 
                     var result = new ThreeDModelObj
                     {

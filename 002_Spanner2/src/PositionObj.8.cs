@@ -373,22 +373,22 @@ namespace Spanner2
             if (dimension.StartsWith("Tray"))
             {
                 productMerchStyle = "Tray";
-                string trayShape = product.TrayShape;
+                string trayShape = product.TrayShapeID;
             }
             else if (dimension.StartsWith("Case"))
             {
                 productMerchStyle = "Case";
-                string caseShape = product.CaseShape;
+                string caseShape = product.CaseShapeID;
             }
             else if (dimension.StartsWith("Other"))
             {
                 productMerchStyle = "Other";
-                string otherShape = product.OtherShape;
+                string otherShape = product.OtherShapeID;
             }
             else
             {
                 productMerchStyle = "Unit";
-                string shape = product.Shape;
+                string shape = product.ShapeID;
             }
             List<int> sideIndices = new List<int>();
             if (dimension.Contains("Height"))

@@ -138,6 +138,38 @@ namespace Spanner2
         }
 
         public long Z2 { get { return Z + Depth; } }
+        public long Y2 { get { return Y + Height; } }
+        // The fitting's place, which pegboard ordering measures positions from.
+        private long FittingY { get { return fitting.Y; } }
+        private long FittingX { get { return fitting.X; } }
+        /// <summary>
+        /// In a chest, positions stand in tracks running across it, one track per depth; along
+        /// a track they are ordered by X.
+        /// </summary>
+        public long LinearModeTrack { get { return Z; } }
+        public long LinearModePosition { get { return X; } }
+        /// <summary>
+        /// Orientations a pallet's side caps may take: those that keep the same side up as the
+        /// main facings, so the layers stay level.
+        /// </summary>
+        public List<int> PalletOrientations2
+        {
+            get
+            {
+                int top = TopSide(0);
+                List<int> orientations = Enumerable.Range(4, 24).Where(o => TopSideOf(o) == top).ToList();
+                return orientations.Count > 0 ? orientations : new List<int> { orientation };
+            }
+        }
+        private static int TopSideOf(int o)
+        {
+            return sideNeighbours.TryGetValue(o / 4, out int[] n) ? n[(4 - o % 4) % 4] : 3;
+        }
+        public long SqueezedFacingWidth() { return SqueezedFacingWidth(0); }
+        public long MaxSqueeze() { return MaxSqueeze(0); }
+        public long FacingX(int facingTypeIndex) { return FacingX(facingTypeIndex, 0); }
+        public long ChestFacingY(int facingTypeIndex) { return ChestFacingY(facingTypeIndex, 1); }
+        public long FacingY(int facingTypeIndex, int yIndex, int zIndex) { return FacingY(facingTypeIndex, yIndex, zIndex, true); }
 
         /// <summary>
         /// The shape of the merchandised unit: the product's shape for the main facings' style.

@@ -269,6 +269,19 @@ namespace Spanner2
         public int MaxOtherStack { get { return maxOtherStack; } set { maxOtherStack = value; DimensionChanged("MaxOtherStack"); } }
 
         /// <summary>
+        /// The most units of a merchandising style that may stand on each other; 0 for no limit.
+        /// </summary>
+        public int MerchMaxStack(string merchStyle)
+        {
+            switch (merchStyle)
+            {
+                case "Tray": return maxTrayStack;
+                case "Case": return maxCaseStack;
+                case "Other": return maxOtherStack;
+                default: return maxStack;
+            }
+        }
+        /// <summary>
         /// Height, width and depth a new position of the product takes: the block of its
         /// default merchandising style, else the first style that has dimensions.
         /// </summary>
