@@ -23,7 +23,7 @@ namespace Spanner2 {
     /// <summary>
     /// MainWindow
     /// </summary>
-    public partial class MainWindow : System.Windows.Window, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector {
+    public partial class MainWindow : System.Windows.Window {
 
         /// <summary>
         /// UpdateBinding
