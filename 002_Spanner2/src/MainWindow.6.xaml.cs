@@ -487,24 +487,24 @@ namespace Spanner2
             // Edit and Remove acting on the document's current CoverageModel
             if (doc.CoverageModel != null)
             {
-                MenuItem_EditDemandModel.Items.Add(gce(
+                MenuItem_EditDemandModel.Items.Add(CreateMenuItem(
                     $"{SpannerLanguage.Edit} {modelNoun}: {doc.CoverageModel.Name}", "Edit Coverage Model"));
-                MenuItem_EditDemandModel.Items.Add(gce(SpannerLanguage.Remove + " " + modelNoun, "Remove Coverage Model"));
+                MenuItem_EditDemandModel.Items.Add(CreateMenuItem(SpannerLanguage.Remove + " " + modelNoun, "Remove Coverage Model"));
             }
 
             // Build a new model from the document's substitutes
             if (docSubCount == 1)
             {
-                MenuItem_EditDemandModel.Items.Add(gce(
+                MenuItem_EditDemandModel.Items.Add(CreateMenuItem(
                     $"Build {SpannerLanguage.from} {doc.Substitutes[0]} {SpannerLanguage.Substitutes}",
                     "Build Coverage Model", 0));
             }
             else if (docSubCount > 1)
             {
-                MenuItem mi = gce("Build " + SpannerLanguage.from);
+                MenuItem mi = CreateMenuItem("Build " + SpannerLanguage.from);
                 for (int i = 0; i < docSubCount; i++)
                 {
-                    mi.Items.Add(gce(doc.Substitutes[i] + " " + SpannerLanguage.Substitutes,
+                    mi.Items.Add(CreateMenuItem(doc.Substitutes[i] + " " + SpannerLanguage.Substitutes,
                         "Build Coverage Model", i));
                 }
 
@@ -514,16 +514,16 @@ namespace Spanner2
             // Apply a saved coverage model from Settings
             if (settings.Count == 1)
             {
-                MenuItem_EditDemandModel.Items.Add(gce(
+                MenuItem_EditDemandModel.Items.Add(CreateMenuItem(
                     $"{SpannerLanguage.Use} {modelNoun}: {CoverageDemandModel.NameOf(settings[0])}",
                     "Apply Coverage Model", 0));
             }
             else if (settings.Count > 1)
             {
-                MenuItem mi = gce(SpannerLanguage.Use + " " + modelNoun);
+                MenuItem mi = CreateMenuItem(SpannerLanguage.Use + " " + modelNoun);
                 for (int i = 0; i < settings.Count; i++)
                 {
-                    mi.Items.Add(gce(CoverageDemandModel.NameOf(settings[i]), "Apply Coverage Model", i));
+                    mi.Items.Add(CreateMenuItem(CoverageDemandModel.NameOf(settings[i]), "Apply Coverage Model", i));
                 }
 
                 MenuItem_EditDemandModel.Items.Add(mi);
@@ -532,7 +532,7 @@ namespace Spanner2
             // Remove the document's earlier demand model
             if (doc.DemandModel != null)
             {
-                MenuItem_EditDemandModel.Items.Add(gce(
+                MenuItem_EditDemandModel.Items.Add(CreateMenuItem(
                     $"{SpannerLanguage.Remove} earlier {modelNoun}: {doc.DemandModel.Name}",
                     "Remove Demand Model"));
             }
