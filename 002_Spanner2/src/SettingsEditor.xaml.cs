@@ -19,6 +19,23 @@ namespace Spanner2
 
     public partial class SettingsEditor : Window, INotifyPropertyChanged
     {
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        private void NotifyPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string propertyName = "")
+        {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        }
+
+        public AppObj SpannerApp { get; set; }
+
+        public SettingsEditor(AppObj spannerApp)
+        {
+            SpannerApp = spannerApp;
+            InitializeComponent();
+            LoadCurrentSettings();
+            DataContext = this;
+        }
+
         public void MakeCalculatedMeasuresGroups()
         {
             try

@@ -1,0 +1,251 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+using System.Linq;
+using System.Text;
+using System.Windows;
+
+namespace Spanner2
+{
+    /// <summary>
+    /// The shown side of a report table: the document it reads, its rows of records and the
+    /// cells, selection, copying and the SVG picture of it.
+    /// </summary>
+    public partial class TableDefinitionObj
+    {
+        public DocumentObj Doc;
+        public List<TableRowObj> Rows { get; set; } = new List<TableRowObj>();
+        /// <summary>The visible columns, as shown for the document.</summary>
+        public ObservableCollection<TableColumnObj> DocumentColumns { get; set; } = new ObservableCollection<TableColumnObj>();
+        /// <summary>The cell being edited, if any.</summary>
+        public TableCellObj EditCell { get; set; }
+
+        /// <summary>The kind of record a row holds: the first word of the table type.</summary>
+        public string RecordType => TableMajorGroup;
+
+        /// <summary>Rebuilds the columns and rows from the document's products or planograms.</summary>
+        public void Update()
+        {
+            DocumentColumns.Clear();
+            foreach (TableColumnObj column in Columns.Where(c => c.Visible))
+            {
+                column.table = this;
+                column.columnGetData = ColumnGetData(column);
+                DocumentColumns.Add(column);
+            }
+
+            Rows = new List<TableRowObj>();
+            if (Doc != null)
+            {
+                IEnumerable records = RecordType switch
+                {
+                    "Planogram" => Doc.Planograms,
+                    _ => Doc.Products
+                };
+                if (records != null)
+                {
+                    foreach (object record in records)
+                    {
+                        TableRowObj row = new TableRowObj(this);
+                        row.records.Add(record);
+                        row.BuildCells();
+                        Rows.Add(row);
+                    }
+                }
+                Sort();
+            }
+            CallPropertyChanged(nameof(Rows));
+            CallPropertyChanged(nameof(DocumentColumns));
+        }
+
+        private ColumnGetDataObj ColumnGetData(TableColumnObj column)
+        {
+            ColumnGetDataObj getData = new ColumnGetDataObj();
+            Type recordType = RecordType == "Planogram" ? typeof(PlanogramObj) : typeof(ProductObj);
+            if (!string.IsNullOrEmpty(column.PropertyName))
+            {
+                getData.property = recordType.GetProperty(column.PropertyName);
+                if (getData.property == null)
+                    getData.method = recordType.GetMethod(column.PropertyName, Type.EmptyTypes);
+            }
+            Type valueType = getData.property?.PropertyType ?? getData.method?.ReturnType;
+            if (valueType != null)
+                getData.dataType = (Nullable.GetUnderlyingType(valueType) ?? valueType).Name;
+            if (Doc != null && Doc.Planograms != null)
+                getData.planograms = Doc.Planograms.ToList();
+            return getData;
+        }
+
+        private void Sort()
+        {
+            IOrderedEnumerable<TableRowObj> ordered = null;
+            foreach (int sortIndex in SortColumnIndices)
+            {
+                int columnIndex = Math.Abs(sortIndex) - 1;
+                Func<TableRowObj, object> key;
+                if (columnIndex < 0)
+                    key = r => r.Header;
+                else if (columnIndex < DocumentColumns.Count)
+                {
+                    TableColumnObj column = DocumentColumns[columnIndex];
+                    key = r => r.CellOf(column)?.Value;
+                }
+                else
+                    continue;
+                IComparer<object> comparer = Comparer<object>.Create(CompareValues);
+                if (ordered == null)
+                    ordered = sortIndex > 0 ? Rows.OrderBy(key, comparer) : Rows.OrderByDescending(key, comparer);
+                else
+                    ordered = sortIndex > 0 ? ordered.ThenBy(key, comparer) : ordered.ThenByDescending(key, comparer);
+            }
+            if (ordered != null)
+                Rows = ordered.ToList();
+        }
+
+        private static int CompareValues(object a, object b)
+        {
+            if (a == null) return b == null ? 0 : -1;
+            if (b == null) return 1;
+            if (a is IComparable ca && a.GetType() == b.GetType())
+                return ca.CompareTo(b);
+            return string.Compare(a.ToString(), b.ToString(), StringComparison.CurrentCulture);
+        }
+
+        public void SelectAllCells()
+        {
+            Rows.ForEach(r => r.IsSelected = true);
+            foreach (TableColumnObj column in DocumentColumns)
+                column.IsSelected = true;
+        }
+
+        public void ClearEditCell()
+        {
+            EditCell = null;
+            CallPropertyChanged(nameof(EditCell));
+        }
+
+        /// <summary>The selected rows and columns (all of them when none is selected) as tab separated text.</summary>
+        public string SelectedCellsText()
+        {
+            List<TableColumnObj> columns = DocumentColumns.Where(c => c.IsSelected).ToList();
+            if (columns.Count == 0) columns = DocumentColumns.ToList();
+            List<TableRowObj> rows = Rows.Where(r => r.IsSelected).ToList();
+            if (rows.Count == 0) rows = Rows;
+            StringBuilder sb = new StringBuilder();
+            for (int level = 0; level < ColumnHeaderLevels; level++)
+            {
+                sb.Append('\t');
+                sb.AppendLine(string.Join("\t", columns.Select(c => level < c.ColumnHeaders.Count ? c.ColumnHeaders[level] : string.Empty)));
+            }
+            foreach (TableRowObj row in rows)
+                sb.AppendLine(row.Header + "\t" + string.Join("\t", columns.Select(c => row.CellOf(c)?.Text ?? string.Empty)));
+            return sb.ToString();
+        }
+
+        public void SelectedCellsToClipboard()
+        {
+            Clipboard.SetText(SelectedCellsText());
+        }
+
+        /// <summary>The table drawn as SVG: header lines, then a row of text per record, with grid lines.</summary>
+        public string SVG()
+        {
+            const double rowHeight = 20;
+            List<TableColumnObj> columns = DocumentColumns.ToList();
+            double width = RowHeaderWidth + columns.Sum(c => c.Width);
+            double height = rowHeight * (ColumnHeaderLevels + Rows.Count);
+            string colour = string.IsNullOrEmpty(GridLinesColour) ? "Silver" : GridLinesColour;
+            StringBuilder sb = new StringBuilder();
+            sb.AppendLine($"<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"{width:0.##}\" height=\"{height:0.##}\">");
+            string Esc(string s) => System.Security.SecurityElement.Escape(s ?? string.Empty);
+            void Line(int rowIndex, string header, IEnumerable<string> texts)
+            {
+                double y = rowIndex * rowHeight;
+                sb.AppendLine($"<text x=\"2\" y=\"{y + 15:0.##}\" font-size=\"12\">{Esc(header)}</text>");
+                double x = RowHeaderWidth;
+                int c = 0;
+                foreach (string text in texts)
+                {
+                    sb.AppendLine($"<text x=\"{x + 2:0.##}\" y=\"{y + 15:0.##}\" font-size=\"12\">{Esc(text)}</text>");
+                    x += columns[c++].Width;
+                }
+                sb.AppendLine($"<line x1=\"0\" y1=\"{y + rowHeight:0.##}\" x2=\"{width:0.##}\" y2=\"{y + rowHeight:0.##}\" stroke=\"{colour}\" stroke-width=\"{GridLinesSize:0.##}\"/>");
+            }
+            for (int level = 0; level < ColumnHeaderLevels; level++)
+                Line(level, level == 0 ? Name : string.Empty, columns.Select(c => level < c.ColumnHeaders.Count ? c.ColumnHeaders[level] : string.Empty));
+            for (int r = 0; r < Rows.Count; r++)
+                Line(ColumnHeaderLevels + r, Rows[r].Header, columns.Select(c => Rows[r].CellOf(c)?.Text ?? string.Empty));
+            double lx = RowHeaderWidth;
+            foreach (TableColumnObj column in columns)
+            {
+                sb.AppendLine($"<line x1=\"{lx:0.##}\" y1=\"0\" x2=\"{lx:0.##}\" y2=\"{height:0.##}\" stroke=\"{colour}\" stroke-width=\"{GridLinesSize:0.##}\"/>");
+                lx += column.Width;
+            }
+            sb.AppendLine("</svg>");
+            return sb.ToString();
+        }
+    }
+
+    /// <summary>A row of a shown table: the records it sums over and a cell per column.</summary>
+    public class TableRowObj : INotifyPropertyChanged
+    {
+        private bool isFocussed;
+        private bool isSelected;
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        public void CallPropertyChanged(string propertyName)
+        {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        }
+
+        public TableDefinitionObj Table { get; }
+        public List<object> records = new List<object>();
+        public ObservableCollection<TableCellObj> Cells { get; } = new ObservableCollection<TableCellObj>();
+
+        public TableRowObj(TableDefinitionObj table)
+        {
+            Table = table;
+        }
+
+        /// <summary>What the row header shows: the record's ID (or name), or the count of records.</summary>
+        public string Header
+        {
+            get
+            {
+                if (records.Count != 1) return records.Count.ToString();
+                object record = records[0];
+                return (record.GetType().GetProperty("ID")?.GetValue(record) ?? record.GetType().GetProperty("Name")?.GetValue(record) ?? record)?.ToString();
+            }
+        }
+
+        public bool IsFocussed
+        {
+            get => isFocussed;
+            set
+            {
+                // Only one row of a table holds the focus.
+                if (value && Table != null)
+                    Table.Rows.Where(r => r != this && r.IsFocussed).ToList().ForEach(r => r.IsFocussed = false);
+                isFocussed = value;
+                CallPropertyChanged(nameof(IsFocussed));
+            }
+        }
+
+        public bool IsSelected { get => isSelected; set { isSelected = value; CallPropertyChanged(nameof(IsSelected)); } }
+
+        public TableCellObj CellOf(TableColumnObj column)
+        {
+            return Cells.FirstOrDefault(c => c.Column == column);
+        }
+
+        public void BuildCells()
+        {
+            Cells.Clear();
+            foreach (TableColumnObj column in Table.DocumentColumns)
+                Cells.Add(new TableCellObj(this, column));
+        }
+    }
+}
