@@ -73,7 +73,7 @@ namespace Spanner2
             try
             {
                 // New routines start with the localized description text and the "json" value.
-                PlanogramAutomationRoutines.Add(new StringStringObj(Spanner.Interface.SpannerLanguage.Description, "json"));
+                PlanogramAutomationRoutines.Add(new StringStringObj(SpannerLanguage.Description, "json"));
             }
             catch (Exception err2) { MainWindow.SharedApp.ProcessError(err2); }
         }
@@ -101,7 +101,7 @@ namespace Spanner2
             try
             {
                 var newGraph = new GraphDefinitionObj();
-                string baseName = Spanner.Interface.SpannerLanguage.New + " " + Spanner.Interface.SpannerLanguage.Graph;
+                string baseName = SpannerLanguage.New + " " + SpannerLanguage.Graph;
                 // Graph numbering starts at 1 when the base name is taken, giving "New Graph 1"
                 // after "New Graph", and it compares ignoring case, as renaming does.
                 if (Graphs.Any(g => string.Equals(g.Name, baseName, StringComparison.OrdinalIgnoreCase)))
@@ -169,7 +169,7 @@ namespace Spanner2
                             case "Insert":
 
                                 var ng = new GraphDefinitionObj();
-                                string baseName = Spanner.Interface.SpannerLanguage.New + " " + Spanner.Interface.SpannerLanguage.Graph;
+                                string baseName = SpannerLanguage.New + " " + SpannerLanguage.Graph;
                                 // Same unique-name rule as adding a graph, but the new graph goes
                                 // just below the clicked one instead of at the end.
                                 if (Graphs.Any(g => string.Equals(g.Name, baseName, StringComparison.OrdinalIgnoreCase)))
@@ -221,7 +221,7 @@ namespace Spanner2
                 {
                     // The item is constructed with its parent graph, and the header is a fixed
                     // localized text, so several items may share the same header.
-                    graph.Items.Add(new GraphItemObj(graph) { Header = Spanner.Interface.SpannerLanguage.Graph + " " + Spanner.Interface.SpannerLanguage.Item });
+                    graph.Items.Add(new GraphItemObj(graph) { Header = SpannerLanguage.Graph + " " + SpannerLanguage.Item });
                 }
             }
             catch (Exception err2) { MainWindow.SharedApp.ProcessError(err2); }
@@ -261,7 +261,7 @@ namespace Spanner2
                                     graph.Items.Remove(graphItem);
                                     break;
                                 case "Insert":
-                                    graph.Items.Insert(index + 1, new GraphItemObj(graph) { Header = Spanner.Interface.SpannerLanguage.Graph + " " + Spanner.Interface.SpannerLanguage.Item });
+                                    graph.Items.Insert(index + 1, new GraphItemObj(graph) { Header = SpannerLanguage.Graph + " " + SpannerLanguage.Item });
                                     break;
 
 
@@ -305,7 +305,7 @@ namespace Spanner2
             try
             {
                 // Rules may share the same default name, because no uniqueness check is done here.
-                this.AIMerchandisingRules.Add(new StringStringObj(Spanner.Interface.SpannerLanguage.Merchandising + " " + Spanner.Interface.SpannerLanguage.Rule, string.Empty));
+                this.AIMerchandisingRules.Add(new StringStringObj(SpannerLanguage.Merchandising + " " + SpannerLanguage.Rule, string.Empty));
             }
             catch (Exception err2) { MainWindow.SharedApp.ProcessError(err2); }
         }
@@ -349,7 +349,7 @@ namespace Spanner2
         {
             try
             {
-                var name = Spanner.Interface.SpannerLanguage.Preset + " " + Spanner.Interface.SpannerLanguage.Planogram;
+                var name = SpannerLanguage.Preset + " " + SpannerLanguage.Planogram;
                 // This check compares with ordinal, case-sensitive equality, while the rename
                 // check ignores case. Numbering starts at 2, so the second preset becomes "... 2".
                 if (PresetPlanograms.Any(pp => pp.String1 == name))

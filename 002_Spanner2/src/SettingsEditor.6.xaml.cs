@@ -200,7 +200,7 @@ namespace Spanner2 {
                     }
                 }
                 string colour = hasError.Length == 0 ? "White" : "Orange";
-                string text = hasError.Length == 0 ? string.Empty : $"{Spanner.Resources.Language.SpannerLanguage.Rule} {Spanner.Resources.Language.SpannerLanguage.Error}: {hasError}";
+                string text = hasError.Length == 0 ? string.Empty : $"{SpannerLanguage.Rule} {SpannerLanguage.Error}: {hasError}";
                 // Writes only on change, so rows that are unchanged raise no change notification.
                 if (row[3] != colour) {
                     row[3] = colour;
@@ -215,7 +215,7 @@ namespace Spanner2 {
             /// Add a new ClassificationObj to the list
             try {
                 int s = 1;
-                string preTxt = Spanner.Resources.Language.SpannerLanguage.Classification;
+                string preTxt = SpannerLanguage.Classification;
                 // Picks the lowest free number, so after "Classification 2" is deleted the next
                 // one added reuses 2.
                 while (DefaultClassifications.Any(fn => fn[0] == $"{preTxt} {s}")) {
@@ -339,7 +339,7 @@ namespace Spanner2 {
                     TextBox clickedBox = sender as TextBox;
                     if (clickedBox.DataContext is PresetObj.PresetElement) {
                         PresetObj.PresetElement el = clickedBox.DataContext as PresetObj.PresetElement;
-                        if (el.PropertyField == nameof(Location.Slope) || el.PropertyField.StartsWith(nameof(Location.Angle))) {
+                        if (el.PropertyField == "Slope" || el.PropertyField.StartsWith("Angle")) {
                             // Set Angle.
                             if (double.TryParse(clickedBox.Text.Replace("°", string.Empty), out double angle)
                                 && angle >= -2147483d
@@ -350,7 +350,7 @@ namespace Spanner2 {
                                 int deg = (int)Math.Round(angle * 100);
                                 // A slope outside ±4500 is not rejected here; it falls through to
                                 // the wider ±9000 check, so a slope of 60° (6000) is still kept.
-                                if (el.PropertyField == nameof(Location.Slope)
+                                if (el.PropertyField == "Slope"
                                     && deg >= -4500 && deg <= 4500) {
                                     el.Val = deg.ToString();
                                 } else if (deg >= -9000 && deg <= 9000) {
@@ -363,44 +363,44 @@ namespace Spanner2 {
                             } else {
                                 el.Val = string.Empty;
                             }
-                        } else if (el.PropertyField == nameof(Location.Flow)) {
+                        } else if (el.PropertyField == "Flow") {
                             string work = clickedBox.Text.ToLower();
                             // Checks run in this order, so text containing both "even" and "left"
                             // is taken as Spread Even.
                             if (work.Contains("even")
-                                || work.Contains(Spanner.Resources.Language.SpannerLanguage.Even.ToLower())
+                                || work.Contains(SpannerLanguage.Even.ToLower())
                                 || work.Contains("spread")
-                                || work.Contains(Spanner.Resources.Language.SpannerLanguage.Spread.ToLower())) {
+                                || work.Contains(SpannerLanguage.Spread.ToLower())) {
                                 el.Val = "Spread Even";
                             } else if (work.Contains("facings")
-                                || work.Contains(Spanner.Resources.Language.SpannerLanguage.Facings.ToLower())) {
+                                || work.Contains(SpannerLanguage.Facings.ToLower())) {
                                 el.Val = "Facings";
                             } else if (work.Contains("manual")
-                                || work.Contains(Spanner.Resources.Language.SpannerLanguage.Manual.ToLower())) {
+                                || work.Contains(SpannerLanguage.Manual.ToLower())) {
                                 el.Val = "Manual";
                             } else if ((work.Contains("left")
-                                || work.Contains(Spanner.Resources.Language.SpannerLanguage.Left.ToLower()))
+                                || work.Contains(SpannerLanguage.Left.ToLower()))
                                 && (work.Contains("right")
-                                || work.Contains(Spanner.Resources.Language.SpannerLanguage.Right.ToLower()))) {
+                                || work.Contains(SpannerLanguage.Right.ToLower()))) {
                                 // The English word is preferred when present, so with mixed
                                 // English and translated text the English position decides.
                                 // Whichever word comes first sets the direction: "right then left"
                                 // gives Right to Left.
-                                int left = work.Contains("left") ? work.IndexOf("left") : work.IndexOf(Spanner.Resources.Language.SpannerLanguage.Left.ToLower());
-                                int right = work.Contains("right") ? work.IndexOf("right") : work.IndexOf(Spanner.Resources.Language.SpannerLanguage.Right.ToLower());
+                                int left = work.Contains("left") ? work.IndexOf("left") : work.IndexOf(SpannerLanguage.Left.ToLower());
+                                int right = work.Contains("right") ? work.IndexOf("right") : work.IndexOf(SpannerLanguage.Right.ToLower());
                                 el.Val = right < left ?
                                     "Right to Left"
                                     : "Left to Right";
-                            } else if (work.Contains("right") || work.Contains(Spanner.Resources.Language.SpannerLanguage.Right.ToLower())) {
+                            } else if (work.Contains("right") || work.Contains(SpannerLanguage.Right.ToLower())) {
                                 el.Val = "Right to Left";
                             } else {
                                 el.Val = "Left to Right";
                             }
-                        } else if (el.PropertyField == nameof(Location.XOffset)) {
+                        } else if (el.PropertyField == "XOffset") {
                             // Set XOffset.
                             Int64 x = SpannerApp.PhysicalMeasurementToSpannerMeasurement(clickedBox.Text);
                             el.Val = x.ToString();
-                        } else if (el.PropertyField == nameof(Location.FittingType)) {
+                        } else if (el.PropertyField == "FittingType") {
                             // Spaces are stripped before matching, so "Double Row" and "doublerow"
                             // both map to Pegboard Multi; every other input ends up as Pegboard.
                             string work = clickedBox.Text.ToLower().Replace(" ", string.Empty);
@@ -413,13 +413,13 @@ namespace Spanner2 {
                                     .Where(s => s.Length > 0)
                                     .Select(s => SpannerApp.LanguageSubstituteBack(s)))
                                     .ToLower();
-                                if (first.StartsWith("doublerow") || first == nameof(Location.FittingTypeEnum.PegboardMulti).ToLower()) {
+                                if (first.StartsWith("doublerow") || first == "PegboardMulti".ToLower()) {
                                     el.Val = "Pegboard Multi";
                                 } else {
-                                    el.Val = nameof(Location.FittingTypeEnum.Pegboard);
+                                    el.Val = "Pegboard";
                                 }
                             } else {
-                                el.Val = nameof(Location.FittingTypeEnum.Pegboard);
+                                el.Val = "Pegboard";
                             }
                         } else if (el.PropertyField == "Locate") {
                             el.Val = string.Join(" ",

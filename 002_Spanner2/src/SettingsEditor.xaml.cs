@@ -538,7 +538,7 @@ namespace Spanner2
             return (from row in DefaultClassifications
                     where row.Count > 2 && !String.IsNullOrWhiteSpace(row[2])
                     select new CalculatedClassification(row[0],
-                        row[2].Replace("\r", " ").Replace("\n", " ")).SettingsString()).ToList();
+                        row[2].Replace("\r", " ").Replace("\n", " ")).SettingsString).ToList();
         }
 
         public void LoadImageMethods(List<string> methods, bool overwrite)
