@@ -31,7 +31,8 @@ namespace Spanner2
             ColumnGetDataObj getData = Column.columnGetData;
             if (record == null || getData == null) return null;
             if (getData.property != null) return getData.property.GetValue(record);
-            if (getData.method != null) return getData.method.Invoke(record, null);
+            if (getData.method != null)
+                return getData.method.GetParameters().Length == 0 ? getData.method.Invoke(record, null) : getData.method.Invoke(record, new object[] { getData.planograms });
             return null;
         }
 

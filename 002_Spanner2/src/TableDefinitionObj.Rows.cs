@@ -25,7 +25,28 @@ namespace Spanner2
         /// <summary>The kind of record a row holds: the first word of the table type.</summary>
         public string RecordType => TableMajorGroup;
 
-        /// <summary>Rebuilds the columns and rows from the document's products or planograms.</summary>
+        /// <summary>
+        /// Rebuilds the table for a document. A sub table shows only the records of the rows
+        /// selected (or focussed) in its parent table.
+        /// </summary>
+        public void Update(DocumentObj doc, TableDefinitionObj parentTable)
+        {
+            Doc = doc;
+            parentRecords = null;
+            if (parentTable != null)
+            {
+                List<TableRowObj> parentRows = parentTable.Rows.Where(r => r.IsSelected).ToList();
+                if (parentRows.Count == 0)
+                    parentRows = parentTable.Rows.Where(r => r.IsFocussed).ToList();
+                if (parentRows.Count > 0)
+                    parentRecords = new HashSet<object>(parentRows.SelectMany(r => r.records));
+            }
+            Update();
+        }
+
+        private HashSet<object> parentRecords;
+
+        /// <summary>Rebuilds the columns and rows from the document's records.</summary>
         public void Update()
         {
             DocumentColumns.Clear();
@@ -39,15 +60,13 @@ namespace Spanner2
             Rows = new List<TableRowObj>();
             if (Doc != null)
             {
-                IEnumerable records = RecordType switch
-                {
-                    "Planogram" => Doc.Planograms,
-                    _ => Doc.Products
-                };
+                IEnumerable records = Records();
                 if (records != null)
                 {
                     foreach (object record in records)
                     {
+                        if (parentRecords != null && !parentRecords.Contains(record))
+                            continue;
                         TableRowObj row = new TableRowObj(this);
                         row.records.Add(record);
                         row.BuildCells();
@@ -60,15 +79,48 @@ namespace Spanner2
             CallPropertyChanged(nameof(DocumentColumns));
         }
 
+        /// <summary>The records a row can hold, by the first word of the table type.</summary>
+        private IEnumerable Records()
+        {
+            switch (RecordType)
+            {
+                case "Planogram":
+                    return Doc.Planograms;
+                case "Fitting":
+                    return Doc.Planograms.SelectMany(p => p.Fittings);
+                case "Bay":
+                    return Doc.Planograms.SelectMany(p => p.Bays);
+                case "Point":
+                    return Doc.Planograms.SelectMany(p => p.PointsOfSale);
+                default:
+                    return Doc.Products;
+            }
+        }
+
+        private Type RecordClass()
+        {
+            switch (RecordType)
+            {
+                case "Planogram": return typeof(PlanogramObj);
+                case "Fitting": return typeof(FittingObj);
+                case "Bay": return typeof(BayObj);
+                case "Point": return typeof(PointOfSaleObj);
+                default: return typeof(ProductObj);
+            }
+        }
+
         private ColumnGetDataObj ColumnGetData(TableColumnObj column)
         {
             ColumnGetDataObj getData = new ColumnGetDataObj();
-            Type recordType = RecordType == "Planogram" ? typeof(PlanogramObj) : typeof(ProductObj);
+            Type recordType = RecordClass();
             if (!string.IsNullOrEmpty(column.PropertyName))
             {
                 getData.property = recordType.GetProperty(column.PropertyName);
+                // A method is read with no arguments, or with the planograms the column reads over.
                 if (getData.property == null)
-                    getData.method = recordType.GetMethod(column.PropertyName, Type.EmptyTypes);
+                    getData.method = recordType.GetMethods().FirstOrDefault(m => m.Name == column.PropertyName
+                        && (m.GetParameters().Length == 0
+                            || (m.GetParameters().Length == 1 && m.GetParameters()[0].ParameterType.IsAssignableFrom(typeof(List<PlanogramObj>)))));
             }
             Type valueType = getData.property?.PropertyType ?? getData.method?.ReturnType;
             if (valueType != null)
@@ -127,14 +179,14 @@ namespace Spanner2
         }
 
         /// <summary>The selected rows and columns (all of them when none is selected) as tab separated text.</summary>
-        public string SelectedCellsText()
+        public string SelectedCellsText(bool withHeadings = true)
         {
             List<TableColumnObj> columns = DocumentColumns.Where(c => c.IsSelected).ToList();
             if (columns.Count == 0) columns = DocumentColumns.ToList();
             List<TableRowObj> rows = Rows.Where(r => r.IsSelected).ToList();
             if (rows.Count == 0) rows = Rows;
             StringBuilder sb = new StringBuilder();
-            for (int level = 0; level < ColumnHeaderLevels; level++)
+            for (int level = 0; withHeadings && level < ColumnHeaderLevels; level++)
             {
                 sb.Append('\t');
                 sb.AppendLine(string.Join("\t", columns.Select(c => level < c.ColumnHeaders.Count ? c.ColumnHeaders[level] : string.Empty)));
@@ -144,9 +196,9 @@ namespace Spanner2
             return sb.ToString();
         }
 
-        public void SelectedCellsToClipboard()
+        public void SelectedCellsToClipboard(bool withHeadings)
         {
-            Clipboard.SetText(SelectedCellsText());
+            Clipboard.SetText(SelectedCellsText(withHeadings));
         }
 
         /// <summary>The table drawn as SVG: header lines, then a row of text per record, with grid lines.</summary>
