@@ -9,6 +9,18 @@ namespace Spanner2;
 
 public partial class SalesDataInterfaceObj : INotifyPropertyChanged
 {
+    public event PropertyChangedEventHandler PropertyChanged;
+
+    private void NotifyPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string propertyName = "")
+    {
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+    }
+
+    public void CallPropertyChanged(string propertyName)
+    {
+        NotifyPropertyChanged(propertyName);
+    }
+
     /// <summary>
     /// Builds the time substitutes from the imported sheets' time headers, applies every "Time ..."
     /// custom command to them in list order, then swaps the matching import headers for up to four

@@ -9,6 +9,8 @@ namespace Spanner2
 {
     public partial class ProductLibraryInterfaceObj : INotifyPropertyChanged
     {
+        public event PropertyChangedEventHandler PropertyChanged;
+
         /// <summary>
         /// Builds a product table from the library table in an Access file: the key column first,
         /// then one column per mapped field. Returns null when the file can't be read, when no

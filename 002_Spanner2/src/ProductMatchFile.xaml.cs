@@ -7,6 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
+using static Spanner2.ImportSubstituteData;
 
 namespace Spanner2
 {

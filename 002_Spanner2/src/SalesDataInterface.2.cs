@@ -13,6 +13,13 @@ namespace Spanner2
     /// </summary>
     public partial class SalesDataInterface : Window, INotifyPropertyChanged
     {
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        private void NotifyPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string propertyName = "")
+        {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        }
+
         private void TidyDataInterfaceDetails()
         {
             try

@@ -17,10 +17,6 @@ namespace Spanner2
 		#region
 		List<MatchObj> spannerProductsMatch;
 		List<MatchObj> productMatches;
-		string spannerProductsIDCriteria;
-		string[] spannerProductsNameCriteria;
-		string importProductsIDCriteria;
-		string[] importProductsNameCriteria;
 		List<ImportProductObj> importedProducts;
 		#endregion
 

@@ -21,12 +21,7 @@ namespace Spanner2
     /// </summary>
     public partial class SalesDataInterface : Window
     {
-        public SalesDataInterfaceObj DataInterface { get; set; }
         public ObservableCollection<Tuple<string, List<string>>> MatchOutlets { get; set; }
-        public ObservableCollection<MatchObj> ProductMatches { get; set; }
-        public ObservableCollection<ImportProductObj> ImportedProducts { get; set; }
-        public ObservableCollection<MatchObj> SpannerProductsMatch { get; set; }
-        public DocumentObj Doc { get; set; }
 
         private void ComboBox_MatchOutlets_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {

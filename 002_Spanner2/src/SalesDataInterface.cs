@@ -9,11 +9,6 @@ namespace Spanner2;
 
 public partial class SalesDataInterface : Window
 {
-    public SalesDataInterfaceObj DataInterface {  get; set; }
-    public ObservableCollection<StringStringObj> MeasuresDropDown { get; set; }
-    public ObservableCollection<Tuple<string, string, ObservableCollection<Tuple<string, List<string>>>>> MeasureOutletTime { get; set; }
-
-    public DocumentObj Doc { get; set; }
     /// <summary>
     /// Maps the two scores of a heading to a code: the digit says whether the date matched Time1
     /// ("1") or Time2 ("2"), and the letter says whether the text read as latest ("L") or previous

@@ -358,8 +358,8 @@ namespace Spanner2
                     index1 = doc.Measures.Count * doc.Outlets.Count * 4,
                     index2 = doc.Measures.Count * (doc.Outlets.Count + addedOutlets.Count) * 4,
                     referenceObject1 = addedOutlets.ToList(),
-                    referenceObject2 = initialMatches.SelectMany(x9 => x9.Patterns).ToList(),
-                    referenceObject3 = initialMatches.SelectMany(x9 => x9.TransformationPatterns).ToList(),
+                    referenceObject2 = initialMatches.SelectMany(x9 => StructuredMatchSales(x9)).ToList(),
+                    referenceObject3 = initialMatches.SelectMany(x9 => StructuredMatchProperties(x9)).ToList(),
                     referenceObject4 = initialMatches.Where(x4 => x4 != null && x4.ImportProduct != null && x4.ReferenceProduct != null).Select(x5 => new Tuple<ProductObj, string>(x5.ReferenceProduct, x5.ImportProduct.UPC)).ToList()
                 };
                 // With productPatterns configured, the pattern list is emptied when it has the
