@@ -189,38 +189,38 @@ namespace Spanner2
                 MatchOutlets.Clear();
                 DataInterface.MapMeasureOutletTime();
 
-                foreach (var importHeader in DataInterface.importHeaders.Where(fn => fn.Fieldname == "Outlets"))
+                foreach (var importHeader in DataInterface.importHeaders.Where(fn => fn.dimension == "Outlets"))
                 {
                     // An outlet with no import header takes its own name when outlets can be
                     // added. A header reading "ignore", in any letter case, is cleared so the
                     // outlet is left unmatched.
-                    if (importHeader.ImportHeaders.Count == 1 && importHeader.ImportHeaders[0] == String.Empty && DataInterface.AddOutlets)
+                    if (importHeader.matches.Count == 1 && importHeader.matches[0] == String.Empty && DataInterface.AddOutlets)
                     {
-                        importHeader.ImportHeaders[0] = importHeader.DocumentHeader;
+                        importHeader.matches[0] = importHeader.excelColumnHeader;
                     }
-                    else if (importHeader.ImportHeaders.Count == 1 && importHeader.ImportHeaders[0].ToLower() == "ignore")
+                    else if (importHeader.matches.Count == 1 && importHeader.matches[0].ToLower() == "ignore")
                     {
-                        importHeader.ImportHeaders[0] = String.Empty;
+                        importHeader.matches[0] = String.Empty;
                     }
-                    MatchOutlets.Add(new Tuple<string, List<string>>(importHeader.DocumentHeader, importHeader.ImportHeaders));
+                    MatchOutlets.Add(new Tuple<string, List<string>>(importHeader.excelColumnHeader, importHeader.matches));
                 }
                 // Headers that are not outlets are grouped by field name into one entry each. The
                 // display label joins the language substitution of each word of the field name.
-                foreach (var importHeader in DataInterface.importHeaders.Where(fn => fn.Fieldname != "Outlets"))
+                foreach (var importHeader in DataInterface.importHeaders.Where(fn => fn.dimension != "Outlets"))
                 {
                     Tuple<string, string, ObservableCollection<Tuple<string, List<string>>>> mot;
-                    if (MeasureOutletTime.Any(mot => mot.Item1 == importHeader.Fieldname))
+                    if (MeasureOutletTime.Any(mot => mot.Item1 == importHeader.dimension))
                     {
-                        mot = MeasureOutletTime.First(mot => mot.Item1 == importHeader.Fieldname);
+                        mot = MeasureOutletTime.First(mot => mot.Item1 == importHeader.dimension);
                     }
                     else
                     {
-                        mot = new Tuple<string, string, ObservableCollection<Tuple<string, List<string>>>>(importHeader.Fieldname,
-                            String.Join(" ", importHeader.Fieldname.Split(" ").Select(d => MainWindow.SharedApp.LanguageSubstitution(d))),
+                        mot = new Tuple<string, string, ObservableCollection<Tuple<string, List<string>>>>(importHeader.dimension,
+                            String.Join(" ", importHeader.dimension.Split(" ").Select(d => MainWindow.SharedApp.LanguageSubstitution(d))),
                             new ObservableCollection<Tuple<string, List<string>>>());
                         MeasureOutletTime.Add(mot);
                     }
-                    mot.Item3.Add(new Tuple<string, List<string>>(importHeader.DocumentHeader, importHeader.ImportHeaders));
+                    mot.Item3.Add(new Tuple<string, List<string>>(importHeader.excelColumnHeader, importHeader.matches));
                 }
                 Tuple<string, string, ObservableCollection<Tuple<string, List<string>>>>? measuresMot = MeasureOutletTime.FirstOrDefault(mot => mot.Item1 == "Measures");
                 if (measuresMot != null)

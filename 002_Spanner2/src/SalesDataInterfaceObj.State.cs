@@ -327,7 +327,7 @@ namespace Spanner2
         /// Dimension matches: the dimensions ("Measures Time"), the sheet's header text and the
         /// Spanner names, one per dimension.
         /// </summary>
-        public List<(string, string, List<string>)> savedMatches { get; set; } = new List<(string, string, List<string>)>();
+        public List<(string dimension, string excelColumnHeader, List<string> matches)> savedMatches { get; set; } = new List<(string dimension, string excelColumnHeader, List<string> matches)>();
 
         /// <summary>
         /// The saved matches as rows, with the Spanner names joined by spaces.
