@@ -420,19 +420,19 @@ namespace Spanner2
         /// <summary>
         /// Builds the chart title visual. The padding is applied equally on all sides.
         /// </summary>
-        public DrawnLabelVisual MakeTitle(string text, string colour, float size, bool isBold, double padding = 0)
+        public LabelVisual MakeTitle(string text, string colour, float size, bool isBold, double padding = 0)
         {
             var paint = SKSolidColorPaint(colour);
             if (isBold) { paint.SKTypeface = SKTypeface.FromFamilyName(null, SKFontStyleWeight.Bold, SKFontStyleWidth.Normal, SKFontStyleSlant.Upright); }
-            return new DrawnLabelVisual(new LiveChartsCore.SkiaSharpView.Drawing.Geometries.LabelGeometry
+            return new LabelVisual
             {
                 Paint = paint,
                 TextSize = size,
                 Text = text,
                 Padding = new LiveChartsCore.Drawing.Padding(padding)
-            });
+            };
         }
-        public DrawnLabelVisual ChartTitle
+        public LabelVisual ChartTitle
         {
             get { return chartTitle; }
             set { chartTitle = value; NotifyPropertyChanged("ChartTitle"); }

@@ -33,11 +33,6 @@ namespace Spanner2
         #region Data Refinement
 
         /// <summary>
-        /// The main aggregation structure that holds all collected, sorted, and refined data. It is structured as a list of tuples: (GroupLabel, DataValuesList, SortValuesList).
-        /// </summary>
-        public List<(string, List<object>, List<double>)> data;
-
-        /// <summary>
         /// Filters the aggregated data set based on a comparison defined by the properties name, a filter list item and a criteria.
         /// </summary>
         public void RefineData(string propertyname, string criteria, string valueAsString)

@@ -31,10 +31,10 @@ namespace Spanner2
 
         private string title, xTitle, yTitle;
 
-        private float xTitleTextSize, yTitleTextSize, xLabelTextSize, yLabelTextSize, xTickSize, yTickSize, xGridSize, xAxisSize, yAxisSize;
+        private float xGridSize;
 
         private bool xBoldLabel, yBoldLabel;
-        private LiveChartsCore.SkiaSharpView.VisualElements.DrawnLabelVisual chartTitle;
+        private LiveChartsCore.SkiaSharpView.VisualElements.LabelVisual chartTitle;
         private string filters, buttons, sort, displayCriteria;
         private ZoomAndPanMode zoomAndPan;
         private DrawMarginFrame drawMarginFrame;

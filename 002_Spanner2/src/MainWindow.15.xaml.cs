@@ -518,7 +518,7 @@ namespace Spanner2
                 {
                     return null;
                 }
-                DrawnLabelVisual title = SpannerApp.SelectedGraph.MakeTitle(SpannerApp.SelectedDocument.App.LanguageSubstitution(SpannerApp.SelectedGraph.Title), SpannerApp.SelectedGraph.TitleTextColour, SpannerApp.SelectedGraph.TitleTextSize, SpannerApp.SelectedGraph.BoldTitle, SpannerApp.SelectedGraph.TitlePaddingSize);
+                LabelVisual title = SpannerApp.SelectedGraph.MakeTitle(SpannerApp.SelectedDocument.App.LanguageSubstitution(SpannerApp.SelectedGraph.Title), SpannerApp.SelectedGraph.TitleTextColour, SpannerApp.SelectedGraph.TitleTextSize, SpannerApp.SelectedGraph.BoldTitle, SpannerApp.SelectedGraph.TitlePaddingSize);
                 // The off-screen chart reuses the live chart's series, axes and sections, sized to
                 // the on-screen chart's actual pixel size.
                 SKCartesianChart inMemChart = new()

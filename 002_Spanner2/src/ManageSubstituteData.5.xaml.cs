@@ -13,8 +13,6 @@ namespace Spanner2;
 
 public partial class ManageSubstituteData : Window, INotifyPropertyChanged
 {
-  public int IncoherentProducts { get; set; }
-  
   private void DrawPointsAndLines()
   {
     FitPoints.Clear();

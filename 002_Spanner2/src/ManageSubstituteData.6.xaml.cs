@@ -276,24 +276,5 @@ namespace Spanner2
 
         public record GroupOutlineRecord(double x, double y, double width, double height, double thickness);
         public record ProductGroupingRecord(ProductObj product, List<int> indices);
-        public partial record ProductXRecord
-        {
-            public ProductXRecord(ProductObj product1, ProductObj product2, double total, double mutual,
-                int row, int col, double top, double left, double percent, string colour)
-            {
-                this.product1 = product1;
-                this.product2 = product2;
-                this.total = total;
-                this.mutual = mutual;
-                this.row = row;
-                this.col = col;
-                this.top = top;
-                this.left = left;
-                this.percent = percent;
-                this.colour = colour;
-            }
-
-            public ProductObj product1 { get; init; }
-        }
     }
 }

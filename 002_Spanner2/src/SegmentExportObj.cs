@@ -17,6 +17,8 @@ namespace Spanner2
 {
     public partial class SegmentExportObj : INotifyPropertyChanged
     {
+        public event PropertyChangedEventHandler PropertyChanged;
+
         private void AddBays(PdfPage pdfPage, XGraphics xGraphics, Slide slide, PlanogramObj planogram, int startBayIndex, int baysCount)
         {
             planogram.ReSize();
