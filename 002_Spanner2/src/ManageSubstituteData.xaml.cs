@@ -436,6 +436,8 @@ namespace Spanner2
             this.InitializeComponent();
             try
             {
+                // The product picker of the unmatched tab lists the document's products.
+                if (Resources["CollectionViewSource_Products"] is System.Windows.Data.CollectionViewSource cvs) cvs.Source = Document.Products;
                 // Assigned through the property so the [0, 1) range check applies.
                 MinGroupThreshold = 0.1;
 
