@@ -231,6 +231,26 @@ namespace Spanner2
         }
     }
     /// <summary>
+    /// Places a quadrant line: [value, min, max, panel size] gives the value's offset across the
+    /// panel. With the parameter "Y" the offset runs up from the bottom.
+    /// </summary>
+    public class RangeToolsQuadrantPosition : System.Windows.Data.IMultiValueConverter
+    {
+        public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
+        {
+            if (values.Length == 4 && values.All(v => v is double && double.IsFinite((double)v)) && (double)values[2] > (double)values[1])
+            {
+                double share = ((double)values[0] - (double)values[1]) / ((double)values[2] - (double)values[1]);
+                return (parameter as string == "Y" ? 1 - share : share) * (double)values[3];
+            }
+            return -1d;
+        }
+        public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)
+        {
+            throw new NotImplementedException();
+        }
+    }
+    /// <summary>
     /// Returns the string at the given index. An index outside the collection throws.
     /// </summary>
     public class CollectionIndex : System.Windows.Data.IMultiValueConverter
