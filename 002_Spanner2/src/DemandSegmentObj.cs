@@ -140,7 +140,7 @@ namespace Spanner2
     {
       var subs = orderedProducts.Except(inRange).SelectMany(
           pr => pr.Substitutes[substitutionIndex].Substitutes.Select(
-            sv => new tf<ProductObj, SubstitutionObj.SubstitutionValueObj>(pr, sv)
+            sv => new { from = pr, substitute = sv }
           )
         ).Where(fn => fn.substitute.Product != null).ToList();
 
@@ -153,7 +153,7 @@ namespace Spanner2
           .GroupJoin(inRange,
               fn => fn.substitute.Product,
               pr => pr,
-              (fn, pr) => new bt<ProductObj, tf<ProductObj, SubstitutionObj.SubstitutionValueObj>>(pr.FirstOrDefault(), fn)).ToList();
+              (fn, pr) => new { product = pr.FirstOrDefault(), substitution = fn }).ToList();
 
       var notInRangeSubstitutions = substitutiionMapping.Where(fn => fn.product != null).ToList();
 
@@ -172,17 +172,17 @@ namespace Spanner2
       foreach (var item in substitutiionMapping
           .Where(fn => fn.product == null)
           .Select(fn =>
-            new tj<double, ProductObj>(fn.substitution.substitute.transferredDemand / fn.substitution.from.Substitutes[substitutionIndex].totalDemand, fn.substitution.substitute.Product))
+            new { per = fn.substitution.substitute.transferredDemand / fn.substitution.from.Substitutes[substitutionIndex].totalDemand, product = fn.substitution.substitute.Product })
           .GroupJoin(productsNotInRange,
             fn => fn.product,
             pr => pr,
             (fn, pr) => pr.Any() ? null : fn)
           .Where(fn => fn != null)
-          .SelectMany(fn => fn.product.Substitutes[substitutionIndex].Substitutes.Select(sv => new tk<double, SubstitutionObj.SubstitutionValueObj>(fn.per, sv)))
+          .SelectMany(fn => fn.product.Substitutes[substitutionIndex].Substitutes.Select(sv => new { fn.per, substitute = sv }))
           .GroupJoin(inRange,
             fn => fn.substitute.Product,
             pr => pr,
-            (fn, pr) => new tl<double, SubstitutionObj.SubstitutionValueObj, ProductObj>(fn.per, fn.substitute, pr.FirstOrDefault()))
+            (fn, pr) => new { fn.per, fn.substitute, product = pr.FirstOrDefault() })
         )
       {
         if (item.product != null)
@@ -199,14 +199,14 @@ namespace Spanner2
       var substitutiionMapping =
         orderedProducts.Except(inRange).SelectMany(
           pr => pr.Substitutes[substitutionIndex].Substitutes.Select(
-            sv => new tf<ProductObj, SubstitutionObj.SubstitutionValueObj>(pr, sv)
+            sv => new { from = pr, substitute = sv }
           )
         ).Where(fn => fn.substitute.Product != null)
         .ToList()
         .GroupJoin(inRange,
             fn => fn.substitute.Product,
             pr => pr,
-            (fn, pr) => new bt<ProductObj, tf<ProductObj, SubstitutionObj.SubstitutionValueObj>>(pr.FirstOrDefault(), fn)).ToList();
+            (fn, pr) => new { product = pr.FirstOrDefault(), substitution = fn }).ToList();
 
       // Only substitutions whose target product is in the range; their transferred demand is
       // captured in full.
@@ -223,13 +223,13 @@ namespace Spanner2
       double partslySubstitutions = substitutiionMapping
           .Where(fn => fn.product == null)
           .Select(fn =>
-            new tj<double, ProductObj>(fn.substitution.substitute.transferredDemand / fn.substitution.from.Substitutes[substitutionIndex].totalDemand, fn.substitution.substitute.Product))
+            new { per = fn.substitution.substitute.transferredDemand / fn.substitution.from.Substitutes[substitutionIndex].totalDemand, product = fn.substitution.substitute.Product })
           .GroupJoin(productsNotInRange,
             fn => fn.product,
             pr => pr,
             (fn, pr) => pr.Any() ? null : fn)
           .Where(fn => fn != null)
-          .SelectMany(fn => fn.product.Substitutes[substitutionIndex].Substitutes.Select(sv => new tk<double, SubstitutionObj.SubstitutionValueObj>(fn.per, sv)))
+          .SelectMany(fn => fn.product.Substitutes[substitutionIndex].Substitutes.Select(sv => new { fn.per, substitute = sv }))
           .GroupJoin(inRange,
             fn => fn.substitute.Product,
             pr => pr,

@@ -967,7 +967,7 @@ namespace Spanner2
                     .Where(obj => obj != null)
                     .Select(obj => obj.GetType())
                     .GroupBy(t => t)
-                    .Select(g => new ul<Type, int>(g.Key, g.Count()))
+                    .Select(g => new { type = g.Key, count = g.Count() })
                     .OrderByDescending(fn => fn.count)
                     .FirstOrDefault();
 

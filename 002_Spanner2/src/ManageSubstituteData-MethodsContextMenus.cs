@@ -331,7 +331,7 @@ namespace Spanner2 {
             foreach (var list in productLists) {
                 // For each sorted product, flags whether it falls inside the current top-i prefix
                 // list; the GroupJoin keeps every sorted product, even with no match.
-                var nodeIsInList = sortedproducts.GroupJoin(list, p1 => p1, p2 => p2, (p1, p2) => new jk<ProductObj, bool>(p1, p2.Count() > 0)).ToList();
+                var nodeIsInList = sortedproducts.GroupJoin(list, p1 => p1, p2 => p2, (p1, p2) => new { product = p1, inlist = p2.Count() > 0 }).ToList();
                 double ysum = nodeIsInList.Where(fn => fn.inlist).Sum(fn => fn.product.Substitutes[selectedSubstituteIndex].totalDemand);
                 // Products outside the prefix add only the demand they transfer to products inside
                 // it, so each y is the demand kept if just the top i products stay.

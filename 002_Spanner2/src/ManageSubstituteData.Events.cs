@@ -567,11 +567,11 @@ namespace Spanner2
                     // first organize the records the contain values distinguishing the new grouping previous level sub-groups
                     // from smallest to largest
 
-                    List<jj<int, List<ProductGroupingRecord>>> pgroups = [.. (
+                    var pgroups = (
                                     from rcd in ProductGrouping
                                     where rcd.indices[level] == indx
                                     group rcd by rcd.indices[level - 1] into g
-                                    select new jj<int, List<ProductGroupingRecord>>(g.Key, [.. g]))];
+                                    select new { key = g.Key, records = g.ToList() }).ToList();
 
                     // then, starting after the last current level group, add 1 to each product record
                     // for each previously distinguished previous level sub-group.
@@ -579,7 +579,7 @@ namespace Spanner2
 
                     int newLevel = maxIndex;
 
-                    foreach (jj<int, List<ProductGroupingRecord>> pgroup in pgroups)
+                    foreach (var pgroup in pgroups)
                     {
                         newLevel++;
 

@@ -446,7 +446,7 @@ namespace Spanner2
                 // cannot make an empty data set look populated. The range Measures * Outlets * 4
                 // matches the index layout used in CalculateSalesIndex.
                 if (Enumerable.Range(0, Document.Measures.Count * Document.Outlets.Count * 4)
-                              .Select(i => new iz<int, double>(i, Document.Products.Sum(pr => double.IsFinite(pr.Sales[i])
+                              .Select(i => (index: i, sum: Document.Products.Sum(pr => double.IsFinite(pr.Sales[i])
                                                                                                ? pr.Sales[i]
                                                                                                : 0)))
                               .Where(fn => fn.sum > 0).ToList().Count > 0)

@@ -178,10 +178,10 @@ namespace Spanner2
 
                 // Positions are grouped by export bay and then by fitting. The long value is the
                 // later of the fitting's X and its bay's X. Bays are sorted by index.
-                List<rb<int, List<re<FittingObj, List<PositionObj>, long>>>> exportData = positions.GroupBy(psn => psn.ExportBayIndex).
-                                                         Select(fn => new rb<int, List<re<FittingObj, List<PositionObj>, long>>>
-                                                            (fn.Key, fn.GroupBy(fn2 => fn2.Fitting).Select(fn3 => new 
-                                                            re<FittingObj, List<PositionObj>, long>(fn3.Key, fn3.ToList(), Math.Max(fn3.Key.X, planogram.Bays[fn.Key].X))).ToList())
+                var exportData = positions.GroupBy(psn => psn.ExportBayIndex).
+                                                         Select(fn => new
+                                                            { bayIndex = fn.Key, export = fn.GroupBy(fn2 => fn2.Fitting).Select(fn3 => new 
+                                                            { fitting = fn3.Key, positions = fn3.ToList(), x = Math.Max(fn3.Key.X, planogram.Bays[fn.Key].X) }).ToList() }
                                                             ).OrderBy(fn => fn.bayIndex).ToList();
 
                 // The user setting decides whether fittings are listed from the bottom up or from
@@ -207,12 +207,12 @@ namespace Spanner2
 
                     // Tracks which bay is on the current page, so that a change of bay forces a
                     // new page.
-                    rb<int, List<re<FittingObj, List<PositionObj>, long>>> currentNewPageBay = exportData.FirstOrDefault();
-                    foreach (rb<int, List<re<FittingObj, List<PositionObj>, long>>> exportBayFittings in exportData)
+                    var currentNewPageBay = exportData.FirstOrDefault();
+                    foreach (var exportBayFittings in exportData)
                     {
-                        List<re<FittingObj, List<PositionObj>, long>> exportFittings = exportBayFittings.export.
+                        var exportFittings = exportBayFittings.export.
                             OrderBy(exp => (bottom2Top ? exp.fitting.Y : -exp.fitting.Y)).ThenBy(exp => exp.fitting.X).ToList();
-                        foreach (re<FittingObj, List<PositionObj>, long> exportFitting in exportFittings)
+                        foreach (var exportFitting in exportFittings)
                         {
                             // Puts a blank line before each fitting except the first one on a
                             // page.

@@ -1064,7 +1064,7 @@ namespace Spanner2
 										// Only match strings held by exactly one product are
 										// scored. A string claimed by two products is ambiguous
 										// and is left out.
-										int pmMatches = Document.Products.Where(pr => pr.Matches.Count > 0).SelectMany(pr => pr.Matches.Select(s => new cv<ProductObj, string>(pr, s))).GroupBy(fn => fn.match).Where(g => g.Count() == 1)
+										int pmMatches = Document.Products.Where(pr => pr.Matches.Count > 0).SelectMany(pr => pr.Matches.Select(s => new { product = pr, match = s })).GroupBy(fn => fn.match).Where(g => g.Count() == 1)
 											.Select(g => g.First()).GroupJoin(cols[i].Where(s => !string.IsNullOrEmpty(s) && !string.Equals(s, "#n/a", StringComparison.OrdinalIgnoreCase)), fn => fn.match, s => s, (fn, s) => Math.Min(1, s.Count()), StringComparer.OrdinalIgnoreCase).Sum();
 										int pmMatch = Math.Max(pmMatches, Math.Max(pmID, pmUPC));
 										// On a tie, ID is preferred over UPC, and UPC over
@@ -1126,7 +1126,7 @@ namespace Spanner2
 										}
 										else
 										{
-											postProducts = postColData.GroupJoin(Document.Products.Where(pr => pr.Matches.Count > 0).SelectMany(pr => pr.Matches.Select(s => new cv<ProductObj, string>(pr, s)))
+											postProducts = postColData.GroupJoin(Document.Products.Where(pr => pr.Matches.Count > 0).SelectMany(pr => pr.Matches.Select(s => new { product = pr, match = s }))
 												.GroupBy(fn => fn.match).Where(g => g.Count() == 1).Select(g => g.First()), s => s, fn => fn.match, (s, fn) => fn.Count() == 0 ? null : fn.First().product, StringComparer.OrdinalIgnoreCase).ToList();
 										}
 										var tplList = new List<Tuple<SubstituteMatchObj, ProductObj>>();
