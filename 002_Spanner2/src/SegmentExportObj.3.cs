@@ -355,7 +355,7 @@ namespace Spanner2
                 memoryStream.Position = 0;
                 imagePart.FeedData(memoryStream);
             }
-            Picture picture = new DocumentFormat.OpenXml.Presentation.Picture();
+            DocumentFormat.OpenXml.Presentation.Picture picture = new DocumentFormat.OpenXml.Presentation.Picture();
             picture.NonVisualPictureProperties = new DocumentFormat.OpenXml.Presentation.NonVisualPictureProperties(
                 new DocumentFormat.OpenXml.Presentation.NonVisualDrawingProperties() { Name = "Picture", Id = (UInt32)(uint)slide.CommonSlideData.ShapeTree.ChildElements.Count - 1 },
                 new DocumentFormat.OpenXml.Presentation.NonVisualPictureDrawingProperties(new DocumentFormat.OpenXml.Drawing.PictureLocks() { NoChangeAspect = true }),

@@ -31,7 +31,7 @@ namespace Spanner2
         /// <param name="outline"></param>
         /// <param name="thickness"></param>
         /// <param name="rotation"></param>
-        private void AddRectangleToSlide(DocumentFormat.OpenXml.Presentation.Slide slide, long offsetX, long offsetY, long extentX, long extentY, string fill, string outline, int thickness, double rotation)
+        private void AddRectangleToSlide(DocumentFormat.OpenXml.Presentation.Slide slide, long offsetX, long offsetY, long extentX, long extentY, string fill, string outline, int thickness, double rotation = 0)
         {
             // Create a new Shape (rectangle)
 
@@ -224,7 +224,7 @@ namespace Spanner2
         /// <param name="rh"></param>
         /// <param name="fillColour"></param>
         /// <param name="outlineColour"></param>
-        private void AddRectangleToPage(PdfPage pdfPage, XGraphics xGraphics, double rx, double ry, double rw, double rh, Color fillColour, Color outlineColour, bool toFill, bool toOutline, double thickness)
+        private void AddRectangleToPage(PdfPage pdfPage, XGraphics xGraphics, double rx, double ry, double rw, double rh, Color fillColour, Color outlineColour, bool toFill, bool toOutline, double thickness = 0)
         {
           
             XRect rectangle = new XRect(rx, ry, rw, rh);
@@ -500,6 +500,11 @@ namespace Spanner2
             AddStringToPage(s, pdfPage, xGraphics, rx, ry, rw, rh, fontsize, bold, stringFormat, colour);
         }
 
+        private void AddStringToPage(string s, PdfPage pdfPage, XGraphics xGraphics, double rx, double ry, double rw, double rh, double fntSz)
+        {
+            // Plain list text: regular, left aligned, black.
+            AddStringToPage(s, pdfPage, xGraphics, rx, ry, rw, rh, fntSz, false, "Left", Colors.Black);
+        }
         private void AddStringToPage(string s, PdfPage pdfPage, XGraphics xGraphics, double rx, double ry, double rw, double rh, double fntSz, bool isBold, string stringFormat, Color colour)
         {
            

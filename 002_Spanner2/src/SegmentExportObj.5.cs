@@ -61,7 +61,7 @@ namespace Spanner2
         }
 
         private void AddStringToSlide(string s, Slide slide, long offsetX, long offsetY, long extentX, long extentY,
-            int fontSize, bool isBlack, bool wrap, string textAlignment)
+            int fontSize, bool isBlack = true, bool wrap = false, string textAlignment = "Left")
         {
             Shape shape = slide.CommonSlideData.ShapeTree.AppendChild(new Shape());
 
