@@ -670,7 +670,7 @@ public partial class GraphDefinitionObj : INotifyPropertyChanged
 							// Otherwise items are grouped by their Series number. The empty suffix
 							// and colour make each series use its item's own header and colour.
 							enumerableSeries = Enumerable.Range(0, this.Items.Count).Select((int i) => new ValueTuple<GraphItemObj, int>(this.Items[i], i)).ToList<ValueTuple<GraphItemObj, int>>()
-								.GroupBy((ValueTuple<GraphItemObj, int> g) => g.Item1.Series)
+								.GroupBy((ValueTuple<GraphItemObj, int> g) => g.Item1.Group)
 								.Select(g => new ValueTuple<int, List<PlanogramObj>, string, string, List<ValueTuple<GraphItemObj, int>>>(
 									g.Key,
 									new List<PlanogramObj>(),
@@ -682,7 +682,7 @@ public partial class GraphDefinitionObj : INotifyPropertyChanged
 					}
 					// An item on X means a numeric X axis, such as for scatter or row charts.
 					// Without one, X becomes a category axis labelled by row.
-					if (this.Items.Any((GraphItemObj x) => x.Axis == GraphItemObj.Axes.X))
+					if (this.Items.Any((GraphItemObj x) => x.Axis == GraphItemObj.AxisType.X))
 					{
 						this.XAxes.Add(new Axis
 						{
@@ -699,7 +699,7 @@ public partial class GraphDefinitionObj : INotifyPropertyChanged
 							MaxLimit = this.xMax,
 							MinStep = this.xStep ?? 0.0,
 							ForceStepToMin = this.xStep.HasValue,
-							Labeler = this.Items.First((GraphItemObj x) => x.Axis == GraphItemObj.Axes.X).Formatter
+							Labeler = this.Items.First((GraphItemObj x) => x.Axis == GraphItemObj.AxisType.X).Formatter
 						});
 						this.ScrollVisibility = Visibility.Collapsed;
 						this.ZoomAndPan = ZoomAndPanMode.None;
@@ -765,7 +765,7 @@ public partial class GraphDefinitionObj : INotifyPropertyChanged
 							Tag = "X"
 						});
 					}
-					if (this.Items.Any((GraphItemObj x) => x.Axis == GraphItemObj.Axes.Y))
+					if (this.Items.Any((GraphItemObj x) => x.Axis == GraphItemObj.AxisType.Y))
 					{
 						this.YAxes.Add(new Axis
 						{
@@ -779,7 +779,7 @@ public partial class GraphDefinitionObj : INotifyPropertyChanged
 							Position = AxisPosition.Start,
 							MinLimit = this.yMin,
 							MaxLimit = this.yMax,
-							Labeler = this.Items.First((GraphItemObj x) => x.Axis == GraphItemObj.Axes.Y).Formatter,
+							Labeler = this.Items.First((GraphItemObj x) => x.Axis == GraphItemObj.AxisType.Y).Formatter,
 							MinStep = this.yStep ?? 0.0,
 							ForceStepToMin = this.yStep.HasValue
 						});
@@ -850,11 +850,11 @@ public partial class GraphDefinitionObj : INotifyPropertyChanged
 					}
 					// The secondary axis is named from all the Y2 headers. When the primary axis
 					// has yMin equal to 0, the secondary axis is also pinned at zero.
-					if (this.Items.Any((GraphItemObj x) => x.Axis == GraphItemObj.Axes.Y2))
+					if (this.Items.Any((GraphItemObj x) => x.Axis == GraphItemObj.AxisType.Y2))
 					{
 						this.YAxes.Add(new Axis
 						{
-							Name = string.Join(", ", this.Items.Where((GraphItemObj x) => x.Axis == GraphItemObj.Axes.Y2).Select((GraphItemObj x) => document.App.LanguageSubstitution(x.Header))),
+							Name = string.Join(", ", this.Items.Where((GraphItemObj x) => x.Axis == GraphItemObj.AxisType.Y2).Select((GraphItemObj x) => document.App.LanguageSubstitution(x.Header))),
 							Position = AxisPosition.End,
 							SeparatorsPaint = null,
 							NameTextSize = this.yTitleTextSize,
@@ -873,7 +873,7 @@ public partial class GraphDefinitionObj : INotifyPropertyChanged
 						// other items in the same series are skipped.
 						if (series.Item5.Any((ValueTuple<GraphItemObj, int> p) => p.Item1.SeriesType == GraphItemObj.SeriesTypes.StackedColumn || p.Item1.SeriesType == GraphItemObj.SeriesTypes.StackedRow))
 						{
-							foreach (ValueTuple<GraphItemObj, int> plotY in series.Item5.Where((ValueTuple<GraphItemObj, int> p) => p.Item1.Axis == GraphItemObj.Axes.Y))
+							foreach (ValueTuple<GraphItemObj, int> plotY in series.Item5.Where((ValueTuple<GraphItemObj, int> p) => p.Item1.Axis == GraphItemObj.AxisType.Y))
 							{
 								if (plotY.Item1.SeriesType == GraphItemObj.SeriesTypes.StackedColumn)
 								{
@@ -888,7 +888,7 @@ public partial class GraphDefinitionObj : INotifyPropertyChanged
 									});
 								}
 							}
-							foreach (ValueTuple<GraphItemObj, int> plotX in series.Item5.Where((ValueTuple<GraphItemObj, int> p) => p.Item1.Axis == GraphItemObj.Axes.X))
+							foreach (ValueTuple<GraphItemObj, int> plotX in series.Item5.Where((ValueTuple<GraphItemObj, int> p) => p.Item1.Axis == GraphItemObj.AxisType.X))
 							{
 								if (plotX.Item1.SeriesType == GraphItemObj.SeriesTypes.StackedRow)
 								{
@@ -905,10 +905,10 @@ public partial class GraphDefinitionObj : INotifyPropertyChanged
 							}
 							continue;
 						}
-						ValueTuple<GraphItemObj, int> plotX2 = series.Item5.FirstOrDefault((ValueTuple<GraphItemObj, int> p) => p.Item1.Axis == GraphItemObj.Axes.X);
-						ValueTuple<GraphItemObj, int> plotY2 = series.Item5.FirstOrDefault((ValueTuple<GraphItemObj, int> p) => p.Item1.Axis == GraphItemObj.Axes.Y);
-						ValueTuple<GraphItemObj, int> plotY3 = series.Item5.FirstOrDefault((ValueTuple<GraphItemObj, int> p) => p.Item1.Axis == GraphItemObj.Axes.Y2);
-						ValueTuple<GraphItemObj, int> plotZ3 = series.Item5.FirstOrDefault((ValueTuple<GraphItemObj, int> p) => p.Item1.Axis == GraphItemObj.Axes.Z);
+						ValueTuple<GraphItemObj, int> plotX2 = series.Item5.FirstOrDefault((ValueTuple<GraphItemObj, int> p) => p.Item1.Axis == GraphItemObj.AxisType.X);
+						ValueTuple<GraphItemObj, int> plotY2 = series.Item5.FirstOrDefault((ValueTuple<GraphItemObj, int> p) => p.Item1.Axis == GraphItemObj.AxisType.Y);
+						ValueTuple<GraphItemObj, int> plotY3 = series.Item5.FirstOrDefault((ValueTuple<GraphItemObj, int> p) => p.Item1.Axis == GraphItemObj.AxisType.Y2);
+						ValueTuple<GraphItemObj, int> plotZ3 = series.Item5.FirstOrDefault((ValueTuple<GraphItemObj, int> p) => p.Item1.Axis == GraphItemObj.AxisType.Z);
 						// A default tuple has a null item and index 0, so both parts are tested to
 						// tell "none" from a real item.
 						if (plotX2.Item1 != null || plotX2.Item2 != 0)
@@ -922,7 +922,7 @@ public partial class GraphDefinitionObj : INotifyPropertyChanged
 								plotXIndex,
 								plotYIndex
 								};
-								ValueTuple<GraphItemObj, int> colourItem = series.Item5.FirstOrDefault((ValueTuple<GraphItemObj, int> p) => p.Item1.Axis == GraphItemObj.Axes.Colour);
+								ValueTuple<GraphItemObj, int> colourItem = series.Item5.FirstOrDefault((ValueTuple<GraphItemObj, int> p) => p.Item1.Axis == GraphItemObj.AxisType.Colour);
 								if (colourItem.Item1 != null || colourItem.Item2 != 0)
 								{
 									indices2.Add(colourItem.Item2);

@@ -132,9 +132,7 @@ namespace Spanner2
                 titlePaddingSize = Math.Max(0, value);
                 if (SharedApp != null && SharedApp.SelectedGraph != null && SharedApp.SelectedGraph == this && chartTitle != null)
                 {
-                    LabelGeometry ltt = chartTitle.Label;
-                    if (ltt != null)
-                        ltt.Padding = new LiveChartsCore.Drawing.Padding(titlePaddingSize);
+                    chartTitle.Padding = new LiveChartsCore.Drawing.Padding(titlePaddingSize);
                 }
             }
         }

@@ -1351,7 +1351,7 @@ namespace Spanner2
             {
                 // Only products with a sales array long enough for the column contribute; other
                 // object types are skipped.
-                return AggregateValues(objects.OfType<ProductObj>().Where(pr => pr.Sales.Length > salesIndices[step]).Select(pr => pr.Sales[salesIndices[step]]));
+                return AggregateValues(objects.OfType<ProductObj>().Where(pr => pr.Sales.Length > salesIndices[step]).Select(pr => (object)pr.Sales[salesIndices[step]]));
             }
             else
             {
@@ -1391,7 +1391,7 @@ namespace Spanner2
                 }
                 else if(salesIndex > -1)
                 {
-                    returnObjects = objects.OfType<ProductObj>().Where(pr => pr.Sales.Length > salesIndex).Select(pr => pr.Sales[salesIndex]).ToList();
+                    returnObjects = objects.OfType<ProductObj>().Where(pr => pr.Sales.Length > salesIndex).Select(pr => (object)pr.Sales[salesIndex]).ToList();
                 }
                 else if(properties != null && salesIndices != null)
                 {
@@ -1421,7 +1421,7 @@ namespace Spanner2
                 }
                 else if(salesIndex > -1)
                 {
-                    returnObjects = products.Where(pr => pr.Sales.Length > salesIndex).Select(pr => pr.Sales[salesIndex]).ToList();
+                    returnObjects = products.Where(pr => pr.Sales.Length > salesIndex).Select(pr => (object)pr.Sales[salesIndex]).ToList();
                 }
                 else if (properties != null && salesIndices != null)
                 {
