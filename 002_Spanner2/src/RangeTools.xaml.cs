@@ -1383,7 +1383,7 @@ public partial class RangeTools : Window
                                     if (match != null)
                                     {
                                         int index = existingSettings.IndexOf(match);
-                                        InputStringDialog input = new InputStringDialog(SpannerLanguage.Assortment + " " + SpannerLanguage.View + " " + SpannerLanguage.Name, SpannerLanguage.Enter + " " + SpannerLanguage.New + " " + SpannerLanguage.Assortment + " " + SpannerLanguage.View + " " + SpannerLanguage.Name);
+                                        InputStringDialog input = new InputStringDialog(SpannerLanguage.Assortment + " " + SpannerLanguage.View + " " + SpannerLanguage.Name, SpannerLanguage.Enter + " " + SpannerLanguage.New + " " + SpannerLanguage.Assortment + " " + SpannerLanguage.View + " " + SpannerLanguage.Name, false);
                                         input.InputtedText = originalName;
 
                                         // Dialogs are owned by the first RangeTools window open,
@@ -1406,7 +1406,7 @@ public partial class RangeTools : Window
                             case ("ColumnWidth"):
                                 if (SpannerApp.SelectedAssortmentProductList != null)
                                 {
-                                    InputStringDialog input = new InputStringDialog(SpannerLanguage.Column + " " + SpannerLanguage.Width, SpannerLanguage.Enter + " " + SpannerLanguage.Column + " " + SpannerLanguage.Width);
+                                    InputStringDialog input = new InputStringDialog(SpannerLanguage.Column + " " + SpannerLanguage.Width, SpannerLanguage.Enter + " " + SpannerLanguage.Column + " " + SpannerLanguage.Width, false);
                                     input.InputtedText = SpannerApp.SelectedAssortmentProductList.NameWidth.ToString();
 
                                     if (Application.Current.Windows.OfType<RangeTools>().Count() > 0)
@@ -1626,7 +1626,7 @@ public partial class RangeTools : Window
                                                     break;
                                                 case ("ColumnWidth"):
                                                     {
-                                                        InputStringDialog input = new InputStringDialog(SpannerLanguage.Column + " " + SpannerLanguage.Width, SpannerLanguage.Enter + " " + SpannerLanguage.Column + " " + SpannerLanguage.Width);
+                                                        InputStringDialog input = new InputStringDialog(SpannerLanguage.Column + " " + SpannerLanguage.Width, SpannerLanguage.Enter + " " + SpannerLanguage.Column + " " + SpannerLanguage.Width, false);
                                                         input.InputtedText = lnItm.WidthString;
 
                                                         if (Application.Current.Windows.OfType<RangeTools>().Count() > 0)
@@ -1723,7 +1723,7 @@ public partial class RangeTools : Window
                                                     break;
                                                 case ("Heading"):
                                                     {
-                                                        InputStringDialog input = new InputStringDialog(SpannerLanguage.Column + " " + SpannerLanguage.Heading, SpannerLanguage.Enter + " " + SpannerLanguage.Custom + " " + SpannerLanguage.Heading + " " + SpannerLanguage.Codes);
+                                                        InputStringDialog input = new InputStringDialog(SpannerLanguage.Column + " " + SpannerLanguage.Heading, SpannerLanguage.Enter + " " + SpannerLanguage.Custom + " " + SpannerLanguage.Heading + " " + SpannerLanguage.Codes, false);
                                                         // The "¶" character is put on the clipboard while
                                                         // the heading dialog is open, replacing whatever the
                                                         // clipboard held.
