@@ -436,6 +436,8 @@ namespace Spanner2
             this.InitializeComponent();
             try
             {
+                // The product picker of the unmatched tab lists the document's products.
+                if (Resources["CollectionViewSource_Products"] is System.Windows.Data.CollectionViewSource cvs) cvs.Source = Document.Products;
                 // Assigned through the property so the [0, 1) range check applies.
                 MinGroupThreshold = 0.1;
 
@@ -444,7 +446,7 @@ namespace Spanner2
                 // cannot make an empty data set look populated. The range Measures * Outlets * 4
                 // matches the index layout used in CalculateSalesIndex.
                 if (Enumerable.Range(0, Document.Measures.Count * Document.Outlets.Count * 4)
-                              .Select(i => new iz<int, double>(i, Document.Products.Sum(pr => double.IsFinite(pr.Sales[i])
+                              .Select(i => (index: i, sum: Document.Products.Sum(pr => double.IsFinite(pr.Sales[i])
                                                                                                ? pr.Sales[i]
                                                                                                : 0)))
                               .Where(fn => fn.sum > 0).ToList().Count > 0)
