@@ -9,6 +9,8 @@ namespace Spanner2
 {
     public partial class AnimationObj : System.ComponentModel.INotifyPropertyChanged
     {
+        public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
+
         /// <summary>
         /// Builds the per-frame changes that take each position from the pre plan to the one at the
         /// same index in the post plan. The work only happens when both lists have the same

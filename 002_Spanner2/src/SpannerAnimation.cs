@@ -15,6 +15,11 @@ using Media3D = System.Windows.Media.Media3D;
 
 namespace Spanner2 {
     public partial class SpannerAnimation : Window, INotifyPropertyChanged {
+        public event PropertyChangedEventHandler PropertyChanged;
+        private void NotifyPropertyChanged([CallerMemberName] String propertyName = "") {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        }
+
         /// <summary>
         /// Builds the room box (back, left and right walls, floor, ceiling), then the facades and
         /// points of sale. Room sizes are in millimetres and divided by 1000 so the scene is in

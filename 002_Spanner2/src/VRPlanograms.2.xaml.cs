@@ -23,31 +23,6 @@ namespace Spanner2
     /// </summary>
     public partial class VRPlanograms : Window, INotifyPropertyChanged
     {
-        private bool wait = false;
-        public string Installation
-
-            {
-            get
-            {
-                return LicensedToken.SharedInstance.Licensee;
-            }
-        }
-        public bool Wait
-        {
-            get { return wait; }
-            set
-            {
-                wait = value;
-                try
-                {
-                    // Errors raised while notifying bindings are ignored, so setting Wait never
-                    // throws.
-                    CallPropertyChanged(nameof(Wait));
-                }
-                catch { }
-                return;
-            }
-        }
         private void Button_CopyUrl_Click(object sender, RoutedEventArgs e)
         {
             try

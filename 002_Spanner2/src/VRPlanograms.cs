@@ -59,7 +59,7 @@ namespace Spanner2
         /// The setter raises the notification through the dispatcher because it is also called
         /// after awaits, where the code may not be on the UI thread.
         /// </summary>
-        public bool Wait { get => wait; set { wait = value; Application.Current.Dispatcher.Invoke(delegate { NotifyPropertyChanged("WaitVisibility"); }); } }
+        public bool Wait { get => wait; set { wait = value; Application.Current.Dispatcher.Invoke(delegate { NotifyPropertyChanged("Wait"); NotifyPropertyChanged("WaitVisibility"); }); } }
         public System.Windows.Visibility WaitVisibility => wait == false ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
 
 

@@ -13,6 +13,7 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Navigation;
 using System.Windows.Shapes;
+using static Spanner2.VRPlanograms;
 
 namespace Spanner2
 {
