@@ -26,7 +26,7 @@ namespace Spanner2
 {
     public partial class SpannerAnimation : Window, INotifyPropertyChanged
     {
-        public int FrameNo { get; set; } = 0;
+        public int FrameNo { get => (int)GetValue(FrameNoProperty); set => SetValue(FrameNoProperty, value); }
         #region Coded Properties
         /// <summary>
         /// The default must be the int 0, not 0L or 0.0, because registration checks the default
