@@ -101,7 +101,7 @@ namespace Spanner2
                                 // and a post model match when they sit on the same face at the
                                 // same indices. Two models with the same key on one object would
                                 // both match and give duplicate pairs in the join.
-                                List<rj<string, ThreeDModelObj>> prettlse = animationObjects.Where(tpl => (object)tpl.Item1 == preFoln).SelectMany(tpl => tpl.Item3).Select(mdl => new rj<string, ThreeDModelObj>(mdl.facingType + "." + mdl.xIndex + "." + mdl.yIndex + "." + mdl.zIndex, mdl)).ToList();
+                                List<(string id, ThreeDModelObj mdl)> prettlse = animationObjects.Where(tpl => (object)tpl.Item1 == preFoln).SelectMany(tpl => tpl.Item3).Select(mdl => (mdl.facingType + "." + mdl.xIndex + "." + mdl.yIndex + "." + mdl.zIndex, mdl)).ToList();
                                 // This adds the post object's models to animationObjects when they
                                 // are not there yet. The list is therefore changed for the caller
                                 // and grows by at most one entry per index.
@@ -110,14 +110,14 @@ namespace Spanner2
                                     Tuple<PhysicalObj, List<List<ThreeDFaceObj>>, List<ThreeDModelObj>> aitm = ObjectModels(postFoln);
                                     animationObjects.Add(aitm);
                                 }
-                                List<rj<string, ThreeDModelObj>> postlse = animationObjects.Where(tpl => (object)tpl.Item1 == postFoln).SelectMany(tpl => tpl.Item3).Select(mdl => new rj<string, ThreeDModelObj>(mdl.facingType + "." + mdl.xIndex + "." + mdl.yIndex + "." + mdl.zIndex, mdl)).ToList();
-                                List<rk<rj<string, ThreeDModelObj>, rj<string, ThreeDModelObj>>> xcvb = prettlse.Join(postlse, pre => pre.id, post => post.id, (pre, post) => new rk<rj<string, ThreeDModelObj>, rj<string, ThreeDModelObj>>(pre, post)).ToList();
+                                List<(string id, ThreeDModelObj mdl)> postlse = animationObjects.Where(tpl => (object)tpl.Item1 == postFoln).SelectMany(tpl => tpl.Item3).Select(mdl => (mdl.facingType + "." + mdl.xIndex + "." + mdl.yIndex + "." + mdl.zIndex, mdl)).ToList();
+                                List<((string id, ThreeDModelObj mdl) pre, (string id, ThreeDModelObj mdl) post)> xcvb = prettlse.Join(postlse, pre => pre.id, post => post.id, (pre, post) => (pre, post)).ToList();
                                 // These are models with no matching key in the post plan. They
                                 // fade out and are removed once the transition is over.
-                                List<ThreeDModelObj> tcha = prettlse.GroupJoin(postlse, pre => pre.id, post => post.id, (pre, post) => new rk<rj<string, ThreeDModelObj>, bool>(pre, post.Count() > 0)).Where(fn => !fn.post).Select(fn => fn.pre.mdl).ToList();
+                                List<ThreeDModelObj> tcha = prettlse.GroupJoin(postlse, pre => pre.id, post => post.id, (pre, post) => (pre, post: post.Count() > 0)).Where(fn => !fn.post).Select(fn => fn.pre.mdl).ToList();
                                 // These are models with no matching key in the pre plan. They are
                                 // inserted at the first frame and fade in.
-                                List<ThreeDModelObj> templl = postlse.GroupJoin(prettlse, post => post.id, pre => pre.id, (post, pre) => new rl<rj<string, ThreeDModelObj>, bool>(post, pre.Count() > 0)).Where(fn => !fn.pre).Select(fn => fn.post.mdl).ToList();
+                                List<ThreeDModelObj> templl = postlse.GroupJoin(prettlse, post => post.id, pre => pre.id, (post, pre) => (post, pre: pre.Count() > 0)).Where(fn => !fn.pre).Select(fn => fn.post.mdl).ToList();
                                 PositionObj preFln = (PositionObj)preFoln;
                                 PositionObj postFln = (PositionObj)postFoln;
                                 foreach (ThreeDModelObj item in tcha)
@@ -188,7 +188,7 @@ namespace Spanner2
                                         preFln.FacingZ(item.facingType, item.yIndex, item.zIndex) / 1000d,
                                         postFln.FacingZ(item.facingType, item.yIndex, item.zIndex) / 1000d);
                                 };
-                                foreach (rk<rj<string, ThreeDModelObj>, rj<string, ThreeDModelObj>> joinModel in xcvb.OrderBy(jm => jm.post.mdl.sortingZ))
+                                foreach (var joinModel in xcvb.OrderBy(jm => jm.post.mdl.sortingZ))
                                 {
                                     if (joinModel.post.mdl.ui3D.Model is Model3DGroup postGroup && postGroup.Transform is Transform3DGroup toTransform)
                                     {

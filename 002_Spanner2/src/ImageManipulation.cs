@@ -1722,7 +1722,7 @@ namespace Spanner2
                 // the marks for output column 3 run from 7.49997 to 9.99996.
                 double xStep = (double)oldWidth / (double)newWidth - 0.00001;
                 var xBytes = Enumerable.Range(0, 0).Select(f1 => Enumerable.Range(0, 0).Select(f2 =>
-                    new wa<int, double>(0, 0)).ToList()).ToList();
+                    (Indx: 0, Wt: 0d)).ToList()).ToList();
                 for (int x = 0; x < newWidth; x++)
                 {
                     double thisMark = xStep * x;
@@ -1732,10 +1732,10 @@ namespace Spanner2
                     if (lastX > oldWidth - 1) lastX = oldWidth - 1;
                     if (firstX == lastX)
                     {
-                        xBytes.Add(new List<wa<int, double>> {new wa<int, double>(4 * firstX, 1)});
-                        xBytes.Add(new List<wa<int, double>> { new wa<int, double>(4 + firstX, 1) });
-                        xBytes.Add(new List<wa<int, double>> { new wa<int, double>(4 + (2 * firstX), 1) });
-                        xBytes.Add(new List<wa<int, double>> { new wa<int, double>(4 + (3 * firstX), 1) });
+                        xBytes.Add(new List<(int Indx, double Wt)> {(Indx: 4 * firstX, Wt: 1d)});
+                        xBytes.Add(new List<(int Indx, double Wt)> { (Indx: 4 + firstX, Wt: 1d) });
+                        xBytes.Add(new List<(int Indx, double Wt)> { (Indx: 4 + (2 * firstX), Wt: 1d) });
+                        xBytes.Add(new List<(int Indx, double Wt)> { (Indx: 4 + (3 * firstX), Wt: 1d) });
                     }
                     else
                     {
@@ -1747,20 +1747,20 @@ namespace Spanner2
                         for (int c = 0; c < 4; c++)
                         {
                             var xes = Enumerable.Range(0, 0).Select(f2 =>
-                            new wa<int, double>(0, 0)).ToList();
-                            xes.Add(new wa<int, double>(4 * firstX + c, whiteningX));
-                            for (int fill = firstX+1; fill < lastX; fill++) xes.Add(new wa<int, double>((4 * fill) + c, 1.0));
-                            xes.Add(new wa<int, double>((4 * lastX) + c, whiteningY));
+                            (Indx: 0, Wt: 0d)).ToList();
+                            xes.Add((Indx: 4 * firstX + c, Wt: whiteningX));
+                            for (int fill = firstX+1; fill < lastX; fill++) xes.Add((Indx: (4 * fill) + c, Wt: 1.0));
+                            xes.Add((Indx: (4 * lastX) + c, Wt: whiteningY));
                             xBytes.Add(xes);
                         }
                     }
                 }
                 while (xBytes.Count < newStride) xBytes.Add(Enumerable.Range(0, 0).Select(f2 =>
-                    new wa<int, double>(0, 0)).ToList());
+                    (Indx: 0, Wt: 0d)).ToList());
 
                 double yStep = (double)oldHeight / (double)newHeight - 0.00001;
                 var yBytes = Enumerable.Range(0, 0).Select(f1 => Enumerable.Range(0, 0).Select(f2 =>
-                    new wa<int, double>(0, 0)).ToList()).ToList();
+                    (Indx: 0, Wt: 0d)).ToList()).ToList();
                 for (int y = 0; y < newHeight; y++)
                 {
                     double thisMark = yStep * y;
@@ -1769,13 +1769,13 @@ namespace Spanner2
                     int lastY = (int)Math.Floor(nextMark);
                     if (lastY > oldHeight - 1) lastY = oldHeight - 1;
                     var ys = Enumerable.Range(0, 0).Select(f2 =>
-                            new wa<int, double>(0, 0)).ToList();
-                    if (firstY == lastY) ys.Add(new wa<int, double>(oldStride * firstY, 1));
+                            (Indx: 0, Wt: 0d)).ToList();
+                    if (firstY == lastY) ys.Add((Indx: oldStride * firstY, Wt: 1d));
                     else
                     {
-                        ys.Add(new wa<int, double>(oldStride * firstY, 1 - thisMark + firstY));
-                        for (int fill = firstY + 1; fill < lastY; fill++) ys.Add(new wa<int, double>(oldStride * fill, 1.0));
-                        ys.Add(new wa<int, double>(oldStride * lastY, nextMark - lastY));
+                        ys.Add((Indx: oldStride * firstY, Wt: 1 - thisMark + firstY));
+                        for (int fill = firstY + 1; fill < lastY; fill++) ys.Add((Indx: oldStride * fill, Wt: 1.0));
+                        ys.Add((Indx: oldStride * lastY, Wt: nextMark - lastY));
                     }
                     yBytes.Add(ys);
                 }
@@ -1992,11 +1992,11 @@ namespace Spanner2
                     int stride2 = (bitmapSources[y][x].PixelWidth * 32 + 31) / 32 * 4;
                     byte[] pxls = new byte[bitmapSources[y][x].PixelHeight * stride];
                     bitmapSources[y][x].CopyPixels(pxls, stride2, 0);
-                    List<wb<int, int>> lineIndices = Enumerable.Range(0, bitmapSources[y][x].PixelWidth).SelectMany(i => bgra.Select(i2 => 
-                    new wb<int,int>(i * 4 + i2, xOff + i * 4 + i2))).ToList();
+                    List<(int source, int target)> lineIndices = Enumerable.Range(0, bitmapSources[y][x].PixelWidth).SelectMany(i => bgra.Select(i2 => 
+                    (source: i * 4 + i2, target: xOff + i * 4 + i2))).ToList();
                     // Each source row offset is paired with its target offset, yOff plus the row
                     // times the full stride.
-                    Enumerable.Range(0, bitmapSources[y][x].PixelHeight).Select(i => new wb<int,int>(i * stride2, yOff + (i * stride)))
+                    Enumerable.Range(0, bitmapSources[y][x].PixelHeight).Select(i => (source: i * stride2, target: yOff + (i * stride)))
                         .ToList().ForEach(so => lineIndices.ForEach(ln => newPxls[so.target + ln.target] = pxls[so.source + ln.source]));
                     xOff += bitmapSources[y][x].PixelWidth * 4;
                 }

@@ -30,13 +30,13 @@ namespace Spanner2
                 List<string> sl = await GetGuids();
                 if (sl.Count > 0)
                 {
-                    List<xw<string, string>> xws = sl.Select(s => new xw<string, string>(ToolkitFunctions.Guid2Name(s), s)).OrderBy(fn => fn.org).ToList();
+                    List<(string org, string guid)> xws = sl.Select(s => (org: ToolkitFunctions.Guid2Name(s), guid: s)).OrderBy(fn => fn.org).ToList();
                     ComboChoice cc = new ComboChoice(SpannerLanguage.Select + " " + SpannerLanguage.Organisation, xws.Select(fn => fn.org).ToList());
                     if (cc.ShowDialog() == true)
                     {
                         // The index lines up with xws because the combo was filled from that same
                         // sorted list.
-                        xw<string, string> guidName = xws[cc.ComboBox_Choice.SelectedIndex];
+                        (string org, string guid) guidName = xws[cc.ComboBox_Choice.SelectedIndex];
                         List<Tuple<string, string>> ul = await GetUsers(guidName.guid);
                         if (ul.Count > 0)
                         {
@@ -465,11 +465,11 @@ namespace Spanner2
                 List<string> sl = await GetGuids();
                 if (sl.Count > 0)
                 {
-                    List<xw<string, string>> xws = sl.Select(s => new xw<string, string>(ToolkitFunctions.Guid2Name(s), s)).OrderBy(fn => fn.org).ToList();
+                    List<(string org, string guid)> xws = sl.Select(s => (org: ToolkitFunctions.Guid2Name(s), guid: s)).OrderBy(fn => fn.org).ToList();
                     ComboChoice cc = new ComboChoice(SpannerLanguage.Select + " " + SpannerLanguage.Organisation, xws.Select(fn => fn.org).ToList());
                     if (cc.ShowDialog() == true)
                     {
-                        xw<string, string> guidName = xws[cc.ComboBox_Choice.SelectedIndex];
+                        (string org, string guid) guidName = xws[cc.ComboBox_Choice.SelectedIndex];
                         List<Tuple<string, string>> ul = await GetUsers(guidName.guid);
                         if (ul.Count > 0)
                         {

@@ -288,7 +288,7 @@ namespace Spanner2
                     case "PL":
                         // Records shorter than a section needs are skipped rather than indexed.
                         if (item.Count < 9) continue;
-                        var u = new dru();
+                        byte[] bytes;
                         // For i from 2 to 8, fields 3, 5 and 8 are kept as sent and the others are
                         // decoded. This makes glbCodes[0] = item[2], glbCodes[2] = item[4] and
                         // glbCodes[3] = item[5].
@@ -301,10 +301,10 @@ namespace Spanner2
                         var encodedSizes = item[8].Replace("_", "/").Replace("-", "+");
                         while (encodedSizes.Length % 4 != 0)
                             encodedSizes += "=";
-                        u.bytes = Convert.FromBase64String(encodedName);
+                        bytes = Convert.FromBase64String(encodedName);
                         // Each 8 bytes gives one value, so 48 bytes give six. Missing positions
                         // fall back to 0 below.
-                        var sizes = Enumerable.Range(0, u.bytes.Length / 8).Select(u.alkv).ToList();
+                        var sizes = Enumerable.Range(0, bytes.Length / 8).Select(i => BitConverter.ToDouble(bytes, i * 8)).ToList();
                         var u2 = BitConverter.ToDouble(Convert.FromBase64String(encodedSizes));
                         var installationCode = ToolkitFunctions.De(item[1], "");
                         var owner = item.Count > 9 ? item[9] : string.Empty;

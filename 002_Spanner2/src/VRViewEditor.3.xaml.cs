@@ -323,7 +323,7 @@ namespace Spanner2
                         // GroupJoin pairs each GLB with the matching IDs in others. Only those
                         // that matched get the same value, so the local state mirrors what the
                         // server did.
-                        if (!string.IsNullOrEmpty(others)) Application.Current.Dispatcher.Invoke(() => { foreach (var xx in VRView.Glbs.GroupJoin(others.Split(" "), g => g.ID, s => s, (g, s) => new xx<ViewElement, bool>(g, (s.Count() > 0)))) if (xx.action) propertyInfo.SetValue(xx.glb, value); });
+                        if (!string.IsNullOrEmpty(others)) Application.Current.Dispatcher.Invoke(() => { foreach (var xx in VRView.Glbs.GroupJoin(others.Split(" "), g => g.ID, s => s, (g, s) => (glb: g, action: (s.Count() > 0)))) if (xx.action) propertyInfo.SetValue(xx.glb, value); });
                     }
                 }
             }

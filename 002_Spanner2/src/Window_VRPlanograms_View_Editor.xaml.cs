@@ -30,9 +30,9 @@ namespace Spanner2
                 PrimitiveGroupObj primitiveGroup = new PrimitiveGroupObj() { ID = parentID, Bounds = boundsString, Description = description, IsPrivate = false, IsMine = true, Password = String.Empty, Uploaded = uploaded };
                 string area = Installation;
                 string guid = Properties.Settings.Default.guid;
-                xz<string, string, string, string, string, string, List<ya<string, string, string, string, string, string, string, string, string, string>>> createPrimitivesGroupParameters =
-                    new xz<string, string, string, string, string, string, List<ya<string, string, string, string, string, string, string, string, string, string>>>(area, guid, parentID, boundsString, description, primitiveGroup!.UploadedCode,
-                    primitives.Select(pr => new ya<string, string, string, string, string, string, string, string, string, string>(pr.ID, pr.ParentID, pr.Type8, pr.XYZ, pr.HWD, pr.Rotations, pr.Src, pr.Color8, pr.Radii, pr.Repeat)).ToList());
+                var createPrimitivesGroupParameters =
+                    new { area, guid, parentID, boundsString, description, primitiveGroup!.UploadedCode,
+                    primitives = primitives.Select(pr => new { pr.ID, pr.ParentID, pr.Type8, pr.XYZ, pr.HWD, pr.Rotations, pr.Src, pr.Color8, pr.Radii, pr.Repeat }).ToList() };
                 Wait = true;
                 using HttpResponseMessage response = await App.WebClient.PostAsJsonAsync(Properties.Settings.Default.vrPlanograms + "/creategroupedprimitives", createPrimitivesGroupParameters);
                 if (response.IsSuccessStatusCode)
