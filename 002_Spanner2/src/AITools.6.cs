@@ -10,7 +10,5 @@ namespace Spanner2
 	/// </summary>
 	public static partial class AiTools
 	{
-		// The most rows of a list in a tool's answer.
-		private const int ClashListLimit = 30;
 	}
 }

@@ -304,7 +304,7 @@ namespace Spanner2
                     string? name = entry.EnumerateObject().Where(p => p.Name.Equals("CommandName", StringComparison.OrdinalIgnoreCase) && p.Value.ValueKind == JsonValueKind.String).Select(p => p.Value.GetString()!).LastOrDefault();
 
                     // A command with no name, an unknown one or 'Load Images' makes the batch count as changing
-                    if(name == null || name == "Load Images" || !catalogue.TryGetValue(name, out AutomationCommandInfo? command) || command.Effect != AutomationCommandEffect.ViewOnly)
+                    if(name == null || name == "Load Images" || !catalogue.TryGetValue(name, out AutomationCommandInfo? command) || command.Effect != AutomationEffect.View)
                         return false;
                 }
 

@@ -17,15 +17,17 @@ public static partial class AiDataTransferModels
     /// <param name="MinSalesValue">Optional minimum sales value threshold. Items with TotalSalesValue below this are excluded.</param>
     /// <param name="MaxSalesValue">Optional maximum sales value threshold. Items with TotalSalesValue above this are excluded.</param>
     /// <param name="UnmatchedToReturn">Required. "OTC" for conversion (OTS/Other Spanner) and bridge unmatched sheets; "OTS" for exclusion and concession unmatched sheets. Prevents showing products that are already allocated elsewhere or already in the lookup sheet.</param>
+    /// <remarks>Every member has a default, so an empty filter is valid; UnmatchedToReturn alone
+    /// defaults to the text "0 to 99" rather than null.</remarks>
     public partial record SalesDataUnmatchedFilter(
-        List<string>? SpannerPositionFilter,
-        List<ClassificationFilter>? SpannerClassificationFilters,
-        string? FilterByMeasure,
-        string? FilterByOutlet,
-        string? FilterByTime,
-        double? MinSalesValue,
-        double? MaxSalesValue,
-        string? UnmatchedToReturn);
+        List<string>? SpannerPositionFilter = null,
+        List<ClassificationFilter>? SpannerClassificationFilters = null,
+        string? FilterByMeasure = null,
+        string? FilterByOutlet = null,
+        string? FilterByTime = null,
+        double? MinSalesValue = null,
+        double? MaxSalesValue = null,
+        string? UnmatchedToReturn = "0 to 99");
 
 
     /// <summary>

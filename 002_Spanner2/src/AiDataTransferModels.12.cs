@@ -7,11 +7,6 @@ namespace Spanner2;
 /// </summary>
 public static partial class AiDataTransferModels
 {
-    public partial record SearchDirectoryRequest(
-        string Folder,
-        string Pattern,
-        bool Subfolders);
-
     /// <summary>
     /// Only Type is required; every other value stays null when the JSON omits it.
     /// </summary>

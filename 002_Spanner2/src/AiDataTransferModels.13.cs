@@ -7,14 +7,6 @@ namespace Spanner2
 {
     public static partial class AiDataTransferModels
     {
-        public partial record SettingEntry(
-            string Name,
-            string Criteria,
-            List<AiDataTransferModels.AutomationCommand> Commands,
-            string PresetType,
-            Dictionary<string, string> Properties
-        );
-
         public record DiagnoseProductImagesRequest(
             List<string> ProductIDs
         );

@@ -153,10 +153,12 @@ namespace Spanner2
 
         /// <summary>
         /// Payload for reordering fitting positions.
+        /// returnResults defaults to "tree" when the caller omits it; positionOrders holds one entry
+        /// per fitting, each listing position IDs in their wanted order.
         /// </summary>
         public partial record ReorderPositions(
             List<FittingPositionOrder> positionOrders,
-            string returnResults = null  // an instuction to the C# app regarding the return payload from ReorderPositions. Supported values: "sales-data"
+            string returnResults = "tree"  // an instuction to the C# app regarding the return payload from ReorderPositions. Supported values: "sales-data"
         );
 
         #endregion

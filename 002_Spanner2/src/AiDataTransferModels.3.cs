@@ -5,11 +5,6 @@ namespace Spanner2
 {
 public static partial class AiDataTransferModels
 {
-    /// <summary>
-    /// returnResults defaults to "tree" when the caller omits it; positionOrders holds one entry
-    /// per fitting, each listing position IDs in their wanted order.
-    /// </summary>
-    public partial record ReorderPositions (List<FittingPositionOrder> positionOrders, string returnResults = "tree");
     public record FittingPositionOrder (string FittingID, List<string> OrderedPositionIDs);
     public record IDValuePair (string ID, string Value);
     /// <summary>

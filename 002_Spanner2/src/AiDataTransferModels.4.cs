@@ -90,24 +90,5 @@ namespace Spanner2
                 Properties = this.Properties;
             }
         }
-
-        public partial record CloneProductsRequest
-        {
-            /// <summary>
-            /// Members assigned here are declared in another part of this partial record;
-            /// Unverified defaults to true as in AddProductsRequest.
-            /// </summary>
-            public CloneProductsRequest(
-                List<ProductClone> Clones,
-                bool Unverified = true,
-                string ProductLibraryName = null,
-                ProductLibraryInterface LibraryDefinition = null)
-            {
-                this.Clones = Clones;
-                this.Unverified = Unverified;
-                this.ProductLibraryName = ProductLibraryName;
-                this.LibraryDefinition = LibraryDefinition;
-            }
-        }
     }
 }

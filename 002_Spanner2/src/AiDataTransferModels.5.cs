@@ -6,11 +6,11 @@ public static partial class AiDataTransferModels
 {
     /// <summary>
     /// Either ProductLibraryName or LibraryDefinition may be given; both default to null, so a
-    /// request with neither names no library.
+    /// request with neither names no library. Unverified defaults to true as in AddProductsRequest.
     /// </summary>
     public partial record CloneProductsRequest(
         List<ProductClone> Clones,
-        bool Unverified = false,
+        bool Unverified = true,
         string ProductLibraryName = null,
         ProductLibraryInterface LibraryDefinition = null
     );

@@ -4,11 +4,6 @@ namespace Spanner2
 {
 	public static partial class AiDataTransferModels
 	{
-		public record LibraryFieldMap(
-			string ExternalFieldName,
-			string SpannerFieldName,
-			double ScalingFactor);
-
 		/// <summary>
 		/// RequestType defaults to "Data"; null limits and lists leave those options unset.
 		/// </summary>

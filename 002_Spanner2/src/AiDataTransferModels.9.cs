@@ -46,6 +46,10 @@ namespace Spanner2
             double? Curve = null,
             double? DefaultLostShare = null);
 
+        /// <summary>
+        /// Records give value equality, so two templates with the same values compare equal even
+        /// when held in different instances.
+        /// </summary>
         public partial record SalesDataImportTemplate(
             string TemplateName,
             string FilePath,

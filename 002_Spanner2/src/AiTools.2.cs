@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
+using static Spanner2.AiDataTransferModels;
 namespace Spanner2
 {
     public static partial class AiTools

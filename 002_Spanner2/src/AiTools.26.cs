@@ -59,7 +59,7 @@ public static partial class AiTools
             List<string> Commands = [.. SpannerFunctions.AutomationCommandInfos()
                 .Where(c => c.AiDescription != null && c.Effect != AutomationEffect.Interactive)
                 .OrderBy(c => c.Name)
-                .Select(c => $"{c.Name}\t{c.AiDescription}\t{c.Parameter1}\t{c.Parameter2}\t{c.Effect}\t{(c.Permissions == null || c.Permissions.Length == 0 ? string.Empty : string.Join(", ", c.Permissions))}\t{(c.Slow ? "Slow" : string.Empty)}")];
+                .Select(c => $"{c.Name}\t{c.AiDescription}\t{c.Parameter1}\t{c.Parameter2}\t{c.Effect}\t{(c.Permissions == null || c.Permissions.Length == 0 ? string.Empty : string.Join(", ", c.Permissions))}\t{(c.IsInteractive ? "Slow" : string.Empty)}")];
             Commands.Insert(0, "Command\tDescription\tParameter1\tParameter2\tEffect\tPermissions\tSlow");
             // Inserted after the header at index 0, so this note ends up as the first line and the
             // header as the second.

@@ -7,9 +7,6 @@ namespace Spanner2
 {
     public static partial class AiTools
     {
-        /// <summary>The refusal given where an attribute entry types DefaultStrength, Strengths or RemoveValues for a use that takes only a name and a weight.</summary>
-        private const string DemandStrengthsNotHere = "DefaultStrength, Strengths and RemoveValues are typed with Action 'Edit', or in a build of a document with no substitute data: this build works the strengths out from the data";
-
         /// <summary>
         /// Each property of the object <paramref name="json"/> that <paramref name="type"/> has none of, without
         /// regard to case. <paramref name="where"/> is the name of what the object is in, for a message.

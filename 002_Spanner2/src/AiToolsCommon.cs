@@ -9,6 +9,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 using System.Windows;
+using static Spanner2.AiDataTransferModels;
 
 namespace Spanner2
 {

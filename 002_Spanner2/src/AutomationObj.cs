@@ -1,0 +1,77 @@
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+using System.Runtime.CompilerServices;
+
+namespace Spanner2;
+
+/// <summary>
+/// A named list of automation commands (String1 the command, String2 and String3 its
+/// parameters), shown in the Automation menu when its Criteria is met: "None" always,
+/// "Document" with a document open, "Planogram" with a planogram selected.
+/// Stored in Settings.Default.Automations as one line: Name|Criteria|count|command|p1|p2|...,
+/// with "|" in a field written as "&lt;pipe&gt;".
+/// </summary>
+public class AutomationObj : INotifyPropertyChanged
+{
+    public event PropertyChangedEventHandler PropertyChanged;
+
+    private string name = string.Empty;
+    private string criteria = "None";
+
+    public string Name
+    {
+        get => name;
+        set { name = value ?? string.Empty; NotifyPropertyChanged(); }
+    }
+
+    public string Criteria
+    {
+        get => criteria;
+        set { criteria = string.IsNullOrEmpty(value) ? "None" : value; NotifyPropertyChanged(); }
+    }
+
+    public ObservableCollection<StringStringStringObj> Actions { get; set; } = new ObservableCollection<StringStringStringObj>();
+
+    public AutomationObj()
+    {
+    }
+
+    /// <summary>
+    /// Reads an automation from its settings line; a line without "|" is a new automation's name.
+    /// </summary>
+    public AutomationObj(string settingsString)
+    {
+        string[] parts = (settingsString ?? string.Empty).Split('|');
+        Name = Unescape(parts[0]);
+        if (parts.Length > 1)
+            Criteria = Unescape(parts[1]);
+        if (parts.Length > 2 && int.TryParse(parts[2], out int count))
+        {
+            for (int i = 0; i < count && 3 + i * 3 + 2 < parts.Length; i++)
+                Actions.Add(new StringStringStringObj(Unescape(parts[3 + i * 3]), Unescape(parts[4 + i * 3]), Unescape(parts[5 + i * 3])));
+        }
+    }
+
+    public string SettingsString()
+    {
+        List<string> strs = new List<string>() { Escape(Name), Escape(Criteria), Actions.Count.ToString() };
+        foreach (StringStringStringObj action in Actions)
+        {
+            strs.Add(Escape(action.String1));
+            strs.Add(Escape(action.String2));
+            strs.Add(Escape(action.String3));
+        }
+        return string.Join("|", strs);
+    }
+
+    public override string ToString() => Name;
+
+    private static string Escape(string s) => (s ?? string.Empty).Replace("|", "<pipe>");
+
+    private static string Unescape(string s) => s.Replace("<pipe>", "|");
+
+    private void NotifyPropertyChanged([CallerMemberName] string propertyName = "")
+    {
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+    }
+}
