@@ -743,6 +743,33 @@ namespace Spanner2
             await File.WriteAllTextAsync(tmpPath, json);
             File.Move(tmpPath, finalPath, overwrite: true);
         }
+
+        private static FileSystemWatcher? mcpWatcher;
+
+        /// <summary>
+        /// Hands each request file that a local MCP client drops in <LocalApplicationData>/Spanner/Automation
+        /// (pair_*.json, cmd_*.json, written as .tmp and renamed) to ProcessMcpFileAsync, those already
+        /// waiting included. Started once, when the main window loads.
+        /// </summary>
+        public static void StartMcpFileWatcher()
+        {
+            if (mcpWatcher != null)
+                return;
+            var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Spanner", "Automation");
+            Directory.CreateDirectory(dir);
+            void Hand(string path)
+            {
+                var name = Path.GetFileName(path);
+                if (name.StartsWith("cmd_", StringComparison.OrdinalIgnoreCase) || (name.StartsWith("pair_", StringComparison.OrdinalIgnoreCase) && !name.StartsWith("pair_res_", StringComparison.OrdinalIgnoreCase)))
+                    _ = Task.Run(() => ProcessMcpFileAsync(path));
+            }
+            mcpWatcher = new FileSystemWatcher(dir, "*.json") { NotifyFilter = NotifyFilters.FileName };
+            mcpWatcher.Created += (s, e) => Hand(e.FullPath);
+            mcpWatcher.Renamed += (s, e) => Hand(e.FullPath);
+            mcpWatcher.EnableRaisingEvents = true;
+            foreach (var file in Directory.GetFiles(dir, "*.json"))
+                Hand(file);
+        }
         //----------------------------------------------------------------------------------------------------
         //Live MCP functions
         //Spanner AI functions

@@ -695,6 +695,8 @@ namespace Spanner2
         {
             try
             {
+                // Requests from a local MCP client (the bridge) are taken from here on.
+                AIObjects.StartMcpFileWatcher();
                 // user specified software mode for visual rendering...
                 if (Spanner2.Properties.Settings.Default.DefaultVisualRender == "Software")
                 {
