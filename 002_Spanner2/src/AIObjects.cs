@@ -577,8 +577,8 @@ namespace Spanner2
                                 // Unlike the relay path, the pool path here takes no cancellation
                                 // token.
                                 res = requiresUi
-                                    ? await Application.Current.Dispatcher.InvokeAsync(() => AiTools.ExecuteTool(command, parameters, method2Take, additional, callId: id))
-                                    : await Task.Run(() => AiTools.ExecuteTool(command, parameters, method2Take, additional, callId: ""));
+                                    ? await Application.Current.Dispatcher.InvokeAsync(() => AiTools.ExecuteTool(command, parameters, method2Take, additional, callID: id))
+                                    : await Task.Run(() => AiTools.ExecuteTool(command, parameters, method2Take, additional, callID: ""));
                             }
                             finally
                             {

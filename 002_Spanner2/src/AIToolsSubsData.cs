@@ -279,7 +279,7 @@ namespace Spanner2
 								// The group of each level, from the smallest up.
 								keys = Enumerable.Range(0, levels)
 									.Select(level => string.Join(" / ",
-										columns.Take(levels - level).Select(column => ClassificationValue(product, column))))
+										columns.Take(levels - level).Select(column => ClassValue(product, column))))
 									.ToList()
 							})
 							.OrderBy(fn => fn.keys[0], StringComparer.OrdinalIgnoreCase)

@@ -5,17 +5,6 @@ namespace Spanner2
 {
     public static partial class AiDataTransferModels
     {
-        public partial record ShelvesFaceUpRequest
-        {
-            /// <summary>
-            /// Properties delegate to backing fields declared in another part of this partial
-            /// record, so initializers write those fields directly and the record's value equality
-            /// covers them there.
-            /// </summary>
-            public List<ShelFaceUp> TargetSpaceByShelf { get => hiw; init => hiw = value; }
-            public string returnResults { get => hix; init => hix = value; }
-            public string Method { get => hiy; init => hiy = value; }
-        }
         public record ShelFaceUp(string FittingID, List<PositionSpace> PositionsSpace);
         public record PositionSpace(string PositionID, double LinearSpaceShare);
 

@@ -169,6 +169,11 @@ namespace Spanner2
 				return DemandCantPredict(doc, model);
 			}
 
+			// 'Estimate' or 'Low distribution' where a product's rate of sale is an estimate or rests on under 10% of stores.
+			string aiRateOfSaleNote(ProductObj product) => result.BaseSalesSources != null && result.BaseSalesSources.TryGetValue(product, out CoverageBaseSalesSource? source) && source != null
+				? source.Kind == CoverageBaseSalesKind.Estimated ? "Estimate" : source.IsLowDistribution ? "Low distribution" : string.Empty
+				: string.Empty;
+
 			// What the demand model alone says, when the request changes the range: the like-for-like of every figure.
 			CoveragePredictionResult? baseline = requestChanges
 				                                     ? model.Predict(doc, start, outletIndex, channelIndex, normalise: false)
@@ -415,6 +420,55 @@ namespace Spanner2
 			}
 
 			return string.Join("\n", lines);
+		}
+			/// <summary>
+		/// The products of the document with the given IDs (matched by byID, which ignores case), in the order given;
+		/// each ID that is no product of the document goes into notProducts. No IDs give an empty list.
+		/// </summary>
+		private static List<ProductObj> AiRangeProducts(Dictionary<string, ProductObj> byID, List<string>? ids, List<string> notProducts)
+		{
+			var products = new List<ProductObj>();
+			foreach (string id in ids ?? new List<string>())
+			{
+				if (!string.IsNullOrWhiteSpace(id) && byID.TryGetValue(id.Trim(), out ProductObj? product))
+				{
+					products.Add(product);
+				}
+				else
+				{
+					notProducts.Add(id);
+				}
+			}
+
+			return products;
+		}
+
+		/// <summary>A segment's name for a row, "(no segment)" where there is none.</summary>
+		private static string fln(string? name) => string.IsNullOrEmpty(name) ? "(no segment)" : name;
+
+		/// <summary>An index with two decimals, empty where there is none.</summary>
+		private static string flp(double? index) => index.HasValue && double.IsFinite(index.Value) ? index.Value.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) : string.Empty;
+
+		/// <summary>
+		/// The share of a product's demand that the substitute data set at substituteIndex (the model's) says is lost when it
+		/// is not in range; empty where the model has no substitute data or the product no demand in it. An index that the
+		/// document's sets don't reach is set to -1, so the later rows skip it.
+		/// </summary>
+		private static string AiProductSubstitutes(DocumentObj doc, CoverageModelObj model, ProductObj product, ref int substituteIndex)
+		{
+			if (substituteIndex < 0)
+			{
+				return string.Empty;
+			}
+
+			if (doc.Substitutes == null || substituteIndex >= doc.Substitutes.Count)
+			{
+				substituteIndex = -1;
+				return string.Empty;
+			}
+
+			var node = product.Substitutes.Count > substituteIndex ? product.Substitutes[substituteIndex] : null;
+			return node != null && node.totalDemand > 0 ? SubsPercent(node.lostDemand / node.totalDemand) : string.Empty;
 		}
 	}
 }

@@ -426,5 +426,89 @@ namespace Spanner2
          RecordAiProducts(doc, newProducts, unverified, callID, ret, "AI Clone Products");
          return string.Join("\n", ret);
       }
+         // The product library to use: the saved one named, or else the definition given. Null, with the reason in error, when neither gives one.
+      static ProductLibraryInterfaceObj ResolveProductLibrary(string name, ProductLibraryInterface definition, out string error)
+      {
+         error = null;
+         if (!string.IsNullOrWhiteSpace(name))
+         {
+            ProductLibraryInterfaceObj named = SpannerApp.ProductLibraries.FirstOrDefault(pl => pl.Name == name.Trim())
+               ?? SpannerApp.ProductLibraries.FirstOrDefault(pl => string.Equals(pl.Name, name.Trim(), StringComparison.OrdinalIgnoreCase));
+            if (named != null)
+               return named;
+            if (definition == null)
+            {
+               error = "No product library named " + name + ". The saved ones: " + (SpannerApp.ProductLibraries.Count == 0 ? "none" : string.Join(", ", SpannerApp.ProductLibraries.Select(pl => pl.Name)));
+               return null;
+            }
+         }
+         if (definition == null)
+         {
+            error = "Name a product library in ProductLibraryName, or define one in LibraryDefinition (GetGuide 'Product Library Setup').";
+            return null;
+         }
+         return SpannerProductLibraryInterfaceFromAPISettings(definition);
+      }
+
+      // The product in a library table whose key column holds id (ignoring case), read as a new product of doc; null when there is none.
+      static ProductObj LibraryProduct(ProductLibraryInterfaceObj lib, DataTable table, int keyColumn, string id, DocumentObj doc)
+      {
+         if (table == null || keyColumn < 0 || keyColumn >= table.Columns.Count || string.IsNullOrWhiteSpace(id))
+            return null;
+         DataRow row = table.Rows.Cast<DataRow>().FirstOrDefault(r => string.Equals(Convert.ToString(r[keyColumn])?.Trim(), id.Trim(), StringComparison.OrdinalIgnoreCase));
+         if (row == null)
+            return null;
+         ProductObj product = new ProductObj(doc);
+         lib.ReadDataRow(row, product, lib.UpdateSequence(table));
+         return product;
+      }
+
+      // Gives a new product its classifications (by heading) and properties, flags it unverified when asked (unless a Colour is given),
+      // adds it to the document and keeps its undo step in newProducts. Returns its ID and name, with whatever could not be set.
+      static string FinishAiProduct(DocumentObj doc, ProductObj product, Dictionary<string, object> classifications, List<KeyValuePair<string, object>> characteristics, bool unverified, string doingAction, List<DoingObj> newProducts)
+      {
+         List<string> issues = new List<string>();
+         if (classifications != null)
+         {
+            foreach (KeyValuePair<string, object> classification in classifications)
+            {
+               string heading = classification.Key?.Trim() ?? string.Empty;
+               int index = doc.ClassificationHeadings.IndexOf(heading);
+               if (index < 0)
+                  index = doc.ClassificationHeadings.ToList().FindIndex(h => h.Equals(heading, StringComparison.OrdinalIgnoreCase));
+               if (index < 0)
+               {
+                  issues.Add("no classification " + classification.Key);
+                  continue;
+               }
+               while (product.Classifications.Count <= index)
+                  product.Classifications.Add(string.Empty);
+               product.Classifications[index] = Convert.ToString(AiValue(classification.Value), System.Globalization.CultureInfo.InvariantCulture) ?? string.Empty;
+            }
+         }
+         if (unverified && !characteristics.Any(c => string.Equals(c.Key?.Replace(" ", string.Empty), "Colour", StringComparison.OrdinalIgnoreCase) || string.Equals(c.Key?.Replace(" ", string.Empty), "Color", StringComparison.OrdinalIgnoreCase)))
+            characteristics.Insert(0, new KeyValuePair<string, object>("Colour", UnverifiedProductColour));
+         foreach (KeyValuePair<string, object> characteristic in characteristics)
+         {
+            string issue = SetNewProductProperty(product, characteristic.Key ?? string.Empty, AiValue(characteristic.Value));
+            if (issue != null)
+               issues.Add(issue);
+         }
+         doc.Products.Add(product);
+         newProducts.Add(new DoingObj(doc) { doingAction = doingAction, targetObject = product });
+         return product.ID + " " + product.Name + (issues.Count > 0 ? " (not set: " + string.Join("; ", issues) + ")" : string.Empty);
+      }
+
+      // Records the products added in one call as one undo, tagged with the call's ID, and says how many there were.
+      static void RecordAiProducts(DocumentObj doc, List<DoingObj> newProducts, bool unverified, string callID, List<string> ret, string doingAction)
+      {
+         if (newProducts.Count == 0)
+         {
+            ret.Add("No products added");
+            return;
+         }
+         doc.AddUndo(new DoingObj(doc) { doingAction = doingAction, referenceObject1 = newProducts, callID = callID });
+         ret.Add(newProducts.Count + (newProducts.Count == 1 ? " product" : " products") + " added" + (unverified ? ", flagged unverified (coloured " + UnverifiedProductColour + ")" : string.Empty) + ". UndoLast removes them.");
+      }
    }
 }

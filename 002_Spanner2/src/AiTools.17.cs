@@ -274,4 +274,22 @@ public static partial class AiTools
         }
         return null;
     }
+    /// <summary>The facings a product has on a planogram, over all its positions there.</summary>
+    static int Facings(ProductObj pr, PlanogramObj plan) => plan.Positions().Where(psn => psn.Product == pr).Sum(psn => psn.Facings);
+
+    /// <summary>Where a product stands on a planogram: the bay number and the Y of the shelf (mm) of each position, e.g. "2/1200".</summary>
+    static string Locations(ProductObj pr, PlanogramObj plan) => string.Join(", ", plan.Positions().Where(psn => psn.Product == pr)
+        .Select(psn => $"{plan.Bays.IndexOf(psn.Bay) + 1}/{OneDecimal((psn.Fitting?.Y ?? 0) / 1000d)}").Distinct());
+
+    /// <summary>A number with one decimal, e.g. 12.5.</summary>
+    static string OneDecimal(double value) => value.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture);
+
+    /// <summary>The change from one value to another as a percentage, e.g. +25.0%; "new" where there was nothing before.</summary>
+    static string VarDesc(double from, double to) => from > 0 ? ((to - from) / from).ToString("+0.0%;-0.0%;0.0%", System.Globalization.CultureInfo.InvariantCulture) : to > 0 ? "new" : "na";
+
+    /// <summary>A product's value of the classification at index, empty where it has none.</summary>
+    static string ClassValue(ProductObj pr, int index) => index < pr.Classifications.Count ? pr.Classifications[index] ?? string.Empty : string.Empty;
+
+    /// <summary>A share as a percentage with one decimal, e.g. 0.25 gives 25.0%.</summary>
+    static string Percent(double share) => double.IsFinite(share) ? share.ToString("0.0%", System.Globalization.CultureInfo.InvariantCulture) : "na";
 }

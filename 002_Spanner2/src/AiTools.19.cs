@@ -11,7 +11,7 @@ namespace Spanner2;
 public static partial class AiTools
 {
 	//Finds a product, document, planogram, bay, fitting, point of sale or position by its ID; IDs added earlier in the same call are looked up first.
-	public static object GetItemFromID(string EntityType, string id, Dictionary<string, object> tempIDAdditions)
+	public static object GetItemFromID(string EntityType, string id, Dictionary<string, object> tempIDAdditions = null)
 	{
 		if (string.IsNullOrEmpty(id) || EntityType == null) { return null; }
 		if (tempIDAdditions != null && tempIDAdditions.ContainsKey(id)) { return tempIDAdditions[id]; }

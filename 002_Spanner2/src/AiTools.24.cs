@@ -45,7 +45,7 @@ namespace Spanner2
 
 		string permissionRefusal = AiPermissionRefusal(
 				IsNetworkFolder(folder, out string networkWhy) ?
-				AiPermission.NetworkFolders : AiPermission.Directories,
+				AiPermission.SearchNetworkDirectories : AiPermission.SearchLocalDirectories,
 				networkWhy);
 		if (permissionRefusal != null)
 			return permissionRefusal;
@@ -367,7 +367,7 @@ namespace Spanner2
 				{
 					string permissionRefusal = AiPermissionRefusal(
 							IsNetworkFolder(folder, out string networkWhy) ?
-							AiPermission.NetworkFolders : AiPermission.Directories,
+							AiPermission.SearchNetworkDirectories : AiPermission.SearchLocalDirectories,
 							networkWhy);
 					if (permissionRefusal != null)
 					{
