@@ -100,10 +100,9 @@ namespace Spanner2
 						}
 						// How much of the shelf the moves leave spare; this can be negative
 						long spareAfterMoves = ShelfSpareSpace(shelf);
-						// Counts stocked positions (for the current customer match when StkItem is
-						// set) whose movement is under one unit, because days of cover cannot be
-						// worked out for them.
-						int unfaceableCount = shelf.Positions.Count(fp => (StkItem != null ? fp.GTINObj?.Stock?.TryGetValue(StkItem.CustomerMatch, out _) == true : (fp.GTINObj?.Stock?.Count ?? 0) > 0) && fp.MovementUnits < 1M);
+						// Counts the positions with a product but no sales movement, because days of
+						// cover cannot be worked out for them.
+						int unfaceableCount = shelf.Positions.Count(fp => fp.Product != null && !(fp.Movement > 0d));
 						docOut.Add($"Shelf {sh.FittingID}: {(spareAfterMoves >= 0 ? $"{Mm(spareAfterMoves)} mm spare of {Mm(shelf.Width)} mm" : $"needs {Mm(-spareAfterMoves)} mm more than its {Mm(shelf.Width)} mm")}{(unfaceableCount > 0 ? $"; {unfaceableCount} position{(unfaceableCount == 1 ? " has" : "s have")} no sales movement, so only the case rule sets {(unfaceableCount == 1 ? "its" : "their")} facings" : "")}.");
 					}
 					else

@@ -288,7 +288,7 @@ public static partial class AiTools
     static string VarDesc(double from, double to) => from > 0 ? ((to - from) / from).ToString("+0.0%;-0.0%;0.0%", System.Globalization.CultureInfo.InvariantCulture) : to > 0 ? "new" : "na";
 
     /// <summary>A product's value of the classification at index, empty where it has none.</summary>
-    static string ClassValue(ProductObj pr, int index) => index < pr.Classifications.Count ? pr.Classifications[index] ?? string.Empty : string.Empty;
+    static string ClassValue(ProductObj pr, int index) => index >= 0 && index < pr.Classifications.Count ? pr.Classifications[index] ?? string.Empty : string.Empty;
 
     /// <summary>A share as a percentage with one decimal, e.g. 0.25 gives 25.0%.</summary>
     static string Percent(double share) => double.IsFinite(share) ? share.ToString("0.0%", System.Globalization.CultureInfo.InvariantCulture) : "na";

@@ -435,4 +435,6 @@ public static partial class AiTools
 		Spanner2.Properties.Settings.Default.Save();
 		return null;
 	}
+	/// <summary>An undo group as the AI sees it: its call ID and how many changes it holds.</summary>
+	private static string FormatUndoGroup((string callID, int count) group) => $"{group.callID} ({group.count} {(group.count == 1 ? "change" : "changes")})";
 }

@@ -499,5 +499,21 @@ public static partial class AiTools
                 return ex.Message;
             }
         }
+                /// <summary>The value f gives, or the type's default where it throws (a settings line that can't be read).</summary>
+        private static T TryOrDefault<T>(Func<T> f)
+        {
+            try { return f(); }
+            catch { return default; }
+        }
+
+        /// <summary>The position labels as they now stand: style, visibility and the label options to choose from.</summary>
+        private static string GetPositionLabelSettings()
+        {
+            string[] styles = { "Contrast", "BlackOnWhite", "WhiteOnBlack", "BlackOnHalfTransparentWhite" };
+            int display = SpannerApp.PositionLabelDisplayIndex, visibility = SpannerApp.PositionLabelVisibilityIndex;
+            return "Position labels: Style " + (display >= 0 && display < styles.Length ? styles[display] : display.ToString())
+                + ", Visibility " + (visibility == -1 ? "Hide" : visibility == 0 ? "HideOnImages" : "Show")
+                + ". Label options: " + (SpannerApp.LabelOptions == null || !SpannerApp.LabelOptions.Any() ? "none" : string.Join(", ", SpannerApp.LabelOptions)) + ".";
+        }
         }
 }

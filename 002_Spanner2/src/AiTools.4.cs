@@ -78,6 +78,21 @@ public static partial class AiTools
             // share one read.
             var sheetsRead = new Dictionary<string, (List<List<string>> rows, string resolved)>(StringComparer.OrdinalIgnoreCase); // the file is read once, whatever number of areas come out of it
 
+            // Reads the sheet an area is on from the request's file, once for each path and sheet; null, or why it can't be read.
+            string? ReadArea(string what, string? sheetName, out List<List<string>> rows, out string resolved)
+            {
+                string key = request.FilePath!.Trim() + "|" + (sheetName ?? string.Empty).Trim();
+                if (sheetsRead.TryGetValue(key, out var read))
+                {
+                    (rows, resolved) = read;
+                    return null;
+                }
+                string? why = ReadSheetRows(what, request.FilePath, sheetName, out rows, out resolved);
+                if (why is null)
+                    sheetsRead[key] = (rows, resolved);
+                return why;
+            }
+
             // The transfers area (transfers between the single products in it, one row for each product
             // and substitute).
             List<SubstituteImport.TransferRow>? transfers = null;

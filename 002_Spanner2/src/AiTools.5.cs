@@ -49,11 +49,11 @@ namespace Spanner2
             text.Add($"{SubsCount(top, "product", null)} in {SubsCount(byLevel[levels - 1].Count, "top group", null)}; {SubsCount(levels, "level", null)}{(levels > 1 ? $", level {levels} the top and level 1 the finest" : string.Empty)}.");
             // Blank, missing or out-of-range names fall back to a numbered label; a single-level
             // grouping drops the level from the label, so 0 at one level reads "Group 1".
-            string groupName(int column, int group) => column < grouping.GroupNames.Length
-                && group < grouping.GroupNames[column].Length
+            string groupName(int column, int group) => column < grouping.GroupNames.Count
+                && group < grouping.GroupNames[column].Count
                 && !string.IsNullOrWhiteSpace(grouping.GroupNames[column][group])
                     ? grouping.GroupNames[column][group].Trim()
-                    : (grouping.GroupNames.Length == 1 ? $"Group {group + 1}" : $"Level {column + 1} group {group + 1}");
+                    : (grouping.GroupNames.Count == 1 ? $"Group {group + 1}" : $"Level {column + 1} group {group + 1}");
             // The splits every group of two or more products makes, and which classification's
             // values tell each split's parts apart.
             SubstituteGrouping.ReadOuts divisions = SubstituteGrouping.Describe(grouping.Products, grouping.Indices, grouping.GroupNames, indx, doc.ClassificationHeadings);
@@ -167,6 +167,18 @@ namespace Spanner2
             // For 6 of 8 products sharing "A / B", this reads "A / B" and 75% as SubsPercent
             // formats it.
             return $"{best.Key} {SubsPercent((double)best.Count() / products.Count)}";
+        }
+            /// <summary>Sums over a document's substitute data</summary>
+        private static class SubBodyMath
+        {
+            /// <summary>A product's total demand in the substitute data set at index, 0 where it has none.</summary>
+            public static double ProductTotal(DocumentObj doc, int index, ProductObj product)
+            {
+                if (product == null || index < 0 || index >= product.Substitutes.Count || product.Substitutes[index] == null)
+                    return 0d;
+                double total = product.Substitutes[index].totalDemand;
+                return double.IsFinite(total) && total > 0 ? total : 0d;
+            }
         }
     }
 }

@@ -480,5 +480,30 @@ namespace Spanner2
                    $"{(asDefault ? ", and made the default for new documents" : string.Empty)}." +
                    (model.CalculatedClassifications.Count > 0 ? $" It carries the calculated classifications it uses ({string.Join(", ", model.CalculatedClassifications.Select(c => c.Item1))}), which a document that lacks them is given with the model." : string.Empty);
         }
+            /// <summary>A value of a heading as it is written back to the AI: the empty value as (blank).</summary>
+        private static string HeadingText(string value) => string.IsNullOrEmpty(value) ? "(blank)" : value;
+
+        /// <summary>
+        /// The values that the attribute's matrix of the segment holds (each end of each pair), copies of the heading's
+        /// values that no product of the segment need still show, less those already in known.
+        /// </summary>
+        private static List<string> CopiesOfAHeading(CoverageAttribute attr, CoverageSegment seg, List<string> known)
+        {
+            return attr.Strengths.Keys.SelectMany(key => new[] { key.From ?? string.Empty, key.To ?? string.Empty })
+                       .Distinct().Where(value => !known.Contains(value)).ToList();
+        }
+
+        /// <summary>
+        /// Finds the value the AI asked for among the known values of the attribute (exactly, else ignoring case; "(blank)"
+        /// or nothing for the empty value). Null with the value found, or the refusal when it is none of them.
+        /// </summary>
+        private static string DemandOneValueOfAMatrix(string asked, out string value, CoverageAttribute attr, CoverageSegment seg, List<string> known)
+        {
+            string wanted = asked == null || asked.Trim().Equals("(blank)", StringComparison.OrdinalIgnoreCase) ? string.Empty : asked.Trim();
+            value = known.FirstOrDefault(k => k == wanted) ?? known.FirstOrDefault(k => string.Equals(k, wanted, StringComparison.OrdinalIgnoreCase));
+            if (value != null)
+                return null;
+            return $"segment '{seg.Name}' {attr.Name} has no value '{asked}': its values are {(known.Count == 0 ? "none" : string.Join(", ", known.Take(ClashListLimit).Select(HeadingText)))}";
+        }
     }
 }

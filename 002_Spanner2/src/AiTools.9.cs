@@ -7,6 +7,9 @@ namespace Spanner2
 {
 	public static partial class AiTools
 	{
+/// <summary>An outlet's or channel's name in quotes, "(none)" where there is none.</summary>
+static string SubsName(string name) => string.IsNullOrEmpty(name) ? "(none)" : "'" + name + "'";
+
 static string DemandSalesDataText(DocumentObj doc, CoverageDemandModel model, int outlet, int channel)
 {
 	if (model.UsesSubstituteDemand)

@@ -518,5 +518,16 @@ namespace Spanner2 {
 			}
 			return string.Join("\n", ResponseList);
 		}
+			/// <summary>A name squashed for matching: lower case, with spaces, hyphens, underscores and dots left out ("Middle X" gives "middlex").</summary>
+		private static string fla(string s) => new string((s ?? string.Empty).Where(c => !char.IsWhiteSpace(c) && c != '-' && c != '_' && c != '.').ToArray()).ToLowerInvariant();
+
+		/// <summary>Reads a length in mm, written with the invariant culture and an optional "mm" after it.</summary>
+		private static bool fld(string s, out double mm)
+		{
+			string text = (s ?? string.Empty).Trim();
+			if (text.EndsWith("mm", StringComparison.OrdinalIgnoreCase))
+				text = text[..^2].TrimEnd();
+			return double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out mm) && double.IsFinite(mm);
+		}
 	}
 }

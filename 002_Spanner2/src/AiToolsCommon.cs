@@ -572,5 +572,22 @@ namespace Spanner2
             using SkiaSharp.SKData jpgData = image.Encode(SkiaSharp.SKEncodedImageFormat.Jpeg, 85);
             return (jpgData.ToArray(), "image/jpeg", w, h);
         }
+            /// <summary>The text of an argument, its name matched without regard to case; null where it is missing or null. A number or true/false comes as its JSON text.</summary>
+        private static string fmj(JsonElement arguments, string name)
+        {
+            if (arguments.ValueKind != JsonValueKind.Object)
+                return null;
+            foreach (JsonProperty property in arguments.EnumerateObject())
+            {
+                if (property.Name.Equals(name, StringComparison.OrdinalIgnoreCase))
+                    return property.Value.ValueKind switch
+                    {
+                        JsonValueKind.String => property.Value.GetString(),
+                        JsonValueKind.Null or JsonValueKind.Undefined => null,
+                        _ => property.Value.GetRawText()
+                    };
+            }
+            return null;
+        }
     }
 }

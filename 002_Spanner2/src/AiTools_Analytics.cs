@@ -152,7 +152,7 @@ namespace Spanner2
                 var output = new List<(string Header, System.Reflection.PropertyInfo? Property, System.Reflection.MethodInfo? Method, int SaleIndex, double Factor, bool IsPercentage)>();
                 if (reportRequest.Metrics != null)
                 {
-                    for (var i = 0; i < reportRequest.Metrics.Length; i++)
+                    for (var i = 0; i < reportRequest.Metrics.Count; i++)
                     {
                         var resultString = reportRequest.Metrics[i];
                         if (string.IsNullOrWhiteSpace(resultString.MetricName)) continue;
@@ -383,5 +383,17 @@ namespace Spanner2
                 return exception.Message;
             }
         }
+            /// <summary>The row a product falls in for a classification dimension: its value of the heading at indx, empty where it has none.</summary>
+        private static string GroupingBy(int indx, ProductObj product) => product == null ? string.Empty : ClassValue(product, indx);
+
+        /// <summary>A report cell as a number: numbers as they are, number text read with the invariant culture, anything else 0.</summary>
+        private static double ReportNumericValue(object? value) => value switch
+        {
+            null => 0d,
+            double d => double.IsFinite(d) ? d : 0d,
+            string s => double.TryParse(s, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double parsed) ? parsed : 0d,
+            IConvertible c => Convert.ToDouble(c, System.Globalization.CultureInfo.InvariantCulture),
+            _ => 0d
+        };
     }
 }
