@@ -443,6 +443,9 @@ namespace Spanner2
 			return products;
 		}
 
+		/// <summary>The group a product falls in for a balance by classifications: its values of the columns, joined by " / ".</summary>
+		private static string AiProductClassification(DocumentObj doc, ProductObj product, List<int> columns) => string.Join(" / ", columns.Select(column => ClassValue(product, column)));
+
 		/// <summary>A segment's name for a row, "(no segment)" where there is none.</summary>
 		private static string fln(string? name) => string.IsNullOrEmpty(name) ? "(no segment)" : name;
 

@@ -402,10 +402,10 @@ namespace Spanner2
                                         totalChanges++;
 
                                         // Apply manual-layout placement supplied on the Add (Index and NewIndex are already handled above)
-                                        var addRowDoing = ManualRowsDoing((PositionObj)item, (FittingObj)itemParent, edit.Properties, allowAbsolute: true);
+                                        var addRowDoing = ManualRowsDoing((PositionObj)item, (FittingObj)itemParent, edit.Properties, justAdded: true);
                                         if (addRowDoing != null)
                                         {
-                                            addRowDoing.DoingDo(recordOnly: false);
+                                            addRowDoing.DoingDo(asUndo: false);
                                             DoingList.Add(addRowDoing);
                                         }
                                         break;
@@ -515,7 +515,7 @@ namespace Spanner2
                                                     index1 = oldIndex,
                                                     index2 = newIndex
                                                 };
-                                                doingItem.DoingDo(recordOnly: false);
+                                                doingItem.DoingDo(asUndo: false);
                                                 DoingList.Add(doingItem);
                                                 totalChanges++;
                                                 if (payload.returnResults == null)
@@ -561,7 +561,7 @@ namespace Spanner2
                                                             index2 = bayShunt - 1,
                                                             targetObject = currentBay
                                                         };
-                                                        doingItem.DoingDo(recordOnly: false);
+                                                        doingItem.DoingDo(asUndo: false);
                                                         DoingList.Add(doingItem);
                                                     }
                                                 }
@@ -576,7 +576,7 @@ namespace Spanner2
                                                             index2 = bayShunt + 1,
                                                             targetObject = currentBay
                                                         };
-                                                        doingItem.DoingDo(recordOnly: false);
+                                                        doingItem.DoingDo(asUndo: false);
                                                         DoingList.Add(doingItem);
                                                     }
                                                 }
@@ -703,7 +703,7 @@ namespace Spanner2
                                                             referenceObject3 = normalRow,
                                                             positionsDetails = position.Fitting.PositionsDetails()
                                                         };
-                                                        pegHolesDoing.DoingDo(recordOnly: false);
+                                                        pegHolesDoing.DoingDo(asUndo: false);
                                                         DoingList.Add(pegHolesDoing);
                                                         totalChanges++;
                                                         if (payload.returnResults == null)
@@ -751,7 +751,7 @@ namespace Spanner2
                                                             referenceObject3 = posX,
                                                             doingReference = "Insert Row " + (itemParent3.Positions.Any(psn => psn != position && psn.RowX == rowX) ? "Z" : "X")
                                                         };
-                                                        chestDoing.DoingDo(recordOnly: false);
+                                                        chestDoing.DoingDo(asUndo: false);
                                                         DoingList.Add(chestDoing);
                                                         totalChanges++;
                                                         if (payload.returnResults == null)
@@ -806,7 +806,7 @@ namespace Spanner2
                                                             }
                                                         }
                                                     }
-                                                    position2FittingDoing.DoingDo(recordOnly: false);
+                                                    position2FittingDoing.DoingDo(asUndo: false);
                                                     DoingList.Add(position2FittingDoing);
                                                     totalChanges++;
                                                     if (payload.returnResults == null)
@@ -858,7 +858,7 @@ namespace Spanner2
                                                     targetObject = item,
                                                     index1 = ((PlanogramObj)item).Doc.Planograms.IndexOf((PlanogramObj)item)                     // Undo knows where to replace
                                                 };
-                                                doingItem.DoingDo(recordOnly: false);
+                                                doingItem.DoingDo(asUndo: false);
                                                 DoingList.Add(doingItem);
                                                 totalChanges++;
                                                 if (payload.returnResults == null)
@@ -867,7 +867,7 @@ namespace Spanner2
                                             break;
                                         case "ProductObj":
                                             var doingItem2 = new DoingObj(((ProductObj)item).Doc) { doingAction = "Delete Product", targetObject = item };
-                                            doingItem2.DoingDo(recordOnly: false);
+                                            doingItem2.DoingDo(asUndo: false);
                                             DoingList.Add(doingItem2);
                                             totalChanges++;
                                             if (payload.returnResults == null)
@@ -880,7 +880,7 @@ namespace Spanner2
                                                 targetObject = item,
                                                 index1 = ((BayObj)item).Planogram.Bays.IndexOf((BayObj)item)                     // Undo knows where to insert
                                             };
-                                            doingItem3.DoingDo(recordOnly: false);
+                                            doingItem3.DoingDo(asUndo: false);
                                             DoingList.Add(doingItem3);
                                             totalChanges++;
                                             if (payload.returnResults == null)
@@ -890,7 +890,7 @@ namespace Spanner2
                                             // A snapshot of the positions is taken before the
                                             // delete so Undo can restore the fitting's contents.
                                             var doingItem4 = new DoingObj(((FittingObj)item).Planogram.Doc) { doingAction = "Delete Fitting", targetObject = item, positionsDetails = ((FittingObj)item).PositionsDetails() };
-                                            doingItem4.DoingDo(recordOnly: false);
+                                            doingItem4.DoingDo(asUndo: false);
                                             DoingList.Add(doingItem4);
                                             totalChanges++;
                                             if (payload.returnResults == null)
@@ -898,7 +898,7 @@ namespace Spanner2
                                             break;
                                         case "PositionObj":
                                             var doingItem5 = new DoingObj(((PositionObj)item).Planogram.Doc) { doingAction = "Delete Position", targetObject = item, positionsDetails = ((PositionObj)item).Fitting.PositionsDetails() };
-                                            doingItem5.DoingDo(recordOnly: false);
+                                            doingItem5.DoingDo(asUndo: false);
                                             DoingList.Add(doingItem5);
                                             totalChanges++;
                                             if (payload.returnResults == null)
@@ -906,7 +906,7 @@ namespace Spanner2
                                             break;
                                         case "PointOfSaleObj":
                                             var doingItem6 = new DoingObj(((PointOfSaleObj)item).Planogram.Doc) { doingAction = "Delete Point_of_Sale", targetObject = item };       // doing point_of_sale should handle deletion
-                                            doingItem6.DoingDo(recordOnly: false);
+                                            doingItem6.DoingDo(asUndo: false);
                                             DoingList.Add(doingItem6);
                                             totalChanges++;
                                             if (payload.returnResults == null)
@@ -976,7 +976,7 @@ namespace Spanner2
                                             }
                                             else if (newDoing.doingAction != "NO CHANGE")
                                             {
-                                                newDoing.DoingDo(recordOnly: false);
+                                                newDoing.DoingDo(asUndo: false);
                                                 DoingList.Add(newDoing);
                                                 changes++;
                                             }
@@ -1008,7 +1008,7 @@ namespace Spanner2
                                                 index2 = bayShunt - 1,
                                                 targetObject = bayAdded
                                             };
-                                            doingItem.DoingDo(recordOnly: false);
+                                            doingItem.DoingDo(asUndo: false);
                                             DoingList.Add(doingItem);
                                         }
                                         if (oldIndex > newIndex && payload.returnResults == null)
@@ -1033,7 +1033,7 @@ namespace Spanner2
                                                     index1 = oldIndex,
                                                     index2 = newIndex
                                                 };
-                                                doingPlanogram.DoingDo(recordOnly: false);
+                                                doingPlanogram.DoingDo(asUndo: false);
                                                 DoingList.Add(doingPlanogram);
                                                 if (payload.returnResults == null)
                                                 {

@@ -38,7 +38,7 @@ public static partial class AiTools
             var options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
             // Names are matched case-insensitively. A JSON null would make req null, and the
             // resulting exception message is returned by the catch below.
-            var req = JsonSerializer.Deserialize<GetFixtureData>(arguments, options)!;
+            var req = JsonSerializer.Deserialize<AiDataTransferModels.GetFixtureData>(arguments, options)!;
 
             // 'Tree' returns the logical tree of the planograms.
             // 'Clashes' is used to list clashes and overhangs.

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text.Json;
+using static Spanner2.AiDataTransferModels;
 
 namespace Spanner2
 {

@@ -39,14 +39,14 @@ namespace Spanner2
                          + "PromptUserForFile first, or give the file's path.";
                 filePathX = AiDataTransferModels.SpannerApp.filePromptResult;
             }
-            else filePathX = SpannerFunctions.FilePathSubstitutions(filPath: filePathX);
+            else filePathX = SpannerFunctions.FilePathSubstitutions(filePathX);
             if (!File.Exists(filePathX)) return what + ": " + filePathX + " does not exist/not found";
             ImportSheetObj sheet;
             try
             {
                 if (String.Equals(Path.GetExtension(filePathX), ".csv", StringComparison.OrdinalIgnoreCase))
                 {
-                    sheet = CsvSheet(filePath: filePathX, startRow: 0, startCol: 0);
+                    sheet = CsvSheet(filePathX, 0, 0);
                     source = Path.GetFileName(filePathX);
                 }
                 else
@@ -56,7 +56,7 @@ namespace Spanner2
                     using (FileStream fileStream = new FileStream(filePathX, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     using (DocumentFormat.OpenXml.Packaging.SpreadsheetDocument wbDoc = DocumentFormat.OpenXml.Packaging.SpreadsheetDocument.Open(fileStream, false))
                     {
-                        List<(string name, bool hidden)> names = ExcelFunctions.SheetNamesWithHidden(wbDoc: wbDoc);
+                        List<(string name, bool hidden)> names = ExcelFunctions.SheetNamesWithHidden(wbDoc);
                         string list = String.Join(", ", from s in names select s.name + (s.hidden ? " (hidden)" : String.Empty));
                         string sheetNameX;
                         if (String.IsNullOrWhiteSpace(sheetName))
@@ -80,7 +80,7 @@ namespace Spanner2
                             sheetNameX = names.Any(s => s.name == asked) ? asked : names.FirstOrDefault(s => s.name.Equals(asked, StringComparison.OrdinalIgnoreCase)).name;
                             if (sheetNameX == null) return what + $": sheet '{sheetName}' not found. Its sheets: {list}";
                         }
-                        sheet = ExcelFunctions.ImportSheet(wbDoc: wbDoc, sheetName: sheetNameX, colwdth: 0, hrzcols: 0, frzrows: 0);
+                        sheet = ExcelFunctions.ImportSheet(wbDoc, sheetNameX, 0);
                         source = Path.GetFileName(filePathX) + " sheet '" + sheetNameX + "'";
                     }
                 }
@@ -119,7 +119,7 @@ namespace Spanner2
             string s = letters?.Trim().ToUpperInvariant();
             // Letters only, at most three, so ColNo never sees text beyond column XFD's width.
             if (String.IsNullOrEmpty(s) || s.Length > 3 || !s.All(c => c >= 'A' && c <= 'Z')) return 0;
-            int col = ExcelFunctions.ColNo(colTxt: s);
+            int col = ExcelFunctions.ColNo(s);
             // 16384 is the column number of XFD, the last column a sheet has.
             return col >= 1 && col <= 16384 ? col : 0;
         }
@@ -156,14 +156,14 @@ namespace Spanner2
                 ValueTuple<int, int> columns = ProductMatching.SuggestCodePairColumns(rows, importIDs, doc.Products);
                 if (columns.Item1 == 0) lines.Add($"Match file {source}: no columns were given and no column holds a product code of the sales file as Spanner "
                     + "reads it (after any Check Digit, UPC13 or IRI2UPC command), so it can't be used as it stands.");
-                else if (columns.Item2 == 0) lines.Add($"Match file {source}: no columns were given. Column {ExcelFunctions.ColName(columnNo: columns.Item1)} holds product codes "
+                else if (columns.Item2 == 0) lines.Add($"Match file {source}: no columns were given. Column {ExcelFunctions.ColName(columns.Item1)} holds product codes "
                     + "of the sales file, but no other column holds a product ID, UPC or match code of a product in the document, so it can't be used as it stands.");
                 else
                 {
                     ValueTuple<int, int, int> suggested = ProductMatching.CodePairCoverage(ProductMatching.ReadCodePairs(rows, columns.Item1, columns.Item2),
                         importIDs, doc.Products);
                     lines.Add($"Match file {source}: no columns were given, so nothing was matched through it. Suggested: ImportCodeColumn "
-                        + $"'{ExcelFunctions.ColName(columnNo: columns.Item1)}' and SpannerCodeColumn '{ExcelFunctions.ColName(columnNo: columns.Item2)}' "
+                        + $"'{ExcelFunctions.ColName(columns.Item1)}' and SpannerCodeColumn '{ExcelFunctions.ColName(columns.Item2)}' "
                         + $"({suggested.Item3} of its rows pair a product code of the sales file with a product in the document). Check them against the sheet, "
                         + "then call Step3_MatchProducts with both to apply.");
                 }
@@ -174,8 +174,8 @@ namespace Spanner2
                 // The pairs are kept on the session so a later call that rebuilds the matching
                 // applies them again without the file.
                 sdi.aiMatchFilePairs = ProductMatching.ReadCodePairs(rows, importCodeColumn, spannerCodeColumn);
-                sdi.aiMatchFileSource = $"{source}, import codes in column {ExcelFunctions.ColName(columnNo: importCodeColumn)}, "
-                    + $"Spanner codes in column {ExcelFunctions.ColName(columnNo: spannerCodeColumn)}";
+                sdi.aiMatchFileSource = $"{source}, import codes in column {ExcelFunctions.ColName(importCodeColumn)}, "
+                    + $"Spanner codes in column {ExcelFunctions.ColName(spannerCodeColumn)}";
             }
             else if (matchingRestarted && sdi.aiMatchFilePairs != null) pairsApplied = true;
             else return lines;

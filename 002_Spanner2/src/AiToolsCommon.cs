@@ -441,7 +441,7 @@ namespace Spanner2
                     {
                         return;
                     }
-                    System.Windows.Media.Imaging.BitmapSource? bmp = planogram.FrontOnDrawingsImage(maxDimension: 1568, showImages: showImages);
+                    System.Windows.Media.Imaging.BitmapSource? bmp = planogram.FrontOnDrawingsImage(maxDimension: 1568, images: showImages);
                     if (bmp == null)
                     {
                         return;
@@ -555,7 +555,7 @@ namespace Spanner2
             // scale 0.1568 gives 0.47, which rounds to 0 and is raised to 1.
             int w = Math.Max(1, (int)Math.Round(srcBitmap.Width * scale));
             int h = Math.Max(1, (int)Math.Round(srcBitmap.Height * scale));
-            using SkiaSharp.SKBitmap bitmap = scale < 1.0 ? srcBitmap.Resize(new SkiaSharp.SKImageInfo(w, h), SkiaSharp.SKFilterQuality.High) : srcBitmap;
+            using SkiaSharp.SKBitmap bitmap = scale < 1.0 ? srcBitmap.Resize(new SkiaSharp.SKImageInfo(w, h), new SkiaSharp.SKSamplingOptions(SkiaSharp.SKCubicResampler.Mitchell)) : srcBitmap;
             using SkiaSharp.SKImage image = SkiaSharp.SKImage.FromBitmap(bitmap);
 
             //PNG when the source was PNG and the result fits under the API's ~4MB per-image ceiling - otherwise drop to JPEG
