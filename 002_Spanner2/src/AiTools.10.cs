@@ -17,7 +17,7 @@ namespace Spanner2
 			// Returns an empty cell when the whole is zero or negative, so a segment with no sales
 			// shows no share instead of dividing by zero.
 			string Share(double part, double whole) => whole > 0d ? SubsPercent(part / whole) : string.Empty;
-			CoverageModelObj? model = doc.CoverageModel;
+			CoverageDemandModel? model = doc.CoverageModel;
 			if (model == null)
 			{
 				return "The document has no demand model to predict with. Build one with Action 'Build', or apply a saved one "
@@ -176,7 +176,7 @@ namespace Spanner2
 
 			// What the demand model alone says, when the request changes the range: the like-for-like of every figure.
 			CoveragePredictionResult? baseline = requestChanges
-				                                     ? model.Predict(doc, start, outletIndex, channelIndex, normalise: false)
+				                                     ? model.Predict(doc, start, outletIndex, channelIndex)
 				                                     : null;
 
 			// The space model, tied to the demand model: its effect on predicted demand, from the products' planogram
@@ -186,7 +186,7 @@ namespace Spanner2
 			// The space model needs real positions, so it applies only to an unchanged planogram
 			// range. Any Add, Remove or ProductIDs-derived range turns it off.
 			bool spaceOnPositions = (range == "Planogram" || range == "Comparison") && !requestChanges;
-			CoverageSpace.Result? space = null;
+			CoverageSpaceResult? space = null;
 			if (spaceModel != null && spaceOnPositions)
 			{
 				// A product with no merchandising index gets NaN rather than a neutral 1;
@@ -352,7 +352,7 @@ namespace Spanner2
 				                                                                  .OrderByDescending(p => range2.Contains(p))
 				                                                                  .ThenByDescending(p => range2.Contains(p)
 					                                                                                         ? result.Incremental[p]
-					                                                                                         : baseline != null ? baseline.Incremental[p] : next.Index(p) ?? -1)
+					                                                                                         : baseline != null ? baseline.Incremental[p] : double.IsFinite(next.Index(p)) ? next.Index(p) : -1)
 				                                                                  .ToList();
 				lines.Add(SubsCount(products.Count, "product") + (products.Count > limit ? $", {limit} listed (raise MaxRows, or name products in ProductIDs with a Range)" : string.Empty)
 					          + ": those in range first, by predicted sales, then the rest by what the range would gain. "
@@ -457,7 +457,7 @@ namespace Spanner2
 		/// is not in range; empty where the model has no substitute data or the product no demand in it. An index that the
 		/// document's sets don't reach is set to -1, so the later rows skip it.
 		/// </summary>
-		private static string AiProductSubstitutes(DocumentObj doc, CoverageModelObj model, ProductObj product, ref int substituteIndex)
+		private static string AiProductSubstitutes(DocumentObj doc, CoverageDemandModel model, ProductObj product, ref int substituteIndex)
 		{
 			if (substituteIndex < 0)
 			{

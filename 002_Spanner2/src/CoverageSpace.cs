@@ -128,6 +128,13 @@ namespace Spanner2
         public Dictionary<ProductObj, double> OwnEffect = new();
         public Dictionary<ProductObj, double> FromOthers = new();
         public Dictionary<ProductObj, double> Predicted = new();
+        // A report row's space-model columns, each after a tab: own merchandising, other products'
+        // merchandising and the sales with the space model, summed over the products `of` picks.
+        public string RowText( Func<ProductObj, bool> of ) {
+            string Amount( double v ) => Math.Abs( v ) >= 100 ? v.ToString( "0", System.Globalization.CultureInfo.InvariantCulture ) : v.ToString( "0.###", System.Globalization.CultureInfo.InvariantCulture );
+            var products = Predicted.Keys.Where( of ).ToList();
+            return $"\t{Amount( products.Sum( p => OwnEffect[ p ] ) )}\t{Amount( products.Sum( p => FromOthers[ p ] ) )}\t{Amount( products.Sum( p => Predicted[ p ] ) )}";
+        }
     }
 
     public static class CoverageSpace {
