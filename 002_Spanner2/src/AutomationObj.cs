@@ -8,7 +8,7 @@ namespace Spanner2;
 /// A named list of automation commands (String1 the command, String2 and String3 its
 /// parameters), shown in the Automation menu when its Criteria is met: "None" always,
 /// "Document" with a document open, "Planogram" with a planogram selected.
-/// Stored in Settings.Default.Automations as one line: Name|Criteria|count|command|p1|p2|...,
+/// Stored in Settings.Default.Automations as one line: Name|Criteria|command|p1|p2|command|p1|p2...,
 /// with "|" in a field written as "&lt;pipe&gt;".
 /// </summary>
 public class AutomationObj : INotifyPropertyChanged
@@ -45,16 +45,14 @@ public class AutomationObj : INotifyPropertyChanged
         Name = Unescape(parts[0]);
         if (parts.Length > 1)
             Criteria = Unescape(parts[1]);
-        if (parts.Length > 2 && int.TryParse(parts[2], out int count))
-        {
-            for (int i = 0; i < count && 3 + i * 3 + 2 < parts.Length; i++)
-                Actions.Add(new StringStringStringObj(Unescape(parts[3 + i * 3]), Unescape(parts[4 + i * 3]), Unescape(parts[5 + i * 3])));
-        }
+        // Three fields per action; a last action short of fields takes empty parameters.
+        for (int i = 2; i < parts.Length; i += 3)
+            Actions.Add(new StringStringStringObj(Unescape(parts[i]), i + 1 < parts.Length ? Unescape(parts[i + 1]) : string.Empty, i + 2 < parts.Length ? Unescape(parts[i + 2]) : string.Empty));
     }
 
     public string SettingsString()
     {
-        List<string> strs = new List<string>() { Escape(Name), Escape(Criteria), Actions.Count.ToString() };
+        List<string> strs = new List<string>() { Escape(Name), Escape(Criteria) };
         foreach (StringStringStringObj action in Actions)
         {
             strs.Add(Escape(action.String1));
