@@ -79,7 +79,7 @@ namespace Spanner2
 
         // Resolves a report column name to a property or method of the given type, or else to a measure index,
         // together with the multiplier to apply to the value.
-        public static (String name, PropertyInfo, MethodInfo, int measureIndex, double multiplier) ReportPropertyOrMethod(Type typ, String propertyName)
+        public static (String Header, PropertyInfo Property, MethodInfo Method, int SaleIndex, double Factor) ReportPropertyOrMethod(Type typ, String propertyName)
         {
             // A null type or an empty name is never looked up and goes straight to the unresolved
             // result.
