@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
+using static Spanner2.AiDataTransferModels;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Windows;

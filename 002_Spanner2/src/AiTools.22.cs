@@ -5,6 +5,7 @@ using System.Net.Http.Headers;
 using System.Reflection;
 // ReSharper disable PossibleLossOfFraction
 using System.Text.Json;
+using static Spanner2.AiDataTransferModels;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;

@@ -181,7 +181,7 @@ namespace Spanner2
             else return lines;
             ValueTuple<int, int, int> coverage = ProductMatching.CodePairCoverage(sdi.aiMatchFilePairs, importIDs, doc.Products);
             // Only unmatched products are matched here; matches made before are left as they are.
-            int matched = sdi.ApplyCodePairs(matches: sdi.matches, pairs: sdi.aiMatchFilePairs, doc: doc);
+            int matched = sdi.ApplyCodePairs(sdi.matches, sdi.aiMatchFilePairs, doc);
             lines.Add($"Match file {sdi.aiMatchFileSource}{(pairsApplied ? " (from an earlier call, applied again)" : String.Empty)}: "
                 + $"{sdi.aiMatchFilePairs.Count} code pair{(sdi.aiMatchFilePairs.Count == 1 ? String.Empty : "s")}; {coverage.Item1} name a product code of the sales file, "
                 + $"{coverage.Item2} name a product in the document, {coverage.Item3} both. {matched} unmatched product{(matched == 1 ? String.Empty : "s")} matched "

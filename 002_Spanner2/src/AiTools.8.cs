@@ -1,4 +1,5 @@
 using System.Text.Json;
+using static Spanner2.AiDataTransferModels;
 
 namespace Spanner2;
 
