@@ -435,6 +435,12 @@ public static partial class AiTools
 		Spanner2.Properties.Settings.Default.Save();
 		return null;
 	}
+	/// <summary>
+	/// A highlight's Min, Max or Step as the model holds it: the strategy (0 = the value as given, rather than one worked out
+	/// from the data) with its value.
+	/// </summary>
+	private static (int Strategy, double Value) ReferenceStrategy(double value, int strategy) => (strategy, value);
+
 	/// <summary>An undo group as the AI sees it: its call ID and how many changes it holds.</summary>
 	private static string FormatUndoGroup((string callID, int count) group) => $"{group.callID} ({group.count} {(group.count == 1 ? "change" : "changes")})";
 }
