@@ -9,6 +9,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 using System.Windows;
+using static Spanner2.AiDataTransferModels;
 
 namespace Spanner2
 {
@@ -440,7 +441,7 @@ namespace Spanner2
                     {
                         return;
                     }
-                    System.Windows.Media.Imaging.BitmapSource? bmp = planogram.FrontOnDrawingsImage(maxDimension: 1568, showImages: showImages);
+                    System.Windows.Media.Imaging.BitmapSource? bmp = planogram.FrontOnDrawingsImage(maxDimension: 1568, images: showImages);
                     if (bmp == null)
                     {
                         return;
@@ -554,7 +555,7 @@ namespace Spanner2
             // scale 0.1568 gives 0.47, which rounds to 0 and is raised to 1.
             int w = Math.Max(1, (int)Math.Round(srcBitmap.Width * scale));
             int h = Math.Max(1, (int)Math.Round(srcBitmap.Height * scale));
-            using SkiaSharp.SKBitmap bitmap = scale < 1.0 ? srcBitmap.Resize(new SkiaSharp.SKImageInfo(w, h), SkiaSharp.SKFilterQuality.High) : srcBitmap;
+            using SkiaSharp.SKBitmap bitmap = scale < 1.0 ? srcBitmap.Resize(new SkiaSharp.SKImageInfo(w, h), new SkiaSharp.SKSamplingOptions(SkiaSharp.SKCubicResampler.Mitchell)) : srcBitmap;
             using SkiaSharp.SKImage image = SkiaSharp.SKImage.FromBitmap(bitmap);
 
             //PNG when the source was PNG and the result fits under the API's ~4MB per-image ceiling - otherwise drop to JPEG
@@ -570,6 +571,23 @@ namespace Spanner2
             }
             using SkiaSharp.SKData jpgData = image.Encode(SkiaSharp.SKEncodedImageFormat.Jpeg, 85);
             return (jpgData.ToArray(), "image/jpeg", w, h);
+        }
+            /// <summary>The text of an argument, its name matched without regard to case; null where it is missing or null. A number or true/false comes as its JSON text.</summary>
+        private static string fmj(JsonElement arguments, string name)
+        {
+            if (arguments.ValueKind != JsonValueKind.Object)
+                return null;
+            foreach (JsonProperty property in arguments.EnumerateObject())
+            {
+                if (property.Name.Equals(name, StringComparison.OrdinalIgnoreCase))
+                    return property.Value.ValueKind switch
+                    {
+                        JsonValueKind.String => property.Value.GetString(),
+                        JsonValueKind.Null or JsonValueKind.Undefined => null,
+                        _ => property.Value.GetRawText()
+                    };
+            }
+            return null;
         }
     }
 }
