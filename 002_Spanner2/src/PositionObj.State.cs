@@ -453,6 +453,27 @@ namespace Spanner2
                 if (onPlan) { d.AddToPlanogram(); }
             }
         }
+        /// <summary>
+        /// Sets the facings a PSA position record gives: main facings across, up and back; side
+        /// caps with their orientation and side (left when sideCapLeft); caps on top with their
+        /// orientation; and the most units stacked.
+        /// </summary>
+        public void SetFacingsFromPSA(int wide, int high, int deep, int sideCapWide, int sideCapOrientationValue, bool sideCapLeft, int capHigh, int capOrientationValue, int stack)
+        {
+            linearFacings = wide;
+            verticalFacings = high;
+            rearFacings = deep;
+            sideCapLinearFacings = Math.Max(0, sideCapWide);
+            sideCapVerticalFacings = sideCapLinearFacings > 0 ? high : 0;
+            sideCapRearFacings = sideCapLinearFacings > 0 ? deep : 0;
+            sideCapOrientation = sideCapOrientationValue;
+            sideCapToRight = !sideCapLeft;
+            capVerticalFacings = Math.Max(0, capHigh);
+            capLinearFacings = capVerticalFacings > 0 ? wide : 0;
+            capRearFacings = capVerticalFacings > 0 ? deep : 0;
+            capOrientation = capOrientationValue;
+            maxStack = Math.Max(0, stack);
+        }
         public object LogicalFixtureData(List<int> classificationIndices)
         {
             return new

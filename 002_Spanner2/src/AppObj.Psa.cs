@@ -1,0 +1,176 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+
+namespace Spanner2
+{
+    // Opening planograms from PSA and PLNX files, and the counters that number new bays and
+    // points of sale.
+    public partial class AppObj
+    {
+        public int bayID = 1, pointOfSaleID = 1;
+
+        /// <summary>
+        /// Reads a PSA file into a new document, selects it and lists it in the recent files.
+        /// </summary>
+        public DocumentObj OpenPSAFile(string file)
+        {
+            return OpenForeignFile(file, DocumentObj.ReadPSAFile);
+        }
+        /// <summary>
+        /// Reads a PLNX (XML) planogram file into a new document, selects it and lists it in the
+        /// recent files.
+        /// </summary>
+        public DocumentObj OpenPLNXFile(string file)
+        {
+            return OpenForeignFile(file, DocumentObj.ReadPLNXFile);
+        }
+        private DocumentObj OpenForeignFile(string file, Func<AppObj, string, DocumentObj> reader)
+        {
+            try
+            {
+                if (string.IsNullOrWhiteSpace(file) || !File.Exists(file)) { return null; }
+                DocumentObj doc = reader(this, file);
+                if (doc == null) { return null; }
+                Documents.Add(doc);
+                SelectedDocument = doc;
+                if (doc.Planograms.Count > 0) { doc.SelectedPlanogram = doc.Planograms[0]; }
+                AddToRecentFiles(doc.Name, file);
+                return doc;
+            }
+            catch (Exception ex)
+            {
+                ProcessError(ex, file);
+                return null;
+            }
+        }
+    }
+
+    // PLNX files: XML with Product elements and Planogram elements holding Bay (or Segment),
+    // Fixture and Position elements. Values are read from attributes or child elements of the
+    // same name, whatever their case; sizes are in millimetres unless the root gives
+    // Units="cm" or Units="in".
+    public partial class DocumentObj
+    {
+        private static string XValue(XElement e, params string[] names)
+        {
+            foreach (string name in names)
+            {
+                XAttribute a = e.Attributes().FirstOrDefault(at => string.Equals(at.Name.LocalName, name, StringComparison.OrdinalIgnoreCase));
+                if (a != null) { return a.Value; }
+                XElement c = e.Elements().FirstOrDefault(el => string.Equals(el.Name.LocalName, name, StringComparison.OrdinalIgnoreCase));
+                if (c != null && !c.HasElements) { return c.Value; }
+            }
+            return string.Empty;
+        }
+        private static IEnumerable<XElement> XChildren(XElement e, params string[] names)
+        {
+            return e.Descendants().Where(d => names.Any(n => string.Equals(d.Name.LocalName, n, StringComparison.OrdinalIgnoreCase)));
+        }
+
+        public static DocumentObj ReadPLNXFile(AppObj app, string file)
+        {
+            XDocument xml = XDocument.Load(file);
+            XElement root = xml.Root;
+            DocumentObj doc = new DocumentObj(app, Path.GetFileNameWithoutExtension(file));
+            string units = XValue(root, "Units", "Unit", "Measure").ToLowerInvariant();
+            double multiplier = units.StartsWith("in") ? 25400d : units.StartsWith("cm") ? 10000d : units.StartsWith("m") && units != "mm" ? 1000000d : 1000d;
+            long Dim(XElement e, params string[] names) => double.TryParse(XValue(e, names), NumberStyles.Any, CultureInfo.InvariantCulture, out double v) ? Convert.ToInt64(v * multiplier) : 0;
+            int Int(XElement e, params string[] names) => int.TryParse(XValue(e, names), NumberStyles.Any, CultureInfo.InvariantCulture, out int v) ? v : 0;
+
+            foreach (XElement p in XChildren(root, "Product"))
+            {
+                ProductObj product = new ProductObj(doc)
+                {
+                    ID = XValue(p, "ID", "Id", "Code"),
+                    UPC = XValue(p, "UPC", "GTIN", "EAN", "Barcode"),
+                    Name = XValue(p, "Name", "Description")
+                };
+                product.Width = Dim(p, "Width");
+                product.Height = Dim(p, "Height");
+                product.Depth = Dim(p, "Depth");
+                product.CalculateHasDimensions();
+                doc.Products.Add(product);
+            }
+            bool wasSuppressed = app.suppress;
+            app.suppress = true;
+            try
+            {
+                foreach (XElement pl in XChildren(root, "Planogram"))
+                {
+                    PlanogramObj planogram = new PlanogramObj(doc);
+                    string name = XValue(pl, "Name");
+                    if (name.Length > 0) { planogram.Name = name; }
+                    doc.Planograms.Add(planogram);
+                    foreach (XElement b in XChildren(pl, "Bay", "Segment"))
+                    {
+                        BayObj bay = new BayObj(planogram);
+                        bay.Set_x(Dim(b, "X"));
+                        bay.Set_width(Math.Max(1000, Dim(b, "Width")));
+                        bay.Set_height(Math.Max(1000, Dim(b, "Height")));
+                        bay.Set_depth(Dim(b, "Depth"));
+                        planogram.Bays.Add(bay);
+                    }
+                    foreach (XElement fx in XChildren(pl, "Fixture", "Fitting", "Shelf"))
+                    {
+                        FittingObj fitting = new FittingObj(planogram);
+                        string type = XValue(fx, "Type", "FixtureType");
+                        fitting.FittingType = type.Length == 0 || fx.Name.LocalName.Equals("Shelf", StringComparison.OrdinalIgnoreCase) ? "Shelf"
+                            : new[] { "Shelf", "Bar", "Pegboard", "Pegboard Multi", "Chest", "Pallet", "Table", "Curved Shelf" }.FirstOrDefault(t => string.Equals(t, type, StringComparison.OrdinalIgnoreCase)) ?? "Shelf";
+                        fitting.Set_x(Dim(fx, "X"));
+                        fitting.Set_y(Dim(fx, "Y"));
+                        fitting.Set_width(Math.Max(1000, Dim(fx, "Width")));
+                        fitting.Set_height(Math.Max(1000, Dim(fx, "Height")));
+                        fitting.Set_depth(Math.Max(1000, Dim(fx, "Depth")));
+                        planogram.Fittings.Add(fitting);
+                        foreach (XElement ps in XChildren(fx, "Position"))
+                        {
+                            string id = XValue(ps, "ProductID", "ProductId", "ID", "Code");
+                            string upc = XValue(ps, "UPC", "GTIN", "EAN", "Barcode");
+                            ProductObj product = doc.Products.FirstOrDefault(pr => id.Length > 0 && pr.ID == id) ?? doc.Products.FirstOrDefault(pr => upc.Length > 0 && pr.UPC == upc);
+                            if (product == null)
+                            {
+                                product = new ProductObj(doc) { ID = id.Length > 0 ? id : upc, UPC = upc };
+                                doc.Products.Add(product);
+                            }
+                            PositionObj position = new PositionObj(fitting, product);
+                            position.Set_x(Dim(ps, "X"));
+                            position.Set_y(Dim(ps, "Y"));
+                            position.Set_z(Dim(ps, "Z"));
+                            position.Set_width(Dim(ps, "Width"));
+                            position.Set_height(Dim(ps, "Height"));
+                            position.Set_depth(Dim(ps, "Depth"));
+                            position.SetFacingsFromPSA(Math.Max(1, Int(ps, "HFacings", "Wide", "FacingsWide")), Math.Max(1, Int(ps, "VFacings", "High", "FacingsHigh")),
+                                Math.Max(1, Int(ps, "DFacings", "Deep", "FacingsDeep")), 0, 20, false, 0, 12, 0);
+                            fitting.Positions.Add(position);
+                            product.Positions.Add(position);
+                        }
+                    }
+                    if (planogram.Bays.Count == 0 && planogram.Fittings.Count > 0)
+                    {
+                        BayObj bay = new BayObj(planogram);
+                        bay.Set_x(planogram.Fittings.Min(ft => ft.X));
+                        bay.Set_width(Math.Max(1000, planogram.Fittings.Max(ft => ft.X2) - bay.X));
+                        bay.Set_height(Math.Max(bay.Height, planogram.Fittings.Max(ft => ft.Y + ft.Height)));
+                        planogram.Bays.Add(bay);
+                    }
+                    planogram.ReSize();
+                    foreach (BayObj bay in planogram.Bays) { bay.InitialiseDrawings(); }
+                    foreach (FittingObj ft in planogram.Fittings)
+                    {
+                        ft.InitialiseDrawings();
+                        foreach (PositionObj psn in ft.Positions) { psn.UpdateDrawings(); }
+                    }
+                }
+            }
+            finally
+            {
+                app.suppress = wasSuppressed;
+            }
+            return doc;
+        }
+    }
+}
