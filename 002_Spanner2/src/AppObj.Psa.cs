@@ -14,6 +14,18 @@ namespace Spanner2
         public int bayID = 1, pointOfSaleID = 1;
 
         /// <summary>
+        /// Takes the selection marks of all of a planogram's selected objects out of the 3-D view.
+        /// </summary>
+        public void Remove3DSelectors(PlanogramObj planogram)
+        {
+            if (planogram == null) { return; }
+            foreach (PhysicalObj obj in planogram.SelectedObjects.ToList())
+            {
+                Remove3DSelectors(obj);
+            }
+        }
+
+        /// <summary>
         /// Reads a PSA file into a new document, selects it and lists it in the recent files.
         /// </summary>
         public DocumentObj OpenPSAFile(string file)

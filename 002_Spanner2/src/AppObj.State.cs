@@ -322,8 +322,8 @@ namespace Spanner2 {
         public double DragRectangleBottom { get => dragRectangleBottom; set { dragRectangleBottom = value; NotifyPropertyChanged(); } }
         public double DragRectangleWidth { get => dragRectangleWidth; set { dragRectangleWidth = value; NotifyPropertyChanged(); } }
         public double DragRectangleHeight { get => dragRectangleHeight; set { dragRectangleHeight = value; NotifyPropertyChanged(); } }
-        private Brush dragRectangleFill = Brushes.Transparent;
-        public Brush DragRectangleFill { get => dragRectangleFill; set { dragRectangleFill = value; NotifyPropertyChanged(); } }
+        private string dragRectangleFill = "Transparent";
+        public string DragRectangleFill { get => dragRectangleFill; set { dragRectangleFill = value; NotifyPropertyChanged(); } }
         public double InsertLeft { get => insertLeft; set { insertLeft = value; NotifyPropertyChanged(); } }
         public double InsertBottom { get => insertBottom; set { insertBottom = value; NotifyPropertyChanged(); } }
         public double InsertHeight { get => insertHeight; set { insertHeight = value; NotifyPropertyChanged(); } }

@@ -156,7 +156,7 @@ namespace Spanner2 {
         public ObservableCollection<SelectionObj> ProductFilter { get; } = new ObservableCollection<SelectionObj>();
 
         /// <summary>The sales data columns the product navigator shows: the index into each product's Sales, the header and the scale.</summary>
-        public ObservableCollection<Tuple<double, string, double>> NavigatorSalesData { get; } = new ObservableCollection<Tuple<double, string, double>>();
+        public ObservableCollection<Tuple<int, NumberFormatObj, double, string, ProductNavigatorSalesDataObj>> NavigatorSalesData { get; } = new ObservableCollection<Tuple<int, NumberFormatObj, double, string, ProductNavigatorSalesDataObj>>();
 
         private PlanogramObj comparisonPlan;
         /// <summary>The planogram the selected one is compared with.</summary>

@@ -505,12 +505,12 @@ namespace Spanner2
         {
             // A multiplier of zero or less means the app's default is used. A zero Width still
             // divides by zero.
-            if (linearMultiplier <= 0.0) { linearMultiplier = Planogram.Doc.App.LinearMultiplier(); }
+            if (linearMultiplier <= 0.0) { linearMultiplier = Planogram.Doc.App.LinearMultiplier; }
             return GetSales(measure.index, outletIndex, durationIndex, yearIndex) / (Width * linearMultiplier);
         }
         public double SalesPerLinear(int measureIndex, int outletIndex, int durationIndex, int yearIndex, double linearMultiplier = 0.0)
         {
-            if (linearMultiplier <= 0.0) { linearMultiplier = Planogram.Doc.App.LinearMultiplier(); }
+            if (linearMultiplier <= 0.0) { linearMultiplier = Planogram.Doc.App.LinearMultiplier; }
             return GetSales(measureIndex, outletIndex, durationIndex, yearIndex) / (Width * linearMultiplier);
         }
         public List<Tuple<PositionObj, List<Tuple<PropertyInfo, object>>>> PositionsDetails()

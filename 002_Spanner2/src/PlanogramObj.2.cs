@@ -507,7 +507,7 @@ namespace Spanner2
             // used.
             if (linearMultiplier <= 0)
             {
-                linearMultiplier = Doc.App.LinearMultiplier();
+                linearMultiplier = Doc.App.LinearMultiplier;
             }
 
             List<PositionObj> reportPositions = Positions().ToList();
@@ -540,7 +540,7 @@ namespace Spanner2
         {
             if (linearMultiplier <= 0)
             {
-                linearMultiplier = Doc.App.LinearMultiplier();
+                linearMultiplier = Doc.App.LinearMultiplier;
             }
 
             List<PositionObj> reportPositions = Positions().ToList();
@@ -575,7 +575,7 @@ namespace Spanner2
         {
             if (linearMultiplier <= 0)
             {
-                linearMultiplier = Doc.App.LinearMultiplier();
+                linearMultiplier = Doc.App.LinearMultiplier;
             }
 
             List<PositionObj> reportPositions = Positions().ToList();
@@ -604,7 +604,7 @@ namespace Spanner2
         {
             if (linearMultiplier <= 0)
             {
-                linearMultiplier = Doc.App.LinearMultiplier();
+                linearMultiplier = Doc.App.LinearMultiplier;
             }
 
             List<PositionObj> reportPositions = Positions().ToList();

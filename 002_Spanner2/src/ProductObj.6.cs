@@ -303,7 +303,7 @@ namespace Spanner2
         public double Planogram_SalesPerLinear(PlanogramObj planogram, int measureIndex, int outletIndex, int durationIndex, int yearIndex, double linearMultiplier = 0)
         {
             if (linearMultiplier <= 0)
-                linearMultiplier = doc.App.LinearMultiplier();
+                linearMultiplier = doc.App.LinearMultiplier;
 
             var positions = (from psn in Positions
                              where psn.Planogram == planogram && !psn.Fitting.ExcludeProductReport
@@ -324,7 +324,7 @@ namespace Spanner2
         public double Planogram_SalesPerLinear(PlanogramObj planogram, MeasureObj measure, int outletIndex, int durationIndex, int yearIndex, double linearMultiplier = 0)
         {
             if (linearMultiplier <= 0)
-                linearMultiplier = doc.App.LinearMultiplier();
+                linearMultiplier = doc.App.LinearMultiplier;
 
             var positions = (from psn in Positions
                              where psn.Planogram == planogram && !psn.Fitting.ExcludeProductReport
@@ -348,7 +348,7 @@ namespace Spanner2
         public double Planogram_SalesPerArea(PlanogramObj planogram, int measureIndex, int outletIndex, int durationIndex, int yearIndex, double linearMultiplier = 0)
         {
             if (linearMultiplier <= 0)
-                linearMultiplier = doc.App.LinearMultiplier();
+                linearMultiplier = doc.App.LinearMultiplier;
 
             var positions = (from psn in Positions
                              where psn.Planogram == planogram && !psn.Fitting.ExcludeProductReport
@@ -367,7 +367,7 @@ namespace Spanner2
         public double Planogram_SalesPerArea(PlanogramObj planogram, MeasureObj measure, int outletIndex, int durationIndex, int yearIndex, double linearMultiplier = 0)
         {
             if (linearMultiplier <= 0)
-                linearMultiplier = doc.App.LinearMultiplier();
+                linearMultiplier = doc.App.LinearMultiplier;
 
             var positions = (from psn in Positions
                              where psn.Planogram == planogram && !psn.Fitting.ExcludeProductReport
