@@ -7,8 +7,9 @@ using System.Xml.Linq;
 
 namespace Spanner2
 {
-    // Opening planograms from PSA and PLNX files, and the counters that number new bays and
-    // points of sale.
+    // The counters that number new bays and points of sale, and the 3-D selection marks of a
+    // planogram. OpenDocument reads .psa/.psd and .plnx files through DocumentObj.ReadPSAFile
+    // and ReadPLNXFile.
     public partial class AppObj
     {
         public int bayID = 1, pointOfSaleID = 1;
@@ -22,41 +23,6 @@ namespace Spanner2
             foreach (PhysicalObj obj in planogram.SelectedObjects.ToList())
             {
                 Remove3DSelectors(obj);
-            }
-        }
-
-        /// <summary>
-        /// Reads a PSA file into a new document, selects it and lists it in the recent files.
-        /// </summary>
-        public DocumentObj OpenPSAFile(string file)
-        {
-            return OpenForeignFile(file, DocumentObj.ReadPSAFile);
-        }
-        /// <summary>
-        /// Reads a PLNX (XML) planogram file into a new document, selects it and lists it in the
-        /// recent files.
-        /// </summary>
-        public DocumentObj OpenPLNXFile(string file)
-        {
-            return OpenForeignFile(file, DocumentObj.ReadPLNXFile);
-        }
-        private DocumentObj OpenForeignFile(string file, Func<AppObj, string, DocumentObj> reader)
-        {
-            try
-            {
-                if (string.IsNullOrWhiteSpace(file) || !File.Exists(file)) { return null; }
-                DocumentObj doc = reader(this, file);
-                if (doc == null) { return null; }
-                Documents.Add(doc);
-                SelectedDocument = doc;
-                if (doc.Planograms.Count > 0) { doc.SelectedPlanogram = doc.Planograms[0]; }
-                AddToRecentFiles(doc.Name, file);
-                return doc;
-            }
-            catch (Exception ex)
-            {
-                ProcessError(ex, file);
-                return null;
             }
         }
     }

@@ -95,7 +95,9 @@ namespace Spanner2 {
                     RemoveFromRecentFiles(file);
                     return null;
                 }
-                DocumentObj doc = DocumentObj.ReadDocumentFile(this, file);
+                string extension = Path.GetExtension(file).ToLowerInvariant();
+                DocumentObj doc = extension == ".psa" || extension == ".psd" ? DocumentObj.ReadPSAFile(this, file)
+                    : extension == ".plnx" ? DocumentObj.ReadPLNXFile(this, file) : DocumentObj.ReadDocumentFile(this, file);
                 if (doc == null) return null;
                 Documents.Add(doc);
                 SelectedDocument = doc;
