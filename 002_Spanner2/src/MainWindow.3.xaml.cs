@@ -60,7 +60,7 @@ namespace Spanner2
             {
                 // The interval is clamped to at least one second and converted to milliseconds.
                 // The timer handler switches back to software rendering and disposes the timer.
-                Timer hareForXXsTimer = new(Math.Max(1, secs) * 1000);
+                System.Timers.Timer hareForXXsTimer = new(Math.Max(1, secs) * 1000);
 
                 hareForXXsTimer.Elapsed += HardwareFor60sElapsed;
                 hareForXXsTimer.Start();
@@ -74,7 +74,7 @@ namespace Spanner2
         {
             if (RenderOptions.ProcessRenderMode != RenderMode.Default)
             {
-                Timer hrdwr60s = new(60 * 1000);
+                System.Timers.Timer hrdwr60s = new(60 * 1000);
 
                 hrdwr60s.Elapsed += HardwareFor60sElapsed;
                 hrdwr60s.Start();

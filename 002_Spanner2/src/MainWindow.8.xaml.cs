@@ -459,8 +459,8 @@ namespace Spanner2
 		/// </summary>
 		private void AddSwapProductMenuItems(MenuItem menuItem, string productName)
 		{
-			List<fn<ProductObj, double>> orderedScores = SpannerApp.SelectedDocument.Products.Where(pr => !String.IsNullOrEmpty(pr.Name) && pr.HasDimensions && pr.Name != productName).
-							Select(pr => new fn<ProductObj, double>(pr, SpannerFunctions.SimilarDescriptionsScore(pr.Name, productName)))
+			List<(ProductObj pr, double score)> orderedScores = SpannerApp.SelectedDocument.Products.Where(pr => !String.IsNullOrEmpty(pr.Name) && pr.HasDimensions && pr.Name != productName).
+							Select(pr => (pr, score: SpannerFunctions.SimilarDescriptionsScore(pr.Name, productName)))
 							.OrderByDescending(fn => fn.score).ToList();
 
 			for (int c = 0; c < Math.Min(31, orderedScores.Count); c++)

@@ -156,6 +156,7 @@ namespace Spanner2
                         Product = m.Product,
                         Measures = m,
                         Name = m.Product.Name,
+                        Sales = SalesOf(m.Product, salesIndex),
                         CircleText = m.Circle?.Name ?? string.Empty,
                         SalesPlanogramText = m.HasData ? m.Upt.ToString("#,##0.##") : SpannerLanguage.No,
                         DemandText = m.Demand.ToString("#,##0.##"),

@@ -175,7 +175,7 @@ public partial class MainWindow : Window
                 MenuItem item = new MenuItem { Header = measure.LongDescription, IsCheckable = true, IsChecked = measure.Code == column.MeasureCode };
                 // The handlers change the shared column object directly, so every later lookup
                 // sees the new choice.
-                item.Click += (s, a) => { column.MeasureCode = chosen.Code; ChangeIt(); };
+                item.Click += (s, a) => { column.MeasureCode = chosen.Code; SaveAndRefreshSubstitutes(); };
                 measureMenu.Items.Add(item);
             }
             menu.Items.Add(measureMenu);
@@ -184,7 +184,7 @@ public partial class MainWindow : Window
             {
                 bool chosen = byOutlet;
                 MenuItem item = new MenuItem { Header = SpannerLanguage.Selected + " " + (byOutlet ? SpannerLanguage.Outlet : SpannerLanguage.Channel), IsCheckable = true, IsChecked = column.isOutlet == byOutlet };
-                item.Click += (s, a) => { column.isOutlet = chosen; ChangeIt(); };
+                item.Click += (s, a) => { column.isOutlet = chosen; SaveAndRefreshSubstitutes(); };
                 outletMenu.Items.Add(item);
             }
             menu.Items.Add(outletMenu);
@@ -201,7 +201,7 @@ public partial class MainWindow : Window
                     IsCheckable = true,
                     IsChecked = column.isTime1 == t1 && column.isPrevious == prev
                 };
-                item.Click += (s, a) => { column.isTime1 = t1; column.isPrevious = prev; ChangeIt(); };
+                item.Click += (s, a) => { column.isTime1 = t1; column.isPrevious = prev; SaveAndRefreshSubstitutes(); };
                 timeMenu.Items.Add(item);
             }
             menu.Items.Add(timeMenu);

@@ -16,7 +16,8 @@ public sealed class SubstituteProductRow
     /// Product must be set before binding, because Name and the style properties read Product and
     /// Measures without null checks.
     /// </summary>
-    public string Name => Product.Name;
+    public string Name { get => name ?? Product.Name; init => name = value; }
+    private readonly string? name;
     public double Sales { get; init; }
     public string SalesText { get; init; } = null!;
     public double ValueIfListed { get; init; }
@@ -29,6 +30,15 @@ public sealed class SubstituteProductRow
     public string ImpactText { get; init; } = null!;
     public string CoverText { get; init; } = null!;
     public string RedundancyText { get; init; } = null!;
+
+    // The main window's substitutes tab fills these.
+    public string CircleText { get; init; } = null!;
+    public string SalesPlanogramText { get; init; } = null!;
+    public string DemandText { get; init; } = null!;
+    public string Index { get; init; } = null!;
+    public string ImpactIndex { get; init; } = null!;
+    public double Cover { get; init; }
+    public double Redundancy { get; init; }
 
     /// <summary>
     /// Strings are WPF colour and style names used directly in bindings; out-of-range rows are
