@@ -67,7 +67,6 @@ namespace Spanner2
                     row = table.Rows.Count - 1;
                     break;
                 case Key.Enter:
-                case Key.Return:
                     TableCellObj cell = table.Rows[row].CellOf(columns[column]);
                     if (cell != null)
                     {
