@@ -179,19 +179,19 @@ namespace Spanner2
                             case "CloneFittingPositions":
                                 if (selected != null)
                                 {
-                                    FittingObj clone = planogram.CloneFittingAndPositions((FittingObj)selected);
+                                    planogram.CloneFittingAndPositions((FittingObj)selected);
                                 }
                                 break;
                             case "CloneBayFittings":
                                 if (selected != null)
                                 {
-                                    BayObj clone = planogram.CloneBayAndFittings((BayObj)selected);
+                                    planogram.CloneBayAndFittings((BayObj)selected);
                                 }
                                 break;
                             case "CloneBayFittingsPositions":
                                 if (selected != null)
                                 {
-                                    BayObj clone = planogram.CloneBayFittingsAndPositions((BayObj)selected);
+                                    planogram.CloneBayFittingsAndPositions((BayObj)selected);
                                 }
                                 break;
                             case "Copy Dimensions":

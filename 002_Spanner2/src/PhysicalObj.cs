@@ -17,6 +17,8 @@ namespace Spanner2
         public EncapsulateObj encapsulate;
         private PlanogramObj planogram;
         public int typeIndex;
+        // The typeIndex of each kind of object: a bay, a fitting, a position.
+        public const int TypeIndexBay = 1, TypeIndexFitting = 2, TypeIndexPosition = 3;
         public List<FrontOnDrawingObj> frontOnDrawings;
         public List<List<ThreeDFaceObj>> threeDFaces;
         public List<ThreeDModelObj> threeDModels;

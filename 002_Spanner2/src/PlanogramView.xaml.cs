@@ -1049,7 +1049,7 @@ namespace Spanner2
                                                     {
                                                         if (this.Planogram.SelectedObject.Count > 0)
                                                         {
-                                                            ((PositionObj)this.Planogram.SelectedObject[0]).SetMerchStyle("Tray", true);
+                                                            ((PositionObj)this.Planogram.SelectedObject[0]).SetMerchStyle("Tray", true, "MerchStyle");
                                                             ((PositionObj)this.Planogram.SelectedObject[0]).CallPropertyChanged("MerchStyle");
                                                         }
                                                         e.Handled = true;
@@ -1059,7 +1059,7 @@ namespace Spanner2
                                                     {
                                                         if (this.Planogram.SelectedObject.Count > 0)
                                                         {
-                                                            ((PositionObj)this.Planogram.SelectedObject[0]).SetMerchStyle("Case", true);
+                                                            ((PositionObj)this.Planogram.SelectedObject[0]).SetMerchStyle("Case", true, "MerchStyle");
                                                             ((PositionObj)this.Planogram.SelectedObject[0]).CallPropertyChanged("MerchStyle");
                                                         }
                                                         e.Handled = true;
@@ -1069,7 +1069,7 @@ namespace Spanner2
                                                     {
                                                         if (this.Planogram.SelectedObject.Count > 0)
                                                         {
-                                                            ((PositionObj)this.Planogram.SelectedObject[0]).SetMerchStyle("Other", true);
+                                                            ((PositionObj)this.Planogram.SelectedObject[0]).SetMerchStyle("Other", true, "MerchStyle");
                                                             ((PositionObj)this.Planogram.SelectedObject[0]).CallPropertyChanged("MerchStyle");
                                                         }
                                                         e.Handled = true;
@@ -1079,7 +1079,7 @@ namespace Spanner2
                                                     {
                                                         if (this.Planogram.SelectedObject.Count > 0)
                                                         {
-                                                            ((PositionObj)this.Planogram.SelectedObject[0]).SetMerchStyle("Unit", true);
+                                                            ((PositionObj)this.Planogram.SelectedObject[0]).SetMerchStyle("Unit", true, "MerchStyle");
                                                             ((PositionObj)this.Planogram.SelectedObject[0]).CallPropertyChanged("MerchStyle");
                                                         }
                                                         e.Handled = true;
