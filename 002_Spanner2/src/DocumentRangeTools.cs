@@ -30,7 +30,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using Point = System.Windows.Point;
 using Size = System.Windows.Size;
-using static NumberObj;
 using System.Windows.Automation;
 using MathNet.Numerics.Distributions;
 using System.Windows.Forms;
@@ -231,6 +230,26 @@ namespace Spanner2
         }
     }
     /// <summary>
+    /// Places a quadrant line: [value, min, max, panel size] gives the value's offset across the
+    /// panel. With the parameter "Y" the offset runs up from the bottom.
+    /// </summary>
+    public class RangeToolsQuadrantPosition : System.Windows.Data.IMultiValueConverter
+    {
+        public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
+        {
+            if (values.Length == 4 && values.All(v => v is double && double.IsFinite((double)v)) && (double)values[2] > (double)values[1])
+            {
+                double share = ((double)values[0] - (double)values[1]) / ((double)values[2] - (double)values[1]);
+                return (parameter as string == "Y" ? 1 - share : share) * (double)values[3];
+            }
+            return -1d;
+        }
+        public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)
+        {
+            throw new NotImplementedException();
+        }
+    }
+    /// <summary>
     /// Returns the string at the given index. An index outside the collection throws.
     /// </summary>
     public class CollectionIndex : System.Windows.Data.IMultiValueConverter
@@ -343,9 +362,9 @@ namespace Spanner2
                                 // Form a*t + b*t^c, with t running from 0 to 1 in steps of 0.01.
                                 // All three parameters must be finite and positive.
                                 if (double.IsFinite(abc.Item1) && double.IsFinite(abc.Item2) && double.IsFinite(abc.Item3) && (abc.Item1 > 0) && (abc.Item2 > 0) && (abc.Item3 > 0))
-                                    return Enumerable.Range(0, 100).Select(i => new ks<double, double, double, double>(xmn + i / 100.0, ymn + ((abc.Item1) * i / 100.0 + (abc.Item2) * Math.Pow(i / 100.0, abc.Item3)) / ymx, xmn + 0.01 + i / 100.0, ymn + ((abc.Item1) * (i + 1) / 100.0 + (abc.Item2) * Math.Pow((i + 1) / 100.0, abc.Item3)) / ymx)).Select(fn => new Tuple<double, double, double, double>(fn.x1 * panelWidth, (1 - fn.y1) * panelHeight, fn.x2 * panelWidth, (1 - fn.y2) * panelHeight)).ToList();
+                                    return Enumerable.Range(0, 100).Select(i => new Tuple<double, double, double, double>(xmn + i / 100.0, ymn + ((abc.Item1) * i / 100.0 + (abc.Item2) * Math.Pow(i / 100.0, abc.Item3)) / ymx, xmn + 0.01 + i / 100.0, ymn + ((abc.Item1) * (i + 1) / 100.0 + (abc.Item2) * Math.Pow((i + 1) / 100.0, abc.Item3)) / ymx)).Select(fn => new Tuple<double, double, double, double>(fn.Item1 * panelWidth, (1 - fn.Item2) * panelHeight, fn.Item3 * panelWidth, (1 - fn.Item4) * panelHeight)).ToList();
                                 else if (double.IsFinite(abc.Item1) && double.IsFinite(abc.Item2) && double.IsFinite(abc.Item3) && (abc.Item1 > 0) && (abc.Item2 > 0) && (abc.Item3 == -1.234))
-                                    return Enumerable.Range(0, 100).Select(i => new ks<double, double, double, double>(xmn + i / 100.0, ymn + (Math.Exp(xmx * (abc.Item1) * i / 100.0 + (abc.Item2))) / ymx, xmn + 0.01 + i / 100.0, ymn + (Math.Exp(xmx * (abc.Item1) * (i + 1) / 100.0 + (abc.Item2))) / ymx)).Select(fn => new Tuple<double, double, double, double>(fn.x1 * panelWidth, (1 - fn.y1) * panelHeight, fn.x2 * panelWidth, (1 - fn.y2) * panelHeight)).ToList();
+                                    return Enumerable.Range(0, 100).Select(i => new Tuple<double, double, double, double>(xmn + i / 100.0, ymn + (Math.Exp(xmx * (abc.Item1) * i / 100.0 + (abc.Item2))) / ymx, xmn + 0.01 + i / 100.0, ymn + (Math.Exp(xmx * (abc.Item1) * (i + 1) / 100.0 + (abc.Item2))) / ymx)).Select(fn => new Tuple<double, double, double, double>(fn.Item1 * panelWidth, (1 - fn.Item2) * panelHeight, fn.Item3 * panelWidth, (1 - fn.Item4) * panelHeight)).ToList();
                             }
 
             // Any other parameter set, missing document or wrong input gives an empty segment
