@@ -135,7 +135,7 @@ namespace Spanner2
         {
             try
             {
-                InputStringDialog inputStringDialog = new InputStringDialog(SpannerLanguage.Edit + " email", $"{SpannerLanguage.Enter} {SpannerLanguage.New} email {SpannerLanguage.or} {SpannerLanguage.Empty} {SpannerLanguage.to} {SpannerLanguage.Clear}");
+                InputStringDialog inputStringDialog = new InputStringDialog(SpannerLanguage.Edit + " email", $"{SpannerLanguage.Enter} {SpannerLanguage.New} email {SpannerLanguage.or} {SpannerLanguage.Empty} {SpannerLanguage.to} {SpannerLanguage.Clear}", false);
                 // Nothing is sent when the dialog is cancelled or the text is unchanged.
                 if (inputStringDialog.ShowDialog() == true && inputStringDialog.InputtedText != Email)
                 {
@@ -227,7 +227,7 @@ namespace Spanner2
         {
             try
             {
-                InputStringDialog inputStringDialog = new InputStringDialog(SpannerLanguage.Licence + " " + SpannerLanguage.from + " email", SpannerLanguage.Enter + " email");
+                InputStringDialog inputStringDialog = new InputStringDialog(SpannerLanguage.Licence + " " + SpannerLanguage.from + " email", SpannerLanguage.Enter + " email", false);
                 inputStringDialog.InputtedText = Email;
                 if (inputStringDialog.ShowDialog() == true)
                 {
@@ -318,7 +318,7 @@ namespace Spanner2
                 if (string.IsNullOrEmpty(Properties.Settings.Default.response)) msg = $"{SpannerLanguage.Enter} {SpannerLanguage.Check} {SpannerLanguage.Code}";
                 else msg = $"{SpannerLanguage.Enter} {SpannerLanguage.Activation} {SpannerLanguage.Code}";
 
-                InputStringDialog inputStringDialog = new InputStringDialog(SpannerLanguage.Enter + " " + SpannerLanguage.Code, msg);
+                InputStringDialog inputStringDialog = new InputStringDialog(SpannerLanguage.Enter + " " + SpannerLanguage.Code, msg, false);
                 inputStringDialog.Owner = this;
                 if (inputStringDialog.ShowDialog() == true && !string.IsNullOrEmpty(inputStringDialog.InputtedText))
                 {

@@ -284,12 +284,12 @@ namespace Spanner2
             JellyButton_SaveChanges.Visibility = Visibility.Visible;
             // Licences are grouped by ddMMyy string, so two records with the same expiry pool
             // their counts.
-            List<iv<string, int>> licenceGroups = [.. AvailableLicences.GroupBy(av => av.Item3).Select(av => new iv<string, int>(av.Key, av.Sum(fn => fn.Item4)))];
-            List<ix<string, List<ObservableCollection<string>>>> userGroups = [.. LicenceDetails.GroupBy(ld => ld[3]).Select(fn => new ix<string, List<ObservableCollection<string>>>(fn.Key, [.. fn.Where(f2 => f2[4] != "0")]))];
+            List<(string dateString, int licences)> licenceGroups = [.. AvailableLicences.GroupBy(av => av.Item3).Select(av => (av.Key, av.Sum(fn => fn.Item4)))];
+            List<(string dateString, List<ObservableCollection<string>> users)> userGroups = [.. LicenceDetails.GroupBy(ld => ld[3]).Select(fn => (fn.Key, fn.Where(f2 => f2[4] != "0").ToList()))];
             List<string> strings = [];
             // GroupJoin starts from the licence groups. Users whose date matches no licence group
             // are therefore not listed in the message.
-            foreach (iy<string, int, int> rez in licenceGroups.GroupJoin(userGroups, grp => grp.dateString, usr => usr.dateString, (grp, usr) => new iy<string, int, int>(grp.dateString, grp.licences, usr.Count() == 0 ? 0 : usr.Sum(fn => fn.users.Count))).ToList())
+            foreach ((string dateString, int licences, int users) rez in licenceGroups.GroupJoin(userGroups, grp => grp.dateString, usr => usr.dateString, (grp, usr) => (grp.dateString, grp.licences, usr.Count() == 0 ? 0 : usr.Sum(fn => fn.users.Count))).ToList())
                 {
                 string expiry = DateStringToDateOnly(rez.dateString).ToShortDateString();
                 if (rez.licences > rez.users)

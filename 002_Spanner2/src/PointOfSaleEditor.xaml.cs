@@ -219,7 +219,7 @@ namespace Spanner2
                                             // The delete is applied at once, and any pending redo
                                             // entries are discarded because they followed a
                                             // different history.
-                                            deleteImageDo.DoingDo();
+                                            deleteImageDo.DoingDo(false);
                                             Undos.Add(deleteImageDo);
                                             Redos.Clear();
                                             EditPOS.CallPropertyChanged("ObjectDescription");
@@ -295,7 +295,7 @@ namespace Spanner2
                     doingReference = imageKey
                 };
                 // Adding replaces whatever image the face already had.
-                addImageDo.DoingDo();
+                addImageDo.DoingDo(false);
                 Undos.Add(addImageDo);
                 Redos.Clear();
                 EditPOS.CallPropertyChanged("ObjectDescription");
@@ -403,7 +403,7 @@ namespace Spanner2
             if (Redos.Count > 0)
             {
                 var redoLast = Redos.Last();
-                redoLast.DoingDo();
+                redoLast.DoingDo(false);
                 Redos.Remove(redoLast);
                 Undos.Add(redoLast);
                 this.UpdateTree(this);
@@ -504,7 +504,7 @@ namespace Spanner2
                                 targetObject = EditPOS,
                                 doingReference = propertyName
                             };
-                            updateValueDo.DoingDo(); // Set up new value
+                            updateValueDo.DoingDo(false); // Set up new value
                             Undos.Add(updateValueDo);
                         }
                         // This runs whether or not a change was recorded. It rewrites the box from
@@ -599,7 +599,7 @@ namespace Spanner2
                                     targetObject = EditPOS,
                                     doingReference = SpannerFunctions.SpaceByCapitals(binding.ResolvedSourcePropertyName)
                                 };
-                                changeColourDo.DoingDo();
+                                changeColourDo.DoingDo(false);
                                 Undos.Add(changeColourDo);
                                 Redos.Clear();
                             }
@@ -659,7 +659,7 @@ namespace Spanner2
                                     targetObject = EditPOS,
                                     doingReference = tag
                                 };
-                                ChangeAngleDo.DoingDo();
+                                ChangeAngleDo.DoingDo(false);
                                 Undos.Add(ChangeAngleDo);
                                 EditPOS.CallPropertyChanged("ObjectDescription");
                             }
@@ -684,9 +684,9 @@ namespace Spanner2
             {
                 // Each shelf is paired with its merchandisable space object, and that object gets
                 // a fresh encapsulation so the clash test below uses current geometry.
-                List<gf<FittingObj, PhysicalObj>> bayMerchandisingSpaces = EditPOS.Planogram.Fittings
+                List<(FittingObj shelf, PhysicalObj obj)> bayMerchandisingSpaces = EditPOS.Planogram.Fittings
                     .Where(ft => ft.FittingType == "Shelf")
-                    .Select(ft => new gf<FittingObj, PhysicalObj>(ft, ft.MerchandisableShelfSpaceObject()))
+                    .Select(ft => (shelf: ft, obj: (PhysicalObj)ft.MerchandisableShelfSpaceObject()))
                     .ToList();
                     bayMerchandisingSpaces.ForEach(fn => fn.obj.encapsulate = new EncapsulateObj(fn.obj));
 
@@ -710,7 +710,7 @@ namespace Spanner2
                     doingReference = "Obstruct",
                     referenceObject1 = undoOps
                 };
-                ChangeObstructs.DoingDo();
+                ChangeObstructs.DoingDo(false);
                 Undos.Add(ChangeObstructs);
                 Redos.Clear();
             }
@@ -724,9 +724,9 @@ namespace Spanner2
         {
             try
             {
-                List<gf<FittingObj, PhysicalObj>> bayMerchandisingSpaces = EditPOS.Planogram.Fittings
+                List<(FittingObj shelf, PhysicalObj obj)> bayMerchandisingSpaces = EditPOS.Planogram.Fittings
                        .Where(ft => ft.FittingType == "Shelf")
-                       .Select(ft => new gf<FittingObj, PhysicalObj>(ft, ft.MerchandisableShelfSpaceObject()))
+                       .Select(ft => (shelf: ft, obj: (PhysicalObj)ft.MerchandisableShelfSpaceObject()))
                        .ToList();
                 bayMerchandisingSpaces.ForEach(fn => fn.obj.encapsulate = new EncapsulateObj(fn.obj));
 
@@ -745,7 +745,7 @@ namespace Spanner2
                     doingReference = "Not-Obstruct",
                     referenceObject1 = undoOps
                 };
-                ChangeObstructs.DoingDo();
+                ChangeObstructs.DoingDo(false);
                 Undos.Add(ChangeObstructs);
                 Redos.Clear();
             }

@@ -190,7 +190,7 @@ public partial class ShelfEditor : Window
                                     // The spaced property name becomes the undo reference, so it
                                     // has to match whatever name the undo handler expects for that
                                     // field.
-                                    pName = pName.SpaceByCapitals();
+                                    pName = SpannerFunctions.SpaceByCapitals(pName);
                                     break;
 
                                 case "EdgeSeparation":
@@ -200,7 +200,7 @@ public partial class ShelfEditor : Window
                                 case "BorderThickness":
                                     doing = "Change Dimension";
                                     okay = prop >= 0;
-                                    pName = pName.SpaceByCapitals();
+                                    pName = SpannerFunctions.SpaceByCapitals(pName);
                                     break;
                             }
 
@@ -625,7 +625,7 @@ public partial class ShelfEditor : Window
                     // is then reset from its binding either way.
                     if (!string.IsNullOrEmpty(currentColour) && currentColour != colourPicker.Colour)
                     {
-                        DoingObj doingObj = new DoingObj(EditShelf.Planogram.Doc) { doingAction = "Change Colour", referenceObject1 = currentColour, referenceObject2 = colourPicker.Colour, targetObject = EditShelf, doingReference = bindingExpression.ResolvedSourcePropertyName.SpaceByCapitals() };
+                        DoingObj doingObj = new DoingObj(EditShelf.Planogram.Doc) { doingAction = "Change Colour", referenceObject1 = currentColour, referenceObject2 = colourPicker.Colour, targetObject = EditShelf, doingReference = SpannerFunctions.SpaceByCapitals(bindingExpression.ResolvedSourcePropertyName) };
                         doingObj.DoingDo(false);
                         Doings.Add(doingObj);
                         ReDoings.Clear();
