@@ -554,6 +554,7 @@ namespace Spanner2 {
         LoadVisualExports();
         // Shows the stored licence file path exactly as saved.
         TextBox_LicenceKeyFile.Text = Spanner2.Properties.Settings.Default.LicenceFile;
+        Licencing = Spanner2.Properties.Settings.Default.licencing;
         LoadSync();
         LoadSharePointSync();
         LoadCustomClassificationHighlight();

@@ -196,6 +196,7 @@ namespace Spanner2
                 // This runs after the comparison above, because that comparison needs the old file
                 // name still in the settings.
                 Settings.Default.LicenceFile = TextBox_LicenceKeyFile.Text;
+                Settings.Default.licencing = Licencing;
                 Settings.Default.Help = TextBox_HelpLink.Text;
                 SpannerApp.CallPropertyChanged("HelpLinkVisibility");
                 SpannerApp.CallPropertyChanged("HelpLink");

@@ -774,6 +774,10 @@ namespace Spanner2
 
                 TextBox_HelpLink.Text = Properties.Settings.Default.Help;
 
+                TextBox_SupportEmail.Text = Properties.Settings.Default.Support;
+                TextBox_BarcodeScannerLatency.Text = Properties.Settings.Default.BarcodeScanner.ToString();
+                CheckBox_PromptProductLibraryExport.IsChecked = Properties.Settings.Default.PromptProductLibraryExport == 1;
+
                 TextBox_HardwareAdjustment.Text = Properties.Settings.Default.HardwareAdjustment;
 
                 FacadePPM = Properties.Settings.Default.FacadePixelsPerMetre;
