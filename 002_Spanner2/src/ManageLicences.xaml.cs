@@ -40,7 +40,7 @@ namespace Spanner2
                 TextBox_InstallationCode.Text = App.MixString(Convert.ToBase64String(BitConverter.GetBytes(App.installationNo1 * App.installationNo2)).Replace("=", string.Empty));
                 }
             catch (Exception er)
-                { _ = MainWindow.SharedApp.ProcessError(er); }
+                { MainWindow.SharedApp.ProcessError(er); }
             }
 
         public ManageLicences(AppObj app, string licencesDefinitionCode)
@@ -61,7 +61,7 @@ namespace Spanner2
                 TextBox_InstallationCode.Text = App.MixString(Convert.ToBase64String(BitConverter.GetBytes(App.installationNo1 * App.installationNo2)).Replace("=", string.Empty));
                 }
             catch (Exception er)
-                { _ = MainWindow.SharedApp.ProcessError(er); }
+                { MainWindow.SharedApp.ProcessError(er); }
             }
 
         private void LoadLicenceDetails()
@@ -116,7 +116,7 @@ namespace Spanner2
                     }
                 }
             catch (System.Exception er)
-                { _ = MainWindow.SharedApp.ProcessError(er); }
+                { MainWindow.SharedApp.ProcessError(er); }
             }
 
         /// <summary>
@@ -235,7 +235,7 @@ namespace Spanner2
                     }
                 }
             catch (Exception er)
-                { _ = MainWindow.SharedApp.ProcessError(er); }
+                { MainWindow.SharedApp.ProcessError(er); }
             }
 
         private void LicencesSummary()
@@ -332,7 +332,7 @@ namespace Spanner2
                     }
                 }
             catch (Exception er)
-                { _ = MainWindow.SharedApp.ProcessError(er); }
+                { MainWindow.SharedApp.ProcessError(er); }
             }
 
         private void JellyButton_UpdateUsers_Click(object sender, RoutedEventArgs e)
@@ -368,7 +368,7 @@ namespace Spanner2
                     }
                 }
             catch (Exception er)
-                { _ = MainWindow.SharedApp.ProcessError(er); }
+                { MainWindow.SharedApp.ProcessError(er); }
             }
 
         private void JellyButton_SaveChanges_Click(object sender, RoutedEventArgs e)
@@ -445,7 +445,7 @@ namespace Spanner2
                     { _ = MessageBox.Show(SpannerLanguage.File + " " + SpannerLanguage.Error); }
                 }
             catch (Exception er)
-                { _ = MainWindow.SharedApp.ProcessError(er); }
+                { MainWindow.SharedApp.ProcessError(er); }
             }
 
         private void Button_DeleteUser_Click(object sender, RoutedEventArgs e)
@@ -463,7 +463,7 @@ namespace Spanner2
                     }
                 }
             catch (Exception er)
-                { _ = MainWindow.SharedApp.ProcessError(er); }
+                { MainWindow.SharedApp.ProcessError(er); }
             }
 
         private void JellyButton_SetDate_Click(object sender, RoutedEventArgs e)
@@ -510,7 +510,7 @@ namespace Spanner2
                     }
                 }
             catch (Exception er)
-                { _ = MainWindow.SharedApp.ProcessError(er); }
+                { MainWindow.SharedApp.ProcessError(er); }
             }
 
         private void ComboBox_LicenceLevel_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -523,7 +523,7 @@ namespace Spanner2
                     }
                 }
             catch (Exception er)
-                { _ = MainWindow.SharedApp.ProcessError(er); }
+                { MainWindow.SharedApp.ProcessError(er); }
             }
 
         private void Button_MoveLicenceUpDown_Click(object sender, RoutedEventArgs e)
@@ -569,7 +569,7 @@ namespace Spanner2
                     }
                 }
             catch (Exception er)
-                { _ = MainWindow.SharedApp.ProcessError(er); }
+                { MainWindow.SharedApp.ProcessError(er); }
             }
         }
     }

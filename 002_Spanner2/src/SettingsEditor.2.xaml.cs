@@ -622,7 +622,7 @@ namespace Spanner2 {
     /// against its Count.
     /// </summary>
     private void LoadDemandModels() {
-      LoadDemandModels(Spanner2.Properties.Settings.Default.DemandModels.OfType<string>());
+      LoadDemandModels(Spanner2.Properties.Settings.Default.DemandModels.OfType<string>(), true);
       // Both bounds are checked, so a negative or stale default index marks nothing instead of
       // throwing. Only the model at that index gets String3 = "Y".
       if (Spanner2.Properties.Settings.Default.DefaultDemandModel >= 0 && Spanner2.Properties.Settings.Default.DefaultDemandModel < DemandModels.Count)

@@ -180,7 +180,7 @@ namespace Spanner2
                 // the saved strings instead of adding duplicates.
                 SpannerApp.Tables.Clear();
 
-                SpannerApp.LoadSettingsTables(tableDefinitions);
+                SpannerApp.LoadSettingsTables();
 
                 // The parent table selection was lost by the reload, so the table group combo is
                 // set back to the previous table's type. This is done only when at least one table
