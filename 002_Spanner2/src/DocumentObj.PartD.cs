@@ -2,14 +2,8 @@ using System.Collections.Generic;
 using System.Linq;
 
 namespace Spanner2 {
-    // The product editor and "change a product everywhere" steps of the document (part D).
+    // "Change a product everywhere" for the document (part D).
     public partial class DocumentObj {
-        /// <summary>Opens the product editor on a product; its OK button records the edits as one undo step.</summary>
-        public void EditProduct(ProductObj product) {
-            if (product == null) return;
-            new ProductEditor(product) { Owner = App?.Main }.ShowDialog();
-        }
-
         /// <summary>
         /// Puts another product in every position of a product, each position's change built by its
         /// planogram, all as one undo step.
