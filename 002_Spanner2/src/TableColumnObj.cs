@@ -71,8 +71,17 @@ namespace Spanner2
         public string InputParameter { get => inputParameter; set { inputParameter = value; NotifyPropertyChanged(); } }
         /// <summary>One line per header level of the table.</summary>
         public ObservableCollection<string> ColumnHeaders { get; set; } = new ObservableCollection<string>();
-        /// <summary>The header lines on one line, as the settings editor lists them.</summary>
-        public string ColumnHeadersDesc => string.Join(" / ", ColumnHeaders.Where(h => !string.IsNullOrEmpty(h)));
+        /// <summary>
+        /// The header lines on one line, as the settings editor and the report list them; a word in
+        /// brackets, such as [Linear], is shown in the user's language.
+        /// </summary>
+        public string ColumnHeadersDesc => string.Join(" / ", ColumnHeaders.Where(h => !string.IsNullOrEmpty(h)).Select(HeaderText));
+
+        internal static string HeaderText(string header)
+        {
+            AppObj app = MainWindow.SharedApp;
+            return app == null ? header : System.Text.RegularExpressions.Regex.Replace(header, @"\[([^\]]+)\]", m => app.LanguageSubstitution(m.Groups[1].Value));
+        }
 
         public bool IsFocussed
         {

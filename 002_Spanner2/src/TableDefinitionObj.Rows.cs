@@ -189,7 +189,7 @@ namespace Spanner2
             for (int level = 0; withHeadings && level < ColumnHeaderLevels; level++)
             {
                 sb.Append('\t');
-                sb.AppendLine(string.Join("\t", columns.Select(c => level < c.ColumnHeaders.Count ? c.ColumnHeaders[level] : string.Empty)));
+                sb.AppendLine(string.Join("\t", columns.Select(c => level < c.ColumnHeaders.Count ? TableColumnObj.HeaderText(c.ColumnHeaders[level]) : string.Empty)));
             }
             foreach (TableRowObj row in rows)
                 sb.AppendLine(row.Header + "\t" + string.Join("\t", columns.Select(c => row.CellOf(c)?.Text ?? string.Empty)));
@@ -201,7 +201,7 @@ namespace Spanner2
         {
             StringBuilder sb = new StringBuilder();
             for (int level = 0; level < ColumnHeaderLevels; level++)
-                sb.AppendLine((level == 0 ? Name : string.Empty) + "\t" + string.Join("\t", DocumentColumns.Select(c => level < c.ColumnHeaders.Count ? c.ColumnHeaders[level] : string.Empty)));
+                sb.AppendLine((level == 0 ? Name : string.Empty) + "\t" + string.Join("\t", DocumentColumns.Select(c => level < c.ColumnHeaders.Count ? TableColumnObj.HeaderText(c.ColumnHeaders[level]) : string.Empty)));
             foreach (TableRowObj row in Rows)
                 sb.AppendLine(row.Header + "\t" + string.Join("\t", DocumentColumns.Select(c => row.CellOf(c)?.Text ?? string.Empty)));
             return sb.ToString();
@@ -237,7 +237,7 @@ namespace Spanner2
                 sb.AppendLine($"<line x1=\"0\" y1=\"{y + rowHeight:0.##}\" x2=\"{width:0.##}\" y2=\"{y + rowHeight:0.##}\" stroke=\"{colour}\" stroke-width=\"{GridLinesSize:0.##}\"/>");
             }
             for (int level = 0; level < ColumnHeaderLevels; level++)
-                Line(level, level == 0 ? Name : string.Empty, columns.Select(c => level < c.ColumnHeaders.Count ? c.ColumnHeaders[level] : string.Empty));
+                Line(level, level == 0 ? Name : string.Empty, columns.Select(c => level < c.ColumnHeaders.Count ? TableColumnObj.HeaderText(c.ColumnHeaders[level]) : string.Empty));
             for (int r = 0; r < Rows.Count; r++)
                 Line(ColumnHeaderLevels + r, Rows[r].Header, columns.Select(c => Rows[r].CellOf(c)?.Text ?? string.Empty));
             double lx = RowHeaderWidth;
