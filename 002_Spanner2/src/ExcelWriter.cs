@@ -328,7 +328,7 @@ public static class ExcelWriter
         worksheetPart.Worksheet.Save();
         // The new SheetId is one past the highest in use, so it never repeats an existing one even
         // when there are gaps. In an empty workbook it is 1.
-        var used = all.Select(s => s.SheetId?.Value ?? 0).DefaultIfEmpty(0).Max() + 1;
+        var used = all.Select(s => s.SheetId?.Value ?? 0).DefaultIfEmpty(0u).Max() + 1;
         // A default name built from the id could still match an existing sheet name.
         var name = sheetName ?? $"Sheet{used.ToString(System.Globalization.CultureInfo.InvariantCulture)}";
         sheets.Append(new Sheet { Id = workbookPart.GetIdOfPart(worksheetPart), SheetId = used, Name = name });

@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq;
 using System.Runtime.CompilerServices;
 
 namespace Spanner2
@@ -40,6 +42,33 @@ namespace Spanner2
         /// </summary>
         public List<(int, string)> importProperties { get; set; } = new List<(int, string)>();
 
+        /// <summary>
+        /// The imported values four to a measure, one for each time period (1P, 1L, 2P, 2L), each
+        /// with the (measure, outlet, time) entries that make it up; a period with no entry has
+        /// no value and one placeholder entry.
+        /// </summary>
+        public List<ImportMetricObj> Metrics
+        {
+            get
+            {
+                List<ImportMetricObj> metrics = new List<ImportMetricObj>();
+                int measureCount = importOperations.Count > 0 ? importOperations.Max(op => op.measureIndex) + 1 : 0;
+                for (int m = 0; m < measureCount; m++)
+                {
+                    for (int t = 0; t < 4; t++)
+                    {
+                        var entries = importOperations.Where(op => op.measureIndex == m && op.timeIndex == t && double.IsFinite(op.Value)).ToList();
+                        metrics.Add(new ImportMetricObj
+                        {
+                            importOutletTimes = entries.Count > 0 ? entries.Select(op => new Tuple<int, int, int>(op.measureIndex, op.outletIndex, op.timeIndex)).ToList() : new List<Tuple<int, int, int>> { new Tuple<int, int, int>(m, 0, t) },
+                            StoreSales = entries.Count > 0 ? entries.Sum(op => op.Value) : null
+                        });
+                    }
+                }
+                return metrics;
+            }
+        }
+
         private bool addMe;
         public bool AddMe
         {
@@ -61,5 +90,14 @@ namespace Spanner2
                 NotifyPropertyChanged();
             }
         }
+    }
+
+    /// <summary>
+    /// One imported value of a product: the (measure, outlet, time) entries it sums.
+    /// </summary>
+    public class ImportMetricObj
+    {
+        public List<Tuple<int, int, int>> importOutletTimes { get; set; } = new List<Tuple<int, int, int>>();
+        public double? StoreSales { get; set; }
     }
 }

@@ -20,6 +20,14 @@ namespace Spanner2
         public List<List<ImportCellObj>> Rows { get; set; } = new List<List<ImportCellObj>>();
 
         /// <summary>
+        /// Whether the sheet takes part in the import and has headings.
+        /// </summary>
+        public bool headerRow
+        {
+            get { return Import && (columnHeaders.Count > 0 || rowHeaders.Count > 0); }
+        }
+
+        /// <summary>
         /// Per row, the texts heading it; per column, the texts heading it.
         /// </summary>
         public List<List<string>> rowHeaders { get; set; } = new List<List<string>>();

@@ -67,33 +67,33 @@ namespace Spanner2
                     var driveItemsMePath = await graphClient2.Drives[meDriveID].Items[subMeDriveID].Children.GetAsync();
 
                     // get all files in the site
-                    var siteFilesData = Enumerable.Range(0, 0).Select(fn => new lu<string, string, DateTimeOffset>(string.Empty, string.Empty, default)).ToList();
-                    var meFilesData = Enumerable.Range(0, 0).Select(fn => new lu<string, string, DateTimeOffset>(string.Empty, string.Empty, default)).ToList();
+                    var siteFilesData = Enumerable.Range(0, 0).Select(fn => new Tuple<string, string, DateTimeOffset>(string.Empty, string.Empty, default)).ToList();
+                    var meFilesData = Enumerable.Range(0, 0).Select(fn => new Tuple<string, string, DateTimeOffset>(string.Empty, string.Empty, default)).ToList();
                     if (driveItemsSitePath != null)
                     {
                         if(driveItemsSitePath.Value != null)
-                            siteFilesData = driveItemsSitePath.Value.Where(fn => fn.File != null).Select(fn => new lu<string, string, DateTimeOffset>(fn.Id!, fn.Name!, fn.LastModifiedDateTime!.Value)).ToList();
+                            siteFilesData = driveItemsSitePath.Value.Where(fn => fn.File != null).Select(fn => new Tuple<string, string, DateTimeOffset>(fn.Id!, fn.Name!, fn.LastModifiedDateTime!.Value)).ToList();
 
                         // Follow OdataNextLink until it is null so files on every page are
                         // collected, not just the first.
                         while (driveItemsSitePath!.OdataNextLink != null)
                         {
                             driveItemsSitePath = await graphClient2.Drives[siteDriveID].Items.WithUrl(driveItemsSitePath.OdataNextLink).GetAsync();
-                            siteFilesData.AddRange(driveItemsSitePath!.Value!.Where(fn => fn.File != null).Select(fn => new lu<string, string, DateTimeOffset>(fn.Id!, fn.Name!, fn.LastModifiedDateTime!.Value)));
+                            siteFilesData.AddRange(driveItemsSitePath!.Value!.Where(fn => fn.File != null).Select(fn => new Tuple<string, string, DateTimeOffset>(fn.Id!, fn.Name!, fn.LastModifiedDateTime!.Value)));
                         }
                     }
                     // get all files in the me drive
                     if (driveItemsMePath != null)
                     {
                         if(driveItemsMePath.Value != null)
-                            meFilesData = (driveItemsMePath.Value.Where(fn => fn.File != null).Select(fn => new lu<string, string, DateTimeOffset>(fn.Id!, fn.Name!, fn.LastModifiedDateTime!.Value)).ToList());
+                            meFilesData = (driveItemsMePath.Value.Where(fn => fn.File != null).Select(fn => new Tuple<string, string, DateTimeOffset>(fn.Id!, fn.Name!, fn.LastModifiedDateTime!.Value)).ToList());
 
                         // Same paging as the site folder: keep requesting next pages and appending
                         // until no link remains.
                         while (driveItemsMePath!.OdataNextLink != null)
                         {
                             driveItemsMePath = await graphClient2.Drives[meDriveID].Items.WithUrl(driveItemsMePath.OdataNextLink).GetAsync();
-                            meFilesData.AddRange(driveItemsMePath!.Value!.Where(fn => fn.File != null).Select(fn => new lu<string, string, DateTimeOffset>(fn.Id!, fn.Name!, fn.LastModifiedDateTime!.Value)));
+                            meFilesData.AddRange(driveItemsMePath!.Value!.Where(fn => fn.File != null).Select(fn => new Tuple<string, string, DateTimeOffset>(fn.Id!, fn.Name!, fn.LastModifiedDateTime!.Value)));
                         }
                     }
                     // test copy from drive to drive

@@ -128,7 +128,7 @@ namespace Spanner2
                     // supplies the product property, and ValueScale supplies the factor applied to
                     // numeric values.
                     var libcltyp = colNameNo
-                    .GroupJoin(fieldMaps, md => md.Item1, ch => ch.XHeading, (md, ch) => new { MdRN = md, MfldsA = ch }).Where(j => j.MfldsA.Any())
+                    .GroupJoin(fieldMaps, md => md.Item1, ch => ch.LibraryName, (md, ch) => new { MdRN = md, MfldsA = ch }).Where(j => j.MfldsA.Any())
                     .Select(k =>
                         new
                         {
@@ -154,7 +154,7 @@ namespace Spanner2
                     .GroupJoin(spnnrExtras, gi => gi.spnnr, h => h.letter, (a, b) => new { MdRN = a, MfldsB = b })
                     .Where(x => x.MfldsB.Any())
                     .Select(d => new { MdRN = d.MdRN, typ = d.MfldsB.First().no })
-                    .OrderBy(z => fieldMaps.TakeWhile(f => f.ProdProp != z.MdRN.spnnr).Count())
+                    .OrderBy(z => fieldMaps.TakeWhile(f => f.SpannerName != z.MdRN.spnnr).Count())
                     .Select(t2 => new { n = t2.MdRN.n, spnnr = t2.MdRN.spnnr, scale = t2.MdRN.scale, libIndx = t2.MdRN.libIndx, typ = t2.typ, sppnrIndx = i++ }).ToList();
                     string keyCode = KeyCode();
 

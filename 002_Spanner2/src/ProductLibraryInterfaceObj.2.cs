@@ -441,7 +441,7 @@ namespace Spanner2
                 {
                     // One failing ID does not stop the rest. Its message and stack trace are
                     // collected, and the loop continues.
-                    if(FileHelpers.DeleteToRecycleBin(path + FileHelpers.GetSafeFilename(ID, safeChar:'_') + ".txt") && !atLeastOne)
+                    if(FileHelpers.DeleteToRecycleBin(path + FileHelpers.GetSafeFilename(ID, replacementChar:'_') + ".txt") && !atLeastOne)
                         atLeastOne = true;
                 } catch (IOException exc)
                 {

@@ -50,7 +50,7 @@ namespace Spanner2
                 }
                 // The document is opened with the second argument true, and it is disposed in the
                 // finally block on every path.
-                wbPart = ExcelFunctions.SpreadsheetFromFilePath(filePath, true);
+                wbPart = SpreadsheetFromFilePath(filePath, true);
                 var sheetNames = ExcelFunctions.SheetNames(wbPart);
                 string choice = String.Empty;
                 if (sheetNames.Contains(tableID))
@@ -293,7 +293,7 @@ namespace Spanner2
             }
             // Kept matches are split on newline or "º"; otherwise the matches are exported from
             // the product.
-            var libraryMatches = keptLibraryMatches == null ? ExportMatchesFor(product) : Regex.Split(keptLibraryMatches, @"[\nº]");
+            var libraryMatches = keptLibraryMatches == null ? ExportMatchesFor(product).ToArray() : Regex.Split(keptLibraryMatches, @"[\nº]");
             // Matches are trimmed, blanks are dropped and duplicates removed; any "|" in a match
             // becomes "<pipe>" because "|" separates the matches.
             saveLines[saveLines.Length - 1] = String.Join("|", (from s in libraryMatches where !string.IsNullOrEmpty(s) && s.Trim().Length > 0 

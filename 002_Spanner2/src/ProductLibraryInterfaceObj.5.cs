@@ -259,7 +259,7 @@ namespace Spanner2
 
                                 if (mtchIndex < 0)
                                 {
-                                    string[] arrMatches = ExportMatchesFor(ds.Item1);
+                                    string[] arrMatches = ExportMatchesFor(ds.Item1).ToArray();
 
                                     dctSQLiteParameters["Matches"].Value = string.Join("º", arrMatches.Where(s => s.Trim().Length > 0));
                                 }

@@ -114,7 +114,7 @@ namespace Spanner2
                                     // matches go through shared strings. Other values are left to
                                     // UpdateExcelRow. Empty values are skipped, and Distinct keeps
                                     // stringDictionary.Add from throwing on a duplicate key.
-                                    System.Collections.Generic.List<string> productHeadings = productsKeysDataRows.SelectMany(f1 => propinfPropnamePropindexXlindexXlColnameScale.Select(f2 => new qd<ProductObj?, System.Reflection.PropertyInfo?, string, int>(f1.Item1, f2.Item1, f2.Item2, f2.Item3))).
+                                    System.Collections.Generic.List<string> productHeadings = productsKeysDataRows.SelectMany(f1 => propinfPropnamePropindexXlindexXlColnameScale.Select(f2 => (prod: f1.Item1, prpInf: f2.Item1, prpNm: f2.Item2, prpIndx: f2.Item3))).
                                         Where(fn => fn.prpNm == "Classifications" || fn.prpNm == "Matches" || (fn.prpInf != null && fn.prpInf.PropertyType.FullName == "System.String")).
                                         Select(fn => fn.prpNm == "Classifications" ? fn.prod!.Classifications[fn.prpIndx] : fn.prpNm == "Matches" ? string.Join('\n', ExportMatchesFor(fn.prod!)) : (string?)fn.prpInf!.GetValue(fn.prod))!.
                                         Where(fn => !string.IsNullOrEmpty(fn)).Distinct().ToList();
@@ -123,15 +123,15 @@ namespace Spanner2
                                     // document order. After the loop it equals the item count, so
                                     // the next appended item gets index c. With 12 items, the
                                     // first new string becomes 12.
-                                    List<qe<string, int>> stringItemsIdx = stringTable.SharedStringTable.Elements<DocumentFormat.OpenXml.Spreadsheet.SharedStringItem>().
-                                        Select(fn => { string idx = fn.InnerText; int idxcounter = c++; return new qe<string, int>(idx, idxcounter); }).ToList();
+                                    List<(string stringItem, int indx)> stringItemsIdx = stringTable.SharedStringTable.Elements<DocumentFormat.OpenXml.Spreadsheet.SharedStringItem>().
+                                        Select(fn => { string idx = fn.InnerText; int idxcounter = c++; return (stringItem: idx, indx: idxcounter); }).ToList();
                                     // GroupJoin marks headings not yet in the table with -1. When
                                     // the table already holds a string twice, the first index is
                                     // reused.
-                                    List<qe<string, int>> productHeadingsIdx = productHeadings.
+                                    List<(string stringItem, int indx)> productHeadingsIdx = productHeadings.
                                       GroupJoin(stringItemsIdx, ps => ps, st => st.stringItem, (ps, st) =>
-                                        new qe<string, int>(ps, st.Count() == 0 ? -1 : st.First().indx)).ToList();
-                                    foreach (qe<string, int> newHeading in productHeadingsIdx.ToList())
+                                        (stringItem: ps, indx: st.Count() == 0 ? -1 : st.First().indx)).ToList();
+                                    foreach ((string stringItem, int indx) newHeading in productHeadingsIdx.ToList())
                                     {
                                         if (newHeading.indx == -1)
                                         {
@@ -147,16 +147,16 @@ namespace Spanner2
                                 }
 
                                 // rows with a value in the key column only
-                                System.Collections.Generic.List<qg<DocumentFormat.OpenXml.Spreadsheet.Row, DocumentFormat.OpenXml.Spreadsheet.Cell, string>> xlCells = sheetData.Elements<DocumentFormat.OpenXml.Spreadsheet.Row>().
-                                    Select(rw => new qf<DocumentFormat.OpenXml.Spreadsheet.Row, DocumentFormat.OpenXml.Spreadsheet.Cell?>(rw, rw.Elements<DocumentFormat.OpenXml.Spreadsheet.Cell>().
+                                System.Collections.Generic.List<(DocumentFormat.OpenXml.Spreadsheet.Row row, DocumentFormat.OpenXml.Spreadsheet.Cell c, string key)> xlCells = sheetData.Elements<DocumentFormat.OpenXml.Spreadsheet.Row>().
+                                    Select(rw => (r: rw, c: rw.Elements<DocumentFormat.OpenXml.Spreadsheet.Cell>().
                                      FirstOrDefault(cll => cll.CellReference != null && cll.CellReference == xlColName + rw.RowIndex.InnerText))).
                                     Where(fn => fn.c != null && fn.c.CellValue != null).
-                                    Select(fn => new qg<DocumentFormat.OpenXml.Spreadsheet.Row, DocumentFormat.OpenXml.Spreadsheet.Cell, string>(fn.r, fn.c, fn.c!.DataType != null && fn.c.DataType.Value == DocumentFormat.OpenXml.Spreadsheet.CellValues.SharedString ? stringTable!.SharedStringTable.ElementAt(System.Convert.ToInt32(fn.c.InnerText, System.Globalization.CultureInfo.InvariantCulture))!.InnerText : fn.c.InnerText)).
+                                    Select(fn => (row: fn.r, c: fn.c, key: fn.c!.DataType != null && fn.c.DataType.Value == DocumentFormat.OpenXml.Spreadsheet.CellValues.SharedString ? stringTable!.SharedStringTable.ElementAt(System.Convert.ToInt32(fn.c.InnerText, System.Globalization.CultureInfo.InvariantCulture))!.InnerText : fn.c.InnerText)).
                                     Where(fn => !string.IsNullOrEmpty(fn.key)).ToList();
 
                                 // list of products joined to spreadsheet cells in the target column and on the target sheet
-                                System.Collections.Generic.List<qh<ProductObj, string, DocumentFormat.OpenXml.Spreadsheet.Row?>> xlMapped = productsKeysDataRows.GroupJoin(xlCells, p => p.Item2, x => x.key,
-                                    (p, x) => new qh<ProductObj, string, DocumentFormat.OpenXml.Spreadsheet.Row?>(p.Item1, p.Item2, x.Count() > 0 ? x.First().row : null)).ToList();
+                                System.Collections.Generic.List<(ProductObj prod, string key, DocumentFormat.OpenXml.Spreadsheet.Row? xlRow)> xlMapped = productsKeysDataRows.GroupJoin(xlCells, p => p.Item2, x => x.key,
+                                    (p, x) => (prod: p.Item1, key: p.Item2, xlRow: x.Count() > 0 ? x.First().row : null)).ToList();
 
                                 // highest row index so we know where to append new rows
                                 System.Collections.Generic.IEnumerable<DocumentFormat.OpenXml.Spreadsheet.Row> existingRows = sheetData.Elements<DocumentFormat.OpenXml.Spreadsheet.Row>();
@@ -174,7 +174,7 @@ namespace Spanner2
                                 int progressDivisor = System.Math.Max(1, xlMapped.Count / 30);
                                 if (progressBar != null) { progressBar.Maximum = 1; }
 
-                                foreach (qh<ProductObj, string, DocumentFormat.OpenXml.Spreadsheet.Row?> productRowJoin in xlMapped)
+                                foreach ((ProductObj prod, string key, DocumentFormat.OpenXml.Spreadsheet.Row? xlRow) productRowJoin in xlMapped)
                                 {
                                     if (productRowJoin.xlRow == null)
                                     {

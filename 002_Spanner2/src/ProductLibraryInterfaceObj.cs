@@ -336,7 +336,7 @@ namespace Spanner2
                 // Cells are sorted by column index so a new cell can be placed before the first
                 // cell to its right. This keeps the row's cells in column order, as the file
                 // format requires.
-                var orderedCells = xlRow.Elements<Cell>().Where(fj => fj.CellReference != null).Select(fj => new ph<int, Cell> { i = ProductObj.GetXLIndexFromXLAddress(fj.CellReference), cell = fj }).OrderBy(gf => gf.i).ToList();
+                var orderedCells = xlRow.Elements<Cell>().Where(fj => fj.CellReference != null).Select(fj => new { i = ExcelFunctions.ColNo(fj.CellReference), cell = fj }).OrderBy(gf => gf.i).ToList();
                 // Each mapped column is paired with the existing cell whose reference equals the
                 // column name plus the row number. nextCell is taken from the list built before
                 // any insertion in this loop.

@@ -200,7 +200,7 @@ namespace Spanner2
                         // Progress runs from 0 to 1, matching the bar's Maximum. It goes through
                         // the dispatcher at Background priority and is reset to 0 once the read
                         // ends.
-                        ImportSubstituteData.SubstituteImport.ReadSheet(spreadsheet, sheetName, sheetRows,
+                        SubstituteImport.ReadSheet(spreadsheet, sheetName, sheetRows,
                             done => Application.Current.Dispatcher.Invoke(() => ProgressBar_Prog.Value = done, DispatcherPriority.Background));
                     }
                     catch (Exception ex)

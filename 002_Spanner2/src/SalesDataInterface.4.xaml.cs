@@ -87,7 +87,7 @@ namespace Spanner2
                     // Imports with empty names are skipped because they cannot be scored.
                     List<(ImportProductObj imp, double score)> guesses = DataInterface.ImportedProducts
                         .Where(fn => !string.IsNullOrEmpty(fn.Name))
-                        .Select(imp => (imp, score: imp.Name.SimilarDescriptionsPercent(spannerName))).ToList();
+                        .Select(imp => (imp, score: SpannerFunctions.SimilarDescriptionsPercent(imp.Name, spannerName))).ToList();
                     guesses = guesses.OrderByDescending(fn => fn.score).ToList();
                     // Only the 100 best-scoring imports are offered. Fewer are offered when fewer
                     // exist.
@@ -115,7 +115,7 @@ namespace Spanner2
                     // GroupJoin counts existing rows per product so already-matched products can
                     // be flagged.
                     Doc.Products.Where(fn => !string.IsNullOrEmpty(fn.Name))
-                        .Select(pr => ( pr, score: pr.Name.SimilarDescriptionsPercent(importName))).ToList().GroupJoin(
+                        .Select(pr => ( pr, score: SpannerFunctions.SimilarDescriptionsPercent(pr.Name, importName))).ToList().GroupJoin(
                         ProductMatches.Where(fn => fn.Product != null),
                         sc => sc.pr,
                         pm => pm.Product,

@@ -263,9 +263,9 @@ public partial class SalesDataInterface : Window
                 List<Tuple<string, List<string>>> availableMatchables = measureMatch.Item3.Where(i3 => i3.Item2.Count == 1 && string.IsNullOrEmpty(i3.Item2[0])).ToList();
                 if (availableMatchables.Count > 0 && availableMatchTos.Count > 0)
                 {
-                    List<kt<Tuple<string, List<string>>, List<ku<StringStringObj, double>>>> scores = (from t1 in availableMatchables
-                                                                                                       select new kt<Tuple<string, List<string>>, List<ku<StringStringObj, double>>>(t1, (from t2 in availableMatchTos
-                                                                                                                                                                                           select new ku<StringStringObj, double> (t2, SpannerFunctions.SimilarDescriptionsPercent (t2.String2, t1.Item1))).OrderByDescending(fn => fn.score).ToList())).Where(fn => fn.scores.Count > 0).OrderByDescending(fn => fn.scores[0].score).ToList();
+                    List<(Tuple<string, List<string>> availableMatchable, List<(StringStringObj matchTo, double score)> scores)> scores = (from t1 in availableMatchables
+                                                                                                       select (availableMatchable: t1, scores: (from t2 in availableMatchTos
+                                                                                                                                                                                           select (matchTo: t2, score: SpannerFunctions.SimilarDescriptionsPercent (t2.String2, t1.Item1))).OrderByDescending(fn => fn.score).ToList())).Where(fn => fn.scores.Count > 0).OrderByDescending(fn => fn.scores[0].score).ToList();
                     if(scores.Count > 0 && scores[0].scores[0].score > threshold)
                     {
                         // The match is written straight into the row's list, so it shows up in

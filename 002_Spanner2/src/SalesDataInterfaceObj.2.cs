@@ -43,7 +43,7 @@ namespace Spanner2
                     // slots of one measure row each. With 5 measures, measure 2, outlet 1, time 3
                     // gives 2 + 5 + 10 + 20 = 37. The value is multiplied by the measure, time and
                     // measure-by-time scaling factors first.
-                    return new ni<double, int>(op.Item4 * measureScaling[op.Item1] * timeScaling[op.Item3] * measureTimeScaling[op.Item1][op.Item3], op.Item1 + (op.Item3 % 2 * mMult) + ((op.Item3 / 2) * (2 * mMult)) + (op.Item2 * 4 * mMult));
+                    return (val: op.Item4 * measureScaling[op.Item1] * timeScaling[op.Item3] * measureTimeScaling[op.Item1][op.Item3], indx: op.Item1 + (op.Item3 % 2 * mMult) + ((op.Item3 / 2) * (2 * mMult)) + (op.Item2 * 4 * mMult));
                 }).Select(fn =>
                 {
                     // An index outside the product's current Sales array, such as one in a block

@@ -177,7 +177,7 @@ namespace Spanner2 {
                                         select new { product = prd, props = pipJoin.ToList() }).Where(fn=> fn.props.Count > 0);
 
                 importedMetaData.ToList().ForEach(fn => {
-                    fn.props.ForEach(pop=>addMetadataColumn(pop.Item2, pop.Item3));
+                    fn.props.ForEach(pop=>fn.product.importProperties.Add((pop.Item2, pop.Item3)));
                 });
             }
         }

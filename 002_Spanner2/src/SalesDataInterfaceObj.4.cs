@@ -29,10 +29,10 @@ namespace Spanner2
 					if (dataSheets.Any(x => x != null && x.columnHeaders != null && x.columnHeaders.Count > 0))
 					{
 						int maxCount = dataSheets.Where(x => x != null && x.columnHeaders != null && x.columnHeaders.Count > 0).Max(x => x.columnHeaders.Max(y => y == null ? 0 : y.Count));
-						// The header level is found by mapping each position 0..maxCount-1 through
-						// ToIndx and taking the first one that yields "Outlets"; indx stays -1
+						// The header level is found by mapping each position 0..maxCount-1 to the
+						// dimensions heading it and taking the first one that yields "Outlets"; indx stays -1
 						// when none does, and then nothing is aggregated.
-						indx = Enumerable.Range(0, maxCount).Select(x => x.ToIndx()).ToList().IndexOf("Outlets");
+						indx = Enumerable.Range(0, maxCount).Select(x => ColumnDimensions(x)).ToList().IndexOf("Outlets");
 					}
 				}
 				else
@@ -40,7 +40,7 @@ namespace Spanner2
 					if (dataSheets.Any(x => x != null && x.rowHeaders != null && x.rowHeaders.Count > 0))
 					{
 						int maxCount = dataSheets.Where(x => x != null && x.rowHeaders != null && x.rowHeaders.Count > 0).Max(x => x.rowHeaders.Max(y => y == null ? 0 : y.Count));
-						indx = Enumerable.Range(0, maxCount).Select(x => x.ToIndx()).ToList().IndexOf("Outlets");
+						indx = Enumerable.Range(0, maxCount).Select(x => RowDimensions(x)).ToList().IndexOf("Outlets");
 					}
 				}
 
@@ -81,7 +81,7 @@ namespace Spanner2
 
 					// Only import headers that have h1, h2 and at least one h3 entry take part; h1
 					// is the outlet name.
-					List<string> iOuts = importHeaders.Where(x => !string.IsNullOrEmpty(x.h1) && !string.IsNullOrEmpty(x.h2) && x.h3 != null && x.h3.Count > 0).Select(x => x.h1).ToList();
+					List<string> iOuts = importHeaders.Where(x => !string.IsNullOrEmpty(x.excelColumnHeader) && !string.IsNullOrEmpty(x.dimension) && x.matches != null && x.matches.Count > 0).Select(x => x.excelColumnHeader).ToList();
 					List<int> gIs = new List<int>();
 					List<Tuple<string, int>> importedOutletAndIndex = new List<Tuple<string, int>>();
 

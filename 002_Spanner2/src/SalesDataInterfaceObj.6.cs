@@ -151,11 +151,11 @@ namespace Spanner2
 
                     // The product UPC is compared with the import code, ignoring case. Every
                     // import with that code is paired with the product.
-                    List<oh<ProductObj, List<ImportProductObj>>> ohzs = (from un in unmatchedSpanner
+                    List<(ProductObj prod, List<ImportProductObj> imp)> ohzs = (from un in unmatchedSpanner
                                                                          join imp in ImportedProducts on un.UPC.ToLower() equals imp.ID.ToLower()
                                                                          into YYYY
                                                                          where YYYY.Count() > 0
-                                                                         select new oh<ProductObj, List<ImportProductObj>>(un, YYYY.ToList())).ToList();
+                                                                         select (prod: un, imp: YYYY.ToList())).ToList();
 
 
                     ohzs.ForEach(fn =>
@@ -178,13 +178,13 @@ namespace Spanner2
                     // or fewer are skipped. Both sides are passed through ProductCodes.Pad14
                     // before comparing. FirstOrDefault gives each import one product, but one
                     // product can still gain several imports.
-                    List<oj<ImportProductObj, ProductObj>> ojs = (from fn in (from imp in ImportedProducts
+                    List<(ImportProductObj imported, ProductObj spanner)> ojs = (from fn in (from imp in ImportedProducts
                                                                                where !string.IsNullOrWhiteSpace(imp.ID)
                                                                                select imp)
                                                                   join un in (from pr in unmatchedSpanner where pr.UPC.Length > 7 select pr) on ProductCodes.Pad14(fn.ID) equals ProductCodes.Pad14(un.UPC)
                                                                   into YYYY
                                                                   where YYYY.Count() > 0
-                                                                  select new oj<ImportProductObj, ProductObj>(fn, YYYY.FirstOrDefault())).ToList();
+                                                                  select (imported: fn, spanner: YYYY.FirstOrDefault())).ToList();
 
 
 
@@ -207,18 +207,18 @@ namespace Spanner2
                     // Each alternate code in a product's Matches list is compared exactly with the
                     // import code. The results are grouped per product so that each product gets a
                     // single pair below.
-                    List<oh<ProductObj, List<oh<ok<string, ProductObj>, List<ImportProductObj>>>>> ohs = (from fn in
+                    List<(ProductObj prod, List<((string code, ProductObj prod) prod, List<ImportProductObj> imp)> imp)> ohs = (from fn in
                                                                                                              from un in unmatchedSpanner
                                                                                                              from alter in un.Matches
-                                                                                                             select new ok<string, ProductObj>(alter, un)
+                                                                                                             select (code: alter, prod: un)
 
 
                                                                                                          join imp
                                                                                                              in ImportedProducts on fn.code equals imp.ID
                                                                                                              into XXX
-                                                                                                         select new oh<ok<string, ProductObj>, List<ImportProductObj>>(fn, XXX.ToList())).Where(fn => fn.imp.Count > 0)
-                                                                  .GroupBy(fn => fn.prod.prod, fn => new oh<ok<string, ProductObj>, List<ImportProductObj>>(fn.prod, fn.imp))
-                                                                  .Select(fn => new oh<ProductObj, List<oh<ok<string, ProductObj>, List<ImportProductObj>>>>(fn.Key, fn.ToList()))
+                                                                                                         select (prod: fn, imp: XXX.ToList())).Where(fn => fn.imp.Count > 0)
+                                                                  .GroupBy(fn => fn.prod.prod, fn => (prod: fn.prod, imp: fn.imp))
+                                                                  .Select(fn => (prod: fn.Key, imp: fn.ToList()))
                                                                   .Where(fn => fn.imp.Count > 0).ToList();
 
 
@@ -241,11 +241,11 @@ namespace Spanner2
 
                     // The product code is compared exactly with whatever BarcodeInDescription
                     // returns for the import code.
-                    List<oh<ProductObj, List<ImportProductObj>>> spr = (from un in unmatchedSpanner
+                    List<(ProductObj prod, List<ImportProductObj> imp)> spr = (from un in unmatchedSpanner
                                                                         join imp in ImportedProducts on un.ID equals SpannerFunctions.BarcodeInDescription(imp.ID)
                                                                         into XXX
                                                                         where XXX.Count() > 0
-                                                                        select new oh<ProductObj, List<ImportProductObj>>(un, XXX.ToList())).ToList();
+                                                                        select (prod: un, imp: XXX.ToList())).ToList();
 
 
                     spr.ForEach(fn =>
@@ -263,11 +263,11 @@ namespace Spanner2
 
 
                     // Same as the pass above, but against the product UPC instead of its code.
-                    List<oh<ProductObj, List<ImportProductObj>>> ibs = (from un in unmatchedSpanner
+                    List<(ProductObj prod, List<ImportProductObj> imp)> ibs = (from un in unmatchedSpanner
                                                                         join imp in ImportedProducts on un.UPC equals SpannerFunctions.BarcodeInDescription(imp.ID)
                                                                         into XXX
                                                                         where XXX.Count() > 0
-                                                                        select new oh<ProductObj, List<ImportProductObj>>(un, XXX.ToList())).ToList();
+                                                                        select (prod: un, imp: XXX.ToList())).ToList();
 
 
                     ibs.ForEach(fn =>
@@ -297,11 +297,11 @@ namespace Spanner2
                             {
                                 // Each product's Classifications is indexed by the heading's
                                 // position, so it must have an entry at classIndx.
-                                List<oh<ProductObj, List<ImportProductObj>>> iw = (from un in unmatchedSpanner
+                                List<(ProductObj prod, List<ImportProductObj> imp)> iw = (from un in unmatchedSpanner
                                                                                    join imp in ImportedProducts on un.Classifications[classIndx] equals imp.ID
                                                                                    into XXX
                                                                                    where XXX.Count() > 0
-                                                                                   select new oh<ProductObj, List<ImportProductObj>>(un, XXX.ToList())).ToList();
+                                                                                   select (prod: un, imp: XXX.ToList())).ToList();
 
                                 iw.ForEach(fn =>
                                 {
@@ -343,11 +343,11 @@ namespace Spanner2
 
                     // The import code is compared with the product UPC, ignoring case, and the
                     // import is paired with every product that shares that UPC.
-                    List<oh<List<ProductObj>, ImportProductObj>> ohs = (from imp in unmatchedImports
+                    List<(List<ProductObj> prod, ImportProductObj imp)> ohs = (from imp in unmatchedImports
                                                                         join un in document.Products on imp.ID.ToLower() equals un.UPC.ToLower()
                                                                         into YYYY
                                                                         where YYYY.Count() > 0
-                                                                        select new oh<List<ProductObj>, ImportProductObj>(YYYY.ToList(), imp)).ToList();
+                                                                        select (prod: YYYY.ToList(), imp: imp)).ToList();
 
 
 
@@ -367,13 +367,13 @@ namespace Spanner2
                     // Blank import codes and UPCs of 7 characters or fewer are skipped. Both sides
                     // are passed through ProductCodes.Pad14 before comparing, and every product
                     // that matches is paired.
-                    List<oh<List<ProductObj>, ImportProductObj>> rm = (from fn in (from imp in unmatchedImports
+                    List<(List<ProductObj> prod, ImportProductObj imp)> rm = (from fn in (from imp in unmatchedImports
                                                                                     where !string.IsNullOrWhiteSpace(imp.ID)
                                                                                     select imp)
                                                                        join un in (from pr in document.Products where pr.UPC.Length > 7 select pr) on ProductCodes.Pad14(fn.ID) equals ProductCodes.Pad14(un.UPC)
                                                                        into YYYY
                                                                        where YYYY.Count() > 0
-                                                                       select new oh<List<ProductObj>, ImportProductObj>(YYYY.ToList(), fn)).ToList();
+                                                                       select (prod: YYYY.ToList(), imp: fn)).ToList();
 
 
 
@@ -394,16 +394,16 @@ namespace Spanner2
 
                     // Alternate codes are collected from all products, including products that are
                     // already matched.
-                    List<ok<string, ProductObj>> alternates = (from un in document.Products
+                    List<(string code, ProductObj prod)> alternates = (from un in document.Products
                                                                from alter in un.Matches
-                                                               select new ok<string, ProductObj>(alter, un)).ToList();
+                                                               select (code: alter, prod: un)).ToList();
 
                     // The join is exact. An import with no alternate code hit still produces an
                     // entry, but with an empty list, so it adds no pairs.
-                    List<ol<ImportProductObj, List<ok<string, ProductObj>>>> wwe = (from imp in unmatchedImports
+                    List<(ImportProductObj imp, List<(string code, ProductObj prod)> prods)> wwe = (from imp in unmatchedImports
                                                                                     join alter in alternates on imp.ID equals alter.code
                                                                                     into XXX
-                                                                                    select new ol<ImportProductObj, List<ok<string, ProductObj>>>(imp, XXX.ToList())).ToList();
+                                                                                    select (imp: imp, prods: XXX.ToList())).ToList();
 
                     wwe.ForEach(fn =>
                     {
@@ -420,11 +420,11 @@ namespace Spanner2
 
                     // BarcodeInDescription of the import code is compared exactly with product
                     // codes.
-                    List<oh<List<ProductObj>, ImportProductObj>> lw = (from imp in unmatchedImports
+                    List<(List<ProductObj> prod, ImportProductObj imp)> lw = (from imp in unmatchedImports
                                                                        join un in (from pr in document.Products select pr) on SpannerFunctions.BarcodeInDescription(imp.ID) equals un.ID
                                                                        into XXX
                                                                        where XXX.Count() > 0
-                                                                       select new oh<List<ProductObj>, ImportProductObj>(XXX.ToList(), imp)).ToList();
+                                                                       select (prod: XXX.ToList(), imp: imp)).ToList();
 
 
 
@@ -443,11 +443,11 @@ namespace Spanner2
                     }
 
                     // Same as the pass above, but against product UPCs.
-                    List<oh<List<ProductObj>, ImportProductObj>> iwss = (from imp in unmatchedImports
+                    List<(List<ProductObj> prod, ImportProductObj imp)> iwss = (from imp in unmatchedImports
                                                                          join un in (from pr in document.Products select pr) on SpannerFunctions.BarcodeInDescription(imp.ID) equals un.UPC
                                                                          into XXX
                                                                          where XXX.Count() > 0
-                                                                         select new oh<List<ProductObj>, ImportProductObj>(XXX.ToList(), imp)).ToList();
+                                                                         select (prod: XXX.ToList(), imp: imp)).ToList();
 
 
                     iwss.ForEach(fn =>
@@ -474,11 +474,11 @@ namespace Spanner2
                             if (unmatchedImports.Count > 0)
                             {
                                 // Each product's Classifications must have an entry at classIndx.
-                                List<oh<List<ProductObj>, ImportProductObj>> iw = (from imp in unmatchedImports
+                                List<(List<ProductObj> prod, ImportProductObj imp)> iw = (from imp in unmatchedImports
                                                                                    join un in (from pr in document.Products select pr) on imp.ID equals un.Classifications[classIndx]
                                                                                    into XXX
                                                                                    where XXX.Count() > 0
-                                                                                   select new oh<List<ProductObj>, ImportProductObj>(XXX.ToList(), imp)).ToList();
+                                                                                   select (prod: XXX.ToList(), imp: imp)).ToList();
 
                                 iw.ForEach(fn =>
                                 {

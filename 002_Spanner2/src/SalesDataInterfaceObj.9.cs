@@ -106,7 +106,7 @@ namespace Spanner2
                             outletGroups = outletSubstitutes.GroupBy(ss => ss.String2).Select(g => new Tuple<string, List<string>>(g.Key, g.Select(ss => ss.String1).ToList())).ToList();
 
                             // replace existing "Outlets" groups with new
-                            importHeaders.Where(ih => ih.grp == "Outlets").ToList().ForEach(ih => importHeaders.Remove(ih));
+                            importHeaders.Where(ih => ih.dimension == "Outlets").ToList().ForEach(ih => importHeaders.Remove(ih));
                             outletGroups.ForEach(og => importHeaders.Add(("Outlets", og.Item1, new List<string>())));
                         }
                     }

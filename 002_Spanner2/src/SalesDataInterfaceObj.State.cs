@@ -272,8 +272,8 @@ namespace Spanner2
 
         public List<StringStringObj> ClassificationColumns { get; set; } = new List<StringStringObj>();
 
-        private List<string> sheetNames = new List<string>();
-        private List<string> ignoreSheetNames = new List<string>();
+        internal List<string> sheetNames = new List<string>();
+        internal List<string> ignoreSheetNames = new List<string>();
         public List<string> SheetNames
         {
             get { return sheetNames; }

@@ -549,7 +549,7 @@ namespace Spanner2
                             {
                                 // Write-back needs a KeyCode/UPC field map and an existing library
                                 // file.
-                                if (prodLib.FieldMaps.Any(k2 => k2.CloudID == "KeyCode/UPC") && File.Exists(FilePathSubstitutions(prodLib.FilePath)))
+                                if (prodLib.FieldMaps.Any(k2 => k2.SpannerName == prodLib.KeyCode() || k2.SpannerName == "UPC") && File.Exists(SpannerFunctions.FilePathSubstitutions(prodLib.FilePath)))
                                 {
                                     var storedTable = prodLib.ProductTable();
                                     var keyCode = prodLib.KeyCode();
@@ -560,9 +560,9 @@ namespace Spanner2
                                     // becomes the key column.
                                     if (keyCode.StartsWith("C!4551f1ct10n_"))
                                     {
-                                        if (int.TryParse(keyCode.Split("_")[1], out fieldIndex) && fieldIndex > -1 && fieldIndex < doc.ClassificationHeadings.Count && storedTable.Columns.OfType<DataColumn>().Any(x => x.ColumnName == doc.ClassificationHeadings[fieldIndex].ColumnName))
+                                        if (int.TryParse(keyCode.Split("_")[1], out fieldIndex) && fieldIndex > -1 && fieldIndex < doc.ClassificationHeadings.Count && storedTable.Columns.OfType<DataColumn>().Any(x => x.ColumnName == doc.ClassificationHeadings[fieldIndex]))
                                         {
-                                            keyIndex = storedTable.Columns.OfType<DataColumn>().ToList().IndexOf(storedTable.Columns.OfType<DataColumn>().First(kf => kf.ColumnName == doc.ClassificationHeadings[fieldIndex].ColumnName));
+                                            keyIndex = storedTable.Columns.OfType<DataColumn>().ToList().IndexOf(storedTable.Columns.OfType<DataColumn>().First(kf => kf.ColumnName == doc.ClassificationHeadings[fieldIndex]));
                                         }
                                         else
                                         {
@@ -605,7 +605,7 @@ namespace Spanner2
                                             default:
                                                 if (keyCode.StartsWith("C!4551f1ct10n_") && fieldIndex > -1 && fieldIndex < doc.ClassificationHeadings.Count)
                                                 {
-                                                    prodUpdates = libUpdate.updates.Select(x => x.Item1).GroupJoin(allLibValues, x => x.Classifications[fieldIndex].OutletClassificationHeadingID, x2 => x2, (a, b) => new { outer = a, inner = b }).Where(x => x.inner.Count() > 0).Select(x => x.outer).ToList();
+                                                    prodUpdates = libUpdate.updates.Select(x => x.Item1).GroupJoin(allLibValues, x => x.Classifications[fieldIndex], x2 => x2, (a, b) => new { outer = a, inner = b }).Where(x => x.inner.Count() > 0).Select(x => x.outer).ToList();
                                                 }
                                                 break;
                                         }

@@ -40,7 +40,7 @@ namespace Spanner2
                 SalesDataInterface = salesDataInterface;
                 MatchOutlets = new ObservableCollection<Tuple<string, List<string>>>( );
                 foreach ( var ih in salesDataInterface.importHeaders.Where( ih => ih.dimension == "Outlets" ) )
-                    MatchOutlets.Add( new Tuple<string, List<string>>( ih.ColHeader, new List<string> { string.Empty } ) );
+                    MatchOutlets.Add( new Tuple<string, List<string>>( ih.excelColumnHeader, new List<string> { string.Empty } ) );
 
                 OutletsDropDown = new ObservableCollection<Tuple<string, string>>( );
                 foreach ( var outlet in MainWindow.SharedApp.SelectedDocument.Outlets )
@@ -78,9 +78,9 @@ namespace Spanner2
                 // at least one Matches entry. Only Matches[0] is overwritten, and an empty slot 0
                 // is written as an empty string.
                 this.SalesDataInterface.importHeaders.Where( ih => ih.dimension == "Outlets" )
-                .GroupJoin( MatchOutlets, ih => ih.ColHeader, mo => mo.Item1, ( ih, mo ) => new { ih, mo = mo.FirstOrDefault( ) } )
-                .Where( fn => fn.mo != null && fn.ih.Matches.Count > 0 && fn.mo.Item2.Count > 0 ).ToList( )
-                .ForEach( fn => fn.ih.Matches[ 0 ] = fn.mo.Item2[ 0 ] );
+                .GroupJoin( MatchOutlets, ih => ih.excelColumnHeader, mo => mo.Item1, ( ih, mo ) => new { ih, mo = mo.FirstOrDefault( ) } )
+                .Where( fn => fn.mo != null && fn.ih.matches.Count > 0 && fn.mo.Item2.Count > 0 ).ToList( )
+                .ForEach( fn => fn.ih.matches[ 0 ] = fn.mo.Item2[ 0 ] );
 
                 Close( );
             }

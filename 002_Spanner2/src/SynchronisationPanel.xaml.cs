@@ -177,16 +177,16 @@ namespace Spanner2
           FileInfo[] Files1 = dir1.GetFiles();
           FileInfo[] Files2 = dir2.GetFiles();
           // Pair each file in dir1 with its namesake in dir2, if any
-          List<wx<FileInfo, FileInfo>> wx1 = Files1.GroupJoin(Files2,
+          List<(FileInfo f1, FileInfo f2)> wx1 = Files1.GroupJoin(Files2,
             f1 => f1.Name,
             f2 => f2.Name,
-            (f1, f2) => new wx<FileInfo, FileInfo> (f1, f2.FirstOrDefault())
+            (f1, f2) => (f1: f1, f2: f2.FirstOrDefault())
             ).ToList();
           // Pair each file in dir2 with its namesake in dir1, if any
-          List<wx<FileInfo, FileInfo>> wx2 = Files2.GroupJoin(Files1,
+          List<(FileInfo f1, FileInfo f2)> wx2 = Files2.GroupJoin(Files1,
             f2 => f2.Name,
             f1 => f1.Name,
-            (f2, f1) => new wx<FileInfo, FileInfo> (f1.FirstOrDefault(), f2)
+            (f2, f1) => (f1: f1.FirstOrDefault(), f2: f2)
             ).ToList();
           List<StringStringObj> copyFiles;
           if (sync.String3 == "FolderCopy") {  // Copy all always
