@@ -213,8 +213,8 @@ namespace Spanner2
     {
       try
       {
-        // This key is empty, so the lookup is compared against a resource of that exact key.
-        object? o = Resources[""];
+        // The lines are shown through the "Exports" view, which filters them.
+        object? o = Resources["Exports"];
 
         if (o != null)
         {

@@ -134,7 +134,7 @@ namespace Spanner2
                         {
                             n = k.MdRN.Item1,
                             libIndx = k.MdRN.Item2,
-                            spnnr = k.MfldsA.First().ProdProp,
+                            spnnr = k.MfldsA.First().SpannerName,
                             scale = MainWindow.SharedApp.ValueScale(k.MdRN.Item1)
                         });
 
