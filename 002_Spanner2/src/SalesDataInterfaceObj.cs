@@ -375,15 +375,15 @@ namespace Spanner2
                 {
                     doing.referenceObject5 = additionalMatches.Select(k => k.ReferenceProduct).ToList();
                 }
-                // The clear options overwrite referenceObject5 with a dimension snapshot. Each
-                // array is cloned, so the stored values keep their state from before the import.
+                // The clear options overwrite referenceObject5 with a snapshot of the sales values.
+                // Each array is cloned, so the stored values keep their state from before the import.
                 if (update == "Clear All")
                 {
-                    doing.referenceObject5 = doc.Products.Select(k => new Tuple<ProductObj, double[]>(k, (double[])k.PlanogramDimensions.Clone())).ToList();
+                    doing.referenceObject5 = doc.Products.Select(k => new Tuple<ProductObj, double[]>(k, (double[])k.Sales.Clone())).ToList();
                 }
                 else if (update == "Clear Matched")
                 {
-                    doing.referenceObject5 = initialMatches.Select(x8 => x8.ReferenceProduct).Distinct().Select(x2 => new Tuple<ProductObj, double[]>(x2, (double[])x2.PlanogramDimensions.Clone())).ToList();
+                    doing.referenceObject5 = initialMatches.Select(x8 => x8.ReferenceProduct).Distinct().Select(x2 => new Tuple<ProductObj, double[]>(x2, (double[])x2.Sales.Clone())).ToList();
                 }
                 // Pending steps are moved into this single step, then cleared so they are not
                 // recorded twice.
