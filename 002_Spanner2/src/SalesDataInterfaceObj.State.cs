@@ -387,6 +387,40 @@ namespace Spanner2
         #endregion
 
         /// <summary>
+        /// Loads the data with the saved settings and matches, without the window: the file is
+        /// read, measures, outlets and time are mapped, products matched, and the matched
+        /// products receive the data. Returns false when any step finds nothing to go on.
+        /// </summary>
+        public bool LoadData()
+        {
+            ImportData();
+            if (failed || !dataSheets.Any(ds => ds.Import) || !ExcelStructureMapped())
+            {
+                UndoTempDoings();
+                return false;
+            }
+            MapMeasureOutletTime();
+            if (!MeasureOutletTimeMapped())
+            {
+                UndoTempDoings();
+                return false;
+            }
+            MakeHeaderIndices();
+            if (timeGroups != null && timeGroups.Count > 0) AggregateTime();
+            if (outletGroups != null && outletGroups.Count > 0) AggregateOutlets();
+            MakeHeaderIndicesSummary();
+            MatchProducts();
+            matches = matches.Where(m => m.ImportProduct != null && m.Product != null).ToList();
+            if (matches.Count == 0 && !addUnMatched)
+            {
+                UndoTempDoings();
+                return false;
+            }
+            UpdateData();
+            return true;
+        }
+
+        /// <summary>
         /// Runs the "pre:" custom commands (document time periods and their names) as steps that
         /// the import takes over, or that UndoTempDoings reverses when no import follows.
         /// </summary>
