@@ -324,6 +324,7 @@ namespace Spanner2
             Y,
             Y2,
             Z,
+            Colour,
             None
         }
 

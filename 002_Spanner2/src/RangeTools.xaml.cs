@@ -487,8 +487,8 @@ public partial class RangeTools : Window
                 // The last argument is NaN when the major step is fixed by the user and 0 when it
                 // is not. Below, Item1 is used as the min, Item2 as the max and Item3 as the major
                 // step.
-                var xRangeValues = SpannerFunctions.MinMaxMajor(xMin, xMax, doc.rangeToolsXMinSet ? doc.rangeToolsXMin : double.NaN, doc.rangeToolsXMaxSet ? doc.rangeToolsXMax : double.NaN, doc.rangeToolsXMajorSet ? double.NaN : 0);
-                var yRangeValues = SpannerFunctions.MinMaxMajor(yMin, yMax, doc.rangeToolsYMinSet ? doc.rangeToolsYMin : double.NaN, doc.rangeToolsYMaxSet ? doc.rangeToolsYMax : double.NaN, doc.rangeToolsYMajorSet ? double.NaN : 0);
+                var xRangeValues = SpannerFunctions.MinMaxMajor(xMin, xMax, doc.rangeToolsXMinSet ? doc.rangeToolsXMin : double.NaN, doc.rangeToolsXMaxSet ? doc.rangeToolsXMax : double.NaN, doc.rangeToolsXMajorSet ? double.NaN : 0, false);
+                var yRangeValues = SpannerFunctions.MinMaxMajor(yMin, yMax, doc.rangeToolsYMinSet ? doc.rangeToolsYMin : double.NaN, doc.rangeToolsYMaxSet ? doc.rangeToolsYMax : double.NaN, doc.rangeToolsYMajorSet ? double.NaN : 0, false);
                 // All six results must be finite before anything is written back. Otherwise the
                 // else branch zeroes every axis field and hides the overlay.
                 if (double.IsFinite(xRangeValues.Item1) && double.IsFinite(xRangeValues.Item3) && double.IsFinite(xRangeValues.Item2)

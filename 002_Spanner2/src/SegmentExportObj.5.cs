@@ -135,8 +135,8 @@ namespace Spanner2
 
             // Extents are in EMU, and 360000 EMU make one centimetre, so the area is in square
             // centimetres.
-            double area = Convert.ToDouble(shape.ShapeProperties.Transform2D.Extents.Cy) *
-                          Convert.ToDouble(shape.ShapeProperties.Transform2D.Extents.Cx) / Math.Pow(360000, 2);
+            double area = Convert.ToDouble(shape.ShapeProperties.Transform2D.Extents.Cy.Value) *
+                          Convert.ToDouble(shape.ShapeProperties.Transform2D.Extents.Cx.Value) / Math.Pow(360000, 2);
 
             var normalAutoFit = new NormalAutoFit
             {
