@@ -275,6 +275,11 @@ namespace Spanner2
         }
 
         public record GroupOutlineRecord(double x, double y, double width, double height, double thickness);
-        public record ProductGroupingRecord(ProductObj product, List<int> indices);
+        public record ProductGroupingRecord(ProductObj product, List<int> indices)
+        {
+            /// <summary>The top grouping level, and the product's group at that level.</summary>
+            public int level => indices.Count - 1;
+            public int index => indices.Count > 0 ? indices[^1] : -1;
+        }
     }
 }

@@ -777,7 +777,7 @@ namespace Spanner2
 				{
 					spreadsheet = SpreadsheetDocument.Open(fileName, false);
 					stringTable = spreadsheet.WorkbookPart.GetPartsOfType<SharedStringTablePart>().ToList().FirstOrDefault();
-					ExcelFunctions.SheetNamesWithHidden(spreadsheet).ToList().ForEach(fn => SheetNames.Add(fn.sheet));
+					ExcelFunctions.SheetNamesWithHidden(spreadsheet).ToList().ForEach(fn => SheetNames.Add(fn.name));
 					if (SheetNames.Count > 0)
 					{
 						SelectedSheet = SheetNames[0];
