@@ -11,7 +11,7 @@ namespace Spanner2;
 public static partial class AiTools
 {
 	//Finds a product, document, planogram, bay, fitting, point of sale or position by its ID; IDs added earlier in the same call are looked up first.
-	public static object GetItemFromID(string EntityType, string id, Dictionary<string, object> tempIDAdditions)
+	public static object GetItemFromID(string EntityType, string id, Dictionary<string, object> tempIDAdditions = null)
 	{
 		if (string.IsNullOrEmpty(id) || EntityType == null) { return null; }
 		if (tempIDAdditions != null && tempIDAdditions.ContainsKey(id)) { return tempIDAdditions[id]; }
@@ -435,4 +435,12 @@ public static partial class AiTools
 		Spanner2.Properties.Settings.Default.Save();
 		return null;
 	}
+	/// <summary>
+	/// A highlight's Min, Max or Step as the model holds it: the strategy (0 = the value as given, rather than one worked out
+	/// from the data) with its value.
+	/// </summary>
+	private static (int Strategy, double Value) ReferenceStrategy(double value, int strategy) => (strategy, value);
+
+	/// <summary>An undo group as the AI sees it: its call ID and how many changes it holds.</summary>
+	private static string FormatUndoGroup((string callID, int count) group) => $"{group.callID} ({group.count} {(group.count == 1 ? "change" : "changes")})";
 }

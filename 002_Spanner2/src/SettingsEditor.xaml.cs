@@ -19,6 +19,23 @@ namespace Spanner2
 
     public partial class SettingsEditor : Window, INotifyPropertyChanged
     {
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        private void NotifyPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string propertyName = "")
+        {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        }
+
+        public AppObj SpannerApp { get; set; }
+
+        public SettingsEditor(AppObj spannerApp)
+        {
+            SpannerApp = spannerApp;
+            InitializeComponent();
+            LoadCurrentSettings();
+            DataContext = this;
+        }
+
         public void MakeCalculatedMeasuresGroups()
         {
             try
@@ -521,7 +538,7 @@ namespace Spanner2
             return (from row in DefaultClassifications
                     where row.Count > 2 && !String.IsNullOrWhiteSpace(row[2])
                     select new CalculatedClassification(row[0],
-                        row[2].Replace("\r", " ").Replace("\n", " ")).SettingsString()).ToList();
+                        row[2].Replace("\r", " ").Replace("\n", " ")).SettingsString).ToList();
         }
 
         public void LoadImageMethods(List<string> methods, bool overwrite)
