@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Presentation;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
@@ -88,8 +89,8 @@ namespace Spanner2
         }
 
         /// <summary>
-        /// Draws this segment on a PDF page for a planogram's bays. Positions lists are drawn by
-        /// AddPositionsToPage, which can run over several pages.
+        /// Draws this segment on a PDF page for a planogram's bays. A positions list can run over
+        /// several pages.
         /// </summary>
         public void AddSegmentToPage(PdfPage pdfPage, XGraphics xGraphics, Tuple<PlanogramObj, int, int> planBays)
         {
@@ -120,12 +121,17 @@ namespace Spanner2
                 case "3DView":
                     if (planogram != null) Add3DViewToPage(pdfPage, xGraphics, planogram);
                     break;
+                case "Positions":
+                    // The list adds pages of its own as it runs over, each with the page's other
+                    // segments.
+                    if (planogram != null && pdfPage.Owner != null) AddPositionsToPage(pdfPage.Owner, pdfPage, xGraphics, planBays);
+                    break;
             }
         }
 
         /// <summary>
-        /// Draws this segment on a slide for a planogram's bays. Positions lists are drawn by
-        /// AddPositionsToSlide.
+        /// Draws this segment on a slide for a planogram's bays. A positions list can run over
+        /// several slides.
         /// </summary>
         public void AddSegmentToSlide(Slide slide, Tuple<PlanogramObj, int, int> planBays)
         {
@@ -153,6 +159,10 @@ namespace Spanner2
                     break;
                 case "3DView":
                     if (planogram != null) Add3DViewToSlide(slide, planogram);
+                    break;
+                case "Positions":
+                    PresentationPart presentationPart = slide.SlidePart?.GetParentParts().OfType<PresentationPart>().FirstOrDefault();
+                    if (planogram != null && presentationPart != null) AddPositionsToSlide(slide, presentationPart, planBays);
                     break;
             }
         }
