@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Windows;
 using System.Windows.Data;
+using static Spanner2.VRPlanograms;
 
 namespace Spanner2
 {

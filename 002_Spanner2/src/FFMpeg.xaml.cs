@@ -220,7 +220,7 @@ namespace Spanner2
             Dispatcher.BeginInvoke(new Action(() =>
             {
                 // 30.0 is the fixed frame rate, so 300 frames give a 10-second video.
-                FFMpegCore.FFMpeg.JoinImageSequence(TextBox_VideoOutput.Text, 30.0, frames);
+                FFMpegCore.FFMpeg.JoinImageSequence(TextBox_VideoOutput.Text, 30.0, frames).ProcessSynchronously();
                 TextBlock_ProcessMessage.Dispatcher.BeginInvoke(new Action(() =>
                 {
                     TextBlock_ProcessMessage.Text = SpannerLanguage.End + " " + DateTime.Now.ToString();
@@ -240,15 +240,15 @@ namespace Spanner2
             {
                 string dir = Path.GetDirectoryName(TextBox_VideoOutput.Text);
                 string name = SpannerFunctions.RandomUpperString(8);
-                FFMpegCore.FFMpeg.JoinImageSequence(dir + "\\" + name + ".mp4", 30.0, frames);
+                FFMpegCore.FFMpeg.JoinImageSequence(dir + "\\" + name + ".mp4", 30.0, frames).ProcessSynchronously();
                 try
                 {
                     TextBlock_ProcessMessage.Dispatcher.BeginInvoke(new Action(() =>
                     {
                         TextBlock_ProcessMessage.Text = SpannerLanguage.Add + " " + SpannerLanguage.Music + " " + DateTime.Now.ToString();
                     }));
-                    // The final argument is passed as true to ReplaceAudio.
-                    FFMpegCore.FFMpeg.ReplaceAudio(dir + "\\" + name + ".mp4", TextBox_MusicFile.Text, TextBox_VideoOutput.Text, true);
+                    // stopAtShortest is passed as true to ReplaceAudio.
+                    FFMpegCore.FFMpeg.ReplaceAudio(dir + "\\" + name + ".mp4", TextBox_MusicFile.Text, TextBox_VideoOutput.Text, stopAtShortest: true).ProcessSynchronously();
                     File.Delete(dir + "\\" + name + ".mp4");
                     TextBlock_ProcessMessage.Dispatcher.BeginInvoke(new Action(() =>
                     {

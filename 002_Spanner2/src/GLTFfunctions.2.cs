@@ -932,7 +932,7 @@ VertexTexture1>(ModelID(mdlWthMax3DPolys));
                                         if (newCoords.Count == 0) hasImage = false;
                                         else
                                         {
-                                            var ptMatch = f.threeDFaces.FirstOrDefault(fcs => fcs.Any(fc => fc.faceGeometry == child));
+                                            var ptMatch = f.objectOf.threeDFaces.FirstOrDefault(fcs => fcs.Any(fc => fc.faceGeometry == child));
                                             if (ptMatch != null)
                                             {
                                                 ThreeDFaceObj ptMFonF = ptMatch.FirstOrDefault(fc => fc.faceGeometry == child);

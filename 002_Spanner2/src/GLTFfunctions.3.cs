@@ -68,7 +68,7 @@ namespace Spanner2
             List<Point3D> adjustedPositions = new List<Point3D>();
             // Each returned proportion is a unit-cube corner; below 0.5 on an axis maps to the
             // lower bound, otherwise to the upper bound.
-            List<Point3D> normalCubeProportions = ThreeDCube.CubeProportions(sideIndex);
+            List<Point3D> normalCubeProportions = ThreeDCube.CubeProportions(sideIndex).ToList();
 
             foreach (var point in normalCubeProportions)
             {

@@ -260,7 +260,7 @@ namespace Spanner2
                         // every geometry belonging to that model is given a new material.
                         if (changeObj.faces[0].objectOf.typeIndex == (int)ObjectOf3DImageIndex.Text)
                         {
-                            foreach (GeometryModel3D model in frameExistingModels.Where(m => m.model == changeObj.faces[0].objectOf.model).SelectMany(i => i.geoModels).ToList())
+                            foreach (GeometryModel3D model in frameExistingModels.Where(m => m.objectOf == changeObj.faces[0].objectOf && m.ui3D?.Model is Model3DGroup).SelectMany(i => ((Model3DGroup)i.ui3D.Model).Children.OfType<GeometryModel3D>()).ToList())
                             {
                                 if (model.Material is DiffuseMaterial)
                                 {

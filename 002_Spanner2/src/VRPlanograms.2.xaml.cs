@@ -439,7 +439,7 @@ namespace Spanner2
                                             // The visibility list is rebuilt from space-separated
                                             // entries, keeping only valid email addresses and
                                             // joining them with single spaces.
-                                            string users = string.Join(" ", txt.Text.Trim().Split(" ")!.Where(s => (!string.IsNullOrEmpty(s)) && (s.IsValidEmail())));
+                                            string users = string.Join(" ", txt.Text.Trim().Split(" ")!.Where(s => (!string.IsNullOrEmpty(s)) && (ToolkitFunctions.IsValidEmail(s))));
 
                                             _ = ChangeVRViewValue(vrv, propertyname, users);
                                         }

@@ -359,7 +359,7 @@ namespace Spanner2
             public String ShareVisibility
             {
                 // Every view reports the same application-wide visibility value.
-                get { return MainWindow.SharedApp.DebugVisibility; }
+                get { return MainWindow.SharedApp.DebugVisibility.ToString(); }
             }
 
             public int elements;

@@ -998,7 +998,7 @@ namespace Spanner2
                 {
                     if (!string.IsNullOrEmpty(this.type))
                     {
-                        return ToolkitFunctions.SE8(this.type, encodeURIComponent: true);
+                        return ToolkitFunctions.SE8(this.type, true);
                     }
                     return string.Empty;
                 }
@@ -1102,7 +1102,7 @@ namespace Spanner2
                 {
                     if (!string.IsNullOrEmpty(this.src))
                     {
-                        return ToolkitFunctions.SE8(this.src, encodeURIComponent: true);
+                        return ToolkitFunctions.SE8(this.src, true);
                     }
                     return string.Empty;
                 }
@@ -1148,7 +1148,7 @@ namespace Spanner2
             {
                 get
                 {
-                    return ToolkitFunctions.SE8(this.Color, encodeURIComponent: true);
+                    return ToolkitFunctions.SE8(this.Color, true);
                 }
                 set
                 {

@@ -744,7 +744,7 @@ namespace Spanner2
                     }
                     else
                     {
-                        visibleTo = string.Join(" ", value.Split(" ").Where(s => !string.IsNullOrEmpty(s) && s.IsValidEmail()));
+                        visibleTo = string.Join(" ", value.Split(" ").Where(s => !string.IsNullOrEmpty(s) && ToolkitFunctions.IsValidEmail(s)));
                     }
 
                     NotifyPropertyChanged();

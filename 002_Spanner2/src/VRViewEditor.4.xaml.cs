@@ -82,7 +82,7 @@ public partial class VRViewEditor : System.ComponentModel.INotifyPropertyChanged
 											vro.CallPropertyChanged(bde.ResolvedSourcePropertyName);
 										}
 									}
-									else if (bde.ResolvedSourcePropertyName.StartsWith(nameof(VRPlanograms.PrimitiveObj.Rotate)))
+									else if (bde.ResolvedSourcePropertyName.StartsWith("Rotate"))
 									{
 										if (double.TryParse(tbx.Text.Trim().Replace("°", string.Empty), out double newNum))
 										{

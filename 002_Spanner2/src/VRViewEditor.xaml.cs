@@ -270,7 +270,7 @@ namespace Spanner2
             return new VRPlanograms.PrimitiveObj()
             {
                 ID = elementStrings[0],
-                Type = elementStrings[2].ES8(),
+                Type = ToolkitFunctions.ES8(elementStrings[2]),
                 XYZ = elementStrings[3],
                 HWD = elementStrings[4],
                 Rotations = elementStrings[5],
