@@ -1,0 +1,72 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows;
+using System.Windows.Media.Imaging;
+
+namespace Spanner2
+{
+    // The document's animations as the main window's menus reach them: add, clone, edit (in the
+    // animation window), delete, and add the current view as a camera movement. Each is an undo step.
+    public partial class DocumentObj
+    {
+        public void AddAnimation()
+        {
+            AnimationObj animation = new AnimationObj(this) { Name = SpannerLanguage.Animation + " " + (Animations.Count + 1).ToString() };
+            AddAndDo(new DoingObj(this) { doingAction = "Add Animation", targetObject = animation, index1 = Animations.Count });
+        }
+
+        public void CloneAnimation(AnimationObj animation)
+        {
+            AnimationObj clone = new AnimationObj(this);
+            // The clone takes the animation's settings, movements, actions, facades, blocks and
+            // images the way an edit of it would be applied.
+            new DoingObj(this)
+            {
+                doingAction = "Edit Animation",
+                targetObject = clone,
+                referenceObject1 = clone.SettingsString(),
+                referenceObject2 = animation.SettingsString(),
+                referenceObject3 = new List<Tuple<string, BitmapSource>>(),
+                referenceObject4 = AnimationImages(animation)
+            }.DoingDo(false);
+            clone.Name = animation.Name + " " + SpannerLanguage.Copy;
+            AddAndDo(new DoingObj(this) { doingAction = "Clone Animation", targetObject = clone, index1 = Animations.Count });
+        }
+
+        /// <summary>
+        /// Opens the animation window on the animation; what it changed is kept as one undo step.
+        /// </summary>
+        public void EditAnimation(AnimationObj animation)
+        {
+            string before = animation.SettingsString();
+            List<Tuple<string, BitmapSource>> imagesBefore = AnimationImages(animation);
+            new SpannerAnimation(animation) { Owner = Application.Current.MainWindow }.ShowDialog();
+            string after = animation.SettingsString();
+            List<Tuple<string, BitmapSource>> imagesAfter = AnimationImages(animation);
+            if (after != before || !imagesAfter.Select(t => t.Item1 + t.Item2.GetHashCode()).SequenceEqual(imagesBefore.Select(t => t.Item1 + t.Item2.GetHashCode())))
+            {
+                AddUndo(new DoingObj(this) { doingAction = "Edit Animation", targetObject = animation, referenceObject1 = before, referenceObject2 = after, referenceObject3 = imagesBefore, referenceObject4 = imagesAfter });
+            }
+        }
+
+        public void DeleteAnimation(AnimationObj animation)
+        {
+            AddAndDo(new DoingObj(this) { doingAction = "Delete Animation", targetObject = animation });
+        }
+
+        /// <summary>Adds the planogram's current view to the end of the animation's camera movements.</summary>
+        public void AddViewPoint(AnimationObj animation, PlanogramObj planogram)
+        {
+            AddAndDo(new DoingObj(this) { doingAction = "Add View Point", targetObject = animation, referenceObject1 = new AnimationMovementObj(animation, planogram), index1 = animation.Movements.Count });
+        }
+
+        private static List<Tuple<string, BitmapSource>> AnimationImages(AnimationObj animation)
+        {
+            List<Tuple<string, BitmapSource>> images = animation.ImageTuples();
+            images.AddRange(animation.FacadesImages(string.Empty));
+            images.AddRange(animation.BlocksImages(string.Empty));
+            return images;
+        }
+    }
+}
