@@ -5,17 +5,6 @@ namespace Spanner2
 {
     public static partial class AiDataTransferModels
     {
-        public partial record ShelvesFaceUpRequest
-        {
-            /// <summary>
-            /// Properties delegate to backing fields declared in another part of this partial
-            /// record, so initializers write those fields directly and the record's value equality
-            /// covers them there.
-            /// </summary>
-            public List<ShelFaceUp> TargetSpaceByShelf { get => hiw; init => hiw = value; }
-            public string returnResults { get => hix; init => hix = value; }
-            public string Method { get => hiy; init => hiy = value; }
-        }
         public record ShelFaceUp(string FittingID, List<PositionSpace> PositionsSpace);
         public record PositionSpace(string PositionID, double LinearSpaceShare);
 
@@ -88,25 +77,6 @@ namespace Spanner2
                 Depth = this.Depth;
                 Classifications = this.Classifications;
                 Properties = this.Properties;
-            }
-        }
-
-        public partial record CloneProductsRequest
-        {
-            /// <summary>
-            /// Members assigned here are declared in another part of this partial record;
-            /// Unverified defaults to true as in AddProductsRequest.
-            /// </summary>
-            public CloneProductsRequest(
-                List<ProductClone> Clones,
-                bool Unverified = true,
-                string ProductLibraryName = null,
-                ProductLibraryInterface LibraryDefinition = null)
-            {
-                this.Clones = Clones;
-                this.Unverified = Unverified;
-                this.ProductLibraryName = ProductLibraryName;
-                this.LibraryDefinition = LibraryDefinition;
             }
         }
     }
