@@ -166,5 +166,55 @@ namespace Spanner2
 					return null;
 			}
 		}
+			/// <summary>The ways 'Load Images' loads a document's images (its Parameter1).</summary>
+		private static readonly string[] AutomationLoadImagesModes = { "All", "Missing" };
+
+		/// <summary>Where an outlet (or else a channel) of the document stands in its list, by name (exactly, else ignoring case); -1 when it has none of that name.</summary>
+		private static int AutomationOutletIndex(DocumentObj document, string name)
+		{
+			string wanted = (name ?? string.Empty).Trim();
+			int index = document.Outlets.IndexOf(wanted);
+			if (index < 0) index = document.Outlets.ToList().FindIndex(o => string.Equals(o, wanted, StringComparison.OrdinalIgnoreCase));
+			if (index < 0) index = document.Channels.ToList().FindIndex(c => string.Equals(c, wanted, StringComparison.OrdinalIgnoreCase));
+			return index;
+		}
+
+		/// <summary>Where a measure of the document stands in its list, by code (exactly, else ignoring case); -1 when it has none.</summary>
+		private static int AutomationMeasureIndex(DocumentObj document, string code)
+		{
+			string wanted = (code ?? string.Empty).Trim();
+			int index = document.Measures.ToList().FindIndex(m => m.Code == wanted);
+			return index >= 0 ? index : document.Measures.ToList().FindIndex(m => string.Equals(m.Code, wanted, StringComparison.OrdinalIgnoreCase));
+		}
+
+		/// <summary>
+		/// A filter's values (Parameter2: values separated by |, led by '≠' or '!' to leave them out, or '=' to keep them):
+		/// whether they are left out, and those of them that are among the values given (ignoring case).
+		/// </summary>
+		private static Tuple<bool, List<string>> AutomationFilterValues(string parameter, IEnumerable<string> values)
+		{
+			string text = (parameter ?? string.Empty).Trim();
+			bool leftOut = text.StartsWith('≠') || text.StartsWith('!');
+			HashSet<string> known = new HashSet<string>(values.Where(v => v != null), StringComparer.OrdinalIgnoreCase);
+			List<string> found = text.TrimStart('≠', '!', '=').Split('|').Select(v => v.Trim()).Where(v => v.Length > 0 && known.Contains(v)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+			return new Tuple<bool, List<string>>(leftOut, found);
+		}
+
+		/// <summary>What a planogram filter level reads from a planogram (Group, Department, Category, Sub-Category, Cluster, Region, Status or Planogram, ignoring case and spaces); null for any other.</summary>
+		private static Func<PlanogramObj, string> AutomationPlanogramFilterLevel(string level)
+		{
+			return (level ?? string.Empty).Replace(" ", string.Empty).Replace("-", string.Empty).ToLowerInvariant() switch
+			{
+				"group" => pln => pln.Group,
+				"department" => pln => pln.Department,
+				"category" => pln => pln.Category,
+				"subcategory" => pln => pln.SubCategory,
+				"cluster" => pln => pln.Cluster,
+				"region" => pln => pln.Region,
+				"status" => pln => pln.Status,
+				"planogram" => pln => pln.Name,
+				_ => null
+			};
+		}
 	}
 }
