@@ -122,11 +122,6 @@ namespace Spanner2
         /// field map, and the Library, Spanner and Scale entries that follow fill that map in
         /// order.
         /// </summary>
-        /// <summary>A new interface with no settings yet: empty field maps and custom commands.</summary>
-        public ProductLibraryInterfaceObj() : this(string.Empty)
-        {
-        }
-
         public ProductLibraryInterfaceObj(string settingsString)
         {
             FieldMaps = new System.Collections.ObjectModel.ObservableCollection<ProductLibraryFieldObj>();
