@@ -348,7 +348,7 @@ namespace Spanner2
 				// applies, otherwise by balance index, with a missing index counted as -1 so those
 				// products sort last.
 				List<ProductObj> products = (idsProducts ?? doc.Products.ToList()).Distinct()
-				                                                                  .Where(p => model.Result.Predicted.ContainsKey(p))
+				                                                                  .Where(p => result.Predicted.ContainsKey(p))
 				                                                                  .OrderByDescending(p => range2.Contains(p))
 				                                                                  .ThenByDescending(p => range2.Contains(p)
 					                                                                                         ? result.Incremental[p]

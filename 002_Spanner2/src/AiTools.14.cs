@@ -228,7 +228,7 @@ namespace Spanner2
 				} // each target shelf
 
 				// One undo step per document, however many position changes there were
-				foreach (var group in doings.GroupBy(d => d.Document))
+				foreach (var group in doings.GroupBy(d => d.doc))
 				{
 					group.Key.AddUndo(new DoingObj(group.Key) { doingAction = "AI Face Up Positions", referenceObject1 = group.ToList(), callID = callID });
 				}

@@ -107,7 +107,7 @@ namespace Spanner2
 					if (string.IsNullOrWhiteSpace((command.Parameter2 ?? string.Empty).TrimStart('≠', '!', '='))) return null;
 					// The command passes if at least one of the listed values occurs for that
 					// classification. Values that don't match are tolerated as long as one does.
-					return AutomationFilterValues(command.Parameter2, filterDocument.Products.Select(p => p.classifications[index])).Item2.Count > 0 ? null : $"Not run: none of '{command.Parameter2}' is a {command.Parameter1} value in this document; GetDistinctClassificationValues lists them.";
+					return AutomationFilterValues(command.Parameter2, filterDocument.Products.Select(p => ClassValue(p, index))).Item2.Count > 0 ? null : $"Not run: none of '{command.Parameter2}' is a {command.Parameter1} value in this document; GetDistinctClassificationValues lists them.";
 				case "Set Planogram Filter":
 					if (SpannerApp.SelectedDocument is not { } planogramDocument) return "Not run: " + named + " needs an open document.";
 					var planogramFilterLevel = AutomationPlanogramFilterLevel(command.Parameter1);
@@ -146,7 +146,7 @@ namespace Spanner2
 					List<string> pieces = (command.Parameter1 ?? string.Empty).Split('|').Select(p => p.Trim()).ToList();
 					// Only templates whose FileType matches the command's type count. A null
 					// VisualExports is treated as no templates.
-					List<string> templates = (SpannerApp.VisualExports ?? new System.Collections.ObjectModel.ObservableCollection<VisualExportObj>()).Where(ve => ve.FileType == type).Select(ve => ve.Name).ToList();
+					List<string> templates = (SpannerApp.VisualExports ?? new System.Collections.ObjectModel.ObservableCollection<VisualExportObj>()).Where(ve => ve.Type == type).Select(ve => ve.Name).ToList();
 					if (!templates.Contains(pieces[0])) return $"Not run: no {type} export template '{pieces[0]}'. Its templates: {(templates.Count == 0 ? "none (set up in Settings, Export Templates)" : string.Join("; ", templates))}.";
 					List<string> unfoundPlanograms = pieces.Skip(1).Where(n => exportDocument.Planograms.All(pln => pln.Name != n)).ToList();
 					if (unfoundPlanograms.Count > 0) return $"Not run: no planogram {string.Join(", ", unfoundPlanograms.Select(u => "'" + u + "'"))} (names are case-sensitive). The planograms: {string.Join("; ", exportDocument.Planograms.Select(pln => pln.Name))}.";

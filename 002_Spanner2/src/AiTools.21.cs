@@ -165,7 +165,7 @@ public static partial class AiTools
             stored.Remove(string.Join("|", matches[0]));
 
             if (SpannerApp.VisualExports?.FirstOrDefault(v => string.Equals(v.Name, matches[0][0], StringComparison.OrdinalIgnoreCase)
-                && string.Equals(v.TemplateType, matches[0][1], StringComparison.OrdinalIgnoreCase)) is { } loaded)
+                && string.Equals(v.Type, matches[0][1], StringComparison.OrdinalIgnoreCase)) is { } loaded)
                 SpannerApp.VisualExports.Remove(loaded);
 
             return true;

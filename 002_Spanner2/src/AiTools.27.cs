@@ -55,9 +55,11 @@ namespace Spanner2
                     // The sheet is chosen in this order: an exact name match, then a name starting
                     // with the requested text, then the only visible sheet. If none of these
                     // applies the result is null.
-                    var sheetName = sheetNamesVisible.Any(fn => fn.SheetNameEquals(request.SheetName)) ? sheetNamesVisible.First(fn => fn.SheetNameEquals(request.SheetName)).SheetName
-                                    : sheetNamesVisible.Any(fn => fn.SheetNameStartsWith(request.SheetName)) ? sheetNamesVisible.First(fn => fn.SheetNameStartsWith(request.SheetName)).SheetName
-                                    : sheetNamesVisible.Count(fn => !fn.Hidden) == 1 ? sheetNamesVisible.First(tpl => !tpl.Hidden).SheetName : null;
+                    bool SheetNameEquals((string name, bool isHidden) fn) => !string.IsNullOrEmpty(request.SheetName) && string.Equals(fn.name, request.SheetName, StringComparison.OrdinalIgnoreCase);
+                    bool SheetNameStartsWith((string name, bool isHidden) fn) => !string.IsNullOrEmpty(request.SheetName) && fn.name.StartsWith(request.SheetName, StringComparison.OrdinalIgnoreCase);
+                    var sheetName = sheetNamesVisible.Any(SheetNameEquals) ? sheetNamesVisible.First(SheetNameEquals).name
+                                    : sheetNamesVisible.Any(SheetNameStartsWith) ? sheetNamesVisible.First(SheetNameStartsWith).name
+                                    : sheetNamesVisible.Count(fn => !fn.isHidden) == 1 ? sheetNamesVisible.First(tpl => !tpl.isHidden).name : null;
 
                     //find spanner key and match column Excel indexes
                     int spannerColNo = ExcelFunctions.ColNo(request.KeyColumn);

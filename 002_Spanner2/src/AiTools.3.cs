@@ -134,14 +134,14 @@ namespace Spanner2
         // source: the file as it is spelt back to the AI
         // importCodeColumn: the column of the sales file's code of a product, a column number, 0 when not given
         // spannerCodeColumn: the column of the product's product ID, UPC or match code in the document
-        // matchingRestarted: true when the matching was rebuilt this call: then pairs kept from an
+        // automaticMatchingHappened: true when the matching was rebuilt this call: then pairs kept from an
         // earlier call are applied again
         //
         // OUT
         // the result's lines
         //======================================================================================
         private static List<string> ApplySalesMatchFile(SalesDataInterfaceObj sdi, DocumentObj doc,
-            List<List<string>> rows, string source, int importCodeColumn, int spannerCodeColumn, bool matchingRestarted)
+            List<List<string>> rows, string source, int importCodeColumn, int spannerCodeColumn, bool automaticMatchingHappened)
         {
             List<string> lines = new List<string>();
             if (sdi?.matches == null || doc == null) return lines;
@@ -177,7 +177,7 @@ namespace Spanner2
                 sdi.aiMatchFileSource = $"{source}, import codes in column {ExcelFunctions.ColName(importCodeColumn)}, "
                     + $"Spanner codes in column {ExcelFunctions.ColName(spannerCodeColumn)}";
             }
-            else if (matchingRestarted && sdi.aiMatchFilePairs != null) pairsApplied = true;
+            else if (automaticMatchingHappened && sdi.aiMatchFilePairs != null) pairsApplied = true;
             else return lines;
             ValueTuple<int, int, int> coverage = ProductMatching.CodePairCoverage(sdi.aiMatchFilePairs, importIDs, doc.Products);
             // Only unmatched products are matched here; matches made before are left as they are.

@@ -64,6 +64,7 @@ namespace Spanner2 {
         /// <summary>The key the cloud relay gave this session.</summary>
         public string CloudKey { get => cloudKey; set { cloudKey = value; NotifyPropertyChanged(); NotifyPropertyChanged(nameof(IsCloudMcpConnected)); } }
 
-        public bool aiSalesDataImport;
+        /// <summary>The sales data import template the AI is building, kept between its steps.</summary>
+        public SalesDataInterfaceObj aiSalesDataImport;
     }
 }
