@@ -349,7 +349,7 @@ namespace Spanner2
 					var startedAt = DateTime.Now.AddSeconds(-2); // so that a file written a moment earlier is included
 					// Counts are only taken for Load Images, so that the loaded-face change can be
 					// reported.
-					var loadedBefore = ac.CommandName == "Load Images" ? LoadedImageCounts(SpannerApp.SelectedDocument) : (0, 0, 0);
+					var loadedBefore = ac.CommandName == "Load Images" ? LoadedImageCounts(SpannerApp.SelectedDocument) : (faces: 0, products: 0, withUnit: 0);
 					bool understood = SpannerApp.RunAutomationAction(command);
 					if (!understood)
 					{

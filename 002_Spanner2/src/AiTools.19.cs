@@ -436,10 +436,10 @@ public static partial class AiTools
 		return null;
 	}
 	/// <summary>
-	/// A highlight's Min, Max or Step as the model holds it: the strategy (0 = the value as given, rather than one worked out
-	/// from the data) with its value.
+	/// A highlight's Min, Max or Step as the model holds it: the value with its reference (0 = the value as given, rather
+	/// than one worked out from the data).
 	/// </summary>
-	private static (int Strategy, double Value) ReferenceStrategy(double value, int strategy) => (strategy, value);
+	private static (double Value, int Reference) ReferenceStrategy(double value, int reference) => (value, reference);
 
 	/// <summary>An undo group as the AI sees it: its call ID and how many changes it holds.</summary>
 	private static string FormatUndoGroup((string callID, int count) group) => $"{group.callID} ({group.count} {(group.count == 1 ? "change" : "changes")})";
