@@ -745,6 +745,8 @@ namespace Spanner2
         }
 
         private static FileSystemWatcher? mcpWatcher;
+        // The request files being handled, so a file seen twice (by the first look and an event) runs once.
+        private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, byte> mcpFilesHandled = new(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
         /// Hands each request file that a local MCP client drops in <LocalApplicationData>/Spanner/Automation
@@ -760,8 +762,13 @@ namespace Spanner2
             void Hand(string path)
             {
                 var name = Path.GetFileName(path);
-                if (name.StartsWith("cmd_", StringComparison.OrdinalIgnoreCase) || (name.StartsWith("pair_", StringComparison.OrdinalIgnoreCase) && !name.StartsWith("pair_res_", StringComparison.OrdinalIgnoreCase)))
-                    _ = Task.Run(() => ProcessMcpFileAsync(path));
+                if ((name.StartsWith("cmd_", StringComparison.OrdinalIgnoreCase) || (name.StartsWith("pair_", StringComparison.OrdinalIgnoreCase) && !name.StartsWith("pair_res_", StringComparison.OrdinalIgnoreCase)))
+                    && mcpFilesHandled.TryAdd(path, 0))
+                    _ = Task.Run(async () =>
+                    {
+                        try { await ProcessMcpFileAsync(path); }
+                        finally { mcpFilesHandled.TryRemove(path, out _); }
+                    });
             }
             mcpWatcher = new FileSystemWatcher(dir, "*.json") { NotifyFilter = NotifyFilters.FileName };
             mcpWatcher.Created += (s, e) => Hand(e.FullPath);
