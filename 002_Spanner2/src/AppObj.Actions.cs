@@ -215,7 +215,8 @@ namespace Spanner2 {
 
         /// <summary>Asks for one automation command and its parameters, and runs it.</summary>
         public void RunManualAction() {
-            new InputAutomationCommand() { Owner = Main }.ShowDialog();
+            InputAutomationCommand input = new InputAutomationCommand() { Owner = Main };
+            if (input.ShowDialog() == true && !string.IsNullOrEmpty(input.InputAutomation?.String1)) RunAutomationAction(input.InputAutomation);
         }
 
         /// <summary>Runs one automation command (String1 the command, String2 and String3 its parameters). False when the command isn't known.</summary>
