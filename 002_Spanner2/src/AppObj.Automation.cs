@@ -72,7 +72,7 @@ namespace Spanner2 {
                     return true;
                 }
                 default:
-                    return false;
+                    return AutomationBuildActions.Run(app, action);
             }
         }
     }

@@ -1,0 +1,174 @@
+using System.Globalization;
+
+namespace Spanner2
+{
+    /// <summary>
+    /// The automation commands that build a planogram's fixtures and change the selected object, as
+    /// PlanogramObj.AutomationCodeAutomation writes them: each Add command adds a preset (Parameter1 its
+    /// index or name in the settings, blank the first, -1 none) to the selected planogram and selects it;
+    /// each Change command then acts on the selected objects, one undo step each.
+    /// </summary>
+    public static class AutomationBuildActions
+    {
+        /// <summary>False when the command isn't one of these, or can't be done.</summary>
+        public static bool Run(AppObj app, StringStringStringObj action)
+        {
+            DocumentObj doc = app.SelectedDocument;
+            if (doc == null)
+                return false;
+            string p1 = action.String2 ?? string.Empty, p2 = action.String3 ?? string.Empty;
+            PlanogramObj pln = doc.SelectedPlanogram;
+            List<PhysicalObj> selected = pln?.SelectedObjects?.ToList() ?? new List<PhysicalObj>();
+            switch (action.String1)
+            {
+                case "Add Planogram":
+                    doc.AddPlanogram();
+                    return true;
+                case "Add Bay":
+                    return Preset(pln, Properties.Settings.Default.Bays, p1, pln == null ? null : pln.AddBay);
+                case "Add Shelf":
+                    return Preset(pln, Properties.Settings.Default.Shelves, p1, pln == null ? null : pln.AddShelf);
+                case "Add Bar":
+                    return Preset(pln, Properties.Settings.Default.Bars, p1, pln == null ? null : pln.AddBar);
+                case "Add Pegboard":
+                    return Preset(pln, Properties.Settings.Default.Pegboards, p1, pln == null ? null : pln.AddPegboard);
+                case "Add Pegboard Multi":
+                    if (!Preset(pln, Properties.Settings.Default.Pegboards, p1, pln == null ? null : pln.AddPegboard))
+                        return false;
+                    foreach (FittingObj pegboard in pln.SelectedObjects.OfType<FittingObj>())
+                        pegboard.FittingType = "Pegboard Multi";
+                    return true;
+                case "Add Chest":
+                    return Preset(pln, Properties.Settings.Default.Chests, p1, pln == null ? null : pln.AddChest);
+                case "Add Curved Shelf":
+                    return Preset(pln, Properties.Settings.Default.CurvedShelves, p1, pln == null ? null : pln.AddCurvedShelf);
+                case "Add Pallet":
+                    return Preset(pln, Properties.Settings.Default.PalletFittings, p1, pln == null ? null : pln.AddPallet);
+                case "Add Table":
+                    return Preset(pln, Properties.Settings.Default.TableFittings, p1, pln == null ? null : pln.AddDisplayTable);
+                case "Add Point of Sale":
+                    return Preset(pln, Properties.Settings.Default.PointsOfSale, p1, pln == null ? null : pln.AddPointOfSale);
+
+                case "Change Dimension":
+                case "Change Position":
+                    {
+                        // Values are whole microns; DoingObj reads the name (Height, X, Top of Fitting ...).
+                        string reference = p1.Trim();
+                        if (selected.Count == 0 || string.IsNullOrWhiteSpace(p1) || !long.TryParse(p2.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out long value))
+                            return false;
+                        foreach (PhysicalObj obj in selected)
+                        {
+                            if (reference == "Position Cover")
+                                doc.AddAndDo(new DoingObj(doc) { doingAction = "Change Dimension", targetObject = obj, doingReference = reference, long1 = -7993, index2 = (int)value });
+                            else
+                                doc.AddAndDo(new DoingObj(doc) { doingAction = action.String1, targetObject = obj, doingReference = reference, long1 = -7993, long2 = value });
+                        }
+                        return true;
+                    }
+                case "Change Position Cover":
+                    {
+                        if (!int.TryParse(p1.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int cover))
+                            return false;
+                        List<FittingObj> fittings = selected.OfType<FittingObj>().ToList();
+                        fittings.ForEach(ft => doc.AddAndDo(new DoingObj(doc) { doingAction = "Change Dimension", targetObject = ft, doingReference = "Position Cover", long1 = -7993, index2 = cover }));
+                        return fittings.Count > 0;
+                    }
+                case "Change Angle":
+                    {
+                        // Hundredths of a degree.
+                        if (selected.Count == 0 || !int.TryParse(p2.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int angle))
+                            return false;
+                        string reference = p1 == "Merchandise Angle" ? "Merchandising Angle" : p1;
+                        foreach (PhysicalObj obj in selected)
+                        {
+                            bool down = reference == "Angle Down" || reference == "Slope" || string.Equals(reference.Replace(" ", string.Empty), "angledown", StringComparison.OrdinalIgnoreCase);
+                            int old = reference == "Merchandising Angle" && obj is FittingObj mft ? mft.MerchandiseAngle
+                                : reference == "Arm Angle" && obj is FittingObj aft ? aft.ArmAngle
+                                : down ? obj.AngleDown : obj.AngleRight;
+                            doc.AddAndDo(new DoingObj(doc) { doingAction = "Change Angle", targetObject = obj, doingReference = reference, referenceObject1 = old, referenceObject2 = angle, referenceObject3 = down ? obj.AngleRight : obj.AngleDown });
+                        }
+                        return true;
+                    }
+                case "Change Colour":
+                    // "?" has the old colour read when the step is done.
+                    if (selected.Count == 0 || string.IsNullOrWhiteSpace(p1) || string.IsNullOrWhiteSpace(p2))
+                        return false;
+                    selected.ForEach(obj => doc.AddAndDo(new DoingObj(doc) { doingAction = "Change Colour", targetObject = obj, doingReference = p1, referenceObject1 = "?", referenceObject2 = p2 }));
+                    return true;
+                case "Change Flow":
+                    {
+                        List<FittingObj> fittings = selected.OfType<FittingObj>().ToList();
+                        fittings.ForEach(ft => doc.AddAndDo(new DoingObj(doc) { doingAction = "Change Flow", targetObject = ft, referenceObject1 = ft.Flow ?? string.Empty, referenceObject2 = p1 }));
+                        return fittings.Count > 0 && p1.Length > 0;
+                    }
+                case "Change Z Flow":
+                    {
+                        List<FittingObj> chests = selected.OfType<FittingObj>().ToList();
+                        chests.ForEach(ft => doc.AddAndDo(new DoingObj(doc) { doingAction = "Change Z Flow", targetObject = ft, referenceObject1 = ft.ZFlow ?? string.Empty, referenceObject2 = p1 }));
+                        return chests.Count > 0 && p1.Length > 0;
+                    }
+                case "Change Leg Display":
+                    {
+                        List<FittingObj> tables = selected.OfType<FittingObj>().Where(ft => ft.LegDisplay != p1).ToList();
+                        tables.ForEach(ft => doc.AddAndDo(new DoingObj(doc) { doingAction = "Change Leg Display", targetObject = ft, referenceObject1 = ft.LegDisplay ?? string.Empty, referenceObject2 = p1 }));
+                        return selected.OfType<FittingObj>().Any();
+                    }
+                case "Change Obstructs":
+                    {
+                        List<PointOfSaleObj> points = selected.OfType<PointOfSaleObj>().ToList();
+                        // Blank toggles each one.
+                        points.ForEach(pos => doc.AddAndDo(new DoingObj(doc) { doingAction = "Change Obstructs", targetObject = pos, doingReference = p1 == "Obstruct" || (p1.Length == 0 && !pos.Obstructs) ? "Obstruct" : "Not-Obstruct" }));
+                        return points.Count > 0;
+                    }
+                case "Change Txt":
+                    {
+                        List<PointOfSaleObj> points = selected.OfType<PointOfSaleObj>().ToList();
+                        points.ForEach(pos => doc.AddAndDo(new DoingObj(doc) { doingAction = "Change Point_of_Sale Text", targetObject = pos, referenceObject1 = pos.Txt ?? string.Empty, referenceObject2 = p1 }));
+                        return points.Count > 0;
+                    }
+                case "Image String":
+                    {
+                        // Parameter1 the face's index, Parameter2 the image as ImageManipulation.ImageString writes it.
+                        System.Windows.Media.Imaging.BitmapSource image = ImageManipulation.BitmapSourceFromImageString(p2);
+                        if (image == null || !int.TryParse(p1.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int face) || selected.Count == 0)
+                            return false;
+                        foreach (PhysicalObj obj in selected)
+                        {
+                            switch (obj)
+                            {
+                                case BayObj bay: bay.Images[face] = image; bay.InitialiseDrawings(); break;
+                                case FittingObj fitting: fitting.Images[face] = image; fitting.InitialiseDrawings(); break;
+                                case PointOfSaleObj pos: pos.Images[face] = image; pos.InitialiseDrawings(); break;
+                            }
+                        }
+                        return true;
+                    }
+                default:
+                    return false;
+            }
+        }
+
+        /// <summary>
+        /// Adds the preset that Parameter1 names (an index or a name in the settings list, blank the first, -1 none)
+        /// through the planogram's own Add method, which records the undo and selects what it added.
+        /// </summary>
+        private static bool Preset(PlanogramObj pln, System.Collections.Specialized.StringCollection presets, string parameter, Action<int> add)
+        {
+            if (pln == null || add == null)
+                return false;
+            string text = parameter.Trim();
+            int index;
+            if (text.Length == 0)
+                index = 0;
+            else if (!int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out index))
+            {
+                List<string> names = (presets?.OfType<string>() ?? Enumerable.Empty<string>()).Select(s => s.Split('|')[0]).ToList();
+                index = names.FindIndex(n => string.Equals(n, text, StringComparison.OrdinalIgnoreCase));
+                if (index < 0)
+                    return false;
+            }
+            add(index);
+            return true;
+        }
+    }
+}
