@@ -8,7 +8,7 @@ using System.Windows.Markup;
 
 namespace Spanner2
 {
-public class RoundedJellyButton : System.Windows.Controls.UserControl, System.Windows.Markup.IComponentConnector
+public partial class RoundedJellyButton : System.Windows.Controls.UserControl
 {
     public string ButtonText
     {
@@ -267,57 +267,6 @@ public class RoundedJellyButton : System.Windows.Controls.UserControl, System.Wi
         }
     }
 
-    [DebuggerNonUserCode]
-    [GeneratedCode("PresentationBuildTasks", "10.0.14.0")]
-    public void InitializeComponent()
-    {
-        if (_contentLoaded)
-        {
-            return;
-        }
-        _contentLoaded = true;
-        System.Windows.Application.LoadComponent(this, new System.Uri("/Spanner;V2.5.1.0;component/roundedjellybutton.xaml", System.UriKind.Relative));
-    }
-
-    [DebuggerNonUserCode]
-    [GeneratedCode("PresentationBuildTasks", "10.0.14.0")]
-    [EditorBrowsable(EditorBrowsableState.Never)]
-    void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target)
-    {
-        switch (connectionId)
-        {
-            case 1:
-                Button_Jelly = (Button)target;
-                Button_Jelly.Click += new System.Windows.RoutedEventHandler(Button_Jelly_Click);
-                break;
-            case 2:
-                Grid_Gradient = (Grid)target;
-                Grid_Gradient.SizeChanged += new System.Windows.SizeChangedEventHandler(Grid_Gradient_SizeChanged);
-                break;
-            case 3:
-                Border_Body = (Border)target;
-                break;
-            case 4:
-                Border_Highlight = (Border)target;
-                break;
-            case 5:
-                BeforeText = (StackPanel)target;
-                break;
-            case 6:
-                TextBlock_Text = (TextBlock)target;
-                break;
-            case 7:
-                TextBlock_SubText = (TextBlock)target;
-                break;
-            case 8:
-                AfterText = (StackPanel)target;
-                break;
-            default:
-                _contentLoaded = true;
-                break;
-        }
-    }
-
     private static System.Windows.FrameworkPropertyMetadata ButtonTextMetaData = new System.Windows.FrameworkPropertyMetadata(null, System.Windows.FrameworkPropertyMetadataOptions.AffectsRender, OnButtonTextChanged);
 
     public static readonly System.Windows.DependencyProperty ButtonTextProperty = System.Windows.DependencyProperty.Register("ButtonText", typeof(string), typeof(RoundedJellyButton), ButtonTextMetaData);
@@ -350,22 +299,5 @@ public class RoundedJellyButton : System.Windows.Controls.UserControl, System.Wi
 
     private System.Windows.UIElement postText;
 
-    internal Button Button_Jelly;
-
-    internal Grid Grid_Gradient;
-
-    internal Border Border_Body;
-
-    internal Border Border_Highlight;
-
-    internal StackPanel BeforeText;
-
-    internal TextBlock TextBlock_Text;
-
-    internal TextBlock TextBlock_SubText;
-
-    internal StackPanel AfterText;
-
-    private bool _contentLoaded;
 }
 }
