@@ -176,7 +176,7 @@ namespace Spanner2
                             // images larger than 16 pixels). The result is then cropped to the
                             // panel background colour with a 12-pixel allowance.
                             if (bitmapSource.PixelWidth > 16 && bitmapSource.PixelHeight > 16) { bitmapSource = ImageManipulation.Crop(bitmapSource, 4, 4, 4, 4); }
-                            System.Windows.Clipboard.SetImage(ImageManipulation.Crop(bitmapSource, SpannerApp.PanelBackground, 12));
+                            System.Windows.Clipboard.SetImage(ImageManipulation.Crop(bitmapSource, SpannerApp.PanelBackground.ToString(), 12));
                         }
                     }
                     else { if (bitmapSource != null) { System.Windows.Clipboard.SetImage(bitmapSource); } }

@@ -42,8 +42,8 @@ namespace Spanner2 {
         public double Width { get => width; set { width = value; NotifyPropertyChanged(); } }
         /// <summary>True to show the selected outlet's sales, false the selected channel's.</summary>
         public bool isOutlet { get => outlet; set { outlet = value; NotifyPropertyChanged(); } }
-        public bool isPrevious => previousLatest == 0;
-        public bool isTime1 => time1Time2 == 0;
+        public bool isPrevious { get => previousLatest == 0; set => PreviousLatest = value ? 0 : 1; }
+        public bool isTime1 { get => time1Time2 == 0; set => Time1Time2 = value ? 0 : 1; }
 
         public override string ToString() => measureCode;
     }
