@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
-using Microsoft.Win32;
 
 namespace Spanner2
 {
@@ -36,27 +35,8 @@ namespace Spanner2
         private static string PSAText(string value) => (value ?? string.Empty).Replace(",", "\\,");
 
         /// <summary>
-        /// Asks where to save, then writes the document's planograms (the selected planogram
-        /// when the document has several and one is selected and the user chooses it) as a PSA
-        /// file.
+        /// Writes planograms, with the products they hold, as one PSA file.
         /// </summary>
-        public void ExportPSA()
-        {
-            if (Planograms.Count == 0) { return; }
-            SaveFileDialog saveFileDialog = new SaveFileDialog
-            {
-                AddExtension = true,
-                DefaultExt = "psa",
-                FileName = Name,
-                Title = SpannerLanguage.Save + " PSA",
-                Filter = "PSA " + SpannerLanguage.Files + " (*.psa)|*.psa"
-            };
-            if (saveFileDialog.ShowDialog() == true)
-            {
-                WritePSA(saveFileDialog.FileName, Planograms.ToList());
-            }
-        }
-
         public void WritePSA(string fileName, List<PlanogramObj> planograms)
         {
             // Measures by their PSA codes, counted from 1 as ProductObj's PSA strings read them;
@@ -106,113 +86,6 @@ namespace Spanner2
                 }
             }
             File.WriteAllLines(fileName, lines, Encoding.UTF8);
-        }
-
-        /// <summary>
-        /// Reads a Spanner, PSA or PLNX file as a document of its own, for importing from.
-        /// </summary>
-        private DocumentObj ReadForImport(string file)
-        {
-            string extension = Path.GetExtension(file).ToLowerInvariant();
-            return extension == ".psa" || extension == ".psd" ? ReadPSAFile(App, file)
-                : extension == ".plnx" ? ReadPLNXFile(App, file) : ReadDocumentFile(App, file);
-        }
-
-        /// <summary>
-        /// Takes a planogram from another document into this one: its products are matched by
-        /// ID to this document's products, and those not found come across with it.
-        /// </summary>
-        private void TakePlanogram(PlanogramObj planogram)
-        {
-            foreach (PositionObj position in planogram.Fittings.SelectMany(ft => ft.Positions).ToList())
-            {
-                ProductObj here = Products.FirstOrDefault(pr => pr.ID == position.Product.ID);
-                if (here == null)
-                {
-                    here = position.Product;
-                    here.Doc = this;
-                    here.Positions.Clear();
-                    Products.Add(here);
-                }
-                else if (here != position.Product)
-                {
-                    position.Product.Positions.Remove(position);
-                    position.Product = here;
-                }
-                if (!here.Positions.Contains(position)) { here.Positions.Add(position); }
-            }
-            planogram.Doc = this;
-            string name = planogram.Name;
-            int n = 2;
-            while (Planograms.Any(pln => pln.Name == planogram.Name)) { planogram.Name = name + " " + n++; }
-            Planograms.Add(planogram);
-            AddUndo(new DoingObj(this) { doingAction = "Add Planogram", targetObject = planogram });
-        }
-
-        /// <summary>
-        /// Asks for Spanner, PSA or PLNX files and adds all their planograms to this document.
-        /// </summary>
-        public void ImportPlanograms()
-        {
-            OpenFileDialog dialog = new OpenFileDialog
-            {
-                Multiselect = true,
-                Title = SpannerLanguage.Import + " " + SpannerLanguage.Planogram,
-                Filter = "Spanner, PSA, PLNX (*.spanner;*.spnnr;*.psa;*.psd;*.plnx)|*.spanner;*.spnnr;*.psa;*.psd;*.plnx"
-            };
-            if (dialog.ShowDialog() != true) { return; }
-            foreach (string file in dialog.FileNames)
-            {
-                DocumentObj source = ReadForImport(file);
-                if (source == null) { continue; }
-                foreach (PlanogramObj planogram in source.Planograms.ToList())
-                {
-                    source.Planograms.Remove(planogram);
-                    TakePlanogram(planogram);
-                }
-            }
-            if (Planograms.Count > 0) { SelectedPlanogram = Planograms.Last(); }
-        }
-
-        /// <summary>
-        /// Adds the bays and fittings (without products) of a template file's first planogram to
-        /// the right of the selected planogram's bays, or makes a planogram of them when none is
-        /// selected.
-        /// </summary>
-        public void ImportFixtureTemplate(string file)
-        {
-            DocumentObj source = ReadForImport(file);
-            PlanogramObj template = source?.Planograms.FirstOrDefault();
-            if (template == null) { return; }
-            PlanogramObj target = SelectedPlanogram;
-            if (target == null)
-            {
-                target = new PlanogramObj(this);
-                Planograms.Add(target);
-                AddUndo(new DoingObj(this) { doingAction = "Add Planogram", targetObject = target });
-                SelectedPlanogram = target;
-            }
-            long offset = target.Bays.Count > 0 ? target.Bays.Last().X2 - (template.Bays.Count > 0 ? template.Bays.Min(b => b.X) : 0) : 0;
-            foreach (BayObj bay in template.Bays)
-            {
-                BayObj copy = bay.Clone();
-                copy.Planogram = target;
-                copy.Set_x(bay.X + offset);
-                target.Bays.Add(copy);
-                copy.InitialiseDrawings();
-                App.AddExisting3D(copy);
-            }
-            foreach (FittingObj fitting in template.Fittings)
-            {
-                FittingObj copy = fitting.Clone(false);
-                copy.Planogram = target;
-                copy.Positions.Clear();
-                copy.Set_x(fitting.X + offset);
-                target.Fittings.Add(copy);
-                copy.InitialiseDrawings();
-                App.AddExisting3D(copy);
-            }
-            target.ReSize();
         }
 
         private static string FittingTypeFromPSA(string code)

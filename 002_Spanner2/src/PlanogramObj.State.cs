@@ -66,6 +66,13 @@ namespace Spanner2
         public List<Tuple<ThreeDModelObj, Model3DCollection>> postponedModels;
         public bool addingPostponed;
 
+        /// <summary>
+        /// Writes this planogram, with the products it holds, as a PSA file.
+        /// </summary>
+        public void ExportPSA(string fileName)
+        {
+            doc.WritePSA(fileName, new List<PlanogramObj> { this });
+        }
         public DocumentObj Doc
         {
             get { return doc; }
