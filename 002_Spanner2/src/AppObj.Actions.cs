@@ -334,7 +334,7 @@ namespace Spanner2 {
         public void ReMerchandiseMany(IEnumerable<FittingObj> fittings) {
             List<FittingObj> list = fittings?.Where(f => f != null).Distinct().ToList() ?? new List<FittingObj>();
             foreach (FittingObj f in list) f.ReMerch();
-            foreach (PlanogramObj pln in list.Select(f => f.Planogram).Distinct()) pln.ReDraw();
+            foreach (PlanogramObj pln in list.Select(f => f.Planogram).Distinct()) pln.ReSize();
         }
 
         public void OpenAbout() {

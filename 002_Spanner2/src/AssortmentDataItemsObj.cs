@@ -43,7 +43,10 @@ namespace Spanner2
         public string Code { get { return code; } set { code = value; NotifyPropertyChanged(); } }
         public double Width { get { return width; } set { width = Math.Max(0, value); NotifyPropertyChanged(); } }
         public string DisplayType { get { return displayType; } set { displayType = value; NotifyPropertyChanged(); } }
-        public string StringFormat { get { return stringFormat; } set { stringFormat = value; NotifyPropertyChanged(); } }
+        public string StringFormat { get { return stringFormat; } set { stringFormat = value; NotifyPropertyChanged(); NotifyPropertyChanged("NumberFormat"); } }
+        // The format numbers are shown with, as the range tools edit it.
+        public string NumberFormat { get { return stringFormat ?? string.Empty; } set { StringFormat = value; } }
+        public string WidthString { get { return width.ToString(CultureInfo.InvariantCulture); } }
         /// <summary>
         /// The column's heading; the ID when none is given.
         /// </summary>

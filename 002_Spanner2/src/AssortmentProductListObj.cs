@@ -54,6 +54,9 @@ namespace Spanner2
         public bool isCompiled;
         public bool startCompile;
         public DocumentObj lastDoc;
+        // The outlet and channel that "OU" and "CH" sales codes were compiled for.
+        public int lastOutletIndex = -1;
+        public int lastChannelIndex = -1;
         public AssortmentCellObj totalCell;
         public ObservableCollection<AssortmentDataItemsObj> Line { get; set; } = new ObservableCollection<AssortmentDataItemsObj>();
         public ObservableCollection<Tuple<string, string, double, bool>> HeadingsIDsWidthsRotates { get; set; } = new ObservableCollection<Tuple<string, string, double, bool>>();
@@ -102,10 +105,13 @@ namespace Spanner2
             startCompile = true;
             isCompiled = false;
             lastDoc = doc;
+            // "OU" and "CH" mean the selected planogram's outlet and channel, else the document's.
+            lastOutletIndex = doc.SelectedPlanogram != null && doc.SelectedPlanogram.SelectedOutletIndex >= 0 ? doc.SelectedPlanogram.SelectedOutletIndex : doc.DefaultSelectedOutletIndex;
+            lastChannelIndex = doc.SelectedPlanogram != null && doc.SelectedPlanogram.SelectedChannelIndex >= 0 ? doc.SelectedPlanogram.SelectedChannelIndex : doc.DefaultSelectedChannelIndex;
             List<RoutineObj> compiled = new List<RoutineObj>();
             foreach (AssortmentDataItemsObj item in Line)
             {
-                RoutineObj r = Compile(item, doc, compiled);
+                RoutineObj r = Compile(item, doc, compiled, lastOutletIndex, lastChannelIndex);
                 if (r != null) { compiled.Add(r); }
             }
             routine = compiled;
@@ -120,7 +126,7 @@ namespace Spanner2
             totalCell.Update(doc.Products);
         }
 
-        private static RoutineObj Compile(AssortmentDataItemsObj item, DocumentObj doc, List<RoutineObj> earlier)
+        private static RoutineObj Compile(AssortmentDataItemsObj item, DocumentObj doc, List<RoutineObj> earlier, int outletIndex, int channelIndex)
         {
             RoutineObj r = new RoutineObj { ID = item.ID, Heading = item.Heading, Rotate = item.Rotate, displayType = item.DisplayType, stringFormat = item.StringFormat, width = item.width };
             string code = (item.Code ?? string.Empty).Trim();
@@ -130,7 +136,7 @@ namespace Spanner2
             string[] bits = code.Split('_');
             if (bits.Length == 4 && doc.Measures.Any(m => m.Code == bits[0]))
             {
-                int ou = bits[1] == "OU" ? doc.DefaultSelectedOutletIndex : bits[1] == "CH" ? doc.DefaultSelectedChannelIndex : doc.Outlets.IndexOf(bits[1]);
+                int ou = bits[1] == "OU" ? outletIndex : bits[1] == "CH" ? channelIndex : doc.Outlets.IndexOf(bits[1]);
                 if (ou < 0) { ou = 0; }
                 int du = bits[2] == "1" ? 0 : 1;
                 int yr = bits[3] == "LY" || bits[3] == "YA" ? 0 : 1;

@@ -371,5 +371,12 @@ namespace Spanner2
             UpdateFrontOnImageSources();
             if (Planogram != null) { UpdateFaceImageSources(); }
         }
+        /// <summary>
+        /// Lays the fitting's positions out again.
+        /// </summary>
+        public void ReMerch()
+        {
+            Merchandise(true);
+        }
     }
 }

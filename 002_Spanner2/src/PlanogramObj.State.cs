@@ -186,5 +186,68 @@ namespace Spanner2
         }
         public double AngleX { get { return angleX; } set { angleX = value; NotifyPropertyChanged(); } }
         public double AngleY { get { return angleY; } set { angleY = value; NotifyPropertyChanged(); } }
+        /// <summary>
+        /// Builds every object's label again, as after a change of the label settings.
+        /// </summary>
+        public void ReLabel()
+        {
+            foreach (BayObj bay in Bays) { bay.SetLabel(); }
+            foreach (FittingObj fitting in Fittings)
+            {
+                fitting.SetLabel();
+                foreach (PositionObj position in fitting.Positions) { position.SetLabel(); }
+            }
+            foreach (PointOfSaleObj pointOfSale in PointsOfSale) { pointOfSale.SetLabel(); }
+        }
+        /// <summary>
+        /// Moves the 3-D camera one step across the view ("Left", "Right") or up and down ("Up",
+        /// "Down"), keeping the direction it looks in. A step is a twentieth of the distance to
+        /// the planogram's front.
+        /// </summary>
+        public void Translate3D(string direction)
+        {
+            long step = Math.Max(10000, Math.Abs(viewPointZ - front64 / 2) / 20);
+            // Across the view is at right angles to the look direction in plan.
+            double length = Math.Sqrt(lookX * lookX + lookZ * lookZ);
+            double acrossX = length > 0 ? -lookZ / length : 1, acrossZ = length > 0 ? lookX / length : 0;
+            switch (direction)
+            {
+                case "Left": ViewPointX -= Convert.ToInt64(step * acrossX); ViewPointZ -= Convert.ToInt64(step * acrossZ); break;
+                case "Right": ViewPointX += Convert.ToInt64(step * acrossX); ViewPointZ += Convert.ToInt64(step * acrossZ); break;
+                case "Up": ViewPointY += step; break;
+                case "Down": ViewPointY -= step; break;
+            }
+        }
+        /// <summary>
+        /// Asks where to save, then writes the planogram's layout for a store view as CSV: one
+        /// line for each bay, fitting, point of sale and position with its kind, ID, product,
+        /// place and size in millimetres and angles, in the order a store view builds them.
+        /// </summary>
+        public void ExportStoreScape()
+        {
+            Microsoft.Win32.SaveFileDialog dialog = new Microsoft.Win32.SaveFileDialog
+            {
+                AddExtension = true,
+                DefaultExt = "csv",
+                FileName = ExportName,
+                Title = SpannerLanguage.Export + " StoreScape",
+                Filter = "CSV (*.csv)|*.csv"
+            };
+            if (dialog.ShowDialog() != true) { return; }
+            string Mm(long v) => (v / 1000.0).ToString(CultureInfo.InvariantCulture);
+            string Line(string kind, PhysicalObj obj, string product, string facings) => string.Join(",", kind, obj.ID, "\"" + (product ?? string.Empty).Replace("\"", "\"\"") + "\"",
+                Mm(obj.X), Mm(obj.Y), Mm(obj.Z), Mm(obj.Width), Mm(obj.Height), Mm(obj.Depth),
+                (obj.AngleDown / 100.0).ToString(CultureInfo.InvariantCulture), (obj.AngleRight / 100.0).ToString(CultureInfo.InvariantCulture), obj.Colour, facings);
+            List<string> lines = new List<string> { "Kind,ID,Product,X,Y,Z,Width,Height,Depth,AngleDown,AngleRight,Colour,Facings" };
+            lines.AddRange(Bays.Select(b => Line("Bay", b, string.Empty, string.Empty)));
+            foreach (FittingObj fitting in Fittings)
+            {
+                lines.Add(Line(fitting.FittingType, fitting, string.Empty, string.Empty));
+                lines.AddRange(fitting.Positions.Select(p => Line("Position", p, p.Product.ID + " " + p.Product.Name,
+                    p.LinearFacings.ToString(CultureInfo.InvariantCulture) + "x" + p.VerticalFacings.ToString(CultureInfo.InvariantCulture) + "x" + p.RearFacings.ToString(CultureInfo.InvariantCulture))));
+            }
+            lines.AddRange(PointsOfSale.Select(ps => Line("PointOfSale", ps, ps.Txt, string.Empty)));
+            File.WriteAllLines(dialog.FileName, lines);
+        }
     }
 }
