@@ -67,6 +67,8 @@ namespace Spanner2
         {
             NotifyPropertyChanged(propertyName);
         }
+        // typeIndex of a fitting, under the name the undo code compares it by.
+        public const int fitting = 2;
         //Property Accessors
 
         public int TypeIndexSort
