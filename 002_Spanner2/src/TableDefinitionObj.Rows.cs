@@ -63,14 +63,24 @@ namespace Spanner2
                 IEnumerable records = Records();
                 if (records != null)
                 {
-                    foreach (object record in records)
+                    List<object> kept = records.Cast<object>().Where(r => (parentRecords == null || parentRecords.Contains(r)) && PassesFilters(r)).ToList();
+                    // A "... Classification" table has a row per value of the classification that the
+                    // product filter's last level is on (the first classification with no filter).
+                    bool grouped = TableType.Split(' ').Length > 1 && TableType.Split(' ')[1] == "Classification" && kept.All(r => r is ProductObj);
+                    int classIndex = Doc.ProductFilter.Count > 0 ? Doc.ProductFilter.Last().ClassificationIndex : 0;
+                    IEnumerable<IGrouping<string, object>> groups = grouped
+                        ? kept.GroupBy(r => { var c = ((ProductObj)r).Classifications; return c != null && classIndex < c.Count ? c[classIndex] : string.Empty; })
+                        : kept.GroupBy(r => (string)null);
+                    foreach (IGrouping<string, object> group in groups)
                     {
-                        if (parentRecords != null && !parentRecords.Contains(record))
-                            continue;
-                        TableRowObj row = new TableRowObj(this);
-                        row.records.Add(record);
-                        row.BuildCells();
-                        Rows.Add(row);
+                        IEnumerable<List<object>> rowRecords = grouped ? new[] { group.ToList() } : group.Select(r => new List<object> { r });
+                        foreach (List<object> recs in rowRecords)
+                        {
+                            TableRowObj row = new TableRowObj(this) { GroupName = group.Key };
+                            row.records.AddRange(recs);
+                            row.BuildCells();
+                            Rows.Add(row);
+                        }
                     }
                 }
                 Sort();
@@ -125,9 +135,30 @@ namespace Spanner2
             Type valueType = getData.property?.PropertyType ?? getData.method?.ReturnType;
             if (valueType != null)
                 getData.dataType = (Nullable.GetUnderlyingType(valueType) ?? valueType).Name;
+            // Planogram columns read over the filtered planograms when the table uses the planogram
+            // filter, and over the selected planogram when it doesn't.
             if (Doc != null && Doc.Planograms != null)
-                getData.planograms = Doc.Planograms.ToList();
+                getData.planograms = Filters.Contains("PlanogramFilter")
+                    ? Doc.Planograms.Where(PassesPlanogramFilter).ToList()
+                    : (Doc.SelectedPlanogram != null ? new List<PlanogramObj> { Doc.SelectedPlanogram } : new List<PlanogramObj>());
             return getData;
+        }
+
+        /// <summary>Whether a record passes the document's product or planogram filter, when the table uses it.</summary>
+        private bool PassesFilters(object record)
+        {
+            if (record is ProductObj product && Filters.Contains("ProductFilter"))
+                return Doc.ProductFilter.All(pf => pf.Selections.Count == 0
+                    || pf.Selections.Contains(product.Classifications[pf.ClassificationIndex]) == pf.InOut);
+            if (record is PlanogramObj planogram && Filters.Contains("PlanogramFilter"))
+                return PassesPlanogramFilter(planogram);
+            return true;
+        }
+
+        private bool PassesPlanogramFilter(PlanogramObj planogram)
+        {
+            return Doc.PlanogramFilter.All(s => s.Selections.Count == 0
+                || s.Selections.Contains(planogram.Classification(s.Classification)) == s.InOut);
         }
 
         private void Sort()
@@ -273,11 +304,15 @@ namespace Spanner2
             Table = table;
         }
 
-        /// <summary>What the row header shows: the record's ID (or name), or the count of records.</summary>
+        /// <summary>The classification value a grouped row stands for.</summary>
+        public string GroupName { get; set; }
+
+        /// <summary>What the row header shows: its classification value, the record's ID (or name), or the count of records.</summary>
         public string Header
         {
             get
             {
+                if (GroupName != null) return GroupName;
                 if (records.Count != 1) return records.Count.ToString();
                 object record = records[0];
                 return (record.GetType().GetProperty("ID")?.GetValue(record) ?? record.GetType().GetProperty("Name")?.GetValue(record) ?? record)?.ToString();
