@@ -93,11 +93,10 @@ namespace Spanner2 {
             OpenProductLibrary(pli);
         }
 
-        /// <summary>Reads the library's products into the selected document (a new document when none is open).</summary>
+        /// <summary>Shows the library's products in their own window.</summary>
         public void OpenProductLibrary(ProductLibraryInterfaceObj library) {
             if (library == null) return;
-            if (SelectedDocument == null) AddNewDocument();
-            library.GetAll(SelectedDocument);
+            new ProductLibrary(library) { Owner = Main }.Show();
         }
 
         public void AddNewSalesDataInterface() {
@@ -118,7 +117,7 @@ namespace Spanner2 {
         /// <summary>Imports the sales data of an interface into the selected document.</summary>
         public void LoadFromSalesDataInterface(SalesDataInterfaceObj sdi) {
             if (sdi == null || SelectedDocument == null) return;
-            sdi.UpdateData();
+            sdi.LoadData();
         }
 
         /// <summary>A new report table, selected in the report tab.</summary>
@@ -265,13 +264,20 @@ namespace Spanner2 {
         /// <summary>Synchronises the settings and libraries with the SharePoint site set in the settings.</summary>
         public void SynchroniseSharePoint() {
             if (!HasSharePointSync) return;
-            new SynchronisationPanel(this) { Owner = Main }.Show();
+            List<string> lines = Properties.Settings.Default.SharePointSync.OfType<string>().ToList();
+            string Setting(string prefix) => lines.FirstOrDefault(l => l.StartsWith(prefix))?.Substring(prefix.Length) ?? string.Empty;
+            List<Tuple<string, string>> pathPairs = lines.Where(l => !l.StartsWith("AutoSync:") && !l.StartsWith("SiteId:") && !l.StartsWith("ClientId:") && !l.StartsWith("TenantId:") && l.Contains('|'))
+                .Select(l => l.Split('|')).Select(p => new Tuple<string, string>(p[0], p[1])).ToList();
+            _ = MSGraphClient.ProcessSharePointTasks(Setting("ClientId:"), Setting("TenantId:"), Setting("SiteId:"), pathPairs);
         }
 
         /// <summary>Synchronises the settings that are shared through the Sync setting's files; 'onStart' when Spanner starts.</summary>
         public void Synchronise(bool onStart) {
             if (onStart && Properties.Settings.Default.SyncOnStart == 0) return;
-            SynchroniseSharePoint();
+            List<StringStringStringObj> sync = (Properties.Settings.Default.Sync?.OfType<string>() ?? Enumerable.Empty<string>())
+                .Select(l => l.Split('|')).Where(p => p.Length > 2).Select(p => new StringStringStringObj(p[0], p[1], p[2])).ToList();
+            if (sync.Count == 0) return;
+            new SynchronisationPanel(onStart, sync) { Owner = Main }.Show();
         }
 
         /// <summary>Opens an email to the support address with the error log attached as text.</summary>
