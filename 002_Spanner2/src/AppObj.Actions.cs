@@ -102,7 +102,8 @@ namespace Spanner2 {
         public void AddNewSalesDataInterface() {
             SalesDataInterfaceObj sdi = new SalesDataInterfaceObj();
             new SalesDataInterface(sdi, SelectedDocument) { Owner = Main }.ShowDialog();
-            if (!string.IsNullOrEmpty(sdi.Name)) {
+            // The window's Save adds the interface itself; one named but not saved there is added here.
+            if (!string.IsNullOrEmpty(sdi.Name) && !SalesDataInterfaces.Contains(sdi)) {
                 SalesDataInterfaces.Add(sdi);
                 Properties.Settings.Default.SalesDataInterfaces ??= new System.Collections.Specialized.StringCollection();
                 Properties.Settings.Default.SalesDataInterfaces.Add(sdi.SettingsString());
