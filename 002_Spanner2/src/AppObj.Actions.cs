@@ -59,7 +59,7 @@ namespace Spanner2 {
         /// <summary>Opens the image errors window on the selected document.</summary>
         public void ImageErrorCheck() {
             if (SelectedDocument == null) return;
-            new ImageErrors(SelectedDocument) { Owner = Main }.Show();
+            new ImageErrors() { Owner = Main }.Show();
         }
 
         /// <summary>Asks for a facade file (a 3D facade: its faces as text lines) and reads it; null when it can't be read.</summary>
@@ -86,17 +86,19 @@ namespace Spanner2 {
         #region libraries, interfaces, tables
 
         public void AddNewProductLibrary(string fileName) {
-            ProductLibraryInterfaceObj pli = new ProductLibraryInterfaceObj() { Name = Path.GetFileNameWithoutExtension(fileName), FilePath = fileName };
+            // The settings string form: name, file and its type.
+            ProductLibraryInterfaceObj pli = new ProductLibraryInterfaceObj("Name=" + Path.GetFileNameWithoutExtension(fileName).Replace("|", "<PIPE>").Replace("=", "<EQ>") + "|FilePath=" + fileName.Replace("|", "<PIPE>").Replace("=", "<EQ>") + "|FileType=" + Path.GetExtension(fileName).ToLowerInvariant());
             ProductLibraries.Add(pli);
             Properties.Settings.Default.ProductLibraries ??= new System.Collections.Specialized.StringCollection();
             Properties.Settings.Default.ProductLibraries.Add(pli.SettingsString());
             OpenProductLibrary(pli);
         }
 
-        /// <summary>Shows the library's products in their own window.</summary>
+        /// <summary>Reads the library's products into the selected document (a new document when none is open).</summary>
         public void OpenProductLibrary(ProductLibraryInterfaceObj library) {
             if (library == null) return;
-            new ProductLibrary(library) { Owner = Main }.Show();
+            if (SelectedDocument == null) AddNewDocument();
+            SelectedDocument.ProductLibraryGetAll(library);
         }
 
         public void AddNewSalesDataInterface() {
@@ -215,7 +217,8 @@ namespace Spanner2 {
 
         /// <summary>Asks for one automation command and its parameters, and runs it.</summary>
         public void RunManualAction() {
-            new InputAutomationCommand() { Owner = Main }.ShowDialog();
+            InputAutomationCommand input = new InputAutomationCommand() { Owner = Main };
+            if (input.ShowDialog() == true && !string.IsNullOrEmpty(input.InputAutomation?.String1)) RunAutomationAction(input.InputAutomation);
         }
 
         /// <summary>Runs one automation command (String1 the command, String2 and String3 its parameters). False when the command isn't known.</summary>
