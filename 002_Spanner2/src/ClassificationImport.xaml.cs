@@ -1082,7 +1082,7 @@ namespace Spanner2
                                             else if (updateTuple.Item2 > -1) //is it a classification
                                             {
                                                 //if it isn't a calculated classification
-                                                if (!document.ClassificationIsCalculated(updateTuple.Item2))
+                                                if (!document.ClassificationIsCalculated(document.ClassificationHeadings[updateTuple.Item2]))
                                                 {
                                                     if (pr.Classifications[updateTuple.Item2] != curMtchName)
                                                     {
