@@ -57,6 +57,8 @@ namespace Spanner2
             DataInterface.ImportData();
 
             InitializeComponent();
+            RadioButton_MatchToSpanner.IsChecked = DataInterface.MatchToSpanner;
+            RadioButton_MatchToExcel.IsChecked = !DataInterface.MatchToSpanner;
             DataContext = this;
 
             MakeDetailsTab();

@@ -125,11 +125,11 @@ namespace Spanner2
         private int productIDIndex = -1;
         private List<int> productDescriptionIndices = new List<int>();
 
-        private string measureCode;
-        private string outletCode;
-        private string timeCode;
-        private string productIDCode;
-        private string productDescriptionCodes;
+        private string measureCode = string.Empty;
+        private string outletCode = string.Empty;
+        private string timeCode = string.Empty;
+        private string productIDCode = string.Empty;
+        private string productDescriptionCodes = string.Empty;
         private string fixedMeasure;
         private string fixedOutlet;
         private string fixedTime;
@@ -169,7 +169,7 @@ namespace Spanner2
             get { return measureRowCol == 2 ? fixedMeasure : measureCode; }
             set
             {
-                measureCode = value;
+                measureCode = value ?? string.Empty;
                 (measureRowCol, measureIndex) = ReadCode(CodeParts(value).FirstOrDefault());
                 NotifyPropertyChanged();
             }
@@ -180,7 +180,7 @@ namespace Spanner2
             get { return outletRowCol == 2 ? fixedOutlet : outletCode; }
             set
             {
-                outletCode = value;
+                outletCode = value ?? string.Empty;
                 (outletRowCol, outletIndex) = ReadCode(CodeParts(value).FirstOrDefault());
                 NotifyPropertyChanged();
             }
@@ -194,7 +194,7 @@ namespace Spanner2
             get { return timeRowCol == 2 ? fixedTime : timeCode; }
             set
             {
-                timeCode = value;
+                timeCode = value ?? string.Empty;
                 List<string> parts = CodeParts(value);
                 (timeRowCol, timeIndex) = ReadCode(parts.FirstOrDefault());
                 timeIndex2 = -1;
@@ -212,7 +212,7 @@ namespace Spanner2
             get { return productIDCode; }
             set
             {
-                productIDCode = value;
+                productIDCode = value ?? string.Empty;
                 var code = ReadCode(CodeParts(value).FirstOrDefault());
                 productIDIndex = code.rowCol == 1 ? code.index : -1;
                 NotifyPropertyChanged();
@@ -227,7 +227,7 @@ namespace Spanner2
             get { return productDescriptionCodes; }
             set
             {
-                productDescriptionCodes = value;
+                productDescriptionCodes = value ?? string.Empty;
                 productDescriptionIndices = CodeParts(value).Select(ReadCode).Where(c => c.rowCol == 1).Select(c => c.index).Distinct().OrderBy(c => c).ToList();
                 NotifyPropertyChanged();
             }
