@@ -173,7 +173,7 @@ namespace Spanner2
         /// </summary>
         private void SelectFirstUnhiddenSheet()
         {
-            ImportSheetObj first = DataSheets.FirstOrDefault(ds => ds.Import);
+            ImportSheetObj first = DataSheets.FirstOrDefault(ds => ds != null && ds.Import);
             if (first != null)
             {
                 TabControl_ViewData.SelectedItem = first;

@@ -394,7 +394,7 @@ namespace Spanner2
         public bool LoadData()
         {
             ImportData();
-            if (failed || !dataSheets.Any(ds => ds.Import) || !ExcelStructureMapped())
+            if (failed || !dataSheets.Any(ds => ds != null && ds.Import) || !ExcelStructureMapped())
             {
                 UndoTempDoings();
                 return false;
