@@ -316,7 +316,7 @@ namespace Spanner2
         /// <summary>
         /// How imported values meet existing ones: "Update", "Clear All" or "Clear Matched".
         /// </summary>
-        private string update;
+        private string update = "Update";
         public string Update
         {
             get { return update; }
