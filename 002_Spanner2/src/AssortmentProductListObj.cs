@@ -52,6 +52,8 @@ namespace Spanner2
         public bool sortDesc;
         public List<RoutineObj> routine;
         public bool isCompiled;
+        /// <summary>The outlet and channel that the last compile read "_OU_" and "_CH_" sales codes for.</summary>
+        public int lastOutletIndex = -1, lastChannelIndex = -1;
         public bool startCompile;
         public DocumentObj lastDoc;
         public AssortmentCellObj totalCell;
@@ -102,6 +104,8 @@ namespace Spanner2
             startCompile = true;
             isCompiled = false;
             lastDoc = doc;
+            lastOutletIndex = doc.DefaultSelectedOutletIndex;
+            lastChannelIndex = doc.DefaultSelectedChannelIndex;
             List<RoutineObj> compiled = new List<RoutineObj>();
             foreach (AssortmentDataItemsObj item in Line)
             {

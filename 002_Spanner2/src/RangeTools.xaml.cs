@@ -1627,7 +1627,7 @@ public partial class RangeTools : Window
                                                 case ("ColumnWidth"):
                                                     {
                                                         InputStringDialog input = new InputStringDialog(SpannerLanguage.Column + " " + SpannerLanguage.Width, SpannerLanguage.Enter + " " + SpannerLanguage.Column + " " + SpannerLanguage.Width, false);
-                                                        input.InputtedText = lnItm.WidthString;
+                                                        input.InputtedText = lnItm.Width.ToString();
 
                                                         if (Application.Current.Windows.OfType<RangeTools>().Count() > 0)
                                                         {
@@ -1774,9 +1774,9 @@ public partial class RangeTools : Window
                                                         // The current format is preselected by matching the
                                                         // start of an option, ignoring case. Failing that,
                                                         // the first option is selected.
-                                                        if(formatting.Any(co => co.ToLower().StartsWith(lnItm.NumberFormat.ToLower())))
+                                                        if(formatting.Any(co => co.ToLower().StartsWith(lnItm.StringFormat.ToLower())))
                                                         {
-                                                            comboChoice.ChoiceMade = formatting.First(co => co.ToLower().StartsWith(lnItm.NumberFormat.ToLower()));
+                                                            comboChoice.ChoiceMade = formatting.First(co => co.ToLower().StartsWith(lnItm.StringFormat.ToLower()));
                                                         }else { comboChoice.ChoiceMade = formatting.First(); }
                                                         if (Application.Current.Windows.OfType<RangeTools>().Count() > 0)
                                                         {
@@ -1787,9 +1787,9 @@ public partial class RangeTools : Window
                                                             // The code before "-" is stored with spaces removed.
                                                             // The default option gives no code at all.
                                                             string newValue = comboChoice.ChoiceMade.Split("-")[0].Replace(" ", string.Empty);
-                                                            if (newValue != lnItm.NumberFormat)
+                                                            if (newValue != lnItm.StringFormat)
                                                             {
-                                                                lnItm.NumberFormat = newValue;
+                                                                lnItm.StringFormat = newValue;
                                                                 SpannerApp.SelectedAssortmentProductList.ComplileA(SpannerApp.SelectedDocument);
                                                                 if (popCell != null) { popCell.Update(); }
                                                             }
