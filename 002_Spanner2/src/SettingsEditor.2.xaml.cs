@@ -554,6 +554,7 @@ namespace Spanner2 {
         LoadVisualExports();
         // Shows the stored licence file path exactly as saved.
         TextBox_LicenceKeyFile.Text = Spanner2.Properties.Settings.Default.LicenceFile;
+        Licencing = Spanner2.Properties.Settings.Default.licencing;
         LoadSync();
         LoadSharePointSync();
         LoadCustomClassificationHighlight();
@@ -621,7 +622,7 @@ namespace Spanner2 {
     /// against its Count.
     /// </summary>
     private void LoadDemandModels() {
-      LoadDemandModels(Spanner2.Properties.Settings.Default.DemandModels.OfType<string>());
+      LoadDemandModels(Spanner2.Properties.Settings.Default.DemandModels.OfType<string>(), true);
       // Both bounds are checked, so a negative or stale default index marks nothing instead of
       // throwing. Only the model at that index gets String3 = "Y".
       if (Spanner2.Properties.Settings.Default.DefaultDemandModel >= 0 && Spanner2.Properties.Settings.Default.DefaultDemandModel < DemandModels.Count)
