@@ -3,6 +3,7 @@
 // its properties on to it, has it draw at the control's size and shows the picture it draws.
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -50,8 +51,9 @@ public class CartesianChart : Control
 
     private readonly SKCartesianChart chart = new();
     private readonly List<INotifyCollectionChanged> watched = new();
+    private readonly List<INotifyPropertyChanged> watchedElements = new();
     private WriteableBitmap picture;
-    private bool drawQueued;
+    private bool drawQueued, drawing;
 
     public CartesianChart()
     {
@@ -139,13 +141,22 @@ public class CartesianChart : Control
         c.QueueDraw();
     }
 
+    /// <summary>
+    /// Redraws when a collection the chart shows changes, or when one of its series, axes or
+    /// sections changes a property.
+    /// </summary>
     private void WatchCollections()
     {
         foreach (var w in watched)
         {
             w.CollectionChanged -= Collection_Changed;
         }
+        foreach (var e in watchedElements)
+        {
+            e.PropertyChanged -= Element_PropertyChanged;
+        }
         watched.Clear();
+        watchedElements.Clear();
         foreach (object o in new object[] { Series, XAxes, YAxes, Sections })
         {
             if (o is INotifyCollectionChanged ncc)
@@ -153,10 +164,34 @@ public class CartesianChart : Control
                 ncc.CollectionChanged += Collection_Changed;
                 watched.Add(ncc);
             }
+            if (o is System.Collections.IEnumerable items)
+            {
+                foreach (object item in items)
+                {
+                    if (item is INotifyPropertyChanged npc)
+                    {
+                        npc.PropertyChanged += Element_PropertyChanged;
+                        watchedElements.Add(npc);
+                    }
+                }
+            }
         }
     }
 
-    private void Collection_Changed(object sender, NotifyCollectionChangedEventArgs e) => QueueDraw();
+    private void Collection_Changed(object sender, NotifyCollectionChangedEventArgs e)
+    {
+        WatchCollections();
+        QueueDraw();
+    }
+
+    private void Element_PropertyChanged(object sender, PropertyChangedEventArgs e)
+    {
+        // Changes the chart makes to its own elements while drawing don't ask for another drawing.
+        if (!drawing)
+        {
+            QueueDraw();
+        }
+    }
 
     /// <summary>Draws once, after the current round of changes has been made.</summary>
     private void QueueDraw()
@@ -193,7 +228,17 @@ public class CartesianChart : Control
             chart.Background = new SKColor(b.Color.R, b.Color.G, b.Color.B, b.Color.A);
         }
 
-        using SKImage image = chart.GetImage();
+        SKImage image;
+        drawing = true;
+        try
+        {
+            image = chart.GetImage();
+        }
+        finally
+        {
+            drawing = false;
+        }
+        using var drawn = image;
         if (picture == null || picture.PixelWidth != image.Width || picture.PixelHeight != image.Height)
         {
             picture = new WriteableBitmap(image.Width, image.Height, 96, 96, PixelFormats.Pbgra32, null);
