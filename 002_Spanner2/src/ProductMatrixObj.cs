@@ -30,8 +30,10 @@ namespace Spanner2 {
         public double XWidth { get; set; }
         public double YHeight { get; set; }
 
-        /// <summary>The products in each cell: row index, column index and the products.</summary>
-        public ObservableCollection<Tuple<int, int, List<ProductObj>>> Cells { get; } = new ObservableCollection<Tuple<int, int, List<ProductObj>>>();
+        /// <summary>The cells row by row, each row led by its heading cell (XIndex -1) and the whole led by a row of column
+        /// heading cells (YIndex -1); GridColumns cells make one row.</summary>
+        public ObservableCollection<ProductMatrixCellObj> Cells { get; } = new ObservableCollection<ProductMatrixCellObj>();
+        public int GridColumns => Math.Max(1, Columns.Count) + 1;
 
         public ProductMatrixObj(string settings) {
             string[] p = (settings ?? string.Empty).Split('|');
@@ -74,12 +76,20 @@ namespace Spanner2 {
                 bool inList = i >= 0 && i < pr.Classifications.Count && cr.Item3.Contains(pr.Classifications[i]);
                 return cr.Item1 == "Exclude" ? !inList : inList;
             })).ToList();
+            string rowHeader(int r) => Rows.Count == 0 ? string.Empty : Rows[r].String2;
+            string columnHeader(int c) => Columns.Count == 0 ? string.Empty : Columns[c].String2;
+            Cells.Add(new ProductMatrixCellObj { XIndex = -1, YIndex = -1 });
+            for (int c = 0; c < Math.Max(1, Columns.Count); c++) Cells.Add(new ProductMatrixCellObj { XIndex = c, YIndex = -1, XHeader = columnHeader(c) });
             for (int r = 0; r < Math.Max(1, Rows.Count); r++) {
+                Cells.Add(new ProductMatrixCellObj { XIndex = -1, YIndex = r, YHeader = rowHeader(r) });
                 for (int c = 0; c < Math.Max(1, Columns.Count); c++) {
                     List<ProductObj> inCell = products.Where(pr => (Rows.Count == 0 || Has(doc, pr, Rows[r].String1, Rows[r].String2)) && (Columns.Count == 0 || Has(doc, pr, Columns[c].String1, Columns[c].String2))).ToList();
-                    Cells.Add(new Tuple<int, int, List<ProductObj>>(r, c, inCell));
+                    var cell = new ProductMatrixCellObj { XIndex = c, YIndex = r, XHeader = columnHeader(c), YHeader = rowHeader(r) };
+                    cell.products.AddRange(inCell.Select(pr => new Tuple<ProductObj, double>(pr, 1d)));
+                    Cells.Add(cell);
                 }
             }
+            NotifyPropertyChanged(nameof(GridColumns));
             NotifyPropertyChanged(nameof(Cells));
         }
 
