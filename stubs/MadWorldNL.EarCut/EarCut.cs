@@ -7,7 +7,8 @@ namespace MadWorldNL.EarCut.Logic
         /// <summary>
         /// Triangulates a simple polygon given as flat coordinates (x0, y0, x1, y1, ... when dim is 2;
         /// only the first two of each dim values are read) and returns three vertex indices per
-        /// triangle, wound as the outline is. Where holeIndices are given, only the outer ring (the
+        /// triangle, each wound anticlockwise (positive area with y up) whichever way the outline
+        /// runs. Where holeIndices are given, only the outer ring (the
         /// vertices before the first hole index) is triangulated. Fewer than three vertices give an
         /// empty list.
         /// </summary>
@@ -54,6 +55,13 @@ namespace MadWorldNL.EarCut.Logic
                 return true;
             }
 
+            void AddTriangle(int a, int b, int c)
+            {
+                triangles.Add(orientation > 0 ? a : c);
+                triangles.Add(b);
+                triangles.Add(orientation > 0 ? c : a);
+            }
+
             int k = 0;
             int sinceLastEar = 0;
             while (ring.Count > 3)
@@ -67,9 +75,7 @@ namespace MadWorldNL.EarCut.Logic
                 {
                     if (!flat)
                     {
-                        triangles.Add(prev);
-                        triangles.Add(ear);
-                        triangles.Add(next);
+                        AddTriangle(prev, ear, next);
                     }
                     ring.RemoveAt(k % n);
                     k = (k % n) == 0 ? 0 : (k - 1) % ring.Count;
@@ -83,7 +89,7 @@ namespace MadWorldNL.EarCut.Logic
             }
             if (Cross(ring[0], ring[1], ring[2]) != 0)
             {
-                triangles.AddRange(ring);
+                AddTriangle(ring[0], ring[1], ring[2]);
             }
             return triangles;
         }
