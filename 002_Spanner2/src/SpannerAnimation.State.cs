@@ -1,9 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.IO;
 using System.Linq;
 using System.Windows;
+using System.Windows.Media;
 using System.Windows.Media.Animation;
+using System.Windows.Media.Imaging;
+using System.Windows.Threading;
 using System.Windows.Media.Media3D;
 
 namespace Spanner2
@@ -74,6 +78,51 @@ namespace Spanner2
                 {
                     window.FrameNo = frameNo;
                 }
+            }
+        }
+
+        /// <summary>
+        /// Draws every frame of the animation, as shown on the animation tab, to frame000000.png,
+        /// frame000001.png ... in the animation's export folder (asked for when it has none), after
+        /// clearing the frames of an earlier export there; the video window joins these files.
+        /// Leaving the animation tab stops the export.
+        /// </summary>
+        private async void Button_ExportFrames_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                if (string.IsNullOrEmpty(Ani.ExportPath) || !Directory.Exists(Ani.ExportPath))
+                {
+                    Microsoft.Win32.OpenFolderDialog dialog = new Microsoft.Win32.OpenFolderDialog { Title = SpannerLanguage.Export + " " + SpannerLanguage.Animation };
+                    if (dialog.ShowDialog() != true) return;
+                    Ani.ExportPath = dialog.FolderName;
+                }
+                foreach (string old in Directory.GetFiles(Ani.ExportPath, "frame??????.png"))
+                {
+                    File.Delete(old);
+                }
+                if (storyboard != null && storyboard.GetCurrentState() != ClockState.Stopped) storyboard.Stop();
+                SetStart();
+                cancelExport = false;
+                int width = Math.Max(1, (int)Grid_Animation.ActualWidth), height = Math.Max(1, (int)Grid_Animation.ActualHeight);
+                for (int i = 0; i < Ani.Frames.Count && !cancelExport; i++)
+                {
+                    FrameNo = i;
+                    // The camera bindings and layout catch up before the frame is drawn.
+                    await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.Background);
+                    RenderTargetBitmap bitmap = new RenderTargetBitmap(width, height, 96, 96, PixelFormats.Pbgra32);
+                    bitmap.Render(Grid_Animation);
+                    PngBitmapEncoder encoder = new PngBitmapEncoder();
+                    encoder.Frames.Add(BitmapFrame.Create(bitmap));
+                    using (FileStream stream = File.Create(Path.Combine(Ani.ExportPath, "frame" + i.ToString("D6") + ".png")))
+                    {
+                        encoder.Save(stream);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                MainWindow.SharedApp.ProcessError(ex);
             }
         }
 
