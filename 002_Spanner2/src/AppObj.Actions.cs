@@ -251,9 +251,10 @@ namespace Spanner2 {
             return Path.HasExtension(p) ? p : p + ".png";
         }
 
-        /// <summary>"All" to load every product image, "Missing" to load only those not loaded yet.</summary>
+        /// <summary>The way a "Load Images" command loads images, as its Parameter1 names it (case aside); null for none of them.</summary>
         public static string AutomationLoadImagesMode(string parameter) {
-            return string.Equals(parameter?.Trim(), "All", StringComparison.OrdinalIgnoreCase) ? "All" : "Missing";
+            return new[] { "Missing", "Positions Missing", "Reload", "Reload Positions", "Product by Product", "Positions Product by Product", "Clear" }
+                .FirstOrDefault(m => string.Equals(m, parameter?.Trim(), StringComparison.OrdinalIgnoreCase));
         }
 
         #endregion

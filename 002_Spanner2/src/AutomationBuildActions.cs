@@ -143,9 +143,130 @@ namespace Spanner2
                         }
                         return true;
                     }
+                case "Select Bay":
+                    {
+                        if (pln == null || !int.TryParse(p1.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int bay) || bay < 0 || bay >= pln.Bays.Count)
+                            return false;
+                        return Select(doc, pln.Bays[bay]);
+                    }
+                case "Select By ID":
+                    return Select(doc, AiTools.GetItemFromID("Item", p1.Trim()) ?? AiTools.GetItemFromID("Product", p1.Trim()));
+                case "Select":
+                    {
+                        // Parameter1 the kind of object, Parameter2 First, Last, an index from 0, or an ID, UPC or name.
+                        List<object> candidates = p1.Trim().ToLowerInvariant().Replace(" ", string.Empty) switch
+                        {
+                            "planogram" => doc.Planograms.Cast<object>().ToList(),
+                            "product" => doc.Products.Cast<object>().ToList(),
+                            "bay" => pln?.Bays.Cast<object>().ToList(),
+                            "fitting" => pln?.Fittings.Cast<object>().ToList(),
+                            "position" => pln?.Positions().Cast<object>().ToList(),
+                            "pointofsale" => pln?.PointsOfSale.Cast<object>().ToList(),
+                            _ => null
+                        } ?? new List<object>();
+                        string which = p2.Trim();
+                        object chosen = which.Equals("First", StringComparison.OrdinalIgnoreCase) ? candidates.FirstOrDefault()
+                            : which.Equals("Last", StringComparison.OrdinalIgnoreCase) ? candidates.LastOrDefault()
+                            : int.TryParse(which, NumberStyles.Integer, CultureInfo.InvariantCulture, out int at) ? (at >= 0 && at < candidates.Count ? candidates[at] : null)
+                            : candidates.FirstOrDefault(c => c switch
+                            {
+                                ProductObj pr => pr.ID == which || pr.UPC == which || pr.Name == which,
+                                PlanogramObj pl => pl.ID == which || pl.Name == which,
+                                PhysicalObj ph => ph.ID == which,
+                                _ => false
+                            });
+                        return Select(doc, chosen);
+                    }
+                case "Set Outlet":
+                case "Set Channel":
+                    {
+                        bool outlet = action.String1 == "Set Outlet";
+                        int index = NamedIndex(outlet ? doc.Outlets : doc.Channels, p1);
+                        if (pln == null || index < 0)
+                            return false;
+                        doc.AddAndDo(new DoingObj(doc) { doingAction = outlet ? "Change Planogram Outlet" : "Change Planogram Channel", targetObject = pln, index1 = outlet ? pln.SelectedOutletIndex : pln.SelectedChannelIndex, index2 = index });
+                        return true;
+                    }
+                case "Set Default Outlet":
+                case "Set Default Channel":
+                    {
+                        bool outlet = action.String1 == "Set Default Outlet";
+                        int index = NamedIndex(outlet ? doc.Outlets : doc.Channels, p1);
+                        if (index < 0)
+                            return false;
+                        doc.AddAndDo(new DoingObj(doc) { doingAction = outlet ? "Change Default Selected Outlet" : "Change Default Selected Channel", targetObject = doc, index1 = outlet ? doc.DefaultSelectedOutletIndex : doc.DefaultSelectedChannelIndex, index2 = index });
+                        return true;
+                    }
+                case "Case Rule":
+                case "Minimum Days Cover":
+                case "Desired Days Cover":
+                    {
+                        // Parameter1 a planogram's name, index or ID, All, or blank for the selected one.
+                        string which = p1.Trim();
+                        List<PlanogramObj> plans = which.Length == 0 ? (pln == null ? new List<PlanogramObj>() : new List<PlanogramObj> { pln })
+                            : which.Equals("All", StringComparison.OrdinalIgnoreCase) ? doc.Planograms.ToList()
+                            : doc.Planograms.Where((pl, i) => pl.Name == which || pl.ID == which || i.ToString(CultureInfo.InvariantCulture) == which).Take(1).ToList();
+                        if (plans.Count == 0 || !double.TryParse(p2.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double value))
+                            return false;
+                        foreach (PlanogramObj plan in plans)
+                        {
+                            if (action.String1 == "Case Rule") plan.CaseRule = value;
+                            else if (action.String1 == "Minimum Days Cover") plan.MinimumDaysCover = value;
+                            else plan.DesiredDaysCover = value;
+                        }
+                        return true;
+                    }
+                case "Remove Unused Products":
+                    doc.RemoveUnusedProducts();
+                    return true;
+                case "Load Images":
+                    switch (AppObj.AutomationLoadImagesMode(p1))
+                    {
+                        case "Missing": doc.LoadMissingProductImages(); return true;
+                        case "Positions Missing": doc.LoadImagesForPositionsOnly(false); return true;
+                        case "Reload": doc.ReLoadProductImages(); return true;
+                        case "Reload Positions": doc.LoadImagesForPositionsOnly(true); return true;
+                        case "Product by Product": doc.ProductByProductSearch(false); return true;
+                        case "Positions Product by Product": doc.ProductByProductSearch(true); return true;
+                        case "Clear": doc.ClearAllImages(); return true;
+                        default: return false;
+                    }
                 default:
                     return false;
             }
+        }
+
+        /// <summary>Selects a planogram, a product, or an object of a planogram (selecting its planogram first); false for nothing.</summary>
+        private static bool Select(DocumentObj doc, object item)
+        {
+            switch (item)
+            {
+                case PlanogramObj plan:
+                    doc.SelectedPlanogram = plan;
+                    return true;
+                case ProductObj product:
+                    doc.SelectProduct(product, false);
+                    return true;
+                case PhysicalObj obj when obj.Planogram != null:
+                    doc.SelectedPlanogram = obj.Planogram;
+                    obj.Planogram.DeSelectAll();
+                    obj.Planogram.SelectObject(obj);
+                    return true;
+                default:
+                    return false;
+            }
+        }
+
+        /// <summary>Where a name (exactly, else ignoring case) or an index from 0 stands in a list; -1 for neither.</summary>
+        private static int NamedIndex(IList<string> names, string parameter)
+        {
+            string text = (parameter ?? string.Empty).Trim();
+            int index = names.IndexOf(text);
+            if (index < 0)
+                index = names.ToList().FindIndex(n => string.Equals(n, text, StringComparison.OrdinalIgnoreCase));
+            if (index < 0 && int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int at) && at >= 0 && at < names.Count)
+                index = at;
+            return index;
         }
 
         /// <summary>
