@@ -216,6 +216,56 @@ namespace Spanner2
                         }
                         return true;
                     }
+                case "Add Classification":
+                    {
+                        // Parameter2 an optional index to insert at, else the end.
+                        string name = p1.Trim();
+                        if (name.Length == 0 || doc.ClassificationHeadings.Contains(name))
+                            return false;
+                        int at = int.TryParse(p2.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int given) && given >= 0 && given <= doc.ClassificationHeadings.Count ? given : doc.ClassificationHeadings.Count;
+                        doc.AddAndDo(new DoingObj(doc) { doingAction = "Add Classification", index1 = at, doingReference = name });
+                        return true;
+                    }
+                case "Rename Classification":
+                case "Rename Outlet":
+                    {
+                        bool classification = action.String1 == "Rename Classification";
+                        IList<string> names = classification ? doc.ClassificationHeadings : doc.Outlets;
+                        int index = NamedIndex(names, p1);
+                        if (index < 0 || p2.Trim().Length == 0 || names.Contains(p2.Trim()))
+                            return false;
+                        doc.AddAndDo(new DoingObj(doc) { doingAction = action.String1, index1 = index, referenceObject1 = names[index], referenceObject2 = p2.Trim() });
+                        return true;
+                    }
+                case "Delete Classification":
+                    {
+                        int index = NamedIndex(doc.ClassificationHeadings, p1);
+                        if (index < 0)
+                            return false;
+                        // The products' values are kept for undo.
+                        doc.AddAndDo(new DoingObj(doc) { doingAction = "Delete Classification", index1 = index, doingReference = doc.ClassificationHeadings[index],
+                            referenceObject1 = doc.Products.Select(pr => new Tuple<ProductObj, string>(pr, index < pr.Classifications.Count ? pr.Classifications[index] : string.Empty)).ToList() });
+                        return true;
+                    }
+                case "Move Classification Up":
+                case "Move Classification Down":
+                    {
+                        int index = NamedIndex(doc.ClassificationHeadings, p1);
+                        int other = action.String1 == "Move Classification Up" ? index - 1 : index + 1;
+                        if (index < 0 || other < 0 || other >= doc.ClassificationHeadings.Count)
+                            return false;
+                        doc.AddAndDo(new DoingObj(doc) { doingAction = action.String1, index1 = index, index2 = other });
+                        return true;
+                    }
+                case "Add Outlet":
+                    {
+                        string name = p1.Trim();
+                        if (name.Length == 0 || doc.Outlets.Contains(name))
+                            return false;
+                        int at = int.TryParse(p2.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int given) && given >= 0 && given <= doc.Outlets.Count ? given : doc.Outlets.Count;
+                        doc.AddAndDo(new DoingObj(doc) { doingAction = "Add Outlet", index1 = at, doingReference = name });
+                        return true;
+                    }
                 case "Remove Unused Products":
                     doc.RemoveUnusedProducts();
                     return true;
