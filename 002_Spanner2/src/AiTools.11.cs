@@ -234,7 +234,7 @@ namespace Spanner2
             ProductLibraryInterfaceObj lib = ResolveProductLibrary(fRequest.ProductLibraryName, fRequest.LibraryDefinition, out string libError);
             if (lib == null)
                return libError;
-            ret.AddRange(SpannerApp.SelectedDocument.ProductLibraryGetProducts(lib, fRequest.IDs));
+            ret.AddRange(SpannerApp.SelectedDocument.ProductLibraryGetProducts(lib, fRequest.IDs).Select(pr => pr.ID + " / " + pr.Name));
             DoingObj roster = LatestUndo(fDoingObj);
             if (roster != null && !ReferenceEquals(fDoingObj, roster))
                roster.callID = callID;

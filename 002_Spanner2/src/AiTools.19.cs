@@ -272,7 +272,7 @@ public static partial class AiTools
 					{
 						return "Not set: no calculated measure '" + request.CalculatedMeasure + "'; the codes are in GetRefreshedDocumentContext with Full true";
 					}
-					document.HighlightCalculatedMeasure(calculated, scope, suppliedColours.Count > 0 ? suppliedColours : null);
+					document.HighlightCalculatedMeasure(calculated, scope, suppliedColours.Count > 0 ? suppliedColours.Select(c => new StringStringObj(c.Item1, c.Item2.ToString())).ToList() : null);
 					break;
 				case "property":
 					//Property is the level (Position, Product, Fitting, Bay or Planogram), a dot, then one of that level's number properties.

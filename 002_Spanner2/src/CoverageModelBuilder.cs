@@ -442,6 +442,75 @@ namespace Spanner2
             return fit;
         }
 
+        /// <summary>
+        /// A model made by hand, for a document with no substitute data: the segments and attributes given, in order, and
+        /// nothing worked out. A segment or attribute that the existing model also has keeps its numbers (a weight given
+        /// replaces its weight); a new one starts with a weight of 1, a default lost share of 0, no cover curve and a
+        /// strength of 1 for every pair of its values.
+        /// </summary>
+        public static CoverageBuildResult BuildWithoutData(DocumentObj document, CoverageBuildRequest request, CoverageDemandModel existing)
+        {
+            var result = new CoverageBuildResult();
+            if (document == null || request == null)
+            {
+                result.Error = "There is no document to build from.";
+                return result;
+            }
+            if (request.Segments.Count == 0)
+            {
+                result.Error = "Give at least one segment.";
+                return result;
+            }
+
+            var model = new CoverageDemandModel
+            {
+                Name = string.IsNullOrWhiteSpace(request.Name) ? "Coverage model" : request.Name.Trim(),
+                DemandMeasureCode = request.DemandMeasureCode ?? string.Empty,
+                DistributionMeasureCode = request.DistributionMeasureCode ?? string.Empty,
+                RateOfSaleMeasureCode = request.RateOfSaleMeasureCode ?? string.Empty,
+                SubstituteSetName = existing?.SubstituteSetName ?? string.Empty,
+                TimeIndex = request.TimeIndex,
+                LostShareScale = CoverageDemandModel.ScaleUsable(request.LostShareScale) ? request.LostShareScale : 1,
+                GiveUpScale = CoverageDemandModel.ScaleUsable(request.GiveUpScale) ? request.GiveUpScale : 1,
+            };
+
+            foreach (var (caption, code) in request.Segments)
+            {
+                var definition = new GroupDefinition { GroupName = caption, RuleDescription = code ?? string.Empty };
+                if (!definition.RuleIsValid)
+                {
+                    result.Error = $"The rule of segment '{caption}' could not be read: '{code}'.";
+                    return result;
+                }
+                definition.Rule?.SetIndex(document);
+                CoverageSegment kept = existing?.Segments.FirstOrDefault(seg => seg.Name == caption);
+                var segment = new CoverageSegment { Definition = definition, Curve = kept?.Curve ?? 0, DefaultLostShare = kept?.DefaultLostShare ?? 0 };
+                var weights = request.Weights.GetValueOrDefault(caption);
+                foreach (string heading in request.Attributes.GetValueOrDefault(caption) ?? new List<string>())
+                {
+                    CoverageAttribute keptAttribute = kept?.Attributes.FirstOrDefault(a => a.Name == heading);
+                    var attribute = new CoverageAttribute { Name = heading, Weight = keptAttribute?.Weight ?? 1, DefaultStrength = keptAttribute?.DefaultStrength ?? 1 };
+                    if (keptAttribute != null)
+                        foreach (var pair in keptAttribute.Strengths)
+                            attribute.Strengths[pair.Key] = pair.Value;
+                    if (weights != null && weights.TryGetValue(heading, out double weight))
+                        attribute.Weight = weight;
+                    segment.Attributes.Add(attribute);
+                }
+                model.Segments.Add(segment);
+            }
+
+            foreach (ProductObj product in document.Products)
+            {
+                int covering = model.Segments.Count(seg => seg.Covers(product));
+                if (covering == 0) result.Unallocated.Add(product);
+                if (covering > 1) result.InSeveralSegments.Add(product);
+            }
+            model.CarryCalculatedClassifications(document);
+            result.Model = model;
+            return result;
+        }
+
         /// <summary>A readable account of a build, one line per finding.</summary>
         public static List<string> Describe(CoverageBuildResult result)
         {

@@ -76,9 +76,11 @@ namespace Spanner2 {
         }
 
         /// <summary>The planograms of a .spanner file, "name (bays)" each, without opening it.</summary>
-        public static List<string> PlanogramSummaries(string file) {
+        public static List<Tuple<string, int, int, int, int>> PlanogramSummaries(string file) {
             DocumentFile df = DocumentFile.Read(file);
-            return df.Planograms.Select(p => (p.Values.TryGetValue("Name", out System.Text.Json.JsonElement n) ? n.ToString() : string.Empty) + " (" + p.Bays.Count + " " + SpannerLanguage.Bays + ")").ToList();
+            // Name, bays, fittings, positions and points of sale of each planogram.
+            return df.Planograms.Select(p => new Tuple<string, int, int, int, int>(p.Values.TryGetValue("Name", out System.Text.Json.JsonElement n) ? n.ToString() : string.Empty,
+                p.Bays.Count, p.Fittings.Count, p.Fittings.Sum(f => f.Positions.Count), p.PointsOfSale.Count)).ToList();
         }
 
         /// <summary>Runs a planogram automation file (one "command|parameter|parameter" a line).</summary>
@@ -291,9 +293,9 @@ namespace Spanner2 {
         }
 
         /// <summary>The outlets, as "index: name", that have sales data in some product.</summary>
-        public string[] OutletIndicesWithSales() {
+        public int[] OutletIndicesWithSales() {
             int block = Measures.Count * 4;
-            return Enumerable.Range(0, Outlets.Count).Where(o => block > 0 && Products.Any(p => p.Sales.Skip(o * block).Take(block).Any(v => v != 0 && !double.IsNaN(v)))).Select(o => o + ": " + Outlets[o]).ToArray();
+            return Enumerable.Range(0, Outlets.Count).Where(o => block > 0 && Products.Any(p => p.Sales.Skip(o * block).Take(block).Any(v => v != 0 && !double.IsNaN(v)))).ToArray();
         }
 
         /// <summary>The outlets the sales views show (all when none were chosen).</summary>
