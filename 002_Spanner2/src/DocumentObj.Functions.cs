@@ -83,6 +83,41 @@ namespace Spanner2 {
                 p.Bays.Count, p.Fittings.Count, p.Fittings.Sum(f => f.Positions.Count), p.PointsOfSale.Count)).ToList();
         }
 
+        /// <summary>Reads planograms from other .spanner files into this document.</summary>
+        public void ImportPlanograms() {
+            OpenFileDialog ofd = new OpenFileDialog { Filter = "Spanner|*.spanner", Multiselect = true };
+            if (ofd.ShowDialog() != true) return;
+            foreach (string f in ofd.FileNames) {
+                DocumentObj other = ReadDocumentFile(App, f);
+                if (other == null) continue;
+                foreach (PlanogramObj pln in other.Planograms.ToList()) {
+                    PlanogramObj clone = ClonePlanogramObject(pln);
+                    List<ProductObj> products = new List<ProductObj>();
+                    foreach (PositionObj psn in clone.Fittings.SelectMany(ft => ft.Positions)) {
+                        ProductObj have = Products.FirstOrDefault(p => p.ID == psn.Product.ID) ?? products.FirstOrDefault(p => p.ID == psn.Product.ID);
+                        if (have == null) { have = psn.Product.Clone(true); have.Doc = this; have.Positions.Clear(); products.Add(have); }
+                        psn.Product.Positions.Remove(psn);
+                        psn.Product = have;
+                        if (!have.Positions.Contains(psn)) have.Positions.Add(psn);
+                    }
+                    AddAndDo(new DoingObj(this) { doingAction = "Import Planogram", targetObject = clone, referenceObject1 = products });
+                }
+            }
+        }
+
+        /// <summary>Reads a fixture template file (a .spanner file's first planogram) into the selected planogram.</summary>
+        public void ImportFixtureTemplate(string file) {
+            if (SelectedPlanogram == null || !File.Exists(file)) return;
+            DocumentObj other = ReadDocumentFile(App, file);
+            PlanogramObj source = other?.Planograms.FirstOrDefault();
+            if (source == null) return;
+            App.SpannerClipboard.Clear();
+            App.SpannerClipboard.AddRange(source.Fittings);
+            App.ClipboardTypeIndex = 2;
+            App.clipboardMode = "Copy";
+            App.PasteSpannerClipboard();
+        }
+
         /// <summary>Runs a planogram automation file (one "command|parameter|parameter" a line).</summary>
         public void ReadPlanogramAutomationFile(string file) {
             if (!File.Exists(file)) return;
@@ -725,5 +760,11 @@ namespace Spanner2 {
 
         #endregion
 
+        /// <summary>Writes the document's planograms to PSA files, one per planogram, in a folder the user picks.</summary>
+        public void ExportPSA() {
+            SaveFileDialog sfd = new SaveFileDialog { Filter = "PSA|*.psa", DefaultExt = "psa", AddExtension = true, FileName = Name };
+            if (sfd.ShowDialog() != true) return;
+            foreach (PlanogramObj pln in FilteredPlans()) pln.ExportPSA(Path.Combine(Path.GetDirectoryName(sfd.FileName), pln.Name + ".psa"));
+        }
     }
 }
