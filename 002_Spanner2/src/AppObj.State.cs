@@ -398,9 +398,9 @@ namespace Spanner2 {
         public bool UsingBarcodeScanner { get => usingBarcodeScanner; set { usingBarcodeScanner = value; NotifyPropertyChanged(); } }
 
         // Templates the AI chat uses to show fittings, positions and other objects.
-        public DataTemplate fittingLabelTemplate => Main?.TryFindResource("FittingLabelTemplate") as DataTemplate;
-        public DataTemplate positionLabelTemplate => Main?.TryFindResource("PositionLabelTemplate") as DataTemplate;
-        public DataTemplate rectangleTemplate => Main?.TryFindResource("RectangleTemplate") as DataTemplate;
+        public DataTemplate fittingLabelTemplate => Main?.TryFindResource("FittingFrontOnLabelTemplate") as DataTemplate;
+        public DataTemplate positionLabelTemplate => Main?.TryFindResource("PositionFrontOnLabelTemplate") as DataTemplate;
+        public DataTemplate rectangleTemplate => Main?.TryFindResource("FrontOnRectangleTemplate") as DataTemplate;
 
         #endregion
     }

@@ -397,6 +397,8 @@ public class CoverageDemandModel
         // is cached for DemandMeasure.
         demandMeasure = document.Measures.FirstOrDefault ( m => m.Code == DemandMeasureCode )
                      ?? document.Measures.FirstOrDefault ( m => m.Code == RateOfSaleMeasureCode );
+        foreach ( MeasureObj m in document.Measures )
+            m.wontMissMetric = !string.IsNullOrEmpty ( RateOfSaleMeasureCode ) && m.Code == RateOfSaleMeasureCode;
 
         CoveragePredictionResult prediction = Predict ( document, inRange, selectedOutletIndex, selectedChannelIndex );
         if ( prediction == null )

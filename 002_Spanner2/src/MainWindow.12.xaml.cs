@@ -273,8 +273,9 @@ namespace Spanner2
 
         private void ComboBox_ParentTable_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            // Only stops the SelectionChanged event from reaching handlers on parent elements.
+            // Stops the SelectionChanged event from reaching handlers on parent elements, and shows the chosen table.
             e.Handled = true;
+            SpannerApp.RefreshReportIfShown();
         }
         
         private void Button_RefreshGraph_Click(object sender, RoutedEventArgs e)
@@ -317,11 +318,21 @@ namespace Spanner2
                 }
                 else if (SpannerApp.SelectedParentTable != null)
                 {
-                    // Trigger update/reload...?
-                    SpannerApp.SelectedParentTable = SpannerApp.SelectedParentTable;
+                    RefreshReport();
                 }
             }
             catch (Exception ex) { SpannerApp.ProcessError(ex); }
+        }
+
+        /// <summary>Rebuilds the report tab: the selected table from the document, and its sub table (SubTableID) from the parent's selected rows.</summary>
+        public void RefreshReport()
+        {
+            DocumentObj doc = SpannerApp.SelectedDocument;
+            TableDefinitionObj parent = SpannerApp.SelectedParentTable;
+            if (doc == null || parent == null) return;
+            parent.Update(doc, null);
+            SpannerApp.SelectedSubTable = string.IsNullOrEmpty(parent.SubTableID) ? null : SpannerApp.Tables.FirstOrDefault(tbl => tbl.ID == parent.SubTableID && tbl != parent);
+            SpannerApp.SelectedSubTable?.Update(doc, parent);
         }
 
         private void GridSplitter_Tables_DragCompleted(object sender, DragCompletedEventArgs e)

@@ -79,6 +79,16 @@ public sealed class ProductSubstitutionMeasures
     public bool HasData => Demand > 0;
 
     /// <summary>
+    /// Unit sales: the product's movement (units per week) from the document's sales data.
+    /// </summary>
+    public double Ups => Product == null || !double.IsFinite(Product.Movement) || Product.Movement < 0 ? 0 : Product.Movement;
+
+    /// <summary>
+    /// Unit sales on the planogram: the movement of the product's position on the selected planogram (0 when it has none).
+    /// </summary>
+    public double Upt => Product == null || !double.IsFinite(Product.Planogram_SelectedMovement) || Product.Planogram_SelectedMovement < 0 ? 0 : Product.Planogram_SelectedMovement;
+
+    /// <summary>
     /// The share of the product's demand that is met by the substitutes which are in the range.
     /// </summary>
     public double Cover => !(Demand > 0) ? 0 : TransferToRange / Demand;
