@@ -1158,6 +1158,10 @@ public partial class MainWindow : Window
                         }
                         break;
 
+                    case "ImageSearchMethods":
+                        new ImageSearchMethodsX(SpannerApp) { Owner = this }.ShowDialog();
+                        break;
+
                     case "Product Image Search":
                     case "Positions Product Image Search":
                         if (SpannerApp.SelectedDocument != null)
