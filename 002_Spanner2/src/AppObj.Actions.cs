@@ -66,7 +66,7 @@ namespace Spanner2 {
         public FacadeObj ReadFacadeFile(string fileName) {
             try {
                 if (!File.Exists(fileName)) return null;
-                return new FacadeObj(File.ReadAllLines(fileName).ToList());
+                return new FacadeObj(File.ReadAllLines(fileName));
             }
             catch (Exception ex) { ProcessError(ex, fileName); return null; }
         }
@@ -78,7 +78,7 @@ namespace Spanner2 {
             string folder = ImageSearchMethods.Select(m => SpannerFunctions.FilePathSubstitutions(m.Folder)).FirstOrDefault(Directory.Exists);
             if (folder == null) { MessageBox.Show(SpannerLanguage.Folder + " " + SpannerLanguage.Not + " " + SpannerLanguage.Found, "Spanner"); return; }
             System.IO.Compression.ZipFile.ExtractToDirectory(ofd.FileName, folder, true);
-            foreach (DocumentObj doc in Documents) foreach (ProductObj pr in doc.Products) pr.ReloadImages();
+            foreach (DocumentObj doc in Documents) foreach (ProductObj pr in doc.Products) DocumentObj.ReloadImagesOf(pr);
         }
 
         #endregion
@@ -103,7 +103,7 @@ namespace Spanner2 {
 
         public void AddNewSalesDataInterface() {
             SalesDataInterfaceObj sdi = new SalesDataInterfaceObj();
-            new SalesDataInterface() { DataInterface = sdi, Doc = SelectedDocument, Owner = Main }.ShowDialog();
+            new SalesDataInterface(sdi, SelectedDocument) { Owner = Main }.ShowDialog();
             if (!string.IsNullOrEmpty(sdi.Name)) {
                 SalesDataInterfaces.Add(sdi);
                 Properties.Settings.Default.SalesDataInterfaces ??= new System.Collections.Specialized.StringCollection();
@@ -113,7 +113,7 @@ namespace Spanner2 {
 
         public void OpenSalesDataInterface(SalesDataInterfaceObj sdi) {
             if (sdi == null) return;
-            new SalesDataInterface() { DataInterface = sdi, Doc = SelectedDocument, Owner = Main }.ShowDialog();
+            new SalesDataInterface(sdi, SelectedDocument) { Owner = Main }.ShowDialog();
         }
 
         /// <summary>Imports the sales data of an interface into the selected document.</summary>
@@ -132,7 +132,9 @@ namespace Spanner2 {
         /// <summary>Refreshes the report tab when it shows.</summary>
         public void RefreshReportIfShown() {
             if (Main == null || SelectedDocument == null || SelectedParentTable == null) return;
-            if (Main.TabItem_Report.IsSelected) Main.RefreshReport();
+            if (!Main.TabItem_Report.IsSelected) return;
+            SelectedParentTable.Update(SelectedDocument, null);
+            SelectedSubTable?.Update(SelectedDocument, SelectedParentTable);
         }
 
         public void RefeshProductMatrixIfShown() {
@@ -144,7 +146,7 @@ namespace Spanner2 {
         public void CopyReportText() {
             TableDefinitionObj table = focusTable ?? SelectedParentTable;
             if (table == null) return;
-            Clipboard.SetText(table.TabText());
+            Clipboard.SetText(table.SelectedCellsText(true));
         }
 
         /// <summary>The scale a library value is multiplied by for a Spanner property: lengths by the micrometres in the user's unit.</summary>
@@ -175,18 +177,17 @@ namespace Spanner2 {
         /// <summary>Loads the position label choice (the settings' label codes) and relabels.</summary>
         public void LoadLabelling() {
             positionLabelDisplayIndex = Properties.Settings.Default.PositionLabelDisplayIndex;
+            if (labelCodeIndex >= LabelOptions.Count) labelCodeIndex = LabelOptions.Count - 1;
             ReLabel();
         }
 
-        /// <summary>Chooses the position label by its code ("Position Label n" or a label code).</summary>
-        public void ChangePositionLabelling(string labelCode) {
-            if (string.IsNullOrEmpty(labelCode)) return;
-            var codes = Properties.Settings.Default.LabelCodes?.OfType<string>().ToList() ?? new List<string>();
-            int i = codes.FindIndex(c => c == labelCode || c.Split('|')[0] == labelCode);
-            if (i < 0 && labelCode.StartsWith("Position Label ") && int.TryParse(labelCode[15..], out int n)) i = n - 1;
+        /// <summary>Chooses the position label by its name (one of LabelOptions), and relabels.</summary>
+        public void ChangePositionLabelling(string labelName) {
+            if (string.IsNullOrEmpty(labelName)) return;
+            int i = LabelOptions.FindIndex(n => string.Equals(n, labelName, StringComparison.OrdinalIgnoreCase));
             if (i < 0) return;
-            Properties.Settings.Default.PositionLabelDisplayIndex = i;
-            PositionLabelDisplayIndex = i;
+            labelCodeIndex = i;
+            ReLabel();
         }
 
         /// <summary>Redraws the labels of the shown planograms.</summary>
@@ -334,7 +335,7 @@ namespace Spanner2 {
         /// <summary>Re-merchandises the fittings, each once, then redraws their planograms.</summary>
         public void ReMerchandiseMany(IEnumerable<FittingObj> fittings) {
             List<FittingObj> list = fittings?.Where(f => f != null).Distinct().ToList() ?? new List<FittingObj>();
-            foreach (FittingObj f in list) f.ReMerch();
+            foreach (FittingObj f in list) f.Merchandise(true);
             foreach (PlanogramObj pln in list.Select(f => f.Planogram).Distinct()) pln.ReDraw();
         }
 

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Globalization;
+using System.Text;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -380,6 +381,82 @@ namespace Spanner2 {
         public class Layout {
             public string Dimension { get; set; }
         }
+
+        /// <summary>The saved classification imports (the ClassificationsImport setting), by name.</summary>
+        public List<string> ClassificationsImports => Strings(Properties.Settings.Default.ClassificationsImport).Select(s => s.Split('|')[0].Replace("<pipe>", "|")).ToList();
+
+        /// <summary>The inventory model's case rule, minimum and desired days cover from their setting ("rule|minimum|desired");
+        /// 1, 3 and 7 where a value is missing.</summary>
+        public List<double> DefaultInventoryValues(string inventoryModel) {
+            List<double> values = new List<double> { 1, 3, 7 };
+            string[] p = (inventoryModel ?? string.Empty).Split('|');
+            for (int i = 0; i < 3 && i < p.Length; i++) {
+                if (double.TryParse(p[i], NumberStyles.Float, CultureInfo.InvariantCulture, out double v)) values[i] = v;
+            }
+            return values;
+        }
+
+        /// <summary>Which planograms and products the range tools read (0 the selected planogram ...).</summary>
+        public int RangeToolsPlanogramScopeIndex { get; set; }
+        public int RangeToolsScatterProductScopeIndex { get; set; }
+
+        /// <summary>A shape from a .spanner-shape file (its lines), named by the file.</summary>
+        public ShapeObj ShapeFromFile(string file) {
+            try { return new ShapeObj(File.ReadAllLines(file).ToList(), Path.GetFileNameWithoutExtension(file)); }
+            catch (Exception ex) { ProcessError(ex, file); return null; }
+        }
+
+        /// <summary>Reads an animation's room settings from an environment file (AnimationObj.WriteOutEnvironmentFile writes it).</summary>
+        public void ReadEnvironmentFile(AnimationObj animation, string file) {
+            try {
+                using var zip = System.IO.Compression.ZipFile.OpenRead(file);
+                var entry = zip.GetEntry("Environment.Txt");
+                if (entry == null) return;
+                using StreamReader sr = new StreamReader(entry.Open());
+                string line;
+                while ((line = sr.ReadLine()) != null) {
+                    if (line.StartsWith("Animation|")) animation.ApplySetting(line["Animation|".Length..]);
+                }
+            }
+            catch (Exception ex) { ProcessError(ex, file); }
+        }
+
+        #region labels
+
+        private List<string> LabelCodeStrings => Properties.Settings.Default.LabelCodes?.OfType<string>().ToList() ?? new List<string>();
+
+        /// <summary>The position labels the user can choose (each label code's name).</summary>
+        public List<string> LabelOptions => LabelCodeStrings.Select(c => c.Split('\\')[0]).ToList();
+
+        /// <summary>The label code the positions are labelled with (-1: their own label).</summary>
+        public int labelCodeIndex;
+
+        /// <summary>A position's label: the chosen label code's template ("[ID] [Name]"), each [Name] a property of the position
+        /// or its product, or one of the document's classification headings. Other objects keep their own label.</summary>
+        public string Labeller(PhysicalObj obj) {
+            if (obj is not PositionObj psn || psn.Product == null) return obj?.Label ?? string.Empty;
+            List<string> codes = LabelCodeStrings;
+            if (labelCodeIndex < 0 || labelCodeIndex >= codes.Count) return psn.Product.Name ?? string.Empty;
+            string[] parts = codes[labelCodeIndex].Split('\\');
+            string template = parts.Length > 1 ? parts[1] : parts[0];
+            return System.Text.RegularExpressions.Regex.Replace(template, @"\[([^\]]+)\]", m => {
+                string name = m.Groups[1].Value;
+                DocumentObj doc = psn.Product.Doc;
+                int ci = doc?.ClassificationHeadings.IndexOf(name) ?? -1;
+                if (ci >= 0) return ci < psn.Product.Classifications.Count ? psn.Product.Classifications[ci] : string.Empty;
+                object owner = psn;
+                var pi = typeof(PositionObj).GetProperty(name);
+                if (pi == null) { pi = typeof(ProductObj).GetProperty(name); owner = psn.Product; }
+                if (pi == null) return m.Value;
+                object v = pi.GetValue(owner);
+                return v is long l ? SpannerMeasurementToPhysicalMeasurement(l) : v?.ToString() ?? string.Empty;
+            });
+        }
+
+        #endregion
+
+        // Running ids of new bays and points of sale.
+        public int bayID = 1, pointOfSaleID = 1;
 
         public int undoLimit = 50;
         public int largeImagePixels = 1000;

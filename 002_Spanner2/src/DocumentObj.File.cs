@@ -333,7 +333,7 @@ namespace Spanner2 {
             finally { if (app != null) app.suppress = suppress; }
 
             // Drawings, merchandising and calculations are worked out once everything is in place.
-            foreach (PlanogramObj pln in doc.Planograms) DrawPlanogram(pln);
+            foreach (PlanogramObj pln in doc.Planograms) doc.DrawPlanogram(pln);
             try { doc.SetCalculations(); doc.Calculate(); } catch (Exception ex) { app?.ProcessError(ex, file); }
             doc.filePath = spnnr ? Path.ChangeExtension(file, ".spanner") : file;
             doc.selectedPlanogram = df.SelectedPlanogramIndex >= 0 && df.SelectedPlanogramIndex < doc.Planograms.Count ? doc.Planograms[df.SelectedPlanogramIndex] : doc.Planograms.FirstOrDefault();

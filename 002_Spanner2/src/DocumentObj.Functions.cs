@@ -157,6 +157,16 @@ namespace Spanner2 {
 
         public void CloneProduct(PositionObj position) => CloneProduct(position?.Product);
 
+        /// <summary>Puts another product in every position of a product, as one undoable step.</summary>
+        public void ChangePositionsProduct(ProductObj from, ProductObj to) {
+            if (from == null || to == null || from == to) return;
+            List<DoingObj> doings = from.Positions.ToList().Select(ps => ps.Planogram.ChangePositionProductDoing(ps, to)).Where(d => d != null).ToList();
+            if (doings.Count == 0) return;
+            List<PlanogramObj> plans = from.Positions.Select(ps => ps.Planogram).Distinct().ToList();
+            AddAndDo(new DoingObj(this) { doingAction = "Change Positions Product", targetObject = from, referenceObject1 = doings });
+            foreach (PlanogramObj pln in plans) pln.ReDraw();
+        }
+
         public void DeleteProduct(ProductObj product) {
             if (product == null) return;
             AddAndDo(new DoingObj(this) { doingAction = "Delete Products", referenceObject1 = new List<ProductObj> { product } });
@@ -261,6 +271,16 @@ namespace Spanner2 {
             Calculate();
         }
 
+        /// <summary>The order the calculated measures are worked out in (those they read first).</summary>
+        public List<CalculatedMeasureObj> calculatedMeasuresCalcOrder = new List<CalculatedMeasureObj>();
+
+        /// <summary>The measure demand predictions are shown in: the coverage model's demand measure.</summary>
+        public MeasureObj DemandPredictionMeasure => CoverageModel?.DemandMeasure(this);
+
+        /// <summary>Goes up whenever the substitute data changes, so cached substitution results are worked out again.</summary>
+        public int substitutionDataVersion;
+        public bool substitutionHighlightQueued;
+
         /// <summary>The order the measures are worked out in (those they read first).</summary>
         public List<MeasureObj> measuresCalcOrder = new List<MeasureObj>();
 
@@ -275,15 +295,26 @@ namespace Spanner2 {
                 CalculatedMeasures[i].Doc = this;
                 CalculatedMeasures[i].CompileRoutine();
             }
+            // A calculated measure comes after those it reads.
+            List<CalculatedMeasureObj> order = new List<CalculatedMeasureObj>();
+            List<CalculatedMeasureObj> left = CalculatedMeasures.ToList();
+            while (left.Count > 0) {
+                List<CalculatedMeasureObj> ready = left.Where(cm => cm.dependancies.All(d => !left.Any(o => o != cm && o.Code == d))).ToList();
+                if (ready.Count == 0) ready = left.ToList(); // a loop: the rest in their own order
+                order.AddRange(ready);
+                left.RemoveAll(ready.Contains);
+            }
+            calculatedMeasuresCalcOrder = order;
         }
 
         /// <summary>Recalculates every product (its calculated classifications and measures) and every position's calculated measures.</summary>
         public void Calculate() {
             if (measuresCalcOrder.Count == 0 && Measures.Any(m => !string.IsNullOrEmpty(m.CalculationString))) SetCalculations();
             foreach (CalculatedMeasureObj cm in CalculatedMeasures) cm.Doc = this;
+            if (calculatedMeasuresCalcOrder.Count != CalculatedMeasures.Count) SetCalculations();
             foreach (ProductObj pr in Products) {
                 pr.Calculate();
-                foreach (CalculatedMeasureObj cm in CalculatedMeasures.Where(c => !c.Type.StartsWith("Position"))) cm.Calculate(pr);
+                foreach (CalculatedMeasureObj cm in calculatedMeasuresCalcOrder.Where(c => !c.Type.StartsWith("Position"))) cm.Calculate(pr);
             }
             foreach (PositionObj psn in Planograms.SelectMany(p => p.Fittings).SelectMany(f => f.Positions)) psn.Calculate();
             RefreshNavigatorSalesData();
@@ -435,6 +466,11 @@ namespace Spanner2 {
             foreach (ProductObj p in Products) p.highlight?.ClearHighlight();
         }
 
+        /// <summary>Colours the positions again with the highlight as it stands (after they moved or changed).</summary>
+        public void UpdatePositionHighlight() {
+            if (Highlight.Type != "None") Highlight.ApplyHighlight(this);
+        }
+
         public void UpdateHighlight() {
             if (Highlight.Type != "None") Highlight.UpdateHighlight(this);
         }
@@ -546,20 +582,30 @@ namespace Spanner2 {
             foreach (PlanogramObj pln in Planograms) pln.ReDraw();
         }
 
+        /// <summary>Drops a product's images and searches the image folders for them again, then redraws its positions with them.</summary>
+        public static void ReloadImagesOf(ProductObj p) {
+            p.ClearImages();
+            p.SearchForImages();
+            foreach (PositionObj psn in p.Positions) {
+                foreach (FrontOnDrawingObj fod in psn.NonNullDrawings) fod.UpdateImage();
+                psn.UpdateFaceBrushes();
+            }
+        }
+
         public void ReLoadProductImages() {
-            foreach (ProductObj p in Products) p.ReloadImages();
+            foreach (ProductObj p in Products) ReloadImagesOf(p);
             foreach (PlanogramObj pln in Planograms) pln.ReDraw();
         }
 
         public void LoadMissingProductImages() {
-            foreach (ProductObj p in Products.Where(p => !p.HasImages)) p.ReloadImages();
+            foreach (ProductObj p in Products.Where(p => p.Images.Count == 0)) ReloadImagesOf(p);
             SelectedPlanogram?.ReDraw();
         }
 
         /// <summary>Loads the images of the products placed on planograms ('all': every planogram, else the selected one).</summary>
         public void LoadImagesForPositionsOnly(bool all) {
             IEnumerable<PlanogramObj> plans = all ? Planograms : new[] { SelectedPlanogram }.Where(p => p != null);
-            foreach (ProductObj p in plans.SelectMany(pl => pl.Fittings).SelectMany(f => f.Positions).Select(ps => ps.Product).Distinct()) p.ReloadImages();
+            foreach (ProductObj p in plans.SelectMany(pl => pl.Fittings).SelectMany(f => f.Positions).Select(ps => ps.Product).Distinct()) ReloadImagesOf(p);
             foreach (PlanogramObj pln in plans) pln.ReDraw();
         }
 
@@ -600,13 +646,17 @@ namespace Spanner2 {
         #region animations and view points
 
         public void AddAnimation() {
-            AnimationObj a = new AnimationObj(this) { Description = SpannerLanguage.New + " " + SpannerLanguage.Animation };
+            AnimationObj a = new AnimationObj(this) { Name = SpannerLanguage.New + " " + SpannerLanguage.Animation };
             AddAndDo(new DoingObj(this) { doingAction = "Add Animation", targetObject = a, index1 = Animations.Count });
         }
 
         public void CloneAnimation(AnimationObj animation) {
             if (animation == null) return;
-            AddAndDo(new DoingObj(this) { doingAction = "Clone Animation", targetObject = animation.Clone(), index1 = Animations.IndexOf(animation) + 1 });
+            // The copy takes the room, start view and name settings (the first section of SettingsString).
+            AnimationObj clone = new AnimationObj(this);
+            foreach (string setting in animation.SettingsString().Split("||")[0].Split('|')) clone.ApplySetting(setting);
+            clone.Name = animation.Name + " " + SpannerLanguage.Clone;
+            AddAndDo(new DoingObj(this) { doingAction = "Clone Animation", targetObject = clone, index1 = Animations.IndexOf(animation) + 1 });
         }
 
         public void DeleteAnimation(AnimationObj animation) {
@@ -622,7 +672,15 @@ namespace Spanner2 {
         /// <summary>Adds the planogram's current 3D view point to an animation.</summary>
         public void AddViewPoint(AnimationObj animation, PlanogramObj planogram) {
             if (animation == null || planogram == null) return;
-            animation.AddViewPoint(planogram);
+            // The animation starts from the planogram's current 3D view.
+            animation.StartPlanogram = planogram;
+            animation.StartPoint.ViewPointX = planogram.ViewPointX;
+            animation.StartPoint.ViewPointY = planogram.ViewPointY;
+            animation.StartPoint.ViewPointZ = planogram.ViewPointZ;
+            animation.StartPoint.LookX = planogram.LookX;
+            animation.StartPoint.LookY = planogram.LookY;
+            animation.StartPoint.LookZ = planogram.LookZ;
+            animation.StartPoint.FieldOfView = planogram.FieldOfView;
             IsChanged = true;
         }
 
@@ -636,7 +694,36 @@ namespace Spanner2 {
         public void RefreshComparisonDisplay() {
             ComparisonDisplay.Clear();
             if (SelectedPlanogram == null || ComparisonPlan == null) return;
-            foreach (string settings in Properties.Settings.Default.Comparison?.OfType<string>() ?? Enumerable.Empty<string>()) ComparisonDisplay.Add(new CompareDisplayObj(settings, this));
+            // The Comparison setting is a list of "key=value" entries: "Type" starts a display, "Property" a column of it, and the
+            // other keys set the display's or the column's values (SettingsEditor.LoadCompareDisplaySettings lists them).
+            CompareDisplayObj cd = null;
+            CompareDisplayPropertyObj prop = null;
+            foreach (string entry in Properties.Settings.Default.Comparison?.OfType<string>() ?? Enumerable.Empty<string>()) {
+                int eq = entry.IndexOf('=');
+                if (eq < 0) continue;
+                string key = entry[..eq], value = entry[(eq + 1)..];
+                if (key == "Type") { cd = new CompareDisplayObj { Document = this, Type = value, properties = new List<CompareDisplayPropertyObj>() }; ComparisonDisplay.Add(cd); prop = null; continue; }
+                if (cd == null) continue;
+                if (key == "Max Height") { if (double.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out double mh)) cd.MaxHeight = mh; continue; }
+                if (key == "Property") { prop = new CompareDisplayPropertyObj(); prop.ResolveSource(value, this); cd.properties.Add(prop); continue; }
+                if (prop == null) continue;
+                switch (key) {
+                    case "Header": prop.header = value; break;
+                    case "Width": if (double.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out double w)) prop.width = w; break;
+                    case "Font Size": if (double.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out double fs)) prop.fontSize = fs; break;
+                    case "Background": prop.background = value; break;
+                    case "Foreground": prop.foreground = value; break;
+                    case "Singular Prefix": prop.singularPrefix = value; break;
+                    case "Plural Prefix": prop.pluralPrefix = value; break;
+                    case "Singular Suffix": prop.singularSuffix = value; break;
+                    case "Plural Suffix": prop.pluralSuffix = value; break;
+                    case "Number Format": prop.numberFormat = value; break;
+                    case "Sort": prop.sort = value; break;
+                    case "Aggregate": prop.aggregate = value; break;
+                    case "Display As": prop.displayAs = value; break;
+                }
+            }
+            foreach (CompareDisplayObj display in ComparisonDisplay) display.Refresh(ComparisonPlan, SelectedPlanogram);
         }
 
         public int ColumnViewIndex { get; set; } = -1;
@@ -652,8 +739,9 @@ namespace Spanner2 {
         public int RangeToolsXSalesOutletSelectedIndex { get => rangeToolsXSalesOutletSelectedIndex; set { rangeToolsXSalesOutletSelectedIndex = value; CalculateRangeToolsXSalesIndex(); } }
         public int RangeToolsYSalesOutletSelectedIndex { get => rangeToolsYSalesOutletSelectedIndex; set { rangeToolsYSalesOutletSelectedIndex = value; CalculateRangeToolsYSalesIndex(); } }
         /// <summary>The index into each product's Sales that each axis reads.</summary>
-        public int RangeToolsXSalesIndex { get; private set; }
-        public int RangeToolsYSalesIndex { get; private set; }
+        public int rangeToolsXSalesIndex = -1, rangeToolsYSalesIndex = -1;
+        public int RangeToolsXSalesIndex { get => rangeToolsXSalesIndex; private set => rangeToolsXSalesIndex = value; }
+        public int RangeToolsYSalesIndex { get => rangeToolsYSalesIndex; private set => rangeToolsYSalesIndex = value; }
 
         public void CalculateRangeToolsXSalesIndex() => RangeToolsXSalesIndex = SalesIndexOf(rangeToolsXSalesMeasure, rangeToolsXSalesOutletSelectedIndex, rangeToolsXSalesDurationIndex, rangeToolsXSalesYearIndex);
         public void CalculateRangeToolsYSalesIndex() => RangeToolsYSalesIndex = SalesIndexOf(rangeToolsYSalesMeasure, rangeToolsYSalesOutletSelectedIndex, rangeToolsYSalesDurationIndex, rangeToolsYSalesYearIndex);
@@ -669,7 +757,7 @@ namespace Spanner2 {
 
         /// <summary>Redraws the planograms' labels.</summary>
         public void ReLabel() {
-            foreach (PlanogramObj pln in Planograms) pln.ReLabel();
+            foreach (PlanogramObj pln in Planograms) pln.ReDraw();
         }
 
         /// <summary>Deselects the objects that are no longer on their planograms, and the products no longer in the document.</summary>
@@ -793,7 +881,19 @@ namespace Spanner2 {
         public void ExportPSA() {
             SaveFileDialog sfd = new SaveFileDialog { Filter = "PSA|*.psa", DefaultExt = "psa", AddExtension = true, FileName = Name };
             if (sfd.ShowDialog() != true) return;
-            foreach (PlanogramObj pln in FilteredPlans()) pln.ExportPSA(Path.Combine(Path.GetDirectoryName(sfd.FileName), pln.Name + ".psa"));
+            string folder = Path.GetDirectoryName(sfd.FileName);
+            foreach (PlanogramObj pln in FilteredPlans()) {
+                // A planogram line, its products, then each fixture followed by its positions.
+                List<string> lines = new List<string> { "Planogram," + (pln.Name ?? string.Empty).Replace(",", "\\,") + "," + SpannerFunctions.PSADimension(pln.Width64) + "," + SpannerFunctions.PSADimension(pln.Height64) };
+                List<FittingObj> fittings = pln.Fittings.ToList();
+                foreach (ProductObj pr in fittings.SelectMany(f => f.Positions).Select(ps => ps.Product).Distinct())
+                    lines.Add(pr.PSAProductString(-1, -1, -1, -1, -1, false, new List<double>(), new List<Tuple<int, int>>()));
+                foreach (FittingObj ft in fittings) {
+                    lines.Add(ft.PSAString());
+                    lines.AddRange(ft.Positions.Select(ps => ps.PSAString()));
+                }
+                File.WriteAllLines(Path.Combine(folder, string.Concat((pln.Name ?? "Planogram").Split(Path.GetInvalidFileNameChars())) + ".psa"), lines);
+            }
         }
     }
 }

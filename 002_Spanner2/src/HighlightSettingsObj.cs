@@ -126,6 +126,27 @@ namespace Spanner2 {
             }
         }
 
+        /// <summary>The legend as a picture: its title, then a swatch and text a line, for exports.</summary>
+        public System.Windows.Media.Imaging.BitmapSource LegendImage() {
+            const double lineHeight = 20, width = 260;
+            DrawingVisual dv = new DrawingVisual();
+            Typeface face = new Typeface("Segoe UI");
+            using (DrawingContext dc = dv.RenderOpen()) {
+                dc.DrawRectangle(Brushes.White, null, new Rect(0, 0, width, lineHeight * (Legend.Count + 1)));
+                dc.DrawText(new FormattedText(LegendTitle ?? string.Empty, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, face, 13, Brushes.Black, 1.0), new Point(4, 2));
+                for (int i = 0; i < Legend.Count; i++) {
+                    Brush b;
+                    try { b = new SolidColorBrush((Color)ColorConverter.ConvertFromString(Legend[i].String2)); } catch { b = Brushes.Silver; }
+                    dc.DrawRectangle(b, new Pen(Brushes.Gray, 0.5), new Rect(4, lineHeight * (i + 1) + 3, 14, 14));
+                    dc.DrawText(new FormattedText(Legend[i].String1 ?? string.Empty, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, face, 12, Brushes.Black, 1.0), new Point(24, lineHeight * (i + 1) + 2));
+                }
+            }
+            var bmp = new System.Windows.Media.Imaging.RenderTargetBitmap((int)width, (int)(lineHeight * (Legend.Count + 1)), 96, 96, PixelFormats.Pbgra32);
+            bmp.Render(dv);
+            bmp.Freeze();
+            return bmp;
+        }
+
         /// <summary>Works out the colours or scale for the document's current data, then colours its products and positions.</summary>
         public void UpdateHighlight(DocumentObj doc) {
             if (doc == null) return;

@@ -52,6 +52,8 @@ namespace Spanner2 {
         }
 
         public bool Parsed { get; set; }
+        /// <summary>True for the measure that gives the rate of sale the days cover and demand views format with.</summary>
+        public bool wontMissMetric;
         public List<(string, string, object)> calculation = new List<(string, string, object)>();
         public List<(string, string, double)> criteria = new List<(string, string, double)>();
         /// <summary>The compiled calculation: opcode, operand (a measure's index or a variable), constant.</summary>

@@ -17,6 +17,8 @@ namespace Spanner2
         public EncapsulateObj encapsulate;
         private PlanogramObj planogram;
         public int typeIndex;
+        /// <summary>The typeIndex of a fitting.</summary>
+        public const int fitting = 2;
         public List<FrontOnDrawingObj> frontOnDrawings;
         public List<List<ThreeDFaceObj>> threeDFaces;
         public List<ThreeDModelObj> threeDModels;

@@ -674,6 +674,36 @@ namespace Spanner2
             // order; dependency levels decide that order.
             return Enumerable.Range(0, 10).Select(fn => PSAMeasure(fn)).ToList();
         }
+        /// <summary>
+        /// The measures of a Spanner 1 (.spnnr) document, by their place: units, value, price, costs, tax, value without tax,
+        /// margin, profit, movement, share, distribution, stores and cases.
+        /// </summary>
+        public static MeasureObj Spanner1Measure(int indx)
+        {
+            string[] codes = { "UNITS", "SALES", "PRICE", "UNITCOST", "CASECOST", "TAXRATE", "SALESEXTAX", "MARGIN", "PROFIT", "MOV", "SHARE", "DIST", "STORES", "CASES" };
+            string[] descriptions = { SpannerLanguage.Units, SpannerLanguage.Sales, SpannerLanguage.Price, SpannerLanguage.Unit + " " + SpannerLanguage.Cost, SpannerLanguage.Case + " " + SpannerLanguage.Cost,
+                SpannerLanguage.Tax, SpannerLanguage.Sales + " ex " + SpannerLanguage.Tax, SpannerLanguage.Margin, SpannerLanguage.Profit, SpannerLanguage.Movement, SpannerLanguage.Share,
+                SpannerLanguage.Distribution, SpannerLanguage.Stores, SpannerLanguage.Cases };
+            string[] formats = { "N0", "C0", "C2", "C2", "C2", "P1", "C0", "P1", "C0", "N1", "P1", "P0", "N0", "N0" };
+            MeasureObj newMeasure = new MeasureObj()
+            {
+                index = indx,
+                Hide = false,
+                initialiseValue = false,
+                CalculationString = string.Empty,
+                Parsed = false,
+                dependancies = new List<string>(),
+                dependancyLevel = 0,
+                calculation = new List<(string, string, object)>(),
+                criteria = new List<(string, string, double)>()
+            };
+            if (indx < 0 || indx >= codes.Length) return newMeasure;
+            newMeasure.Code = codes[indx];
+            newMeasure.ShortDescription = descriptions[indx];
+            newMeasure.LongDescription = descriptions[indx];
+            newMeasure.NumberFormats = new ObservableCollection<NumberFormatObj> { new NumberFormatObj { Description = SpannerLanguage.Default, Format = formats[indx], Scale = 1.0 } };
+            return newMeasure;
+        }
         public static MeasureObj PSAMeasure(int indx)
         {
             MeasureObj newMeasure = new MeasureObj()

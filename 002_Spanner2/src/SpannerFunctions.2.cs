@@ -414,5 +414,14 @@ namespace Spanner2
             // If no point qualifies, the walk gives back the position it started from.
             return startCurrent; // We're stuck - back to where we started
         }
+
+        /// <summary>The alpha of a Bgra32 pixel (0 when the point is outside the image).</summary>
+        public static int PixelOpacity(byte[] bytes, int stride, Tuple<int, int> point)
+        {
+            int w = stride / 4, h = bytes.Length / stride;
+            if (point.Item1 < 0 || point.Item2 < 0 || point.Item1 >= w || point.Item2 >= h) return 0;
+            return bytes[point.Item2 * stride + point.Item1 * 4 + 3];
+        }
+
     }
 }

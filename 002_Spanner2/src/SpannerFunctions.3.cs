@@ -342,4 +342,10 @@ namespace Spanner2
             return (0, 0);
         }
     }
+
+    /// <summary>Plain geometry the image tracing uses.</summary>
+    internal static class Tools
+    {
+        public static double Distance(double x1, double y1, double x2, double y2) => Math.Sqrt((x2 - x1) * (x2 - x1) + (y2 - y1) * (y2 - y1));
+    }
 }

@@ -76,8 +76,8 @@ namespace Spanner2
             }
             // Each point is paired with its neighbours at squared distance below 5. Offsets up to
             // (2,1) count as neighbours; (2,2) has a squared distance of 8 and does not.
-            List<vd<Tuple<int, int>, List<Tuple<int, int>>>> vdtL =
-                (from tpl in bdryPts select new vd<Tuple<int, int>, List<Tuple<int, int>>> (tpl,
+            List<(Tuple<int, int> point, List<Tuple<int, int>> adjacent)> vdtL =
+                (from tpl in bdryPts select (point: tpl, adjacent:
                     (from t2 in bdryPts where t2 != tpl && (Math.Pow(t2.Item1 - tpl.Item1, 2) + Math.Pow(tpl.Item2 - t2.Item2, 2)) < 5 select t2).ToList() )).ToList();
             while (vdtL.Any(fn => fn.adjacent.Count > 0)) 
             {
@@ -85,7 +85,7 @@ namespace Spanner2
                 // follows list order. The loop ends only when no two remaining points are within
                 // squared distance 5. The cost grows roughly with the cube of the point count.
                 bdryPts.Remove((from fn in vdtL where fn.adjacent.Count > 0 select fn).First().adjacent.First());
-                vdtL = (from tpl in bdryPts select new vd<Tuple<int, int>, List<Tuple<int, int>>> (tpl,
+                vdtL = (from tpl in bdryPts select (point: tpl, adjacent:
                     (from t2 in bdryPts where t2 != tpl && (Math.Pow(t2.Item1 - tpl.Item1, 2) + Math.Pow(tpl.Item2 - t2.Item2, 2)) < 5 select t2).ToList() )).ToList();
             }
 

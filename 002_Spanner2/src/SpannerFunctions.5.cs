@@ -368,7 +368,7 @@ namespace Spanner2
             }
         }
 
-        public static string LabelColour(Color backgroundColour)
+        public static string LabelColour(this Color backgroundColour)
         {
             // These are the luma weights on a 0..255 scale. Only dark backgrounds get white text.
             // For example, pure blue scores 29 and gets White, while pure red scores 76 and gets
@@ -376,7 +376,7 @@ namespace Spanner2
             return 0.299 * backgroundColour.R + 0.587 * backgroundColour.G + 0.114 * backgroundColour.B > 70 ? "Black" : "White";
         }
 
-        public static string LabelColour(string backgroundColour)
+        public static string LabelColour(this string backgroundColour)
         {
             try
             {

@@ -39,14 +39,14 @@ namespace Spanner2
                 int temp = indx;
                 indx += 1;
                 // For "abcd", 'c' gets position 2 / 4 = 0.5.
-                return new IndexedChar<char, double>(ch, temp / len1);
+                return (ch: ch, indx: temp / len1);
             }).ToList();
             indx = 0;
             var chars2 = desc2.ToLower().Select(ch =>
             {
                 int temp = indx;
                 indx += 1;
-                return new IndexedChar<char, double>(ch, temp / len2);
+                return (ch: ch, indx: temp / len2);
             }).ToList();
 
             // The join pairs every equal character with every other, so a letter repeated in both
@@ -73,7 +73,7 @@ namespace Spanner2
                     var stringPart = desc1.Substring(x, 2).ToLower();
                     int temp = indx;
                     indx += 1;
-                    return new IndexedPair<string, double>(stringPart, temp / len1);
+                    return (tw: stringPart, indx: temp / len1);
                 }).ToList();
                 indx = 0;
                 var twoC2 = Enumerable.Range(0, desc2.Length - 1).Select(x =>
@@ -81,7 +81,7 @@ namespace Spanner2
                     var stringPart = desc2.Substring(x, 2).ToLower();
                     int temp = indx;
                     indx += 1;
-                    return new IndexedPair<string, double>(stringPart, temp / len2);
+                    return (tw: stringPart, indx: temp / len2);
                 }).ToList();
 
                 // Two character matches weigh five times the single character ones and carry a
@@ -104,7 +104,7 @@ namespace Spanner2
                         var stringPart = desc1.Substring(x, 3).ToLower();
                         int temp = indx;
                         indx += 1;
-                        return new IndexedTriple<string, double>(stringPart, temp / len1);
+                        return (tr: stringPart, indx: temp / len1);
                     }).ToList();
                     indx = 0;
                     var threeC2 = Enumerable.Range(0, desc2.Length - 2).Select(x =>
@@ -112,7 +112,7 @@ namespace Spanner2
                         var stringPart = desc2.Substring(x, 3).ToLower();
                         int temp = indx;
                         indx += 1;
-                        return new IndexedTriple<string, double>(stringPart, temp / len2);
+                        return (tr: stringPart, indx: temp / len2);
                     }).ToList();
 
                     // Three character matches also weigh five times, with a base of 2.
@@ -134,7 +134,7 @@ namespace Spanner2
                             var stringPart = desc1.Substring(x, 4).ToLower();
                             int temp = indx;
                             indx += 1;
-                            return new IndexedQuad<string, double>(stringPart, temp / len1);
+                            return (q: stringPart, indx: temp / len1);
                         }).ToList();
                         indx = 0;
                         var fourC2 = Enumerable.Range(0, desc2.Length - 3).Select(x =>
@@ -142,7 +142,7 @@ namespace Spanner2
                             var stringPart = desc2.Substring(x, 4).ToLower();
                             int temp = indx;
                             indx += 1;
-                            return new IndexedQuad<string, double>(stringPart, temp / len2);
+                            return (q: stringPart, indx: temp / len2);
                         }).ToList();
 
                         // Four character matches weigh twenty times with a base of 3, so long
@@ -331,6 +331,18 @@ namespace Spanner2
             NormaliseDescriptionSizes(tokens);
             return tokens;
         }
+
+        /// <summary>Size units and the canonical unit with the factor that converts to it: litres and centilitres to ml, kilograms
+        /// and milligrams to g.</summary>
+        private static readonly Dictionary<string, Tuple<string, double>> DescriptionSizeUnits = new Dictionary<string, Tuple<string, double>>
+        {
+            { "ml", new Tuple<string, double>("ml", 1) }, { "cl", new Tuple<string, double>("ml", 10) }, { "dl", new Tuple<string, double>("ml", 100) },
+            { "l", new Tuple<string, double>("ml", 1000) }, { "lt", new Tuple<string, double>("ml", 1000) }, { "ltr", new Tuple<string, double>("ml", 1000) }, { "litre", new Tuple<string, double>("ml", 1000) }, { "liter", new Tuple<string, double>("ml", 1000) },
+            { "g", new Tuple<string, double>("g", 1) }, { "gr", new Tuple<string, double>("g", 1) }, { "gm", new Tuple<string, double>("g", 1) }, { "kg", new Tuple<string, double>("g", 1000) }, { "mg", new Tuple<string, double>("g", 0.001) },
+        };
+
+        /// <summary>Words that mean "so many in the pack".</summary>
+        private static readonly HashSet<string> DescriptionPackWords = new HashSet<string> { "pk", "pack", "packs", "pcs", "pc", "ct", "count", "x" };
 
         /// <summary>
         /// Converts size/unit pairs (eg "8 pk") into canonical forms: metric units (eg l to ml) and pack words (eg pk to x).

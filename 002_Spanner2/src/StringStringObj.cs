@@ -26,6 +26,9 @@ namespace Spanner2 {
         public string String1 { get => string1; set { string1 = value; NotifyPropertyChanged(); } }
         public string String2 { get => string2; set { string2 = value; NotifyPropertyChanged(); } }
 
+        /// <summary>True when any of the strings is null or empty.</summary>
+        public bool AnyNullOrEmpty => string.IsNullOrEmpty(string1) || string.IsNullOrEmpty(string2);
+
         public override string ToString() => string1;
     }
 }

@@ -29,6 +29,9 @@ namespace Spanner2 {
         public string String2 { get => string2; set { string2 = value; NotifyPropertyChanged(); } }
         public string String3 { get => string3; set { string3 = value; NotifyPropertyChanged(); } }
 
+        /// <summary>True when any of the strings is null or empty.</summary>
+        public bool AnyNullOrEmpty => string.IsNullOrEmpty(string1) || string.IsNullOrEmpty(string2) || string.IsNullOrEmpty(string3);
+
         public override string ToString() => string1;
     }
 }
