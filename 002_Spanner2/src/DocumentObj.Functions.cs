@@ -76,9 +76,11 @@ namespace Spanner2 {
         }
 
         /// <summary>The planograms of a .spanner file, "name (bays)" each, without opening it.</summary>
-        public static List<string> PlanogramSummaries(string file) {
+        public static List<Tuple<string, int, int, int, int>> PlanogramSummaries(string file) {
             DocumentFile df = DocumentFile.Read(file);
-            return df.Planograms.Select(p => (p.Values.TryGetValue("Name", out System.Text.Json.JsonElement n) ? n.ToString() : string.Empty) + " (" + p.Bays.Count + " " + SpannerLanguage.Bays + ")").ToList();
+            // Name, bays, fittings, positions and points of sale of each planogram.
+            return df.Planograms.Select(p => new Tuple<string, int, int, int, int>(p.Values.TryGetValue("Name", out System.Text.Json.JsonElement n) ? n.ToString() : string.Empty,
+                p.Bays.Count, p.Fittings.Count, p.Fittings.Sum(f => f.Positions.Count), p.PointsOfSale.Count)).ToList();
         }
 
         /// <summary>Reads planograms from other .spanner files into this document.</summary>
@@ -357,9 +359,9 @@ namespace Spanner2 {
         }
 
         /// <summary>The outlets, as "index: name", that have sales data in some product.</summary>
-        public string[] OutletIndicesWithSales() {
+        public int[] OutletIndicesWithSales() {
             int block = Measures.Count * 4;
-            return Enumerable.Range(0, Outlets.Count).Where(o => block > 0 && Products.Any(p => p.Sales.Skip(o * block).Take(block).Any(v => v != 0 && !double.IsNaN(v)))).Select(o => o + ": " + Outlets[o]).ToArray();
+            return Enumerable.Range(0, Outlets.Count).Where(o => block > 0 && Products.Any(p => p.Sales.Skip(o * block).Take(block).Any(v => v != 0 && !double.IsNaN(v)))).ToArray();
         }
 
         /// <summary>The outlets the sales views show (all when none were chosen).</summary>
@@ -640,49 +642,6 @@ namespace Spanner2 {
 
         /// <summary>An image package is the same zip of product images, for UnPackImagesFile to read back.</summary>
         public void WriteOutImagePackageFile() => WriteOutImagesZipFile();
-
-        #endregion
-
-        #region animations and view points
-
-        public void AddAnimation() {
-            AnimationObj a = new AnimationObj(this) { Name = SpannerLanguage.New + " " + SpannerLanguage.Animation };
-            AddAndDo(new DoingObj(this) { doingAction = "Add Animation", targetObject = a, index1 = Animations.Count });
-        }
-
-        public void CloneAnimation(AnimationObj animation) {
-            if (animation == null) return;
-            // The copy takes the room, start view and name settings (the first section of SettingsString).
-            AnimationObj clone = new AnimationObj(this);
-            foreach (string setting in animation.SettingsString().Split("||")[0].Split('|')) clone.ApplySetting(setting);
-            clone.Name = animation.Name + " " + SpannerLanguage.Clone;
-            AddAndDo(new DoingObj(this) { doingAction = "Clone Animation", targetObject = clone, index1 = Animations.IndexOf(animation) + 1 });
-        }
-
-        public void DeleteAnimation(AnimationObj animation) {
-            if (animation == null) return;
-            AddAndDo(new DoingObj(this) { doingAction = "Delete Animation", targetObject = animation, index1 = Animations.IndexOf(animation) });
-        }
-
-        public void EditAnimation(AnimationObj animation) {
-            if (animation == null) return;
-            new SpannerAnimation(animation) { Owner = App.Main }.Show();
-        }
-
-        /// <summary>Adds the planogram's current 3D view point to an animation.</summary>
-        public void AddViewPoint(AnimationObj animation, PlanogramObj planogram) {
-            if (animation == null || planogram == null) return;
-            // The animation starts from the planogram's current 3D view.
-            animation.StartPlanogram = planogram;
-            animation.StartPoint.ViewPointX = planogram.ViewPointX;
-            animation.StartPoint.ViewPointY = planogram.ViewPointY;
-            animation.StartPoint.ViewPointZ = planogram.ViewPointZ;
-            animation.StartPoint.LookX = planogram.LookX;
-            animation.StartPoint.LookY = planogram.LookY;
-            animation.StartPoint.LookZ = planogram.LookZ;
-            animation.StartPoint.FieldOfView = planogram.FieldOfView;
-            IsChanged = true;
-        }
 
         #endregion
 

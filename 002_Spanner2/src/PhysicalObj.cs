@@ -17,8 +17,8 @@ namespace Spanner2
         public EncapsulateObj encapsulate;
         private PlanogramObj planogram;
         public int typeIndex;
-        /// <summary>The typeIndex of a fitting.</summary>
-        public const int fitting = 2;
+        // The typeIndex of each kind of object: a bay, a fitting, a position.
+        public const int TypeIndexBay = 1, TypeIndexFitting = 2, TypeIndexPosition = 3;
         public List<FrontOnDrawingObj> frontOnDrawings;
         public List<List<ThreeDFaceObj>> threeDFaces;
         public List<ThreeDModelObj> threeDModels;
@@ -69,6 +69,8 @@ namespace Spanner2
         {
             NotifyPropertyChanged(propertyName);
         }
+        // typeIndex of a fitting, under the name the undo code compares it by.
+        public const int fitting = 2;
         //Property Accessors
 
         public int TypeIndexSort

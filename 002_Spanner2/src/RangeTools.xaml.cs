@@ -487,8 +487,8 @@ public partial class RangeTools : Window
                 // The last argument is NaN when the major step is fixed by the user and 0 when it
                 // is not. Below, Item1 is used as the min, Item2 as the max and Item3 as the major
                 // step.
-                var xRangeValues = SpannerFunctions.MinMaxMajor(xMin, xMax, doc.rangeToolsXMinSet ? doc.rangeToolsXMin : double.NaN, doc.rangeToolsXMaxSet ? doc.rangeToolsXMax : double.NaN, doc.rangeToolsXMajorSet ? double.NaN : 0);
-                var yRangeValues = SpannerFunctions.MinMaxMajor(yMin, yMax, doc.rangeToolsYMinSet ? doc.rangeToolsYMin : double.NaN, doc.rangeToolsYMaxSet ? doc.rangeToolsYMax : double.NaN, doc.rangeToolsYMajorSet ? double.NaN : 0);
+                var xRangeValues = SpannerFunctions.MinMaxMajor(xMin, xMax, doc.rangeToolsXMinSet ? doc.rangeToolsXMin : double.NaN, doc.rangeToolsXMaxSet ? doc.rangeToolsXMax : double.NaN, doc.rangeToolsXMajorSet ? double.NaN : 0, false);
+                var yRangeValues = SpannerFunctions.MinMaxMajor(yMin, yMax, doc.rangeToolsYMinSet ? doc.rangeToolsYMin : double.NaN, doc.rangeToolsYMaxSet ? doc.rangeToolsYMax : double.NaN, doc.rangeToolsYMajorSet ? double.NaN : 0, false);
                 // All six results must be finite before anything is written back. Otherwise the
                 // else branch zeroes every axis field and hides the overlay.
                 if (double.IsFinite(xRangeValues.Item1) && double.IsFinite(xRangeValues.Item3) && double.IsFinite(xRangeValues.Item2)
@@ -1627,7 +1627,7 @@ public partial class RangeTools : Window
                                                 case ("ColumnWidth"):
                                                     {
                                                         InputStringDialog input = new InputStringDialog(SpannerLanguage.Column + " " + SpannerLanguage.Width, SpannerLanguage.Enter + " " + SpannerLanguage.Column + " " + SpannerLanguage.Width, false);
-                                                        input.InputtedText = lnItm.WidthString;
+                                                        input.InputtedText = lnItm.Width.ToString();
 
                                                         if (Application.Current.Windows.OfType<RangeTools>().Count() > 0)
                                                         {
@@ -1774,9 +1774,9 @@ public partial class RangeTools : Window
                                                         // The current format is preselected by matching the
                                                         // start of an option, ignoring case. Failing that,
                                                         // the first option is selected.
-                                                        if(formatting.Any(co => co.ToLower().StartsWith(lnItm.NumberFormat.ToLower())))
+                                                        if(formatting.Any(co => co.ToLower().StartsWith(lnItm.StringFormat.ToLower())))
                                                         {
-                                                            comboChoice.ChoiceMade = formatting.First(co => co.ToLower().StartsWith(lnItm.NumberFormat.ToLower()));
+                                                            comboChoice.ChoiceMade = formatting.First(co => co.ToLower().StartsWith(lnItm.StringFormat.ToLower()));
                                                         }else { comboChoice.ChoiceMade = formatting.First(); }
                                                         if (Application.Current.Windows.OfType<RangeTools>().Count() > 0)
                                                         {
@@ -1787,9 +1787,9 @@ public partial class RangeTools : Window
                                                             // The code before "-" is stored with spaces removed.
                                                             // The default option gives no code at all.
                                                             string newValue = comboChoice.ChoiceMade.Split("-")[0].Replace(" ", string.Empty);
-                                                            if (newValue != lnItm.NumberFormat)
+                                                            if (newValue != lnItm.StringFormat)
                                                             {
-                                                                lnItm.NumberFormat = newValue;
+                                                                lnItm.StringFormat = newValue;
                                                                 SpannerApp.SelectedAssortmentProductList.ComplileA(SpannerApp.SelectedDocument);
                                                                 if (popCell != null) { popCell.Update(); }
                                                             }

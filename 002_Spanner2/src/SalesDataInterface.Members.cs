@@ -57,6 +57,8 @@ namespace Spanner2
             DataInterface.ImportData();
 
             InitializeComponent();
+            RadioButton_MatchToSpanner.IsChecked = DataInterface.MatchToSpanner;
+            RadioButton_MatchToExcel.IsChecked = !DataInterface.MatchToSpanner;
             DataContext = this;
 
             MakeDetailsTab();
@@ -171,7 +173,7 @@ namespace Spanner2
         /// </summary>
         private void SelectFirstUnhiddenSheet()
         {
-            ImportSheetObj first = DataSheets.FirstOrDefault(ds => ds.Import);
+            ImportSheetObj first = DataSheets.FirstOrDefault(ds => ds != null && ds.Import);
             if (first != null)
             {
                 TabControl_ViewData.SelectedItem = first;

@@ -125,11 +125,11 @@ namespace Spanner2
         private int productIDIndex = -1;
         private List<int> productDescriptionIndices = new List<int>();
 
-        private string measureCode;
-        private string outletCode;
-        private string timeCode;
-        private string productIDCode;
-        private string productDescriptionCodes;
+        private string measureCode = string.Empty;
+        private string outletCode = string.Empty;
+        private string timeCode = string.Empty;
+        private string productIDCode = string.Empty;
+        private string productDescriptionCodes = string.Empty;
         private string fixedMeasure;
         private string fixedOutlet;
         private string fixedTime;
@@ -169,7 +169,7 @@ namespace Spanner2
             get { return measureRowCol == 2 ? fixedMeasure : measureCode; }
             set
             {
-                measureCode = value;
+                measureCode = value ?? string.Empty;
                 (measureRowCol, measureIndex) = ReadCode(CodeParts(value).FirstOrDefault());
                 NotifyPropertyChanged();
             }
@@ -180,7 +180,7 @@ namespace Spanner2
             get { return outletRowCol == 2 ? fixedOutlet : outletCode; }
             set
             {
-                outletCode = value;
+                outletCode = value ?? string.Empty;
                 (outletRowCol, outletIndex) = ReadCode(CodeParts(value).FirstOrDefault());
                 NotifyPropertyChanged();
             }
@@ -194,7 +194,7 @@ namespace Spanner2
             get { return timeRowCol == 2 ? fixedTime : timeCode; }
             set
             {
-                timeCode = value;
+                timeCode = value ?? string.Empty;
                 List<string> parts = CodeParts(value);
                 (timeRowCol, timeIndex) = ReadCode(parts.FirstOrDefault());
                 timeIndex2 = -1;
@@ -212,7 +212,7 @@ namespace Spanner2
             get { return productIDCode; }
             set
             {
-                productIDCode = value;
+                productIDCode = value ?? string.Empty;
                 var code = ReadCode(CodeParts(value).FirstOrDefault());
                 productIDIndex = code.rowCol == 1 ? code.index : -1;
                 NotifyPropertyChanged();
@@ -227,7 +227,7 @@ namespace Spanner2
             get { return productDescriptionCodes; }
             set
             {
-                productDescriptionCodes = value;
+                productDescriptionCodes = value ?? string.Empty;
                 productDescriptionIndices = CodeParts(value).Select(ReadCode).Where(c => c.rowCol == 1).Select(c => c.index).Distinct().OrderBy(c => c).ToList();
                 NotifyPropertyChanged();
             }
@@ -272,8 +272,8 @@ namespace Spanner2
 
         public List<StringStringObj> ClassificationColumns { get; set; } = new List<StringStringObj>();
 
-        private List<string> sheetNames = new List<string>();
-        private List<string> ignoreSheetNames = new List<string>();
+        internal List<string> sheetNames = new List<string>();
+        internal List<string> ignoreSheetNames = new List<string>();
         public List<string> SheetNames
         {
             get { return sheetNames; }
@@ -316,7 +316,7 @@ namespace Spanner2
         /// <summary>
         /// How imported values meet existing ones: "Update", "Clear All" or "Clear Matched".
         /// </summary>
-        private string update;
+        private string update = "Update";
         public string Update
         {
             get { return update; }
@@ -385,6 +385,40 @@ namespace Spanner2
         public List<ProductMatching.CodePair> aiMatchFilePairs { get; set; }
         public string aiMatchFileSource { get; set; }
         #endregion
+
+        /// <summary>
+        /// Loads the data with the saved settings and matches, without the window: the file is
+        /// read, measures, outlets and time are mapped, products matched, and the matched
+        /// products receive the data. Returns false when any step finds nothing to go on.
+        /// </summary>
+        public bool LoadData()
+        {
+            ImportData();
+            if (failed || !dataSheets.Any(ds => ds != null && ds.Import) || !ExcelStructureMapped())
+            {
+                UndoTempDoings();
+                return false;
+            }
+            MapMeasureOutletTime();
+            if (!MeasureOutletTimeMapped())
+            {
+                UndoTempDoings();
+                return false;
+            }
+            MakeHeaderIndices();
+            if (timeGroups != null && timeGroups.Count > 0) AggregateTime();
+            if (outletGroups != null && outletGroups.Count > 0) AggregateOutlets();
+            MakeHeaderIndicesSummary();
+            MatchProducts();
+            matches = matches.Where(m => m.ImportProduct != null && m.Product != null).ToList();
+            if (matches.Count == 0 && !addUnMatched)
+            {
+                UndoTempDoings();
+                return false;
+            }
+            UpdateData();
+            return true;
+        }
 
         /// <summary>
         /// Runs the "pre:" custom commands (document time periods and their names) as steps that

@@ -180,7 +180,7 @@ namespace Spanner2
                 // the saved strings instead of adding duplicates.
                 SpannerApp.Tables.Clear();
 
-                SpannerApp.LoadSettingsTables(tableDefinitions);
+                SpannerApp.LoadSettingsTables();
 
                 // The parent table selection was lost by the reload, so the table group combo is
                 // set back to the previous table's type. This is done only when at least one table
@@ -773,6 +773,10 @@ namespace Spanner2
                 montorAdjustment = Properties.Settings.Default.MonitorAdjustment;
 
                 TextBox_HelpLink.Text = Properties.Settings.Default.Help;
+
+                TextBox_SupportEmail.Text = Properties.Settings.Default.Support;
+                TextBox_BarcodeScannerLatency.Text = Properties.Settings.Default.BarcodeScanner.ToString();
+                CheckBox_PromptProductLibraryExport.IsChecked = Properties.Settings.Default.PromptProductLibraryExport == 1;
 
                 TextBox_HardwareAdjustment.Text = Properties.Settings.Default.HardwareAdjustment;
 
