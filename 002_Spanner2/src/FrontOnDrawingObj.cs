@@ -10,12 +10,12 @@ namespace Spanner2
     /// <summary>
     /// One rectangle of the front-on (2-D) view of a planogram. X, Y, Width and Height are in
     /// screen pixels at scale 1 (96 to the inch), with Y the bottom edge measured upwards, so the
-    /// plan canvas places a drawing at LeftOffset + X from its left and bottomOffset + Y from its
+    /// plan canvas places a drawing at CanvasLeft from its left and CanvasBottom from its
     /// bottom. side tells which face of the object it shows: 0 the bottom (a bay's base, a
     /// table's left leg), 1 the front (a bay's backboard), 2 the top (a table's right leg), 3 a
     /// fitting's riser, 5 the label over the object; -1 to -8 are the handles round a selected
-    /// object. facingType is -1 for labels and handles and, on positions, the facing type drawn
-    /// (0 facings, 1 caps, 2 side caps).
+    /// object. facingType is -1 for labels and, on positions, the facing type drawn (0
+    /// facings, 1 caps, 2 side caps).
     /// </summary>
     public class FrontOnDrawingObj : INotifyPropertyChanged
     {
@@ -51,7 +51,7 @@ namespace Spanner2
         {
             obj = physicalObj;
             side = sideIndex;
-            facingType = sideIndex < 0 ? -1 : 0;
+            facingType = 0;
             Initialise();
         }
         /// <summary>
@@ -88,8 +88,12 @@ namespace Spanner2
 
         private static double Px(double spannerUnits) => 96.0 * spannerUnits / 25400.0;
 
-        public double X { get { return x; } set { x = value; NotifyPropertyChanged(); } }
-        public double Y { get { return y; } set { y = value; NotifyPropertyChanged(); } }
+        public double X { get { return x; } set { x = value; NotifyPropertyChanged(); NotifyPropertyChanged("CanvasLeft"); } }
+        public double Y { get { return y; } set { y = value; NotifyPropertyChanged(); NotifyPropertyChanged("CanvasBottom"); } }
+        // Where the plan canvas places the drawing: from its left and bottom edges, which stand
+        // at the planogram's Left64 and Bottom64.
+        public double CanvasLeft => x - (obj.Planogram == null ? 0 : Px(obj.Planogram.Left64));
+        public double CanvasBottom => y - (obj.Planogram == null ? 0 : Px(obj.Planogram.Bottom64));
         public int Z { get { return z; } set { z = value; NotifyPropertyChanged(); } }
         public double Width { get { return width; } set { width = Math.Max(0, value); NotifyPropertyChanged(); NotifyPropertyChanged("LabelWidth"); } }
         public double Height { get { return height; } set { height = Math.Max(0, value); NotifyPropertyChanged(); } }
@@ -235,7 +239,8 @@ namespace Spanner2
                 case 4: layer = 4; break;
                 default: layer = 4; break;
             }
-            if (facingType == -1) { layer = side < 0 ? 6 : 5; }
+            if (side < 0) { layer = 6; }
+            else if (facingType == -1) { layer = 5; }
             Z = layer;
         }
         /// <summary>
