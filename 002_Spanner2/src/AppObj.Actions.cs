@@ -59,7 +59,7 @@ namespace Spanner2 {
         /// <summary>Opens the image errors window on the selected document.</summary>
         public void ImageErrorCheck() {
             if (SelectedDocument == null) return;
-            new ImageErrors(SelectedDocument) { Owner = Main }.Show();
+            new ImageErrors() { Owner = Main }.Show();
         }
 
         /// <summary>Asks for a facade file (a 3D facade: its faces as text lines) and reads it; null when it can't be read.</summary>
@@ -86,7 +86,8 @@ namespace Spanner2 {
         #region libraries, interfaces, tables
 
         public void AddNewProductLibrary(string fileName) {
-            ProductLibraryInterfaceObj pli = new ProductLibraryInterfaceObj() { Name = Path.GetFileNameWithoutExtension(fileName), FilePath = fileName };
+            // The settings string form: name, file and its type.
+            ProductLibraryInterfaceObj pli = new ProductLibraryInterfaceObj("Name=" + Path.GetFileNameWithoutExtension(fileName).Replace("|", "<PIPE>").Replace("=", "<EQ>") + "|FilePath=" + fileName.Replace("|", "<PIPE>").Replace("=", "<EQ>") + "|FileType=" + Path.GetExtension(fileName).ToLowerInvariant());
             ProductLibraries.Add(pli);
             Properties.Settings.Default.ProductLibraries ??= new System.Collections.Specialized.StringCollection();
             Properties.Settings.Default.ProductLibraries.Add(pli.SettingsString());
@@ -97,13 +98,14 @@ namespace Spanner2 {
         public void OpenProductLibrary(ProductLibraryInterfaceObj library) {
             if (library == null) return;
             if (SelectedDocument == null) AddNewDocument();
-            library.GetAll(SelectedDocument);
+            SelectedDocument.ProductLibraryGetAll(library);
         }
 
         public void AddNewSalesDataInterface() {
             SalesDataInterfaceObj sdi = new SalesDataInterfaceObj();
             new SalesDataInterface(sdi, SelectedDocument) { Owner = Main }.ShowDialog();
-            if (!string.IsNullOrEmpty(sdi.Name)) {
+            // The window's Save adds the interface itself; one named but not saved there is added here.
+            if (!string.IsNullOrEmpty(sdi.Name) && !SalesDataInterfaces.Contains(sdi)) {
                 SalesDataInterfaces.Add(sdi);
                 Properties.Settings.Default.SalesDataInterfaces ??= new System.Collections.Specialized.StringCollection();
                 Properties.Settings.Default.SalesDataInterfaces.Add(sdi.SettingsString());
@@ -118,7 +120,7 @@ namespace Spanner2 {
         /// <summary>Imports the sales data of an interface into the selected document.</summary>
         public void LoadFromSalesDataInterface(SalesDataInterfaceObj sdi) {
             if (sdi == null || SelectedDocument == null) return;
-            sdi.UpdateData();
+            sdi.LoadData();
         }
 
         /// <summary>A new report table, selected in the report tab.</summary>
@@ -215,7 +217,8 @@ namespace Spanner2 {
 
         /// <summary>Asks for one automation command and its parameters, and runs it.</summary>
         public void RunManualAction() {
-            new InputAutomationCommand() { Owner = Main }.ShowDialog();
+            InputAutomationCommand input = new InputAutomationCommand() { Owner = Main };
+            if (input.ShowDialog() == true && !string.IsNullOrEmpty(input.InputAutomation?.String1)) RunAutomationAction(input.InputAutomation);
         }
 
         /// <summary>Runs one automation command (String1 the command, String2 and String3 its parameters). False when the command isn't known.</summary>
@@ -250,9 +253,10 @@ namespace Spanner2 {
             return Path.HasExtension(p) ? p : p + ".png";
         }
 
-        /// <summary>"All" to load every product image, "Missing" to load only those not loaded yet.</summary>
+        /// <summary>The way a "Load Images" command loads images, as its Parameter1 names it (case aside); null for none of them.</summary>
         public static string AutomationLoadImagesMode(string parameter) {
-            return string.Equals(parameter?.Trim(), "All", StringComparison.OrdinalIgnoreCase) ? "All" : "Missing";
+            return new[] { "Missing", "Positions Missing", "Reload", "Reload Positions", "Product by Product", "Positions Product by Product", "Clear" }
+                .FirstOrDefault(m => string.Equals(m, parameter?.Trim(), StringComparison.OrdinalIgnoreCase));
         }
 
         #endregion
@@ -265,13 +269,20 @@ namespace Spanner2 {
         /// <summary>Synchronises the settings and libraries with the SharePoint site set in the settings.</summary>
         public void SynchroniseSharePoint() {
             if (!HasSharePointSync) return;
-            new SynchronisationPanel(this) { Owner = Main }.Show();
+            List<string> lines = Properties.Settings.Default.SharePointSync.OfType<string>().ToList();
+            string Setting(string prefix) => lines.FirstOrDefault(l => l.StartsWith(prefix))?.Substring(prefix.Length) ?? string.Empty;
+            List<Tuple<string, string>> pathPairs = lines.Where(l => !l.StartsWith("AutoSync:") && !l.StartsWith("SiteId:") && !l.StartsWith("ClientId:") && !l.StartsWith("TenantId:") && l.Contains('|'))
+                .Select(l => l.Split('|')).Select(p => new Tuple<string, string>(p[0], p[1])).ToList();
+            _ = MSGraphClient.ProcessSharePointTasks(Setting("ClientId:"), Setting("TenantId:"), Setting("SiteId:"), pathPairs);
         }
 
         /// <summary>Synchronises the settings that are shared through the Sync setting's files; 'onStart' when Spanner starts.</summary>
         public void Synchronise(bool onStart) {
             if (onStart && Properties.Settings.Default.SyncOnStart == 0) return;
-            SynchroniseSharePoint();
+            List<StringStringStringObj> sync = (Properties.Settings.Default.Sync?.OfType<string>() ?? Enumerable.Empty<string>())
+                .Select(l => l.Split('|')).Where(p => p.Length > 2).Select(p => new StringStringStringObj(p[0], p[1], p[2])).ToList();
+            if (sync.Count == 0) return;
+            new SynchronisationPanel(onStart, sync) { Owner = Main }.Show();
         }
 
         /// <summary>Opens an email to the support address with the error log attached as text.</summary>

@@ -60,7 +60,7 @@ namespace Spanner2
             {
                 // The interval is clamped to at least one second and converted to milliseconds.
                 // The timer handler switches back to software rendering and disposes the timer.
-                Timer hareForXXsTimer = new(Math.Max(1, secs) * 1000);
+                System.Timers.Timer hareForXXsTimer = new(Math.Max(1, secs) * 1000);
 
                 hareForXXsTimer.Elapsed += HardwareFor60sElapsed;
                 hareForXXsTimer.Start();
@@ -74,7 +74,7 @@ namespace Spanner2
         {
             if (RenderOptions.ProcessRenderMode != RenderMode.Default)
             {
-                Timer hrdwr60s = new(60 * 1000);
+                System.Timers.Timer hrdwr60s = new(60 * 1000);
 
                 hrdwr60s.Elapsed += HardwareFor60sElapsed;
                 hrdwr60s.Start();
@@ -176,7 +176,7 @@ namespace Spanner2
                             // images larger than 16 pixels). The result is then cropped to the
                             // panel background colour with a 12-pixel allowance.
                             if (bitmapSource.PixelWidth > 16 && bitmapSource.PixelHeight > 16) { bitmapSource = ImageManipulation.Crop(bitmapSource, 4, 4, 4, 4); }
-                            System.Windows.Clipboard.SetImage(ImageManipulation.Crop(bitmapSource, SpannerApp.PanelBackground, 12));
+                            System.Windows.Clipboard.SetImage(ImageManipulation.Crop(bitmapSource, SpannerApp.PanelBackground.ToString(), 12));
                         }
                     }
                     else { if (bitmapSource != null) { System.Windows.Clipboard.SetImage(bitmapSource); } }

@@ -1,0 +1,345 @@
+using System.Globalization;
+
+namespace Spanner2
+{
+    /// <summary>
+    /// The automation commands that build a planogram's fixtures and change the selected object, as
+    /// PlanogramObj.AutomationCodeAutomation writes them: each Add command adds a preset (Parameter1 its
+    /// index or name in the settings, blank the first, -1 none) to the selected planogram and selects it;
+    /// each Change command then acts on the selected objects, one undo step each.
+    /// </summary>
+    public static class AutomationBuildActions
+    {
+        /// <summary>False when the command isn't one of these, or can't be done.</summary>
+        public static bool Run(AppObj app, StringStringStringObj action)
+        {
+            DocumentObj doc = app.SelectedDocument;
+            if (doc == null)
+                return false;
+            string p1 = action.String2 ?? string.Empty, p2 = action.String3 ?? string.Empty;
+            PlanogramObj pln = doc.SelectedPlanogram;
+            List<PhysicalObj> selected = pln?.SelectedObjects?.ToList() ?? new List<PhysicalObj>();
+            switch (action.String1)
+            {
+                case "Add Planogram":
+                    doc.AddPlanogram();
+                    return true;
+                case "Add Bay":
+                    return Preset(pln, Properties.Settings.Default.Bays, p1, pln == null ? null : pln.AddBay);
+                case "Add Shelf":
+                    return Preset(pln, Properties.Settings.Default.Shelves, p1, pln == null ? null : pln.AddShelf);
+                case "Add Bar":
+                    return Preset(pln, Properties.Settings.Default.Bars, p1, pln == null ? null : pln.AddBar);
+                case "Add Pegboard":
+                    return Preset(pln, Properties.Settings.Default.Pegboards, p1, pln == null ? null : pln.AddPegboard);
+                case "Add Pegboard Multi":
+                    if (!Preset(pln, Properties.Settings.Default.Pegboards, p1, pln == null ? null : pln.AddPegboard))
+                        return false;
+                    foreach (FittingObj pegboard in pln.SelectedObjects.OfType<FittingObj>())
+                        pegboard.FittingType = "Pegboard Multi";
+                    return true;
+                case "Add Chest":
+                    return Preset(pln, Properties.Settings.Default.Chests, p1, pln == null ? null : pln.AddChest);
+                case "Add Curved Shelf":
+                    return Preset(pln, Properties.Settings.Default.CurvedShelves, p1, pln == null ? null : pln.AddCurvedShelf);
+                case "Add Pallet":
+                    return Preset(pln, Properties.Settings.Default.PalletFittings, p1, pln == null ? null : pln.AddPallet);
+                case "Add Table":
+                    return Preset(pln, Properties.Settings.Default.TableFittings, p1, pln == null ? null : pln.AddDisplayTable);
+                case "Add Point of Sale":
+                    return Preset(pln, Properties.Settings.Default.PointsOfSale, p1, pln == null ? null : pln.AddPointOfSale);
+
+                case "Change Dimension":
+                case "Change Position":
+                    {
+                        // Values are whole microns; DoingObj reads the name (Height, X, Top of Fitting ...).
+                        string reference = p1.Trim();
+                        if (selected.Count == 0 || string.IsNullOrWhiteSpace(p1) || !long.TryParse(p2.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out long value))
+                            return false;
+                        foreach (PhysicalObj obj in selected)
+                        {
+                            if (reference == "Position Cover")
+                                doc.AddAndDo(new DoingObj(doc) { doingAction = "Change Dimension", targetObject = obj, doingReference = reference, long1 = -7993, index2 = (int)value });
+                            else
+                                doc.AddAndDo(new DoingObj(doc) { doingAction = action.String1, targetObject = obj, doingReference = reference, long1 = -7993, long2 = value });
+                        }
+                        return true;
+                    }
+                case "Change Position Cover":
+                    {
+                        if (!int.TryParse(p1.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int cover))
+                            return false;
+                        List<FittingObj> fittings = selected.OfType<FittingObj>().ToList();
+                        fittings.ForEach(ft => doc.AddAndDo(new DoingObj(doc) { doingAction = "Change Dimension", targetObject = ft, doingReference = "Position Cover", long1 = -7993, index2 = cover }));
+                        return fittings.Count > 0;
+                    }
+                case "Change Angle":
+                    {
+                        // Hundredths of a degree.
+                        if (selected.Count == 0 || !int.TryParse(p2.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int angle))
+                            return false;
+                        string reference = p1 == "Merchandise Angle" ? "Merchandising Angle" : p1;
+                        foreach (PhysicalObj obj in selected)
+                        {
+                            bool down = reference == "Angle Down" || reference == "Slope" || string.Equals(reference.Replace(" ", string.Empty), "angledown", StringComparison.OrdinalIgnoreCase);
+                            int old = reference == "Merchandising Angle" && obj is FittingObj mft ? mft.MerchandiseAngle
+                                : reference == "Arm Angle" && obj is FittingObj aft ? aft.ArmAngle
+                                : down ? obj.AngleDown : obj.AngleRight;
+                            doc.AddAndDo(new DoingObj(doc) { doingAction = "Change Angle", targetObject = obj, doingReference = reference, referenceObject1 = old, referenceObject2 = angle, referenceObject3 = down ? obj.AngleRight : obj.AngleDown });
+                        }
+                        return true;
+                    }
+                case "Change Colour":
+                    // "?" has the old colour read when the step is done.
+                    if (selected.Count == 0 || string.IsNullOrWhiteSpace(p1) || string.IsNullOrWhiteSpace(p2))
+                        return false;
+                    selected.ForEach(obj => doc.AddAndDo(new DoingObj(doc) { doingAction = "Change Colour", targetObject = obj, doingReference = p1, referenceObject1 = "?", referenceObject2 = p2 }));
+                    return true;
+                case "Change Flow":
+                    {
+                        List<FittingObj> fittings = selected.OfType<FittingObj>().ToList();
+                        fittings.ForEach(ft => doc.AddAndDo(new DoingObj(doc) { doingAction = "Change Flow", targetObject = ft, referenceObject1 = ft.Flow ?? string.Empty, referenceObject2 = p1 }));
+                        return fittings.Count > 0 && p1.Length > 0;
+                    }
+                case "Change Z Flow":
+                    {
+                        List<FittingObj> chests = selected.OfType<FittingObj>().ToList();
+                        chests.ForEach(ft => doc.AddAndDo(new DoingObj(doc) { doingAction = "Change Z Flow", targetObject = ft, referenceObject1 = ft.ZFlow ?? string.Empty, referenceObject2 = p1 }));
+                        return chests.Count > 0 && p1.Length > 0;
+                    }
+                case "Change Leg Display":
+                    {
+                        List<FittingObj> tables = selected.OfType<FittingObj>().Where(ft => ft.LegDisplay != p1).ToList();
+                        tables.ForEach(ft => doc.AddAndDo(new DoingObj(doc) { doingAction = "Change Leg Display", targetObject = ft, referenceObject1 = ft.LegDisplay ?? string.Empty, referenceObject2 = p1 }));
+                        return selected.OfType<FittingObj>().Any();
+                    }
+                case "Change Obstructs":
+                    {
+                        List<PointOfSaleObj> points = selected.OfType<PointOfSaleObj>().ToList();
+                        // Blank toggles each one.
+                        points.ForEach(pos => doc.AddAndDo(new DoingObj(doc) { doingAction = "Change Obstructs", targetObject = pos, doingReference = p1 == "Obstruct" || (p1.Length == 0 && !pos.Obstructs) ? "Obstruct" : "Not-Obstruct" }));
+                        return points.Count > 0;
+                    }
+                case "Change Txt":
+                    {
+                        List<PointOfSaleObj> points = selected.OfType<PointOfSaleObj>().ToList();
+                        points.ForEach(pos => doc.AddAndDo(new DoingObj(doc) { doingAction = "Change Point_of_Sale Text", targetObject = pos, referenceObject1 = pos.Txt ?? string.Empty, referenceObject2 = p1 }));
+                        return points.Count > 0;
+                    }
+                case "Image String":
+                    {
+                        // Parameter1 the face's index, Parameter2 the image as ImageManipulation.ImageString writes it.
+                        System.Windows.Media.Imaging.BitmapSource image = ImageManipulation.BitmapSourceFromImageString(p2);
+                        if (image == null || !int.TryParse(p1.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int face) || selected.Count == 0)
+                            return false;
+                        foreach (PhysicalObj obj in selected)
+                        {
+                            switch (obj)
+                            {
+                                case BayObj bay: bay.Images[face] = image; bay.InitialiseDrawings(); break;
+                                case FittingObj fitting: fitting.Images[face] = image; fitting.InitialiseDrawings(); break;
+                                case PointOfSaleObj pos: pos.Images[face] = image; pos.InitialiseDrawings(); break;
+                            }
+                        }
+                        return true;
+                    }
+                case "Select Bay":
+                    {
+                        if (pln == null || !int.TryParse(p1.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int bay) || bay < 0 || bay >= pln.Bays.Count)
+                            return false;
+                        return Select(doc, pln.Bays[bay]);
+                    }
+                case "Select By ID":
+                    return Select(doc, AiTools.GetItemFromID("Item", p1.Trim()) ?? AiTools.GetItemFromID("Product", p1.Trim()));
+                case "Select":
+                    {
+                        // Parameter1 the kind of object, Parameter2 First, Last, an index from 0, or an ID, UPC or name.
+                        List<object> candidates = p1.Trim().ToLowerInvariant().Replace(" ", string.Empty) switch
+                        {
+                            "planogram" => doc.Planograms.Cast<object>().ToList(),
+                            "product" => doc.Products.Cast<object>().ToList(),
+                            "bay" => pln?.Bays.Cast<object>().ToList(),
+                            "fitting" => pln?.Fittings.Cast<object>().ToList(),
+                            "position" => pln?.Positions().Cast<object>().ToList(),
+                            "pointofsale" => pln?.PointsOfSale.Cast<object>().ToList(),
+                            _ => null
+                        } ?? new List<object>();
+                        string which = p2.Trim();
+                        object chosen = which.Equals("First", StringComparison.OrdinalIgnoreCase) ? candidates.FirstOrDefault()
+                            : which.Equals("Last", StringComparison.OrdinalIgnoreCase) ? candidates.LastOrDefault()
+                            : int.TryParse(which, NumberStyles.Integer, CultureInfo.InvariantCulture, out int at) ? (at >= 0 && at < candidates.Count ? candidates[at] : null)
+                            : candidates.FirstOrDefault(c => c switch
+                            {
+                                ProductObj pr => pr.ID == which || pr.UPC == which || pr.Name == which,
+                                PlanogramObj pl => pl.ID == which || pl.Name == which,
+                                PhysicalObj ph => ph.ID == which,
+                                _ => false
+                            });
+                        return Select(doc, chosen);
+                    }
+                case "Set Outlet":
+                case "Set Channel":
+                    {
+                        bool outlet = action.String1 == "Set Outlet";
+                        int index = NamedIndex(outlet ? doc.Outlets : doc.Channels, p1);
+                        if (pln == null || index < 0)
+                            return false;
+                        doc.AddAndDo(new DoingObj(doc) { doingAction = outlet ? "Change Planogram Outlet" : "Change Planogram Channel", targetObject = pln, index1 = outlet ? pln.SelectedOutletIndex : pln.SelectedChannelIndex, index2 = index });
+                        return true;
+                    }
+                case "Set Default Outlet":
+                case "Set Default Channel":
+                    {
+                        bool outlet = action.String1 == "Set Default Outlet";
+                        int index = NamedIndex(outlet ? doc.Outlets : doc.Channels, p1);
+                        if (index < 0)
+                            return false;
+                        doc.AddAndDo(new DoingObj(doc) { doingAction = outlet ? "Change Default Selected Outlet" : "Change Default Selected Channel", targetObject = doc, index1 = outlet ? doc.DefaultSelectedOutletIndex : doc.DefaultSelectedChannelIndex, index2 = index });
+                        return true;
+                    }
+                case "Case Rule":
+                case "Minimum Days Cover":
+                case "Desired Days Cover":
+                    {
+                        // Parameter1 a planogram's name, index or ID, All, or blank for the selected one.
+                        string which = p1.Trim();
+                        List<PlanogramObj> plans = which.Length == 0 ? (pln == null ? new List<PlanogramObj>() : new List<PlanogramObj> { pln })
+                            : which.Equals("All", StringComparison.OrdinalIgnoreCase) ? doc.Planograms.ToList()
+                            : doc.Planograms.Where((pl, i) => pl.Name == which || pl.ID == which || i.ToString(CultureInfo.InvariantCulture) == which).Take(1).ToList();
+                        if (plans.Count == 0 || !double.TryParse(p2.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double value))
+                            return false;
+                        foreach (PlanogramObj plan in plans)
+                        {
+                            if (action.String1 == "Case Rule") plan.CaseRule = value;
+                            else if (action.String1 == "Minimum Days Cover") plan.MinimumDaysCover = value;
+                            else plan.DesiredDaysCover = value;
+                        }
+                        return true;
+                    }
+                case "Add Classification":
+                    {
+                        // Parameter2 an optional index to insert at, else the end.
+                        string name = p1.Trim();
+                        if (name.Length == 0 || doc.ClassificationHeadings.Contains(name))
+                            return false;
+                        int at = int.TryParse(p2.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int given) && given >= 0 && given <= doc.ClassificationHeadings.Count ? given : doc.ClassificationHeadings.Count;
+                        doc.AddAndDo(new DoingObj(doc) { doingAction = "Add Classification", index1 = at, doingReference = name });
+                        return true;
+                    }
+                case "Rename Classification":
+                case "Rename Outlet":
+                    {
+                        bool classification = action.String1 == "Rename Classification";
+                        IList<string> names = classification ? doc.ClassificationHeadings : doc.Outlets;
+                        int index = NamedIndex(names, p1);
+                        if (index < 0 || p2.Trim().Length == 0 || names.Contains(p2.Trim()))
+                            return false;
+                        doc.AddAndDo(new DoingObj(doc) { doingAction = action.String1, index1 = index, referenceObject1 = names[index], referenceObject2 = p2.Trim() });
+                        return true;
+                    }
+                case "Delete Classification":
+                    {
+                        int index = NamedIndex(doc.ClassificationHeadings, p1);
+                        if (index < 0)
+                            return false;
+                        // The products' values are kept for undo.
+                        doc.AddAndDo(new DoingObj(doc) { doingAction = "Delete Classification", index1 = index, doingReference = doc.ClassificationHeadings[index],
+                            referenceObject1 = doc.Products.Select(pr => new Tuple<ProductObj, string>(pr, index < pr.Classifications.Count ? pr.Classifications[index] : string.Empty)).ToList() });
+                        return true;
+                    }
+                case "Move Classification Up":
+                case "Move Classification Down":
+                    {
+                        int index = NamedIndex(doc.ClassificationHeadings, p1);
+                        int other = action.String1 == "Move Classification Up" ? index - 1 : index + 1;
+                        if (index < 0 || other < 0 || other >= doc.ClassificationHeadings.Count)
+                            return false;
+                        doc.AddAndDo(new DoingObj(doc) { doingAction = action.String1, index1 = index, index2 = other });
+                        return true;
+                    }
+                case "Add Outlet":
+                    {
+                        string name = p1.Trim();
+                        if (name.Length == 0 || doc.Outlets.Contains(name))
+                            return false;
+                        int at = int.TryParse(p2.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int given) && given >= 0 && given <= doc.Outlets.Count ? given : doc.Outlets.Count;
+                        doc.AddAndDo(new DoingObj(doc) { doingAction = "Add Outlet", index1 = at, doingReference = name });
+                        return true;
+                    }
+                case "Remove Unused Products":
+                    doc.RemoveUnusedProducts();
+                    return true;
+                case "Load Images":
+                    switch (AppObj.AutomationLoadImagesMode(p1))
+                    {
+                        case "Missing": doc.LoadMissingProductImages(); return true;
+                        case "Positions Missing": doc.LoadImagesForPositionsOnly(false); return true;
+                        case "Reload": doc.ReLoadProductImages(); return true;
+                        case "Reload Positions": doc.LoadImagesForPositionsOnly(true); return true;
+                        case "Product by Product": doc.ProductByProductSearch(false); return true;
+                        case "Positions Product by Product": doc.ProductByProductSearch(true); return true;
+                        case "Clear": doc.ClearAllImages(); return true;
+                        default: return false;
+                    }
+                default:
+                    return false;
+            }
+        }
+
+        /// <summary>Selects a planogram, a product, or an object of a planogram (selecting its planogram first); false for nothing.</summary>
+        private static bool Select(DocumentObj doc, object item)
+        {
+            switch (item)
+            {
+                case PlanogramObj plan:
+                    doc.SelectedPlanogram = plan;
+                    return true;
+                case ProductObj product:
+                    doc.SelectProduct(product, false);
+                    return true;
+                case PhysicalObj obj when obj.Planogram != null:
+                    doc.SelectedPlanogram = obj.Planogram;
+                    obj.Planogram.DeSelectAll();
+                    obj.Planogram.SelectObject(obj);
+                    return true;
+                default:
+                    return false;
+            }
+        }
+
+        /// <summary>Where a name (exactly, else ignoring case) or an index from 0 stands in a list; -1 for neither.</summary>
+        private static int NamedIndex(IList<string> names, string parameter)
+        {
+            string text = (parameter ?? string.Empty).Trim();
+            int index = names.IndexOf(text);
+            if (index < 0)
+                index = names.ToList().FindIndex(n => string.Equals(n, text, StringComparison.OrdinalIgnoreCase));
+            if (index < 0 && int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int at) && at >= 0 && at < names.Count)
+                index = at;
+            return index;
+        }
+
+        /// <summary>
+        /// Adds the preset that Parameter1 names (an index or a name in the settings list, blank the first, -1 none)
+        /// through the planogram's own Add method, which records the undo and selects what it added.
+        /// </summary>
+        private static bool Preset(PlanogramObj pln, System.Collections.Specialized.StringCollection presets, string parameter, Action<int> add)
+        {
+            if (pln == null || add == null)
+                return false;
+            string text = parameter.Trim();
+            int index;
+            if (text.Length == 0)
+                index = 0;
+            else if (!int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out index))
+            {
+                List<string> names = (presets?.OfType<string>() ?? Enumerable.Empty<string>()).Select(s => s.Split('|')[0]).ToList();
+                index = names.FindIndex(n => string.Equals(n, text, StringComparison.OrdinalIgnoreCase));
+                if (index < 0)
+                    return false;
+            }
+            add(index);
+            return true;
+        }
+    }
+}
