@@ -8,8 +8,7 @@ using System.Xml.Linq;
 namespace Spanner2
 {
     // The counters that number new bays and points of sale, and the 3-D selection marks of a
-    // planogram. OpenDocument reads .psa/.psd and .plnx files through DocumentObj.ReadPSAFile
-    // and ReadPLNXFile.
+    // planogram. OpenDocument reads .psa/.psd and .plnx files through DocumentObj.ReadAnyDocumentFile.
     public partial class AppObj
     {
         public int bayID = 1, pointOfSaleID = 1;

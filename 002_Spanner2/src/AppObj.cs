@@ -95,9 +95,7 @@ namespace Spanner2 {
                     RemoveFromRecentFiles(file);
                     return null;
                 }
-                string extension = Path.GetExtension(file).ToLowerInvariant();
-                DocumentObj doc = extension == ".psa" || extension == ".psd" ? DocumentObj.ReadPSAFile(this, file)
-                    : extension == ".plnx" ? DocumentObj.ReadPLNXFile(this, file) : DocumentObj.ReadDocumentFile(this, file);
+                DocumentObj doc = DocumentObj.ReadAnyDocumentFile(this, file);
                 if (doc == null) return null;
                 Documents.Add(doc);
                 SelectedDocument = doc;

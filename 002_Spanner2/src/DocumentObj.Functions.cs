@@ -85,10 +85,10 @@ namespace Spanner2 {
 
         /// <summary>Reads planograms from other .spanner files into this document.</summary>
         public void ImportPlanograms() {
-            OpenFileDialog ofd = new OpenFileDialog { Filter = "Spanner|*.spanner", Multiselect = true };
+            OpenFileDialog ofd = new OpenFileDialog { Filter = "Spanner, PSA, PLNX|*.spanner;*.spnnr;*.psa;*.psd;*.plnx", Multiselect = true };
             if (ofd.ShowDialog() != true) return;
             foreach (string f in ofd.FileNames) {
-                DocumentObj other = ReadDocumentFile(App, f);
+                DocumentObj other = ReadAnyDocumentFile(App, f);
                 if (other == null) continue;
                 foreach (PlanogramObj pln in other.Planograms.ToList()) {
                     PlanogramObj clone = ClonePlanogramObject(pln);
@@ -108,7 +108,7 @@ namespace Spanner2 {
         /// <summary>Reads a fixture template file (a .spanner file's first planogram) into the selected planogram.</summary>
         public void ImportFixtureTemplate(string file) {
             if (SelectedPlanogram == null || !File.Exists(file)) return;
-            DocumentObj other = ReadDocumentFile(App, file);
+            DocumentObj other = ReadAnyDocumentFile(App, file);
             PlanogramObj source = other?.Planograms.FirstOrDefault();
             if (source == null) return;
             App.SpannerClipboard.Clear();

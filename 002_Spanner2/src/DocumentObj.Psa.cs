@@ -88,6 +88,16 @@ namespace Spanner2
             File.WriteAllLines(fileName, lines, Encoding.UTF8);
         }
 
+        /// <summary>
+        /// Reads a Spanner file, or a PSA (.psa, .psd) or PLNX (.plnx) file, by its extension.
+        /// </summary>
+        public static DocumentObj ReadAnyDocumentFile(AppObj app, string file)
+        {
+            string extension = Path.GetExtension(file).ToLowerInvariant();
+            return extension == ".psa" || extension == ".psd" ? ReadPSAFile(app, file)
+                : extension == ".plnx" ? ReadPLNXFile(app, file) : ReadDocumentFile(app, file);
+        }
+
         private static string FittingTypeFromPSA(string code)
         {
             switch (code)

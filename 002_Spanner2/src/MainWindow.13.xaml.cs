@@ -656,7 +656,7 @@ namespace Spanner2
                     Microsoft.Win32.OpenFileDialog dlg = new Microsoft.Win32.OpenFileDialog()
                     {
                         AddExtension = true,
-                        Filter = "Spanner " + SpannerLanguage.Files + " (*.spanner)| *.spanner",
+                        Filter = "Spanner, PSA, PLNX " + SpannerLanguage.Files + " (*.spanner;*.psa;*.psd;*.plnx)| *.spanner;*.psa;*.psd;*.plnx",
                         DefaultExt = "spanner",
                         Title = SpannerLanguage.Import + " " + SpannerLanguage.Planogram + " " + SpannerLanguage.Template
                     };
