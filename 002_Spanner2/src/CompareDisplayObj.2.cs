@@ -135,6 +135,74 @@ namespace Spanner2
 			}
 		}
 
+		/// <summary>
+		/// Builds the comparison tab's displays from the Comparison setting: "Type=..." starts a
+		/// display, "Max Height" and "Product Filter" set it, "Property=..." starts one of its
+		/// columns, and the keys after it (Header, Width, Font Size, Background, Foreground,
+		/// prefixes and suffixes, String Colour Criteria and Value, Number Format, Text Alignment,
+		/// Sort, Aggregate, Display As) set that column.
+		/// </summary>
+		public static List<CompareDisplayObj> FromSettings(IEnumerable<string> settings, DocumentObj document)
+		{
+			List<CompareDisplayObj> displays = new List<CompareDisplayObj>();
+			CompareDisplayObj display = null;
+			CompareDisplayPropertyObj property = null;
+			string colourCriteria = null;
+			foreach (string line in settings)
+			{
+				int eq = line.IndexOf('=');
+				if (eq < 0) { continue; }
+				string key = line.Substring(0, eq).Trim();
+				string value = line.Substring(eq + 1);
+				if (key == "Type")
+				{
+					display = new CompareDisplayObj { Type = value, Document = document, properties = new List<CompareDisplayPropertyObj>() };
+					displays.Add(display);
+					property = null;
+					continue;
+				}
+				if (display == null) { continue; }
+				double.TryParse(value, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double number);
+				switch (key)
+				{
+					case "Max Height": display.storeMaxHeight = number; display.MaxHeight = number; continue;
+					case "Product Filter": display.FilterMe = !string.Equals(value, "False", StringComparison.OrdinalIgnoreCase) && value != "0"; continue;
+					case "Property":
+						property = new CompareDisplayPropertyObj();
+						property.ResolveSource(value, document);
+						display.properties.Add(property);
+						continue;
+				}
+				if (property == null) { continue; }
+				switch (key)
+				{
+					case "Header": property.header = value; break;
+					case "Width": property.width = number; break;
+					case "Font Size": property.fontSize = number; break;
+					case "Background": property.background = value; break;
+					case "Foreground": property.foreground = value; break;
+					case "Singular Prefix": property.singularPrefix = value; break;
+					case "Plural Prefix": property.pluralPrefix = value; break;
+					case "Singular Suffix": property.singularSuffix = value; break;
+					case "Plural Suffix": property.pluralSuffix = value; break;
+					case "String Colour Criteria": colourCriteria = value; break;
+					case "String Colour Value":
+						if (property.stringColours == null) { property.stringColours = new List<StringStringObj>(); }
+						property.stringColours.Add(new StringStringObj(colourCriteria ?? string.Empty, value));
+						break;
+					case "Number Format":
+						property.numberFormat = value;
+						property.numberFormatMeasure = document.Measures.FirstOrDefault(m => m.Code == value);
+						break;
+					case "Text Alignment": property.textAlignment = value; break;
+					case "Sort": property.sort = value; break;
+					case "Aggregate": property.aggregate = value; break;
+					case "Display As": property.displayAs = value; break;
+				}
+			}
+			return displays;
+		}
+
 		public void Refresh()
 		{
 			if(document != null && document.ComparisonPlan != null && document.SelectedPlanogram != null)

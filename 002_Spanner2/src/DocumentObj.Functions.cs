@@ -313,7 +313,7 @@ namespace Spanner2 {
                 int outletIndex = SelectedPlanogram != null ? (column.isOutlet ? SelectedPlanogram.SelectedOutletIndex : SelectedPlanogram.SelectedChannelIndex) : (column.isOutlet ? DefaultSelectedOutletIndex : DefaultSelectedChannelIndex);
                 if (outletIndex < 0) outletIndex = 0;
                 int sales = outletIndex * measureCount * 4 + (column.isTime1 ? 0 : 2 * measureCount) + (column.isPrevious ? 0 : measureCount) + Measures.IndexOf(measure);
-                NavigatorSalesData.Add(new Tuple<double, string, double>(sales, measure.ShortDescription + "\r\n" + (column.isPrevious ? SpannerLanguage.Previous : SpannerLanguage.Latest) + "\r\n" + (column.isTime1 ? Time1 : Time2) + " " + SpannerLanguage.Weeks, column.Width));
+                NavigatorSalesData.Add(new Tuple<int, NumberFormatObj, double, string, ProductNavigatorSalesDataObj>(sales, measure.SelectedNumberFormat, column.Width, measure.ShortDescription + "\r\n" + (column.isPrevious ? SpannerLanguage.Previous : SpannerLanguage.Latest) + "\r\n" + (column.isTime1 ? Time1 : Time2) + " " + SpannerLanguage.Weeks, column));
             }
             foreach (ProductObj pr in Products) {
                 pr.NavigatorSalesData.Clear();
@@ -607,7 +607,10 @@ namespace Spanner2 {
         public void RefreshComparisonDisplay() {
             ComparisonDisplay.Clear();
             if (SelectedPlanogram == null || ComparisonPlan == null) return;
-            foreach (string settings in Properties.Settings.Default.Comparison?.OfType<string>() ?? Enumerable.Empty<string>()) ComparisonDisplay.Add(new CompareDisplayObj(settings, this));
+            foreach (CompareDisplayObj display in CompareDisplayObj.FromSettings(Properties.Settings.Default.Comparison?.OfType<string>() ?? Enumerable.Empty<string>(), this)) {
+                display.Refresh(ComparisonPlan, SelectedPlanogram);
+                ComparisonDisplay.Add(display);
+            }
         }
 
         public int ColumnViewIndex { get; set; } = -1;
