@@ -607,10 +607,7 @@ namespace Spanner2 {
         public void RefreshComparisonDisplay() {
             ComparisonDisplay.Clear();
             if (SelectedPlanogram == null || ComparisonPlan == null) return;
-            foreach (CompareDisplayObj display in CompareDisplayObj.FromSettings(Properties.Settings.Default.Comparison?.OfType<string>() ?? Enumerable.Empty<string>(), this)) {
-                display.Refresh(ComparisonPlan, SelectedPlanogram);
-                ComparisonDisplay.Add(display);
-            }
+            foreach (string settings in Properties.Settings.Default.Comparison?.OfType<string>() ?? Enumerable.Empty<string>()) ComparisonDisplay.Add(new CompareDisplayObj(settings, this));
         }
 
         public int ColumnViewIndex { get; set; } = -1;
