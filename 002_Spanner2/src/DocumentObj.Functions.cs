@@ -85,10 +85,10 @@ namespace Spanner2 {
 
         /// <summary>Reads planograms from other .spanner files into this document.</summary>
         public void ImportPlanograms() {
-            OpenFileDialog ofd = new OpenFileDialog { Filter = "Spanner|*.spanner", Multiselect = true };
+            OpenFileDialog ofd = new OpenFileDialog { Filter = "Spanner, PSA, PLNX|*.spanner;*.spnnr;*.psa;*.psd;*.plnx", Multiselect = true };
             if (ofd.ShowDialog() != true) return;
             foreach (string f in ofd.FileNames) {
-                DocumentObj other = ReadDocumentFile(App, f);
+                DocumentObj other = ReadAnyDocumentFile(App, f);
                 if (other == null) continue;
                 foreach (PlanogramObj pln in other.Planograms.ToList()) {
                     PlanogramObj clone = ClonePlanogramObject(pln);
@@ -108,7 +108,7 @@ namespace Spanner2 {
         /// <summary>Reads a fixture template file (a .spanner file's first planogram) into the selected planogram.</summary>
         public void ImportFixtureTemplate(string file) {
             if (SelectedPlanogram == null || !File.Exists(file)) return;
-            DocumentObj other = ReadDocumentFile(App, file);
+            DocumentObj other = ReadAnyDocumentFile(App, file);
             PlanogramObj source = other?.Planograms.FirstOrDefault();
             if (source == null) return;
             App.SpannerClipboard.Clear();
@@ -344,7 +344,7 @@ namespace Spanner2 {
                 int outletIndex = SelectedPlanogram != null ? (column.isOutlet ? SelectedPlanogram.SelectedOutletIndex : SelectedPlanogram.SelectedChannelIndex) : (column.isOutlet ? DefaultSelectedOutletIndex : DefaultSelectedChannelIndex);
                 if (outletIndex < 0) outletIndex = 0;
                 int sales = outletIndex * measureCount * 4 + (column.isTime1 ? 0 : 2 * measureCount) + (column.isPrevious ? 0 : measureCount) + Measures.IndexOf(measure);
-                NavigatorSalesData.Add(new Tuple<double, string, double>(sales, measure.ShortDescription + "\r\n" + (column.isPrevious ? SpannerLanguage.Previous : SpannerLanguage.Latest) + "\r\n" + (column.isTime1 ? Time1 : Time2) + " " + SpannerLanguage.Weeks, column.Width));
+                NavigatorSalesData.Add(new Tuple<int, NumberFormatObj, double, string, ProductNavigatorSalesDataObj>(sales, measure.SelectedNumberFormat, column.Width, measure.ShortDescription + "\r\n" + (column.isPrevious ? SpannerLanguage.Previous : SpannerLanguage.Latest) + "\r\n" + (column.isTime1 ? Time1 : Time2) + " " + SpannerLanguage.Weeks, column));
             }
             foreach (ProductObj pr in Products) {
                 pr.NavigatorSalesData.Clear();
