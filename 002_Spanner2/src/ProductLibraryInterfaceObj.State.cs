@@ -139,6 +139,24 @@ namespace Spanner2
         }
 
         /// <summary>
+        /// The position of the key column in a product table, the column of the key's
+        /// classification heading for a classification key, or -1 when the table has none.
+        /// </summary>
+        public int KeyColumnIndex(DataTable table)
+        {
+            if (table == null) return -1;
+            string keyCode = KeyCode();
+            string columnName = keyCode;
+            if (keyCode.StartsWith("C!4551f1ct10n_"))
+            {
+                DocumentObj doc = MainWindow.SharedApp.SelectedDocument;
+                if (doc == null || !int.TryParse(keyCode.Substring(14), out int classIndex) || classIndex < 0 || classIndex >= doc.ClassificationHeadings.Count) return -1;
+                columnName = doc.ClassificationHeadings[classIndex];
+            }
+            return table.Columns.IndexOf(columnName);
+        }
+
+        /// <summary>
         /// What each column of a product table holds, in column order: the ProductObj property, its
         /// name, and for a classification heading "Classifications" with the heading's index.
         /// </summary>
