@@ -150,6 +150,46 @@ namespace Spanner2
       }
     }
 
+    /// <summary>
+    /// Lists the document's products that the library lacks or that were edited since they were
+    /// read, lets the user choose the libraries each goes to, and sends them; the count sent.
+    /// </summary>
+    public static int ExportNewEdited(DocumentObj doc, ProductLibraryInterfaceObj library)
+    {
+      List<ProductLibraryInterfaceObj> libraries = MainWindow.SharedApp.ProductLibraries.ToList();
+      int libraryIndex = libraries.IndexOf(library);
+      System.Data.DataTable table = library.ProductTable();
+      int keyColumn = library.KeyColumnIndex(table);
+      string keyCode = library.KeyCode();
+      HashSet<string> keys = keyColumn < 0 ? new HashSet<string>() : table.Rows.Cast<System.Data.DataRow>().Select(r => Convert.ToString(r[keyColumn])).Where(k => !string.IsNullOrEmpty(k)).ToHashSet();
+      HashSet<ProductObj> edited = doc.productEdits.Where(pe => pe.Item2 == "Edit").Select(pe => pe.Item1).ToHashSet();
+
+      var exports = new ObservableCollection<Tuple<ProductObj, bool, bool, BoolStringObj, List<BoolStringObj>>>();
+      foreach (ProductObj pr in doc.Products)
+      {
+        bool isNew = !keys.Contains(library.KeyCodeValue(pr, keyCode));
+        bool isEdited = edited.Contains(pr);
+        if (isNew || isEdited)
+        {
+          exports.Add(new Tuple<ProductObj, bool, bool, BoolStringObj, List<BoolStringObj>>(pr, isNew, isEdited,
+            new BoolStringObj(true, pr.ID + " " + pr.Name + (isNew ? " (new)" : " (edited)")),
+            libraries.Select((lib, i) => new BoolStringObj(i == libraryIndex, lib.Name)).ToList()));
+        }
+      }
+      if (exports.Count == 0) return 0;
+
+      ChangesToProductLibrary dialog = new ChangesToProductLibrary(exports) { defaultLibraryIndex = libraryIndex, Owner = Application.Current.MainWindow };
+      if (dialog.ShowDialog() != true) return 0;
+
+      int sent = 0;
+      for (int i = 0; i < libraries.Count; i++)
+      {
+        List<ProductObj> products = exports.Where(ex => ex.Item4.Check && ex.Item5.Count > i && ex.Item5[i].Check).Select(ex => ex.Item1).ToList();
+        sent += doc.ProductLibraryExportProducts(libraries[i], products);
+      }
+      return sent;
+    }
+
     public ChangesToProductLibrary(ObservableCollection<Tuple<ProductObj, bool, bool, BoolStringObj, List<BoolStringObj>>> exports)
     {
       InitializeComponent();

@@ -1173,12 +1173,12 @@ public partial class MainWindow : Window
                             MenuItem parentMI = (MenuItem)((MenuItem)sender).Parent as MenuItem;
                             if (SpannerApp.ProductLibraries.Count == 1)
                             {
-                                SpannerApp.SelectedDocument.ProductLibraryExportNewEdit(SpannerApp.ProductLibraries.First());
+                                ChangesToProductLibrary.ExportNewEdited(SpannerApp.SelectedDocument, SpannerApp.ProductLibraries.First());
                                 break;
                             }
                             if (parentMI.Tag is ProductLibraryInterfaceObj && SpannerApp.SelectedDocument != null)
                             {
-                                SpannerApp.SelectedDocument.ProductLibraryExportNewEdit((ProductLibraryInterfaceObj)parentMI.Tag);
+                                ChangesToProductLibrary.ExportNewEdited(SpannerApp.SelectedDocument, (ProductLibraryInterfaceObj)parentMI.Tag);
                             }
                         }
                         break;
