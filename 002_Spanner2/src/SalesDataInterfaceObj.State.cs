@@ -372,7 +372,7 @@ namespace Spanner2
         private List<List<Tuple<string, double>>> vars;
 
         /// <summary>
-        /// Steps run before an import (the "pre:" commands); the import's own step takes them over.
+        /// Steps run with an import (the "pre:" and "post:" commands); the import's own step takes them over.
         /// </summary>
         private List<DoingObj> tempDoings = new List<DoingObj>();
 
@@ -421,16 +421,17 @@ namespace Spanner2
         }
 
         /// <summary>
-        /// Runs the "pre:" custom commands (document time periods and their names) as steps that
-        /// the import takes over, or that UndoTempDoings reverses when no import follows.
+        /// Runs the "pre:" and "post:" custom commands (document time periods and their names) as
+        /// steps that the import's own step takes over, so one undo reverses them with the data,
+        /// or that UndoTempDoings reverses when no import follows.
         /// </summary>
         public void DoTempDoings()
         {
             DocumentObj doc = MainWindow.SharedApp.SelectedDocument;
             if (doc == null) return;
-            foreach (StringStringStringObj cc in CustomCommands.Where(c => c != null && !string.IsNullOrEmpty(c.String1) && c.String1.StartsWith("pre:", StringComparison.Ordinal)).ToList())
+            foreach (StringStringStringObj cc in CustomCommands.Where(c => c != null && !string.IsNullOrEmpty(c.String1) && (c.String1.StartsWith("pre:", StringComparison.Ordinal) || c.String1.StartsWith("post:", StringComparison.Ordinal))).ToList())
             {
-                DoingObj doing = PeriodDoing(doc, cc.String1.Substring(4), cc.String2);
+                DoingObj doing = PeriodDoing(doc, cc.String1.Substring(cc.String1.IndexOf(':') + 1), cc.String2);
                 if (doing != null)
                 {
                     doing.DoingDo(false);
