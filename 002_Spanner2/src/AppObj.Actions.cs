@@ -102,6 +102,8 @@ namespace Spanner2 {
         }
 
         public void AddNewSalesDataInterface() {
+            // The interface matches a document's products, so it needs one open.
+            if (SelectedDocument == null) return;
             SalesDataInterfaceObj sdi = new SalesDataInterfaceObj();
             new SalesDataInterface(sdi, SelectedDocument) { Owner = Main }.ShowDialog();
             // The window's Save adds the interface itself; one named but not saved there is added here.
