@@ -76,9 +76,46 @@ namespace Spanner2 {
         }
 
         /// <summary>The planograms of a .spanner file, "name (bays)" each, without opening it.</summary>
-        public static List<string> PlanogramSummaries(string file) {
+        public static List<Tuple<string, int, int, int, int>> PlanogramSummaries(string file) {
             DocumentFile df = DocumentFile.Read(file);
-            return df.Planograms.Select(p => (p.Values.TryGetValue("Name", out System.Text.Json.JsonElement n) ? n.ToString() : string.Empty) + " (" + p.Bays.Count + " " + SpannerLanguage.Bays + ")").ToList();
+            // Name, bays, fittings, positions and points of sale of each planogram.
+            return df.Planograms.Select(p => new Tuple<string, int, int, int, int>(p.Values.TryGetValue("Name", out System.Text.Json.JsonElement n) ? n.ToString() : string.Empty,
+                p.Bays.Count, p.Fittings.Count, p.Fittings.Sum(f => f.Positions.Count), p.PointsOfSale.Count)).ToList();
+        }
+
+        /// <summary>Reads planograms from other .spanner files into this document.</summary>
+        public void ImportPlanograms() {
+            OpenFileDialog ofd = new OpenFileDialog { Filter = "Spanner|*.spanner", Multiselect = true };
+            if (ofd.ShowDialog() != true) return;
+            foreach (string f in ofd.FileNames) {
+                DocumentObj other = ReadDocumentFile(App, f);
+                if (other == null) continue;
+                foreach (PlanogramObj pln in other.Planograms.ToList()) {
+                    PlanogramObj clone = ClonePlanogramObject(pln);
+                    List<ProductObj> products = new List<ProductObj>();
+                    foreach (PositionObj psn in clone.Fittings.SelectMany(ft => ft.Positions)) {
+                        ProductObj have = Products.FirstOrDefault(p => p.ID == psn.Product.ID) ?? products.FirstOrDefault(p => p.ID == psn.Product.ID);
+                        if (have == null) { have = psn.Product.Clone(true); have.Doc = this; have.Positions.Clear(); products.Add(have); }
+                        psn.Product.Positions.Remove(psn);
+                        psn.Product = have;
+                        if (!have.Positions.Contains(psn)) have.Positions.Add(psn);
+                    }
+                    AddAndDo(new DoingObj(this) { doingAction = "Import Planogram", targetObject = clone, referenceObject1 = products });
+                }
+            }
+        }
+
+        /// <summary>Reads a fixture template file (a .spanner file's first planogram) into the selected planogram.</summary>
+        public void ImportFixtureTemplate(string file) {
+            if (SelectedPlanogram == null || !File.Exists(file)) return;
+            DocumentObj other = ReadDocumentFile(App, file);
+            PlanogramObj source = other?.Planograms.FirstOrDefault();
+            if (source == null) return;
+            App.SpannerClipboard.Clear();
+            App.SpannerClipboard.AddRange(source.Fittings);
+            App.ClipboardTypeIndex = 2;
+            App.clipboardMode = "Copy";
+            App.PasteSpannerClipboard();
         }
 
         /// <summary>Runs a planogram automation file (one "command|parameter|parameter" a line).</summary>
@@ -291,9 +328,9 @@ namespace Spanner2 {
         }
 
         /// <summary>The outlets, as "index: name", that have sales data in some product.</summary>
-        public string[] OutletIndicesWithSales() {
+        public int[] OutletIndicesWithSales() {
             int block = Measures.Count * 4;
-            return Enumerable.Range(0, Outlets.Count).Where(o => block > 0 && Products.Any(p => p.Sales.Skip(o * block).Take(block).Any(v => v != 0 && !double.IsNaN(v)))).Select(o => o + ": " + Outlets[o]).ToArray();
+            return Enumerable.Range(0, Outlets.Count).Where(o => block > 0 && Products.Any(p => p.Sales.Skip(o * block).Take(block).Any(v => v != 0 && !double.IsNaN(v)))).ToArray();
         }
 
         /// <summary>The outlets the sales views show (all when none were chosen).</summary>
@@ -723,5 +760,11 @@ namespace Spanner2 {
 
         #endregion
 
+        /// <summary>Writes the document's planograms to PSA files, one per planogram, in a folder the user picks.</summary>
+        public void ExportPSA() {
+            SaveFileDialog sfd = new SaveFileDialog { Filter = "PSA|*.psa", DefaultExt = "psa", AddExtension = true, FileName = Name };
+            if (sfd.ShowDialog() != true) return;
+            foreach (PlanogramObj pln in FilteredPlans()) pln.ExportPSA(Path.Combine(Path.GetDirectoryName(sfd.FileName), pln.Name + ".psa"));
+        }
     }
 }
