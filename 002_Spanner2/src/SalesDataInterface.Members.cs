@@ -59,6 +59,10 @@ namespace Spanner2
             InitializeComponent();
             RadioButton_MatchToSpanner.IsChecked = DataInterface.MatchToSpanner;
             RadioButton_MatchToExcel.IsChecked = !DataInterface.MatchToSpanner;
+            foreach (RadioButton updateButton in StackPanel_Update.Children.OfType<RadioButton>())
+            {
+                updateButton.IsChecked = (string)updateButton.Tag == DataInterface.Update;
+            }
             DataContext = this;
 
             MakeDetailsTab();
