@@ -79,6 +79,15 @@ public sealed class ProductSubstitutionMeasures
     public bool HasData => Demand > 0;
 
     /// <summary>
+    /// The product's sales rate (its base sales, 0 where it has none), so that the share of a
+    /// range's sales that has substitution data is Upt over Ups.
+    /// </summary>
+    public double Ups => Product != null && double.IsFinite(Product.baseSales) && Product.baseSales > 0 ? Product.baseSales : 0;
+
+    /// <summary>The product's sales rate where it has substitution data, 0 where it has none.</summary>
+    public double Upt => HasData ? Ups : 0;
+
+    /// <summary>
     /// The share of the product's demand that is met by the substitutes which are in the range.
     /// </summary>
     public double Cover => !(Demand > 0) ? 0 : TransferToRange / Demand;
