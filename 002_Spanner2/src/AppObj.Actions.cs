@@ -103,8 +103,9 @@ namespace Spanner2 {
 
         public void AddNewSalesDataInterface() {
             SalesDataInterfaceObj sdi = new SalesDataInterfaceObj();
-            new SalesDataInterface() { DataInterface = sdi, Doc = SelectedDocument, Owner = Main }.ShowDialog();
-            if (!string.IsNullOrEmpty(sdi.Name)) {
+            new SalesDataInterface(sdi, SelectedDocument) { Owner = Main }.ShowDialog();
+            // The window's Save adds the interface itself; one named but not saved there is added here.
+            if (!string.IsNullOrEmpty(sdi.Name) && !SalesDataInterfaces.Contains(sdi)) {
                 SalesDataInterfaces.Add(sdi);
                 Properties.Settings.Default.SalesDataInterfaces ??= new System.Collections.Specialized.StringCollection();
                 Properties.Settings.Default.SalesDataInterfaces.Add(sdi.SettingsString());
@@ -113,13 +114,13 @@ namespace Spanner2 {
 
         public void OpenSalesDataInterface(SalesDataInterfaceObj sdi) {
             if (sdi == null) return;
-            new SalesDataInterface() { DataInterface = sdi, Doc = SelectedDocument, Owner = Main }.ShowDialog();
+            new SalesDataInterface(sdi, SelectedDocument) { Owner = Main }.ShowDialog();
         }
 
         /// <summary>Imports the sales data of an interface into the selected document.</summary>
         public void LoadFromSalesDataInterface(SalesDataInterfaceObj sdi) {
             if (sdi == null || SelectedDocument == null) return;
-            sdi.UpdateData();
+            sdi.LoadData();
         }
 
         /// <summary>A new report table, selected in the report tab.</summary>
@@ -252,9 +253,10 @@ namespace Spanner2 {
             return Path.HasExtension(p) ? p : p + ".png";
         }
 
-        /// <summary>"All" to load every product image, "Missing" to load only those not loaded yet.</summary>
+        /// <summary>The way a "Load Images" command loads images, as its Parameter1 names it (case aside); null for none of them.</summary>
         public static string AutomationLoadImagesMode(string parameter) {
-            return string.Equals(parameter?.Trim(), "All", StringComparison.OrdinalIgnoreCase) ? "All" : "Missing";
+            return new[] { "Missing", "Positions Missing", "Reload", "Reload Positions", "Product by Product", "Positions Product by Product", "Clear" }
+                .FirstOrDefault(m => string.Equals(m, parameter?.Trim(), StringComparison.OrdinalIgnoreCase));
         }
 
         #endregion
@@ -267,13 +269,20 @@ namespace Spanner2 {
         /// <summary>Synchronises the settings and libraries with the SharePoint site set in the settings.</summary>
         public void SynchroniseSharePoint() {
             if (!HasSharePointSync) return;
-            new SynchronisationPanel(false, (Properties.Settings.Default.Sync?.OfType<string>() ?? Enumerable.Empty<string>()).Select(s => s.Split('|')).Select(p => new StringStringStringObj(p[0], p.ElementAtOrDefault(1) ?? string.Empty, p.ElementAtOrDefault(2) ?? string.Empty)).ToList()) { Owner = Main }.Show();
+            List<string> lines = Properties.Settings.Default.SharePointSync.OfType<string>().ToList();
+            string Setting(string prefix) => lines.FirstOrDefault(l => l.StartsWith(prefix))?.Substring(prefix.Length) ?? string.Empty;
+            List<Tuple<string, string>> pathPairs = lines.Where(l => !l.StartsWith("AutoSync:") && !l.StartsWith("SiteId:") && !l.StartsWith("ClientId:") && !l.StartsWith("TenantId:") && l.Contains('|'))
+                .Select(l => l.Split('|')).Select(p => new Tuple<string, string>(p[0], p[1])).ToList();
+            _ = MSGraphClient.ProcessSharePointTasks(Setting("ClientId:"), Setting("TenantId:"), Setting("SiteId:"), pathPairs);
         }
 
         /// <summary>Synchronises the settings that are shared through the Sync setting's files; 'onStart' when Spanner starts.</summary>
         public void Synchronise(bool onStart) {
             if (onStart && Properties.Settings.Default.SyncOnStart == 0) return;
-            SynchroniseSharePoint();
+            List<StringStringStringObj> sync = (Properties.Settings.Default.Sync?.OfType<string>() ?? Enumerable.Empty<string>())
+                .Select(l => l.Split('|')).Where(p => p.Length > 2).Select(p => new StringStringStringObj(p[0], p[1], p[2])).ToList();
+            if (sync.Count == 0) return;
+            new SynchronisationPanel(onStart, sync) { Owner = Main }.Show();
         }
 
         /// <summary>Opens an email to the support address with the error log attached as text.</summary>
@@ -336,7 +345,7 @@ namespace Spanner2 {
         public void ReMerchandiseMany(IEnumerable<FittingObj> fittings) {
             List<FittingObj> list = fittings?.Where(f => f != null).Distinct().ToList() ?? new List<FittingObj>();
             foreach (FittingObj f in list) f.ReMerch();
-            foreach (PlanogramObj pln in list.Select(f => f.Planogram).Distinct()) pln.ReDraw();
+            foreach (PlanogramObj pln in list.Select(f => f.Planogram).Distinct()) pln.ReSize();
         }
 
         public void OpenAbout() {
