@@ -45,9 +45,10 @@ public partial class RangeTools : Window
         /// Display names for the planogram position measures, built from localized words each time
         /// the property is read.
         /// </summary>
-        public List<string> PlanogramPositionMeasures
+        public List<string> PlanogramPositionMeasures => PlanogramPositionMeasureNames();
+
+        public static List<string> PlanogramPositionMeasureNames()
         {
-            get
             {
                 var output = new List<string>();
                 output.Add(SpannerLanguage.Number + " " + SpannerLanguage.of + " " + SpannerLanguage.Planograms);
