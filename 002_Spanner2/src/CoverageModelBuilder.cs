@@ -366,24 +366,48 @@ namespace Spanner2
             Dictionary<ProductObj, double> demandOf, Dictionary<string, double> given)
         {
             double[] grid = { 0.25, 0.5, 1, 1.5, 2, 3, 4 };
+            // Each product's attribute values and the observed shares of its moving demand are
+            // worked out once; only the similarities change with the weights.
+            var attributes = segment.Attributes;
+            int[] indices = attributes.Select(att => document.ClassificationHeadings.IndexOf(att.Name)).ToArray();
+            var values = segmentLegs.Select(leg => indices.Select(i => Value(leg.Product, i)).ToArray()).ToList();
+            var observed = segmentLegs.Select(leg =>
+            {
+                var inside = leg.Moves.Where(m => segmentOf.TryGetValue(m.To, out int to) && to == s).ToList();
+                double movedTotal = inside.Sum(m => m.Demand);
+                return movedTotal <= 0 ? null : inside.GroupBy(m => m.To).ToDictionary(g => g.Key, g => g.Sum(m => m.Demand) / movedTotal);
+            }).ToList();
+            double Alike(int a, int b)
+            {
+                double similarity = 1;
+                for (int k = 0; k < attributes.Count; k++)
+                {
+                    if (indices[k] < 0 || !(attributes[k].Weight > 0)) continue;
+                    double strength = attributes[k].Strength(values[a][k], values[b][k]);
+                    if (!double.IsFinite(strength) || strength <= 0) return 0;
+                    if (strength < 1) similarity *= Math.Pow(strength, attributes[k].Weight);
+                }
+                return similarity;
+            }
+            var pull = new double[segmentLegs.Count];
             double Error()
             {
                 double error = 0;
-                foreach (var leg in segmentLegs)
+                for (int a = 0; a < segmentLegs.Count; a++)
                 {
-                    var inside = leg.Moves.Where(m => segmentOf.TryGetValue(m.To, out int to) && to == s).ToList();
-                    double movedTotal = inside.Sum(m => m.Demand);
-                    if (movedTotal <= 0) continue;
-                    var pull = new List<(ProductObj To, double Pull)>();
-                    foreach (var other in segmentLegs)
-                        if (other != leg) pull.Add((other.Product, Similarity(segment, document, leg.Product, other.Product) * other.Total));
-                    double pullTotal = pull.Sum(p => p.Pull);
-                    if (pullTotal <= 0) continue;
-                    var observed = inside.GroupBy(m => m.To).ToDictionary(g => g.Key, g => g.Sum(m => m.Demand) / movedTotal);
-                    foreach (var (to, p) in pull)
+                    if (observed[a] == null) continue;
+                    double pullTotal = 0;
+                    for (int b = 0; b < segmentLegs.Count; b++)
                     {
-                        double d = observed.GetValueOrDefault(to) - p / pullTotal;
-                        error += d * d * leg.Total;
+                        pull[b] = a == b ? 0 : Alike(a, b) * segmentLegs[b].Total;
+                        pullTotal += pull[b];
+                    }
+                    if (pullTotal <= 0) continue;
+                    for (int b = 0; b < segmentLegs.Count; b++)
+                    {
+                        if (a == b) continue;
+                        double d = observed[a].GetValueOrDefault(segmentLegs[b].Product) - pull[b] / pullTotal;
+                        error += d * d * segmentLegs[a].Total;
                     }
                 }
                 return error;
