@@ -4,12 +4,6 @@ using System.IO;
 
 namespace Spanner2 {
     public partial class AppObj {
-        /// <summary>Range tools scatter: 0 shows every filtered product, otherwise only products on the planograms that RangeToolsPlanogramScopeIndex picks.</summary>
-        public int RangeToolsScatterProductScopeIndex { get; set; }
-
-        /// <summary>Range tools scatter planograms: 0 any, 1 filtered, 2 selected, 3 the compared statuses, 4 the selected and the comparison planogram.</summary>
-        public int RangeToolsPlanogramScopeIndex { get; set; }
-
         /// <summary>Reports an error as ProcessError does; with show false it is only written to the error log.</summary>
         public void ProcessError(Exception ex, string extra, bool show) {
             if (show) {
