@@ -362,6 +362,8 @@ namespace Spanner2 {
         /// <summary>Refreshes the substitution measures after an edit that changes the products or their substitutes.</summary>
         public void SubstitutionMeasuresAfterEdit(string doingAction) {
             substitutionCircles = null;
+            // Substitution measures taken before the edit are stale (RangeSignature compares it).
+            substitutionDataVersion++;
             App?.Main?.RefreshSubstitutesTab();
         }
 
