@@ -79,14 +79,13 @@ public sealed class ProductSubstitutionMeasures
     public bool HasData => Demand > 0;
 
     /// <summary>
-    /// Unit sales: the product's movement (units per week) from the document's sales data.
+    /// The product's sales rate (its base sales, 0 where it has none), so that the share of a
+    /// range's sales that has substitution data is Upt over Ups.
     /// </summary>
-    public double Ups => Product == null || !double.IsFinite(Product.Movement) || Product.Movement < 0 ? 0 : Product.Movement;
+    public double Ups => Product != null && double.IsFinite(Product.baseSales) && Product.baseSales > 0 ? Product.baseSales : 0;
 
-    /// <summary>
-    /// Unit sales on the planogram: the movement of the product's position on the selected planogram (0 when it has none).
-    /// </summary>
-    public double Upt => Product == null || !double.IsFinite(Product.Planogram_SelectedMovement) || Product.Planogram_SelectedMovement < 0 ? 0 : Product.Planogram_SelectedMovement;
+    /// <summary>The product's sales rate where it has substitution data, 0 where it has none.</summary>
+    public double Upt => HasData ? Ups : 0;
 
     /// <summary>
     /// The share of the product's demand that is met by the substitutes which are in the range.
