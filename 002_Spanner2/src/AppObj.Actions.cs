@@ -182,7 +182,7 @@ namespace Spanner2 {
         public void ChangePositionLabelling(string labelCode) {
             if (string.IsNullOrEmpty(labelCode)) return;
             var codes = Properties.Settings.Default.LabelCodes?.OfType<string>().ToList() ?? new List<string>();
-            int i = codes.FindIndex(c => c == labelCode || c.Split('|')[0] == labelCode);
+            int i = codes.FindIndex(c => c == labelCode || c.Split('|')[0] == labelCode || c.Split('\\')[0] == labelCode);
             if (i < 0 && labelCode.StartsWith("Position Label ") && int.TryParse(labelCode[15..], out int n)) i = n - 1;
             if (i < 0) return;
             Properties.Settings.Default.PositionLabelDisplayIndex = i;
