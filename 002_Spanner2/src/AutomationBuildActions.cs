@@ -266,6 +266,96 @@ namespace Spanner2
                         doc.AddAndDo(new DoingObj(doc) { doingAction = "Add Outlet", index1 = at, doingReference = name });
                         return true;
                     }
+                case "Set Product Filter":
+                    {
+                        // Parameter2 values separated by |, led by ≠ (or !) to leave them out; blank takes the classification out of the filter.
+                        int index = NamedIndex(doc.ClassificationHeadings, p1);
+                        if (index < 0)
+                            return false;
+                        SelectionObj filter = doc.ProductFilter.FirstOrDefault(f => f.ClassificationIndex == index);
+                        if (filter != null)
+                            doc.ProductFilter.Remove(filter);
+                        List<string> values = FilterValues(p2, doc.Products.Select(pr => index < pr.Classifications.Count ? pr.Classifications[index] : string.Empty), out bool leaveOut);
+                        if (values.Count > 0)
+                        {
+                            filter = new SelectionObj(doc) { ClassificationIndex = index, InOut = !leaveOut };
+                            values.ForEach(filter.Selections.Add);
+                            doc.ProductFilter.Add(filter);
+                            filter.UpdateOptions();
+                        }
+                        doc.ProductFilterChanged();
+                        return values.Count > 0 || p2.Trim().TrimStart('≠', '!', '=').Length == 0;
+                    }
+                case "Set Planogram Filter":
+                    {
+                        string level = new[] { "Group", "Department", "Category", "Sub-Category", "Cluster", "Region", "Status", "Planogram" }
+                            .FirstOrDefault(l => string.Equals(l.Replace("-", string.Empty), p1.Trim().Replace("-", string.Empty).Replace(" ", string.Empty), StringComparison.OrdinalIgnoreCase));
+                        if (level == null)
+                            return false;
+                        PlanogramSelectionObj filter = doc.PlanogramFilter.FirstOrDefault(f => f.Classification == level);
+                        if (filter != null)
+                            doc.PlanogramFilter.Remove(filter);
+                        List<string> values = FilterValues(p2, doc.Planograms.Select(plan => level == "Planogram" ? plan.Name : plan.Classification(level)), out bool leaveOut);
+                        if (values.Count > 0)
+                        {
+                            filter = new PlanogramSelectionObj(doc) { Classification = level, InOut = !leaveOut };
+                            values.ForEach(filter.Selections.Add);
+                            doc.PlanogramFilter.Add(filter);
+                            filter.UpdateOptions();
+                        }
+                        doc.PlanogramFilterChanged();
+                        return values.Count > 0 || p2.Trim().TrimStart('≠', '!', '=').Length == 0;
+                    }
+                case "Clear Filters":
+                    {
+                        bool product = p1.Trim().Length == 0 || p1.Trim().Equals("Product", StringComparison.OrdinalIgnoreCase);
+                        bool planogram = p1.Trim().Length == 0 || p1.Trim().Equals("Planogram", StringComparison.OrdinalIgnoreCase);
+                        if (product) { doc.ProductFilter.Clear(); doc.ProductFilterChanged(); }
+                        if (planogram) { doc.PlanogramFilter.Clear(); doc.PlanogramFilterChanged(); }
+                        return product || planogram;
+                    }
+                case "Set Comparison Planogram":
+                    {
+                        if (p1.Trim().Length == 0)
+                        {
+                            doc.ComparisonPlan = null;
+                            return true;
+                        }
+                        PlanogramObj compare = doc.Planograms.FirstOrDefault(plan => plan.Name == p1.Trim());
+                        if (compare == null)
+                            return false;
+                        doc.ComparisonPlan = compare;
+                        return true;
+                    }
+                case "Product Library Get All":
+                case "Product Library":
+                    {
+                        ProductLibraryInterfaceObj library = app.ProductLibraries.FirstOrDefault(pl => pl.Name == p1.Trim())
+                            ?? app.ProductLibraries.FirstOrDefault(pl => string.Equals(pl.Name, p1.Trim(), StringComparison.OrdinalIgnoreCase));
+                        if (library == null)
+                            return false;
+                        // Parameter2 the action; ExportFiltered may be followed by :Classification=Value1,Value2;Classification2=Value.
+                        string[] command = (action.String1 == "Product Library Get All" ? "ImportAll" : p2.Trim()).Split(':', 2);
+                        switch (command[0].Trim())
+                        {
+                            case "ImportAll": doc.ProductLibraryGetAll(library); return true;
+                            case "ImportMatched": doc.ProductLibraryUpdate(library); return true;
+                            case "ExportAll": doc.ProductLibrarySendAll(library); return true;
+                            case "ExportMatched": doc.ProductLibraryExportCommon(library); return true;
+                            case "ExportNew": doc.ProductLibraryExportNew(library); return true;
+                            case "ExportModified": doc.ProductLibraryExportNewEdit(library); return true;
+                            case "ExportFiltered":
+                                {
+                                    List<AiDataTransferModels.ClassificationFilter> filters = command.Length < 2 ? new List<AiDataTransferModels.ClassificationFilter>()
+                                        : command[1].Split(';', StringSplitOptions.RemoveEmptyEntries).Select(part => part.Split('=', 2))
+                                            .Where(part => part.Length == 2).Select(part => new AiDataTransferModels.ClassificationFilter(part[0].Trim(), part[1].Split(',').Select(v => v.Trim()).ToList())).ToList();
+                                    doc.ProductLibraryExportProducts(library, filters.Count > 0 ? AiTools.FilteredProducts(filters, doc.Products).ToList() : doc.ProductsInProductFilter());
+                                    return true;
+                                }
+                            default:
+                                return false;
+                        }
+                    }
                 case "Remove Unused Products":
                     doc.RemoveUnusedProducts();
                     return true;
@@ -305,6 +395,20 @@ namespace Spanner2
                 default:
                     return false;
             }
+        }
+
+        /// <summary>
+        /// A filter's values (values separated by |, led by '≠' or '!' to leave them out, or '=' to keep them) that are among
+        /// the values given, in their own spelling; leaveOut says which way.
+        /// </summary>
+        private static List<string> FilterValues(string parameter, IEnumerable<string> values, out bool leaveOut)
+        {
+            string text = (parameter ?? string.Empty).Trim();
+            leaveOut = text.StartsWith('≠') || text.StartsWith('!');
+            List<string> known = values.Select(v => v ?? string.Empty).Distinct().ToList();
+            return text.TrimStart('≠', '!', '=').Split('|').Select(v => v.Trim()).Where(v => v.Length > 0)
+                .Select(v => known.FirstOrDefault(k => k == v) ?? known.FirstOrDefault(k => string.Equals(k, v, StringComparison.OrdinalIgnoreCase)))
+                .Where(v => v != null).Distinct().ToList();
         }
 
         /// <summary>Where a name (exactly, else ignoring case) or an index from 0 stands in a list; -1 for neither.</summary>
