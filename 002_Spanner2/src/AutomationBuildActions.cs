@@ -356,6 +356,20 @@ namespace Spanner2
                                 return false;
                         }
                     }
+                case "View":
+                    {
+                        // Parameter1 Fit All, Fit Height or Fit Width; Parameter2 blank, 2D or Front for the Front View, 3D for the 3D View.
+                        string tab = p2.Trim();
+                        bool threeD = tab.Equals("3D", StringComparison.OrdinalIgnoreCase);
+                        if (pln == null || app.Main == null || !(threeD || tab.Length == 0 || tab.Equals("2D", StringComparison.OrdinalIgnoreCase) || tab.Equals("Front", StringComparison.OrdinalIgnoreCase)))
+                            return false;
+                        (threeD ? app.Main.TabItem_3DView : app.Main.TabItem_FrontView).IsSelected = true;
+                        app.Main.UpdateLayout();
+                        double height = app.Main.Grid_MainWorkArea.ActualHeight, width = app.Main.Grid_MainWorkArea.ActualWidth;
+                        if (!threeD && height > 20 && width > 0)
+                            pln.FitInScreen(height - 20, width, p1.Trim() switch { "Fit Height" => "Height", "Fit Width" => "Width", _ => "All" });
+                        return true;
+                    }
                 case "Remove Unused Products":
                     doc.RemoveUnusedProducts();
                     return true;
