@@ -59,8 +59,14 @@ namespace Spanner2 {
             new PlanogramEditor(pln) { Owner = App.Main }.ShowDialog();
         }
 
-        /// <summary>Edits the details of the filtered planograms together.</summary>
+        /// <summary>Edits the details of the planograms together: the outlet and channel of each, chosen beside their sales
+        /// (AssociateSalesData, one undoable "Planograms Details"). Without outlets or measures, the selected planogram's editor.</summary>
         public void EditPlanogramsDetails() {
+            if (Outlets.Count > 0 && Measures.Count > 0) {
+                AssociateSalesData asd = new AssociateSalesData(this) { Owner = App.Main };
+                if (asd.ShowDialog() == true && asd.doing != null) AddAndDo(asd.doing);
+                return;
+            }
             if (SelectedPlanogram == null) return;
             new PlanogramEditor(SelectedPlanogram) { Owner = App.Main }.ShowDialog();
         }
