@@ -129,8 +129,6 @@ namespace Spanner2 {
         // Models the document uses.
         private CoverageDemandModel coverageModel;
         public CoverageDemandModel CoverageModel { get => coverageModel; set { coverageModel = value; IsChanged = true; NotifyPropertyChanged(); } }
-        /// <summary>The measure the coverage model's predicted sales are in (null without a model).</summary>
-        public MeasureObj DemandPredictionMeasure => coverageModel?.DemandMeasure(this);
         private DemandModelObj demandModel;
         public DemandModelObj DemandModel { get => demandModel; set { demandModel = value; IsChanged = true; NotifyPropertyChanged(); } }
         private SpaceModelObj spaceModel;

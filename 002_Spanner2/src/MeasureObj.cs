@@ -22,8 +22,6 @@ namespace Spanner2 {
 
         /// <summary>The measure's place in its document's measures (and so in each product's Sales block).</summary>
         public int index;
-        /// <summary>Set on the measure that the coverage model reads as its rate of sale (CoverageDemandModel.PredictSales).</summary>
-        public bool wontMissMetric;
         private string code = string.Empty, shortDescription = string.Empty, longDescription = string.Empty, calculationString = string.Empty;
         private bool hide;
         private ObservableCollection<NumberFormatObj> numberFormats = new ObservableCollection<NumberFormatObj>();
