@@ -385,42 +385,6 @@ namespace Spanner2 {
         /// <summary>The saved classification imports (the ClassificationsImport setting), by name.</summary>
         public List<string> ClassificationsImports => Strings(Properties.Settings.Default.ClassificationsImport).Select(s => s.Split('|')[0].Replace("<pipe>", "|")).ToList();
 
-        /// <summary>The inventory model's case rule, minimum and desired days cover from their setting ("rule|minimum|desired");
-        /// 1, 3 and 7 where a value is missing.</summary>
-        public List<double> DefaultInventoryValues(string inventoryModel) {
-            List<double> values = new List<double> { 1, 3, 7 };
-            string[] p = (inventoryModel ?? string.Empty).Split('|');
-            for (int i = 0; i < 3 && i < p.Length; i++) {
-                if (double.TryParse(p[i], NumberStyles.Float, CultureInfo.InvariantCulture, out double v)) values[i] = v;
-            }
-            return values;
-        }
-
-        /// <summary>Which planograms and products the range tools read (0 the selected planogram ...).</summary>
-        public int RangeToolsPlanogramScopeIndex { get; set; }
-        public int RangeToolsScatterProductScopeIndex { get; set; }
-
-        /// <summary>A shape from a .spanner-shape file (its lines), named by the file.</summary>
-        public ShapeObj ShapeFromFile(string file) {
-            try { return new ShapeObj(File.ReadAllLines(file).ToList(), Path.GetFileNameWithoutExtension(file)); }
-            catch (Exception ex) { ProcessError(ex, file); return null; }
-        }
-
-        /// <summary>Reads an animation's room settings from an environment file (AnimationObj.WriteOutEnvironmentFile writes it).</summary>
-        public void ReadEnvironmentFile(AnimationObj animation, string file) {
-            try {
-                using var zip = System.IO.Compression.ZipFile.OpenRead(file);
-                var entry = zip.GetEntry("Environment.Txt");
-                if (entry == null) return;
-                using StreamReader sr = new StreamReader(entry.Open());
-                string line;
-                while ((line = sr.ReadLine()) != null) {
-                    if (line.StartsWith("Animation|")) animation.ApplySetting(line["Animation|".Length..]);
-                }
-            }
-            catch (Exception ex) { ProcessError(ex, file); }
-        }
-
         #region labels
 
         private List<string> LabelCodeStrings => Properties.Settings.Default.LabelCodes?.OfType<string>().ToList() ?? new List<string>();
@@ -454,9 +418,6 @@ namespace Spanner2 {
         }
 
         #endregion
-
-        // Running ids of new bays and points of sale.
-        public int bayID = 1, pointOfSaleID = 1;
 
         public int undoLimit = 50;
         public int largeImagePixels = 1000;

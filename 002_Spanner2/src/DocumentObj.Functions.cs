@@ -159,16 +159,6 @@ namespace Spanner2 {
 
         public void CloneProduct(PositionObj position) => CloneProduct(position?.Product);
 
-        /// <summary>Puts another product in every position of a product, as one undoable step.</summary>
-        public void ChangePositionsProduct(ProductObj from, ProductObj to) {
-            if (from == null || to == null || from == to) return;
-            List<DoingObj> doings = from.Positions.ToList().Select(ps => ps.Planogram.ChangePositionProductDoing(ps, to)).Where(d => d != null).ToList();
-            if (doings.Count == 0) return;
-            List<PlanogramObj> plans = from.Positions.Select(ps => ps.Planogram).Distinct().ToList();
-            AddAndDo(new DoingObj(this) { doingAction = "Change Positions Product", targetObject = from, referenceObject1 = doings });
-            foreach (PlanogramObj pln in plans) pln.ReDraw();
-        }
-
         public void DeleteProduct(ProductObj product) {
             if (product == null) return;
             AddAndDo(new DoingObj(this) { doingAction = "Delete Products", referenceObject1 = new List<ProductObj> { product } });
@@ -279,10 +269,6 @@ namespace Spanner2 {
         /// <summary>The measure demand predictions are shown in: the coverage model's demand measure.</summary>
         public MeasureObj DemandPredictionMeasure => CoverageModel?.DemandMeasure(this);
 
-        /// <summary>Goes up whenever the substitute data changes, so cached substitution results are worked out again.</summary>
-        public int substitutionDataVersion;
-        public bool substitutionHighlightQueued;
-
         /// <summary>The order the measures are worked out in (those they read first).</summary>
         public List<MeasureObj> measuresCalcOrder = new List<MeasureObj>();
 
@@ -344,15 +330,15 @@ namespace Spanner2 {
                 int outletIndex = SelectedPlanogram != null ? (column.isOutlet ? SelectedPlanogram.SelectedOutletIndex : SelectedPlanogram.SelectedChannelIndex) : (column.isOutlet ? DefaultSelectedOutletIndex : DefaultSelectedChannelIndex);
                 if (outletIndex < 0) outletIndex = 0;
                 int sales = outletIndex * measureCount * 4 + (column.isTime1 ? 0 : 2 * measureCount) + (column.isPrevious ? 0 : measureCount) + Measures.IndexOf(measure);
-                NavigatorSalesData.Add(new Tuple<double, string, double>(sales, measure.ShortDescription + "\r\n" + (column.isPrevious ? SpannerLanguage.Previous : SpannerLanguage.Latest) + "\r\n" + (column.isTime1 ? Time1 : Time2) + " " + SpannerLanguage.Weeks, column.Width));
+                NavigatorSalesData.Add(new Tuple<int, NumberFormatObj, double, string, ProductNavigatorSalesDataObj>(sales, measure.SelectedNumberFormat, column.Width,
+                    measure.ShortDescription + "\r\n" + (column.isPrevious ? SpannerLanguage.Previous : SpannerLanguage.Latest) + "\r\n" + (column.isTime1 ? Time1 : Time2) + " " + SpannerLanguage.Weeks, column));
             }
+            // Each product reads its values in these columns (a column past a product's sales is skipped).
             foreach (ProductObj pr in Products) {
                 pr.NavigatorSalesData.Clear();
                 foreach (var nd in NavigatorSalesData) {
-                    int i = (int)nd.Item1;
-                    MeasureObj m = Measures.Count > 0 ? Measures[i % Measures.Count] : null;
-                    double v = i < pr.Sales.Length ? pr.Sales[i] : double.NaN;
-                    pr.NavigatorSalesData.Add(new Tuple<double, string, double>(v, m == null ? v.ToString(CultureInfo.CurrentCulture) : m.SelectedNumberFormat.ValueString(v), nd.Item3));
+                    double v = nd.Item1 < pr.Sales.Length ? pr.Sales[nd.Item1] : double.NaN;
+                    pr.NavigatorSalesData.Add(new Tuple<double, string, double>(v, nd.Item2.ValueString(v), nd.Item3));
                 }
             }
             NotifyPropertyChanged(nameof(NavigatorSalesData));
