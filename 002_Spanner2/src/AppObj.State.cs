@@ -32,7 +32,35 @@ namespace Spanner2 {
         public ObservableCollection<ProductNavigatorSalesDataObj> ProductNavigatorSalesData { get; } = new ObservableCollection<ProductNavigatorSalesDataObj>();
         public ObservableCollection<Tuple<string, string, List<StringStringObj>>> CustomClassificationHighlights { get; } = new ObservableCollection<Tuple<string, string, List<StringStringObj>>>();
         public ObservableCollection<StringStringObj> AIMerchandisingRules { get; } = new ObservableCollection<StringStringObj>();
-        public ObservableCollection<Tuple<string, int>> SettingsBays { get; } = new ObservableCollection<Tuple<string, int>>();
+        /// <summary>The preset fixtures of each kind by name, with their place in their setting, for the New menus.</summary>
+        public ObservableCollection<Tuple<string, int>> SettingsBays => new ObservableCollection<Tuple<string, int>>(Presets(Properties.Settings.Default.Bays));
+        public List<Tuple<string, int>> SettingsShelves => Presets(Properties.Settings.Default.Shelves);
+        public List<Tuple<string, int>> SettingsBars => Presets(Properties.Settings.Default.Bars);
+        public List<Tuple<string, int>> SettingsChests => Presets(Properties.Settings.Default.Chests);
+        public List<Tuple<string, int>> SettingsCurvedShelves => Presets(Properties.Settings.Default.CurvedShelves);
+        public List<Tuple<string, int>> SettingsPalletFittings => Presets(Properties.Settings.Default.PalletFittings);
+        public List<Tuple<string, int>> SettingsPegboards => Presets(Properties.Settings.Default.Pegboards);
+        public List<Tuple<string, int>> SettingsPointOfSale => Presets(Properties.Settings.Default.PointsOfSale);
+        public List<Tuple<string, int>> SettingsTableFittings => Presets(Properties.Settings.Default.TableFittings);
+
+        private static List<Tuple<string, int>> Presets(System.Collections.Specialized.StringCollection sc) {
+            List<Tuple<string, int>> list = new List<Tuple<string, int>>();
+            int i = 0;
+            foreach (string s in sc?.OfType<string>() ?? Enumerable.Empty<string>()) {
+                if (!string.IsNullOrEmpty(s)) list.Add(new Tuple<string, int>(s.Split('|')[0], i));
+                i++;
+            }
+            return list;
+        }
+
+        /// <summary>The planogram automation files (the AutoPlanogramBuild setting's "name|file" entries), for the Planogram Automation menu.</summary>
+        public List<string> PlanogramAutomation => Strings(Properties.Settings.Default.AutoPlanogramBuild).Select(s => { int bar = s.IndexOf('|'); return bar < 0 ? s : s[(bar + 1)..]; }).ToList();
+
+        /// <summary>Shows over the document area while no document is open.</summary>
+        public Visibility NoDocumentsVisibility => Documents.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+
+        /// <summary>The MCP light: green while an assistant is paired or the cloud relay is connected, grey otherwise.</summary>
+        public Brush McpColour => mcpSessions.Count > 0 || IsCloudMcpConnected ? Brushes.LimeGreen : Brushes.Gray;
         public List<string> ShapesPaths { get; } = new List<string>();
         public Dictionary<string, ShapeObj> shapes = new Dictionary<string, ShapeObj>();
         public ObservableCollection<ProductMatrixObj> ProductMatrices { get; } = new ObservableCollection<ProductMatrixObj>();
@@ -52,7 +80,6 @@ namespace Spanner2 {
             Try(LoadProductNavigatorSalesData);
             Try(LoadCustomClassificationHighlights);
             Try(LoadAIRules);
-            Try(LoadSettingsBays);
             Try(LoadShapesPaths);
             Try(LoadSettingsShapes);
             Try(LoadProductMatrices);
@@ -182,16 +209,6 @@ namespace Spanner2 {
                 AIMerchandisingRules.Add(bar < 0 ? new StringStringObj(s, string.Empty) : new StringStringObj(s[..bar], s[(bar + 1)..].Replace("<pipe>", "|")));
             }
             if (SelectedAIRuleIndex >= AIMerchandisingRules.Count) SelectedAIRuleIndex = 0;
-        }
-
-        /// <summary>The preset bays by name, with their place in the Bays setting.</summary>
-        public void LoadSettingsBays() {
-            SettingsBays.Clear();
-            int i = 0;
-            foreach (string s in Properties.Settings.Default.Bays?.OfType<string>() ?? Enumerable.Empty<string>()) {
-                if (!string.IsNullOrEmpty(s)) SettingsBays.Add(new Tuple<string, int>(s.Split('|')[0], i));
-                i++;
-            }
         }
 
         public void LoadShapesPaths() {

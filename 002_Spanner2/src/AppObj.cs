@@ -46,8 +46,9 @@ namespace Spanner2 {
             favouriteTables = Properties.Settings.Default.FavouriteTables?.OfType<string>().ToList() ?? new List<string>();
             LoadRecentFiles();
             LoadAppLists();
-            Documents.CollectionChanged += (s, e) => NotifyPropertyChanged(nameof(Documents));
+            Documents.CollectionChanged += (s, e) => { NotifyPropertyChanged(nameof(Documents)); NotifyPropertyChanged(nameof(NoDocumentsVisibility)); };
             StartOpenSpannerWatch();
+            SetAutoSaveTimer();
         }
 
         #region documents

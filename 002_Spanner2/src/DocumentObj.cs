@@ -268,6 +268,8 @@ namespace Spanner2 {
                     else WriteOutDocumentFile();
                 }
             }
+            // A document closed on purpose leaves no auto save behind.
+            try { File.Delete(Path.Combine(AppObj.SpannerFolder, "AutoSave", "D" + id + ".spanner")); } catch { }
             int index = App.Documents.IndexOf(this);
             App.Documents.Remove(this);
             if (App.SelectedDocument == this) App.SelectedDocument = App.Documents.Count == 0 ? null : App.Documents[Math.Max(0, Math.Min(index, App.Documents.Count - 1))];
