@@ -94,7 +94,7 @@ namespace Spanner2 {
                         PlanogramObj clone = doc.ClonePlanogramObject(source);
                         doing = new DoingObj(doc) {
                             doingAction = "Paste Planogram", targetObject = clone,
-                            referenceObject1 = ProductsFor(doc, clone.Fittings.SelectMany(ft => ft.Positions)),
+                            referenceObject1 = ProductsFor(doc, clone.Fittings.SelectMany(ft => ft.Positions), true),
                             referenceObject2 = cut && source.Doc == doc ? source : null
                         };
                     }
@@ -111,10 +111,14 @@ namespace Spanner2 {
 
         /// <summary>The products the positions need that the document lacks (by ID), copied into it; the positions are pointed at the
         /// document's product of their ID.</summary>
-        private List<ProductObj> ProductsFor(DocumentObj doc, IEnumerable<PositionObj> positions) {
+        private List<ProductObj> ProductsFor(DocumentObj doc, IEnumerable<PositionObj> positions, bool register = false) {
             List<ProductObj> added = new List<ProductObj>();
             foreach (PositionObj psn in positions) {
-                if (psn.Product == null || psn.Product.Doc == doc) continue;
+                if (psn.Product == null) continue;
+                if (psn.Product.Doc == doc) {
+                    if (register && !psn.Product.Positions.Contains(psn)) psn.Product.Positions.Add(psn);
+                    continue;
+                }
                 ProductObj have = doc.Products.FirstOrDefault(p => p.ID == psn.Product.ID) ?? added.FirstOrDefault(p => p.ID == psn.Product.ID);
                 if (have == null) {
                     have = psn.Product.Clone(true);
@@ -122,9 +126,10 @@ namespace Spanner2 {
                     have.Positions.Clear();
                     added.Add(have);
                 }
+                // A position the paste's undo step registers itself stays off the products until then.
                 psn.Product.Positions.Remove(psn);
                 psn.Product = have;
-                if (!have.Positions.Contains(psn)) have.Positions.Add(psn);
+                if (register && !have.Positions.Contains(psn)) have.Positions.Add(psn);
             }
             return added;
         }
@@ -232,13 +237,13 @@ namespace Spanner2 {
                     fittings.Add((ft, ftClone, src, clone, ft.X - src.X));
                 }
             }
-            DoingObj cutDoing = cut && sources[0].Planogram != null ? new DoingObj(doc) { doingAction = "Delete Bays", targetObject = sources.Cast<PhysicalObj>().ToList() } : null;
+            DoingObj cutDoing = cut && sources[0].Planogram != null ? new DoingObj(sources[0].Planogram.Doc) { doingAction = "Delete Bays", targetObject = sources.Select(b => new Tuple<PhysicalObj, int>(b, b.Planogram.Bays.IndexOf(b))).ToList() } : null;
             return new DoingObj(doc) {
                 doingAction = bays.Count == 1 ? "Paste Bay" : "Paste Bays",
                 targetObject = bays,
                 referenceObject1 = fittings,
                 referenceObject2 = cutDoing,
-                referenceObject4 = ProductsFor(doc, fittings.SelectMany(f => f.Item2.Positions))
+                referenceObject4 = ProductsFor(doc, fittings.SelectMany(f => f.Item2.Positions), true)
             };
         }
 

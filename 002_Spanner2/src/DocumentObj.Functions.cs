@@ -51,7 +51,7 @@ namespace Spanner2 {
             List<PlanogramObj> plans = FilteredPlans();
             if (plans.Count == 0) return;
             if (MessageBox.Show(SpannerLanguage.Delete + " " + plans.Count + " " + SpannerLanguage.Planograms + "?", "Spanner", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
-            AddAndDo(new DoingObj(this) { doingAction = "Delete Planograms", targetObject = plans, referenceObject1 = plans.Select(p => Planograms.IndexOf(p)).ToList() });
+            AddAndDo(new DoingObj(this) { doingAction = "Delete Planograms", targetObject = plans.Select(p => new Tuple<PlanogramObj, int>(p, Planograms.IndexOf(p))).ToList() });
         }
 
         public void EditPlanogram(PlanogramObj pln) {
@@ -161,7 +161,7 @@ namespace Spanner2 {
 
         public void DeleteProduct(ProductObj product) {
             if (product == null) return;
-            AddAndDo(new DoingObj(this) { doingAction = "Delete Products", referenceObject1 = new List<ProductObj> { product } });
+            AddAndDo(new DoingObj(this) { doingAction = "Delete Product", targetObject = product });
         }
 
         /// <summary>Deletes the products no planogram uses.</summary>
@@ -169,7 +169,7 @@ namespace Spanner2 {
             List<ProductObj> unused = Products.Where(p => p.Positions.Count == 0).ToList();
             if (unused.Count == 0) return;
             if (MessageBox.Show(SpannerLanguage.Delete + " " + unused.Count + " " + SpannerLanguage.Products + "?", "Spanner", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
-            AddAndDo(new DoingObj(this) { doingAction = "Delete Products", referenceObject1 = unused });
+            AddAndDo(new DoingObj(this) { doingAction = "Delete Products", targetObject = unused.Select(p => new DoingObj(this) { doingAction = "Delete Product", targetObject = p }).ToList() });
         }
 
         public void EditProduct(ProductObj product) {
@@ -375,7 +375,7 @@ namespace Spanner2 {
         public CoverageDemandModel NewCoverageModel() => new CoverageDemandModel();
 
         public void ChangeCoverageModel(CoverageDemandModel model, string callID = null) {
-            AddAndDo(new DoingObj(this) { doingAction = "Change Coverage Model", targetObject = this, referenceObject1 = CoverageModel, referenceObject2 = model, callID = callID });
+            AddAndDo(new DoingObj(this) { doingAction = "Change Coverage Demand Model", targetObject = this, referenceObject1 = CoverageModel, referenceObject2 = model, callID = callID });
         }
 
         public void ChangeDemandModel(DemandModelObj model) {
@@ -552,7 +552,7 @@ namespace Spanner2 {
         public void EditImageResource(BitmapSource image) {
             BitmapSource replacement = App.OpenImage();
             if (image == null || replacement == null) return;
-            AddAndDo(new DoingObj(this) { doingAction = "Change Image Resource", targetObject = image, referenceObject1 = replacement, index1 = ImageResources.IndexOf(image) });
+            AddAndDo(new DoingObj(this) { doingAction = "Edit Image Resource", referenceObject1 = image, referenceObject2 = replacement });
         }
 
         /// <summary>Copy, Delete or Edit of an image resource from its menu.</summary>
@@ -740,7 +740,7 @@ namespace Spanner2 {
             DataTable table = library.ProductTable();
             if (table == null) return touched;
             string key = library.KeyCode();
-            var actions = new List<Tuple<ProductObj, string, object>>();
+            var actions = new List<Tuple<ProductObj, string, List<Tuple<PropertyInfo, string, int, object, object>>>>();
             foreach (DataRow row in table.Rows) {
                 string id = table.Columns.Contains(key) ? row[key]?.ToString() : table.Columns.Contains("ID") ? row["ID"]?.ToString() : null;
                 if (string.IsNullOrEmpty(id) || (only != null && !only.Contains(id))) continue;
@@ -751,14 +751,15 @@ namespace Spanner2 {
                     pr = new ProductObj(this);
                     while (pr.Classifications.Count < ClassificationHeadings.Count) pr.Classifications.Add(string.Empty);
                 }
-                List<Tuple<string, string, object, object>> edits = new List<Tuple<string, string, object, object>>();
+                // Each change: the property (null for a classification), its kind, the classification's place, the old and the new value.
+                List<Tuple<PropertyInfo, string, int, object, object>> edits = new List<Tuple<PropertyInfo, string, int, object, object>>();
                 foreach (DataColumn col in table.Columns) {
                     object v = row[col];
                     if (v == DBNull.Value) continue;
                     int ci = ClassificationHeadings.IndexOf(col.ColumnName);
                     if (ci >= 0) {
                         if (isNew) pr.Classifications[ci] = v.ToString();
-                        else if (pr.Classifications[ci] != v.ToString()) edits.Add(new(col.ColumnName, "Classification", pr.Classifications[ci], v.ToString()));
+                        else if (pr.Classifications[ci] != v.ToString()) edits.Add(new(null, "Classifications", ci, pr.Classifications[ci], v.ToString()));
                         continue;
                     }
                     PropertyInfo pi = typeof(ProductObj).GetProperty(col.ColumnName);
@@ -766,11 +767,11 @@ namespace Spanner2 {
                     try {
                         object value = pi.PropertyType == typeof(long) ? (object)(long)Math.Round(Convert.ToDouble(v, CultureInfo.InvariantCulture) * App.ValueScale(col.ColumnName)) : Convert.ChangeType(v, pi.PropertyType, CultureInfo.InvariantCulture);
                         if (isNew) pi.SetValue(pr, value);
-                        else if (!Equals(pi.GetValue(pr), value)) edits.Add(new(col.ColumnName, "Property", pi.GetValue(pr), value));
+                        else if (!Equals(pi.GetValue(pr), value)) edits.Add(new(pi, pi.Name, -1, pi.GetValue(pr), value));
                     }
                     catch { }
                 }
-                if (isNew) { pr.library = library.Name; actions.Add(new(pr, "Add", null)); }
+                if (isNew) { pr.library = library.Name; actions.Add(new(pr, "Add Product", edits)); }
                 else if (edits.Count > 0) actions.Add(new(pr, "Edit", edits));
                 touched.Add(pr);
             }
