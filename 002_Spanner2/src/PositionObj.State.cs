@@ -474,6 +474,50 @@ namespace Spanner2
             capOrientation = capOrientationValue;
             maxStack = Math.Max(0, stack);
         }
+        #region Chest editor
+        // Values the chest position editor shows: unit sizes in the user's units, the free space
+        // around the position in its chest, and which controls apply (true shows them).
+        private double UserUnits(long value)
+        {
+            double multiplier = Planogram?.Doc?.App != null ? Planogram.Doc.App.LinearMultiplier : 1000d;
+            return value / multiplier;
+        }
+        private string Measurement(long value)
+        {
+            return Planogram?.Doc?.App != null ? Planogram.Doc.App.SpannerMeasurementToPhysicalMeasurement(value) : (value / 1000.0).ToString(CultureInfo.InvariantCulture);
+        }
+        public double ItemWidth => UserUnits(FacingWidth(0));
+        public double ItemHeight => UserUnits(FacingHeight(0));
+        public double ItemHorizLength => UserUnits(FacingDepth(0));
+        public double ItemCapHeight => UserUnits(FacingHeight(2));
+        public bool MaxStackHide => verticalFacings > 0;
+        public bool MaxBackHide => rearFacings > 0;
+        public bool MaxCapsHide => sideCapLinearFacings > 0;
+        public bool CapOrientHide => sideCapLinearFacings > 0;
+        public bool SideCapLinearFacingsHide => fitting != null && fitting.FittingType == "Chest";
+        public bool MerchStyleHide => product != null && new[] { product.HasUnitDimensions, product.HasTrayDimensions, product.HasCaseDimensions, product.HasOtherDimensions }.Count(b => b) > 1;
+        public bool OrientationHide => merchStyle == "Unit";
+        public bool PackDepthHide => merchStyle != "Unit";
+        public bool PackHeightHide => merchStyle != "Unit";
+        public string StockCoverDays => DaysCover1DP;
+        // A chest's inside runs from its back wall to its front wall (front at the chest's depth).
+        public string GapToBack => fitting == null ? string.Empty : Measurement(Math.Max(0, Z - fitting.Z - fitting.BackWall));
+        public string GapToFront => fitting == null ? string.Empty : Measurement(Math.Max(0, fitting.Z + fitting.Depth - fitting.FrontWall - (Z + Depth)));
+        /// <summary>
+        /// True when the positions in the same track leave width free between the chest's walls.
+        /// </summary>
+        public bool HasHorizontalGap
+        {
+            get
+            {
+                if (fitting == null) { return false; }
+                long used = fitting.Positions.Where(p => p.Z < Z + Depth && p.Z + p.Depth > Z).Sum(p => p.Width);
+                return fitting.Width - fitting.LeftWall - fitting.RightWall - used > 0;
+            }
+        }
+        public bool HasVerticalGap => fitting != null && fitting.Height - fitting.FloorHeight > Height;
+        #endregion
+
         public object LogicalFixtureData(List<int> classificationIndices)
         {
             return new
