@@ -139,6 +139,8 @@ namespace Spanner2
 
         public long Z2 { get { return Z + Depth; } }
         public long Y2 { get { return Y + Height; } }
+        // The turn of a position standing on a display table, in degrees.
+        public double Rotation { get { return AngleRight / 100.0; } }
         // The fitting's place, which pegboard ordering measures positions from.
         private long FittingY { get { return fitting.Y; } }
         private long FittingX { get { return fitting.X; } }
