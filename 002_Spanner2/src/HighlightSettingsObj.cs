@@ -126,6 +126,27 @@ namespace Spanner2 {
             }
         }
 
+        /// <summary>The legend as a picture: its title, then a swatch and text a line, for exports.</summary>
+        public System.Windows.Media.Imaging.BitmapSource LegendImage() {
+            const double lineHeight = 20, width = 260;
+            DrawingVisual dv = new DrawingVisual();
+            Typeface face = new Typeface("Segoe UI");
+            using (DrawingContext dc = dv.RenderOpen()) {
+                dc.DrawRectangle(Brushes.White, null, new Rect(0, 0, width, lineHeight * (Legend.Count + 1)));
+                dc.DrawText(new FormattedText(LegendTitle ?? string.Empty, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, face, 13, Brushes.Black, 1.0), new Point(4, 2));
+                for (int i = 0; i < Legend.Count; i++) {
+                    Brush b;
+                    try { b = new SolidColorBrush((Color)ColorConverter.ConvertFromString(Legend[i].String2)); } catch { b = Brushes.Silver; }
+                    dc.DrawRectangle(b, new Pen(Brushes.Gray, 0.5), new Rect(4, lineHeight * (i + 1) + 3, 14, 14));
+                    dc.DrawText(new FormattedText(Legend[i].String1 ?? string.Empty, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, face, 12, Brushes.Black, 1.0), new Point(24, lineHeight * (i + 1) + 2));
+                }
+            }
+            var bmp = new System.Windows.Media.Imaging.RenderTargetBitmap((int)width, (int)(lineHeight * (Legend.Count + 1)), 96, 96, PixelFormats.Pbgra32);
+            bmp.Render(dv);
+            bmp.Freeze();
+            return bmp;
+        }
+
         /// <summary>Works out the colours or scale for the document's current data, then colours its products and positions.</summary>
         public void UpdateHighlight(DocumentObj doc) {
             if (doc == null) return;
@@ -211,5 +232,35 @@ namespace Spanner2 {
         }
 
         private bool applying;
+
+        /// <summary>
+        /// The legend as an image: the title, then a colour swatch and the value on each row (an
+        /// unreadable colour drawn slate grey), on white, as the main window draws it beside a copied view.
+        /// </summary>
+        public System.Windows.Media.Imaging.BitmapSource LegendImage() {
+            Typeface typeface = new Typeface("Segoe UI");
+            Typeface boldType = new Typeface(typeface.FontFamily, FontStyles.Normal, FontWeights.Bold, FontStretches.Normal);
+            FormattedText title = new FormattedText(LegendTitle ?? string.Empty, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, boldType, 12, Brushes.Black, 1);
+            List<FormattedText> rows = Legend.Select(ss => new FormattedText(ss.String1 ?? string.Empty, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, typeface, 12, Brushes.Black, 1)).ToList();
+            double width = Math.Max(1, Math.Max(title.Width, rows.Count > 0 ? rows.Max(r => r.Width + r.Height * 1.25) : 0));
+            double y = title.Height * 1.5;
+            DrawingVisual drawingVisual = new DrawingVisual();
+            using (DrawingContext dc = drawingVisual.RenderOpen()) {
+                dc.DrawRectangle(Brushes.White, null, new Rect(0, 0, width, y + rows.Sum(r => r.Height)));
+                dc.DrawText(title, new Point(0, 0));
+                Pen pen = new Pen(Brushes.Black, 0.5);
+                for (int i = 0; i < rows.Count; i++) {
+                    Color colour;
+                    try { colour = (Color)ColorConverter.ConvertFromString(Legend[i].String2); } catch { colour = Colors.SlateGray; }
+                    dc.DrawRectangle(new SolidColorBrush(colour), pen, new Rect(0, y + rows[i].Height * 0.1, rows[i].Height * 0.8, rows[i].Height * 0.8));
+                    dc.DrawText(rows[i], new Point(rows[i].Height * 1.25, y));
+                    y += rows[i].Height;
+                }
+            }
+            var bitmap = new System.Windows.Media.Imaging.RenderTargetBitmap((int)Math.Ceiling(width), (int)Math.Ceiling(y), 96, 96, PixelFormats.Pbgra32);
+            bitmap.Render(drawingVisual);
+            bitmap.Freeze();
+            return bitmap;
+        }
     }
 }

@@ -22,6 +22,8 @@ namespace Spanner2 {
 
         /// <summary>The measure's place in its document's measures (and so in each product's Sales block).</summary>
         public int index;
+        /// <summary>Set on the measure that the coverage model reads as its rate of sale (CoverageDemandModel.PredictSales).</summary>
+        public bool wontMissMetric;
         private string code = string.Empty, shortDescription = string.Empty, longDescription = string.Empty, calculationString = string.Empty;
         private bool hide;
         private ObservableCollection<NumberFormatObj> numberFormats = new ObservableCollection<NumberFormatObj>();
@@ -52,6 +54,8 @@ namespace Spanner2 {
         }
 
         public bool Parsed { get; set; }
+        /// <summary>True for the measure that gives the rate of sale the days cover and demand views format with.</summary>
+        public bool wontMissMetric;
         public List<(string, string, object)> calculation = new List<(string, string, object)>();
         public List<(string, string, double)> criteria = new List<(string, string, double)>();
         /// <summary>The compiled calculation: opcode, operand (a measure's index or a variable), constant.</summary>
