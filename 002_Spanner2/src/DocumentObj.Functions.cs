@@ -344,7 +344,8 @@ namespace Spanner2 {
                 int outletIndex = SelectedPlanogram != null ? (column.isOutlet ? SelectedPlanogram.SelectedOutletIndex : SelectedPlanogram.SelectedChannelIndex) : (column.isOutlet ? DefaultSelectedOutletIndex : DefaultSelectedChannelIndex);
                 if (outletIndex < 0) outletIndex = 0;
                 int sales = outletIndex * measureCount * 4 + (column.isTime1 ? 0 : 2 * measureCount) + (column.isPrevious ? 0 : measureCount) + Measures.IndexOf(measure);
-                NavigatorSalesData.Add(new Tuple<int, NumberFormatObj, double, string, ProductNavigatorSalesDataObj>(sales, measure.SelectedNumberFormat, column.Width, measure.ShortDescription + "\r\n" + (column.isPrevious ? SpannerLanguage.Previous : SpannerLanguage.Latest) + "\r\n" + (column.isTime1 ? Time1 : Time2) + " " + SpannerLanguage.Weeks, column));
+                NavigatorSalesData.Add(new Tuple<int, NumberFormatObj, double, string, ProductNavigatorSalesDataObj>(sales, measure.SelectedNumberFormat, column.Width,
+                    measure.ShortDescription + "\r\n" + (column.isPrevious ? SpannerLanguage.Previous : SpannerLanguage.Latest) + "\r\n" + (column.isTime1 ? Time1 : Time2) + " " + SpannerLanguage.Weeks, column));
             }
             foreach (ProductObj pr in Products) {
                 pr.NavigatorSalesData.Clear();
