@@ -95,13 +95,13 @@ namespace Spanner2
                     {
                         FittingObj fitting = new FittingObj(planogram);
                         string type = XValue(fx, "Type", "FixtureType");
-                        fitting.FittingType = type.Length == 0 || fx.Name.LocalName.Equals("Shelf", StringComparison.OrdinalIgnoreCase) ? "Shelf"
-                            : new[] { "Shelf", "Bar", "Pegboard", "Pegboard Multi", "Chest", "Pallet", "Table", "Curved Shelf" }.FirstOrDefault(t => string.Equals(t, type, StringComparison.OrdinalIgnoreCase)) ?? "Shelf";
                         fitting.Set_x(Dim(fx, "X"));
                         fitting.Set_y(Dim(fx, "Y"));
                         fitting.Set_width(Math.Max(1000, Dim(fx, "Width")));
                         fitting.Set_height(Math.Max(1000, Dim(fx, "Height")));
                         fitting.Set_depth(Math.Max(1000, Dim(fx, "Depth")));
+                        fitting.FittingType = type.Length == 0 || fx.Name.LocalName.Equals("Shelf", StringComparison.OrdinalIgnoreCase) ? "Shelf"
+                            : new[] { "Shelf", "Bar", "Pegboard", "Pegboard Multi", "Chest", "Pallet", "Table", "Curved Shelf" }.FirstOrDefault(t => string.Equals(t, type, StringComparison.OrdinalIgnoreCase)) ?? "Shelf";
                         planogram.Fittings.Add(fitting);
                         foreach (XElement ps in XChildren(fx, "Position"))
                         {

@@ -168,30 +168,32 @@ namespace Spanner2
                             if (planogram != null)
                             {
                                 fitting = new FittingObj(planogram);
-                                fitting.FittingType = FittingTypeFromPSA(f.Count > 1 ? f[1] : "0");
+                                string type = FittingTypeFromPSA(f.Count > 1 ? f[1] : "0");
                                 fitting.Set_x(Dim(4));
                                 fitting.Set_width(Math.Max(1000, Dim(5)));
                                 fitting.Set_y(Dim(6));
-                                if (fitting.FittingType == "Chest") { fitting.floorHeight = Dim(7); fitting.Set_height(Math.Max(1000, Dim(20) + Dim(7))); }
+                                if (type == "Chest") { fitting.floorHeight = Dim(7); fitting.Set_height(Math.Max(1000, Dim(20) + Dim(7))); }
                                 else { fitting.Set_height(Math.Max(1000, Dim(7))); }
                                 fitting.Set_depth(Math.Max(1000, Dim(9)));
                                 if (f.Count > 10 && double.TryParse(f[10], NumberStyles.Any, CultureInfo.InvariantCulture, out double angle)) { fitting.AngleDown = -Convert.ToInt32(angle * 100); }
                                 if (f.Count > 13 && int.TryParse(f[13], out int bgr)) { fitting.Colour = string.Format("#FF{0:X2}{1:X2}{2:X2}", bgr & 255, (bgr >> 8) & 255, (bgr >> 16) & 255); }
                                 fitting.maxMerchDepth = Dim(23);
-                                if (fitting.FittingType == "Shelf") { fitting.maxMerchHeight = Dim(23); fitting.maxMerchDepth = 0; }
-                                if (fitting.FittingType.StartsWith("Pegboard"))
+                                if (type == "Shelf") { fitting.maxMerchHeight = Dim(23); fitting.maxMerchDepth = 0; }
+                                if (type.StartsWith("Pegboard"))
                                 {
-                                    fitting.xHoleSeparation = Dim(15); fitting.yHoleSeparation = Dim(16) * (fitting.FittingType == "Pegboard Multi" ? 2 : 1);
+                                    fitting.xHoleSeparation = Dim(15); fitting.yHoleSeparation = Dim(16) * (type == "Pegboard Multi" ? 2 : 1);
                                     fitting.xHoleOffset = Dim(17); fitting.yHoleOffset = Dim(18);
-                                    if (fitting.FittingType == "Pegboard Multi") { fitting.x2HoleSeparation = Dim(40); fitting.x2HoleOffset = Dim(41); }
+                                    if (type == "Pegboard Multi") { fitting.x2HoleSeparation = Dim(40); fitting.x2HoleOffset = Dim(41); }
                                 }
-                                if (fitting.FittingType == "Chest") { fitting.leftWall = Dim(19); fitting.rightWall = Dim(19); fitting.frontWall = Dim(21); fitting.backWall = Dim(21); }
+                                if (type == "Chest") { fitting.leftWall = Dim(19); fitting.rightWall = Dim(19); fitting.frontWall = Dim(21); fitting.backWall = Dim(21); }
                                 switch (Int(53))
                                 {
                                     case 1: fitting.flow = "Manual"; break;
                                     case 4: fitting.flow = "Spread Even"; break;
                                     default: fitting.flow = f.Count > 56 && f[56] == "1" ? "Right to Left" : "Left to Right"; break;
                                 }
+                                // The type is set once the sizes are in, so a pegboard draws its holes at its size.
+                                fitting.FittingType = type;
                                 planogram.Fittings.Add(fitting);
                             }
                             break;
