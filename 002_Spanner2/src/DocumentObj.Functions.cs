@@ -470,7 +470,11 @@ namespace Spanner2 {
         /// <summary>Asks which numeric property to highlight.</summary>
         public void HighlightProperty() {
             PropertyHighlight ph = new PropertyHighlight() { Owner = App.Main };
-            ph.ShowDialog();
+            // The chosen property is listed with spaces between its words; Indx names its owner.
+            if (ph.ShowDialog() == true && !string.IsNullOrEmpty(ph.PName)) {
+                Type owner = ph.Indx switch { 0 => typeof(PositionObj), 1 => typeof(ProductObj), 2 => typeof(FittingObj), 3 => typeof(BayObj), _ => typeof(PlanogramObj) };
+                HighlightNumericProperty(owner.GetProperty(ph.PName.Replace(" ", string.Empty)), ph.Indx, "Planogram");
+            }
         }
 
         #endregion
