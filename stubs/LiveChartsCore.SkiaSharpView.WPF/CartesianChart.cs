@@ -215,8 +215,9 @@ public class CartesianChart : Control
         chart.Width = width;
         chart.Height = height;
         chart.Series = Series ?? Array.Empty<ISeries>();
-        chart.XAxes = XAxes ?? new ICartesianAxis[] { new Axis() };
-        chart.YAxes = YAxes ?? new ICartesianAxis[] { new Axis() };
+        // The engine needs at least one axis each way; an empty list draws with a default one.
+        chart.XAxes = XAxes != null && XAxes.Any() ? XAxes : new ICartesianAxis[] { new Axis() };
+        chart.YAxes = YAxes != null && YAxes.Any() ? YAxes : new ICartesianAxis[] { new Axis() };
         chart.Sections = Sections ?? Array.Empty<CoreSection>();
         chart.Title = Title;
         chart.LegendPosition = LegendPosition;
@@ -233,6 +234,12 @@ public class CartesianChart : Control
         try
         {
             image = chart.GetImage();
+        }
+        catch (Exception)
+        {
+            // A chart caught half-way through being rebuilt keeps its last picture; the change
+            // that completes it asks for another drawing.
+            return;
         }
         finally
         {
