@@ -566,7 +566,7 @@ namespace Spanner2
                     lines.Add($"  Check: demand kept {Pct(check.Observed)} observed, {Pct(check.Model)} by the model.");
             }
             if (result.Unallocated.Count > 0)
-                lines.Add($"{result.Unallocated.Count} product(s) in no segment, {Pct(result.UnallocatedDemandShare)} of demand: they lose all their demand when they go.");
+                lines.Add($"{result.Unallocated.Count} product(s) in no segment, {Pct(result.UnallocatedDemandShare)} of demand: nothing moves to or from them.");
             if (result.InSeveralSegments.Count > 0)
                 lines.Add($"{result.InSeveralSegments.Count} product(s) in more than one segment: each goes to the first segment that takes it.");
             if (model.ScalesNote != null) lines.Add(model.ScalesNote);
