@@ -11,6 +11,10 @@ namespace Spanner2
         /// <summary>Set while a refresh of the substitutes highlight waits on the dispatcher.</summary>
         public bool substitutionHighlightQueued;
 
+        /// <summary>The clusters and regions the planograms have, for the range tools' planogram coding.</summary>
+        public List<string> PlanogramClusters => Planograms.Select(pln => pln.Cluster ?? string.Empty).Distinct().OrderBy(c => c).ToList();
+        public List<string> PlanogramRegions => Planograms.Select(pln => pln.Region ?? string.Empty).Distinct().OrderBy(r => r).ToList();
+
         // The range tools scatter's axes, as the view shows them; UpdateScatter works the values
         // out and raises their change.
         public double RangeToolsXMin => rangeToolsXMin;
