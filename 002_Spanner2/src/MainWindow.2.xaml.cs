@@ -615,6 +615,10 @@ public partial class MainWindow : Window
                     case "ImageErrors":
                         SpannerApp.ImageErrorCheck();
                         break;
+
+                    case "ImageSearchMethods":
+                        new ImageSearchMethodsX(SpannerApp) { Owner = this }.ShowDialog();
+                        break;
                     
                     case "ImagesOnOff":
                         if (SpannerApp.SelectedDocument != null)
