@@ -406,21 +406,6 @@ namespace Spanner2 {
             catch (Exception ex) { ProcessError(ex, file); return null; }
         }
 
-        /// <summary>Reads an animation's room settings from an environment file (AnimationObj.WriteOutEnvironmentFile writes it).</summary>
-        public void ReadEnvironmentFile(AnimationObj animation, string file) {
-            try {
-                using var zip = System.IO.Compression.ZipFile.OpenRead(file);
-                var entry = zip.GetEntry("Environment.Txt");
-                if (entry == null) return;
-                using StreamReader sr = new StreamReader(entry.Open());
-                string line;
-                while ((line = sr.ReadLine()) != null) {
-                    if (line.StartsWith("Animation|")) animation.ApplySetting(line["Animation|".Length..]);
-                }
-            }
-            catch (Exception ex) { ProcessError(ex, file); }
-        }
-
         #region labels
 
         private List<string> LabelCodeStrings => Properties.Settings.Default.LabelCodes?.OfType<string>().ToList() ?? new List<string>();

@@ -232,35 +232,5 @@ namespace Spanner2 {
         }
 
         private bool applying;
-
-        /// <summary>
-        /// The legend as an image: the title, then a colour swatch and the value on each row (an
-        /// unreadable colour drawn slate grey), on white, as the main window draws it beside a copied view.
-        /// </summary>
-        public System.Windows.Media.Imaging.BitmapSource LegendImage() {
-            Typeface typeface = new Typeface("Segoe UI");
-            Typeface boldType = new Typeface(typeface.FontFamily, FontStyles.Normal, FontWeights.Bold, FontStretches.Normal);
-            FormattedText title = new FormattedText(LegendTitle ?? string.Empty, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, boldType, 12, Brushes.Black, 1);
-            List<FormattedText> rows = Legend.Select(ss => new FormattedText(ss.String1 ?? string.Empty, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, typeface, 12, Brushes.Black, 1)).ToList();
-            double width = Math.Max(1, Math.Max(title.Width, rows.Count > 0 ? rows.Max(r => r.Width + r.Height * 1.25) : 0));
-            double y = title.Height * 1.5;
-            DrawingVisual drawingVisual = new DrawingVisual();
-            using (DrawingContext dc = drawingVisual.RenderOpen()) {
-                dc.DrawRectangle(Brushes.White, null, new Rect(0, 0, width, y + rows.Sum(r => r.Height)));
-                dc.DrawText(title, new Point(0, 0));
-                Pen pen = new Pen(Brushes.Black, 0.5);
-                for (int i = 0; i < rows.Count; i++) {
-                    Color colour;
-                    try { colour = (Color)ColorConverter.ConvertFromString(Legend[i].String2); } catch { colour = Colors.SlateGray; }
-                    dc.DrawRectangle(new SolidColorBrush(colour), pen, new Rect(0, y + rows[i].Height * 0.1, rows[i].Height * 0.8, rows[i].Height * 0.8));
-                    dc.DrawText(rows[i], new Point(rows[i].Height * 1.25, y));
-                    y += rows[i].Height;
-                }
-            }
-            var bitmap = new System.Windows.Media.Imaging.RenderTargetBitmap((int)Math.Ceiling(width), (int)Math.Ceiling(y), 96, 96, PixelFormats.Pbgra32);
-            bitmap.Render(drawingVisual);
-            bitmap.Freeze();
-            return bitmap;
-        }
     }
 }
