@@ -61,6 +61,66 @@ namespace Spanner2
             AddAndDo(new DoingObj(this) { doingAction = "Add View Point", targetObject = animation, referenceObject1 = new AnimationMovementObj(animation, planogram), index1 = animation.Movements.Count });
         }
 
+        /// <summary>
+        /// Each animation for the document file: its settings string, then its images as key and
+        /// PNG in Base64, key, PNG ... (keys as FileImageTuples gives them, "A:index:key").
+        /// </summary>
+        public List<List<string>> AnimationsToFile()
+        {
+            List<List<string>> animations = new List<List<string>>();
+            foreach (AnimationObj animation in Animations)
+            {
+                List<string> entry = new List<string> { animation.SettingsString() };
+                foreach (Tuple<string, BitmapSource> image in animation.FileImageTuples())
+                {
+                    PngBitmapEncoder encoder = new PngBitmapEncoder();
+                    encoder.Frames.Add(BitmapFrame.Create(image.Item2));
+                    using (System.IO.MemoryStream ms = new System.IO.MemoryStream())
+                    {
+                        encoder.Save(ms);
+                        entry.Add(image.Item1);
+                        entry.Add(Convert.ToBase64String(ms.ToArray()));
+                    }
+                }
+                animations.Add(entry);
+            }
+            return animations;
+        }
+
+        /// <summary>Rebuilds the animations that AnimationsToFile wrote, once the planograms are loaded.</summary>
+        public void AnimationsFromFile(List<List<string>> animations)
+        {
+            foreach (List<string> entry in animations ?? new List<List<string>>())
+            {
+                if (entry.Count == 0) continue;
+                AnimationObj animation = new AnimationObj(this);
+                Animations.Add(animation);
+                string prefix = "A:" + (Animations.Count - 1).ToString() + ":";
+                List<Tuple<string, BitmapSource>> images = new List<Tuple<string, BitmapSource>>();
+                for (int i = 1; i + 1 < entry.Count; i += 2)
+                {
+                    BitmapImage bmi = new BitmapImage();
+                    bmi.BeginInit();
+                    bmi.CacheOption = BitmapCacheOption.OnLoad;
+                    bmi.StreamSource = new System.IO.MemoryStream(Convert.FromBase64String(entry[i + 1]));
+                    bmi.EndInit();
+                    bmi.Freeze();
+                    string key = entry[i].StartsWith(prefix) ? entry[i].Substring(prefix.Length) : entry[i];
+                    images.Add(new Tuple<string, BitmapSource>(key, bmi));
+                }
+                // The settings and images are applied the way an edit of the animation is.
+                new DoingObj(this)
+                {
+                    doingAction = "Edit Animation",
+                    targetObject = animation,
+                    referenceObject1 = animation.SettingsString(),
+                    referenceObject2 = entry[0],
+                    referenceObject3 = new List<Tuple<string, BitmapSource>>(),
+                    referenceObject4 = images
+                }.DoingDo(false);
+            }
+        }
+
         private static List<Tuple<string, BitmapSource>> AnimationImages(AnimationObj animation)
         {
             List<Tuple<string, BitmapSource>> images = animation.ImageTuples();

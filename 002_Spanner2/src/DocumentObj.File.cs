@@ -50,6 +50,8 @@ namespace Spanner2 {
         public int SelectedPlanogramIndex { get; set; } = -1;
         /// <summary>The shared image resources, as PNG in Base64.</summary>
         public List<string> ImageResources { get; set; } = new();
+        /// <summary>The animations: each one's settings string, then its images' keys and PNGs in Base64.</summary>
+        public List<List<string>> Animations { get; set; } = new();
 
         public class PlanogramFile {
             public Dictionary<string, JsonElement> Values { get; set; } = new();
@@ -178,7 +180,8 @@ namespace Spanner2 {
                 CoverageModel = CoverageModel?.SettingsString,
                 DemandModelName = DemandModel?.Name, DemandModel = DemandModel?.SettingsString,
                 Products = Products.Select(p => DocumentFile.ValuesOf(p)).ToList(),
-                SelectedPlanogramIndex = selectedPlanogram == null ? -1 : Planograms.IndexOf(selectedPlanogram)
+                SelectedPlanogramIndex = selectedPlanogram == null ? -1 : Planograms.IndexOf(selectedPlanogram),
+                Animations = AnimationsToFile()
             };
             foreach (PlanogramObj pln in Planograms) df.Planograms.Add(PlanogramToFile(pln));
             foreach (BitmapSource bms in ImageResources) {
@@ -317,6 +320,7 @@ namespace Spanner2 {
                 }
 
                 foreach (DocumentFile.PlanogramFile pf in df.Planograms) doc.Planograms.Add(PlanogramFromFile(doc, pf, byID));
+                doc.AnimationsFromFile(df.Animations);
                 foreach (string b64 in df.ImageResources) {
                     try {
                         BitmapImage bmi = new BitmapImage();
