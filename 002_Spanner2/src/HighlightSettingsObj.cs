@@ -232,5 +232,6 @@ namespace Spanner2 {
         }
 
         private bool applying;
+
     }
 }
