@@ -421,7 +421,7 @@ namespace Spanner2
 
 			return string.Join("\n", lines);
 		}
-			/// <summary>
+		/// <summary>
 		/// The products of the document with the given IDs (matched by byID, which ignores case), in the order given;
 		/// each ID that is no product of the document goes into notProducts. No IDs give an empty list.
 		/// </summary>

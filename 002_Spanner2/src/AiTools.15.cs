@@ -166,7 +166,7 @@ namespace Spanner2
 					return null;
 			}
 		}
-			/// <summary>The ways 'Load Images' loads a document's images (its Parameter1).</summary>
+		/// <summary>The ways 'Load Images' loads a document's images (its Parameter1).</summary>
 		private static readonly string[] AutomationLoadImagesModes = { "Missing", "Positions Missing", "Reload", "Reload Positions", "Product by Product", "Positions Product by Product", "Clear" };
 
 		/// <summary>Where an outlet (or else a channel) of the document stands in its list, by name (exactly, else ignoring case); -1 when it has none of that name.</summary>

@@ -500,7 +500,7 @@ public static partial class AiTools
                 return ex.Message;
             }
         }
-                /// <summary>The value f gives, or the type's default where it throws (a settings line that can't be read).</summary>
+        /// <summary>The value f gives, or the type's default where it throws (a settings line that can't be read).</summary>
         private static T TryOrDefault<T>(Func<T> f)
         {
             try { return f(); }

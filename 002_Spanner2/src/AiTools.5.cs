@@ -168,7 +168,7 @@ namespace Spanner2
             // formats it.
             return $"{best.Key} {SubsPercent((double)best.Count() / products.Count)}";
         }
-            /// <summary>Sums over a document's substitute data</summary>
+        /// <summary>Sums over a document's substitute data</summary>
         private static class SubBodyMath
         {
             /// <summary>A product's total demand in the substitute data set at index, 0 where it has none.</summary>

@@ -480,7 +480,7 @@ namespace Spanner2
                    $"{(asDefault ? ", and made the default for new documents" : string.Empty)}." +
                    (model.CalculatedClassifications.Count > 0 ? $" It carries the calculated classifications it uses ({string.Join(", ", model.CalculatedClassifications.Select(c => c.Item1))}), which a document that lacks them is given with the model." : string.Empty);
         }
-            /// <summary>A value of a heading as it is written back to the AI: the empty value as (blank).</summary>
+        /// <summary>A value of a heading as it is written back to the AI: the empty value as (blank).</summary>
         private static string HeadingText(string value) => string.IsNullOrEmpty(value) ? "(blank)" : value;
 
         /// <summary>

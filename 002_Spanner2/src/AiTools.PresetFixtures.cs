@@ -518,7 +518,7 @@ namespace Spanner2 {
 			}
 			return string.Join("\n", ResponseList);
 		}
-			/// <summary>A name squashed for matching: lower case, with spaces, hyphens, underscores and dots left out ("Middle X" gives "middlex").</summary>
+		/// <summary>A name squashed for matching: lower case, with spaces, hyphens, underscores and dots left out ("Middle X" gives "middlex").</summary>
 		private static string fla(string s) => new string((s ?? string.Empty).Where(c => !char.IsWhiteSpace(c) && c != '-' && c != '_' && c != '.').ToArray()).ToLowerInvariant();
 
 		/// <summary>Reads a length in mm, written with the invariant culture and an optional "mm" after it.</summary>

@@ -572,7 +572,7 @@ namespace Spanner2
             using SkiaSharp.SKData jpgData = image.Encode(SkiaSharp.SKEncodedImageFormat.Jpeg, 85);
             return (jpgData.ToArray(), "image/jpeg", w, h);
         }
-            /// <summary>The text of an argument, its name matched without regard to case; null where it is missing or null. A number or true/false comes as its JSON text.</summary>
+        /// <summary>The text of an argument, its name matched without regard to case; null where it is missing or null. A number or true/false comes as its JSON text.</summary>
         private static string fmj(JsonElement arguments, string name)
         {
             if (arguments.ValueKind != JsonValueKind.Object)

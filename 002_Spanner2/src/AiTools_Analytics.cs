@@ -383,7 +383,7 @@ namespace Spanner2
                 return exception.Message;
             }
         }
-            /// <summary>The row a product falls in for a classification dimension: its value of the heading at indx, empty where it has none.</summary>
+        /// <summary>The row a product falls in for a classification dimension: its value of the heading at indx, empty where it has none.</summary>
         private static string GroupingBy(int indx, ProductObj product) => product == null ? string.Empty : ClassValue(product, indx);
 
         /// <summary>A report cell as a number: numbers as they are, number text read with the invariant culture, anything else 0.</summary>
