@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.IO;
 
 namespace Spanner2
 {
@@ -368,6 +369,48 @@ namespace Spanner2
                         double height = app.Main.Grid_MainWorkArea.ActualHeight, width = app.Main.Grid_MainWorkArea.ActualWidth;
                         if (!threeD && height > 20 && width > 0)
                             pln.FitInScreen(height - 20, width, p1.Trim() switch { "Fit Height" => "Height", "Fit Width" => "Width", _ => "All" });
+                        return true;
+                    }
+                case "Import Planograms":
+                    {
+                        // Parameter1 a Spanner document, Parameter2 the names of its planograms to copy in, separated by |.
+                        string file = SpannerFunctions.FilePathSubstitutions(p1.Trim());
+                        List<string> names = p2.Split('|').Select(n => n.Trim()).Where(n => n.Length > 0).ToList();
+                        DocumentObj other = File.Exists(file) && names.Count > 0 ? DocumentObj.ReadDocumentFile(app, file) : null;
+                        List<PlanogramObj> wanted = other?.Planograms.Where(plan => names.Contains(plan.Name)).ToList() ?? new List<PlanogramObj>();
+                        foreach (PlanogramObj source in wanted)
+                        {
+                            // The planogram's products join the document's products of the same ID, or come in as new ones.
+                            PlanogramObj clone = doc.ClonePlanogramObject(source);
+                            List<ProductObj> products = new List<ProductObj>();
+                            foreach (PositionObj psn in clone.Fittings.SelectMany(ft => ft.Positions))
+                            {
+                                ProductObj have = doc.Products.FirstOrDefault(pr => pr.ID == psn.Product.ID) ?? products.FirstOrDefault(pr => pr.ID == psn.Product.ID);
+                                if (have == null) { have = psn.Product.Clone(true); have.Doc = doc; have.Positions.Clear(); products.Add(have); }
+                                psn.Product.Positions.Remove(psn);
+                                psn.Product = have;
+                                if (!have.Positions.Contains(psn)) have.Positions.Add(psn);
+                            }
+                            doc.AddAndDo(new DoingObj(doc) { doingAction = "Import Planogram", targetObject = clone, referenceObject1 = products });
+                        }
+                        return wanted.Count > 0;
+                    }
+                case "Import Fixture":
+                    {
+                        string file = SpannerFunctions.FilePathSubstitutions(p1.Trim());
+                        if (!File.Exists(file) || pln == null)
+                            return false;
+                        doc.ImportFixtureTemplate(file);
+                        return true;
+                    }
+                case "Export PSAs":
+                    {
+                        // Each planogram to its own .psa file, named after it, in the folder Parameter1 names.
+                        string folder = SpannerFunctions.FilePathSubstitutions(p1.Trim());
+                        if (!Directory.Exists(folder) || doc.Planograms.Count == 0)
+                            return false;
+                        foreach (PlanogramObj plan in doc.Planograms)
+                            plan.ExportPSA(Path.Combine(folder, string.Concat(plan.Name.Split(Path.GetInvalidFileNameChars())) + ".psa"));
                         return true;
                     }
                 case "Remove Unused Products":
