@@ -413,6 +413,22 @@ namespace Spanner2
                             plan.ExportPSA(Path.Combine(folder, string.Concat(plan.Name.Split(Path.GetInvalidFileNameChars())) + ".psa"));
                         return true;
                     }
+                case "Load Sales Data":
+                    {
+                        // Parameter2 the interface's automation parameters, separated by backslashes (e.g. Tesco»Tesco).
+                        SalesDataInterfaceObj sdi = app.SalesDataInterfaces.FirstOrDefault(i => i.Name == p1.Trim())
+                            ?? app.SalesDataInterfaces.FirstOrDefault(i => string.Equals(i.Name, p1.Trim(), StringComparison.OrdinalIgnoreCase));
+                        if (sdi == null)
+                            return false;
+                        sdi.automationParameters = p2.Split('\\').Select(x => x.Trim()).Where(x => x.Length > 0).ToList();
+                        try { return sdi.LoadData(); }
+                        finally { sdi.automationParameters = null; }
+                    }
+                case "Open PLNX":
+                    {
+                        string file = SpannerFunctions.FilePathSubstitutions(p1.Trim());
+                        return File.Exists(file) && app.OpenDocument(file) != null;
+                    }
                 case "Remove Unused Products":
                     doc.RemoveUnusedProducts();
                     return true;
