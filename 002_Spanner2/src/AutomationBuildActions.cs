@@ -429,6 +429,49 @@ namespace Spanner2
                         string file = SpannerFunctions.FilePathSubstitutions(p1.Trim());
                         return File.Exists(file) && app.OpenDocument(file) != null;
                     }
+                case "Check Digit":
+                case "Clean Web Text":
+                case "IRI2UPC":
+                case "Remove Characters":
+                    {
+                        // Parameter1 a product property, or a classification's name or index; blank the command's own default.
+                        object source = ProductSource(doc, p1, action.String1 == "Clean Web Text" ? "Name" : "UPC");
+                        if (source == null)
+                            return false;
+                        DoingObj doing = new DoingObj(doc) { doingAction = action.String1, referenceObject1 = source };
+                        if (action.String1 == "Check Digit")
+                        {
+                            // Parameter2 the lengths (7, 12 ...) that get a check digit; blank for all.
+                            doing.referenceObject3 = p2.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries)
+                                .Select(x => int.TryParse(x, NumberStyles.Integer, CultureInfo.InvariantCulture, out int n) ? n : -1).Where(n => n > 0).ToList();
+                        }
+                        else if (action.String1 == "Remove Characters")
+                        {
+                            // Parameter2 how many, then Start (the default) or End.
+                            string[] parts = p2.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                            if (parts.Length == 0 || !int.TryParse(parts[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out int count) || count < 0)
+                                return false;
+                            doing.index1 = count;
+                            doing.doingReference = parts.Length > 1 && parts[1].Equals("End", StringComparison.OrdinalIgnoreCase) ? "End" : "Start";
+                        }
+                        doc.AddAndDo(doing);
+                        return true;
+                    }
+                case "Remove Empty Classifications":
+                case "Refresh Navigator Sales Data":
+                    if (action.String1 == "Refresh Navigator Sales Data")
+                        doc.RefreshNavigatorSalesData();
+                    else
+                    {
+                        // One deletion for each classification that no product has a value of.
+                        List<DoingObj> deletions = Enumerable.Range(0, doc.ClassificationHeadings.Count)
+                            .Where(i => doc.Products.All(pr => i >= pr.Classifications.Count || string.IsNullOrWhiteSpace(pr.Classifications[i])))
+                            .Select(i => new DoingObj(doc) { doingAction = "Delete Classification", index1 = i, doingReference = doc.ClassificationHeadings[i],
+                                referenceObject1 = doc.Products.Select(pr => new Tuple<ProductObj, string>(pr, i < pr.Classifications.Count ? pr.Classifications[i] : string.Empty)).ToList() }).ToList();
+                        if (deletions.Count > 0)
+                            doc.AddAndDo(new DoingObj(doc) { doingAction = "Remove Empty Classifications", referenceObject1 = deletions });
+                    }
+                    return true;
                 case "Remove Unused Products":
                     doc.RemoveUnusedProducts();
                     return true;
@@ -482,6 +525,21 @@ namespace Spanner2
             return text.TrimStart('≠', '!', '=').Split('|').Select(v => v.Trim()).Where(v => v.Length > 0)
                 .Select(v => known.FirstOrDefault(k => k == v) ?? known.FirstOrDefault(k => string.Equals(k, v, StringComparison.OrdinalIgnoreCase)))
                 .Where(v => v != null).Distinct().ToList();
+        }
+
+        /// <summary>
+        /// What a product command works on: a product's text property (its name, spaces aside, ignoring case), else a
+        /// classification by name or index (its index); blank gives the property named by fallback. Null for neither.
+        /// </summary>
+        private static object ProductSource(DocumentObj doc, string parameter, string fallback)
+        {
+            string text = (parameter ?? string.Empty).Trim();
+            System.Reflection.PropertyInfo property = typeof(ProductObj).GetProperties()
+                .FirstOrDefault(pi => pi.PropertyType == typeof(string) && pi.CanWrite && string.Equals(pi.Name, text.Length == 0 ? fallback : text.Replace(" ", string.Empty), StringComparison.OrdinalIgnoreCase));
+            if (property != null)
+                return property;
+            int index = NamedIndex(doc.ClassificationHeadings, text);
+            return index >= 0 ? index : null;
         }
 
         /// <summary>Where a name (exactly, else ignoring case) or an index from 0 stands in a list; -1 for neither.</summary>
