@@ -472,6 +472,43 @@ namespace Spanner2
                             doc.AddAndDo(new DoingObj(doc) { doingAction = "Remove Empty Classifications", referenceObject1 = deletions });
                     }
                     return true;
+                case "Move Classification To":
+                    {
+                        // Parameter2 the index to move to, or End; done as moves of one place each.
+                        int index = NamedIndex(doc.ClassificationHeadings, p1);
+                        int target = p2.Trim().Equals("End", StringComparison.OrdinalIgnoreCase) ? doc.ClassificationHeadings.Count - 1
+                            : int.TryParse(p2.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int given) ? given : -1;
+                        if (index < 0 || target < 0 || target >= doc.ClassificationHeadings.Count)
+                            return false;
+                        for (; index < target; index++)
+                            doc.AddAndDo(new DoingObj(doc) { doingAction = "Move Classification Down", index1 = index, index2 = index + 1 });
+                        for (; index > target; index--)
+                            doc.AddAndDo(new DoingObj(doc) { doingAction = "Move Classification Up", index1 = index, index2 = index - 1 });
+                        return true;
+                    }
+                case "Visual Render":
+                    {
+                        // Hardware or Software; with Hardware, Parameter2 seconds after which it goes back to Software.
+                        bool software = p1.Trim().Equals("Software", StringComparison.OrdinalIgnoreCase);
+                        if (!software && !p1.Trim().Equals("Hardware", StringComparison.OrdinalIgnoreCase))
+                            return false;
+                        System.Windows.Media.RenderOptions.ProcessRenderMode = software ? System.Windows.Interop.RenderMode.SoftwareOnly : System.Windows.Interop.RenderMode.Default;
+                        if (!software && double.TryParse(p2.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double seconds) && seconds > 0)
+                        {
+                            var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(seconds) };
+                            timer.Tick += (sender, e) =>
+                            {
+                                timer.Stop();
+                                System.Windows.Media.RenderOptions.ProcessRenderMode = System.Windows.Interop.RenderMode.SoftwareOnly;
+                                app.CallPropertyChanged(nameof(app.GraphicsMode));
+                                app.CallPropertyChanged(nameof(app.GraphicsModeIndex));
+                            };
+                            timer.Start();
+                        }
+                        app.CallPropertyChanged(nameof(app.GraphicsMode));
+                        app.CallPropertyChanged(nameof(app.GraphicsModeIndex));
+                        return true;
+                    }
                 case "Remove Unused Products":
                     doc.RemoveUnusedProducts();
                     return true;
