@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.IO;
 
 namespace Spanner2
 {
@@ -370,6 +371,144 @@ namespace Spanner2
                             pln.FitInScreen(height - 20, width, p1.Trim() switch { "Fit Height" => "Height", "Fit Width" => "Width", _ => "All" });
                         return true;
                     }
+                case "Import Planograms":
+                    {
+                        // Parameter1 a Spanner document, Parameter2 the names of its planograms to copy in, separated by |.
+                        string file = SpannerFunctions.FilePathSubstitutions(p1.Trim());
+                        List<string> names = p2.Split('|').Select(n => n.Trim()).Where(n => n.Length > 0).ToList();
+                        DocumentObj other = File.Exists(file) && names.Count > 0 ? DocumentObj.ReadDocumentFile(app, file) : null;
+                        List<PlanogramObj> wanted = other?.Planograms.Where(plan => names.Contains(plan.Name)).ToList() ?? new List<PlanogramObj>();
+                        foreach (PlanogramObj source in wanted)
+                        {
+                            // The planogram's products join the document's products of the same ID, or come in as new ones.
+                            PlanogramObj clone = doc.ClonePlanogramObject(source);
+                            List<ProductObj> products = new List<ProductObj>();
+                            foreach (PositionObj psn in clone.Fittings.SelectMany(ft => ft.Positions))
+                            {
+                                ProductObj have = doc.Products.FirstOrDefault(pr => pr.ID == psn.Product.ID) ?? products.FirstOrDefault(pr => pr.ID == psn.Product.ID);
+                                if (have == null) { have = psn.Product.Clone(true); have.Doc = doc; have.Positions.Clear(); products.Add(have); }
+                                psn.Product.Positions.Remove(psn);
+                                psn.Product = have;
+                                if (!have.Positions.Contains(psn)) have.Positions.Add(psn);
+                            }
+                            doc.AddAndDo(new DoingObj(doc) { doingAction = "Import Planogram", targetObject = clone, referenceObject1 = products });
+                        }
+                        return wanted.Count > 0;
+                    }
+                case "Import Fixture":
+                    {
+                        string file = SpannerFunctions.FilePathSubstitutions(p1.Trim());
+                        if (!File.Exists(file) || pln == null)
+                            return false;
+                        doc.ImportFixtureTemplate(file);
+                        return true;
+                    }
+                case "Export PSAs":
+                    {
+                        // Each planogram to its own .psa file, named after it, in the folder Parameter1 names.
+                        string folder = SpannerFunctions.FilePathSubstitutions(p1.Trim());
+                        if (!Directory.Exists(folder) || doc.Planograms.Count == 0)
+                            return false;
+                        foreach (PlanogramObj plan in doc.Planograms)
+                            plan.ExportPSA(Path.Combine(folder, string.Concat(plan.Name.Split(Path.GetInvalidFileNameChars())) + ".psa"));
+                        return true;
+                    }
+                case "Load Sales Data":
+                    {
+                        // Parameter2 the interface's automation parameters, separated by backslashes (e.g. Tesco»Tesco).
+                        SalesDataInterfaceObj sdi = app.SalesDataInterfaces.FirstOrDefault(i => i.Name == p1.Trim())
+                            ?? app.SalesDataInterfaces.FirstOrDefault(i => string.Equals(i.Name, p1.Trim(), StringComparison.OrdinalIgnoreCase));
+                        if (sdi == null)
+                            return false;
+                        sdi.automationParameters = p2.Split('\\').Select(x => x.Trim()).Where(x => x.Length > 0).ToList();
+                        try { return sdi.LoadData(); }
+                        finally { sdi.automationParameters = null; }
+                    }
+                case "Open PLNX":
+                    {
+                        string file = SpannerFunctions.FilePathSubstitutions(p1.Trim());
+                        return File.Exists(file) && app.OpenDocument(file) != null;
+                    }
+                case "Check Digit":
+                case "Clean Web Text":
+                case "IRI2UPC":
+                case "Remove Characters":
+                    {
+                        // Parameter1 a product property, or a classification's name or index; blank the command's own default.
+                        object source = ProductSource(doc, p1, action.String1 == "Clean Web Text" ? "Name" : "UPC");
+                        if (source == null)
+                            return false;
+                        DoingObj doing = new DoingObj(doc) { doingAction = action.String1, referenceObject1 = source };
+                        if (action.String1 == "Check Digit")
+                        {
+                            // Parameter2 the lengths (7, 12 ...) that get a check digit; blank for all.
+                            doing.referenceObject3 = p2.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries)
+                                .Select(x => int.TryParse(x, NumberStyles.Integer, CultureInfo.InvariantCulture, out int n) ? n : -1).Where(n => n > 0).ToList();
+                        }
+                        else if (action.String1 == "Remove Characters")
+                        {
+                            // Parameter2 how many, then Start (the default) or End.
+                            string[] parts = p2.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                            if (parts.Length == 0 || !int.TryParse(parts[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out int count) || count < 0)
+                                return false;
+                            doing.index1 = count;
+                            doing.doingReference = parts.Length > 1 && parts[1].Equals("End", StringComparison.OrdinalIgnoreCase) ? "End" : "Start";
+                        }
+                        doc.AddAndDo(doing);
+                        return true;
+                    }
+                case "Remove Empty Classifications":
+                case "Refresh Navigator Sales Data":
+                    if (action.String1 == "Refresh Navigator Sales Data")
+                        doc.RefreshNavigatorSalesData();
+                    else
+                    {
+                        // One deletion for each classification that no product has a value of.
+                        List<DoingObj> deletions = Enumerable.Range(0, doc.ClassificationHeadings.Count)
+                            .Where(i => doc.Products.All(pr => i >= pr.Classifications.Count || string.IsNullOrWhiteSpace(pr.Classifications[i])))
+                            .Select(i => new DoingObj(doc) { doingAction = "Delete Classification", index1 = i, doingReference = doc.ClassificationHeadings[i],
+                                referenceObject1 = doc.Products.Select(pr => new Tuple<ProductObj, string>(pr, i < pr.Classifications.Count ? pr.Classifications[i] : string.Empty)).ToList() }).ToList();
+                        if (deletions.Count > 0)
+                            doc.AddAndDo(new DoingObj(doc) { doingAction = "Remove Empty Classifications", referenceObject1 = deletions });
+                    }
+                    return true;
+                case "Move Classification To":
+                    {
+                        // Parameter2 the index to move to, or End; done as moves of one place each.
+                        int index = NamedIndex(doc.ClassificationHeadings, p1);
+                        int target = p2.Trim().Equals("End", StringComparison.OrdinalIgnoreCase) ? doc.ClassificationHeadings.Count - 1
+                            : int.TryParse(p2.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int given) ? given : -1;
+                        if (index < 0 || target < 0 || target >= doc.ClassificationHeadings.Count)
+                            return false;
+                        for (; index < target; index++)
+                            doc.AddAndDo(new DoingObj(doc) { doingAction = "Move Classification Down", index1 = index, index2 = index + 1 });
+                        for (; index > target; index--)
+                            doc.AddAndDo(new DoingObj(doc) { doingAction = "Move Classification Up", index1 = index, index2 = index - 1 });
+                        return true;
+                    }
+                case "Visual Render":
+                    {
+                        // Hardware or Software; with Hardware, Parameter2 seconds after which it goes back to Software.
+                        bool software = p1.Trim().Equals("Software", StringComparison.OrdinalIgnoreCase);
+                        if (!software && !p1.Trim().Equals("Hardware", StringComparison.OrdinalIgnoreCase))
+                            return false;
+                        System.Windows.Media.RenderOptions.ProcessRenderMode = software ? System.Windows.Interop.RenderMode.SoftwareOnly : System.Windows.Interop.RenderMode.Default;
+                        if (!software && double.TryParse(p2.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double seconds) && seconds > 0)
+                        {
+                            var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(seconds) };
+                            timer.Tick += (sender, e) =>
+                            {
+                                timer.Stop();
+                                System.Windows.Media.RenderOptions.ProcessRenderMode = System.Windows.Interop.RenderMode.SoftwareOnly;
+                                app.CallPropertyChanged(nameof(app.GraphicsMode));
+                                app.CallPropertyChanged(nameof(app.GraphicsModeIndex));
+                            };
+                            timer.Start();
+                        }
+                        app.CallPropertyChanged(nameof(app.GraphicsMode));
+                        app.CallPropertyChanged(nameof(app.GraphicsModeIndex));
+                        return true;
+                    }
                 case "Remove Unused Products":
                     doc.RemoveUnusedProducts();
                     return true;
@@ -423,6 +562,21 @@ namespace Spanner2
             return text.TrimStart('≠', '!', '=').Split('|').Select(v => v.Trim()).Where(v => v.Length > 0)
                 .Select(v => known.FirstOrDefault(k => k == v) ?? known.FirstOrDefault(k => string.Equals(k, v, StringComparison.OrdinalIgnoreCase)))
                 .Where(v => v != null).Distinct().ToList();
+        }
+
+        /// <summary>
+        /// What a product command works on: a product's text property (its name, spaces aside, ignoring case), else a
+        /// classification by name or index (its index); blank gives the property named by fallback. Null for neither.
+        /// </summary>
+        private static object ProductSource(DocumentObj doc, string parameter, string fallback)
+        {
+            string text = (parameter ?? string.Empty).Trim();
+            System.Reflection.PropertyInfo property = typeof(ProductObj).GetProperties()
+                .FirstOrDefault(pi => pi.PropertyType == typeof(string) && pi.CanWrite && string.Equals(pi.Name, text.Length == 0 ? fallback : text.Replace(" ", string.Empty), StringComparison.OrdinalIgnoreCase));
+            if (property != null)
+                return property;
+            int index = NamedIndex(doc.ClassificationHeadings, text);
+            return index >= 0 ? index : null;
         }
 
         /// <summary>Where a name (exactly, else ignoring case) or an index from 0 stands in a list; -1 for neither.</summary>
