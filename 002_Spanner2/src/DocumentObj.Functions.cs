@@ -51,7 +51,7 @@ namespace Spanner2 {
             List<PlanogramObj> plans = FilteredPlans();
             if (plans.Count == 0) return;
             if (MessageBox.Show(SpannerLanguage.Delete + " " + plans.Count + " " + SpannerLanguage.Planograms + "?", "Spanner", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
-            AddAndDo(new DoingObj(this) { doingAction = "Delete Planograms", targetObject = plans, referenceObject1 = plans.Select(p => Planograms.IndexOf(p)).ToList() });
+            AddAndDo(new DoingObj(this) { doingAction = "Delete Planograms", targetObject = plans.Select(p => new Tuple<PlanogramObj, int>(p, Planograms.IndexOf(p))).ToList() });
         }
 
         public void EditPlanogram(PlanogramObj pln) {
@@ -165,19 +165,9 @@ namespace Spanner2 {
 
         public void CloneProduct(PositionObj position) => CloneProduct(position?.Product);
 
-        /// <summary>Puts another product in every position of a product, as one undoable step.</summary>
-        public void ChangePositionsProduct(ProductObj from, ProductObj to) {
-            if (from == null || to == null || from == to) return;
-            List<DoingObj> doings = from.Positions.ToList().Select(ps => ps.Planogram.ChangePositionProductDoing(ps, to)).Where(d => d != null).ToList();
-            if (doings.Count == 0) return;
-            List<PlanogramObj> plans = from.Positions.Select(ps => ps.Planogram).Distinct().ToList();
-            AddAndDo(new DoingObj(this) { doingAction = "Change Positions Product", targetObject = from, referenceObject1 = doings });
-            foreach (PlanogramObj pln in plans) pln.ReDraw();
-        }
-
         public void DeleteProduct(ProductObj product) {
             if (product == null) return;
-            AddAndDo(new DoingObj(this) { doingAction = "Delete Products", referenceObject1 = new List<ProductObj> { product } });
+            AddAndDo(new DoingObj(this) { doingAction = "Delete Product", targetObject = product });
         }
 
         /// <summary>Deletes the products no planogram uses.</summary>
@@ -185,7 +175,7 @@ namespace Spanner2 {
             List<ProductObj> unused = Products.Where(p => p.Positions.Count == 0).ToList();
             if (unused.Count == 0) return;
             if (MessageBox.Show(SpannerLanguage.Delete + " " + unused.Count + " " + SpannerLanguage.Products + "?", "Spanner", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
-            AddAndDo(new DoingObj(this) { doingAction = "Delete Products", referenceObject1 = unused });
+            AddAndDo(new DoingObj(this) { doingAction = "Delete Products", targetObject = unused.Select(p => new DoingObj(this) { doingAction = "Delete Product", targetObject = p }).ToList() });
         }
 
         public void EditProduct(ProductObj product) {
@@ -285,10 +275,6 @@ namespace Spanner2 {
         /// <summary>The measure demand predictions are shown in: the coverage model's demand measure.</summary>
         public MeasureObj DemandPredictionMeasure => CoverageModel?.DemandMeasure(this);
 
-        /// <summary>Goes up whenever the substitute data changes, so cached substitution results are worked out again.</summary>
-        public int substitutionDataVersion;
-        public bool substitutionHighlightQueued;
-
         /// <summary>The order the measures are worked out in (those they read first).</summary>
         public List<MeasureObj> measuresCalcOrder = new List<MeasureObj>();
 
@@ -350,15 +336,15 @@ namespace Spanner2 {
                 int outletIndex = SelectedPlanogram != null ? (column.isOutlet ? SelectedPlanogram.SelectedOutletIndex : SelectedPlanogram.SelectedChannelIndex) : (column.isOutlet ? DefaultSelectedOutletIndex : DefaultSelectedChannelIndex);
                 if (outletIndex < 0) outletIndex = 0;
                 int sales = outletIndex * measureCount * 4 + (column.isTime1 ? 0 : 2 * measureCount) + (column.isPrevious ? 0 : measureCount) + Measures.IndexOf(measure);
-                NavigatorSalesData.Add(new Tuple<int, NumberFormatObj, double, string, ProductNavigatorSalesDataObj>(sales, measure.SelectedNumberFormat, column.Width, measure.ShortDescription + "\r\n" + (column.isPrevious ? SpannerLanguage.Previous : SpannerLanguage.Latest) + "\r\n" + (column.isTime1 ? Time1 : Time2) + " " + SpannerLanguage.Weeks, column));
+                NavigatorSalesData.Add(new Tuple<int, NumberFormatObj, double, string, ProductNavigatorSalesDataObj>(sales, measure.SelectedNumberFormat, column.Width,
+                    measure.ShortDescription + "\r\n" + (column.isPrevious ? SpannerLanguage.Previous : SpannerLanguage.Latest) + "\r\n" + (column.isTime1 ? Time1 : Time2) + " " + SpannerLanguage.Weeks, column));
             }
+            // Each product reads its values in these columns (a column past a product's sales is skipped).
             foreach (ProductObj pr in Products) {
                 pr.NavigatorSalesData.Clear();
                 foreach (var nd in NavigatorSalesData) {
-                    int i = (int)nd.Item1;
-                    MeasureObj m = Measures.Count > 0 ? Measures[i % Measures.Count] : null;
-                    double v = i < pr.Sales.Length ? pr.Sales[i] : double.NaN;
-                    pr.NavigatorSalesData.Add(new Tuple<double, string, double>(v, m == null ? v.ToString(CultureInfo.CurrentCulture) : m.SelectedNumberFormat.ValueString(v), nd.Item3));
+                    double v = nd.Item1 < pr.Sales.Length ? pr.Sales[nd.Item1] : double.NaN;
+                    pr.NavigatorSalesData.Add(new Tuple<double, string, double>(v, nd.Item2.ValueString(v), nd.Item3));
                 }
             }
             NotifyPropertyChanged(nameof(NavigatorSalesData));
@@ -395,7 +381,7 @@ namespace Spanner2 {
         public CoverageDemandModel NewCoverageModel() => new CoverageDemandModel();
 
         public void ChangeCoverageModel(CoverageDemandModel model, string callID = null) {
-            AddAndDo(new DoingObj(this) { doingAction = "Change Coverage Model", targetObject = this, referenceObject1 = CoverageModel, referenceObject2 = model, callID = callID });
+            AddAndDo(new DoingObj(this) { doingAction = "Change Coverage Demand Model", targetObject = this, referenceObject1 = CoverageModel, referenceObject2 = model, callID = callID });
         }
 
         public void ChangeDemandModel(DemandModelObj model) {
@@ -547,7 +533,11 @@ namespace Spanner2 {
         /// <summary>Asks which numeric property to highlight.</summary>
         public void HighlightProperty() {
             PropertyHighlight ph = new PropertyHighlight() { Owner = App.Main };
-            ph.ShowDialog();
+            // The chosen property is listed with spaces between its words; Indx names its owner.
+            if (ph.ShowDialog() == true && !string.IsNullOrEmpty(ph.PName)) {
+                Type owner = ph.Indx switch { 0 => typeof(PositionObj), 1 => typeof(ProductObj), 2 => typeof(FittingObj), 3 => typeof(BayObj), _ => typeof(PlanogramObj) };
+                HighlightNumericProperty(owner.GetProperty(ph.PName.Replace(" ", string.Empty)), ph.Indx, "Planogram");
+            }
         }
 
         #endregion
@@ -574,7 +564,7 @@ namespace Spanner2 {
         public void EditImageResource(BitmapSource image) {
             BitmapSource replacement = App.OpenImage();
             if (image == null || replacement == null) return;
-            AddAndDo(new DoingObj(this) { doingAction = "Change Image Resource", targetObject = image, referenceObject1 = replacement, index1 = ImageResources.IndexOf(image) });
+            AddAndDo(new DoingObj(this) { doingAction = "Edit Image Resource", referenceObject1 = image, referenceObject2 = replacement });
         }
 
         /// <summary>Copy, Delete or Edit of an image resource from its menu.</summary>
@@ -762,7 +752,7 @@ namespace Spanner2 {
             DataTable table = library.ProductTable();
             if (table == null) return touched;
             string key = library.KeyCode();
-            var actions = new List<Tuple<ProductObj, string, object>>();
+            var actions = new List<Tuple<ProductObj, string, List<Tuple<PropertyInfo, string, int, object, object>>>>();
             foreach (DataRow row in table.Rows) {
                 string id = table.Columns.Contains(key) ? row[key]?.ToString() : table.Columns.Contains("ID") ? row["ID"]?.ToString() : null;
                 if (string.IsNullOrEmpty(id) || (only != null && !only.Contains(id))) continue;
@@ -773,14 +763,15 @@ namespace Spanner2 {
                     pr = new ProductObj(this);
                     while (pr.Classifications.Count < ClassificationHeadings.Count) pr.Classifications.Add(string.Empty);
                 }
-                List<Tuple<string, string, object, object>> edits = new List<Tuple<string, string, object, object>>();
+                // Each change: the property (null for a classification), its kind, the classification's place, the old and the new value.
+                List<Tuple<PropertyInfo, string, int, object, object>> edits = new List<Tuple<PropertyInfo, string, int, object, object>>();
                 foreach (DataColumn col in table.Columns) {
                     object v = row[col];
                     if (v == DBNull.Value) continue;
                     int ci = ClassificationHeadings.IndexOf(col.ColumnName);
                     if (ci >= 0) {
                         if (isNew) pr.Classifications[ci] = v.ToString();
-                        else if (pr.Classifications[ci] != v.ToString()) edits.Add(new(col.ColumnName, "Classification", pr.Classifications[ci], v.ToString()));
+                        else if (pr.Classifications[ci] != v.ToString()) edits.Add(new(null, "Classifications", ci, pr.Classifications[ci], v.ToString()));
                         continue;
                     }
                     PropertyInfo pi = typeof(ProductObj).GetProperty(col.ColumnName);
@@ -788,11 +779,11 @@ namespace Spanner2 {
                     try {
                         object value = pi.PropertyType == typeof(long) ? (object)(long)Math.Round(Convert.ToDouble(v, CultureInfo.InvariantCulture) * App.ValueScale(col.ColumnName)) : Convert.ChangeType(v, pi.PropertyType, CultureInfo.InvariantCulture);
                         if (isNew) pi.SetValue(pr, value);
-                        else if (!Equals(pi.GetValue(pr), value)) edits.Add(new(col.ColumnName, "Property", pi.GetValue(pr), value));
+                        else if (!Equals(pi.GetValue(pr), value)) edits.Add(new(pi, pi.Name, -1, pi.GetValue(pr), value));
                     }
                     catch { }
                 }
-                if (isNew) { pr.library = library.Name; actions.Add(new(pr, "Add", null)); }
+                if (isNew) { pr.library = library.Name; actions.Add(new(pr, "Add Product", edits)); }
                 else if (edits.Count > 0) actions.Add(new(pr, "Edit", edits));
                 touched.Add(pr);
             }
