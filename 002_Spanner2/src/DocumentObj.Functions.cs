@@ -78,7 +78,7 @@ namespace Spanner2 {
         public void PlanogramFilterChanged() {
             foreach (PlanogramSelectionObj f in PlanogramFilter) f.CallPropertyChanged(nameof(PlanogramSelectionObj.Checked));
             NotifyPropertyChanged(nameof(PlanogramFilter));
-            (App?.Main?.TryFindResource("CollectionViewSource_SelectedDocumentPlanograms") as System.Windows.Data.CollectionViewSource)?.View?.Refresh();
+            (App?.Main?.TryFindResource("SelectedDocumentPlanograms") as System.Windows.Data.CollectionViewSource)?.View?.Refresh();
         }
 
         /// <summary>The planograms of a .spanner file, "name (bays)" each, without opening it.</summary>
