@@ -217,6 +217,14 @@ namespace Spanner2
         {
             get { return double.IsFinite(baseSales) ? baseSales.ToString("N1", CultureInfo.CurrentCulture) : string.Empty; }
         }
+        public string IncrementalSalesDisplay
+        {
+            get { return double.IsFinite(incrementalSales) ? incrementalSales.ToString("N1", CultureInfo.CurrentCulture) : string.Empty; }
+        }
+        public string PredictedSalesDisplay
+        {
+            get { return double.IsFinite(predictedSales) ? predictedSales.ToString("N1", CultureInfo.CurrentCulture) : string.Empty; }
+        }
 
         // A change of a packing dimension re-merchandises the fittings that hold the product.
         private void DimensionChanged(string propertyName)
