@@ -1162,10 +1162,6 @@ public partial class MainWindow : Window
                         }
                         break;
 
-                    case "ImageSearchMethods":
-                        new ImageSearchMethodsX(SpannerApp) { Owner = this }.ShowDialog();
-                        break;
-
                     case "Product Image Search":
                     case "Positions Product Image Search":
                         if (SpannerApp.SelectedDocument != null)
