@@ -85,10 +85,10 @@ namespace Spanner2 {
 
         /// <summary>Reads planograms from other .spanner files into this document.</summary>
         public void ImportPlanograms() {
-            OpenFileDialog ofd = new OpenFileDialog { Filter = "Spanner|*.spanner", Multiselect = true };
+            OpenFileDialog ofd = new OpenFileDialog { Filter = "Spanner, PSA, PLNX|*.spanner;*.spnnr;*.psa;*.psd;*.plnx", Multiselect = true };
             if (ofd.ShowDialog() != true) return;
             foreach (string f in ofd.FileNames) {
-                DocumentObj other = ReadDocumentFile(App, f);
+                DocumentObj other = ReadAnyDocumentFile(App, f);
                 if (other == null) continue;
                 foreach (PlanogramObj pln in other.Planograms.ToList()) {
                     PlanogramObj clone = ClonePlanogramObject(pln);
@@ -108,7 +108,7 @@ namespace Spanner2 {
         /// <summary>Reads a fixture template file (a .spanner file's first planogram) into the selected planogram.</summary>
         public void ImportFixtureTemplate(string file) {
             if (SelectedPlanogram == null || !File.Exists(file)) return;
-            DocumentObj other = ReadDocumentFile(App, file);
+            DocumentObj other = ReadAnyDocumentFile(App, file);
             PlanogramObj source = other?.Planograms.FirstOrDefault();
             if (source == null) return;
             App.SpannerClipboard.Clear();
@@ -158,6 +158,16 @@ namespace Spanner2 {
         }
 
         public void CloneProduct(PositionObj position) => CloneProduct(position?.Product);
+
+        /// <summary>Puts another product in every position of a product, as one undoable step.</summary>
+        public void ChangePositionsProduct(ProductObj from, ProductObj to) {
+            if (from == null || to == null || from == to) return;
+            List<DoingObj> doings = from.Positions.ToList().Select(ps => ps.Planogram.ChangePositionProductDoing(ps, to)).Where(d => d != null).ToList();
+            if (doings.Count == 0) return;
+            List<PlanogramObj> plans = from.Positions.Select(ps => ps.Planogram).Distinct().ToList();
+            AddAndDo(new DoingObj(this) { doingAction = "Change Positions Product", targetObject = from, referenceObject1 = doings });
+            foreach (PlanogramObj pln in plans) pln.ReDraw();
+        }
 
         public void DeleteProduct(ProductObj product) {
             if (product == null) return;
@@ -268,6 +278,10 @@ namespace Spanner2 {
 
         /// <summary>The measure demand predictions are shown in: the coverage model's demand measure.</summary>
         public MeasureObj DemandPredictionMeasure => CoverageModel?.DemandMeasure(this);
+
+        /// <summary>Goes up whenever the substitute data changes, so cached substitution results are worked out again.</summary>
+        public int substitutionDataVersion;
+        public bool substitutionHighlightQueued;
 
         /// <summary>The order the measures are worked out in (those they read first).</summary>
         public List<MeasureObj> measuresCalcOrder = new List<MeasureObj>();
@@ -414,6 +428,8 @@ namespace Spanner2 {
         /// <summary>Refreshes the substitution measures after an edit that changes the products or their substitutes.</summary>
         public void SubstitutionMeasuresAfterEdit(string doingAction) {
             substitutionCircles = null;
+            // Substitution measures taken before the edit are stale (RangeSignature compares it).
+            substitutionDataVersion++;
             App?.Main?.RefreshSubstitutesTab();
         }
 
