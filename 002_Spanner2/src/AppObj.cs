@@ -37,6 +37,8 @@ namespace Spanner2 {
 
         public AppObj(MainWindow main) {
             Main = main;
+            // What the lists below load may ask the app for its language or units before MainWindow has it.
+            MainWindow.SharedApp ??= this;
             try { Directory.CreateDirectory(SpannerFolder); } catch { }
             measurementSystem = string.IsNullOrEmpty(Properties.Settings.Default.Measurement) ? "mm" : Properties.Settings.Default.Measurement;
             undoLimit = Properties.Settings.Default.Undos;
