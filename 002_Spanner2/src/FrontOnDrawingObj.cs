@@ -123,10 +123,21 @@ namespace Spanner2
         private string label;
         public string Label { get { return label ?? obj.Label; } set { label = value; NotifyPropertyChanged(); NotifyPropertyChanged("LabelVisibility"); } }
         /// <summary>
-        /// The width a label is wrapped to, in characters of the label font: wide drawings wrap
-        /// less.
+        /// The width a label is wrapped to when laid out at font size 240, chosen so the wrapped
+        /// block has about the drawing's proportions (each character taken as 120 wide and each
+        /// line 320 high), and never narrower than its longest word.
         /// </summary>
-        public double LabelWidth => Height <= 0 ? 1 : Math.Max(1, Math.Sqrt(Math.Max(1, (Label ?? string.Empty).Length) * Width / Height));
+        public double LabelWidth
+        {
+            get
+            {
+                string label = Label ?? string.Empty;
+                if (label.Length == 0 || Width <= 0 || Height <= 0) { return 240; }
+                double textLength = 120.0 * label.Length;
+                double longestWord = 120.0 * label.Split(' ', '\n').Max(w => w.Length);
+                return Math.Max(Math.Max(240, longestWord), Math.Min(textLength, Math.Sqrt(320.0 * textLength * Width / Height)));
+            }
+        }
         public string LabelColour
         {
             get
