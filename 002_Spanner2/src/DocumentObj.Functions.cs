@@ -192,6 +192,8 @@ namespace Spanner2 {
             if (product == null) return;
             if (!add) foreach (ProductObj p in Products.Where(p => p != product && p.SelectedInList)) p.SelectedInList = false;
             product.SelectedInList = true;
+            // A substitutes highlight follows the selected product.
+            SubstitutionHighlight.SelectionChanged(product);
         }
 
         public void DeSelectProduct(ProductObj product) {

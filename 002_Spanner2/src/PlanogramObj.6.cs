@@ -194,6 +194,9 @@ namespace Spanner2
 
                 obj.PhysicalObjectCallPropertyChanged("IsSelectedObject");
                 CallPropertyChanged("SelectionDescription");
+
+                // A substitutes highlight follows the selected product.
+                if (obj is PositionObj selectedPosition && selectedPosition.Product != null) SubstitutionHighlight.SelectionChanged(selectedPosition.Product);
             }
         }
 
