@@ -20,7 +20,7 @@ namespace Spanner2
         {
             AnimationObj clone = new AnimationObj(this);
             // The clone takes the animation's settings, movements, actions, facades, blocks and
-            // images the way an edit of it would be applied.
+            // images the way an edit of it is applied (without the refresh that follows an edit).
             new DoingObj(this)
             {
                 doingAction = "Edit Animation",
@@ -29,7 +29,7 @@ namespace Spanner2
                 referenceObject2 = animation.SettingsString(),
                 referenceObject3 = new List<Tuple<string, BitmapSource>>(),
                 referenceObject4 = AnimationImages(animation)
-            }.DoingDo(false);
+            }.EditAnimation(false);
             clone.Name = animation.Name + " " + SpannerLanguage.Copy;
             AddAndDo(new DoingObj(this) { doingAction = "Clone Animation", targetObject = clone, index1 = Animations.Count });
         }
@@ -117,7 +117,7 @@ namespace Spanner2
                     referenceObject2 = entry[0],
                     referenceObject3 = new List<Tuple<string, BitmapSource>>(),
                     referenceObject4 = images
-                }.DoingDo(false);
+                }.EditAnimation(false);
             }
         }
 
