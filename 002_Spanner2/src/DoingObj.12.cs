@@ -474,7 +474,7 @@ namespace Spanner2
                 if (parts.Length > 3)
                 {
                     animo.Facades.Clear();
-                    foreach (string curr in parts[3].Split("¿"))
+                    foreach (string curr in parts[3].Split("¿", StringSplitOptions.RemoveEmptyEntries))
                     {
                         animo.Facades.Add(new FacadeObj(curr.Split("»")));
                     }
