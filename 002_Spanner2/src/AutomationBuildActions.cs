@@ -509,6 +509,27 @@ namespace Spanner2
                         app.CallPropertyChanged(nameof(app.GraphicsModeIndex));
                         return true;
                     }
+                case "Delete Measure":
+                    {
+                        int index = doc.Measures.ToList().FindIndex(m => m.Code == p1.Trim());
+                        if (index < 0)
+                            index = doc.Measures.ToList().FindIndex(m => string.Equals(m.Code, p1.Trim(), StringComparison.OrdinalIgnoreCase));
+                        if (index < 0)
+                            return false;
+                        doc.AddAndDo(new DoingObj(doc) { doingAction = "Delete Measure", targetObject = doc.Measures[index], index1 = index });
+                        return true;
+                    }
+                case "Delete Outlet":
+                    {
+                        int index = NamedIndex(doc.Outlets, p1);
+                        if (index < 0)
+                            return false;
+                        // Each product's sales of the outlet (four for each measure) are kept for undo.
+                        int block = 4 * doc.Measures.Count;
+                        doc.AddAndDo(new DoingObj(doc) { doingAction = "Delete Outlet", index1 = index, doingReference = doc.Outlets[index],
+                            referenceObject1 = doc.Products.Select(pr => new Tuple<ProductObj, List<double>>(pr, pr.Sales.Skip(index * block).Take(block).ToList())).ToList() });
+                        return true;
+                    }
                 case "Remove Unused Products":
                     doc.RemoveUnusedProducts();
                     return true;
