@@ -530,6 +530,24 @@ namespace Spanner2
                             referenceObject1 = doc.Products.Select(pr => new Tuple<ProductObj, List<double>>(pr, pr.Sales.Skip(index * block).Take(block).ToList())).ToList() });
                         return true;
                     }
+                case "Move Outlet To":
+                case "Move Measure To":
+                    {
+                        // Parameter2 the index to move to, or End; done as swaps with the neighbour above.
+                        bool outlet = action.String1 == "Move Outlet To";
+                        int count = outlet ? doc.Outlets.Count : doc.Measures.Count;
+                        int index = outlet ? NamedIndex(doc.Outlets, p1) : doc.Measures.ToList().FindIndex(m => string.Equals(m.Code, p1.Trim(), StringComparison.OrdinalIgnoreCase));
+                        int target = p2.Trim().Equals("End", StringComparison.OrdinalIgnoreCase) ? count - 1
+                            : int.TryParse(p2.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int given) ? given : -1;
+                        if (index < 0 || target < 0 || target >= count)
+                            return false;
+                        string swap = outlet ? "Move Outlet Up" : "Move Measure Up";
+                        for (int k = index; k > target; k--)
+                            doc.AddAndDo(new DoingObj(doc) { doingAction = swap, index1 = k, index2 = k - 1 });
+                        for (int k = index + 1; k <= target; k++)
+                            doc.AddAndDo(new DoingObj(doc) { doingAction = swap, index1 = k, index2 = k - 1 });
+                        return true;
+                    }
                 case "Remove Unused Products":
                     doc.RemoveUnusedProducts();
                     return true;
