@@ -11,7 +11,6 @@ namespace Spanner2
     // planogram. OpenDocument reads .psa/.psd and .plnx files through DocumentObj.ReadAnyDocumentFile.
     public partial class AppObj
     {
-        public int bayID = 1, pointOfSaleID = 1;
 
         /// <summary>
         /// Takes the selection marks of all of a planogram's selected objects out of the 3-D view.

@@ -2,14 +2,6 @@ namespace Spanner2
 {
     public partial class DocumentObj
     {
-        /// <summary>
-        /// Counts edits of the substitution data, so that substitution measures worked out before
-        /// an edit are seen to be stale (RangeSignature compares it).
-        /// </summary>
-        public long substitutionDataVersion;
-
-        /// <summary>Set while a refresh of the substitutes highlight waits on the dispatcher.</summary>
-        public bool substitutionHighlightQueued;
 
         /// <summary>The clusters and regions the planograms have, for the range tools' planogram coding.</summary>
         public List<string> PlanogramClusters => Planograms.Select(pln => pln.Cluster ?? string.Empty).Distinct().OrderBy(c => c).ToList();
