@@ -41,7 +41,7 @@ public partial class App : Application
         try
         {
             //Get language
-            RegistryKey? spannerKey = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Northwind Software\Spanner");
+            RegistryKey? spannerKey = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Cat Man Toolkit\Spanner");
             // CreateSubKey opens the key, creating it if it is missing, so a first run reads no
             // value and keeps the default UI culture.
             var spannerLanguageValue = spannerKey?.GetValue("SpannerLanguage");
