@@ -106,6 +106,23 @@ namespace Spanner2 {
             }
             if (doing == null) return;
             doc.AddAndDo(doing);
+            // The copies' drawings are made once they are in place; undo and redo then take them out and put them back.
+            switch (doing.targetObject) {
+                case List<FittingObj> fittings when ClipboardTypeIndex == 3:
+                    foreach (PositionObj p in (List<PositionObj>)doing.referenceObject3) p.UpdateDrawings();
+                    break;
+                case List<FittingObj> fittings:
+                    foreach (PositionObj p in fittings.SelectMany(ft => ft.Positions)) p.UpdateDrawings();
+                    break;
+                case List<(BayObj, BayObj, int)> bays:
+                    foreach (var b in bays) b.Item2.InitialiseDrawings();
+                    foreach (var f in (List<(FittingObj, FittingObj, BayObj, BayObj, long)>)doing.referenceObject1) foreach (PositionObj p in f.Item2.Positions) p.UpdateDrawings();
+                    break;
+                case List<PointOfSaleObj> points:
+                    foreach (PointOfSaleObj pos in points) pos.InitialiseDrawings();
+                    break;
+            }
+            doc.SelectedPlanogram?.ReDraw();
             if (cut) { SpannerClipboard.Clear(); ClipboardTypeIndex = 0; clipboardMode = "Copy"; }
         }
 

@@ -238,11 +238,13 @@ namespace Spanner2 {
         /// <summary>Makes a planogram's drawings and lays it out.</summary>
         private void DrawPlanogram(PlanogramObj pln) {
             try {
-                foreach (BayObj bay in pln.Bays) bay.AddDrawings();
+                pln.ReSize();
+                foreach (BayObj bay in pln.Bays) bay.InitialiseDrawings();
                 foreach (FittingObj ft in pln.Fittings) {
-                    ft.AddDrawings();
-                    foreach (PositionObj ps in ft.Positions) ps.AddDrawings();
+                    ft.InitialiseDrawings();
+                    foreach (PositionObj ps in ft.Positions) ps.UpdateDrawings();
                 }
+                foreach (PointOfSaleObj pos in pln.PointsOfSale) pos.InitialiseDrawings();
                 pln.ReDraw();
             }
             catch (Exception ex) { App?.ProcessError(ex, pln.Name); }
