@@ -59,8 +59,14 @@ namespace Spanner2 {
             new PlanogramEditor(pln) { Owner = App.Main }.ShowDialog();
         }
 
-        /// <summary>Edits the details of the filtered planograms together.</summary>
+        /// <summary>Edits the details of the planograms together: the outlet and channel of each, chosen beside their sales
+        /// (AssociateSalesData, one undoable "Planograms Details"). Without outlets or measures, the selected planogram's editor.</summary>
         public void EditPlanogramsDetails() {
+            if (Outlets.Count > 0 && Measures.Count > 0) {
+                AssociateSalesData asd = new AssociateSalesData(this) { Owner = App.Main };
+                if (asd.ShowDialog() == true && asd.doing != null) AddAndDo(asd.doing);
+                return;
+            }
             if (SelectedPlanogram == null) return;
             new PlanogramEditor(SelectedPlanogram) { Owner = App.Main }.ShowDialog();
         }
@@ -72,7 +78,7 @@ namespace Spanner2 {
         public void PlanogramFilterChanged() {
             foreach (PlanogramSelectionObj f in PlanogramFilter) f.CallPropertyChanged(nameof(PlanogramSelectionObj.Checked));
             NotifyPropertyChanged(nameof(PlanogramFilter));
-            (App?.Main?.TryFindResource("CollectionViewSource_SelectedDocumentPlanograms") as System.Windows.Data.CollectionViewSource)?.View?.Refresh();
+            (App?.Main?.TryFindResource("SelectedDocumentPlanograms") as System.Windows.Data.CollectionViewSource)?.View?.Refresh();
         }
 
         /// <summary>The planograms of a .spanner file, "name (bays)" each, without opening it.</summary>
@@ -192,6 +198,8 @@ namespace Spanner2 {
             if (product == null) return;
             if (!add) foreach (ProductObj p in Products.Where(p => p != product && p.SelectedInList)) p.SelectedInList = false;
             product.SelectedInList = true;
+            // A substitutes highlight follows the selected product.
+            SubstitutionHighlight.SelectionChanged(product);
         }
 
         public void DeSelectProduct(ProductObj product) {
@@ -541,7 +549,11 @@ namespace Spanner2 {
         /// <summary>Asks which numeric property to highlight.</summary>
         public void HighlightProperty() {
             PropertyHighlight ph = new PropertyHighlight() { Owner = App.Main };
-            ph.ShowDialog();
+            // The chosen property is listed with spaces between its words; Indx names its owner.
+            if (ph.ShowDialog() == true && !string.IsNullOrEmpty(ph.PName)) {
+                Type owner = ph.Indx switch { 0 => typeof(PositionObj), 1 => typeof(ProductObj), 2 => typeof(FittingObj), 3 => typeof(BayObj), _ => typeof(PlanogramObj) };
+                HighlightNumericProperty(owner.GetProperty(ph.PName.Replace(" ", string.Empty)), ph.Indx, "Planogram");
+            }
         }
 
         #endregion
