@@ -189,7 +189,7 @@ namespace Spanner2 {
             string[] handOvers;
             try { handOvers = Directory.GetFiles(SpannerFolder, "*.open-spanner"); }
             catch { return; }
-            foreach (string handOver in handOvers.OrderBy(f => File.GetCreationTimeUtc(f))) {
+            foreach (string handOver in handOvers.OrderBy(f => { try { return File.GetCreationTimeUtc(f); } catch { return DateTime.MaxValue; } })) {
                 string[] files;
                 try {
                     files = File.ReadAllLines(handOver);
