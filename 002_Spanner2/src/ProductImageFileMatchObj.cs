@@ -14,9 +14,6 @@ namespace Spanner2
         public string filePath;
         public BitmapSource productImage;
 
-        public ProductImageFileMatchObj()
-        {
-        }
         public ProductImageFileMatchObj(ProductObj product, string merchStyle, int side, string filePath)
         {
             this.product = product;

@@ -17,7 +17,6 @@ namespace Spanner2
         public string YHeader;
         public List<Tuple<ProductObj, double>> products = new List<Tuple<ProductObj, double>>();
         public bool hasData => products.Count > 0;
-        public double Total => products.Where(p => double.IsFinite(p.Item2)).Sum(p => p.Item2);
         /// <summary>What the cell shows: its heading, or the count of its products.</summary>
         public string Text => XIndex == -1 ? YHeader ?? string.Empty : YIndex == -1 ? XHeader ?? string.Empty : products.Count.ToString();
         public bool IsHeading => XIndex == -1 || YIndex == -1;
