@@ -78,7 +78,7 @@ namespace Spanner2 {
         public void PlanogramFilterChanged() {
             foreach (PlanogramSelectionObj f in PlanogramFilter) f.CallPropertyChanged(nameof(PlanogramSelectionObj.Checked));
             NotifyPropertyChanged(nameof(PlanogramFilter));
-            (App?.Main?.TryFindResource("CollectionViewSource_SelectedDocumentPlanograms") as System.Windows.Data.CollectionViewSource)?.View?.Refresh();
+            (App?.Main?.TryFindResource("SelectedDocumentPlanograms") as System.Windows.Data.CollectionViewSource)?.View?.Refresh();
         }
 
         /// <summary>The planograms of a .spanner file, "name (bays)" each, without opening it.</summary>
@@ -165,6 +165,16 @@ namespace Spanner2 {
 
         public void CloneProduct(PositionObj position) => CloneProduct(position?.Product);
 
+        /// <summary>Puts another product in every position of a product, as one undoable step.</summary>
+        public void ChangePositionsProduct(ProductObj from, ProductObj to) {
+            if (from == null || to == null || from == to) return;
+            List<DoingObj> doings = from.Positions.ToList().Select(ps => ps.Planogram.ChangePositionProductDoing(ps, to)).Where(d => d != null).ToList();
+            if (doings.Count == 0) return;
+            List<PlanogramObj> plans = from.Positions.Select(ps => ps.Planogram).Distinct().ToList();
+            AddAndDo(new DoingObj(this) { doingAction = "Change Positions Product", targetObject = from, referenceObject1 = doings });
+            foreach (PlanogramObj pln in plans) pln.ReDraw();
+        }
+
         public void DeleteProduct(ProductObj product) {
             if (product == null) return;
             AddAndDo(new DoingObj(this) { doingAction = "Delete Product", targetObject = product });
@@ -188,6 +198,8 @@ namespace Spanner2 {
             if (product == null) return;
             if (!add) foreach (ProductObj p in Products.Where(p => p != product && p.SelectedInList)) p.SelectedInList = false;
             product.SelectedInList = true;
+            // A substitutes highlight follows the selected product.
+            SubstitutionHighlight.SelectionChanged(product);
         }
 
         public void DeSelectProduct(ProductObj product) {
@@ -274,6 +286,10 @@ namespace Spanner2 {
 
         /// <summary>The measure demand predictions are shown in: the coverage model's demand measure.</summary>
         public MeasureObj DemandPredictionMeasure => CoverageModel?.DemandMeasure(this);
+
+        /// <summary>Goes up whenever the substitute data changes, so cached substitution results are worked out again.</summary>
+        public int substitutionDataVersion;
+        public bool substitutionHighlightQueued;
 
         /// <summary>The order the measures are worked out in (those they read first).</summary>
         public List<MeasureObj> measuresCalcOrder = new List<MeasureObj>();
