@@ -7,11 +7,9 @@ using System.Xml.Linq;
 
 namespace Spanner2
 {
-    // The counters that number new bays and points of sale, and the 3-D selection marks of a
-    // planogram. OpenDocument reads .psa/.psd and .plnx files through DocumentObj.ReadAnyDocumentFile.
+    // The 3-D selection marks of a planogram. OpenDocument reads .psa/.psd and .plnx files through DocumentObj.ReadAnyDocumentFile.
     public partial class AppObj
     {
-        public int bayID = 1, pointOfSaleID = 1;
 
         /// <summary>
         /// Takes the selection marks of all of a planogram's selected objects out of the 3-D view.
