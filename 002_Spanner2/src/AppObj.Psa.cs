@@ -7,10 +7,10 @@ using System.Xml.Linq;
 
 namespace Spanner2
 {
-    // The 3-D selection marks of a planogram. OpenDocument reads .psa/.psd and .plnx files through DocumentObj.ReadAnyDocumentFile.
+    // The 3-D selection marks of a planogram. OpenDocument reads .psa/.psd and .plnx files
+    // through DocumentObj.ReadAnyDocumentFile.
     public partial class AppObj
     {
-
         /// <summary>
         /// Takes the selection marks of all of a planogram's selected objects out of the 3-D view.
         /// </summary>
