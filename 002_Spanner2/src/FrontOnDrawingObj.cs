@@ -82,6 +82,7 @@ namespace Spanner2
             UpdateHeightWidthXY();
             UpdateBorderThickness();
             UpdateZ();
+            UpdateFill();
         }
 
         public PhysicalObj ObjectOf => obj;
@@ -167,6 +168,10 @@ namespace Spanner2
             get { return fillImage; }
             set { fillImage = value; NotifyPropertyChanged(); UpdateFill(); }
         }
+        /// <summary>
+        /// What the drawing is filled with: its image when images are shown, a pegboard's holes,
+        /// else its colour.
+        /// </summary>
         public Brush FillBrush
         {
             get { return fillBrush; }
