@@ -430,9 +430,12 @@ namespace Spanner2 {
         /// <summary>Refreshes the substitution measures after an edit that changes the products or their substitutes.</summary>
         public void SubstitutionMeasuresAfterEdit(string doingAction) {
             substitutionCircles = null;
-            // Substitution measures taken before the edit are stale (RangeSignature compares it).
+            // Substitution measures taken before the edit are stale (RangeSignature compares it);
+            // they are worked out again once, after the edits in hand, and the substitutes tab
+            // is refreshed when they are (SubstitutionMeasures.RefreshDone).
             substitutionDataVersion++;
-            App?.Main?.RefreshSubstitutesTab();
+            foreach (PlanogramObj pln in Planograms) pln.substitutionMeasuresStale = true;
+            SubstitutionMeasures.ScheduleRefresh(this);
         }
 
         /// <summary>Asks for a substitute data file and imports it.</summary>
