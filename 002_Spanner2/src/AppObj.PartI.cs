@@ -12,6 +12,5 @@ namespace Spanner2 {
         /// and this gives null, as LKC(string) does.
         /// </summary>
         public int[] LKC(string activationCode, string installationCode) => null;
-
     }
 }
