@@ -468,6 +468,9 @@ namespace Spanner2
                         referenceObject5 = unmatchedRemoved};
 
                     Document.AddUndo(obj);
+                    // The edits are already made, so the substitution measures are worked out
+                    // again here rather than by the undo step.
+                    Document.SubstitutionMeasuresAfterEdit(obj.doingAction);
                 }
 
                 // Unmatched entries are taken off the document only at close. This runs even when
