@@ -548,6 +548,75 @@ namespace Spanner2
                             doc.AddAndDo(new DoingObj(doc) { doingAction = swap, index1 = k, index2 = k - 1 });
                         return true;
                     }
+                case "Trim":
+                case "Left":
+                case "Right":
+                case "Mid":
+                case "Set Text":
+                    {
+                        // Parameter1 a product property, or a classification's name or index; Parameter2 as each command takes it.
+                        object source = p1.Trim().Length == 0 ? null : ProductSource(doc, p1, "Name");
+                        if (source == null)
+                            return false;
+                        string[] numbers = p2.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                        int first = numbers.Length > 0 && int.TryParse(numbers[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out int a) ? Math.Max(0, a) : -1;
+                        int second = numbers.Length > 1 && int.TryParse(numbers[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out int b) ? Math.Max(0, b) : -1;
+                        if ((action.String1 is "Left" or "Right" or "Mid" && first < 0) || (action.String1 == "Mid" && second < 0))
+                            return false;
+                        Func<string, string> change = action.String1 switch
+                        {
+                            "Trim" => v => v.Trim(),
+                            "Left" => v => v[..Math.Min(first, v.Length)],
+                            "Right" => v => v[(v.Length - Math.Min(first, v.Length))..],
+                            "Mid" => v => first >= v.Length ? string.Empty : v.Substring(first, Math.Min(second, v.Length - first)),
+                            _ => v => p2
+                        };
+                        StringChanges(doc, source, change);
+                        return true;
+                    }
+                case "UPC Length":
+                    {
+                        // Leading zeros added or taken off to the length; blank for 8 (codes of 8 digits or fewer) or 13.
+                        int length = int.TryParse(p1.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int n) && n > 0 ? n : 0;
+                        string Fit(string upc)
+                        {
+                            string code = (upc ?? string.Empty).Trim();
+                            int to = length > 0 ? length : code.Length <= 8 ? 8 : 13;
+                            if (code.Length == 0) return code;
+                            if (code.Length < to) return code.PadLeft(to, '0');
+                            while (code.Length > to && code[0] == '0') code = code[1..];
+                            return code;
+                        }
+                        List<Tuple<ProductObj, string, string>> upcs = doc.Products.Select(pr => new Tuple<ProductObj, string, string>(pr, pr.UPC, Fit(pr.UPC))).Where(t => t.Item2 != t.Item3).ToList();
+                        if (upcs.Count > 0)
+                            doc.AddAndDo(new DoingObj(doc) { doingAction = "UPC Length", referenceObject1 = upcs });
+                        return true;
+                    }
+                case "Copy Product Strings":
+                    {
+                        object source = ProductSource(doc, p1, "Name"), target = ProductSource(doc, p2, "Name");
+                        if (source == null || target == null || p1.Trim().Length == 0 || p2.Trim().Length == 0)
+                            return false;
+                        doc.AddAndDo(new DoingObj(doc) { doingAction = "Copy Product Strings", referenceObject1 = source, referenceObject2 = target });
+                        return true;
+                    }
+                case "Concatenate":
+                    {
+                        // Parameter1 the sources separated by spaces (names with spaces in quotes), Parameter2 the target.
+                        List<string> sources = System.Text.RegularExpressions.Regex.Matches(p1, "\"([^\"]*)\"|(\\S+)").Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value).ToList();
+                        if (sources.Count == 0 || p2.Trim().Length == 0)
+                            return false;
+                        doc.AddAndDo(new DoingObj(doc) { doingAction = "Concatenate", referenceObject1 = sources, doingReference = p2.Trim() });
+                        return true;
+                    }
+                case "Times":
+                    {
+                        if (!int.TryParse(p1.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int time1) || !int.TryParse(p2.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int time2))
+                            return false;
+                        doc.Time1 = time1;
+                        doc.Time2 = time2;
+                        return true;
+                    }
                 case "Remove Unused Products":
                     doc.RemoveUnusedProducts();
                     return true;
@@ -616,6 +685,25 @@ namespace Spanner2
                 return property;
             int index = NamedIndex(doc.ClassificationHeadings, text);
             return index >= 0 ? index : null;
+        }
+
+        /// <summary>Changes each product's value of a text property or classification as change says, as one undo step.</summary>
+        private static void StringChanges(DocumentObj doc, object source, Func<string, string> change)
+        {
+            var changes = new List<Tuple<ProductObj, System.Reflection.PropertyInfo, int, string, string>>();
+            foreach (ProductObj pr in doc.Products)
+            {
+                System.Reflection.PropertyInfo property = source as System.Reflection.PropertyInfo;
+                int index = source is int i ? i : -1;
+                if (index >= pr.Classifications.Count)
+                    continue;
+                string old = property != null ? property.GetValue(pr) as string ?? string.Empty : pr.Classifications[index] ?? string.Empty;
+                string now = change(old);
+                if (now != old)
+                    changes.Add(new Tuple<ProductObj, System.Reflection.PropertyInfo, int, string, string>(pr, property, index, old, now));
+            }
+            if (changes.Count > 0)
+                doc.AddAndDo(new DoingObj(doc) { doingAction = "Classifications Import", referenceObject1 = changes, index1 = changes.Count });
         }
 
         /// <summary>Where a name (exactly, else ignoring case) or an index from 0 stands in a list; -1 for neither.</summary>
