@@ -51,7 +51,7 @@ namespace Spanner2 {
             List<PlanogramObj> plans = FilteredPlans();
             if (plans.Count == 0) return;
             if (MessageBox.Show(SpannerLanguage.Delete + " " + plans.Count + " " + SpannerLanguage.Planograms + "?", "Spanner", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
-            AddAndDo(new DoingObj(this) { doingAction = "Delete Planograms", targetObject = plans, referenceObject1 = plans.Select(p => Planograms.IndexOf(p)).ToList() });
+            AddAndDo(new DoingObj(this) { doingAction = "Delete Planograms", targetObject = plans.Select(p => new Tuple<PlanogramObj, int>(p, Planograms.IndexOf(p))).ToList() });
         }
 
         public void EditPlanogram(PlanogramObj pln) {
@@ -59,8 +59,14 @@ namespace Spanner2 {
             new PlanogramEditor(pln) { Owner = App.Main }.ShowDialog();
         }
 
-        /// <summary>Edits the details of the filtered planograms together.</summary>
+        /// <summary>Edits the details of the planograms together: the outlet and channel of each, chosen beside their sales
+        /// (AssociateSalesData, one undoable "Planograms Details"). Without outlets or measures, the selected planogram's editor.</summary>
         public void EditPlanogramsDetails() {
+            if (Outlets.Count > 0 && Measures.Count > 0) {
+                AssociateSalesData asd = new AssociateSalesData(this) { Owner = App.Main };
+                if (asd.ShowDialog() == true && asd.doing != null) AddAndDo(asd.doing);
+                return;
+            }
             if (SelectedPlanogram == null) return;
             new PlanogramEditor(SelectedPlanogram) { Owner = App.Main }.ShowDialog();
         }
@@ -72,7 +78,7 @@ namespace Spanner2 {
         public void PlanogramFilterChanged() {
             foreach (PlanogramSelectionObj f in PlanogramFilter) f.CallPropertyChanged(nameof(PlanogramSelectionObj.Checked));
             NotifyPropertyChanged(nameof(PlanogramFilter));
-            (App?.Main?.TryFindResource("CollectionViewSource_SelectedDocumentPlanograms") as System.Windows.Data.CollectionViewSource)?.View?.Refresh();
+            (App?.Main?.TryFindResource("SelectedDocumentPlanograms") as System.Windows.Data.CollectionViewSource)?.View?.Refresh();
         }
 
         /// <summary>The planograms of a .spanner file, "name (bays)" each, without opening it.</summary>
@@ -171,7 +177,7 @@ namespace Spanner2 {
 
         public void DeleteProduct(ProductObj product) {
             if (product == null) return;
-            AddAndDo(new DoingObj(this) { doingAction = "Delete Products", referenceObject1 = new List<ProductObj> { product } });
+            AddAndDo(new DoingObj(this) { doingAction = "Delete Product", targetObject = product });
         }
 
         /// <summary>Deletes the products no planogram uses.</summary>
@@ -179,7 +185,7 @@ namespace Spanner2 {
             List<ProductObj> unused = Products.Where(p => p.Positions.Count == 0).ToList();
             if (unused.Count == 0) return;
             if (MessageBox.Show(SpannerLanguage.Delete + " " + unused.Count + " " + SpannerLanguage.Products + "?", "Spanner", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
-            AddAndDo(new DoingObj(this) { doingAction = "Delete Products", referenceObject1 = unused });
+            AddAndDo(new DoingObj(this) { doingAction = "Delete Products", targetObject = unused.Select(p => new DoingObj(this) { doingAction = "Delete Product", targetObject = p }).ToList() });
         }
 
         public void EditProduct(ProductObj product) {
@@ -192,6 +198,8 @@ namespace Spanner2 {
             if (product == null) return;
             if (!add) foreach (ProductObj p in Products.Where(p => p != product && p.SelectedInList)) p.SelectedInList = false;
             product.SelectedInList = true;
+            // A substitutes highlight follows the selected product.
+            SubstitutionHighlight.SelectionChanged(product);
         }
 
         public void DeSelectProduct(ProductObj product) {
@@ -344,15 +352,15 @@ namespace Spanner2 {
                 int outletIndex = SelectedPlanogram != null ? (column.isOutlet ? SelectedPlanogram.SelectedOutletIndex : SelectedPlanogram.SelectedChannelIndex) : (column.isOutlet ? DefaultSelectedOutletIndex : DefaultSelectedChannelIndex);
                 if (outletIndex < 0) outletIndex = 0;
                 int sales = outletIndex * measureCount * 4 + (column.isTime1 ? 0 : 2 * measureCount) + (column.isPrevious ? 0 : measureCount) + Measures.IndexOf(measure);
-                NavigatorSalesData.Add(new Tuple<int, NumberFormatObj, double, string, ProductNavigatorSalesDataObj>(sales, measure.SelectedNumberFormat, column.Width, measure.ShortDescription + "\r\n" + (column.isPrevious ? SpannerLanguage.Previous : SpannerLanguage.Latest) + "\r\n" + (column.isTime1 ? Time1 : Time2) + " " + SpannerLanguage.Weeks, column));
+                NavigatorSalesData.Add(new Tuple<int, NumberFormatObj, double, string, ProductNavigatorSalesDataObj>(sales, measure.SelectedNumberFormat, column.Width,
+                    measure.ShortDescription + "\r\n" + (column.isPrevious ? SpannerLanguage.Previous : SpannerLanguage.Latest) + "\r\n" + (column.isTime1 ? Time1 : Time2) + " " + SpannerLanguage.Weeks, column));
             }
+            // Each product reads its values in these columns (a column past a product's sales is skipped).
             foreach (ProductObj pr in Products) {
                 pr.NavigatorSalesData.Clear();
                 foreach (var nd in NavigatorSalesData) {
-                    int i = (int)nd.Item1;
-                    MeasureObj m = Measures.Count > 0 ? Measures[i % Measures.Count] : null;
-                    double v = i < pr.Sales.Length ? pr.Sales[i] : double.NaN;
-                    pr.NavigatorSalesData.Add(new Tuple<double, string, double>(v, m == null ? v.ToString(CultureInfo.CurrentCulture) : m.SelectedNumberFormat.ValueString(v), nd.Item3));
+                    double v = nd.Item1 < pr.Sales.Length ? pr.Sales[nd.Item1] : double.NaN;
+                    pr.NavigatorSalesData.Add(new Tuple<double, string, double>(v, nd.Item2.ValueString(v), nd.Item3));
                 }
             }
             NotifyPropertyChanged(nameof(NavigatorSalesData));
@@ -389,7 +397,7 @@ namespace Spanner2 {
         public CoverageDemandModel NewCoverageModel() => new CoverageDemandModel();
 
         public void ChangeCoverageModel(CoverageDemandModel model, string callID = null) {
-            AddAndDo(new DoingObj(this) { doingAction = "Change Coverage Model", targetObject = this, referenceObject1 = CoverageModel, referenceObject2 = model, callID = callID });
+            AddAndDo(new DoingObj(this) { doingAction = "Change Coverage Demand Model", targetObject = this, referenceObject1 = CoverageModel, referenceObject2 = model, callID = callID });
         }
 
         public void ChangeDemandModel(DemandModelObj model) {
@@ -541,7 +549,11 @@ namespace Spanner2 {
         /// <summary>Asks which numeric property to highlight.</summary>
         public void HighlightProperty() {
             PropertyHighlight ph = new PropertyHighlight() { Owner = App.Main };
-            ph.ShowDialog();
+            // The chosen property is listed with spaces between its words; Indx names its owner.
+            if (ph.ShowDialog() == true && !string.IsNullOrEmpty(ph.PName)) {
+                Type owner = ph.Indx switch { 0 => typeof(PositionObj), 1 => typeof(ProductObj), 2 => typeof(FittingObj), 3 => typeof(BayObj), _ => typeof(PlanogramObj) };
+                HighlightNumericProperty(owner.GetProperty(ph.PName.Replace(" ", string.Empty)), ph.Indx, "Planogram");
+            }
         }
 
         #endregion
@@ -568,7 +580,7 @@ namespace Spanner2 {
         public void EditImageResource(BitmapSource image) {
             BitmapSource replacement = App.OpenImage();
             if (image == null || replacement == null) return;
-            AddAndDo(new DoingObj(this) { doingAction = "Change Image Resource", targetObject = image, referenceObject1 = replacement, index1 = ImageResources.IndexOf(image) });
+            AddAndDo(new DoingObj(this) { doingAction = "Edit Image Resource", referenceObject1 = image, referenceObject2 = replacement });
         }
 
         /// <summary>Copy, Delete or Edit of an image resource from its menu.</summary>
@@ -756,7 +768,7 @@ namespace Spanner2 {
             DataTable table = library.ProductTable();
             if (table == null) return touched;
             string key = library.KeyCode();
-            var actions = new List<Tuple<ProductObj, string, object>>();
+            var actions = new List<Tuple<ProductObj, string, List<Tuple<PropertyInfo, string, int, object, object>>>>();
             foreach (DataRow row in table.Rows) {
                 string id = table.Columns.Contains(key) ? row[key]?.ToString() : table.Columns.Contains("ID") ? row["ID"]?.ToString() : null;
                 if (string.IsNullOrEmpty(id) || (only != null && !only.Contains(id))) continue;
@@ -767,14 +779,15 @@ namespace Spanner2 {
                     pr = new ProductObj(this);
                     while (pr.Classifications.Count < ClassificationHeadings.Count) pr.Classifications.Add(string.Empty);
                 }
-                List<Tuple<string, string, object, object>> edits = new List<Tuple<string, string, object, object>>();
+                // Each change: the property (null for a classification), its kind, the classification's place, the old and the new value.
+                List<Tuple<PropertyInfo, string, int, object, object>> edits = new List<Tuple<PropertyInfo, string, int, object, object>>();
                 foreach (DataColumn col in table.Columns) {
                     object v = row[col];
                     if (v == DBNull.Value) continue;
                     int ci = ClassificationHeadings.IndexOf(col.ColumnName);
                     if (ci >= 0) {
                         if (isNew) pr.Classifications[ci] = v.ToString();
-                        else if (pr.Classifications[ci] != v.ToString()) edits.Add(new(col.ColumnName, "Classification", pr.Classifications[ci], v.ToString()));
+                        else if (pr.Classifications[ci] != v.ToString()) edits.Add(new(null, "Classifications", ci, pr.Classifications[ci], v.ToString()));
                         continue;
                     }
                     PropertyInfo pi = typeof(ProductObj).GetProperty(col.ColumnName);
@@ -782,11 +795,11 @@ namespace Spanner2 {
                     try {
                         object value = pi.PropertyType == typeof(long) ? (object)(long)Math.Round(Convert.ToDouble(v, CultureInfo.InvariantCulture) * App.ValueScale(col.ColumnName)) : Convert.ChangeType(v, pi.PropertyType, CultureInfo.InvariantCulture);
                         if (isNew) pi.SetValue(pr, value);
-                        else if (!Equals(pi.GetValue(pr), value)) edits.Add(new(col.ColumnName, "Property", pi.GetValue(pr), value));
+                        else if (!Equals(pi.GetValue(pr), value)) edits.Add(new(pi, pi.Name, -1, pi.GetValue(pr), value));
                     }
                     catch { }
                 }
-                if (isNew) { pr.library = library.Name; actions.Add(new(pr, "Add", null)); }
+                if (isNew) { pr.library = library.Name; actions.Add(new(pr, "Add Product", edits)); }
                 else if (edits.Count > 0) actions.Add(new(pr, "Edit", edits));
                 touched.Add(pr);
             }
