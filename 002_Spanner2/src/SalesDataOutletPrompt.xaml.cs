@@ -299,9 +299,9 @@ namespace Spanner2
         {
             try
             {
-                if ( sender is JellyButton)
+                if ( sender is FrameworkElement)
                 {
-                    JellyButton jBtn = sender as JellyButton;
+                    FrameworkElement jBtn = sender as FrameworkElement;
                     if ( jBtn.Tag is string )
                     {
                         switch ( (string) jBtn.Tag )
