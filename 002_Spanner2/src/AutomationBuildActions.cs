@@ -617,6 +617,30 @@ namespace Spanner2
                         doc.Time2 = time2;
                         return true;
                     }
+                case "Add Measure":
+                    {
+                        // Parameter1 Code \ Short Description \ Long Description \ Hide \ Calculation String \ Criteria \ Preset Value
+                        // (<backSlash> for a backslash in a field); Parameter2 the number formats, Description \ Format \ Scale each.
+                        string[] fields = Fields(p1);
+                        string code = fields.ElementAtOrDefault(0)?.Trim() ?? string.Empty;
+                        if (code.Length == 0 || string.IsNullOrWhiteSpace(fields.ElementAtOrDefault(1)))
+                            return false;
+                        static string E(string x) => (x ?? string.Empty).Trim().Replace("|", "<pipe>");
+                        string[] formats = Fields(p2);
+                        int formatCount = formats.Length / 3;
+                        List<string> settings = new List<string> { E(code), E(fields[1]), E(fields.ElementAtOrDefault(2)),
+                            string.Equals(fields.ElementAtOrDefault(3)?.Trim(), "True", StringComparison.OrdinalIgnoreCase) ? "Y" : "N",
+                            E(fields.ElementAtOrDefault(4)), E(fields.ElementAtOrDefault(6)), formatCount.ToString(CultureInfo.InvariantCulture) };
+                        settings.AddRange(formats.Take(formatCount * 3).Select(E));
+                        settings.Add("0");
+                        string line = string.Join("|", settings);
+                        int existing = doc.Measures.ToList().FindIndex(m => m.Code == code);
+                        if (existing >= 0)
+                            doc.AddAndDo(new DoingObj(doc) { doingAction = "Edit Measure", index1 = existing, referenceObject1 = doc.Measures[existing].SettingsString(), referenceObject2 = line });
+                        else
+                            doc.AddAndDo(new DoingObj(doc) { doingAction = "Add Measure", index1 = doc.Measures.Count, referenceObject1 = line });
+                        return true;
+                    }
                 case "Remove Unused Products":
                     doc.RemoveUnusedProducts();
                     return true;
@@ -686,6 +710,10 @@ namespace Spanner2
             int index = NamedIndex(doc.ClassificationHeadings, text);
             return index >= 0 ? index : null;
         }
+
+        /// <summary>A parameter's fields, separated by backslashes, with "&lt;backSlash&gt;" for a backslash within a field.</summary>
+        private static string[] Fields(string parameter) =>
+            (parameter ?? string.Empty).Split('\\').Select(f => f.Replace("<backSlash>", "\\")).ToArray();
 
         /// <summary>Changes each product's value of a text property or classification as change says, as one undo step.</summary>
         private static void StringChanges(DocumentObj doc, object source, Func<string, string> change)
