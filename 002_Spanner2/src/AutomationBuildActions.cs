@@ -641,6 +641,17 @@ namespace Spanner2
                             doc.AddAndDo(new DoingObj(doc) { doingAction = "Add Measure", index1 = doc.Measures.Count, referenceObject1 = line });
                         return true;
                     }
+                case "Add Default Classifications":
+                    foreach (string name in (Properties.Settings.Default.Classifications?.OfType<string>() ?? Enumerable.Empty<string>()).Select(c => c.Split('|')[0].Trim()).Where(c => c.Length > 0).Distinct().ToList())
+                        if (!doc.ClassificationHeadings.Contains(name))
+                            doc.AddAndDo(new DoingObj(doc) { doingAction = "Add Classification", index1 = doc.ClassificationHeadings.Count, doingReference = name });
+                    return true;
+                case "Add Default Measures":
+                    // Each setting is a measure's line, led by its code; a measure already in the document is left as it is.
+                    foreach (string line in (Properties.Settings.Default.Measures?.OfType<string>() ?? Enumerable.Empty<string>()).Where(l => !string.IsNullOrWhiteSpace(l)).ToList())
+                        if (!doc.Measures.Any(m => m.Code == line.Split('|')[0]))
+                            doc.AddAndDo(new DoingObj(doc) { doingAction = "Add Measure", index1 = doc.Measures.Count, referenceObject1 = line });
+                    return true;
                 case "Remove Unused Products":
                     doc.RemoveUnusedProducts();
                     return true;
