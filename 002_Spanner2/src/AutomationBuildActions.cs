@@ -652,6 +652,24 @@ namespace Spanner2
                         if (!doc.Measures.Any(m => m.Code == line.Split('|')[0]))
                             doc.AddAndDo(new DoingObj(doc) { doingAction = "Add Measure", index1 = doc.Measures.Count, referenceObject1 = line });
                     return true;
+                case "Colour Products":
+                    {
+                        // A colour as WPF reads it (a name or #AARRGGBB), for every product.
+                        string colour;
+                        try { colour = ((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(p1.Trim())).ToString(); }
+                        catch { return false; }
+                        List<Tuple<ProductObj, string, string>> colours = doc.Products.Where(pr => pr.Colour != colour).Select(pr => new Tuple<ProductObj, string, string>(pr, pr.Colour, colour)).ToList();
+                        if (colours.Count > 0)
+                            doc.AddAndDo(new DoingObj(doc) { doingAction = "Colour Products", referenceObject1 = colours });
+                        return true;
+                    }
+                case "Scale Document":
+                    {
+                        if (!double.TryParse(p1.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double ratio) || !double.IsFinite(ratio) || ratio <= 0)
+                            return false;
+                        doc.AddAndDo(new DoingObj(doc) { doingAction = "Scale Document", referenceObject1 = ratio });
+                        return true;
+                    }
                 case "Remove Unused Products":
                     doc.RemoveUnusedProducts();
                     return true;
