@@ -161,6 +161,23 @@ public sealed class BridgeTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task SpannerClosingWhileACommandWaitsIsReportedAndTheRequestWithdrawn()
+    {
+        var mcp = await StartAsync();
+        Side();
+        await CallAsync(mcp, "get_spanner_tools");
+        side!.Silent = true;
+
+        var call = CallAsync(mcp, "execute_spanner_command", Command("GetPlanograms", "{}"));
+        await Task.Delay(500);
+        spanner!.Kill();
+        spanner.WaitForExit();
+
+        Assert.StartsWith("Error: Spanner closed before replying.", Text(await call));
+        Assert.Empty(Directory.GetFiles(Folder, "cmd_*"));
+    }
+
+    [Fact]
     public async Task StaleFilesAreSweptAtStart()
     {
         Directory.CreateDirectory(Folder);
@@ -180,7 +197,7 @@ public sealed class BridgeTests : IAsyncLifetime
     {
         side?.Dispose();
         if (client != null) await client.DisposeAsync();
-        if (spanner != null) { spanner.Kill(); spanner.Dispose(); }
+        if (spanner != null) { if (!spanner.HasExited) spanner.Kill(); spanner.Dispose(); }
         Directory.Delete(home, true);
     }
 }
