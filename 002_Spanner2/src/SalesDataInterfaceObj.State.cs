@@ -134,9 +134,7 @@ namespace Spanner2
         private string fixedOutlet;
         private string fixedTime;
 
-        public int MeasureRowCol { get { return measureRowCol; } }
         public int OutletRowCol { get { return outletRowCol; } }
-        public int TimeRowCol { get { return timeRowCol; } }
 
         private static List<string> CodeParts(string code)
         {

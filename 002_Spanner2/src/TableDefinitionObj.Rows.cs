@@ -227,17 +227,6 @@ namespace Spanner2
             return sb.ToString();
         }
 
-        /// <summary>The whole table, with its headings, as tab separated text.</summary>
-        public string TabText()
-        {
-            StringBuilder sb = new StringBuilder();
-            for (int level = 0; level < ColumnHeaderLevels; level++)
-                sb.AppendLine((level == 0 ? Name : string.Empty) + "\t" + string.Join("\t", DocumentColumns.Select(c => level < c.ColumnHeaders.Count ? TableColumnObj.HeaderText(c.ColumnHeaders[level]) : string.Empty)));
-            foreach (TableRowObj row in Rows)
-                sb.AppendLine(row.Header + "\t" + string.Join("\t", DocumentColumns.Select(c => row.CellOf(c)?.Text ?? string.Empty)));
-            return sb.ToString();
-        }
-
         public void SelectedCellsToClipboard(bool withHeadings)
         {
             Clipboard.SetText(SelectedCellsText(withHeadings));

@@ -54,7 +54,6 @@ namespace SharpGLTF.Geometry
 
         public TMaterial Material { get; }
         public int VerticesPerPrimitive { get; }
-        public IReadOnlyList<VertexBuilder<TvG, TvM, TvS>> Vertices => vertices;
         public IReadOnlyList<int> Indices => indices;
         IReadOnlyList<IVertexGeometry> IPrimitiveReader<TMaterial>.Geometries => vertices.Select(v => (IVertexGeometry)v.Geometry).ToList();
         IReadOnlyList<IVertexMaterial> IPrimitiveReader<TMaterial>.Materials => vertices.Select(v => (IVertexMaterial)v.Material).ToList();
