@@ -241,15 +241,17 @@ namespace Spanner2 {
         }
 
         /// <summary>The products as CSV for the AI: ID, name and the classifications at the given places (and display values when asked).</summary>
-        public string AiProductsCSV(bool includeDisplayInfo, int[] classificationIndices, IEnumerable<ProductObj> products) {
+        public string AiProductsCSV(bool includeDisplayInfo, int[] salesIndices, IEnumerable<ProductObj> products) {
             static string Q(string s) => s == null ? string.Empty : s.Contains(',') || s.Contains('"') ? "\"" + s.Replace("\"", "\"\"") + "\"" : s;
             List<string> head = new List<string> { "ID", "Name" };
-            head.AddRange((classificationIndices ?? Array.Empty<int>()).Where(i => i >= 0 && i < ClassificationHeadings.Count).Select(i => ClassificationHeadings[i]));
+            // Each sales index is Measures.Count * (outlet * 4 + time * 2 + latest) + measure, as the AI tools work it out.
+            int[] columns = (salesIndices ?? Array.Empty<int>()).Where(i => i >= 0 && Measures.Count > 0 && i / Measures.Count / 4 < Outlets.Count).ToArray();
+            head.AddRange(columns.Select(i => Measures[i % Measures.Count].ShortDescription + " " + Outlets[i / Measures.Count / 4] + " " + ((i / Measures.Count) % 2 == 0 ? Previous : Latest) + " " + ((i / Measures.Count) % 4 < 2 ? Time1 : Time2)));
             if (includeDisplayInfo) head.AddRange(new[] { "Height", "Width", "Depth", "Positions" });
             List<string> lines = new List<string> { string.Join(",", head.Select(Q)) };
             foreach (ProductObj p in products ?? Products) {
                 List<string> row = new List<string> { p.ID, p.Name };
-                row.AddRange((classificationIndices ?? Array.Empty<int>()).Where(i => i >= 0 && i < ClassificationHeadings.Count).Select(i => i < p.Classifications.Count ? p.Classifications[i] : string.Empty));
+                row.AddRange(columns.Select(i => p.Sales != null && i < p.Sales.Length ? p.Sales[i].ToString(CultureInfo.InvariantCulture) : string.Empty));
                 if (includeDisplayInfo) row.AddRange(new[] { App.SpannerMeasurementToPhysicalMeasurement(p.Height), App.SpannerMeasurementToPhysicalMeasurement(p.Width), App.SpannerMeasurementToPhysicalMeasurement(p.Depth), p.Positions.Count.ToString(CultureInfo.InvariantCulture) });
                 lines.Add(string.Join(",", row.Select(Q)));
             }
