@@ -617,6 +617,59 @@ namespace Spanner2
                         doc.Time2 = time2;
                         return true;
                     }
+                case "Add Measure":
+                    {
+                        // Parameter1 Code \ Short Description \ Long Description \ Hide \ Calculation String \ Criteria \ Preset Value
+                        // (<backSlash> for a backslash in a field); Parameter2 the number formats, Description \ Format \ Scale each.
+                        string[] fields = Fields(p1);
+                        string code = fields.ElementAtOrDefault(0)?.Trim() ?? string.Empty;
+                        if (code.Length == 0 || string.IsNullOrWhiteSpace(fields.ElementAtOrDefault(1)))
+                            return false;
+                        static string E(string x) => (x ?? string.Empty).Trim().Replace("|", "<pipe>");
+                        string[] formats = Fields(p2);
+                        int formatCount = formats.Length / 3;
+                        List<string> settings = new List<string> { E(code), E(fields[1]), E(fields.ElementAtOrDefault(2)),
+                            string.Equals(fields.ElementAtOrDefault(3)?.Trim(), "True", StringComparison.OrdinalIgnoreCase) ? "Y" : "N",
+                            E(fields.ElementAtOrDefault(4)), E(fields.ElementAtOrDefault(6)), formatCount.ToString(CultureInfo.InvariantCulture) };
+                        settings.AddRange(formats.Take(formatCount * 3).Select(E));
+                        settings.Add("0");
+                        string line = string.Join("|", settings);
+                        int existing = doc.Measures.ToList().FindIndex(m => m.Code == code);
+                        if (existing >= 0)
+                            doc.AddAndDo(new DoingObj(doc) { doingAction = "Edit Measure", index1 = existing, referenceObject1 = doc.Measures[existing].SettingsString(), referenceObject2 = line });
+                        else
+                            doc.AddAndDo(new DoingObj(doc) { doingAction = "Add Measure", index1 = doc.Measures.Count, referenceObject1 = line });
+                        return true;
+                    }
+                case "Add Default Classifications":
+                    foreach (string name in (Properties.Settings.Default.Classifications?.OfType<string>() ?? Enumerable.Empty<string>()).Select(c => c.Split('|')[0].Trim()).Where(c => c.Length > 0).Distinct().ToList())
+                        if (!doc.ClassificationHeadings.Contains(name))
+                            doc.AddAndDo(new DoingObj(doc) { doingAction = "Add Classification", index1 = doc.ClassificationHeadings.Count, doingReference = name });
+                    return true;
+                case "Add Default Measures":
+                    // Each setting is a measure's line, led by its code; a measure already in the document is left as it is.
+                    foreach (string line in (Properties.Settings.Default.Measures?.OfType<string>() ?? Enumerable.Empty<string>()).Where(l => !string.IsNullOrWhiteSpace(l)).ToList())
+                        if (!doc.Measures.Any(m => m.Code == line.Split('|')[0]))
+                            doc.AddAndDo(new DoingObj(doc) { doingAction = "Add Measure", index1 = doc.Measures.Count, referenceObject1 = line });
+                    return true;
+                case "Colour Products":
+                    {
+                        // A colour as WPF reads it (a name or #AARRGGBB), for every product.
+                        string colour;
+                        try { colour = ((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(p1.Trim())).ToString(); }
+                        catch { return false; }
+                        List<Tuple<ProductObj, string, string>> colours = doc.Products.Where(pr => pr.Colour != colour).Select(pr => new Tuple<ProductObj, string, string>(pr, pr.Colour, colour)).ToList();
+                        if (colours.Count > 0)
+                            doc.AddAndDo(new DoingObj(doc) { doingAction = "Colour Products", referenceObject1 = colours });
+                        return true;
+                    }
+                case "Scale Document":
+                    {
+                        if (!double.TryParse(p1.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double ratio) || !double.IsFinite(ratio) || ratio <= 0)
+                            return false;
+                        doc.AddAndDo(new DoingObj(doc) { doingAction = "Scale Document", referenceObject1 = ratio });
+                        return true;
+                    }
                 case "Remove Unused Products":
                     doc.RemoveUnusedProducts();
                     return true;
@@ -686,6 +739,10 @@ namespace Spanner2
             int index = NamedIndex(doc.ClassificationHeadings, text);
             return index >= 0 ? index : null;
         }
+
+        /// <summary>A parameter's fields, separated by backslashes, with "&lt;backSlash&gt;" for a backslash within a field.</summary>
+        private static string[] Fields(string parameter) =>
+            (parameter ?? string.Empty).Split('\\').Select(f => f.Replace("<backSlash>", "\\")).ToArray();
 
         /// <summary>Changes each product's value of a text property or classification as change says, as one undo step.</summary>
         private static void StringChanges(DocumentObj doc, object source, Func<string, string> change)
