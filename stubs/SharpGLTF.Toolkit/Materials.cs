@@ -10,8 +10,8 @@ namespace SharpGLTF.Materials
     /// <summary>How a material's alpha is read.</summary>
     public enum AlphaMode { OPAQUE, MASK, BLEND }
 
-    /// <summary>The material channels that a builder can hold.</summary>
-    public enum KnownChannel { BaseColor, MetallicRoughness }
+    /// <summary>The material channel that a builder takes an image for.</summary>
+    public enum KnownChannel { BaseColor }
 
     /// <summary>
     /// A material under construction: base colour (and its image), metallic and roughness factors,
@@ -32,7 +32,6 @@ namespace SharpGLTF.Materials
 
         public MaterialBuilder WithChannelImage(KnownChannel channel, MemoryImage image)
         {
-            if (channel != KnownChannel.BaseColor) throw new ArgumentException($"Only {KnownChannel.BaseColor} takes an image.", nameof(channel));
             BaseColorImage = image;
             return this;
         }
