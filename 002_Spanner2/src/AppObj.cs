@@ -209,15 +209,15 @@ namespace Spanner2 {
 
         #region errors
 
-        /// <summary>Reports an error to the user and appends it to the error log in the Spanner folder.</summary>
-        public void ProcessError(Exception ex, string extra = null) {
+        /// <summary>Reports an error to the user (unless show is false) and appends it to the error log in the Spanner folder.</summary>
+        public void ProcessError(Exception ex, string extra = null, bool show = true) {
             if (ex == null) return;
             try {
                 File.AppendAllText(Path.Combine(SpannerFolder, "spanner error.log"), DateTime.Now.ToString("s", CultureInfo.InvariantCulture) + " " + ex.GetType().Name + ": " + ex.Message + (extra == null ? string.Empty : " (" + extra + ")") + "\r\n" + ex.StackTrace + "\r\n");
             }
             catch { }
             string msg = ex.Message + (extra == null ? string.Empty : "\r\n" + extra);
-            ShowError(msg);
+            if (show) ShowError(msg);
         }
 
         public void ProcessError(string message) {

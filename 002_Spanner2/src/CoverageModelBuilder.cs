@@ -105,7 +105,6 @@ namespace Spanner2
             }
 
             // Each segment's demand on the receiving side: the substitution totals of its products.
-            var demandOf = legs.ToDictionary(leg => leg.Product, leg => leg.Total);
             var segmentDemand = new double[model.Segments.Count];
             foreach (var leg in legs) segmentDemand[leg.Segment] += leg.Total;
 
@@ -152,7 +151,7 @@ namespace Spanner2
                 report.Explained = total - lost > 0 ? Math.Min(1, toKnown / (total - lost)) : double.NaN;
                 segment.DefaultLostShare = double.IsFinite(report.LostShare) ? report.LostShare : 0.5;
 
-                ChooseAttributes(document, request, segment, report, segmentLegs, segmentOf, s, demandOf);
+                ChooseAttributes(document, request, segment, report, segmentLegs, segmentOf, s);
 
                 // How much of the segment's demand is alike each product, and how much of its
                 // demand stayed: the curve says how staying falls off as alike demand thins.
@@ -243,7 +242,7 @@ namespace Spanner2
         /// value, per unit of the receiving value's demand.
         /// </summary>
         private static void ChooseAttributes(DocumentObj document, CoverageBuildRequest request, CoverageSegment segment, CoverageSegmentReport report,
-            List<Leg> segmentLegs, Dictionary<ProductObj, int> segmentOf, int s, Dictionary<ProductObj, double> demandOf)
+            List<Leg> segmentLegs, Dictionary<ProductObj, int> segmentOf, int s)
         {
             bool asked = request.Attributes.TryGetValue(segment.Name, out List<string> askedFor) && askedFor != null && askedFor.Count > 0;
             IEnumerable<string> candidates = asked ? askedFor : document.ClassificationHeadings;
@@ -352,7 +351,7 @@ namespace Spanner2
                 if (given != null && given.TryGetValue(attribute.Name, out double w) && double.IsFinite(w) && w >= 0)
                     attribute.Weight = w;
             if (request.FitWeights && segment.Attributes.Count > 0)
-                FitWeights(document, segment, segmentLegs, segmentOf, s, demandOf, given);
+                FitWeights(document, segment, segmentLegs, segmentOf, s, given);
             foreach (CoverageAttribute attribute in segment.Attributes)
                 report.Weights.Add((attribute.Name, attribute.Weight));
         }
@@ -363,7 +362,7 @@ namespace Spanner2
         /// products' demand, would send it.
         /// </summary>
         private static void FitWeights(DocumentObj document, CoverageSegment segment, List<Leg> segmentLegs, Dictionary<ProductObj, int> segmentOf, int s,
-            Dictionary<ProductObj, double> demandOf, Dictionary<string, double> given)
+            Dictionary<string, double> given)
         {
             double[] grid = { 0.25, 0.5, 1, 1.5, 2, 3, 4 };
             // Each product's attribute values and the observed shares of its moving demand are

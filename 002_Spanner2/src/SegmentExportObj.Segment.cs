@@ -31,27 +31,6 @@ namespace Spanner2
             visualExport = export;
         }
 
-        /// <summary>Rebuilds a segment from the fields that SettingsString writes.</summary>
-        public SegmentExportObj(VisualExportObj export, string settingsString) : this(export)
-        {
-            var fields = settingsString.Split('|');
-            if (fields.Length > 0) type = fields[0];
-            if (fields.Length > 4)
-            {
-                double.TryParse(fields[1], NumberStyles.Any, CultureInfo.InvariantCulture, out x);
-                double.TryParse(fields[2], NumberStyles.Any, CultureInfo.InvariantCulture, out x2);
-                double.TryParse(fields[3], NumberStyles.Any, CultureInfo.InvariantCulture, out y);
-                double.TryParse(fields[4], NumberStyles.Any, CultureInfo.InvariantCulture, out y2);
-            }
-            if (fields.Length > 5 && int.TryParse(fields[5], out int count))
-            {
-                for (int i = 0; i < count && 6 + i * 2 < fields.Length; i++)
-                {
-                    Specifications.Add(new StringStringObj(fields[6 + i * 2], 7 + i * 2 < fields.Length ? fields[7 + i * 2] : string.Empty));
-                }
-            }
-        }
-
         private void NotifyPropertyChanged([CallerMemberName] string propertyName = "")
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));

@@ -40,9 +40,6 @@ public class CartesianChart : Control
     public static readonly DependencyProperty LegendPositionProperty =
         DependencyProperty.Register(nameof(LegendPosition), typeof(LegendPosition), typeof(CartesianChart), new PropertyMetadata(LegendPosition.Hidden, OnChartPropertyChanged));
 
-    public static readonly DependencyProperty TooltipPositionProperty =
-        DependencyProperty.Register(nameof(TooltipPosition), typeof(TooltipPosition), typeof(CartesianChart), new PropertyMetadata(TooltipPosition.Hidden, OnChartPropertyChanged));
-
     public static readonly DependencyProperty DrawMarginFrameProperty =
         DependencyProperty.Register(nameof(DrawMarginFrame), typeof(CoreDrawMarginFrame), typeof(CartesianChart), new PropertyMetadata(null, OnChartPropertyChanged));
 
@@ -99,12 +96,6 @@ public class CartesianChart : Control
     {
         get => (LegendPosition)GetValue(LegendPositionProperty);
         set => SetValue(LegendPositionProperty, value);
-    }
-
-    public TooltipPosition TooltipPosition
-    {
-        get => (TooltipPosition)GetValue(TooltipPositionProperty);
-        set => SetValue(TooltipPositionProperty, value);
     }
 
     public CoreDrawMarginFrame DrawMarginFrame
@@ -221,7 +212,6 @@ public class CartesianChart : Control
         chart.Sections = Sections ?? Array.Empty<CoreSection>();
         chart.Title = Title;
         chart.LegendPosition = LegendPosition;
-        chart.TooltipPosition = TooltipPosition;
         chart.DrawMarginFrame = DrawMarginFrame;
         chart.ZoomMode = ZoomMode;
         if (Background is SolidColorBrush b)
