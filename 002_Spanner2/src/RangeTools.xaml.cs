@@ -485,7 +485,7 @@ public partial class RangeTools : Window
                 double yMin = doc.rangeToolsYMinSet ? doc.rangeToolsYMin : dataPoints.Min(fn => fn.y);
                 double yMax = doc.rangeToolsYMaxSet ? doc.rangeToolsYMax : dataPoints.Max(fn => fn.y);
                 // MinMaxMajor gets the data range plus NaN for each bound the user has not fixed.
-                // The last argument is NaN when the major step is fixed by the user and 0 when it
+                // The fifth argument is NaN when the major step is fixed by the user and 0 when it
                 // is not. Below, Item1 is used as the min, Item2 as the max and Item3 as the major
                 // step.
                 var xRangeValues = SpannerFunctions.MinMaxMajor(xMin, xMax, doc.rangeToolsXMinSet ? doc.rangeToolsXMin : double.NaN, doc.rangeToolsXMaxSet ? doc.rangeToolsXMax : double.NaN, doc.rangeToolsXMajorSet ? double.NaN : 0, false);
