@@ -5,13 +5,13 @@ namespace Spanner2
 {
     /// <summary>
     /// A small dialog that shows a message and one button per option, and gives back the text of
-    /// the option chosen (null when the dialog is closed without a choice).
+    /// the option chosen (empty when the dialog is closed without a choice).
     /// </summary>
     public static class DynamicOptionsDialog
     {
         public static string Show(Window owner, string title, string message, string[] options)
         {
-            string chosen = null;
+            string chosen = string.Empty;
             var window = new Window
             {
                 Title = title,
