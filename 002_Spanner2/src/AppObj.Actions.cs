@@ -307,7 +307,7 @@ namespace Spanner2 {
             if (MessageBox.Show(SpannerLanguage.Open + " " + saves.Length + " auto saved " + SpannerLanguage.Document + "(s)?", "Spanner", MessageBoxButton.YesNo) == MessageBoxResult.Yes) {
                 foreach (string s in saves) {
                     DocumentObj doc = OpenDocument(s);
-                    if (doc != null) { doc.filePath = null; doc.IsChanged = true; }
+                    if (doc != null) { doc.filePath = null; doc.IsChanged = true; RemoveFromRecentFiles(s); }
                 }
             }
             foreach (string s in saves) { try { File.Delete(s); } catch { } }

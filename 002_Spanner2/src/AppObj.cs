@@ -24,6 +24,7 @@ namespace Spanner2 {
 
         private void NotifyPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string propertyName = "") {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+            if (propertyName == nameof(IsCloudMcpConnected)) PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(McpColour)));
         }
 
         public void CallPropertyChanged(string propertyName) {
@@ -174,6 +175,7 @@ namespace Spanner2 {
         #region files handed over by a second start
 
         private DispatcherTimer openSpannerTimer;
+        private int mcpSessionsShown;
 
         /// <summary>A second start of Spanner with files to open writes them, one path a line, to a *.open-spanner file in the
         /// Spanner folder and closes (App.Application_Startup). This instance looks for those files every second, opens what they
@@ -181,7 +183,11 @@ namespace Spanner2 {
         private void StartOpenSpannerWatch() {
             if (Application.Current == null) return;
             openSpannerTimer = new DispatcherTimer(DispatcherPriority.Background, Application.Current.Dispatcher) { Interval = TimeSpan.FromSeconds(1) };
-            openSpannerTimer.Tick += (s, e) => PickUpOpenSpannerFiles();
+            openSpannerTimer.Tick += (s, e) => {
+                PickUpOpenSpannerFiles();
+                // The MCP light follows the pairings AIObjects makes and ends in mcpSessions.
+                if (mcpSessions.Count != mcpSessionsShown) { mcpSessionsShown = mcpSessions.Count; NotifyPropertyChanged(nameof(McpColour)); }
+            };
             openSpannerTimer.Start();
         }
 
