@@ -105,12 +105,7 @@ namespace Spanner2
                         {
                             string id = XValue(ps, "ProductID", "ProductId", "ID", "Code");
                             string upc = XValue(ps, "UPC", "GTIN", "EAN", "Barcode");
-                            ProductObj product = doc.Products.FirstOrDefault(pr => id.Length > 0 && pr.ID == id) ?? doc.Products.FirstOrDefault(pr => upc.Length > 0 && pr.UPC == upc);
-                            if (product == null)
-                            {
-                                product = new ProductObj(doc) { ID = id.Length > 0 ? id : upc, UPC = upc };
-                                doc.Products.Add(product);
-                            }
+                            ProductObj product = doc.PositionProduct(id, upc);
                             PositionObj position = new PositionObj(fitting, product);
                             position.Set_x(Dim(ps, "X"));
                             position.Set_y(Dim(ps, "Y"));
@@ -124,21 +119,7 @@ namespace Spanner2
                             product.Positions.Add(position);
                         }
                     }
-                    if (planogram.Bays.Count == 0 && planogram.Fittings.Count > 0)
-                    {
-                        BayObj bay = new BayObj(planogram);
-                        bay.Set_x(planogram.Fittings.Min(ft => ft.X));
-                        bay.Set_width(Math.Max(1000, planogram.Fittings.Max(ft => ft.X2) - bay.X));
-                        bay.Set_height(Math.Max(bay.Height, planogram.Fittings.Max(ft => ft.Y + ft.Height)));
-                        planogram.Bays.Add(bay);
-                    }
-                    planogram.ReSize();
-                    foreach (BayObj bay in planogram.Bays) { bay.InitialiseDrawings(); }
-                    foreach (FittingObj ft in planogram.Fittings)
-                    {
-                        ft.InitialiseDrawings();
-                        foreach (PositionObj psn in ft.Positions) { psn.UpdateDrawings(); }
-                    }
+                    FinishReadPlanogram(planogram);
                 }
             }
             finally

@@ -282,9 +282,6 @@ namespace Spanner2
                 if (frontOnDrawings[0] == null) { frontOnDrawings[0] = new FrontOnDrawingObj(this, 0); }
                 frontOnDrawings[0].AddToPlanogram();
             }
-            // Slot 4 is the label, as on fittings.
-            if (frontOnDrawings[4] == null) { frontOnDrawings[4] = new FrontOnDrawingObj(this); }
-            frontOnDrawings[4].AddToPlanogram();
         }
         public void Initialise3DDrawings()
         {

@@ -98,6 +98,44 @@ namespace Spanner2
                 : extension == ".plnx" ? ReadPLNXFile(app, file) : ReadDocumentFile(app, file);
         }
 
+        /// <summary>
+        /// Sizes and draws a planogram read from a PSA or PLNX file; one without segments gets
+        /// one bay across its fittings.
+        /// </summary>
+        private static void FinishReadPlanogram(PlanogramObj pln)
+        {
+            if (pln.Bays.Count == 0 && pln.Fittings.Count > 0)
+            {
+                BayObj bay = new BayObj(pln);
+                bay.Set_x(pln.Fittings.Min(ft => ft.X));
+                bay.Set_width(Math.Max(1000, pln.Fittings.Max(ft => ft.X2) - bay.X));
+                bay.Set_height(Math.Max(bay.Height, pln.Fittings.Max(ft => ft.Y + ft.Height)));
+                pln.Bays.Add(bay);
+            }
+            pln.ReSize();
+            foreach (BayObj bay in pln.Bays) { bay.InitialiseDrawings(); }
+            foreach (FittingObj ft in pln.Fittings)
+            {
+                ft.InitialiseDrawings();
+                foreach (PositionObj psn in ft.Positions) { psn.UpdateDrawings(); }
+            }
+        }
+
+        /// <summary>
+        /// The product a read position holds, by ID and else by UPC; a new product when the file
+        /// lists none.
+        /// </summary>
+        private ProductObj PositionProduct(string id, string upc)
+        {
+            ProductObj product = Products.FirstOrDefault(pr => id.Length > 0 && pr.ID == id) ?? Products.FirstOrDefault(pr => upc.Length > 0 && pr.UPC == upc);
+            if (product == null)
+            {
+                product = new ProductObj(this) { ID = id.Length > 0 ? id : upc, UPC = upc };
+                Products.Add(product);
+            }
+            return product;
+        }
+
         private static string FittingTypeFromPSA(string code)
         {
             switch (code)
@@ -202,12 +240,7 @@ namespace Spanner2
                             {
                                 string upc = f.Count > 1 ? f[1] : string.Empty;
                                 string id = f.Count > 2 ? f[2] : string.Empty;
-                                ProductObj product = doc.Products.FirstOrDefault(pr => id.Length > 0 && pr.ID == id) ?? doc.Products.FirstOrDefault(pr => upc.Length > 0 && pr.UPC == upc);
-                                if (product == null)
-                                {
-                                    product = new ProductObj(doc) { ID = id.Length > 0 ? id : upc, UPC = upc };
-                                    doc.Products.Add(product);
-                                }
+                                ProductObj product = doc.PositionProduct(id, upc);
                                 PositionObj position = new PositionObj(fitting, product);
                                 position.Set_x(Dim(4));
                                 position.Set_width(Dim(5));
@@ -227,25 +260,7 @@ namespace Spanner2
                             break;
                     }
                 }
-                foreach (PlanogramObj pln in doc.Planograms)
-                {
-                    // A planogram without segments gets one bay across its fittings.
-                    if (pln.Bays.Count == 0 && pln.Fittings.Count > 0)
-                    {
-                        BayObj bay = new BayObj(pln);
-                        bay.Set_x(pln.Fittings.Min(ft => ft.X));
-                        bay.Set_width(Math.Max(1000, pln.Fittings.Max(ft => ft.X2) - bay.X));
-                        bay.Set_height(Math.Max(bay.Height, pln.Fittings.Max(ft => ft.Y + ft.Height)));
-                        pln.Bays.Add(bay);
-                    }
-                    pln.ReSize();
-                    foreach (BayObj bay in pln.Bays) { bay.InitialiseDrawings(); }
-                    foreach (FittingObj ft in pln.Fittings)
-                    {
-                        ft.InitialiseDrawings();
-                        foreach (PositionObj psn in ft.Positions) { psn.UpdateDrawings(); }
-                    }
-                }
+                foreach (PlanogramObj pln in doc.Planograms) { FinishReadPlanogram(pln); }
             }
             finally
             {

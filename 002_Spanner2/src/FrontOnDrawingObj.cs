@@ -353,8 +353,14 @@ namespace Spanner2
                         return;
                 }
             }
-            // Points of sale and labels.
-            X = Px(ox); Width = Px(ow);
+            // Points of sale and labels. A block turned about its left-back edge shows its front
+            // Width × cos wide and, beside it, side 4 (turned right) or side 3 (turned left)
+            // Depth × sin wide, as EncapsulateObj bounds it.
+            double sinRight = Math.Sin(obj.AngleRight * Math.PI / 18000.0), cosRight = Math.Abs(Math.Cos(obj.AngleRight * Math.PI / 18000.0));
+            double frontLeft = ox - obj.Depth * sinRight;
+            if (side == 4) { X = Px(frontLeft + ow * cosRight); Width = Px(obj.Depth * sinRight); }
+            else if (side == 3) { X = Px(ox); Width = Px(-obj.Depth * sinRight); }
+            else { X = Px(frontLeft); Width = Px(ow * cosRight); }
             if (side == 2) { Y = Px(oy + oh * cosDown); Height = Px(obj.Depth * sinDown); }
             else if (side == 0) { Y = Px(oy - obj.Depth * sinDown); Height = Px(obj.Depth * sinDown); }
             else { Y = Px(oy); Height = Px(Math.Max(1000, oh * cosDown)); }

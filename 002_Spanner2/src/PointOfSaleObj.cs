@@ -211,9 +211,6 @@ namespace Spanner2
             while (frontOnDrawings.Count < 5) { frontOnDrawings.Add(null); }
             if (frontOnDrawings[1] == null) { frontOnDrawings[1] = new FrontOnDrawingObj(this, 1); }
             frontOnDrawings[1].AddToPlanogram();
-            // Slot 4 is the label, as on fittings.
-            if (frontOnDrawings[4] == null) { frontOnDrawings[4] = new FrontOnDrawingObj(this); }
-            frontOnDrawings[4].AddToPlanogram();
             // A tilted block also shows its top (tilted back) or bottom (tilted forward).
             if (AngleDown > 0)
             {

@@ -13,13 +13,5 @@ namespace Spanner2
         public int side;
         public string filePath;
         public BitmapSource productImage;
-
-        public ProductImageFileMatchObj(ProductObj product, string merchStyle, int side, string filePath)
-        {
-            this.product = product;
-            this.merchStyle = merchStyle;
-            this.side = side;
-            this.filePath = filePath;
-        }
     }
 }

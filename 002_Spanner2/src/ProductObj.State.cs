@@ -343,35 +343,10 @@ namespace Spanner2
             return (T)extension;
         }
 
-        public bool HasImages => Images != null && Images.Count > 0;
         /// <summary>
         /// The product's value of each classification as the AI matching reads it, one a
         /// heading.
         /// </summary>
         public string[] ClassificationMatches => Classifications == null ? new string[0] : Classifications.ToArray();
-        /// <summary>
-        /// Loads the product's images afresh from the image search methods: for each packing and
-        /// side, the first file found.
-        /// </summary>
-        public void ReloadImages()
-        {
-            string found = " " + SpannerLanguage.Found + " ☺";
-            foreach (string merchStyle in new[] { "Unit", "Tray", "Case", "Other" })
-            {
-                for (int side = 1; side < 7; side++)
-                {
-                    string hit = SearchForImages(merchStyle + side.ToString(CultureInfo.InvariantCulture), true).FirstOrDefault(p => p.EndsWith(found));
-                    if (hit != null)
-                    {
-                        LoadImage(new ProductImageFileMatchObj(this, merchStyle, side, hit.Substring(0, hit.Length - found.Length)));
-                    }
-                }
-            }
-            foreach (PositionObj position in Positions)
-            {
-                position.SideBrushes.Clear();
-                foreach (string imageKey in Images.Keys.ToList()) { position.ProductImageUpdated(imageKey); }
-            }
-        }
     }
 }
