@@ -249,7 +249,7 @@ namespace Spanner2
                                 position.Set_z(Dim(8));
                                 position.Set_depth(Dim(9));
                                 string style = Int(13) == 1 ? "Tray" : Int(13) == 2 ? "Case" : Int(13) == 4 ? "Other" : "Unit";
-                                if (position.NewStyleHasDimensions(style)) { position.SetMerchStyle(style, false, "MerchStyle"); }
+                                position.SetMerchStyle(style, false, "MerchStyle");
                                 position.Orientation = position.OreintationFromPSA(Int(29));
                                 position.SetFacingsFromPSA(Math.Max(1, Int(14)), Math.Max(1, Int(15)), Math.Max(1, Int(16)),
                                     Int(17), position.OreintationFromPSA(Int(20)), f.Count > 19 && f[19] == "1",

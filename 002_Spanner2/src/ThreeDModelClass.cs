@@ -379,13 +379,12 @@ namespace Spanner2
                     SideObj hasSide = null;
                     switch (merchStyle)
                     {
-                        // Only these four merch styles look up a product side; any other style,
-                        // or a product with no shape loaded, leaves hasSide null and falls to the
-                        // empty cube.
-                        case "Unit": { hasSide = position.Product.Shape?.sides?.FirstOrDefault(fn => fn.sideIndex == sideIndex); break; }
-                        case "Tray": { hasSide = position.Product.TrayShape?.sides?.FirstOrDefault(fn => fn.sideIndex == sideIndex); break; }
-                        case "Case": { hasSide = position.Product.CaseShape?.sides?.FirstOrDefault(fn => fn.sideIndex == sideIndex); break; }
-                        case "Other": { hasSide = position.Product.OtherShape?.sides?.FirstOrDefault(fn => fn.sideIndex == sideIndex); break; }
+                        // Only these four merch styles look up a product side; any other style
+                        // leaves hasSide null and falls to the empty cube.
+                        case "Unit": { hasSide = position.Product.Shape.sides.FirstOrDefault(fn => fn.sideIndex == sideIndex); break; }
+                        case "Tray": { hasSide = position.Product.TrayShape.sides.FirstOrDefault(fn => fn.sideIndex == sideIndex); break; }
+                        case "Case": { hasSide = position.Product.CaseShape.sides.FirstOrDefault(fn => fn.sideIndex == sideIndex); break; }
+                        case "Other": { hasSide = position.Product.OtherShape.sides.FirstOrDefault(fn => fn.sideIndex == sideIndex); break; }
                     }
 
                     if (hasSide is not null)
