@@ -202,11 +202,13 @@ namespace Spanner2
             BayObj clone = (BayObj)MemberwiseClone();
             clone.id = MainWindow.SharedApp.bayID++;
             clone.PropertyChanged = null;
-            clone.frontOnDrawings = new List<FrontOnDrawingObj> { null, null, null, null, null };
             clone.threeDFaces = new List<List<ThreeDFaceObj>>();
             clone.threeDModels = new List<ThreeDModelObj>();
             clone.Images = new Dictionary<int, BitmapSource>(Images);
             clone.encapsulate = new EncapsulateObj(clone);
+            // The clone brings its own upright (slot 1) and base (slot 0), which the cloning
+            // planogram and its undo add to and take from the plan.
+            clone.frontOnDrawings = new List<FrontOnDrawingObj> { clone.BaseHeight > 0 ? new FrontOnDrawingObj(clone, 0) : null, new FrontOnDrawingObj(clone, 1), null, null, null };
             return clone;
         }
 
