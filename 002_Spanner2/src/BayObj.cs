@@ -395,11 +395,9 @@ namespace Spanner2
         public new void ImageContextPropertyChanged(int indx)
         {
             NotifyPropertyChanged("Images");
-            NotifyPropertyChanged(indx == 0 ? "BayImage" : "BaseImage" + indx.ToString(CultureInfo.InvariantCulture));
             UpdateFrontOnImageSources();
             if (threeDFaces != null && Planogram != null) { UpdateFaceImageSources(); }
         }
-        public BitmapSource BayImage => Images.ContainsKey(0) ? Images[0] : null;
         #endregion
     }
 }
