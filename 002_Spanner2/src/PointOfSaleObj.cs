@@ -131,7 +131,10 @@ namespace Spanner2
         private BitmapSource Image(int key) => Images != null && Images.ContainsKey(key) ? Images[key] : null;
         public BitmapSource PointOfSaleFrontImage => Image(1);
         public BitmapSource PointOfSaleRightImage => Image(2);
+        public BitmapSource PointOfSaleTopImage => Image(3);
+        public BitmapSource PointOfSaleBottomImage => Image(4);
         public BitmapSource PointOfSaleLeftImage => Image(5);
+        public BitmapSource PointOfSaleBackImage => Image(6);
 
         /// <summary>
         /// Takes the block off its planogram; PutBack returns it to the same place in the list.
@@ -292,7 +295,10 @@ namespace Spanner2
             {
                 case 1: NotifyPropertyChanged("PointOfSaleFrontImage"); break;
                 case 2: NotifyPropertyChanged("PointOfSaleRightImage"); break;
+                case 3: NotifyPropertyChanged("PointOfSaleTopImage"); break;
+                case 4: NotifyPropertyChanged("PointOfSaleBottomImage"); break;
                 case 5: NotifyPropertyChanged("PointOfSaleLeftImage"); break;
+                case 6: NotifyPropertyChanged("PointOfSaleBackImage"); break;
             }
             UpdateFrontOnImageSources();
             if (Planogram != null) { UpdateFaceImageSources(); }
