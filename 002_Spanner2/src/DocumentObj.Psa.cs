@@ -266,7 +266,6 @@ namespace Spanner2
             {
                 app.suppress = wasSuppressed;
             }
-            doc.filePath = null;
             return doc;
         }
     }
