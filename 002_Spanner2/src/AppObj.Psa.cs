@@ -27,7 +27,7 @@ namespace Spanner2
     // PLNX files: XML with Product elements and Planogram elements holding Bay (or Segment),
     // Fixture and Position elements. Values are read from attributes or child elements of the
     // same name, whatever their case; sizes are in millimetres unless the root gives
-    // Units="cm" or Units="in".
+    // Units="cm", Units="m" or Units="in" (or those words spelled out).
     public partial class DocumentObj
     {
         private static string XValue(XElement e, params string[] names)
@@ -52,7 +52,7 @@ namespace Spanner2
             XElement root = xml.Root;
             DocumentObj doc = new DocumentObj(app, Path.GetFileNameWithoutExtension(file));
             string units = XValue(root, "Units", "Unit", "Measure").ToLowerInvariant();
-            double multiplier = units.StartsWith("in") ? 25400d : units.StartsWith("cm") ? 10000d : units.StartsWith("m") && units != "mm" ? 1000000d : 1000d;
+            double multiplier = units.StartsWith("in") ? 25400d : units.StartsWith("c") ? 10000d : units == "m" || units.StartsWith("met") ? 1000000d : 1000d;
             long Dim(XElement e, params string[] names) => double.TryParse(XValue(e, names), NumberStyles.Any, CultureInfo.InvariantCulture, out double v) ? Convert.ToInt64(v * multiplier) : 0;
             int Int(XElement e, params string[] names) => int.TryParse(XValue(e, names), NumberStyles.Any, CultureInfo.InvariantCulture, out int v) ? v : 0;
 
