@@ -66,12 +66,8 @@ namespace Spanner2 {
                 selectedDocument = value;
                 foreach (DocumentObj doc in Documents) doc.CallPropertyChanged(nameof(DocumentObj.Current));
                 NotifyPropertyChanged();
-                NotifyPropertyChanged(nameof(DocumentSelected));
             }
         }
-
-        /// <summary>Visible while a document is selected, for views that show only then.</summary>
-        public Visibility DocumentSelected => selectedDocument == null ? Visibility.Collapsed : Visibility.Visible;
 
         /// <summary>A new, empty document, which becomes the selected one.</summary>
         public DocumentObj AddNewDocument() {

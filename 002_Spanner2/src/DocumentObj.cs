@@ -236,18 +236,9 @@ namespace Spanner2 {
             NotifyUndoState();
         }
 
-        public bool CanUndo => Undos.Count > 0;
-        public bool CanRedo => Redos.Count > 0;
-        public string UndoDescription => Undos.Count > 0 ? SpannerLanguage.Undo + " " + Undos[0].DoingDescription : SpannerLanguage.Undo;
-        public string RedoDescription => Redos.Count > 0 ? SpannerLanguage.Redo + " " + Redos[0].DoingDescription : SpannerLanguage.Redo;
-
         private void NotifyUndoState() {
             NotifyPropertyChanged(nameof(Undos));
             NotifyPropertyChanged(nameof(Redos));
-            NotifyPropertyChanged(nameof(CanUndo));
-            NotifyPropertyChanged(nameof(CanRedo));
-            NotifyPropertyChanged(nameof(UndoDescription));
-            NotifyPropertyChanged(nameof(RedoDescription));
         }
 
         #endregion
