@@ -331,10 +331,10 @@ namespace Spanner2 {
             autoSaveTimer.Start();
         }
 
-        /// <summary>Notes the time Spanner last ran (the licence checks compare against it).</summary>
+        /// <summary>Notes the time Spanner last ran, in the program's registry key (beside its language).</summary>
         public void SetLastTime() {
-            Properties.Settings.Default.HardwareAdjustment = DateTime.Now.ToString("s", CultureInfo.InvariantCulture);
-            try { Properties.Settings.Default.Save(); } catch { }
+            using var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Cat Man Toolkit\Spanner");
+            key?.SetValue("LastTime", DateTime.Now.ToString("s", CultureInfo.InvariantCulture));
         }
 
         /// <summary>Deletes the MCP request and response files left in the automation folder.</summary>

@@ -94,13 +94,13 @@ namespace Spanner2 {
 
         /// <summary>Records that the user accepted the licence agreement (in the registry, for this version).</summary>
         public void SetEULA() {
-            using var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Northwind Software\Spanner");
+            using var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Cat Man Toolkit\Spanner");
             key?.SetValue("EULA", System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "1");
         }
 
         /// <summary>Opens the licence agreement when this version's hasn't been accepted.</summary>
         public void CheckAndOpenEULA() {
-            using var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Northwind Software\Spanner");
+            using var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Cat Man Toolkit\Spanner");
             string accepted = key?.GetValue("EULA") as string;
             if (accepted != (System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "1")) {
                 new EULAX() { Owner = Main }.ShowDialog();
