@@ -301,7 +301,6 @@ namespace Spanner2 {
                 doc.unmatchedSubstitutes = df.UnmatchedSubstitutes ?? new List<List<List<string>>>();
                 int mi = 0;
                 foreach (string s in df.Measures) doc.Measures.Add(new MeasureObj(s) { index = mi++ });
-                if (spnnr && doc.Measures.Count == 0) foreach (MeasureObj m in SpannerFunctions.Spanner1Measures()) doc.Measures.Add(m);
                 mi = 0;
                 foreach (string s in df.CalculatedMeasures) doc.CalculatedMeasures.Add(new CalculatedMeasureObj(s) { Doc = doc, index = mi++ });
                 doc.CalculatedClassifications = df.CalculatedClassifications.Select(s => CalculatedClassification.FromSettingsString(s)).Where(c => c != null).ToList();
