@@ -1628,7 +1628,7 @@ public partial class RangeTools : Window
                                                 case ("ColumnWidth"):
                                                     {
                                                         InputStringDialog input = new InputStringDialog(SpannerLanguage.Column + " " + SpannerLanguage.Width, SpannerLanguage.Enter + " " + SpannerLanguage.Column + " " + SpannerLanguage.Width, false);
-                                                        input.InputtedText = lnItm.Width.ToString();
+                                                        input.InputtedText = lnItm.WidthString;
 
                                                         if (Application.Current.Windows.OfType<RangeTools>().Count() > 0)
                                                         {
@@ -1775,9 +1775,9 @@ public partial class RangeTools : Window
                                                         // The current format is preselected by matching the
                                                         // start of an option, ignoring case. Failing that,
                                                         // the first option is selected.
-                                                        if(formatting.Any(co => co.ToLower().StartsWith(lnItm.StringFormat.ToLower())))
+                                                        if(formatting.Any(co => co.ToLower().StartsWith(lnItm.NumberFormat.ToLower())))
                                                         {
-                                                            comboChoice.ChoiceMade = formatting.First(co => co.ToLower().StartsWith(lnItm.StringFormat.ToLower()));
+                                                            comboChoice.ChoiceMade = formatting.First(co => co.ToLower().StartsWith(lnItm.NumberFormat.ToLower()));
                                                         }else { comboChoice.ChoiceMade = formatting.First(); }
                                                         if (Application.Current.Windows.OfType<RangeTools>().Count() > 0)
                                                         {
@@ -1788,9 +1788,9 @@ public partial class RangeTools : Window
                                                             // The code before "-" is stored with spaces removed.
                                                             // The default option gives no code at all.
                                                             string newValue = comboChoice.ChoiceMade.Split("-")[0].Replace(" ", string.Empty);
-                                                            if (newValue != lnItm.StringFormat)
+                                                            if (newValue != lnItm.NumberFormat)
                                                             {
-                                                                lnItm.StringFormat = newValue;
+                                                                lnItm.NumberFormat = newValue;
                                                                 SpannerApp.SelectedAssortmentProductList.ComplileA(SpannerApp.SelectedDocument);
                                                                 if (popCell != null) { popCell.Update(); }
                                                             }
