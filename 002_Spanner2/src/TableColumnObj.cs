@@ -8,11 +8,10 @@ using System.Runtime.CompilerServices;
 namespace Spanner2
 {
     /// <summary>
-    /// One column of a report table. In the Tables setting a column is 17 fields, then the count
+    /// One column of a report table. In the Tables setting a column is 10 fields, then the count
     /// of its header lines and the lines:
     /// PropertyName|Width|Parameter|Visible(Y/N)|DisplayStyle|Calculation|Format|Multiplier|Aggregate|
-    /// BackgroundColour|AlternateBackgroundColour|ForegroundColour|NegativeForegroundColour|
-    /// BarColour|NegativeBarColour|InputCommand|InputParameter|header count|headers..
+    /// InputCommand|header count|headers..
     /// </summary>
     public partial class TableColumnObj : INotifyPropertyChanged
     {
@@ -28,14 +27,7 @@ namespace Spanner2
         private string format = string.Empty;
         private double multiplier = 1.0;
         private string aggregate = string.Empty;
-        private string backgroundColour = string.Empty;
-        private string alternateBackgroundColour = string.Empty;
-        private string foregroundColour = string.Empty;
-        private string negativeForegroundColour = string.Empty;
-        private string barColour = string.Empty;
-        private string negativeBarColour = string.Empty;
         private string inputCommand = string.Empty;
-        private string inputParameter = string.Empty;
         private bool isFocussed;
         private bool isSelected;
 
@@ -60,15 +52,8 @@ namespace Spanner2
         public string Format { get => format; set { format = value; NotifyPropertyChanged(); } }
         public double Multiplier { get => multiplier; set { multiplier = value; NotifyPropertyChanged(); } }
         public string Aggregate { get => aggregate; set { aggregate = value; NotifyPropertyChanged(); } }
-        public string BackgroundColour { get => backgroundColour; set { backgroundColour = value; NotifyPropertyChanged(); } }
-        public string AlternateBackgroundColour { get => alternateBackgroundColour; set { alternateBackgroundColour = value; NotifyPropertyChanged(); } }
-        public string ForegroundColour { get => foregroundColour; set { foregroundColour = value; NotifyPropertyChanged(); } }
-        public string NegativeForegroundColour { get => negativeForegroundColour; set { negativeForegroundColour = value; NotifyPropertyChanged(); } }
-        public string BarColour { get => barColour; set { barColour = value; NotifyPropertyChanged(); } }
-        public string NegativeBarColour { get => negativeBarColour; set { negativeBarColour = value; NotifyPropertyChanged(); } }
         /// <summary>"Edit" lets the cell be edited; another name is a method run on the row's record.</summary>
         public string InputCommand { get => inputCommand; set { inputCommand = value; NotifyPropertyChanged(); } }
-        public string InputParameter { get => inputParameter; set { inputParameter = value; NotifyPropertyChanged(); } }
         /// <summary>One line per header level of the table.</summary>
         public ObservableCollection<string> ColumnHeaders { get; set; } = new ObservableCollection<string>();
         /// <summary>
@@ -113,8 +98,8 @@ namespace Spanner2
         public TableColumnObj(TableDefinitionObj parentTable, string[] parts, ref int i)
         {
             table = parentTable;
-            string[] f = new string[17];
-            for (int k = 0; k < 17; k++)
+            string[] f = new string[10];
+            for (int k = 0; k < 10; k++)
                 f[k] = i < parts.Length ? parts[i++] : string.Empty;
             propertyName = f[0];
             width = ToDouble(f[1], 70);
@@ -125,14 +110,7 @@ namespace Spanner2
             format = f[6];
             multiplier = ToDouble(f[7], 1.0);
             aggregate = f[8];
-            backgroundColour = f[9];
-            alternateBackgroundColour = f[10];
-            foregroundColour = f[11];
-            negativeForegroundColour = f[12];
-            barColour = f[13];
-            negativeBarColour = f[14];
-            inputCommand = f[15];
-            inputParameter = f[16];
+            inputCommand = f[9];
             int.TryParse(i < parts.Length ? parts[i++] : "0", out int headerCount);
             for (int h = 0; h < headerCount; h++)
                 ColumnHeaders.Add(i < parts.Length ? parts[i++] : string.Empty);
@@ -147,8 +125,7 @@ namespace Spanner2
             {
                 PropertyName, Width.ToString(System.Globalization.CultureInfo.InvariantCulture), Parameter, Visible ? "Y" : "N",
                 DisplayStyle, Calculation, Format, Multiplier.ToString(System.Globalization.CultureInfo.InvariantCulture), Aggregate,
-                BackgroundColour, AlternateBackgroundColour, ForegroundColour, NegativeForegroundColour,
-                BarColour, NegativeBarColour, InputCommand, InputParameter, ColumnHeaders.Count.ToString()
+                InputCommand, ColumnHeaders.Count.ToString()
             };
             parts.AddRange(ColumnHeaders);
             return parts;
