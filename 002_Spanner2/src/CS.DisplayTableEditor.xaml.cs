@@ -429,6 +429,32 @@ namespace Spanner2 {
 
         }
         /// <summary>
+        /// The flow combo box index of the table's flow, the inverse of FlowFromIndex. An unknown
+        /// flow gives -1, which leaves the combo box with no selection.
+        /// </summary>
+        public int FlowIndex
+        {
+            get
+            {
+                switch (EditDisplayTable.Flow)
+                {
+                    case "Left to Right":
+                        return 0;
+                    case "Right to Left":
+                        return 1;
+                    case "Spread Even":
+                        return 2;
+                    case "Facings":
+                        return 3;
+                    case "Manual":
+                        return 4;
+                    default:
+                        return -1;
+                }
+            }
+        }
+
+        /// <summary>
         /// Maps the flow combo box index to the flow name expected by SetFlow. Any index outside 0
         /// to 4, including -1 when nothing is selected, gives an empty string.
         /// </summary>
