@@ -5,7 +5,7 @@ using SharpGLTF.Geometry.VertexTypes;
 
 namespace SharpGLTF.Geometry
 {
-    /// <summary>One vertex: its geometry, material and custom parts.</summary>
+    /// <summary>One vertex: its geometry and material parts (Spanner's vertices have no custom part).</summary>
     public struct VertexBuilder<TvG, TvM, TvS>
         where TvG : struct, IVertexGeometry
         where TvM : struct, IVertexMaterial
@@ -13,13 +13,11 @@ namespace SharpGLTF.Geometry
     {
         public TvG Geometry;
         public TvM Material;
-        public TvS Skinning;
 
         public VertexBuilder(TvG geometry, TvM material)
         {
             Geometry = geometry;
             Material = material;
-            Skinning = default;
         }
     }
 
