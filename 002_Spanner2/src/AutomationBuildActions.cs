@@ -641,6 +641,35 @@ namespace Spanner2
                             doc.AddAndDo(new DoingObj(doc) { doingAction = "Add Measure", index1 = doc.Measures.Count, referenceObject1 = line });
                         return true;
                     }
+                case "Add Default Classifications":
+                    foreach (string name in (Properties.Settings.Default.Classifications?.OfType<string>() ?? Enumerable.Empty<string>()).Select(c => c.Split('|')[0].Trim()).Where(c => c.Length > 0).Distinct().ToList())
+                        if (!doc.ClassificationHeadings.Contains(name))
+                            doc.AddAndDo(new DoingObj(doc) { doingAction = "Add Classification", index1 = doc.ClassificationHeadings.Count, doingReference = name });
+                    return true;
+                case "Add Default Measures":
+                    // Each setting is a measure's line, led by its code; a measure already in the document is left as it is.
+                    foreach (string line in (Properties.Settings.Default.Measures?.OfType<string>() ?? Enumerable.Empty<string>()).Where(l => !string.IsNullOrWhiteSpace(l)).ToList())
+                        if (!doc.Measures.Any(m => m.Code == line.Split('|')[0]))
+                            doc.AddAndDo(new DoingObj(doc) { doingAction = "Add Measure", index1 = doc.Measures.Count, referenceObject1 = line });
+                    return true;
+                case "Colour Products":
+                    {
+                        // A colour as WPF reads it (a name or #AARRGGBB), for every product.
+                        string colour;
+                        try { colour = ((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(p1.Trim())).ToString(); }
+                        catch { return false; }
+                        List<Tuple<ProductObj, string, string>> colours = doc.Products.Where(pr => pr.Colour != colour).Select(pr => new Tuple<ProductObj, string, string>(pr, pr.Colour, colour)).ToList();
+                        if (colours.Count > 0)
+                            doc.AddAndDo(new DoingObj(doc) { doingAction = "Colour Products", referenceObject1 = colours });
+                        return true;
+                    }
+                case "Scale Document":
+                    {
+                        if (!double.TryParse(p1.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double ratio) || !double.IsFinite(ratio) || ratio <= 0)
+                            return false;
+                        doc.AddAndDo(new DoingObj(doc) { doingAction = "Scale Document", referenceObject1 = ratio });
+                        return true;
+                    }
                 case "Remove Unused Products":
                     doc.RemoveUnusedProducts();
                     return true;
