@@ -257,6 +257,7 @@ namespace Spanner2 {
                         WriteOutDocumentFile(sfd.FileName);
                     }
                     else WriteOutDocumentFile();
+                    if (IsChanged) return false; // the save failed (and was reported): the document stays open
                 }
             }
             // A document closed on purpose leaves no auto save behind.
