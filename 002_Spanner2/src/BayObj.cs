@@ -202,11 +202,13 @@ namespace Spanner2
             BayObj clone = (BayObj)MemberwiseClone();
             clone.id = MainWindow.SharedApp.bayID++;
             clone.PropertyChanged = null;
-            clone.frontOnDrawings = new List<FrontOnDrawingObj> { null, null, null, null, null };
             clone.threeDFaces = new List<List<ThreeDFaceObj>>();
             clone.threeDModels = new List<ThreeDModelObj>();
             clone.Images = new Dictionary<int, BitmapSource>(Images);
             clone.encapsulate = new EncapsulateObj(clone);
+            // The clone brings its own upright (slot 1) and base (slot 0), which the cloning
+            // planogram and its undo add to and take from the plan.
+            clone.frontOnDrawings = new List<FrontOnDrawingObj> { clone.BaseHeight > 0 ? new FrontOnDrawingObj(clone, 0) : null, new FrontOnDrawingObj(clone, 1), null, null, null };
             return clone;
         }
 
@@ -282,9 +284,6 @@ namespace Spanner2
                 if (frontOnDrawings[0] == null) { frontOnDrawings[0] = new FrontOnDrawingObj(this, 0); }
                 frontOnDrawings[0].AddToPlanogram();
             }
-            // Slot 4 is the label, as on fittings.
-            if (frontOnDrawings[4] == null) { frontOnDrawings[4] = new FrontOnDrawingObj(this); }
-            frontOnDrawings[4].AddToPlanogram();
         }
         public void Initialise3DDrawings()
         {
@@ -396,11 +395,9 @@ namespace Spanner2
         public new void ImageContextPropertyChanged(int indx)
         {
             NotifyPropertyChanged("Images");
-            NotifyPropertyChanged(indx == 0 ? "BayImage" : "BaseImage" + indx.ToString(CultureInfo.InvariantCulture));
             UpdateFrontOnImageSources();
             if (threeDFaces != null && Planogram != null) { UpdateFaceImageSources(); }
         }
-        public BitmapSource BayImage => Images.ContainsKey(0) ? Images[0] : null;
         #endregion
     }
 }

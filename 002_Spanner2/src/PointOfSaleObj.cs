@@ -131,10 +131,7 @@ namespace Spanner2
         private BitmapSource Image(int key) => Images != null && Images.ContainsKey(key) ? Images[key] : null;
         public BitmapSource PointOfSaleFrontImage => Image(1);
         public BitmapSource PointOfSaleRightImage => Image(2);
-        public BitmapSource PointOfSaleTopImage => Image(3);
-        public BitmapSource PointOfSaleBottomImage => Image(4);
         public BitmapSource PointOfSaleLeftImage => Image(5);
-        public BitmapSource PointOfSaleBackImage => Image(6);
 
         /// <summary>
         /// Takes the block off its planogram; PutBack returns it to the same place in the list.
@@ -211,9 +208,6 @@ namespace Spanner2
             while (frontOnDrawings.Count < 5) { frontOnDrawings.Add(null); }
             if (frontOnDrawings[1] == null) { frontOnDrawings[1] = new FrontOnDrawingObj(this, 1); }
             frontOnDrawings[1].AddToPlanogram();
-            // Slot 4 is the label, as on fittings.
-            if (frontOnDrawings[4] == null) { frontOnDrawings[4] = new FrontOnDrawingObj(this); }
-            frontOnDrawings[4].AddToPlanogram();
             // A tilted block also shows its top (tilted back) or bottom (tilted forward).
             if (AngleDown > 0)
             {
@@ -298,10 +292,7 @@ namespace Spanner2
             {
                 case 1: NotifyPropertyChanged("PointOfSaleFrontImage"); break;
                 case 2: NotifyPropertyChanged("PointOfSaleRightImage"); break;
-                case 3: NotifyPropertyChanged("PointOfSaleTopImage"); break;
-                case 4: NotifyPropertyChanged("PointOfSaleBottomImage"); break;
                 case 5: NotifyPropertyChanged("PointOfSaleLeftImage"); break;
-                case 6: NotifyPropertyChanged("PointOfSaleBackImage"); break;
             }
             UpdateFrontOnImageSources();
             if (Planogram != null) { UpdateFaceImageSources(); }
