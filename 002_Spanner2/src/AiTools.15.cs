@@ -169,22 +169,24 @@ namespace Spanner2
 		/// <summary>The ways 'Load Images' loads a document's images (its Parameter1).</summary>
 		private static readonly string[] AutomationLoadImagesModes = { "Missing", "Positions Missing", "Reload", "Reload Positions", "Product by Product", "Positions Product by Product", "Clear" };
 
-		/// <summary>Where an outlet (or else a channel) of the document stands in its list, by name (exactly, else ignoring case); -1 when it has none of that name.</summary>
+		/// <summary>Where an outlet (or else a channel) of the document stands in its list, by name (exactly, else ignoring case) or an index from 0; -1 when it has neither.</summary>
 		private static int AutomationOutletIndex(DocumentObj document, string name)
 		{
 			string wanted = (name ?? string.Empty).Trim();
 			int index = document.Outlets.IndexOf(wanted);
 			if (index < 0) index = document.Outlets.ToList().FindIndex(o => string.Equals(o, wanted, StringComparison.OrdinalIgnoreCase));
 			if (index < 0) index = document.Channels.ToList().FindIndex(c => string.Equals(c, wanted, StringComparison.OrdinalIgnoreCase));
+			if (index < 0 && int.TryParse(wanted, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out int at) && at >= 0 && at < document.Outlets.Count) index = at;
 			return index;
 		}
 
-		/// <summary>Where a measure of the document stands in its list, by code (exactly, else ignoring case); -1 when it has none.</summary>
+		/// <summary>Where a measure of the document stands in its list, by code (exactly, else ignoring case) or short description; -1 when it has none.</summary>
 		private static int AutomationMeasureIndex(DocumentObj document, string code)
 		{
 			string wanted = (code ?? string.Empty).Trim();
 			int index = document.Measures.ToList().FindIndex(m => m.Code == wanted);
-			return index >= 0 ? index : document.Measures.ToList().FindIndex(m => string.Equals(m.Code, wanted, StringComparison.OrdinalIgnoreCase));
+			if (index < 0) index = document.Measures.ToList().FindIndex(m => string.Equals(m.Code, wanted, StringComparison.OrdinalIgnoreCase));
+			return index >= 0 ? index : document.Measures.ToList().FindIndex(m => string.Equals(m.ShortDescription, wanted, StringComparison.OrdinalIgnoreCase));
 		}
 
 		/// <summary>

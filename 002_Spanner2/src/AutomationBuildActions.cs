@@ -511,9 +511,7 @@ namespace Spanner2
                     }
                 case "Delete Measure":
                     {
-                        int index = doc.Measures.ToList().FindIndex(m => m.Code == p1.Trim());
-                        if (index < 0)
-                            index = doc.Measures.ToList().FindIndex(m => string.Equals(m.Code, p1.Trim(), StringComparison.OrdinalIgnoreCase));
+                        int index = MeasureIndex(doc, p1);
                         if (index < 0)
                             return false;
                         doc.AddAndDo(new DoingObj(doc) { doingAction = "Delete Measure", targetObject = doc.Measures[index], index1 = index });
@@ -536,7 +534,7 @@ namespace Spanner2
                         // Parameter2 the index to move to, or End; done as swaps with the neighbour above.
                         bool outlet = action.String1 == "Move Outlet To";
                         int count = outlet ? doc.Outlets.Count : doc.Measures.Count;
-                        int index = outlet ? NamedIndex(doc.Outlets, p1) : doc.Measures.ToList().FindIndex(m => string.Equals(m.Code, p1.Trim(), StringComparison.OrdinalIgnoreCase));
+                        int index = outlet ? NamedIndex(doc.Outlets, p1) : MeasureIndex(doc, p1);
                         int target = p2.Trim().Equals("End", StringComparison.OrdinalIgnoreCase) ? count - 1
                             : int.TryParse(p2.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int given) ? given : -1;
                         if (index < 0 || target < 0 || target >= count)
@@ -761,6 +759,16 @@ namespace Spanner2
             }
             if (changes.Count > 0)
                 doc.AddAndDo(new DoingObj(doc) { doingAction = "Classifications Import", referenceObject1 = changes, index1 = changes.Count });
+        }
+
+        /// <summary>Where a measure stands, by its code (exactly, else ignoring case) or its short description; -1 for neither.</summary>
+        private static int MeasureIndex(DocumentObj doc, string parameter)
+        {
+            string text = (parameter ?? string.Empty).Trim();
+            int index = doc.Measures.ToList().FindIndex(m => m.Code == text);
+            if (index < 0)
+                index = doc.Measures.ToList().FindIndex(m => string.Equals(m.Code, text, StringComparison.OrdinalIgnoreCase));
+            return index >= 0 ? index : doc.Measures.ToList().FindIndex(m => string.Equals(m.ShortDescription, text, StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>Where a name (exactly, else ignoring case) or an index from 0 stands in a list; -1 for neither.</summary>
