@@ -144,6 +144,23 @@ namespace Spanner2
                         }
                         return true;
                     }
+                case "Rotation":
+                case "Viewpoint":
+                    {
+                        // As the planogram's automation code writes them: Rotation "X Angle" (degrees) and "DisplacementX DisplacementZ";
+                        // Viewpoint "X Y Z" and "LookX LookY LookZ FieldOfView". Each adds one to the selected planogram's list.
+                        bool rotation = action.String1 == "Rotation";
+                        double[] values = (p1 + " " + p2).Split(' ', StringSplitOptions.RemoveEmptyEntries)
+                            .Select(v => double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out double d) || double.TryParse(v, NumberStyles.Float, CultureInfo.CurrentCulture, out d) ? d : double.NaN).ToArray();
+                        if (pln == null || values.Length != (rotation ? 4 : 7) || values.Any(double.IsNaN))
+                            return false;
+                        List<long> entry = rotation ? new List<long> { (long)values[0], 0, (long)Math.Round(values[1] * 100), (long)values[2], (long)values[3] }
+                            : values.Select((v, i) => i < 3 ? (long)v : (long)Math.Round(v * 100)).ToList();
+                        string now = string.Join(".", (rotation ? pln.Rotations : pln.ViewPoints).Append(entry).Select(l => string.Join(":", l.Select(v => v.ToString(CultureInfo.InvariantCulture)))));
+                        doc.AddAndDo(new DoingObj(doc) { doingAction = "Change Planogram Details", targetObject = pln, doingReference = "1",
+                            referenceObject1 = new List<Tuple<string, object, object>> { new Tuple<string, object, object>(rotation ? "Rotations" : "Viewpoints", rotation ? pln.RotationsStrings : pln.ViewPointsStrings, now) } });
+                        return true;
+                    }
                 case "Select Bay":
                     {
                         if (pln == null || !int.TryParse(p1.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int bay) || bay < 0 || bay >= pln.Bays.Count)

@@ -81,7 +81,7 @@ namespace Spanner2 {
             (App?.Main?.TryFindResource("SelectedDocumentPlanograms") as System.Windows.Data.CollectionViewSource)?.View?.Refresh();
         }
 
-        /// <summary>The planograms of a .spanner file, "name (bays)" each, without opening it.</summary>
+        /// <summary>The planograms of a .spanner file, without opening it.</summary>
         public static List<Tuple<string, int, int, int, int>> PlanogramSummaries(string file) {
             DocumentFile df = DocumentFile.Read(file);
             // Name, bays, fittings, positions and points of sale of each planogram.
@@ -368,7 +368,7 @@ namespace Spanner2 {
             NotifyPropertyChanged(nameof(NavigatorSalesData));
         }
 
-        /// <summary>The outlets, as "index: name", that have sales data in some product.</summary>
+        /// <summary>The indices of the outlets that have sales data in some product.</summary>
         public int[] OutletIndicesWithSales() {
             int block = Measures.Count * 4;
             return Enumerable.Range(0, Outlets.Count).Where(o => block > 0 && Products.Any(p => p.Sales.Skip(o * block).Take(block).Any(v => v != 0 && !double.IsNaN(v)))).ToArray();
