@@ -685,6 +685,15 @@ namespace Spanner2
                         doc.AddAndDo(new DoingObj(doc) { doingAction = "Scale Document", referenceObject1 = ratio });
                         return true;
                     }
+                case "Images":
+                    {
+                        // On, Off, or blank to toggle.
+                        string state = p1.Trim();
+                        if (state.Length > 0 && !state.Equals("On", StringComparison.OrdinalIgnoreCase) && !state.Equals("Off", StringComparison.OrdinalIgnoreCase))
+                            return false;
+                        doc.ShowImages = state.Length == 0 ? !doc.ShowImages : state.Equals("On", StringComparison.OrdinalIgnoreCase);
+                        return true;
+                    }
                 case "Remove Unused Products":
                     doc.RemoveUnusedProducts();
                     return true;
