@@ -46,6 +46,7 @@ namespace Spanner2
         public string StringFormat { get { return stringFormat; } set { stringFormat = value; NotifyPropertyChanged(); NotifyPropertyChanged("NumberFormat"); } }
         // The format numbers are shown with, as the range tools edit it.
         public string NumberFormat { get { return stringFormat ?? string.Empty; } set { StringFormat = value; } }
+        public string WidthString { get { return width.ToString(CultureInfo.InvariantCulture); } }
         /// <summary>
         /// The column's heading; the ID when none is given.
         /// </summary>
