@@ -861,18 +861,9 @@ namespace Spanner2 {
             SaveFileDialog sfd = new SaveFileDialog { Filter = "PSA|*.psa", DefaultExt = "psa", AddExtension = true, FileName = Name };
             if (sfd.ShowDialog() != true) return;
             string folder = Path.GetDirectoryName(sfd.FileName);
-            foreach (PlanogramObj pln in FilteredPlans()) {
-                // A planogram line, its products, then each fixture followed by its positions.
-                List<string> lines = new List<string> { "Planogram," + (pln.Name ?? string.Empty).Replace(",", "\\,") + "," + SpannerFunctions.PSADimension(pln.Width64) + "," + SpannerFunctions.PSADimension(pln.Height64) };
-                List<FittingObj> fittings = pln.Fittings.ToList();
-                foreach (ProductObj pr in fittings.SelectMany(f => f.Positions).Select(ps => ps.Product).Distinct())
-                    lines.Add(pr.PSAProductString(-1, -1, -1, -1, -1, false, new List<double>(), new List<Tuple<int, int>>()));
-                foreach (FittingObj ft in fittings) {
-                    lines.Add(ft.PSAString());
-                    lines.AddRange(ft.Positions.Select(ps => ps.PSAString()));
-                }
-                File.WriteAllLines(Path.Combine(folder, string.Concat((pln.Name ?? "Planogram").Split(Path.GetInvalidFileNameChars())) + ".psa"), lines);
-            }
+            // Each planogram through the PSA writer that the reader reads back.
+            foreach (PlanogramObj pln in FilteredPlans())
+                pln.ExportPSA(Path.Combine(folder, string.Concat((pln.Name ?? "Planogram").Split(Path.GetInvalidFileNameChars())) + ".psa"));
         }
     }
 }
