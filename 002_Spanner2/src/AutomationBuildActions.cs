@@ -144,6 +144,23 @@ namespace Spanner2
                         }
                         return true;
                     }
+                case "Rotation":
+                case "Viewpoint":
+                    {
+                        // As the planogram's automation code writes them: Rotation "X Angle" (degrees) and "DisplacementX DisplacementZ";
+                        // Viewpoint "X Y Z" and "LookX LookY LookZ FieldOfView". Each adds one to the selected planogram's list.
+                        bool rotation = action.String1 == "Rotation";
+                        double[] values = (p1 + " " + p2).Split(' ', StringSplitOptions.RemoveEmptyEntries)
+                            .Select(v => double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out double d) || double.TryParse(v, NumberStyles.Float, CultureInfo.CurrentCulture, out d) ? d : double.NaN).ToArray();
+                        if (pln == null || values.Length != (rotation ? 4 : 7) || values.Any(double.IsNaN))
+                            return false;
+                        List<long> entry = rotation ? new List<long> { (long)values[0], 0, (long)Math.Round(values[1] * 100), (long)values[2], (long)values[3] }
+                            : values.Select((v, i) => i < 3 ? (long)v : (long)Math.Round(v * 100)).ToList();
+                        string now = string.Join(".", (rotation ? pln.Rotations : pln.ViewPoints).Append(entry).Select(l => string.Join(":", l.Select(v => v.ToString(CultureInfo.InvariantCulture)))));
+                        doc.AddAndDo(new DoingObj(doc) { doingAction = "Change Planogram Details", targetObject = pln, doingReference = "1",
+                            referenceObject1 = new List<Tuple<string, object, object>> { new Tuple<string, object, object>(rotation ? "Rotations" : "Viewpoints", rotation ? pln.RotationsStrings : pln.ViewPointsStrings, now) } });
+                        return true;
+                    }
                 case "Select Bay":
                     {
                         if (pln == null || !int.TryParse(p1.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int bay) || bay < 0 || bay >= pln.Bays.Count)
@@ -511,9 +528,7 @@ namespace Spanner2
                     }
                 case "Delete Measure":
                     {
-                        int index = doc.Measures.ToList().FindIndex(m => m.Code == p1.Trim());
-                        if (index < 0)
-                            index = doc.Measures.ToList().FindIndex(m => string.Equals(m.Code, p1.Trim(), StringComparison.OrdinalIgnoreCase));
+                        int index = MeasureIndex(doc, p1);
                         if (index < 0)
                             return false;
                         doc.AddAndDo(new DoingObj(doc) { doingAction = "Delete Measure", targetObject = doc.Measures[index], index1 = index });
@@ -536,7 +551,7 @@ namespace Spanner2
                         // Parameter2 the index to move to, or End; done as swaps with the neighbour above.
                         bool outlet = action.String1 == "Move Outlet To";
                         int count = outlet ? doc.Outlets.Count : doc.Measures.Count;
-                        int index = outlet ? NamedIndex(doc.Outlets, p1) : doc.Measures.ToList().FindIndex(m => string.Equals(m.Code, p1.Trim(), StringComparison.OrdinalIgnoreCase));
+                        int index = outlet ? NamedIndex(doc.Outlets, p1) : MeasureIndex(doc, p1);
                         int target = p2.Trim().Equals("End", StringComparison.OrdinalIgnoreCase) ? count - 1
                             : int.TryParse(p2.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int given) ? given : -1;
                         if (index < 0 || target < 0 || target >= count)
@@ -670,6 +685,15 @@ namespace Spanner2
                         doc.AddAndDo(new DoingObj(doc) { doingAction = "Scale Document", referenceObject1 = ratio });
                         return true;
                     }
+                case "Images":
+                    {
+                        // On, Off, or blank to toggle.
+                        string state = p1.Trim();
+                        if (state.Length > 0 && !state.Equals("On", StringComparison.OrdinalIgnoreCase) && !state.Equals("Off", StringComparison.OrdinalIgnoreCase))
+                            return false;
+                        doc.ShowImages = state.Length == 0 ? !doc.ShowImages : state.Equals("On", StringComparison.OrdinalIgnoreCase);
+                        return true;
+                    }
                 case "Remove Unused Products":
                     doc.RemoveUnusedProducts();
                     return true;
@@ -761,6 +785,16 @@ namespace Spanner2
             }
             if (changes.Count > 0)
                 doc.AddAndDo(new DoingObj(doc) { doingAction = "Classifications Import", referenceObject1 = changes, index1 = changes.Count });
+        }
+
+        /// <summary>Where a measure stands, by its code (exactly, else ignoring case) or its short description; -1 for neither.</summary>
+        private static int MeasureIndex(DocumentObj doc, string parameter)
+        {
+            string text = (parameter ?? string.Empty).Trim();
+            int index = doc.Measures.ToList().FindIndex(m => m.Code == text);
+            if (index < 0)
+                index = doc.Measures.ToList().FindIndex(m => string.Equals(m.Code, text, StringComparison.OrdinalIgnoreCase));
+            return index >= 0 ? index : doc.Measures.ToList().FindIndex(m => string.Equals(m.ShortDescription, text, StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>Where a name (exactly, else ignoring case) or an index from 0 stands in a list; -1 for neither.</summary>
