@@ -685,6 +685,30 @@ namespace Spanner2
                         doc.AddAndDo(new DoingObj(doc) { doingAction = "Scale Document", referenceObject1 = ratio });
                         return true;
                     }
+                case "Move Shelf":
+                case "Move Fitting":
+                    {
+                        // Up or Down a notch, Lowest the lowest notch it can go to, or a physical measurement (e.g. 100mm) for its height.
+                        List<FittingObj> fittings = selected.OfType<FittingObj>().Where(ft => action.String1 == "Move Fitting" || ft.FittingType == "Shelf").ToList();
+                        string where = p1.Trim();
+                        long height = app.PhysicalMeasurementToSpannerMeasurement(where);
+                        if (fittings.Count == 0 || (where is not ("Up" or "Down" or "Lowest") && height <= 0))
+                            return false;
+                        foreach (FittingObj ft in fittings)
+                        {
+                            if (where == "Up" || where == "Down")
+                                ft.ChangeNotch(where == "Down");
+                            else if (where == "Lowest")
+                                for (long before = long.MinValue; before != ft.Y && ft.Y > 0; )
+                                {
+                                    before = ft.Y;
+                                    ft.ChangeNotch(true);
+                                }
+                            else
+                                doc.AddAndDo(new DoingObj(doc) { doingAction = "Change Position", doingReference = "Y", long1 = ft.Y, long2 = height, targetObject = ft });
+                        }
+                        return true;
+                    }
                 case "Images":
                     {
                         // On, Off, or blank to toggle.
