@@ -667,6 +667,16 @@ namespace Spanner2
                         if (!doc.Measures.Any(m => m.Code == line.Split('|')[0]))
                             doc.AddAndDo(new DoingObj(doc) { doingAction = "Add Measure", index1 = doc.Measures.Count, referenceObject1 = line });
                     return true;
+                case "Add Default Movement":
+                    {
+                        // Each setting is a movement's line: measure code|outlet|duration|year; one whose measure the document lacks is left out.
+                        List<Tuple<string, string, int, string>> movements = (Properties.Settings.Default.Movement?.OfType<string>() ?? Enumerable.Empty<string>())
+                            .Select(l => l.Split('|')).Where(f => f.Length >= 4 && doc.Measures.Any(m => m.Code == f[0]))
+                            .Select(f => new Tuple<string, string, int, string>(f[0], f[1], int.TryParse(f[2], NumberStyles.Integer, CultureInfo.InvariantCulture, out int t) ? t : 1, f[3])).ToList();
+                        if (movements.Count > 0)
+                            doc.AddAndDo(new DoingObj(doc) { doingAction = "Add Movement Protocol", referenceObject1 = movements });
+                        return true;
+                    }
                 case "Colour Products":
                     {
                         // A colour as WPF reads it (a name or #AARRGGBB), for every product.
