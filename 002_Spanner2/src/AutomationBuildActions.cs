@@ -563,6 +563,22 @@ namespace Spanner2
                             doc.AddAndDo(new DoingObj(doc) { doingAction = swap, index1 = k, index2 = k - 1 });
                         return true;
                     }
+                case "Scale Measure":
+                    {
+                        // Parameter1 a measure (all its sales) or one sales code MEASURE_OUTLET_DURATION_YEAR (duration 1 or 2, year TY or LY).
+                        string[] bits = p1.Trim().Split('_');
+                        int measure = MeasureIndex(doc, bits[0]);
+                        if (measure < 0 || (bits.Length != 1 && bits.Length != 4) || !double.TryParse(p2.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double factor))
+                            return false;
+                        List<int> outlets = bits.Length == 1 ? Enumerable.Range(0, doc.Outlets.Count).ToList() : new List<int> { NamedIndex(doc.Outlets, bits[1]) };
+                        List<int> durations = bits.Length == 1 ? new List<int> { 0, 1 } : new List<int> { bits[2] == "1" ? 0 : bits[2] == "2" ? 1 : -1 };
+                        List<int> years = bits.Length == 1 ? new List<int> { 0, 1 } : new List<int> { bits[3] is "LY" or "YA" ? 0 : bits[3] == "TY" ? 1 : -1 };
+                        if (outlets.Contains(-1) || durations.Contains(-1) || years.Contains(-1))
+                            return false;
+                        List<int> indices = (from o in outlets from d in durations from y in years select doc.Measures.Count * (o * 4 + d * 2 + y) + measure).ToList();
+                        doc.AddAndDo(new DoingObj(doc) { doingAction = "Scale Measure", referenceObject1 = indices, referenceObject2 = factor });
+                        return true;
+                    }
                 case "Trim":
                 case "Left":
                 case "Right":
