@@ -695,11 +695,14 @@ namespace Spanner2
                     }
                 case "Colour Products":
                     {
-                        // A colour as WPF reads it (a name or #AARRGGBB), for every product.
-                        string colour;
-                        try { colour = ((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(p1.Trim())).ToString(); }
-                        catch { return false; }
-                        List<Tuple<ProductObj, string, string>> colours = doc.Products.Where(pr => pr.Colour != colour).Select(pr => new Tuple<ProductObj, string, string>(pr, pr.Colour, colour)).ToList();
+                        // A colour as WPF reads it (a name or #AARRGGBB), for every product; blank the average colour of each product's main image.
+                        string colour = null;
+                        if (p1.Trim().Length > 0)
+                        {
+                            try { colour = ((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(p1.Trim())).ToString(); }
+                            catch { return false; }
+                        }
+                        List<Tuple<ProductObj, string, string>> colours = doc.Products.Select(pr => new Tuple<ProductObj, string, string>(pr, pr.Colour, colour ?? AverageColour(pr.MainImage) ?? pr.Colour)).Where(t => t.Item2 != t.Item3).ToList();
                         if (colours.Count > 0)
                             doc.AddAndDo(new DoingObj(doc) { doingAction = "Colour Products", referenceObject1 = colours });
                         return true;
@@ -835,6 +838,20 @@ namespace Spanner2
             }
             if (changes.Count > 0)
                 doc.AddAndDo(new DoingObj(doc) { doingAction = "Classifications Import", referenceObject1 = changes, index1 = changes.Count });
+        }
+
+        /// <summary>The average colour of an image's opaque pixels, as a colour string; null for no image.</summary>
+        private static string AverageColour(System.Windows.Media.Imaging.BitmapSource image)
+        {
+            if (image == null)
+                return null;
+            var bgra = new System.Windows.Media.Imaging.FormatConvertedBitmap(image, System.Windows.Media.PixelFormats.Bgra32, null, 0);
+            byte[] pixels = new byte[bgra.PixelWidth * bgra.PixelHeight * 4];
+            bgra.CopyPixels(pixels, bgra.PixelWidth * 4, 0);
+            long b = 0, g = 0, r = 0, n = 0;
+            for (int i = 0; i < pixels.Length; i += 4)
+                if (pixels[i + 3] > 127) { b += pixels[i]; g += pixels[i + 1]; r += pixels[i + 2]; n++; }
+            return n == 0 ? null : System.Windows.Media.Color.FromRgb((byte)(r / n), (byte)(g / n), (byte)(b / n)).ToString();
         }
 
         /// <summary>Where a measure stands, by its code (exactly, else ignoring case) or its short description; -1 for neither.</summary>
