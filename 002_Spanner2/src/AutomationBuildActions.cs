@@ -563,6 +563,19 @@ namespace Spanner2
                             doc.AddAndDo(new DoingObj(doc) { doingAction = swap, index1 = k, index2 = k - 1 });
                         return true;
                     }
+                case "Merge Products":
+                    {
+                        // Parameter1 the master product, Parameter2 the product merged into it, each by ID, UPC or name; as the merge window does it.
+                        ProductObj Find(string which) => doc.Products.FirstOrDefault(pr => pr.ID == which.Trim()) ?? doc.Products.FirstOrDefault(pr => pr.UPC == which.Trim()) ?? doc.Products.FirstOrDefault(pr => pr.Name == which.Trim());
+                        ProductObj master = Find(p1), merged = Find(p2);
+                        if (master == null || merged == null || master == merged)
+                            return false;
+                        doc.AddAndDo(new DoingObj(doc) { doingAction = "Merge Products", targetObject = master,
+                            referenceObject1 = new List<Tuple<ProductObj, List<PositionObj>>> { new Tuple<ProductObj, List<PositionObj>>(merged, merged.Positions.ToList()) },
+                            referenceObject2 = doc.Products.SelectMany(pr => pr.Substitutes).SelectMany(sb => sb.Substitutes).Where(sv => sv.Product == master).Select(sv => new Tuple<SubstitutionObj.SubstitutionValueObj, double>(sv, sv.transferredDemand)).ToList(),
+                            referenceObject3 = new List<Tuple<SubstitutionObj, SubstitutionObj.SubstitutionValueObj, ProductObj>>() });
+                        return true;
+                    }
                 case "Scale Measure":
                     {
                         // Parameter1 a measure (all its sales) or one sales code MEASURE_OUTLET_DURATION_YEAR (duration 1 or 2, year TY or LY).
