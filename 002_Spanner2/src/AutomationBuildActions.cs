@@ -563,6 +563,35 @@ namespace Spanner2
                             doc.AddAndDo(new DoingObj(doc) { doingAction = swap, index1 = k, index2 = k - 1 });
                         return true;
                     }
+                case "Merge Products":
+                    {
+                        // Parameter1 the master product, Parameter2 the product merged into it, each by ID, UPC or name; as the merge window does it.
+                        ProductObj Find(string which) => doc.Products.FirstOrDefault(pr => pr.ID == which.Trim()) ?? doc.Products.FirstOrDefault(pr => pr.UPC == which.Trim()) ?? doc.Products.FirstOrDefault(pr => pr.Name == which.Trim());
+                        ProductObj master = Find(p1), merged = Find(p2);
+                        if (master == null || merged == null || master == merged)
+                            return false;
+                        doc.AddAndDo(new DoingObj(doc) { doingAction = "Merge Products", targetObject = master,
+                            referenceObject1 = new List<Tuple<ProductObj, List<PositionObj>>> { new Tuple<ProductObj, List<PositionObj>>(merged, merged.Positions.ToList()) },
+                            referenceObject2 = doc.Products.SelectMany(pr => pr.Substitutes).SelectMany(sb => sb.Substitutes).Where(sv => sv.Product == master).Select(sv => new Tuple<SubstitutionObj.SubstitutionValueObj, double>(sv, sv.transferredDemand)).ToList(),
+                            referenceObject3 = new List<Tuple<SubstitutionObj, SubstitutionObj.SubstitutionValueObj, ProductObj>>() });
+                        return true;
+                    }
+                case "Scale Measure":
+                    {
+                        // Parameter1 a measure (all its sales) or one sales code MEASURE_OUTLET_DURATION_YEAR (duration 1 or 2, year TY or LY).
+                        string[] bits = p1.Trim().Split('_');
+                        int measure = MeasureIndex(doc, bits[0]);
+                        if (measure < 0 || (bits.Length != 1 && bits.Length != 4) || !double.TryParse(p2.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double factor))
+                            return false;
+                        List<int> outlets = bits.Length == 1 ? Enumerable.Range(0, doc.Outlets.Count).ToList() : new List<int> { NamedIndex(doc.Outlets, bits[1]) };
+                        List<int> durations = bits.Length == 1 ? new List<int> { 0, 1 } : new List<int> { bits[2] == "1" ? 0 : bits[2] == "2" ? 1 : -1 };
+                        List<int> years = bits.Length == 1 ? new List<int> { 0, 1 } : new List<int> { bits[3] is "LY" or "YA" ? 0 : bits[3] == "TY" ? 1 : -1 };
+                        if (outlets.Contains(-1) || durations.Contains(-1) || years.Contains(-1))
+                            return false;
+                        List<int> indices = (from o in outlets from d in durations from y in years select doc.Measures.Count * (o * 4 + d * 2 + y) + measure).ToList();
+                        doc.AddAndDo(new DoingObj(doc) { doingAction = "Scale Measure", referenceObject1 = indices, referenceObject2 = factor });
+                        return true;
+                    }
                 case "Trim":
                 case "Left":
                 case "Right":
@@ -667,13 +696,26 @@ namespace Spanner2
                         if (!doc.Measures.Any(m => m.Code == line.Split('|')[0]))
                             doc.AddAndDo(new DoingObj(doc) { doingAction = "Add Measure", index1 = doc.Measures.Count, referenceObject1 = line });
                     return true;
+                case "Add Default Movement":
+                    {
+                        // Each setting is a movement's line: measure code|outlet|duration|year; one whose measure the document lacks is left out.
+                        List<Tuple<string, string, int, string>> movements = (Properties.Settings.Default.Movement?.OfType<string>() ?? Enumerable.Empty<string>())
+                            .Select(l => l.Split('|')).Where(f => f.Length >= 4 && doc.Measures.Any(m => m.Code == f[0]))
+                            .Select(f => new Tuple<string, string, int, string>(f[0], f[1], int.TryParse(f[2], NumberStyles.Integer, CultureInfo.InvariantCulture, out int t) ? t : 1, f[3])).ToList();
+                        if (movements.Count > 0)
+                            doc.AddAndDo(new DoingObj(doc) { doingAction = "Add Movement Protocol", referenceObject1 = movements });
+                        return true;
+                    }
                 case "Colour Products":
                     {
-                        // A colour as WPF reads it (a name or #AARRGGBB), for every product.
-                        string colour;
-                        try { colour = ((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(p1.Trim())).ToString(); }
-                        catch { return false; }
-                        List<Tuple<ProductObj, string, string>> colours = doc.Products.Where(pr => pr.Colour != colour).Select(pr => new Tuple<ProductObj, string, string>(pr, pr.Colour, colour)).ToList();
+                        // A colour as WPF reads it (a name or #AARRGGBB), for every product; blank the average colour of each product's main image.
+                        string colour = null;
+                        if (p1.Trim().Length > 0)
+                        {
+                            try { colour = ((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(p1.Trim())).ToString(); }
+                            catch { return false; }
+                        }
+                        List<Tuple<ProductObj, string, string>> colours = doc.Products.Select(pr => new Tuple<ProductObj, string, string>(pr, pr.Colour, colour ?? AverageColour(pr.MainImage) ?? pr.Colour)).Where(t => t.Item2 != t.Item3).ToList();
                         if (colours.Count > 0)
                             doc.AddAndDo(new DoingObj(doc) { doingAction = "Colour Products", referenceObject1 = colours });
                         return true;
@@ -683,6 +725,30 @@ namespace Spanner2
                         if (!double.TryParse(p1.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double ratio) || !double.IsFinite(ratio) || ratio <= 0)
                             return false;
                         doc.AddAndDo(new DoingObj(doc) { doingAction = "Scale Document", referenceObject1 = ratio });
+                        return true;
+                    }
+                case "Move Shelf":
+                case "Move Fitting":
+                    {
+                        // Up or Down a notch, Lowest the lowest notch it can go to, or a physical measurement (e.g. 100mm) for its height.
+                        List<FittingObj> fittings = selected.OfType<FittingObj>().Where(ft => action.String1 == "Move Fitting" || ft.FittingType == "Shelf").ToList();
+                        string where = p1.Trim();
+                        long height = app.PhysicalMeasurementToSpannerMeasurement(where);
+                        if (fittings.Count == 0 || (where is not ("Up" or "Down" or "Lowest") && height <= 0))
+                            return false;
+                        foreach (FittingObj ft in fittings)
+                        {
+                            if (where == "Up" || where == "Down")
+                                ft.ChangeNotch(where == "Down");
+                            else if (where == "Lowest")
+                                for (long before = long.MinValue; before != ft.Y && ft.Y > 0; )
+                                {
+                                    before = ft.Y;
+                                    ft.ChangeNotch(true);
+                                }
+                            else
+                                doc.AddAndDo(new DoingObj(doc) { doingAction = "Change Position", doingReference = "Y", long1 = ft.Y, long2 = height, targetObject = ft });
+                        }
                         return true;
                     }
                 case "Images":
@@ -785,6 +851,20 @@ namespace Spanner2
             }
             if (changes.Count > 0)
                 doc.AddAndDo(new DoingObj(doc) { doingAction = "Classifications Import", referenceObject1 = changes, index1 = changes.Count });
+        }
+
+        /// <summary>The average colour of an image's opaque pixels, as a colour string; null for no image.</summary>
+        private static string AverageColour(System.Windows.Media.Imaging.BitmapSource image)
+        {
+            if (image == null)
+                return null;
+            var bgra = new System.Windows.Media.Imaging.FormatConvertedBitmap(image, System.Windows.Media.PixelFormats.Bgra32, null, 0);
+            byte[] pixels = new byte[bgra.PixelWidth * bgra.PixelHeight * 4];
+            bgra.CopyPixels(pixels, bgra.PixelWidth * 4, 0);
+            long b = 0, g = 0, r = 0, n = 0;
+            for (int i = 0; i < pixels.Length; i += 4)
+                if (pixels[i + 3] > 127) { b += pixels[i]; g += pixels[i + 1]; r += pixels[i + 2]; n++; }
+            return n == 0 ? null : System.Windows.Media.Color.FromRgb((byte)(r / n), (byte)(g / n), (byte)(b / n)).ToString();
         }
 
         /// <summary>Where a measure stands, by its code (exactly, else ignoring case) or its short description; -1 for neither.</summary>
