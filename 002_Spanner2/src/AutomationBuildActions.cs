@@ -696,6 +696,20 @@ namespace Spanner2
                         if (!doc.Measures.Any(m => m.Code == line.Split('|')[0]))
                             doc.AddAndDo(new DoingObj(doc) { doingAction = "Add Measure", index1 = doc.Measures.Count, referenceObject1 = line });
                     return true;
+                case "Add Default Calculated Measures":
+                    {
+                        // Each setting is a calculated measure's line; one with the code of a document's calculated measure replaces it.
+                        List<string> before = doc.CalculatedMeasures.Select(cm => cm.SettingsString()).ToList();
+                        List<CalculatedMeasureObj> after = doc.CalculatedMeasures.ToList();
+                        foreach (CalculatedMeasureObj given in (Properties.Settings.Default.CalculatedMeasures?.OfType<string>() ?? Enumerable.Empty<string>()).Where(l => !string.IsNullOrWhiteSpace(l)).Select(l => new CalculatedMeasureObj(l) { Doc = doc }).ToList())
+                        {
+                            int at = after.FindIndex(cm => cm.Code == given.Code);
+                            if (at >= 0) after[at] = given;
+                            else after.Add(given);
+                        }
+                        doc.AddAndDo(new DoingObj(doc) { doingAction = "Edit Calculated Measures", targetObject = doc, referenceObject1 = before, referenceObject2 = after.Select(cm => cm.SettingsString()).ToList() });
+                        return true;
+                    }
                 case "Add Default Movement":
                     {
                         // Each setting is a movement's line: measure code|outlet|duration|year; one whose measure the document lacks is left out.
