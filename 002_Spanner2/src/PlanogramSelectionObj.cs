@@ -53,19 +53,7 @@ namespace Spanner2 {
             NotifyPropertyChanged(nameof(Options));
         }
 
-        /// <summary>One value that can be picked.</summary>
-        public class OptionObj : INotifyPropertyChanged {
-            public event PropertyChangedEventHandler PropertyChanged;
-
-            private void NotifyPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string propertyName = "") {
-                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
-            }
-
-            private string option;
-            private bool selected;
-
-            public string Option { get => option; set { option = value; NotifyPropertyChanged(); } }
-            public bool Selected { get => selected; set { selected = value; NotifyPropertyChanged(); } }
-        }
+        /// <summary>One value that can be picked, as a product filter's.</summary>
+        public class OptionObj : SelectionObj.OptionObj { }
     }
 }
