@@ -24,6 +24,19 @@ namespace Spanner2
 
         private static string Pct(double share) => double.IsFinite(share) ? share.ToString("P1", CultureInfo.InvariantCulture) : "n/a";
 
+        /// <summary>A model with the request's name, measures, time and scales, on the named substitute set.</summary>
+        private static CoverageDemandModel NewModel(CoverageBuildRequest request, string substituteSetName) => new CoverageDemandModel
+        {
+            Name = string.IsNullOrWhiteSpace(request.Name) ? "Coverage model" : request.Name.Trim(),
+            DemandMeasureCode = request.DemandMeasureCode ?? string.Empty,
+            DistributionMeasureCode = request.DistributionMeasureCode ?? string.Empty,
+            RateOfSaleMeasureCode = request.RateOfSaleMeasureCode ?? string.Empty,
+            SubstituteSetName = substituteSetName,
+            TimeIndex = request.TimeIndex,
+            LostShareScale = CoverageDemandModel.ScaleUsable(request.LostShareScale) ? request.LostShareScale : 1,
+            GiveUpScale = CoverageDemandModel.ScaleUsable(request.GiveUpScale) ? request.GiveUpScale : 1,
+        };
+
         public static CoverageBuildResult Build(DocumentObj document, int substituteIndex, CoverageBuildRequest request)
         {
             var result = new CoverageBuildResult();
@@ -43,17 +56,7 @@ namespace Spanner2
                 return result;
             }
 
-            var model = new CoverageDemandModel
-            {
-                Name = string.IsNullOrWhiteSpace(request.Name) ? "Coverage model" : request.Name.Trim(),
-                DemandMeasureCode = request.DemandMeasureCode ?? string.Empty,
-                DistributionMeasureCode = request.DistributionMeasureCode ?? string.Empty,
-                RateOfSaleMeasureCode = request.RateOfSaleMeasureCode ?? string.Empty,
-                SubstituteSetName = document.Substitutes[substituteIndex],
-                TimeIndex = request.TimeIndex,
-                LostShareScale = CoverageDemandModel.ScaleUsable(request.LostShareScale) ? request.LostShareScale : 1,
-                GiveUpScale = CoverageDemandModel.ScaleUsable(request.GiveUpScale) ? request.GiveUpScale : 1,
-            };
+            var model = NewModel(request, document.Substitutes[substituteIndex]);
 
             // Segments in the order given: a product goes to the first one whose rule takes it.
             foreach (var (caption, code) in request.Segments)
@@ -485,17 +488,7 @@ namespace Spanner2
                 return result;
             }
 
-            var model = new CoverageDemandModel
-            {
-                Name = string.IsNullOrWhiteSpace(request.Name) ? "Coverage model" : request.Name.Trim(),
-                DemandMeasureCode = request.DemandMeasureCode ?? string.Empty,
-                DistributionMeasureCode = request.DistributionMeasureCode ?? string.Empty,
-                RateOfSaleMeasureCode = request.RateOfSaleMeasureCode ?? string.Empty,
-                SubstituteSetName = existing?.SubstituteSetName ?? string.Empty,
-                TimeIndex = request.TimeIndex,
-                LostShareScale = CoverageDemandModel.ScaleUsable(request.LostShareScale) ? request.LostShareScale : 1,
-                GiveUpScale = CoverageDemandModel.ScaleUsable(request.GiveUpScale) ? request.GiveUpScale : 1,
-            };
+            var model = NewModel(request, existing?.SubstituteSetName ?? string.Empty);
 
             foreach (var (caption, code) in request.Segments)
             {
