@@ -59,7 +59,12 @@ namespace Spanner2 {
         /// <summary>Opens the image errors window on the selected document.</summary>
         public void ImageErrorCheck() {
             if (SelectedDocument == null) return;
-            new ImageErrors() { Owner = Main }.Show();
+            // Each Image Error log that ProductObj writes holds ID, UPC, name and image path on its first lines: a row per image, counting its logs.
+            string logFolder = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\Spanner";
+            List<string> logs = Directory.Exists(logFolder) ? Directory.GetFiles(logFolder, "Image Error-*.log").ToList() : new List<string>();
+            ImageErrors ie = new ImageErrors() { Owner = Main, errorFiles = logs, ErrorDetails = logs.Select(File.ReadAllLines).Where(l => l.Length > 3).GroupBy(l => l[3]).Select(g => Tuple.Create(g.Key, g.First()[0], g.First()[1], g.First()[2], g.Count())).ToList() };
+            ie.DataContext = null; ie.DataContext = ie; // the grid took ErrorDetails when the window was made
+            ie.Show();
         }
 
         /// <summary>Asks for a facade file (a 3D facade: its faces as text lines) and reads it; null when it can't be read.</summary>
