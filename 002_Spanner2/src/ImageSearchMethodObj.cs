@@ -24,12 +24,12 @@ namespace Spanner2
             get
             {
                 if (string.IsNullOrEmpty(Folder)) { return string.Empty; }
-                string folder = Environment.ExpandEnvironmentVariables(Folder.Trim());
+                string folder = Environment.ExpandEnvironmentVariables(SpannerFunctions.FilePathSubstitutions(Folder.Trim()));
                 if (folder.StartsWith("~"))
                 {
                     folder = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) + folder.Substring(1);
                 }
-                return folder.TrimEnd('*').TrimEnd('\\', '/');
+                return folder.TrimEnd('\\', '/'); // a trailing * stays: SearchForImages takes it to search the sub-folders
             }
         }
         /// <summary>
