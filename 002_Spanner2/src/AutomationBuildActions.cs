@@ -781,9 +781,9 @@ namespace Spanner2
                     switch (AppObj.AutomationLoadImagesMode(p1))
                     {
                         case "Missing": doc.LoadMissingProductImages(); return true;
-                        case "Positions Missing": doc.LoadImagesForPositionsOnly(false); return true;
+                        case "Positions Missing": doc.LoadImagesForPositionsOnly(true); return true;
                         case "Reload": doc.ReLoadProductImages(); return true;
-                        case "Reload Positions": doc.LoadImagesForPositionsOnly(true); return true;
+                        case "Reload Positions": doc.LoadImagesForPositionsOnly(false); return true;
                         case "Product by Product": doc.ProductByProductSearch(false); return true;
                         case "Positions Product by Product": doc.ProductByProductSearch(true); return true;
                         case "Clear": doc.ClearAllImages(); return true;

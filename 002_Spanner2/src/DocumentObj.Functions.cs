@@ -8,6 +8,7 @@ using System.Linq;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Media.Imaging;
+using System.Windows.Threading;
 using Microsoft.Win32;
 
 namespace Spanner2 {
@@ -210,19 +211,19 @@ namespace Spanner2 {
             foreach (ProductObj p in Products) p.SelectedInList = true;
         }
 
-        /// <summary>Selects the products (or, with 'positions', their positions on the selected planogram) whose ID or name the user types.</summary>
+        /// <summary>Has each product (with 'positions', each product on a planogram) search for its own image files, one at a time when Spanner is idle, until ProductImageSearch is done or cleared (Cancel Product Image Search).</summary>
         public void ProductByProductSearch(bool positions) {
-            InputStringDialog isd = new InputStringDialog(SpannerLanguage.Search + " " + SpannerLanguage.Product, SpannerLanguage.Enter + " ID / " + SpannerLanguage.Name, false);
-            if (isd.ShowDialog() != true || string.IsNullOrWhiteSpace(isd.InputtedText)) return;
-            string t = isd.InputtedText.Trim();
-            List<ProductObj> found = Products.Where(p => string.Equals(p.ID, t, StringComparison.OrdinalIgnoreCase) || (p.Name ?? string.Empty).Contains(t, StringComparison.OrdinalIgnoreCase)).ToList();
-            if (positions && SelectedPlanogram != null) {
-                SelectedPlanogram.DeSelectAll();
-                foreach (PositionObj psn in found.SelectMany(p => p.Positions).Where(psn => psn.Planogram == SelectedPlanogram)) SelectedPlanogram.SelectObject(psn);
-            }
-            else {
-                foreach (ProductObj p in Products) p.SelectedInList = found.Contains(p);
-            }
+            ProductImageSearch.Clear();
+            foreach (ProductObj p in Products.Where(p => !positions || p.Positions.Count > 0)) ProductImageSearch.Add(p);
+            SearchNextProductImages();
+        }
+
+        private void SearchNextProductImages() {
+            if (ProductImageSearch.Count == 0) return;
+            ProductObj p = ProductImageSearch[0];
+            ProductImageSearch.RemoveAt(0);
+            ReloadImagesOf(p);
+            Dispatcher.CurrentDispatcher.BeginInvoke(new Action(SearchNextProductImages), DispatcherPriority.ApplicationIdle);
         }
 
         /// <summary>Records a product edit for the library export and re-merchandises what it changed.</summary>
@@ -623,15 +624,15 @@ namespace Spanner2 {
             SelectedPlanogram?.ReDraw();
         }
 
-        /// <summary>Loads the images of the products placed on planograms ('all': every planogram, else the selected one).</summary>
-        public void LoadImagesForPositionsOnly(bool all) {
-            IEnumerable<PlanogramObj> plans = all ? Planograms : new[] { SelectedPlanogram }.Where(p => p != null);
-            foreach (ProductObj p in plans.SelectMany(pl => pl.Fittings).SelectMany(f => f.Positions).Select(ps => ps.Product).Distinct()) ReloadImagesOf(p);
+        /// <summary>Loads the images of the products placed on planograms ('missing': only those with no image yet).</summary>
+        public void LoadImagesForPositionsOnly(bool missing) {
+            IEnumerable<PlanogramObj> plans = Planograms;
+            foreach (ProductObj p in plans.SelectMany(pl => pl.Fittings).SelectMany(f => f.Positions).Select(ps => ps.Product).Distinct().Where(p => !missing || p.Images.Count == 0)) ReloadImagesOf(p);
             foreach (PlanogramObj pln in plans) pln.ReDraw();
         }
 
-        /// <summary>The searches the image search methods made (folder, key and file found), for the image errors view.</summary>
-        public ObservableCollection<StringStringStringObj> ProductImageSearch { get; } = new ObservableCollection<StringStringStringObj>();
+        /// <summary>The products still to search for their images in a Product Image Search; clearing it cancels the search.</summary>
+        public ObservableCollection<ProductObj> ProductImageSearch { get; } = new ObservableCollection<ProductObj>();
 
         /// <summary>A product image file's parts for a search method: the product key, its merchandising style, its side and the image name.</summary>
         public (string fileName, string style, int side, string imageName) ProcessImageFilePath(string path, ImageSearchMethodObj method) {
