@@ -155,6 +155,8 @@ namespace Spanner2
         public static DocumentObj ReadPSAFile(AppObj app, string file)
         {
             DocumentObj doc = new DocumentObj(app, Path.GetFileNameWithoutExtension(file));
+            // The five headings ProductObj.PSAData fills, under the names WritePSA maps back to their fields.
+            foreach (string heading in new[] { "psa-Category", "psa-Sub-Category", "psa-Manufacturer", "psa-Supplier", "psa-Brand" }) { doc.ClassificationHeadings.Add(heading); }
             double multiplier = app.IsDecimal ? 10000d : 25400d;
             PlanogramObj planogram = null;
             FittingObj fitting = null;
