@@ -35,7 +35,7 @@ namespace MadWorldNL.EarCut.Logic
 
             // Signed area: positive when the outline runs anticlockwise (y up).
             double area = 0;
-            for (int i = 0, j = ring.Count - 1; i < ring.Count; j = i++) area += (X(j) - X(i)) * (Y(j) + Y(i));
+            for (int i = 0, j = ring.Count - 1; i < ring.Count; j = i++) area += (X(ring[j]) - X(ring[i])) * (Y(ring[j]) + Y(ring[i]));
             double orientation = area >= 0 ? 1 : -1;
 
             double Cross(int a, int b, int c) => ((X(b) - X(a)) * (Y(c) - Y(a)) - (Y(b) - Y(a)) * (X(c) - X(a))) * orientation;
