@@ -104,7 +104,7 @@ namespace Spanner2
                         continue;
                 }
                 var meshes = model.CreateMeshes(mesh);
-                if (meshes.Count > 0 && meshes[0].Primitives.Count > 0) scene.CreateNode(primitive.ID).WithMesh(meshes[0]);
+                if (meshes.Count > 0 && meshes[0] != null) scene.CreateNode(primitive.ID).WithMesh(meshes[0]);
             }
 
             glbBytes = null;

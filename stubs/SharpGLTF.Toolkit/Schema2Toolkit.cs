@@ -13,7 +13,8 @@ namespace SharpGLTF.Schema2
     {
         /// <summary>
         /// Writes each mesh builder as a glTF mesh, one primitive per material, and returns the
-        /// meshes in the same order. A material builder used by several primitives is written once.
+        /// meshes in the same order (null for a builder without triangles). A material builder used by
+        /// several primitives is written once.
         /// </summary>
         public static IReadOnlyList<Mesh> CreateMeshes(this ModelRoot model, params IMeshBuilder<MaterialBuilder>[] meshBuilders)
         {
@@ -21,7 +22,7 @@ namespace SharpGLTF.Schema2
             var meshes = new List<Mesh>();
             foreach (var meshBuilder in meshBuilders)
             {
-                var mesh = model.CreateMesh(meshBuilder.Name);
+                var mesh = meshBuilder.Primitives.Any(p => p.Indices.Count > 0) ? model.CreateMesh(meshBuilder.Name) : null;
                 foreach (var primitiveBuilder in meshBuilder.Primitives)
                 {
                     if (primitiveBuilder.Indices.Count == 0) continue;
