@@ -66,7 +66,14 @@ namespace Spanner2 {
         public FacadeObj ReadFacadeFile(string fileName) {
             try {
                 if (!File.Exists(fileName)) return null;
-                return new FacadeObj(File.ReadAllLines(fileName));
+                // WriteOutFacadeFile's form: Facade and Block lines hold FacadeString's parts after their kind, Image lines key|side|PNG in base 64.
+                string[] lines = File.ReadAllLines(fileName);
+                FacadeObj facade = new FacadeObj(lines.Where(l => l.StartsWith("Facade|") || l.StartsWith("Block|")).Select(l => l.Substring(l.IndexOf('|') + 1)).ToArray());
+                foreach (string[] image in lines.Where(l => l.StartsWith("Image|")).Select(l => l.Split('|'))) {
+                    PointOfSaleObj block = facade.Facades.FirstOrDefault(f => f.Item1 == image[1])?.Item2;
+                    if (block != null) block.Images[int.Parse(image[2], CultureInfo.InvariantCulture)] = BitmapFrame.Create(new MemoryStream(Convert.FromBase64String(image[3])), BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+                }
+                return facade;
             }
             catch (Exception ex) { ProcessError(ex, fileName); return null; }
         }
