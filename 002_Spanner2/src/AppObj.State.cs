@@ -220,9 +220,9 @@ namespace Spanner2 {
         public void LoadSettingsShapes() {
             shapes.Clear();
             foreach (string s in Strings(Properties.Settings.Default.Shapes)) {
-                List<string> lines = s.Split('\n').Select(l => l.TrimEnd('\r')).ToList();
-                string id = lines[0].Split('|')[0];
-                if (!string.IsNullOrEmpty(id) && !shapes.ContainsKey(id.ToLower())) shapes.Add(id.ToLower(), new ShapeObj(lines, id));
+                List<string> parts = s.Split('|').ToList();
+                string id = parts[0];
+                if (!string.IsNullOrEmpty(id) && !shapes.ContainsKey(id.ToLower())) shapes.Add(id.ToLower(), new ShapeObj(parts.Skip(1).ToList(), id));
             }
             LoadMissingShapes();
         }
