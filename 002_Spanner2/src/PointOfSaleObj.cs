@@ -35,7 +35,7 @@ namespace Spanner2
         public Dictionary<int, BitmapSource> Images { get; set; }
         // Texture atlas of the block's images for glTF export: each image and the offsets it
         // was placed at.
-        public Dictionary<BitmapSource, List<Tuple<double, double>>> glbTextures;
+        public Dictionary<BitmapSource, List<Tuple<double, double>>> glbTextures { get; set; }
         private int removedIndex = -1;
 
         public PointOfSaleObj(PlanogramObj planogram)
