@@ -116,6 +116,7 @@ namespace Spanner2
             var setup = new HighlightSettingsObj { Type = HighlightType };
             setup.SetScope(scope);
             doc.Highlight = setup;
+            Set(setup, doc);
             return true;
         }
 

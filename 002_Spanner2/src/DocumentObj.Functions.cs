@@ -509,12 +509,12 @@ namespace Spanner2 {
             SetHighlight(h);
         }
 
-        /// <summary>Sales of a measure for an outlet and time code (1P, 1L, 2P or 2L).</summary>
+        /// <summary>Sales of a measure for an outlet and time code (1YA, 1TY, 2YA or 2TY).</summary>
         public void HighlightSales(string measureCode, string outlet, string time, string scope) {
             int m = Measures.ToList().FindIndex(x => x.Code == measureCode);
             int o = Outlets.IndexOf(outlet);
             if (m < 0 || o < 0) return;
-            int t = (time ?? "1L") switch { "1P" => 0, "1L" => 1, "2P" => 2, _ => 3 };
+            int t = (time ?? "1TY") switch { "1YA" => 0, "1TY" => 1, "2YA" => 2, _ => 3 };
             HighlightSettingsObj h = new HighlightSettingsObj { Type = "Sales", SalesIndex = o * Measures.Count * 4 + t * Measures.Count + m, LegendTitle = Measures[m].ShortDescription + " " + outlet };
             h.SetScope(scope);
             SetHighlight(h);

@@ -67,6 +67,8 @@ namespace Spanner2 {
         public double Min { get; private set; }
         public double Max { get; private set; } = 1;
         public double Major { get; private set; }
+        /// <summary>The top of the scale, as the tool bar's scale box shows it; a typed value fixes Max (the box then works the highlight out again).</summary>
+        public double Scale { get => Max; set => MaxStrategy = (value, 0); }
         public Tuple<string, List<Tuple<double, Color>>> SelectedColourScale { get; set; }
         /// <summary>True to colour values outside Min to Max with the scale's end colours, false to leave them silver.</summary>
         public bool ColourScaleScope { get; set; } = true;
@@ -184,7 +186,8 @@ namespace Spanner2 {
                         LegendTitle = doc.App.SpacedName(Property.Name);
                         SetScale(ScopePositions(doc).Select(p => {
                             object owner = classificationIndex switch { 0 => p, 1 => p.Product, 2 => p.Fitting, 3 => p.Fitting?.Bay(), _ => p.Planogram };
-                            try { return owner == null ? double.NaN : Convert.ToDouble(Property.GetValue(owner), CultureInfo.InvariantCulture); } catch { return double.NaN; }
+                            // A long is a length: the scale is in the user's unit, as HighlightValueObj colours each value.
+                            try { return owner == null ? double.NaN : Property.GetValue(owner) is long l ? doc.App.SpannerMeasurementToDouble(l) : Convert.ToDouble(Property.GetValue(owner), CultureInfo.InvariantCulture); } catch { return double.NaN; }
                         }));
                     }
                     break;
@@ -198,6 +201,8 @@ namespace Spanner2 {
                     break;
                 case "Clashes":
                     LegendTitle = SpannerLanguage.Clashes;
+                    // Each position takes the number of the first of its planogram's clashes it is in (0: none), so a clash's two sides share a colour.
+                    foreach (PositionObj p in ScopePositions(doc)) p.clashIndex = p.Planogram.Clashes.ToList().FindIndex(c => c.Item1 == p || c.Item2 == p) + 1;
                     SetColours(ScopePositions(doc).Select(p => p.clashIndex.ToString(CultureInfo.InvariantCulture)));
                     break;
                 case "ProductFilter":
@@ -208,9 +213,13 @@ namespace Spanner2 {
                     Legend.Add(new StringStringObj("In", Colors.Green.ToString()));
                     Legend.Add(new StringStringObj("Out", Colors.Red.ToString()));
                     break;
+                // These work out their colours and colour the products themselves.
+                case SubstitutionHighlight.HighlightType: SubstitutionHighlight.Set(this, doc); return;
+                case DemandSegmentHighlight.HighlightType: DemandSegmentHighlight.Set(this, doc); return;
             }
             ApplyHighlight(doc);
             NotifyPropertyChanged(nameof(Legend));
+            NotifyPropertyChanged(nameof(Scale));
         }
 
         /// <summary>Colours the document's products and positions with what the highlight worked out.</summary>

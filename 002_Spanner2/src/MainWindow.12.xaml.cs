@@ -181,8 +181,8 @@ namespace Spanner2
             {
                 if(SpannerApp.SelectedDocument != null)
                 {
-                    // Replaces the whole settings object instead of changing its fields.
-                    SpannerApp.SelectedDocument.Highlight = new HighlightSettingsObj() { Type = "None" };
+                    // Replaces the whole settings object instead of changing its fields, and gives the drawings their own colours back.
+                    SpannerApp.SelectedDocument.ClearHighlight();
                 }
             }
             catch(Exception ex) { SpannerApp.ProcessError(ex); }
@@ -194,8 +194,8 @@ namespace Spanner2
             {
                 if (sender is TextBox)
                 {
-                    // Enter pushes the typed scale to the bound source right away, without waiting
-                    // for focus to leave the box.
+                    // Enter pushes the typed scale to the bound source (the box's binding waits for
+                    // it) and works the highlight out again.
                     if (e.Key == Key.Return || e.Key == Key.Enter)
                     {
                         TextBox tBox = sender as TextBox;
@@ -204,6 +204,7 @@ namespace Spanner2
                         if (expression != null && expression != null)
                         {
                             expression.UpdateSource();
+                            SpannerApp.SelectedDocument?.UpdateHighlight();
                         }
                     }
                 }

@@ -160,6 +160,7 @@ namespace Spanner2
                 {
                     SpannerApp.SelectedDocument.Highlight.ColourScaleScope = 
                         !SpannerApp.SelectedDocument.Highlight.ColourScaleScope;
+                    SpannerApp.SelectedDocument.UpdatePositionHighlight();
                 }
             }
             catch (Exception ex)

@@ -49,6 +49,7 @@ public static class SubstitutionHighlight
         var highlight = new HighlightSettingsObj { Type = HighlightType, Tag = option};
         highlight.SetScope("Planogram");
         doc.Highlight = highlight;
+        Set(highlight, doc);
     }
 
     public static Color ColourOf(HighlightSettingsObj highlight, ProductObj product)
