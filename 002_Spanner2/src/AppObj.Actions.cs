@@ -136,8 +136,7 @@ namespace Spanner2 {
         public void RefreshReportIfShown() {
             if (Main == null || SelectedDocument == null || SelectedParentTable == null) return;
             if (!Main.TabItem_Report.IsSelected) return;
-            SelectedParentTable.Update(SelectedDocument, null);
-            SelectedSubTable?.Update(SelectedDocument, SelectedParentTable);
+            Main.RefreshReport();
         }
 
         public void RefeshProductMatrixIfShown() {

@@ -448,7 +448,7 @@ namespace Spanner2 {
 
         /// <summary>Asks for a substitute data file and imports it.</summary>
         public void ImportSubstituteData() {
-            OpenFileDialog ofd = new OpenFileDialog { Filter = "Excel|*.xlsx;*.xls;*.csv" };
+            OpenFileDialog ofd = new OpenFileDialog { Filter = "Excel|*.xlsx" };
             if (ofd.ShowDialog() != true) return;
             new ImportSubstituteData(ofd.FileName) { Owner = App.Main }.ShowDialog();
         }
