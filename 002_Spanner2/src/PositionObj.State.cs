@@ -101,7 +101,7 @@ namespace Spanner2
         public int Orientation
         {
             get { return orientation; }
-            set { orientation = value; NotifyPropertyChanged(); NotifyPropertyChanged("OrientationDescription"); }
+            set { orientation = value; NotifyPropertyChanged(); NotifyPropertyChanged("OrientationDescription"); NotifyPropertyChanged("TopFaceOrientation"); }
         }
         public int CapOrientation
         {
@@ -114,6 +114,8 @@ namespace Spanner2
             set { sideCapOrientation = value; NotifyPropertyChanged(); NotifyPropertyChanged("SideCapOrientationDescription"); }
         }
         public string OrientationDescription { get { return DescribeOrientation(orientation); } }
+        // The orientation seen from above, the index of the strip's top-face box.
+        public int TopFaceOrientation { get { return TopOrientation(); } }
         public string CapOrientationDescription { get { return DescribeOrientation(capOrientation); } }
         public string SideCapOrientationDescription { get { return DescribeOrientation(sideCapOrientation); } }
 
