@@ -434,8 +434,11 @@ namespace Spanner2 {
         public int labelCodeIndex;
 
         /// <summary>A position's label: the chosen label code's template ("[ID] [Name]"), each [Name] a property of the position
-        /// or its product, or one of the document's classification headings. Other objects keep their own label.</summary>
+        /// or its product, or one of the document's classification headings. A fitting's label is chosen by FittingLabelDisplayIndex
+        /// (0 none, 1 description, 2 number, 3 notch, 4 height), a point of sale's is its text. Other objects keep their own label.</summary>
         public string Labeller(PhysicalObj obj) {
+            if (obj is FittingObj ft) return fittingLabelDisplayIndex switch { 1 => ft.Description, 2 => ft.FittingIndex.ToString(), 3 => ft.NotchIndex < 0 ? string.Empty : ft.NotchIndex.ToString(), 4 => ft.YDESC, _ => string.Empty };
+            if (obj is PointOfSaleObj pointOfSale) return pointOfSale.Txt;
             if (obj is not PositionObj psn || psn.Product == null) return obj?.Label ?? string.Empty;
             List<string> codes = LabelCodeStrings;
             if (labelCodeIndex < 0 || labelCodeIndex >= codes.Count) return psn.Product.Name ?? string.Empty;

@@ -735,7 +735,7 @@ namespace Spanner2 {
 
         /// <summary>Redraws the planograms' labels.</summary>
         public void ReLabel() {
-            foreach (PlanogramObj pln in Planograms) pln.ReDraw();
+            foreach (PlanogramObj pln in Planograms) { pln.ReLabel(); pln.ReDraw(); }
         }
 
         /// <summary>Deselects the objects that are no longer on their planograms, and the products no longer in the document.</summary>

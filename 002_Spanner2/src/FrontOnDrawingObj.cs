@@ -122,7 +122,7 @@ namespace Spanner2
         public string SVGBorderColour { get { Color c = BorderColourColor; return $"#{c.R:X2}{c.G:X2}{c.B:X2}"; } }
 
         private string label;
-        public string Label { get { return label ?? obj.Label; } set { label = value; NotifyPropertyChanged(); NotifyPropertyChanged("LabelVisibility"); } }
+        public string Label { get { return label ?? obj.Label; } set { label = value; NotifyPropertyChanged(); NotifyPropertyChanged("LabelVisibility"); NotifyPropertyChanged("LabelColour"); } }
         /// <summary>
         /// The width a label is wrapped to when laid out at font size 240, chosen so the wrapped
         /// block has about the drawing's proportions (each character taken as 120 wide and each
@@ -147,7 +147,9 @@ namespace Spanner2
                 return obj.LabelColour == "White" ? "White" : "Black";
             }
         }
-        public string LabelVisibility => facingType == -1 && side >= 0 && !string.IsNullOrEmpty(Label) && Visibility == "Visible" ? "Visible" : "Collapsed";
+        // A position's label also follows the app's position label visibility, as its 3D label face does (PositionObj.UpdateFaceBrush).
+        public string LabelVisibility => facingType == -1 && side >= 0 && !string.IsNullOrEmpty(Label) && Visibility == "Visible"
+            && !(obj is PositionObj psn && (psn.Planogram.Doc.App.PositionLabelVisibilityIndex == -1 || (psn.Planogram.Doc.App.PositionLabelVisibilityIndex == 0 && psn.Planogram.Doc.ShowImages && psn.FrontImageAvailable()))) ? "Visible" : "Collapsed";
         public string Visibility
         {
             get { return visibility; }

@@ -1640,10 +1640,11 @@ namespace Spanner2
             get
             {
                 // A position's label colour is fixed by the app's label display mode (1 and 3
-                // black, 2 white). Only other modes use the stored colour.
-                if (typeIndex == 3)
+                // black, 2 white), a fitting's by its label display mode. Only other modes use
+                // the stored colour.
+                if (typeIndex == 3 || typeIndex == 2)
                 {
-                    switch (planogram.Doc.App.PositionLabelDisplayIndex)
+                    switch (typeIndex == 3 ? planogram.Doc.App.PositionLabelDisplayIndex : planogram.Doc.App.FittingBackgroundDisplayIndex)
                     {
                         case 1:
                             return "Black";
