@@ -83,7 +83,8 @@ namespace Spanner2
         public double dbl;
         public List<object> vars;
         public HighlightValueObj highlight;
-        public bool SelectedInList { get; set; }
+        private bool selectedInList;
+        public bool SelectedInList { get { return selectedInList; } set { selectedInList = value; NotifyPropertyChanged(); } }
         public Dictionary<string, long> displayAlternateLoose;
         public Dictionary<string, BitmapSource> exportImages;
         public double predictedSales;
