@@ -623,15 +623,15 @@ namespace Spanner2
             clone.spannerUPC = string.Empty;
             clone.library = string.Empty;
             clone.libraryTime = DateTime.MinValue;
-            // Without images the clone starts as a fresh product: no positions, reinitialised
-            // sales, and a new highlight object. It also gets one empty substitution per document
-            // substitute.
+            // The clone has no positions of its own yet; the source keeps its positions.
+            clone.Positions = new ObservableCollection<PositionObj>();
+            // Without images the clone starts as a fresh product: reinitialised sales, and a new
+            // highlight object. It also gets one empty substitution per document substitute.
             if (!withImages)
             {
                 clone.Images = new Dictionary<string, BitmapSource>();
                 clone.ImageRotations = new Dictionary<string, BitmapSource>();
                 clone.Matches = new();
-                clone.Positions = new ObservableCollection<PositionObj>();
                 clone.InitialiseSales();
                 clone.highlight = new HighlightValueObj(clone);
                 clone.Substitutes = new();
