@@ -116,6 +116,12 @@ namespace Spanner2
 
 		public ObservableCollection<ObservableCollection<CompareDisplayCellObj>> Cells { get; } = new ObservableCollection<ObservableCollection<CompareDisplayCellObj>>();
 
+		// The Added and Removed lists are read from Cells, so they change with it.
+		public CompareDisplayObj()
+		{
+			Cells.CollectionChanged += (s, e) => { NotifyPropertyChanged("Added"); NotifyPropertyChanged("Removed"); };
+		}
+
 		public ObservableCollection<CompareDisplayCellObj> Headers { get; } = new ObservableCollection<CompareDisplayCellObj>();
 
 		public IEnumerable<IEnumerable<CompareDisplayCellObj>> Added

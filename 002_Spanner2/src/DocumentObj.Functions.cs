@@ -683,6 +683,7 @@ namespace Spanner2 {
                 if (key == "Type") { cd = new CompareDisplayObj { Document = this, Type = value, properties = new List<CompareDisplayPropertyObj>() }; ComparisonDisplay.Add(cd); prop = null; continue; }
                 if (cd == null) continue;
                 if (key == "Max Height") { if (double.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out double mh)) cd.MaxHeight = mh; continue; }
+                if (key == "Product Filter") { if (bool.TryParse(value, out bool pf)) cd.FilterMe = pf; continue; }
                 if (key == "Property") { prop = new CompareDisplayPropertyObj(); prop.ResolveSource(value, this); cd.properties.Add(prop); continue; }
                 if (prop == null) continue;
                 switch (key) {
@@ -695,7 +696,12 @@ namespace Spanner2 {
                     case "Plural Prefix": prop.pluralPrefix = value; break;
                     case "Singular Suffix": prop.singularSuffix = value; break;
                     case "Plural Suffix": prop.pluralSuffix = value; break;
-                    case "Number Format": prop.numberFormat = value; break;
+                    // A measure's code as the number format shows the values in that measure's number format.
+                    case "Number Format": prop.numberFormat = value; prop.numberFormatMeasure = Measures.FirstOrDefault(m => m.Code == value); break;
+                    case "Text Alignment": prop.textAlignment = value; break;
+                    // Each criteria starts a colour rule, and the value that follows gives its colour.
+                    case "String Colour Criteria": (prop.stringColours ??= new List<StringStringObj>()).Add(new StringStringObj(value, prop.foreground)); break;
+                    case "String Colour Value": if (prop.stringColours?.Count > 0) prop.stringColours[^1].String2 = value; break;
                     case "Sort": prop.sort = value; break;
                     case "Aggregate": prop.aggregate = value; break;
                     case "Display As": prop.displayAs = value; break;
