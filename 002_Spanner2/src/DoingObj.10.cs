@@ -607,8 +607,8 @@ namespace Spanner2
      case "BaseColour":
       if (targetObject is BayObj)
       {
-       // A "?" as the old colour means it is read from the object at redo time. This value lasts
-       // only for this call and is not stored for undo.
+       // A "?" as the old colour means it is read from the object when the step is first done, and
+       // kept for undo (below the switch).
        if (asUndo==false&&colour1=="?") colour1=((BayObj)targetObject).BaseColour;
        ((BayObj)targetObject).BaseColour=(asUndo)?colour1:colour2;
       }
@@ -653,6 +653,7 @@ namespace Spanner2
       }
       break;
     }
+    if (asUndo==false) referenceObject1=colour1;
 
     // The property name passed to the binding refresh is doingReference, whichever spelling was
     // used.
