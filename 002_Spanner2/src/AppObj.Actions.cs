@@ -233,7 +233,7 @@ namespace Spanner2 {
         /// <summary>Where an "Export PPT" or "Export PDF" command writes: its template, its folder and the file. Null when the folder doesn't exist.</summary>
         public (VisualExportObj template, string folder, string exportFilePath)? AutomationExportTarget(StringStringStringObj command) {
             string type = command.String1 == "Export PPT" ? "PPT" : "PDF";
-            VisualExportObj template = VisualExports.FirstOrDefault(ve => ve.Type == type && ve.Name == command.String2) ?? VisualExports.FirstOrDefault(ve => ve.Type == type);
+            VisualExportObj template = VisualExports.FirstOrDefault(ve => ve.Type == type && ve.Name == (command.String2 ?? string.Empty).Split('|')[0].Trim()) ?? VisualExports.FirstOrDefault(ve => ve.Type == type);
             string target = SpannerFunctions.FilePathSubstitutions(command.String3 ?? string.Empty);
             string folder = string.IsNullOrEmpty(target) ? Path.GetDirectoryName(SelectedDocument?.filePath ?? string.Empty) : (Directory.Exists(target) ? target : Path.GetDirectoryName(target));
             if (string.IsNullOrEmpty(folder) || !Directory.Exists(folder)) return null;

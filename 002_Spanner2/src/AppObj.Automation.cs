@@ -27,17 +27,24 @@ namespace Spanner2 {
                     return true;
                 }
                 case "Undo":
-                    doc?.UndoOne();
-                    return doc != null;
                 case "Redo":
-                    doc?.RedoOne();
-                    return doc != null;
+                    // Parameter1 how many (blank one), Parameter2 a pause in milliseconds between each, the window drawn before it.
+                    if (doc == null) return false;
+                    for (int k = 0, times = int.TryParse(p1, out int n) && n > 0 ? n : 1; k < times; k++) {
+                        if (k > 0 && int.TryParse(p2, out int pause) && pause > 0) {
+                            System.Windows.Application.Current?.Dispatcher.Invoke(() => { }, System.Windows.Threading.DispatcherPriority.Background);
+                            System.Threading.Thread.Sleep(pause);
+                        }
+                        if (action.String1 == "Undo") doc.UndoOne(); else doc.RedoOne();
+                    }
+                    return true;
                 case "Calculate":
                     doc?.Calculate();
                     return doc != null;
                 case "Select Planogram": {
                     PlanogramObj pln = doc?.Planograms.FirstOrDefault(p => string.Equals(p.Name, p1, StringComparison.OrdinalIgnoreCase) || string.Equals(p.ID, p1, StringComparison.OrdinalIgnoreCase))
-                        ?? (int.TryParse(p1, out int i) && doc != null && i > 0 && i <= doc.Planograms.Count ? doc.Planograms[i - 1] : null);
+                        ?? (doc == null ? null : p1.Equals("First", StringComparison.OrdinalIgnoreCase) ? doc.Planograms.FirstOrDefault() : p1.Equals("Last", StringComparison.OrdinalIgnoreCase) ? doc.Planograms.LastOrDefault()
+                        : int.TryParse(p1, out int i) && i >= 0 && i < doc.Planograms.Count ? doc.Planograms[i] : null);
                     if (pln == null) return false;
                     doc.SelectedPlanogram = pln;
                     return true;
@@ -69,6 +76,23 @@ namespace Spanner2 {
                     PlanogramObj pln = doc?.SelectedPlanogram;
                     if (pln == null || path == null) return false;
                     app.SaveImage(pln.FrontOnDrawingsImage(4096), path);
+                    return true;
+                }
+                case "Load Settings": {
+                    // Parameter1 a settings file; Parameter2 Add adds to the settings, blank replaces them; as the settings window's Load, then its tick.
+                    string path = SpannerFunctions.FilePathSubstitutions(p1.Trim());
+                    if (!File.Exists(path)) return false;
+                    SettingsEditor editor = new SettingsEditor(app);
+                    editor.LoadSettings(File.ReadAllLines(path), !p2.Trim().Equals("Add", StringComparison.OrdinalIgnoreCase));
+                    editor.UpdateSpanner();
+                    editor.Close();
+                    return true;
+                }
+                case "Get MCP Sidecar Path": {
+                    // Where Spanner looks for its bridge for AI assistants: on the clipboard and shown, for the assistant's settings.
+                    string path = AppEnvironment.GetMcpBridgeExecutablePath();
+                    System.Windows.Clipboard.SetText(path);
+                    System.Windows.MessageBox.Show(path, "Spanner");
                     return true;
                 }
                 default:

@@ -430,6 +430,93 @@ namespace Spanner2
                             plan.ExportPSA(Path.Combine(folder, string.Concat(plan.Name.Split(Path.GetInvalidFileNameChars())) + ".psa"));
                         return true;
                     }
+                case "Export PPT":
+                case "Export PDF":
+                    {
+                        // Parameter1 the template's name, then optionally | and the planograms' names (none: every planogram); Parameter2 the file.
+                        var target = app.AutomationExportTarget(action);
+                        List<string> names = p1.Split('|').Skip(1).Select(n => n.Trim()).Where(n => n.Length > 0).ToList();
+                        if (target?.template == null)
+                            return false;
+                        target.Value.template.ExportTo(doc, doc.Planograms.Where(plan => names.Count == 0 || names.Contains(plan.Name)).ToList(), target.Value.exportFilePath);
+                        return true;
+                    }
+                case "Add Calculated Measure":
+                    {
+                        // Parameter1 Code \ Group \ Description \ Type \ Calculation String (<backSlash> for a backslash in a field);
+                        // Parameter2 the number formats, Description \ Format \ Scale each. One with the code of a document's calculated measure replaces it.
+                        string[] fields = Fields(p1);
+                        string code = fields.ElementAtOrDefault(0)?.Trim() ?? string.Empty;
+                        if (code.Length == 0)
+                            return false;
+                        static string E(string x) => (x ?? string.Empty).Trim().Replace("|", "<pipe>");
+                        string[] formats = Fields(p2);
+                        List<string> settings = new List<string> { E(code), E(fields.ElementAtOrDefault(2)), E(fields.ElementAtOrDefault(3)), E(fields.ElementAtOrDefault(1)), E(fields.ElementAtOrDefault(4)), (formats.Length / 3).ToString(CultureInfo.InvariantCulture) };
+                        settings.AddRange(formats.Take(formats.Length / 3 * 3).Select(E));
+                        List<CalculatedMeasureObj> after = doc.CalculatedMeasures.ToList();
+                        CalculatedMeasureObj given = new CalculatedMeasureObj(string.Join("|", settings)) { Doc = doc };
+                        int at = after.FindIndex(cm => cm.Code == code);
+                        if (at >= 0) after[at] = given;
+                        else after.Add(given);
+                        doc.AddAndDo(new DoingObj(doc) { doingAction = "Edit Calculated Measures", targetObject = doc, referenceObject1 = doc.CalculatedMeasures.Select(cm => cm.SettingsString()).ToList(), referenceObject2 = after.Select(cm => cm.SettingsString()).ToList() });
+                        return true;
+                    }
+                case "Merge Many Products":
+                    {
+                        // Parameter1 the property or classification the products are grouped by, Parameter2 the options; MergeManyPlanner picks each group's master.
+                        MergeManyPlanner.Plan plan = MergeManyPlanner.Build(doc, p1.Trim(), p2, out _);
+                        if (plan == null)
+                            return false;
+                        if (plan.HasChanges)
+                        {
+                            // As the merge window's step, with the substitutes' demand for the masters kept for undo.
+                            List<ProductObj> masters = plan.Groups.Select(g => g.Master).ToList();
+                            doc.AddAndDo(new DoingObj(doc) { doingAction = "Merge Many Products",
+                                targetObject = plan.Groups.Select(g => new Tuple<ProductObj, List<Tuple<ProductObj, List<PositionObj>>>>(g.Master, g.Removed.Select(pr => new Tuple<ProductObj, List<PositionObj>>(pr, pr.Positions.ToList())).ToList())).ToList(),
+                                referenceObject1 = doc.Products.SelectMany(pr => pr.Substitutes).SelectMany(sb => sb.Substitutes).Where(sv => masters.Contains(sv.Product)).Select(sv => new Tuple<SubstitutionObj.SubstitutionValueObj, double>(sv, sv.transferredDemand)).ToList(),
+                                referenceObject2 = new List<Tuple<SubstitutionObj, SubstitutionObj.SubstitutionValueObj, ProductObj>>(),
+                                referenceObject3 = plan.Changes });
+                        }
+                        return true;
+                    }
+                case "Copy Table Column":
+                    {
+                        // Parameter1 the focused table's column by its letters as the table's Excel export gives them (A the row headings, B its first column);
+                        // Parameter2 the product property or classification each row's products take its text in.
+                        TableDefinitionObj table = app.focusTable;
+                        uint letters = ExcelWriter.ParseAddress(p1.Trim() + "1")?.Column ?? 0;
+                        object source = p2.Trim().Length == 0 ? null : ProductSource(doc, p2, "Name");
+                        if (table == null || source == null || letters < 2 || letters - 2 >= table.DocumentColumns.Count)
+                            return false;
+                        TableColumnObj column = table.DocumentColumns[(int)letters - 2];
+                        System.Reflection.PropertyInfo property = source as System.Reflection.PropertyInfo;
+                        int index = source is int i ? i : -1;
+                        List<Tuple<ProductObj, string, string>> values = table.Rows.SelectMany(row => row.records.OfType<ProductObj>().Select(pr => new Tuple<ProductObj, string, string>(pr,
+                                property != null ? property.GetValue(pr) as string ?? string.Empty : index < pr.Classifications.Count ? pr.Classifications[index] : null, row.CellOf(column)?.Text ?? string.Empty)))
+                            .Where(t => t.Item2 != null && t.Item2 != t.Item3).ToList();
+                        if (values.Count > 0)
+                            doc.AddAndDo(new DoingObj(doc) { doingAction = "Copy Table Column to Product Property", index1 = index, referenceObject1 = property, referenceObject2 = values });
+                        return true;
+                    }
+                case "Delete Products":
+                case "Code Products":
+                    {
+                        // Delete Products: Parameter1 the criterion, Parameter2 its condition. Code Products: Parameter1 Classification=Value,
+                        // Parameter2 the criterion and condition joined by |.
+                        bool delete = action.String1 == "Delete Products";
+                        string[] criterion = delete ? new[] { p1, p2 } : p2.Split('|', 2);
+                        string[] coding = p1.Split('=', 2);
+                        int index = delete ? -1 : NamedIndex(doc.ClassificationHeadings, coding[0]);
+                        List<ProductObj> products = criterion.Length < 2 || (!delete && (index < 0 || coding.Length < 2)) ? null : ProductsMeeting(app, doc, criterion[0].Trim(), criterion[1].Trim());
+                        if (products == null)
+                            return false;
+                        if (delete && products.Count > 0)
+                            doc.AddAndDo(new DoingObj(doc) { doingAction = "Delete Products", targetObject = products.Select(pr => new DoingObj(doc) { doingAction = "Delete Product", targetObject = pr }).ToList() });
+                        List<(ProductObj, string)> coded = delete ? new List<(ProductObj, string)>() : products.Where(pr => index < pr.Classifications.Count && pr.Classifications[index] != coding[1].Trim()).Select(pr => (pr, pr.Classifications[index])).ToList();
+                        if (coded.Count > 0)
+                            doc.AddAndDo(new DoingObj(doc) { doingAction = "Code Products", targetObject = coded, index1 = index, doingReference = coding[1].Trim() });
+                        return true;
+                    }
                 case "Load Sales Data":
                     {
                         // Parameter2 the interface's automation parameters, separated by backslashes (e.g. Tesco»Tesco).
@@ -842,6 +929,52 @@ namespace Spanner2
                 return property;
             int index = NamedIndex(doc.ClassificationHeadings, text);
             return index >= 0 ? index : null;
+        }
+
+        /// <summary>
+        /// The products that meet a criterion and its condition, as Delete Products reads them: a classification (name or index) and its value;
+        /// a product property and its value (True/False, text, or a number or dimension in the user's unit led by =, ≠, >, <, >=, <=); or a
+        /// sales code MEASURE_OUTLET_DURATION_YEAR (outlet an index or name, OU or CH the selected planogram's, * every one, or several
+        /// joined by +; duration 1, 2 or *; year TY, YA or *) and a comparison every value passes (led by any: one of them). Null for none of these.
+        /// </summary>
+        private static List<ProductObj> ProductsMeeting(AppObj app, DocumentObj doc, string criterion, string condition)
+        {
+            int classification = NamedIndex(doc.ClassificationHeadings, criterion);
+            if (classification >= 0)
+                return doc.Products.Where(pr => classification < pr.Classifications.Count && string.Equals(pr.Classifications[classification] ?? string.Empty, condition, StringComparison.OrdinalIgnoreCase)).ToList();
+            bool any = condition.StartsWith("any", StringComparison.OrdinalIgnoreCase);
+            string text = any ? condition[3..].Trim() : condition;
+            string op = new string(text.TakeWhile(c => "=≠!<>".Contains(c)).ToArray());
+            string value = text[op.Length..].Trim();
+            static bool Compare(double a, string op, double b) => op switch { "<" => a < b, ">" => a > b, "<=" => a <= b, ">=" => a >= b, "≠" or "!=" => a != b, _ => a == b };
+            System.Reflection.PropertyInfo property = typeof(ProductObj).GetProperties().FirstOrDefault(pi => pi.GetIndexParameters().Length == 0 && string.Equals(pi.Name, criterion.Replace(" ", string.Empty), StringComparison.OrdinalIgnoreCase));
+            if (property != null)
+            {
+                bool not = op is "≠" or "!=";
+                if (property.PropertyType == typeof(bool))
+                    return bool.TryParse(value, out bool b) ? doc.Products.Where(pr => ((bool)property.GetValue(pr) == b) != not).ToList() : null;
+                if (property.PropertyType == typeof(string))
+                    return doc.Products.Where(pr => string.Equals(property.GetValue(pr) as string ?? string.Empty, value, StringComparison.OrdinalIgnoreCase) != not).ToList();
+                double given = property.PropertyType == typeof(long) ? app.PhysicalMeasurementToSpannerMeasurement(value) : double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double d) ? d : double.NaN;
+                return double.IsNaN(given) || !(property.PropertyType == typeof(long) || property.PropertyType == typeof(int) || property.PropertyType == typeof(double)) ? null
+                    : doc.Products.Where(pr => Compare(Convert.ToDouble(property.GetValue(pr), CultureInfo.InvariantCulture), op, given)).ToList();
+            }
+            string[] bits = criterion.Split('_');
+            int measure = bits.Length == 4 ? MeasureIndex(doc, bits[0]) : -1;
+            if (measure < 0 || !double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double limit))
+                return null;
+            PlanogramObj pln = doc.SelectedPlanogram;
+            List<int> outlets = bits[1] == "*" ? Enumerable.Range(0, doc.Outlets.Count).ToList()
+                : bits[1] == "OU" ? new List<int> { pln != null && pln.SelectedOutletIndex >= 0 ? pln.SelectedOutletIndex : doc.DefaultSelectedOutletIndex }
+                : bits[1] == "CH" ? new List<int> { pln != null && pln.SelectedChannelIndex >= 0 ? pln.SelectedChannelIndex : doc.DefaultSelectedChannelIndex }
+                : bits[1].Split('+').Select(o => NamedIndex(doc.Outlets, o)).ToList();
+            List<int> durations = bits[2] == "*" ? new List<int> { 0, 1 } : new List<int> { bits[2] == "1" ? 0 : bits[2] == "2" ? 1 : -1 };
+            List<int> years = bits[3] == "*" ? new List<int> { 0, 1 } : new List<int> { bits[3] is "LY" or "YA" ? 0 : bits[3] == "TY" ? 1 : -1 };
+            if (outlets.Contains(-1) || durations.Contains(-1) || years.Contains(-1))
+                return null;
+            List<int> indices = (from o in outlets from du in durations from y in years select doc.Measures.Count * (o * 4 + du * 2 + y) + measure).ToList();
+            Func<ProductObj, bool> meets = pr => (any ? indices.Any(i => i < pr.Sales.Length && Compare(pr.Sales[i], op, limit)) : indices.All(i => i < pr.Sales.Length && Compare(pr.Sales[i], op, limit)));
+            return doc.Products.Where(meets).ToList();
         }
 
         /// <summary>A parameter's fields, separated by backslashes, with "&lt;backSlash&gt;" for a backslash within a field.</summary>
