@@ -86,8 +86,14 @@ namespace Spanner2 {
         #region libraries, interfaces, tables
 
         public void AddNewProductLibrary(string fileName) {
-            // The settings string form: name, file and its type.
-            ProductLibraryInterfaceObj pli = new ProductLibraryInterfaceObj("Name=" + Path.GetFileNameWithoutExtension(fileName).Replace("|", "<PIPE>").Replace("=", "<EQ>") + "|FilePath=" + fileName.Replace("|", "<PIPE>").Replace("=", "<EQ>") + "|FileType=" + Path.GetExtension(fileName).ToLowerInvariant());
+            // The settings string form: name and file (the FilePath setter gives the file's type).
+            ProductLibraryInterfaceObj pli = new ProductLibraryInterfaceObj("Name=" + Path.GetFileNameWithoutExtension(fileName).Replace("|", "<PIPE>").Replace("=", "<EQ>") + "|FilePath=" + fileName.Replace("|", "<PIPE>").Replace("=", "<EQ>"));
+            // The file's first sheet or table, and each of its headings that names a product property or a classification, mapped to itself.
+            List<string> headings = null;
+            if (pli.FileType == ".mdb") { pli.TableID = AccessFunctions.GetTableNames(fileName).FirstOrDefault(); if (pli.TableID != null) headings = AccessFunctions.GetFieldNames(fileName, pli.TableID); }
+            else using (var spreadsheet = DocumentFormat.OpenXml.Packaging.SpreadsheetDocument.Open(fileName, false)) { pli.TableID = ExcelFunctions.SheetNames(spreadsheet)?.FirstOrDefault(); if (pli.TableID != null) headings = ExcelFunctions.ColumnHeadings(spreadsheet, pli.TableID, 1); }
+            foreach (string heading in (headings ?? new List<string>()).Where(h => typeof(ProductObj).GetProperty(h) != null || (SelectedDocument != null && SelectedDocument.ClassificationHeadings.Contains(h))))
+                pli.FieldMaps.Add(new ProductLibraryInterfaceObj.ProductLibraryFieldObj { LibraryName = heading, SpannerName = heading, ScaleBy = 1 });
             ProductLibraries.Add(pli);
             Properties.Settings.Default.ProductLibraries ??= new System.Collections.Specialized.StringCollection();
             Properties.Settings.Default.ProductLibraries.Add(pli.SettingsString());

@@ -162,7 +162,7 @@ namespace Spanner2
       int keyColumn = library.KeyColumnIndex(table);
       string keyCode = library.KeyCode();
       HashSet<string> keys = keyColumn < 0 ? new HashSet<string>() : table.Rows.Cast<System.Data.DataRow>().Select(r => Convert.ToString(r[keyColumn])).Where(k => !string.IsNullOrEmpty(k)).ToHashSet();
-      HashSet<ProductObj> edited = doc.productEdits.Where(pe => pe.Item2 == "Edit").Select(pe => pe.Item1).ToHashSet();
+      HashSet<ProductObj> edited = doc.productEdits.Where(pe => pe.Item2 == "Edit" && pe.Item3 > pe.Item1.libraryTime).Select(pe => pe.Item1).ToHashSet();
 
       var exports = new ObservableCollection<Tuple<ProductObj, bool, bool, BoolStringObj, List<BoolStringObj>>>();
       foreach (ProductObj pr in doc.Products)
@@ -173,7 +173,8 @@ namespace Spanner2
         {
           exports.Add(new Tuple<ProductObj, bool, bool, BoolStringObj, List<BoolStringObj>>(pr, isNew, isEdited,
             new BoolStringObj(true, pr.ID + " " + pr.Name + (isNew ? " (new)" : " (edited)")),
-            libraries.Select((lib, i) => new BoolStringObj(i == libraryIndex, lib.Name)).ToList()));
+            // An update-only library keeps its place (Item5 follows SharedApp.ProductLibraries) with no name, so the view hides it as the header leaves it out.
+            libraries.Select((lib, i) => lib.CustomCommands.Any(cc => cc.Equals("Update Only", StringComparison.OrdinalIgnoreCase)) ? new BoolStringObj(false, null) : new BoolStringObj(i == libraryIndex, lib.Name)).ToList()));
         }
       }
       if (exports.Count == 0) return 0;

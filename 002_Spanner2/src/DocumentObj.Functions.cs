@@ -773,9 +773,14 @@ namespace Spanner2 {
             DataTable table = library.ProductTable();
             if (table == null) return touched;
             string key = library.KeyCode();
+            int keyIndex = library.KeyColumnIndex(table);
+            if (keyIndex < 0) return touched;
+            // ID changes made in the library are offered first, so the rows then find their products under the new IDs.
+            library.ManageIDChanges(Products);
+            List<Tuple<PropertyInfo, string, int>> sequence = library.UpdateSequence(table);
             var actions = new List<Tuple<ProductObj, string, List<Tuple<PropertyInfo, string, int, object, object>>>>();
             foreach (DataRow row in table.Rows) {
-                string id = table.Columns.Contains(key) ? row[key]?.ToString() : table.Columns.Contains("ID") ? row["ID"]?.ToString() : null;
+                string id = row[keyIndex]?.ToString();
                 if (string.IsNullOrEmpty(id) || (only != null && !only.Contains(id))) continue;
                 ProductObj pr = Products.FirstOrDefault(p => library.KeyCodeValue(p, key) == id);
                 bool isNew = pr == null;
@@ -784,28 +789,10 @@ namespace Spanner2 {
                     pr = new ProductObj(this);
                     while (pr.Classifications.Count < ClassificationHeadings.Count) pr.Classifications.Add(string.Empty);
                 }
-                // Each change: the property (null for a classification), its kind, the classification's place, the old and the new value.
-                List<Tuple<PropertyInfo, string, int, object, object>> edits = new List<Tuple<PropertyInfo, string, int, object, object>>();
-                foreach (DataColumn col in table.Columns) {
-                    object v = row[col];
-                    if (v == DBNull.Value) continue;
-                    int ci = ClassificationHeadings.IndexOf(col.ColumnName);
-                    if (ci >= 0) {
-                        if (isNew) pr.Classifications[ci] = v.ToString();
-                        else if (pr.Classifications[ci] != v.ToString()) edits.Add(new(null, "Classifications", ci, pr.Classifications[ci], v.ToString()));
-                        continue;
-                    }
-                    PropertyInfo pi = typeof(ProductObj).GetProperty(col.ColumnName);
-                    if (pi == null || !pi.CanWrite) continue;
-                    try {
-                        object value = pi.PropertyType == typeof(long) ? (object)(long)Math.Round(Convert.ToDouble(v, CultureInfo.InvariantCulture) * App.ValueScale(col.ColumnName)) : Convert.ChangeType(v, pi.PropertyType, CultureInfo.InvariantCulture);
-                        if (isNew) pi.SetValue(pr, value);
-                        else if (!Equals(pi.GetValue(pr), value)) edits.Add(new(pi, pi.Name, -1, pi.GetValue(pr), value));
-                    }
-                    catch { }
-                }
-                if (isNew) { pr.library = library.Name; actions.Add(new(pr, "Add Product", edits)); }
-                else if (edits.Count > 0) actions.Add(new(pr, "Edit", edits));
+                // The library's reader sets the row's values and gives each change: the property, its name, the classification's place, the old and the new value.
+                List<Tuple<PropertyInfo, string, int, object, object>> edits = library.ReadDataRow(row, pr, sequence);
+                if (isNew) actions.Add(new(pr, "Add Product", edits));
+                else if (edits.Count > 0) actions.Add(new(pr, "Edit Product", edits));
                 touched.Add(pr);
             }
             if (actions.Count > 0) AddAndDo(new DoingObj(this) { doingAction = "Product Library Import", referenceObject1 = actions });
@@ -842,7 +829,7 @@ namespace Spanner2 {
             if (library == null) return 0;
             HashSet<string> keys = LibraryKeys(library);
             string key = library.KeyCode();
-            HashSet<ProductObj> edited = productEdits.Where(e => e.Item2 == "Edit").Select(e => e.Item1).ToHashSet();
+            HashSet<ProductObj> edited = productEdits.Where(e => e.Item2 == "Edit" && e.Item3 > e.Item1.libraryTime).Select(e => e.Item1).ToHashSet();
             return ProductLibraryExportProducts(library, Products.Where(p => !keys.Contains(library.KeyCodeValue(p, key)) || edited.Contains(p)).ToList());
         }
 

@@ -169,7 +169,7 @@ namespace Spanner2
             {
                 if (column.ColumnName == "Matches")
                 {
-                    sequence.Add(new Tuple<PropertyInfo, string, int>(null, "Matches", 0));
+                    sequence.Add(new Tuple<PropertyInfo, string, int>(properties.First(p => p.Name == "Matches"), "Matches", 0));
                 }
                 else if (properties.Any(p => p.Name == column.ColumnName))
                 {
