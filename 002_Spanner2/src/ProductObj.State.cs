@@ -225,6 +225,15 @@ namespace Spanner2
         {
             get { return double.IsFinite(predictedSales) ? predictedSales.ToString("N1", CultureInfo.CurrentCulture) : string.Empty; }
         }
+        /// <summary>
+        /// What the Products tab sorts by (its headers' Tags), and the outlet distribution behind the base sales that its Distribution column shows.
+        /// </summary>
+        public double BaseSales { get { return baseSales; } }
+        public double OutletDistribution { get { return baseSalesSource == null ? double.NaN : baseSalesSource.DistOutlet; } }
+        public string OutletDistributionDisplay { get { return CoverageBaseSalesSource.Percent(OutletDistribution); } }
+        public double BalanceIndex { get { return balance == null ? double.NaN : balance.Index; } }
+        public double IncrentalSales { get { return incrementalSales; } }
+        public double PredictedSales { get { return predictedSales; } }
 
         // A change of a packing dimension re-merchandises the fittings that hold the product.
         private void DimensionChanged(string propertyName)
