@@ -87,8 +87,11 @@ namespace Spanner2 {
                 var importSalesLength = importedMeasureCount * importedOutletCount * importedTimeCount;
                 ImportedProducts.ForEach(fn => {
                     // Sales is rebuilt at full measure×outlet×time length, zero-filled, so cells
-                    // with no imported value read as 0 rather than being absent.
+                    // with no imported value read as 0 rather than being absent; the operations and
+                    // classification texts are gathered afresh below.
                     fn.Sales.Clear();
+                    fn.importOperations.Clear();
+                    fn.importProperties.Clear();
                     fn.Sales.AddRange(Enumerable.Range(0, importSalesLength).Select(a => 0.0));
                 });
 

@@ -149,12 +149,14 @@ namespace Spanner2
                 // import matches
                 List<MatchObj> initialMatches = matches.Where(k => k != null && k.ImportProduct != null && k.ReferenceProduct != null).ToList();
                 List<MatchObj> additionalMatches = null;
-                if (addUnMatched || (automationParameters != null && automationParameters.Any(x => !string.IsNullOrEmpty(x) && x.ToLower().StartsWith("addunmatched"))))
+                // Unmatched imported products are all added, or those the window's "Add imported products" marks AddMe.
+                bool addAllUnMatched = addUnMatched || (automationParameters != null && automationParameters.Any(x => !string.IsNullOrEmpty(x) && x.ToLower().StartsWith("addunmatched")));
+                if (addAllUnMatched || ImportedProducts.Any(ip => ip.AddMe))
                 {
                     // Imported products that no match refers to are paired with the document's
                     // default product. Such a product's group is empty rather than null, so the
                     // Count check is the one that applies.
-                    additionalMatches = ImportedProducts.GroupJoin(matches, x => x, y => y.ImportProduct, (a, b) => new { outer = a, inner = b }).Where(x2 => x2.inner == null || x2.inner.Count() == 0).Select(x3 => new MatchObj(x3.outer, doc.DefaultProduct, 1, AddUnMatchedOperator.MatchAnyAndAll)).ToList();
+                    additionalMatches = ImportedProducts.GroupJoin(matches, x => x, y => y.ImportProduct, (a, b) => new { outer = a, inner = b }).Where(x2 => (x2.inner == null || x2.inner.Count() == 0) && (addAllUnMatched || x2.outer.AddMe)).Select(x3 => new MatchObj(x3.outer, doc.DefaultProduct, 1, AddUnMatchedOperator.MatchAnyAndAll)).ToList();
                     // The prefix check needs at least 14 characters for Substring(0, 14). A length
                     // of exactly 13 fails the guard, so Substring cannot throw here.
                     foreach (var custCmd in CustomCommands.Where(lq => lq.String1 != null && lq.String1.Length > 13 && lq.String1.Substring(0, 14) == "addUnMatchedLq" && !string.IsNullOrEmpty(lq.String2) && !string.IsNullOrEmpty(lq.String3)))
