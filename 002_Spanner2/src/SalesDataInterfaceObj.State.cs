@@ -419,23 +419,13 @@ namespace Spanner2
         }
 
         /// <summary>
-        /// Runs the "pre:" and "post:" custom commands (document time periods and their names) as
-        /// steps that the import's own step takes over, so one undo reverses them with the data,
-        /// or that UndoTempDoings reverses when no import follows.
+        /// Runs the temporary steps that the import's own step takes over (SalesDataImport replays
+        /// them, each guarded by its measure code, and reverses them at its end), or that
+        /// UndoTempDoings reverses when no import follows. Nothing in the interface makes such a
+        /// step, so there is none to run.
         /// </summary>
         public void DoTempDoings()
         {
-            DocumentObj doc = MainWindow.SharedApp.SelectedDocument;
-            if (doc == null) return;
-            foreach (StringStringStringObj cc in CustomCommands.Where(c => c != null && !string.IsNullOrEmpty(c.String1) && (c.String1.StartsWith("pre:", StringComparison.Ordinal) || c.String1.StartsWith("post:", StringComparison.Ordinal))).ToList())
-            {
-                DoingObj doing = PeriodDoing(doc, cc.String1.Substring(cc.String1.IndexOf(':') + 1), cc.String2);
-                if (doing != null)
-                {
-                    doing.DoingDo(false);
-                    tempDoings.Add(doing);
-                }
-            }
         }
 
         /// <summary>
@@ -448,30 +438,6 @@ namespace Spanner2
                 tempDoings[t].DoingDo(true);
             }
             tempDoings.Clear();
-        }
-
-        private static DoingObj PeriodDoing(DocumentObj doc, string command, string value)
-        {
-            switch (command)
-            {
-                case "Time1":
-                    if (int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out int time1) && time1 > 0 && time1 != doc.Time1)
-                        return new DoingObj(doc) { doingAction = "Change Time 1", targetObject = doc, index1 = doc.Time1, index2 = time1 };
-                    break;
-                case "Time2":
-                    if (int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out int time2) && time2 > 0 && time2 != doc.Time2)
-                        return new DoingObj(doc) { doingAction = "Change Time 2", targetObject = doc, index1 = doc.Time2, index2 = time2 };
-                    break;
-                case "Set Previous":
-                    if (!string.IsNullOrEmpty(value) && value != doc.Previous)
-                        return new DoingObj(doc) { doingAction = "Change Previous Description", targetObject = doc, referenceObject1 = doc.Previous, referenceObject2 = value };
-                    break;
-                case "Set Latest":
-                    if (!string.IsNullOrEmpty(value) && value != doc.Latest)
-                        return new DoingObj(doc) { doingAction = "Change Latest Description", targetObject = doc, referenceObject1 = doc.Latest, referenceObject2 = value };
-                    break;
-            }
-            return null;
         }
     }
 }
