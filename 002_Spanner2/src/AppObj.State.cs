@@ -189,9 +189,12 @@ namespace Spanner2 {
             foreach (DocumentObj doc in Documents) doc.RefreshNavigatorSalesData();
         }
 
-        /// <summary>Each highlight is kept as "name|classification|value|colour|value|colour...", a '|' inside a part written as "&lt;pipe&gt;".</summary>
+        /// <summary>Each highlight is kept as "name|classification|value|colour|value|colour...", a '|' inside a part written as "&lt;pipe&gt;".
+        /// The list starts with the menu's entries ("+", no colours) to create one and ("_", no colours) to edit one.</summary>
         public void LoadCustomClassificationHighlights() {
             CustomClassificationHighlights.Clear();
+            CustomClassificationHighlights.Add(new CustomClassificationHighlight(SpannerLanguage.New + " " + SpannerLanguage.Custom + " " + SpannerLanguage.Highlight, "+", null));
+            CustomClassificationHighlights.Add(new CustomClassificationHighlight(SpannerLanguage.Edit + " " + SpannerLanguage.Custom + " " + SpannerLanguage.Highlight, "_", null));
             foreach (string s in Strings(Properties.Settings.Default.CustomClassificationHighlights)) {
                 string[] p = s.Split('|').Select(x => x.Replace("<pipe>", "|")).ToArray();
                 if (p.Length < 2) continue;
@@ -399,8 +402,8 @@ namespace Spanner2 {
             public string Dimension { get; set; }
         }
 
-        /// <summary>The saved classification imports (the ClassificationsImport setting), by name.</summary>
-        public List<string> ClassificationsImports => Strings(Properties.Settings.Default.ClassificationsImport).Select(s => s.Split('|')[0].Replace("<pipe>", "|")).ToList();
+        /// <summary>The saved classification imports (the ClassificationsImport setting), each as its name and its whole settings line.</summary>
+        public List<StringStringObj> ClassificationsImports => Strings(Properties.Settings.Default.ClassificationsImport).Select(s => new StringStringObj(s.Split('|')[0].Replace("<pipe>", "|"), s)).ToList();
 
         /// <summary>The inventory model's case rule, minimum and desired days cover from their setting ("rule|minimum|desired");
         /// 1, 3 and 7 where a value is missing.</summary>
