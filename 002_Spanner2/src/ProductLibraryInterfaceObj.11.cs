@@ -125,8 +125,8 @@ namespace Spanner2
 
                     i = 0;
                     // Only headings with a match in fieldMaps are kept. The first map per heading
-                    // supplies the product property, and ValueScale supplies the factor applied to
-                    // numeric values.
+                    // supplies the product property and its ScaleBy the factor applied to numeric
+                    // values (the export divides by it, and ReadDataRow takes longs by 10000).
                     var libcltyp = colNameNo
                     .GroupJoin(fieldMaps, md => md.Item1, ch => ch.LibraryName, (md, ch) => new { MdRN = md, MfldsA = ch }).Where(j => j.MfldsA.Any())
                     .Select(k =>
@@ -135,7 +135,7 @@ namespace Spanner2
                             n = k.MdRN.Item1,
                             libIndx = k.MdRN.Item2,
                             spnnr = k.MfldsA.First().SpannerName,
-                            scale = MainWindow.SharedApp.ValueScale(k.MdRN.Item1)
+                            scale = k.MfldsA.First().ScaleBy
                         });
 
                     // The Type.FullName strings collected here drive every type switch below, so
