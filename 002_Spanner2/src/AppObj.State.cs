@@ -390,9 +390,9 @@ namespace Spanner2 {
             new SolidColorBrush(Color.FromRgb(175, 175, 175)), new SolidColorBrush(Color.FromRgb(225, 225, 225)), new SolidColorBrush(Color.FromRgb(120, 120, 120))
         };
 
-        /// <summary>The preset planograms (the PresetPlanograms setting): name and the automation that builds it.</summary>
-        public List<Tuple<string, string>> SettingsPlanograms => (Properties.Settings.Default.PresetPlanograms?.OfType<string>() ?? Enumerable.Empty<string>())
-            .Select(s => { int bar = s.IndexOf('|'); return bar < 0 ? new Tuple<string, string>(s, string.Empty) : new Tuple<string, string>(s[..bar], s[(bar + 1)..]); }).ToList();
+        /// <summary>The preset planograms (the PresetPlanograms setting): name and its index in the setting.</summary>
+        public List<Tuple<string, int>> SettingsPlanograms => (Properties.Settings.Default.PresetPlanograms?.OfType<string>() ?? Enumerable.Empty<string>())
+            .Select((s, i) => new Tuple<string, int>(s.Split('|')[0], i)).ToList();
 
         /// <summary>Layout fields the settings editor names.</summary>
         public class Layout {

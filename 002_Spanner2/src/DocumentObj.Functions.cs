@@ -24,14 +24,15 @@ namespace Spanner2 {
             SelectedPlanogram = pln;
         }
 
-        /// <summary>A planogram built by a preset (the preset's automation runs on a new planogram).</summary>
+        /// <summary>A planogram built by a preset (the preset's automation, "name|command|p1|p2...", adds and builds it).</summary>
         public void AddPresetPlanogram(int presetIndex) {
-            var presets = App.SettingsPlanograms;
-            if (presetIndex < 0 || presetIndex >= presets.Count) { AddPlanogram(); return; }
-            AddPlanogram();
-            SelectedPlanogram.Name = presets[presetIndex].Item1;
-            AutomationObj automation = new AutomationObj(presets[presetIndex].Item1 + "|" + presets[presetIndex].Item2);
+            var presets = Properties.Settings.Default.PresetPlanograms;
+            if (presets == null || presetIndex < 0 || presetIndex >= presets.Count) { AddPlanogram(); return; }
+            string[] preset = presets[presetIndex].Split('|', 2);
+            AutomationObj automation = new AutomationObj(preset[0] + "|Document" + (preset.Length > 1 ? "|" + preset[1] : string.Empty));
+            int count = Planograms.Count;
             App.RunAutomation(automation);
+            if (Planograms.Count > count) SelectedPlanogram.Name = preset[0];
         }
 
         public void ClonePlanogram(PlanogramObj source) {
