@@ -153,10 +153,10 @@ namespace Spanner2
             get { return Fittings.Sum(ft => ft.Positions.Sum(psn => psn.UnitsStock)); }
         }
 
-        public long Left64 { get { return left64; } set { left64 = value; NotifyPropertyChanged(); CanvasMoved("CanvasLeft"); } }
-        public long Right64 { get { return right64; } set { right64 = value; NotifyPropertyChanged(); } }
-        public long Top64 { get { return top64; } set { top64 = value; NotifyPropertyChanged(); } }
-        public long Bottom64 { get { return bottom64; } set { bottom64 = value; NotifyPropertyChanged(); CanvasMoved("CanvasBottom"); } }
+        public long Left64 { get { return left64; } set { left64 = value; NotifyPropertyChanged(); NotifyPropertyChanged("PlanWidth"); CanvasMoved("CanvasLeft"); } }
+        public long Right64 { get { return right64; } set { right64 = value; NotifyPropertyChanged(); NotifyPropertyChanged("PlanWidth"); } }
+        public long Top64 { get { return top64; } set { top64 = value; NotifyPropertyChanged(); NotifyPropertyChanged("PlanHeight"); } }
+        public long Bottom64 { get { return bottom64; } set { bottom64 = value; NotifyPropertyChanged(); NotifyPropertyChanged("PlanHeight"); CanvasMoved("CanvasBottom"); } }
         // The plan canvas starts at Left64 and Bottom64, so every drawing moves on it when they
         // change.
         private void CanvasMoved(string propertyName)
