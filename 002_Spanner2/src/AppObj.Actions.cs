@@ -159,15 +159,14 @@ namespace Spanner2 {
             return pi != null && pi.PropertyType == typeof(long) ? LinearMultiplier : 1;
         }
 
-        /// <summary>Sets a property of an object by name from its value (the fixture editors' quick edits).</summary>
+        /// <summary>Sets a property of an object by name from its value (a preset's "name=value" text, whose sizes are raw Spanner units).</summary>
         public void UpdateObjectValue(object obj, string property, object value) {
             if (obj == null || string.IsNullOrEmpty(property)) return;
             var pi = obj.GetType().GetProperty(property);
             if (pi == null || !pi.CanWrite) return;
             object v = value;
             if (value is string s && pi.PropertyType != typeof(string)) {
-                if (pi.PropertyType == typeof(long)) v = PhysicalMeasurementToSpannerMeasurement(s);
-                else v = Convert.ChangeType(s, pi.PropertyType, CultureInfo.CurrentCulture);
+                v = Convert.ChangeType(s, pi.PropertyType, CultureInfo.CurrentCulture);
             }
             else if (value != null && !pi.PropertyType.IsInstanceOfType(value)) v = Convert.ChangeType(value, pi.PropertyType, CultureInfo.CurrentCulture);
             pi.SetValue(obj, v);
