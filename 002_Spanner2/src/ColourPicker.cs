@@ -81,7 +81,8 @@ public class ColourPicker : UserControl
         {
             physical.Planogram.editting = "ColourPicker";
         }
-        Colour = picked;
+        // SetCurrentValue keeps the binding (an editor's OneWay binding names the property it changes).
+        SetCurrentValue(ColourProperty, picked);
         RaiseEvent(new RoutedEventArgs(ColourChangedEvent, this));
     }
 }
