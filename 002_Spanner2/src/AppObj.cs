@@ -304,14 +304,14 @@ namespace Spanner2 {
         /// <summary>Micrometres in one of the user's units.</summary>
         public double LinearMultiplier => measurementSystem == "mm" ? 1000d : (measurementSystem.Contains("cm") ? 10000d : 25400d);
 
-        /// <summary>A Spanner length (micrometres) in the user's unit, with at most 'decimals' decimal places.</summary>
-        public string SpannerMeasurementToPhysicalMeasurement(long value, int decimals = 1) {
-            return DoubleMeasurementToPhysicalMeasurement(value, decimals);
+        /// <summary>A Spanner measurement in the user's unit: dimension 1 a length (micrometres), 2 an area, 3 a volume.</summary>
+        public string SpannerMeasurementToPhysicalMeasurement(long value, int dimension = 1) {
+            return DoubleMeasurementToPhysicalMeasurement(value / Math.Pow(LinearMultiplier, dimension), dimension);
         }
 
-        public string DoubleMeasurementToPhysicalMeasurement(double value, int decimals = 1) {
-            double v = value / LinearMultiplier;
-            return Math.Round(v, Math.Max(0, Math.Min(15, decimals))).ToString("0." + new string('#', Math.Max(0, decimals)), CultureInfo.CurrentCulture);
+        /// <summary>A measurement already in the user's unit (squared for dimension 2, cubed for 3, as SpannerMeasurementToDouble gives), with at most one decimal place.</summary>
+        public string DoubleMeasurementToPhysicalMeasurement(double value, int dimension = 1) {
+            return Math.Round(value, 1).ToString("0.#", CultureInfo.CurrentCulture);
         }
 
         /// <summary>A Spanner length (micrometres) as a number in the user's unit.</summary>

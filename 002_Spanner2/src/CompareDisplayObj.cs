@@ -327,7 +327,7 @@ namespace Spanner2
                 else if (string.Equals(property.numberFormat, "cubic", StringComparison.OrdinalIgnoreCase))
                 {
                     long i = Convert.ToInt64(v);
-                    text = MainWindow.SharedApp.SpannerMeasurementToPhysicalMeasurement(i, 3);
+                    text = MainWindow.SharedApp.DoubleMeasurementToPhysicalMeasurement(i, 3);
                 }
                 else
                 {
