@@ -938,8 +938,8 @@ public partial class MainWindow : Window
                     case "Fittings Up":
                     case "Fittings Down":
                     case "MoveAllFittings":
-                        // The Tag read here comes from the clicked item, so "MoveAllFittings"
-                        // passes its own tag text as the direction.
+                        // The Tag read here comes from the clicked item under "Move All Fittings",
+                        // so "Fittings Up" or "Fittings Down" passes its own tag text as the direction.
                         if (e.OriginalSource is MenuItem && ((MenuItem)e.OriginalSource).Tag is string && SelectedPlanogramNotNull)
                         {
                             SelectedPlanogram.MoveAllFittings((string)((MenuItem)e.OriginalSource).Tag);
