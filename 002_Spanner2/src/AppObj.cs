@@ -309,9 +309,10 @@ namespace Spanner2 {
             return DoubleMeasurementToPhysicalMeasurement(value / Math.Pow(LinearMultiplier, dimension), dimension);
         }
 
-        /// <summary>A measurement already in the user's unit (squared for dimension 2, cubed for 3, as SpannerMeasurementToDouble gives), with at most one decimal place.</summary>
+        /// <summary>A measurement already in the user's unit (squared for dimension 2, cubed for 3, as SpannerMeasurementToDouble gives), with at most three decimal places
+        /// (whole micrometres in mm), so a size shown in a box and read back hardly moves.</summary>
         public string DoubleMeasurementToPhysicalMeasurement(double value, int dimension = 1) {
-            return Math.Round(value, 1).ToString("0.#", CultureInfo.CurrentCulture);
+            return Math.Round(value, 3).ToString("0.###", CultureInfo.CurrentCulture);
         }
 
         /// <summary>A Spanner length (micrometres) as a number in the user's unit.</summary>
