@@ -169,13 +169,6 @@ namespace Spanner2 {
             Clipboard.SetText(table.SelectedCellsText(true));
         }
 
-        /// <summary>The scale a library value is multiplied by for a Spanner property: lengths by the micrometres in the user's unit.</summary>
-        public double ValueScale(string property) {
-            if (string.IsNullOrEmpty(property)) return 1;
-            var pi = typeof(ProductObj).GetProperty(property);
-            return pi != null && pi.PropertyType == typeof(long) ? LinearMultiplier : 1;
-        }
-
         /// <summary>Sets a property of an object by name from its value (a preset's "name=value" text, whose sizes are raw Spanner units).</summary>
         public void UpdateObjectValue(object obj, string property, object value) {
             if (obj == null || string.IsNullOrEmpty(property)) return;
