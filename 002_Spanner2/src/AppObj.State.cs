@@ -368,9 +368,9 @@ namespace Spanner2 {
         /// <summary>The background of the planogram panel, cropped off images copied from it.</summary>
         public Color PanelBackground { get; set; } = Colors.White;
 
-        /// <summary>0 hardware rendering, 1 software only.</summary>
-        public int GraphicsModeIndex => System.Windows.Media.RenderOptions.ProcessRenderMode == System.Windows.Interop.RenderMode.SoftwareOnly ? 1 : 0;
-        public string GraphicsMode => GraphicsModeIndex == 1 ? "Software" : "Hardware";
+        /// <summary>0 software only, 1 hardware rendering (the graphics combo's order).</summary>
+        public int GraphicsModeIndex => System.Windows.Media.RenderOptions.ProcessRenderMode == System.Windows.Interop.RenderMode.SoftwareOnly ? 0 : 1;
+        public string GraphicsMode => GraphicsModeIndex == 0 ? "Software" : "Hardware";
 
         public string HelpLink => string.IsNullOrEmpty(Properties.Settings.Default.Help) ? "https://www.google.com/search?q=Spanner+planogram+help" : Properties.Settings.Default.Help;
 
