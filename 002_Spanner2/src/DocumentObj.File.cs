@@ -14,7 +14,8 @@ namespace Spanner2 {
     /// <summary>A .spanner file: the document as JSON (System.Text.Json). Planograms hold their bays, fittings (each with its
     /// positions) and points of sale; each of these, and each product, is kept as its public read-write values of plain types
     /// (text, numbers, flags, lists of text or numbers), by property name. Positions name their product by ID. Measures,
-    /// calculated measures and classifications are kept as their settings strings.</summary>
+    /// calculated measures, classifications and the space model are kept as their settings strings; the faces' images as indexes
+    /// into the image resources followed by FaceImages.</summary>
     public class DocumentFile {
         public int Version { get; set; } = 1;
         public string Name { get; set; }
@@ -45,11 +46,17 @@ namespace Spanner2 {
         public string CoverageModel { get; set; }
         public string DemandModelName { get; set; }
         public string DemandModel { get; set; }
+        public string SpaceModel { get; set; }
         public List<Dictionary<string, JsonElement>> Products { get; set; } = new();
+        /// <summary>Each product's substitute data, one list per substitute data set: total, lost and percent lost demand in
+        /// Base64, then each substitute's ID and transferred demand in Base64.</summary>
+        public List<List<List<string>>> ProductSubstitutes { get; set; } = new();
         public List<PlanogramFile> Planograms { get; set; } = new();
         public int SelectedPlanogramIndex { get; set; } = -1;
         /// <summary>The shared image resources, as PNG in Base64.</summary>
         public List<string> ImageResources { get; set; } = new();
+        /// <summary>The faces' images that aren't image resources, as PNG in Base64.</summary>
+        public List<string> FaceImages { get; set; } = new();
         /// <summary>The animations: each one's settings string, then its images' keys and PNGs in Base64.</summary>
         public List<List<string>> Animations { get; set; } = new();
 
@@ -178,31 +185,56 @@ namespace Spanner2 {
                 CalculatedClassifications = CalculatedClassificationStrings(),
                 MovementProtocol = movementProtocol.Select(mp => new List<string> { mp.Item1?.Code, mp.Item2, mp.Item3.ToString(CultureInfo.InvariantCulture), mp.Item4 }).ToList(),
                 CoverageModel = CoverageModel?.SettingsString,
-                DemandModelName = DemandModel?.Name, DemandModel = DemandModel?.SettingsString,
+                DemandModelName = DemandModel?.Name, DemandModel = DemandModel?.SettingsString, SpaceModel = SpaceModel?.SettingsString(),
                 Products = Products.Select(p => DocumentFile.ValuesOf(p)).ToList(),
+                ProductSubstitutes = Products.Select(p => p.Substitutes.Select(s => new List<string> { s.TotalDemandB64, s.LostDemandB64, s.PercentLostDemandB64 }
+                    .Concat(s.Substitutes.SelectMany(v => new[] { v.ID, v.TransferredDemandB64 })).ToList()).ToList()).ToList(),
                 SelectedPlanogramIndex = selectedPlanogram == null ? -1 : Planograms.IndexOf(selectedPlanogram),
                 Animations = AnimationsToFile()
             };
-            foreach (PlanogramObj pln in Planograms) df.Planograms.Add(PlanogramToFile(pln));
-            foreach (BitmapSource bms in ImageResources) {
+            List<BitmapSource> images = ImageResources.ToList();
+            foreach (PlanogramObj pln in Planograms) df.Planograms.Add(PlanogramToFile(pln, images));
+            foreach (BitmapSource bms in images) {
+                string png = null; // one that can't be encoded keeps its place, so the faces' indexes stay right
                 try {
                     PngBitmapEncoder enc = new PngBitmapEncoder();
                     enc.Frames.Add(BitmapFrame.Create(bms));
                     using MemoryStream ms = new MemoryStream();
                     enc.Save(ms);
-                    df.ImageResources.Add(Convert.ToBase64String(ms.ToArray()));
+                    png = Convert.ToBase64String(ms.ToArray());
                 }
                 catch { }
+                (df.ImageResources.Count < ImageResources.Count ? df.ImageResources : df.FaceImages).Add(png);
             }
             return df;
         }
 
-        private static DocumentFile.PlanogramFile PlanogramToFile(PlanogramObj pln) {
+        /// <summary>The values of a bay, fitting or point of sale, with its faces' images as indexes into 'images' (which gains
+        /// each image not yet in it).</summary>
+        private static Dictionary<string, JsonElement> ValuesWithImages(PhysicalObj obj, List<BitmapSource> images) {
+            Dictionary<string, JsonElement> values = DocumentFile.ValuesOf(obj);
+            Dictionary<int, int> faces = new Dictionary<int, int>();
+            foreach (KeyValuePair<int, BitmapSource> face in obj.ImagesDictionary().Where(f => f.Value != null)) {
+                if (!images.Contains(face.Value)) images.Add(face.Value);
+                faces[face.Key] = images.IndexOf(face.Value);
+            }
+            if (faces.Count > 0) values["Images"] = JsonSerializer.SerializeToElement(faces);
+            return values;
+        }
+
+        /// <summary>Gives a bay, fitting or point of sale the faces' images its values name by index into 'images'.</summary>
+        private static void SetImages(PhysicalObj obj, Dictionary<string, JsonElement> values, List<BitmapSource> images) {
+            if (values == null || !values.TryGetValue("Images", out JsonElement e)) return;
+            foreach (KeyValuePair<int, int> face in e.Deserialize<Dictionary<int, int>>())
+                if (face.Value >= 0 && face.Value < images.Count && images[face.Value] != null) obj.ImagesDictionary()[face.Key] = images[face.Value];
+        }
+
+        private static DocumentFile.PlanogramFile PlanogramToFile(PlanogramObj pln, List<BitmapSource> images) {
             DocumentFile.PlanogramFile pf = new DocumentFile.PlanogramFile { Values = DocumentFile.ValuesOf(pln) };
-            pf.Bays = pln.Bays.Select(b => DocumentFile.ValuesOf(b)).ToList();
-            pf.PointsOfSale = pln.PointsOfSale.Select(s => DocumentFile.ValuesOf(s)).ToList();
+            pf.Bays = pln.Bays.Select(b => ValuesWithImages(b, images)).ToList();
+            pf.PointsOfSale = pln.PointsOfSale.Select(s => ValuesWithImages(s, images)).ToList();
             foreach (FittingObj ft in pln.Fittings) {
-                DocumentFile.FittingFile ff = new DocumentFile.FittingFile { Values = DocumentFile.ValuesOf(ft) };
+                DocumentFile.FittingFile ff = new DocumentFile.FittingFile { Values = ValuesWithImages(ft, images) };
                 ff.Positions = ft.Positions.Select(ps => new DocumentFile.PositionFile { ProductID = ps.Product?.ID, Values = DocumentFile.ValuesOf(ps) }).ToList();
                 pf.Fittings.Add(ff);
             }
@@ -210,17 +242,19 @@ namespace Spanner2 {
         }
 
         /// <summary>A planogram of the document from its file form; positions take the product of their ID in 'byID'.</summary>
-        private static PlanogramObj PlanogramFromFile(DocumentObj doc, DocumentFile.PlanogramFile pf, Dictionary<string, ProductObj> byID) {
+        private static PlanogramObj PlanogramFromFile(DocumentObj doc, DocumentFile.PlanogramFile pf, Dictionary<string, ProductObj> byID, List<BitmapSource> images) {
             PlanogramObj pln = new PlanogramObj(doc);
             DocumentFile.SetValues(pln, pf.Values);
             foreach (var values in pf.Bays) {
                 BayObj bay = new BayObj(pln);
                 DocumentFile.SetValues(bay, values);
+                SetImages(bay, values, images);
                 pln.Bays.Add(bay);
             }
             foreach (DocumentFile.FittingFile ff in pf.Fittings) {
                 FittingObj ft = new FittingObj(pln);
                 DocumentFile.SetValues(ft, ff.Values);
+                SetImages(ft, ff.Values, images);
                 pln.Fittings.Add(ft);
                 foreach (DocumentFile.PositionFile psf in ff.Positions) {
                     if (psf.ProductID == null || !byID.TryGetValue(psf.ProductID, out ProductObj pr)) continue;
@@ -233,6 +267,7 @@ namespace Spanner2 {
             foreach (var values in pf.PointsOfSale) {
                 PointOfSaleObj pos = new PointOfSaleObj(pln);
                 DocumentFile.SetValues(pos, values);
+                SetImages(pos, values, images);
                 pln.PointsOfSale.Add(pos);
             }
             return pln;
@@ -258,7 +293,8 @@ namespace Spanner2 {
         public PlanogramObj ClonePlanogramObject(PlanogramObj source) {
             Dictionary<string, ProductObj> byID = new Dictionary<string, ProductObj>();
             foreach (ProductObj p in source.Doc.Products) if (p.ID != null) byID.TryAdd(p.ID, p);
-            PlanogramObj clone = PlanogramFromFile(this, PlanogramToFile(source), byID);
+            List<BitmapSource> images = new List<BitmapSource>();
+            PlanogramObj clone = PlanogramFromFile(this, PlanogramToFile(source, images), byID, images);
             string name = source.Name;
             for (int n = 2; Planograms.Any(p => p.Name == name); n++) name = source.Name + " (" + n + ")";
             clone.Name = name;
@@ -310,6 +346,7 @@ namespace Spanner2 {
                 }
                 if (!string.IsNullOrEmpty(df.CoverageModel)) doc.coverageModel = CoverageDemandModel.FromSettingsString(df.CoverageModel);
                 if (!string.IsNullOrEmpty(df.DemandModel)) { doc.demandModel = new DemandModelObj(df.DemandModel); if (!string.IsNullOrEmpty(df.DemandModelName)) doc.demandModel.Name = df.DemandModelName; }
+                if (!string.IsNullOrEmpty(df.SpaceModel)) doc.spaceModel = new SpaceModelObj(df.SpaceModel);
 
                 Dictionary<string, ProductObj> byID = new Dictionary<string, ProductObj>();
                 foreach (var values in df.Products) {
@@ -319,21 +356,35 @@ namespace Spanner2 {
                     doc.Products.Add(pr);
                     if (pr.ID != null) byID.TryAdd(pr.ID, pr);
                 }
+                // Each product's substitute data, its substitutes taking the product of their ID.
+                for (int i = 0; i < df.ProductSubstitutes.Count && i < doc.Products.Count; i++) {
+                    for (int j = 0; j < df.ProductSubstitutes[i].Count && j < doc.Products[i].Substitutes.Count; j++) {
+                        List<string> ss = df.ProductSubstitutes[i][j];
+                        SubstitutionObj so = doc.Products[i].Substitutes[j];
+                        so.TotalDemandB64 = ss[0]; so.LostDemandB64 = ss[1]; so.PercentLostDemandB64 = ss[2];
+                        for (int k = 3; k + 1 < ss.Count; k += 2)
+                            so.Substitutes.Add(new SubstitutionObj.SubstitutionValueObj { ID = ss[k], TransferredDemandB64 = ss[k + 1], Product = byID.GetValueOrDefault(ss[k]) });
+                    }
+                }
 
-                foreach (DocumentFile.PlanogramFile pf in df.Planograms) doc.Planograms.Add(PlanogramFromFile(doc, pf, byID));
-                doc.AnimationsFromFile(df.Animations);
-                foreach (string b64 in df.ImageResources) {
+                // The image resources, then the faces' other images: the faces name them by index.
+                List<BitmapSource> images = new List<BitmapSource>();
+                foreach (string b64 in df.ImageResources.Concat(df.FaceImages)) {
+                    BitmapImage bmi = null;
                     try {
-                        BitmapImage bmi = new BitmapImage();
+                        bmi = new BitmapImage();
                         bmi.BeginInit();
                         bmi.CacheOption = BitmapCacheOption.OnLoad;
                         bmi.StreamSource = new MemoryStream(Convert.FromBase64String(b64));
                         bmi.EndInit();
                         bmi.Freeze();
-                        doc.ImageResources.Add(bmi);
+                        if (images.Count < df.ImageResources.Count) doc.ImageResources.Add(bmi);
                     }
-                    catch { }
+                    catch { bmi = null; }
+                    images.Add(bmi);
                 }
+                foreach (DocumentFile.PlanogramFile pf in df.Planograms) doc.Planograms.Add(PlanogramFromFile(doc, pf, byID, images));
+                doc.AnimationsFromFile(df.Animations);
             }
             finally { if (app != null) app.suppress = suppress; }
 
