@@ -87,6 +87,10 @@ namespace Spanner2 {
             DoingObj doing = null;
             switch (ClipboardTypeIndex) {
                 case 5:
+                    // A cut first takes the products, with their positions, out of their own document (an undoable step there).
+                    if (cut) foreach (IGrouping<DocumentObj, ProductObj> from in SpannerClipboard.OfType<ProductObj>().GroupBy(p => p.Doc))
+                        from.Key.AddAndDo(new DoingObj(from.Key) { doingAction = "Cut Products", referenceObject1 = from.ToList(),
+                            referenceObject2 = from.SelectMany(p => p.Positions).Select(ps => new Tuple<PositionObj, int>(ps, ps.Fitting.Positions.IndexOf(ps))).ToList() });
                     doing = PasteProductsDoing(doc);
                     break;
                 case 6:

@@ -14,6 +14,8 @@ namespace Spanner2
             try
             {
                 dragable = false;
+                // Undos and Redos are plain lists: the Undo and Redo menus read them again as the menu opens.
+                if (SpannerApp.SelectedDocument != null) { System.Windows.Data.CollectionViewSource.GetDefaultView(SpannerApp.SelectedDocument.Undos).Refresh(); System.Windows.Data.CollectionViewSource.GetDefaultView(SpannerApp.SelectedDocument.Redos).Refresh(); }
                 if (SpannerApp.SelectedDocument != null && SpannerApp.SelectedDocument.SelectedPlanogram != null)
                 {
                     if (SpannerApp.SelectedDocument.SelectedPlanogram.SelectedObjects.Count == 1)
