@@ -34,6 +34,14 @@ namespace Spanner2 {
             App = app;
             this.name = name;
             undoLimit = app?.undoLimit ?? 50;
+            // A new document takes its sales periods, their names and its inventory model from the settings (an opened file's own
+            // values then replace them).
+            string[] times = Properties.Settings.Default.Time1Time2.Split('|'), names = Properties.Settings.Default.PreviousLatest.Split('|');
+            if (int.TryParse(times[0], out int t1)) time1 = t1;
+            if (times.Length > 1 && int.TryParse(times[1], out int t2)) time2 = t2;
+            previous = names[0].Replace("<pipe>", "|");
+            if (names.Length > 1) latest = names[1].Replace("<pipe>", "|");
+            if (app != null) { List<double> inventory = app.DefaultInventoryValues(Properties.Settings.Default.InventoryModel); caseRule = inventory[0]; minimumDaysCover = inventory[1]; desiredDaysCover = inventory[2]; }
             Planograms.CollectionChanged += (s, e) => { IsChanged = true; NotifyPropertyChanged(nameof(Planograms)); };
             Products.CollectionChanged += (s, e) => { IsChanged = true; NotifyPropertyChanged(nameof(Products)); };
             Highlight = new HighlightSettingsObj() { Type = "None" };
@@ -97,7 +105,8 @@ namespace Spanner2 {
             }
         }
 
-        // Sales data periods: how many weeks each of the two periods holds, and what the latest and previous data are called.
+        // Sales data periods: how many weeks each of the two periods holds, and what the latest and previous data are called
+        // (unless the settings give them: see the constructor).
         private int time1 = 52, time2 = 13;
         private string latest = string.Empty, previous = string.Empty;
         public int Time1 { get => time1; set { time1 = value; IsChanged = true; NotifyPropertyChanged(); } }
@@ -113,7 +122,7 @@ namespace Spanner2 {
         public string OutletByIndex(int index) => index >= 0 && index < Outlets.Count ? Outlets[index] : string.Empty;
         public string ChannelByIndex(int index) => index >= 0 && index < Channels.Count ? Channels[index] : string.Empty;
 
-        // Inventory model: minimum cases on shelf and the days of cover wanted.
+        // Inventory model: minimum cases on shelf and the days of cover wanted (unless the settings give them).
         private double caseRule = 1, minimumDaysCover = 3, desiredDaysCover = 7;
         public double CaseRule { get => caseRule; set { caseRule = value; IsChanged = true; NotifyPropertyChanged(); } }
         public double MinimumDaysCover { get => minimumDaysCover; set { minimumDaysCover = value; IsChanged = true; NotifyPropertyChanged(); } }
