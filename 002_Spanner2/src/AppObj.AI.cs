@@ -8,11 +8,11 @@ namespace Spanner2 {
     /// <summary>The AI chat's and the MCP link's state, shared by AIObjects, AIChatX and the AI tools.</summary>
     public partial class AppObj {
 
-        /// <summary>The AI service's address: the web site set in the settings (aspSite).</summary>
-        public string AIAPIBaseUrl { get; set; } = Properties.Settings.Default.aspSite;
+        /// <summary>The AI service's address: the web site set in the settings (aspSite), read as it now stands.</summary>
+        public string AIAPIBaseUrl => Properties.Settings.Default.aspSite;
 
-        /// <summary>The access code sent with AI requests, from the installation.</summary>
-        public string AIaccessCode { get; set; } = Properties.Settings.Default.guid;
+        /// <summary>The access code sent with AI requests, from the installation's settings (guid), read as it now stands.</summary>
+        public string AIaccessCode => Properties.Settings.Default.guid;
 
         private string aIModelName = string.Empty;
         public string AIModelName { get => aIModelName; set { aIModelName = value; NotifyPropertyChanged(); } }

@@ -201,12 +201,13 @@ namespace Spanner2 {
             }
         }
 
-        /// <summary>Each AI merchandising rule is kept as "name|rule text".</summary>
+        /// <summary>Each AI merchandising rule is kept as "name|rule text", as the settings editor writes it: pipes as &lt;pipe&gt;,
+        /// line breaks in the text as ¶ and a ¶ of its own as &lt;nl&gt;. The settings editor reloads them when it saves.</summary>
         public void LoadAIRules() {
             AIMerchandisingRules.Clear();
             foreach (string s in Strings(Properties.Settings.Default.AIMerchandisingRules)) {
                 int bar = s.IndexOf('|');
-                AIMerchandisingRules.Add(bar < 0 ? new StringStringObj(s, string.Empty) : new StringStringObj(s[..bar], s[(bar + 1)..].Replace("<pipe>", "|")));
+                AIMerchandisingRules.Add(bar < 0 ? new StringStringObj(s, string.Empty) : new StringStringObj(s[..bar].Replace("<pipe>", "|"), s[(bar + 1)..].Replace("¶", "\r\n").Replace("<pipe>", "|").Replace("<nl>", "¶")));
             }
             if (SelectedAIRuleIndex >= AIMerchandisingRules.Count) SelectedAIRuleIndex = 0;
         }

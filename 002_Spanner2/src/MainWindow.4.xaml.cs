@@ -282,6 +282,8 @@ namespace Spanner2
                 if (sender is Grid clickedGrid
                         && clickedGrid.DataContext is PlanogramObj plan)
                 {
+                    // The AI's application context names the navigator list last used.
+                    SpannerApp.ActiveNavigatorTab = SpannerLanguage.Planograms;
                     // A first click selects the plan. A double-click only opens the editor when
                     // the plan is already selected, so a double-click on another plan just selects
                     // it.

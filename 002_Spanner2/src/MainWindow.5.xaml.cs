@@ -751,6 +751,7 @@ namespace Spanner2
                     if (grid!.DataContext is ProductObj)
                     {
                         ProductObj product = grid!.DataContext as ProductObj;
+                        SpannerApp.ActiveNavigatorTab = SpannerLanguage.Products;
                         if (e.ClickCount > 1)
                         {
                             SpannerApp.SelectedDocument.EditProduct(product);

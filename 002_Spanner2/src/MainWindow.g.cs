@@ -196,6 +196,8 @@ namespace Spanner2 {
             try {
                 if ((sender is TabControl)) {
                     TabControl tabCont = (sender as TabControl);
+                    // The AI's application context names the work area tab shown.
+                    SpannerApp.ActiveMainTab = (tabCont.SelectedItem as TabItem)?.Header as string ?? string.Empty;
                     if ((tabCont.SelectedItem == this.TabItem_3DView)) {
                         if (this.SelectedPlanogramNotNull) {
                             bool r3DViewOk;

@@ -562,6 +562,7 @@ namespace Spanner2 {
             Spanner2.Properties.Settings.Default.HoldLocalAILogs = AiLogMins;
             Spanner2.Properties.Settings.Default.AIMerchandisingRules.Clear();
             AIMerchandisingRulesSettings().ForEach(s => Spanner2.Properties.Settings.Default.AIMerchandisingRules.Add(s));
+            SpannerApp.LoadAIRules();
             // This notifies the app so that bound views pick up the new rules list and selection.
             SpannerApp.CallPropertyChanged("SelectedAIRuleIndex");
             SpannerApp.CallPropertyChanged(nameof(AIMerchandisingRules));
