@@ -118,6 +118,24 @@ public partial class JellyButton : UserControl
         InitializeComponent();
     }
 
+    /// <summary>
+    /// A view that sets Content (text or a binding) gives the button its text: Content is coerced back to the inner button,
+    /// which raises Click, so the view's value (and a binding's later values) only change the text.
+    /// </summary>
+    static JellyButton()
+    {
+        ContentProperty.OverrideMetadata(typeof(JellyButton), new FrameworkPropertyMetadata(null, null, CoerceContent));
+    }
+
+    private static object CoerceContent(DependencyObject obj, object baseValue)
+    {
+        JellyButton jelly = (JellyButton)obj;
+        if (jelly.Button_Jelly == null || baseValue == null || ReferenceEquals(baseValue, jelly.Button_Jelly))
+            return baseValue;
+        jelly.TextBlock_Text.Text = baseValue.ToString();
+        return jelly.Button_Jelly;
+    }
+
     public event RoutedEventHandler? Click;
 
     /// <summary>
