@@ -196,8 +196,9 @@ namespace Spanner2 {
             try {
                 if ((sender is TabControl)) {
                     TabControl tabCont = (sender as TabControl);
-                    // The AI's application context names the work area tab shown.
-                    SpannerApp.ActiveMainTab = (tabCont.SelectedItem as TabItem)?.Header as string ?? string.Empty;
+                    // The AI's application context names the work area tab shown (a combo inside a tab raises this while the
+                    // window is built, before SpannerApp is made).
+                    if (SpannerApp != null) SpannerApp.ActiveMainTab = (tabCont.SelectedItem as TabItem)?.Header as string ?? string.Empty;
                     if ((tabCont.SelectedItem == this.TabItem_3DView)) {
                         if (this.SelectedPlanogramNotNull) {
                             bool r3DViewOk;
