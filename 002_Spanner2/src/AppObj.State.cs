@@ -204,12 +204,13 @@ namespace Spanner2 {
             }
         }
 
-        /// <summary>Each AI merchandising rule is kept as "name|rule text".</summary>
+        /// <summary>Each AI merchandising rule is kept as "name|rule text", as the settings editor writes it: pipes as &lt;pipe&gt;,
+        /// line breaks in the text as ¶ and a ¶ of its own as &lt;nl&gt;. The settings editor reloads them when it saves.</summary>
         public void LoadAIRules() {
             AIMerchandisingRules.Clear();
             foreach (string s in Strings(Properties.Settings.Default.AIMerchandisingRules)) {
                 int bar = s.IndexOf('|');
-                AIMerchandisingRules.Add(bar < 0 ? new StringStringObj(s, string.Empty) : new StringStringObj(s[..bar], s[(bar + 1)..].Replace("<pipe>", "|")));
+                AIMerchandisingRules.Add(bar < 0 ? new StringStringObj(s, string.Empty) : new StringStringObj(s[..bar].Replace("<pipe>", "|"), s[(bar + 1)..].Replace("¶", "\r\n").Replace("<pipe>", "|").Replace("<nl>", "¶")));
             }
             if (SelectedAIRuleIndex >= AIMerchandisingRules.Count) SelectedAIRuleIndex = 0;
         }
@@ -371,9 +372,9 @@ namespace Spanner2 {
         /// <summary>The background of the planogram panel, cropped off images copied from it.</summary>
         public Color PanelBackground { get; set; } = Colors.White;
 
-        /// <summary>0 hardware rendering, 1 software only.</summary>
-        public int GraphicsModeIndex => System.Windows.Media.RenderOptions.ProcessRenderMode == System.Windows.Interop.RenderMode.SoftwareOnly ? 1 : 0;
-        public string GraphicsMode => GraphicsModeIndex == 1 ? "Software" : "Hardware";
+        /// <summary>0 software only, 1 hardware rendering (the graphics combo's order).</summary>
+        public int GraphicsModeIndex => System.Windows.Media.RenderOptions.ProcessRenderMode == System.Windows.Interop.RenderMode.SoftwareOnly ? 0 : 1;
+        public string GraphicsMode => GraphicsModeIndex == 0 ? "Software" : "Hardware";
 
         public string HelpLink => string.IsNullOrEmpty(Properties.Settings.Default.Help) ? "https://www.google.com/search?q=Spanner+planogram+help" : Properties.Settings.Default.Help;
 
