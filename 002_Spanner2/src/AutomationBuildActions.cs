@@ -942,7 +942,7 @@ namespace Spanner2
             int classification = NamedIndex(doc.ClassificationHeadings, criterion);
             if (classification >= 0)
                 return doc.Products.Where(pr => classification < pr.Classifications.Count && string.Equals(pr.Classifications[classification] ?? string.Empty, condition, StringComparison.OrdinalIgnoreCase)).ToList();
-            bool any = condition.StartsWith("any", StringComparison.OrdinalIgnoreCase);
+            bool any = criterion.Split('_').Length == 4 && condition.StartsWith("any", StringComparison.OrdinalIgnoreCase);
             string text = any ? condition[3..].Trim() : condition;
             string op = new string(text.TakeWhile(c => "=≠!<>".Contains(c)).ToArray());
             string value = text[op.Length..].Trim();
