@@ -372,8 +372,9 @@ namespace Spanner2
                                             // set in this call.
                                             olcUndo.DoingDo(false);
                                             //nest it in the undo of the sales import just made, so undoing the import undoes this too
+                                            //(after the template's "post:" time-period steps the import already nests there)
                                             if (doing != null)
-                                                doing.referenceObject9 = olcUndo;
+                                                doing.referenceObject9 = doing.referenceObject9 is DoingObj postDoing ? new DoingObj(SpannerApp.SelectedDocument) { doingAction = "Document Edit", referenceObject1 = new List<DoingObj> { postDoing, olcUndo } } : olcUndo;
                                             // Changes are grouped by planogram, so one that had
                                             // both its outlet and channel set is reported once.
                                             feedbackManual.AddRange(olcs.GroupBy(ch => ch.Item1).Select(g => $"Planogram {g.Key.ID} {g.Key.Name}, selected outlet = {g.Key.SelectedOutlet}, selected channel = {g.Key.SelectedChannel}"));

@@ -370,7 +370,7 @@ namespace Spanner2
         private List<List<Tuple<string, double>>> vars;
 
         /// <summary>
-        /// Steps run with an import (the "pre:" and "post:" commands); the import's own step takes them over.
+        /// Steps run for the length of an import (the "pre:" commands); the import's own step takes them over.
         /// </summary>
         private List<DoingObj> tempDoings = new List<DoingObj>();
 
@@ -419,13 +419,15 @@ namespace Spanner2
         }
 
         /// <summary>
-        /// Runs the temporary steps that the import's own step takes over (SalesDataImport replays
-        /// them, each guarded by its measure code, and reverses them at its end), or that
-        /// UndoTempDoings reverses when no import follows. Nothing in the interface makes such a
-        /// step, so there is none to run.
+        /// Runs the "pre:" custom commands (document time periods and their names) as temporary
+        /// steps that the import's own step takes over (SalesDataImport replays them and reverses
+        /// them at its end), or that UndoTempDoings reverses when no import follows.
         /// </summary>
         public void DoTempDoings()
         {
+            DocumentObj doc = MainWindow.SharedApp.SelectedDocument;
+            if (doc == null) return;
+            tempDoings.AddRange(DoPeriodCommands(doc, "pre:"));
         }
 
         /// <summary>
@@ -438,6 +440,50 @@ namespace Spanner2
                 tempDoings[t].DoingDo(true);
             }
             tempDoings.Clear();
+        }
+
+        /// <summary>
+        /// Runs the custom commands with this prefix ("pre:" or "post:") that set the document's
+        /// time periods or their names (Time1, Time2, Times, Set Previous, Set Latest), each as a
+        /// step; gives the steps run.
+        /// </summary>
+        private List<DoingObj> DoPeriodCommands(DocumentObj doc, string prefix)
+        {
+            List<DoingObj> done = new List<DoingObj>();
+            foreach (StringStringStringObj cc in CustomCommands.Where(c => c != null && !string.IsNullOrEmpty(c.String1) && c.String1.StartsWith(prefix, StringComparison.Ordinal)).ToList())
+            {
+                string command = cc.String1.Substring(prefix.Length);
+                foreach (DoingObj doing in (command == "Times" ? new[] { PeriodDoing(doc, "Time1", cc.String2), PeriodDoing(doc, "Time2", cc.String3) } : new[] { PeriodDoing(doc, command, cc.String2) }).Where(d => d != null))
+                {
+                    doing.DoingDo(false);
+                    done.Add(doing);
+                }
+            }
+            return done;
+        }
+
+        private static DoingObj PeriodDoing(DocumentObj doc, string command, string value)
+        {
+            switch (command)
+            {
+                case "Time1":
+                    if (int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out int time1) && time1 > 0 && time1 != doc.Time1)
+                        return new DoingObj(doc) { doingAction = "Change Time 1", targetObject = doc, index1 = doc.Time1, index2 = time1 };
+                    break;
+                case "Time2":
+                    if (int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out int time2) && time2 > 0 && time2 != doc.Time2)
+                        return new DoingObj(doc) { doingAction = "Change Time 2", targetObject = doc, index1 = doc.Time2, index2 = time2 };
+                    break;
+                case "Set Previous":
+                    if (!string.IsNullOrEmpty(value) && value != doc.Previous)
+                        return new DoingObj(doc) { doingAction = "Change Previous Description", targetObject = doc, referenceObject1 = doc.Previous, referenceObject2 = value };
+                    break;
+                case "Set Latest":
+                    if (!string.IsNullOrEmpty(value) && value != doc.Latest)
+                        return new DoingObj(doc) { doingAction = "Change Latest Description", targetObject = doc, referenceObject1 = doc.Latest, referenceObject2 = value };
+                    break;
+            }
+            return null;
         }
     }
 }

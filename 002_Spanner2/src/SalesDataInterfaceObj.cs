@@ -537,6 +537,10 @@ namespace Spanner2
                 // Everything above must be set on the step before AddAndDo. The library write-back
                 // below reads the step's referenceObject4.
                 doc.AddAndDo(doing);
+                // The "post:" time-period commands are kept: they run once the step has reversed
+                // the "pre:" ones, nested in it so that its undo and redo take them too.
+                List<DoingObj> postDoings = DoPeriodCommands(doc, "post:");
+                if (postDoings.Count > 0) doing.referenceObject9 = new DoingObj(doc) { doingAction = "Document Edit", referenceObject1 = postDoings };
                 if (CustomCommands.Any(k => k.String1 == "saveUpdatedProductsToLibrary"))
                 {
                     var doubleRef = doing.referenceObject4 as List<Tuple<ProductObj, string>>;
