@@ -819,9 +819,9 @@ namespace Spanner2 {
 
         private HashSet<string> LibraryKeys(ProductLibraryInterfaceObj library) {
             DataTable table = library.ProductTable();
-            string key = library.KeyCode();
-            if (table == null || !table.Columns.Contains(key)) return new HashSet<string>();
-            return table.Rows.Cast<DataRow>().Select(r => r[key]?.ToString()).Where(s => !string.IsNullOrEmpty(s)).ToHashSet();
+            int keyIndex = library.KeyColumnIndex(table);
+            if (keyIndex < 0) return new HashSet<string>();
+            return table.Rows.Cast<DataRow>().Select(r => r[keyIndex]?.ToString()).Where(s => !string.IsNullOrEmpty(s)).ToHashSet();
         }
 
         /// <summary>Sends the products the library doesn't have; the count sent.</summary>
