@@ -150,7 +150,7 @@ namespace Spanner2
                         {
                             // Colours the box by whether ParsedFolder exists on disk: green if it
                             // does, pink if not.
-                            folder.Background = Directory.Exists(ism.ParsedFolder) ? Brushes.PaleGreen : Brushes.MistyRose;
+                            folder.Background = Directory.Exists(ism.ParsedFolder.TrimEnd('*', '?')) ? Brushes.PaleGreen : Brushes.MistyRose;
                         }
                     }
                 }

@@ -131,19 +131,20 @@ public static class ProductImageFunctions{
       foreach(var method in app.ImageSearchMethods){
          // Methods whose folder is missing are skipped, so they are never offered as save
          // locations.
-         if(!System.IO.Directory.Exists(method.ParsedFolder)){continue;}
+         var folder=System.IO.Path.TrimEndingDirectorySeparator(method.ParsedFolder.TrimEnd('*','?'));//a trailing * or ? (sub-folders searched too) is no part of the folder
+         if(!System.IO.Directory.Exists(folder)){continue;}
          var flnm=product.ImageMatchCode(method);
          if(string.IsNullOrEmpty(flnm)){continue;}
          var preferred=method.PreferredSuffix(packKey,faceNumber);
          var suffixes=method.ImageSuffixes(packKey,faceNumber);
-         var candidates=suffixes.Select(fn=>method.ParsedFolder+@"\"+flnm+fn).ToList();
+         var candidates=suffixes.Select(fn=>folder+@"\"+flnm+fn).ToList();
          //where a barcode method uses UPC, also accept the same UPC written with or without its leading zeros
          if(method.FileKey=="UPC"&&product.UPC==flnm){
             // An 8-digit UPC is also tried padded to 13 with five zeros, and a 13-digit one
             // starting with five zeros is also tried with them removed.
             if(product.UPC.Length==8||(product.UPC.Length==13&&product.UPC.StartsWith("00000"))){
                var altName=(product.UPC.Length==8?"00000"+product.UPC:product.UPC.Substring(5));
-               candidates.AddRange(suffixes.Select(fn=>method.ParsedFolder+@"\"+altName+fn));}}
+               candidates.AddRange(suffixes.Select(fn=>folder+@"\"+altName+fn));}}
          if(originalFileName.Length>0){
             if(candidates.Any(fn=>string.Equals(fn,originalFileName,StringComparison.OrdinalIgnoreCase))){
                // When the image was loaded from one of this method's files, only that file is
@@ -153,7 +154,7 @@ public static class ProductImageFunctions{
          var exists=candidates.Where(System.IO.File.Exists).ToList();
          // When no file exists yet, the method's preferred suffix gives one new path; otherwise
          // every existing match is offered.
-         if(exists.Count==0){paths.Add(method.ParsedFolder+@"\"+flnm+preferred);}
+         if(exists.Count==0){paths.Add(folder+@"\"+flnm+preferred);}
          else{paths.AddRange(exists);}}
       if(paths.Count==0){
          //nothing found, just ask where to save it
