@@ -130,9 +130,9 @@ public partial class JellyButton : UserControl
     private static object CoerceContent(DependencyObject obj, object baseValue)
     {
         JellyButton jelly = (JellyButton)obj;
-        if (jelly.Button_Jelly == null || baseValue == null || ReferenceEquals(baseValue, jelly.Button_Jelly))
+        if (jelly.Button_Jelly == null || ReferenceEquals(baseValue, jelly.Button_Jelly))
             return baseValue;
-        jelly.TextBlock_Text.Text = baseValue.ToString();
+        jelly.TextBlock_Text.Text = baseValue?.ToString() ?? string.Empty;
         return jelly.Button_Jelly;
     }
 
