@@ -709,6 +709,8 @@ namespace Spanner2
             {
                 // Requests from a local MCP client (the bridge) are taken from here on.
                 AIObjects.StartMcpFileWatcher();
+                // The AI's application context names the work area tab shown from the start (its SelectionChanged came before SpannerApp).
+                if (SpannerApp != null) SpannerApp.ActiveMainTab = (TabControl_Main.SelectedItem as TabItem)?.Header as string ?? string.Empty;
                 // user specified software mode for visual rendering...
                 if (Spanner2.Properties.Settings.Default.DefaultVisualRender == "Software")
                 {
