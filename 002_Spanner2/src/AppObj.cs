@@ -309,10 +309,11 @@ namespace Spanner2 {
             return DoubleMeasurementToPhysicalMeasurement(value / Math.Pow(LinearMultiplier, dimension), dimension);
         }
 
-        /// <summary>A measurement already in the user's unit (squared for dimension 2, cubed for 3, as SpannerMeasurementToDouble gives), with at most three decimal places
-        /// (whole micrometres in mm), so a size shown in a box and read back hardly moves.</summary>
+        /// <summary>A measurement already in the user's unit (squared for dimension 2, cubed for 3, as SpannerMeasurementToDouble gives), with the decimal places
+        /// that hold a whole micrometre in that unit (3 in mm, 4 in cm, 5 in inches), so a size shown in a box reads back unchanged.</summary>
         public string DoubleMeasurementToPhysicalMeasurement(double value, int dimension = 1) {
-            return Math.Round(value, 3).ToString("0.###", CultureInfo.CurrentCulture);
+            int decimals = (int)Math.Ceiling(Math.Log10(LinearMultiplier));
+            return Math.Round(value, decimals).ToString("0." + new string('#', decimals), CultureInfo.CurrentCulture);
         }
 
         /// <summary>A Spanner length (micrometres) as a number in the user's unit.</summary>
