@@ -212,7 +212,7 @@ namespace Spanner2
         }
         public string BalanceIndexDisplay
         {
-            get { return balance == null ? string.Empty : balance.ToString(); }
+            get { return double.IsFinite(BalanceIndex) ? BalanceIndex.ToString("N2", CultureInfo.CurrentCulture) : string.Empty; }
         }
         public string BaseSalesDisplay
         {
