@@ -184,7 +184,7 @@ namespace Spanner2
                     Index = 0U,
                     RgbColorModelHex = new RgbColorModelHex
                     {
-                        Val = "0"
+                        Val = "000000"
                     }
                 },
                 FillReference = new FillReference
