@@ -143,6 +143,7 @@ namespace Spanner2 {
                 ProductObj have = doc.Products.FirstOrDefault(p => p.ID == psn.Product.ID) ?? added.FirstOrDefault(p => p.ID == psn.Product.ID);
                 if (have == null) {
                     have = psn.Product.Clone(true);
+                    have.Classifications = psn.Product.ClassificationsFor(doc);
                     have.Doc = doc;
                     have.Positions.Clear();
                     added.Add(have);
@@ -168,6 +169,7 @@ namespace Spanner2 {
             var actions = new List<Tuple<ProductObj, string, object>>();
             foreach (ProductObj pr in products) {
                 ProductObj clone = pr.Clone(true);
+                clone.Classifications = pr.ClassificationsFor(doc);
                 clone.Doc = doc;
                 clone.Positions.Clear();
                 // A pasted product whose ID is taken gets the next free "ID (n)".

@@ -403,7 +403,7 @@ namespace Spanner2
                             foreach (PositionObj psn in clone.Fittings.SelectMany(ft => ft.Positions))
                             {
                                 ProductObj have = doc.Products.FirstOrDefault(pr => pr.ID == psn.Product.ID) ?? products.FirstOrDefault(pr => pr.ID == psn.Product.ID);
-                                if (have == null) { have = psn.Product.Clone(true); have.Doc = doc; have.Positions.Clear(); products.Add(have); }
+                                if (have == null) { have = psn.Product.Clone(true); have.Classifications = psn.Product.ClassificationsFor(doc); have.Doc = doc; have.Positions.Clear(); products.Add(have); }
                                 psn.Product.Positions.Remove(psn);
                                 psn.Product = have;
                                 if (!have.Positions.Contains(psn)) have.Positions.Add(psn);

@@ -103,7 +103,7 @@ namespace Spanner2 {
                     List<ProductObj> products = new List<ProductObj>();
                     foreach (PositionObj psn in clone.Fittings.SelectMany(ft => ft.Positions)) {
                         ProductObj have = Products.FirstOrDefault(p => p.ID == psn.Product.ID) ?? products.FirstOrDefault(p => p.ID == psn.Product.ID);
-                        if (have == null) { have = psn.Product.Clone(true); have.Doc = this; have.Positions.Clear(); products.Add(have); }
+                        if (have == null) { have = psn.Product.Clone(true); have.Classifications = psn.Product.ClassificationsFor(this); have.Doc = this; have.Positions.Clear(); products.Add(have); }
                         psn.Product.Positions.Remove(psn);
                         psn.Product = have;
                         if (!have.Positions.Contains(psn)) have.Positions.Add(psn);

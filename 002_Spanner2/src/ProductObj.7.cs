@@ -570,21 +570,7 @@ namespace Spanner2
             // MemberwiseClone shares every reference field. The collections the copy must own are
             // replaced below, and the others stay shared with the source.
             ProductObj prod = (ProductObj)this.MemberwiseClone();
-            prod.Classifications = new ObservableCollection<string>();
-            foreach (string s in targetDocument.ClassificationHeadings)
-            {
-                prod.Classifications.Add(string.Empty);
-            }
-            // Classifications are remapped by heading name into the target document's order.
-            // Headings the target lacks are dropped, and target headings without a match stay
-            // empty.
-            for (int i = 0; i < doc.ClassificationHeadings.Count; i++)
-            {
-                if (targetDocument.ClassificationHeadings.Contains(doc.ClassificationHeadings[i]))
-                {
-                    prod.Classifications[targetDocument.ClassificationHeadings.IndexOf(doc.ClassificationHeadings[i])] = Classifications[i];
-                }
-            }
+            prod.Classifications = ClassificationsFor(targetDocument);
             prod.Doc = targetDocument;
             prod.Positions = new ObservableCollection<PositionObj>();
             prod.ImageRotations = new Dictionary<string, BitmapSource>();
@@ -599,6 +585,27 @@ namespace Spanner2
                 prod.Matches.Add(s);
             }
             return prod;
+        }
+
+        /// <summary>This product's classifications in the target document's heading order: one a target heading.</summary>
+        public ObservableCollection<string> ClassificationsFor(DocumentObj targetDocument)
+        {
+            ObservableCollection<string> classifications = new ObservableCollection<string>();
+            foreach (string s in targetDocument.ClassificationHeadings)
+            {
+                classifications.Add(string.Empty);
+            }
+            // Classifications are remapped by heading name into the target document's order.
+            // Headings the target lacks are dropped, and target headings without a match stay
+            // empty.
+            for (int i = 0; i < doc.ClassificationHeadings.Count; i++)
+            {
+                if (targetDocument.ClassificationHeadings.Contains(doc.ClassificationHeadings[i]))
+                {
+                    classifications[targetDocument.ClassificationHeadings.IndexOf(doc.ClassificationHeadings[i])] = Classifications[i];
+                }
+            }
+            return classifications;
         }
 
         public ProductObj Clone(bool withImages)
