@@ -444,13 +444,15 @@ namespace Spanner2
                 case "Add Calculated Measure":
                     {
                         // Parameter1 Code \ Group \ Description \ Type \ Calculation String (<backSlash> for a backslash in a field);
-                        // Parameter2 the number formats, Description \ Format \ Scale each. One with the code of a document's calculated measure replaces it.
+                        // Parameter2 the number formats, Description \ Format \ Scale each, or a lone format such as N0. One with the code of a document's calculated measure replaces it.
                         string[] fields = Fields(p1);
                         string code = fields.ElementAtOrDefault(0)?.Trim() ?? string.Empty;
                         if (code.Length == 0)
                             return false;
                         static string E(string x) => (x ?? string.Empty).Trim().Replace("|", "<pipe>");
                         string[] formats = Fields(p2);
+                        if (formats.Length == 1 && formats[0].Trim().Length > 0)
+                            formats = new[] { SpannerLanguage.Default, formats[0], "1" };
                         List<string> settings = new List<string> { E(code), E(fields.ElementAtOrDefault(2)), E(fields.ElementAtOrDefault(3)), E(fields.ElementAtOrDefault(1)), E(fields.ElementAtOrDefault(4)), (formats.Length / 3).ToString(CultureInfo.InvariantCulture) };
                         settings.AddRange(formats.Take(formats.Length / 3 * 3).Select(E));
                         List<CalculatedMeasureObj> after = doc.CalculatedMeasures.ToList();
@@ -955,7 +957,9 @@ namespace Spanner2
                     return bool.TryParse(value, out bool b) ? doc.Products.Where(pr => ((bool)property.GetValue(pr) == b) != not).ToList() : null;
                 if (property.PropertyType == typeof(string))
                     return doc.Products.Where(pr => string.Equals(property.GetValue(pr) as string ?? string.Empty, value, StringComparison.OrdinalIgnoreCase) != not).ToList();
-                double given = property.PropertyType == typeof(long) ? app.PhysicalMeasurementToSpannerMeasurement(value) : double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double d) ? d : double.NaN;
+                // A size's conversion gives 0 for text that isn't a number, so its 0 counts only when written as a number.
+                bool number = double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double d);
+                double given = property.PropertyType == typeof(long) ? (app.PhysicalMeasurementToSpannerMeasurement(value) is long size && (size != 0 || number) ? size : double.NaN) : number ? d : double.NaN;
                 return double.IsNaN(given) || !(property.PropertyType == typeof(long) || property.PropertyType == typeof(int) || property.PropertyType == typeof(double)) ? null
                     : doc.Products.Where(pr => Compare(Convert.ToDouble(property.GetValue(pr), CultureInfo.InvariantCulture), op, given)).ToList();
             }
