@@ -828,6 +828,30 @@ namespace Spanner2
                         doc.AddAndDo(new DoingObj(doc) { doingAction = "Scale Document", referenceObject1 = ratio });
                         return true;
                     }
+                case "Target Capacity":
+                    {
+                        // Parameter1 "1.25 * CaseCount > 1": the stock is the number times the product's count (Units one), rounded up, for
+                        // products whose count meets the comparison after it, as Delete Products reads one (none: every product).
+                        string[] halves = p1.Split(" *");
+                        string[] rest = halves.Length == 2 ? halves[1].Split(' ', StringSplitOptions.RemoveEmptyEntries) : Array.Empty<string>();
+                        string count = rest.Length == 0 ? null : new[] { "CaseCount", "TrayCount", "OtherCount", "Units" }.FirstOrDefault(c => string.Equals(c, rest[0], StringComparison.OrdinalIgnoreCase));
+                        HashSet<ProductObj> meeting = count == null ? null : rest.Length == 1 ? doc.Products.ToHashSet() : ProductsMeeting(app, doc, count, string.Join(" ", rest.Skip(1)))?.ToHashSet();
+                        string which = p2.Trim().Length == 0 ? "LinearFacings" : p2.Trim();
+                        System.Reflection.PropertyInfo property = new[] { "LinearFacings", "MaxBack" }.Where(n => string.Equals(n, which, StringComparison.OrdinalIgnoreCase)).Select(n => typeof(PositionObj).GetProperty(n)).FirstOrDefault();
+                        if (pln == null || meeting == null || property == null || !double.TryParse(halves[0].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double times))
+                            return false;
+                        var changes = new List<Tuple<PositionObj, int, int>>();
+                        foreach (PositionObj psn in pln.Fittings.SelectMany(ft => ft.Positions).Where(psn => psn.LinearFacings > 0 && meeting.Contains(psn.Product)))
+                        {
+                            int stock = (int)Math.Ceiling(times * count switch { "CaseCount" => psn.Product.CaseCount, "TrayCount" => psn.Product.TrayCount, "OtherCount" => psn.Product.OtherCount, _ => 1 });
+                            int old = (int)property.GetValue(psn), now = property.Name == "MaxBack" ? psn.MinimumBack(stock) : psn.MinimumFacings(stock);
+                            if (now != old)
+                                changes.Add(new Tuple<PositionObj, int, int>(psn, old, now));
+                        }
+                        if (changes.Count > 0)
+                            doc.AddAndDo(new DoingObj(doc) { doingAction = "Target Capacity", targetObject = changes, referenceObject1 = property });
+                        return true;
+                    }
                 case "Move Shelf":
                 case "Move Fitting":
                     {

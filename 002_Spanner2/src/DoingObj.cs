@@ -867,8 +867,12 @@ namespace Spanner2 {
     public void TargetCapacity(bool asUndo) {
       if (targetObject is List<Tuple<PositionObj, int, int>> changes && referenceObject1 is PropertyInfo changeProperty) {
         // Item2 is the value before the edit and Item3 the value after it, written back through
-        // the stored property.
+        // the stored property. As Change Facings does, the fittings' positions are kept on the
+        // first do and put back on undo, and the fittings are laid out again.
+        if (asUndo) RevertPositionsDetails();
+        else if (positionsDetails == null) positionsDetails = changes.Select(tpl => tpl.Item1.Fitting).Distinct().SelectMany(ft => ft.PositionsDetails()).ToList();
         changes.ForEach(tpl => changeProperty.SetValue(tpl.Item1, asUndo ? tpl.Item2 : tpl.Item3));
+        doc.awaitingRemerch.AddRange(changes.Select(tpl => tpl.Item1.Fitting).Distinct());
       }
     }
 

@@ -546,6 +546,13 @@ namespace Spanner2
                 return Math.Max(1, (int)Math.Ceiling(Convert.ToDouble(targetStock) / Convert.ToDouble(stbPerLinear)));
             }
         }
+        public int MinimumBack(int targetStock)
+        {
+            // The rear facings (a MaxBack) that hold the stock at the current linear and vertical
+            // facings, as MinimumFacings counts a linear facing's. E.g. target 25 with 2 linear, 2
+            // vertical and 1 unit each gives 7.
+            return Math.Max(1, (int)Math.Ceiling(Convert.ToDouble(targetStock) / Convert.ToDouble(Math.Max(linearFacings * verticalFacings, 1) * MerchStyleUnitCount(merchStyle))));
+        }
         public int MinimumFacings(bool asDesired)
         {
             double m = Movement;
