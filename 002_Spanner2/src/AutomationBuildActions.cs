@@ -852,6 +852,20 @@ namespace Spanner2
                         }
                         return true;
                     }
+                case "Other Merch Positions":
+                    {
+                        // The unit positions the 3D export would convert (Parameter1 text in their product name, blank all) of the planograms
+                        // named in Parameter2 (separated by |, blank the selected one) take the style Other: one step for each planogram, in one step.
+                        List<string> names = p2.Split('|').Select(n => n.Trim()).Where(n => n.Length > 0).ToList();
+                        List<PlanogramObj> plans = names.Count > 0 ? doc.Planograms.Where(plan => names.Contains(plan.Name)).ToList() : pln == null ? new List<PlanogramObj>() : new List<PlanogramObj> { pln };
+                        if (plans.Count == 0)
+                            return false;
+                        List<DoingObj> doings = plans.Select(plan => (plan, positions: Planogram3DModelExport.UnitPositions(plan).Where(psn => psn.Product.Name.Contains(p1.Trim(), StringComparison.OrdinalIgnoreCase)).ToList()))
+                            .Where(pp => pp.positions.Count > 0).Select(pp => pp.plan.PositionsMerchStyleDoing(pp.positions, "Other")).ToList();
+                        if (doings.Count > 0)
+                            doc.AddAndDo(new DoingObj(doc) { doingAction = "Other Merch Positions", referenceObject1 = doings });
+                        return true;
+                    }
                 case "Images":
                     {
                         // On, Off, or blank to toggle.

@@ -102,10 +102,17 @@ namespace Spanner2
         {
             get
             {
-                // Only fittings with no downward angle count, and only unit positions with no side
-                // cap facings and no cap vertical facings.
-                return ExportPlanogram != null && ExportPlanogram.Fittings.Where(ft => ft.AngleDown == 0).SelectMany(ft => ft.Positions).Any(psn => psn.MerchStyle.StartsWith("unit", StringComparison.OrdinalIgnoreCase) && psn.SideCapLinearFacings == 0 && psn.CapVerticalFacings == 0);
+                return ExportPlanogram != null && UnitPositions(ExportPlanogram).Any();
             }
+        }
+
+        /// <summary>
+        /// The unit positions that the "Other Merch Positions" command converts: only fittings with no
+        /// downward angle count, and only unit positions with no side cap facings and no cap vertical facings.
+        /// </summary>
+        public static IEnumerable<PositionObj> UnitPositions(PlanogramObj planogram)
+        {
+            return planogram.Fittings.Where(ft => ft.AngleDown == 0).SelectMany(ft => ft.Positions).Where(psn => psn.MerchStyle.StartsWith("unit", StringComparison.OrdinalIgnoreCase) && psn.SideCapLinearFacings == 0 && psn.CapVerticalFacings == 0);
         }
 
         private ObservableCollection<Tuple<ProductObj, ObservableCollection<Tuple<BitmapSource, List<Tuple<double, double>>>>>> textures = new ObservableCollection<Tuple<ProductObj, ObservableCollection<Tuple<BitmapSource, List<Tuple<double, double>>>>>>();

@@ -394,18 +394,24 @@ namespace Spanner2
             // product lacks dimensions for the style are left out of the change.
             if (Fittings.SelectMany(ft => ft.Positions).Any(psn => psn.MerchStyle != newStyle))
             {
-                doc.AddAndDo(new DoingObj(doc)
-                {
-                    doingAction = "Set Positions Merchandising Style",
-                    targetObject = this,
-                    positionsDetails = Fittings.SelectMany(ft => ft.PositionsDetails()).ToList(),
-                    referenceObject2 = Fittings.SelectMany(ft => ft.Positions)
-                        .Where(psn => psn.MerchStyle != newStyle && psn.Product.HasMerchStyleDimensions(newStyle))
-                        .Select(psn => new Tuple<PositionObj, string, int>(psn, psn.MerchStyle, psn.LinearFacings))
-                        .ToList(),
-                    doingReference = newStyle
-                });
+                doc.AddAndDo(PositionsMerchStyleDoing(Fittings.SelectMany(ft => ft.Positions), newStyle));
             }
+        }
+
+        /// <summary>The step that gives these positions of this planogram the style, not yet done.</summary>
+        public DoingObj PositionsMerchStyleDoing(IEnumerable<PositionObj> positions, string newStyle)
+        {
+            return new DoingObj(doc)
+            {
+                doingAction = "Set Positions Merchandising Style",
+                targetObject = this,
+                positionsDetails = Fittings.SelectMany(ft => ft.PositionsDetails()).ToList(),
+                referenceObject2 = positions
+                    .Where(psn => psn.MerchStyle != newStyle && psn.Product.HasMerchStyleDimensions(newStyle))
+                    .Select(psn => new Tuple<PositionObj, string, int>(psn, psn.MerchStyle, psn.LinearFacings))
+                    .ToList(),
+                doingReference = newStyle
+            };
         }
 
         public void AllPositionsMinimumFacings(bool asDesired)
