@@ -753,13 +753,15 @@ namespace Spanner2
                 case "Add Measure":
                     {
                         // Parameter1 Code \ Short Description \ Long Description \ Hide \ Calculation String \ Criteria \ Preset Value
-                        // (<backSlash> for a backslash in a field); Parameter2 the number formats, Description \ Format \ Scale each.
+                        // (<backSlash> for a backslash in a field); Parameter2 the number formats, Description \ Format \ Scale each, or a lone format such as N0.
                         string[] fields = Fields(p1);
                         string code = fields.ElementAtOrDefault(0)?.Trim() ?? string.Empty;
                         if (code.Length == 0 || string.IsNullOrWhiteSpace(fields.ElementAtOrDefault(1)))
                             return false;
                         static string E(string x) => (x ?? string.Empty).Trim().Replace("|", "<pipe>");
                         string[] formats = Fields(p2);
+                        if (formats.Length == 1 && formats[0].Trim().Length > 0)
+                            formats = new[] { SpannerLanguage.Default, formats[0], "1" };
                         int formatCount = formats.Length / 3;
                         List<string> settings = new List<string> { E(code), E(fields[1]), E(fields.ElementAtOrDefault(2)),
                             string.Equals(fields.ElementAtOrDefault(3)?.Trim(), "True", StringComparison.OrdinalIgnoreCase) ? "Y" : "N",

@@ -108,7 +108,7 @@ namespace Spanner2
                             // doc.ClassificationHeadings. Other code indexes them by heading
                             // position, so each added heading needs an empty slot on every
                             // product, this one included.
-                            foreach (ProductObj pr in doc.Products) pr.Classifications.Add(string.Empty); // keeping ObservableCollections the same length
+                            foreach (ProductObj pr in doc.Products.Append(this)) pr.Classifications.Add(string.Empty); // keeping ObservableCollections the same length
                         }
                     }
                     Classifications[5 + i] = classificationsData[i];
