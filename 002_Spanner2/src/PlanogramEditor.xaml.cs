@@ -235,9 +235,10 @@ namespace Spanner2
                                 // Column 2 is an angle in degrees. It is wrapped into the range
                                 // -180 to 180, then stored in hundredths with the fraction dropped
                                 // toward zero, so 370.456° becomes 10.456 and is stored as 1045.
+                                // It is read as a decimal, so a shown 0.29 gives 29, not 28.
                                 if (exp.ResolvedSourcePropertyName == "[2]")
                                 {
-                                    if (double.TryParse(t.Text.Replace("°", string.Empty), out double d))
+                                    if (decimal.TryParse(t.Text.Replace("°", string.Empty), out decimal d))
                                     {
                                         while (d > 180) d = d - 360;
                                         while (d < -180) d = d + 360;
