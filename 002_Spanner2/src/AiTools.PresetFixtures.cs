@@ -202,7 +202,7 @@ namespace Spanner2 {
 								continue;
 							}
 							string TempPropertyName = PropertyMatch.Name;
-							string WhatType = PropertyMatch.PropertyType.Name;
+							string WhatType = TempPropertyName == "Slope" ? "Int32" : PropertyMatch.PropertyType.Name;
 							switch (WhatType) {
 							case "Int64":
 								//a measurement in mm, stored in thousandths; only the X, Y and Z positions can be negative

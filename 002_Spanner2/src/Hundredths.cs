@@ -6,7 +6,7 @@ namespace Spanner2
 {
     /// <summary>
     /// Shows a value held in hundredths (a long, e.g. an angle of 90 degrees held as 9000) as the
-    /// number it stands for, and reads the typed number back as hundredths.
+    /// number it stands for. The boxes that use it bind one way: their lost-focus code stores the value.
     /// </summary>
     public class Hundredths : IValueConverter
     {
@@ -17,7 +17,7 @@ namespace Spanner2
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            return value is string text && decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out decimal d) ? (long)Math.Round(d * 100) : Binding.DoNothing;
+            throw new NotSupportedException();
         }
     }
 }

@@ -153,7 +153,8 @@ namespace Spanner2 {
                             }
                         }
                     } else {
-                        doc.App.UpdateObjectValue(shelf, att[0], att[1]);
+                        // A preset's Slope is held in hundredths of a degree, as AngleDown is.
+                        doc.App.UpdateObjectValue(shelf, att[0] == "Slope" ? "AngleDown" : att[0], att[1]);
                     }
                 }
             }

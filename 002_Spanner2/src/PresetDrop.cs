@@ -25,7 +25,7 @@ namespace Spanner2
                 string propName = (string)values[1];
                 // Angles are stored in hundredths of a degree, so "4550" or "4550°" shows as
                 // "45.5°". A value that is not an integer shows blank.
-                if (propName == "Slope" || propName.StartsWith("Angle"))
+                if (propName == "Slope" || propName.Contains("Angle"))
                 {
                     int w;
                     if (int.TryParse(((string)values[2]).Replace("°", string.Empty), out w)) return (w/100.0).ToString() + "°";

@@ -339,7 +339,7 @@ namespace Spanner2 {
                     TextBox clickedBox = sender as TextBox;
                     if (clickedBox.DataContext is PresetObj.PresetElement) {
                         PresetObj.PresetElement el = clickedBox.DataContext as PresetObj.PresetElement;
-                        if (el.PropertyField == "Slope" || el.PropertyField.StartsWith("Angle")) {
+                        if (el.PropertyField == "Slope" || el.PropertyField.Contains("Angle")) {
                             // Set Angle.
                             if (double.TryParse(clickedBox.Text.Replace("°", string.Empty), out double angle)
                                 && angle >= -2147483d
