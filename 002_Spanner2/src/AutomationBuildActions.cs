@@ -997,9 +997,8 @@ namespace Spanner2
                     return bool.TryParse(value, out bool b) ? doc.Products.Where(pr => ((bool)property.GetValue(pr) == b) != not).ToList() : null;
                 if (property.PropertyType == typeof(string))
                     return doc.Products.Where(pr => string.Equals(property.GetValue(pr) as string ?? string.Empty, value, StringComparison.OrdinalIgnoreCase) != not).ToList();
-                // A size's conversion gives 0 for text that isn't a number, so its 0 counts only when written as a number.
-                bool number = double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double d);
-                double given = property.PropertyType == typeof(long) ? (app.PhysicalMeasurementToSpannerMeasurement(value) is long size && (size != 0 || number) ? size : double.NaN) : number ? d : double.NaN;
+                // A size's conversion gives 0 for text that isn't a number; a number, in any unit, gives a size other than 0 once its zeros are ones.
+                double given = property.PropertyType == typeof(long) ? (app.PhysicalMeasurementToSpannerMeasurement(value.Replace('0', '1')) != 0 ? app.PhysicalMeasurementToSpannerMeasurement(value) : double.NaN) : double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double d) ? d : double.NaN;
                 return double.IsNaN(given) || !(property.PropertyType == typeof(long) || property.PropertyType == typeof(int) || property.PropertyType == typeof(double)) ? null
                     : doc.Products.Where(pr => Compare(Convert.ToDouble(property.GetValue(pr), CultureInfo.InvariantCulture), op, given)).ToList();
             }
