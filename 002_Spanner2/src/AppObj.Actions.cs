@@ -172,7 +172,8 @@ namespace Spanner2 {
         /// <summary>Sets a property of an object by name from its value (a preset's "name=value" text, whose sizes are raw Spanner units).</summary>
         public void UpdateObjectValue(object obj, string property, object value) {
             if (obj == null || string.IsNullOrEmpty(property)) return;
-            var pi = obj.GetType().GetProperty(property);
+            // A preset's Slope is held in hundredths of a degree, as AngleDown is.
+            var pi = obj.GetType().GetProperty(obj is FittingObj && property == "Slope" ? "AngleDown" : property);
             if (pi == null || !pi.CanWrite) return;
             object v = value;
             if (value is string s && pi.PropertyType != typeof(string)) {

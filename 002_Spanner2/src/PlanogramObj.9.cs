@@ -153,8 +153,7 @@ namespace Spanner2 {
                             }
                         }
                     } else {
-                        // A preset's Slope is held in hundredths of a degree, as AngleDown is.
-                        doc.App.UpdateObjectValue(shelf, att[0] == "Slope" ? "AngleDown" : att[0], att[1]);
+                        doc.App.UpdateObjectValue(shelf, att[0], att[1]);
                     }
                 }
             }

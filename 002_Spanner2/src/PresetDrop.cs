@@ -53,7 +53,7 @@ namespace Spanner2
                 {
                     var sp = pps.First(fn => fn.Name == propName);
                     // Int64 properties hold internal measurement units, which are converted for
-                    // display. String and Boolean values pass through unchanged, and any other
+                    // display. String, Int32 and Boolean values pass through unchanged, and any other
                     // type shows blank.
                     if (sp.PropertyType.FullName == "System.Int64")
                     {
@@ -62,7 +62,7 @@ namespace Spanner2
                             return MainWindow.SharedApp.SpannerMeasurementToPhysicalMeasurement(w);
                         return string.Empty;
                     }
-                    if (sp.PropertyType.FullName == "System.String")
+                    if (sp.PropertyType.FullName == "System.String" || sp.PropertyType.FullName == "System.Int32")
                     {
                         return (string)values[2];
                     }

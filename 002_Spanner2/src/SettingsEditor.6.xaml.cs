@@ -363,7 +363,7 @@ namespace Spanner2 {
                             } else {
                                 el.Val = string.Empty;
                             }
-                        } else if (el.PropertyField == "Flow") {
+                        } else if (el.PropertyField == "Flow" && !PresetPallets.Contains(el.Preset)) {
                             string work = clickedBox.Text.ToLower();
                             // Checks run in this order, so text containing both "even" and "left"
                             // is taken as Spread Even.
@@ -400,7 +400,7 @@ namespace Spanner2 {
                             // Set XOffset.
                             Int64 x = SpannerApp.PhysicalMeasurementToSpannerMeasurement(clickedBox.Text);
                             el.Val = x.ToString();
-                        } else if (el.PropertyField == "FittingType") {
+                        } else if (el.PropertyField == "FittingType" && PresetPegboards.Contains(el.Preset)) {
                             // Spaces are stripped before matching, so "Double Row" and "doublerow"
                             // both map to Pegboard Multi; every other input ends up as Pegboard.
                             string work = clickedBox.Text.ToLower().Replace(" ", string.Empty);
@@ -421,7 +421,7 @@ namespace Spanner2 {
                             } else {
                                 el.Val = "Pegboard";
                             }
-                        } else if (el.PropertyField == "Locate") {
+                        } else if (el.PropertyField == "Locate" || el.PropertyField == "Flow") {
                             el.Val = string.Join(" ",
                                 clickedBox.Text
                                 .Split(" ").Select(fn => SpannerApp.LanguageSubstituteBack(fn)));
@@ -487,6 +487,8 @@ namespace Spanner2 {
                                     }
                                 } else if (val.PropertyType.FullName == "System.String") {
                                     el.Val = clickedBox.Text;
+                                } else if (val.PropertyType.FullName == "System.Int32") {
+                                    el.Val = int.TryParse(clickedBox.Text, out int n) ? n.ToString() : string.Empty;
                                 } else {
                                     el.Val = string.Empty;
                                 }
