@@ -41,11 +41,11 @@ namespace Spanner2
 					foreach ((BayObj, BayObj, int) pasteBay in pasteBays)
 					{
 						// Every bay from the stored index onward, the pasted bay included, moves
-						// left by the width of the entry's first bay. For example, with bays at X
+						// left by the pasted bay's width. For example, with bays at X
 						// 0, 1000 and 2000 and a pasted width of 1000 at index 1, the bays at 1000
 						// and 2000 move to 0 and 1000 before the pasted one is removed.
 						if (pasteBay.Item2.Planogram.Bays.Count > pasteBay.Item3)
-							Enumerable.Range(pasteBay.Item3, pasteBay.Item2.Planogram.Bays.Count - pasteBay.Item3).Select(enm => pasteBay.Item2.Planogram.Bays[enm]).ToList().ForEach(b => { b.X -= pasteBay.Item1.Width; });
+							Enumerable.Range(pasteBay.Item3, pasteBay.Item2.Planogram.Bays.Count - pasteBay.Item3).Select(enm => pasteBay.Item2.Planogram.Bays[enm]).ToList().ForEach(b => { b.X -= pasteBay.Item2.Width; });
 						pasteBay.Item2.Planogram.Bays.Remove(pasteBay.Item2);
 						pasteBay.Item2.RemoveDrawings();
 					}
