@@ -162,8 +162,8 @@ namespace Spanner2
 
 						if (shares.Count == 0) { continue; }
 
-						// Share mode: each turn gives one more facing to the position whose facing
-						// costs the least pool space, as long as the shelf has room for it.
+						// Share mode: each turn gives one more facing to the position left furthest
+						// below its target share by that facing, as long as the shelf has room for it.
 						// The pool is what the positions can grow to occupy: their current space plus the
 						// shelf's spare space, when there is any.
 						var shelfContext = (shelf, spare: ShelfSpareSpace(shelf));
@@ -180,19 +180,19 @@ namespace Spanner2
 						while (turns < maximumTotalMoves)
 						{
 							// Only positions whose one extra facing still fits in the remaining
-							// spare space are candidates. The cheapest increment wins, so narrow
-							// products gain facings first. Example: with a 1000 mm pool, a 50 mm
-							// facing costs 0.05 and an 80 mm facing costs 0.08.
+							// spare space and whose new share stays within its target are candidates.
+							// The one left furthest below its target wins. Example: with a 1000 mm
+							// pool, a target of 0.3 and 250 mm used, a 40 mm facing leaves 0.01 below.
 							var candidates = workingFaceUp
 								.Where(w => shelfContext.spare >= w.MinimumLinearSpacePerFacing)
 								.Select(w => new
 								{
 									possible = w,
 									newShare = (w.RequiredLinearSpace + w.MinimumLinearSpacePerFacing) / pool,
-									increment = (w.RequiredLinearSpace + w.MinimumLinearSpacePerFacing) / pool - w.ShareDivBySpace
+									increment = w.Share - (w.RequiredLinearSpace + w.MinimumLinearSpacePerFacing) / pool
 								})
 								.Where(c => c.increment >= 0)
-								.OrderBy(c => c.increment);
+								.OrderByDescending(c => c.increment);
 							var winner = candidates.FirstOrDefault();
 							// The loop also stops when spare space starts negative, because then
 							// no facing fits at all and zero turns are reported.
