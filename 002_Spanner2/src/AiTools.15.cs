@@ -51,11 +51,10 @@ namespace Spanner2
 					if (command.CommandName == "Move Measure To" && !ValidAutomationTarget(command.Parameter2, measureDocument.Measures.Count)) return $"Not run: {named} needs Parameter2 to be End or an index from 0 to {measureDocument.Measures.Count - 1}.";
 					if (command.CommandName == "Delete Measure") {
 						string code = measureDocument.Measures[measureIndex].Code;
-						// A measure depends on this one when a cross-reference to this code from
-						// its own code carries a formula. The measure being deleted is skipped by
-						// index, so it never counts as its own dependent. Measures with a blank
-						// code are skipped too.
-						List<string> dependent = measureDocument.Measures.Where((m, n) => n != measureIndex && !string.IsNullOrWhiteSpace(m.Code) && measureDocument.CrossReferences(m.Code, null, false).Any(h => h.Formula != null)).Select(m => m.Code).ToList();
+						// A measure depends on this one when its own calculation reads this code.
+						// The measure being deleted is skipped by index, so it never counts as its
+						// own dependent. Measures with a blank code are skipped too.
+						List<string> dependent = measureDocument.Measures.Where((m, n) => n != measureIndex && !string.IsNullOrWhiteSpace(m.Code) && m.calculation != null && m.calculation.Any(c => c.Item2 == code && c.Item1 != "STORE" && !c.Item1.EndsWith("VAR"))).Select(m => m.Code).ToList();
 						if (dependent.Count > 0) return $"Not run: measure {code} is used in the calculations of {string.Join(", ", dependent)}; change or delete those first.";
 					}
 					return null;
