@@ -313,10 +313,10 @@ public static partial class AiTools
                         ? new DoingObj(null) { doingAction = "NO CHANGE" }
                         : new DoingObj(((FittingObj)item).Planogram.Doc)
                         {
-                            // Both reference slots hold the new value, and the current value is
-                            // not recorded.
+                            // The first reference slot holds the current value, and the second
+                            // holds the new value.
                             doingAction = "Change Leg Display", targetObject = item,
-                            referenceObject1 = (string)targetValue, referenceObject2 = (string)targetValue
+                            referenceObject1 = ((FittingObj)item).LegDisplay, referenceObject2 = (string)targetValue
                         };
                 break;
             }
