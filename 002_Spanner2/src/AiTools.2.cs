@@ -392,13 +392,13 @@ namespace Spanner2
                                             SpannerApp.SalesDataInterfaces.RemoveAt(bupin);
                                             SpannerApp.SalesDataInterfaces.Insert(bupin, sdi);
                                             // Saved settings strings begin with the name, with "|"
-                                            // written as "<pipe>" since "|" separates fields. A
-                                            // prefix match can hit a different interface whose
-                                            // name begins with this one. The first such entry is
-                                            // replaced.
-                                            if (Spanner2.Properties.Settings.Default.SalesDataInterfaces.OfType<string>().Any(s => s.StartsWith(sdi.Name.Replace("|", "<pipe>"))))
+                                            // written as "<pipe>" since "|" separates fields. The
+                                            // name is matched with the separator after it, so an
+                                            // interface whose name only begins with this one is
+                                            // not matched.
+                                            if (Spanner2.Properties.Settings.Default.SalesDataInterfaces.OfType<string>().Any(s => s.StartsWith(sdi.Name.Replace("|", "<pipe>") + "|")))
                                             {
-                                                string oldsetstring = Spanner2.Properties.Settings.Default.SalesDataInterfaces.OfType<string>().First(s => s.StartsWith(sdi.Name.Replace("|", "<pipe>")));
+                                                string oldsetstring = Spanner2.Properties.Settings.Default.SalesDataInterfaces.OfType<string>().First(s => s.StartsWith(sdi.Name.Replace("|", "<pipe>") + "|"));
                                                 bupin = Spanner2.Properties.Settings.Default.SalesDataInterfaces.IndexOf(oldsetstring);
                                                 Spanner2.Properties.Settings.Default.SalesDataInterfaces.RemoveAt(bupin);
                                                 Spanner2.Properties.Settings.Default.SalesDataInterfaces.Insert(bupin, sdi.SettingsString());
@@ -427,9 +427,9 @@ namespace Spanner2
                                     int bupin = SpannerApp.SalesDataInterfaces.IndexOf(SpannerApp.SalesDataInterfaces.First(x => x.Name == sdi.Name));
                                     SpannerApp.SalesDataInterfaces.RemoveAt(bupin);
                                     SpannerApp.SalesDataInterfaces.Insert(bupin, sdi);
-                                    if (Spanner2.Properties.Settings.Default.SalesDataInterfaces.OfType<string>().Any(s => s.StartsWith(sdi.Name.Replace("|", "<pipe>"))))
+                                    if (Spanner2.Properties.Settings.Default.SalesDataInterfaces.OfType<string>().Any(s => s.StartsWith(sdi.Name.Replace("|", "<pipe>") + "|")))
                                     {
-                                        string oldsetstring = Spanner2.Properties.Settings.Default.SalesDataInterfaces.OfType<string>().First(s => s.StartsWith(sdi.Name.Replace("|", "<pipe>")));
+                                        string oldsetstring = Spanner2.Properties.Settings.Default.SalesDataInterfaces.OfType<string>().First(s => s.StartsWith(sdi.Name.Replace("|", "<pipe>") + "|"));
                                         bupin = Spanner2.Properties.Settings.Default.SalesDataInterfaces.IndexOf(oldsetstring);
                                         Spanner2.Properties.Settings.Default.SalesDataInterfaces.RemoveAt(bupin);
                                         Spanner2.Properties.Settings.Default.SalesDataInterfaces.Insert(bupin, sdi.SettingsString());
