@@ -81,7 +81,7 @@ namespace Spanner2
             }
 
             // Degree-based angles:
-            if (p.Name.Contains("Anlgle") && o is int)
+            if (p.Name.Contains("Angle") && o is int)
             {
                 return ((int)o / 100.0).ToString(CultureInfo.InvariantCulture);
             }
