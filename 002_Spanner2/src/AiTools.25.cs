@@ -234,7 +234,7 @@ namespace Spanner2 {
             if (rounding >= 0)                                            // values as shown, rounded for display
                 foreach (ImportCellObj cell in sheet.Rows.SelectMany(r => r))
                     if (!string.IsNullOrEmpty(cell.ValueString)
-                            && decimal.TryParse(cell.ValueString, System.Globalization.NumberStyles.Any,
+                            && decimal.TryParse(cell.ValueString, System.Globalization.NumberStyles.Any & ~System.Globalization.NumberStyles.AllowThousands,
                                 System.Globalization.CultureInfo.InvariantCulture, out decimal n))
                         cell.ValueString = SpannerFunctions.RoundAndTrim(n, rounding);
             var data = new List<string> { sheetName };                    // first line is the sheet's name
