@@ -282,7 +282,7 @@ namespace Spanner2
                                                 };
                                                 // The new cell goes in front of the cell found here.
                                                 // When none is found it goes at the end of the row.
-                                                var col = r.row.Elements<Cell>().FirstOrDefault(cl => cl.CellReference.ToString().Contains(request.MatchColumn + r.rowNo.ToString(CultureInfo.InvariantCulture)));
+                                                var col = r.row.Elements<Cell>().FirstOrDefault(cl => cl.CellReference != null && ExcelFunctions.ColNo(new string(cl.CellReference.Value.TakeWhile(char.IsLetter).ToArray())) > matchColNo);
                                                 r.row.InsertBefore(cell, col);
                                                 changes++;
                                             }
