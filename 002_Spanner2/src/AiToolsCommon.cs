@@ -547,7 +547,8 @@ namespace Spanner2
             }
 
             //Decode, then downscale - only ever shrink, small images stay at their own size
-            using SkiaSharp.SKBitmap srcBitmap = SkiaSharp.SKBitmap.Decode(codec);
+            using SkiaSharp.SKBitmap decodedBitmap = SkiaSharp.SKBitmap.Decode(codec);
+            using SkiaSharp.SKBitmap srcBitmap = ApplyEncodedOrigin(decodedBitmap, codec.EncodedOrigin);
             // Scale is capped at 1, so images are only ever shrunk. For example, 3136x2000 with a
             // limit of 1568 gives 0.5 and 1568x1000, while 800x600 stays 1.0.
             double scale = Math.Min(1.0, (double)maxDimension / Math.Max(srcBitmap.Width, srcBitmap.Height));
@@ -571,6 +572,56 @@ namespace Spanner2
             }
             using SkiaSharp.SKData jpgData = image.Encode(SkiaSharp.SKEncodedImageFormat.Jpeg, 85);
             return (jpgData.ToArray(), "image/jpeg", w, h);
+        }
+
+        //Draws the decoded pixels the way the EXIF origin says they are meant to be seen
+        private static SkiaSharp.SKBitmap ApplyEncodedOrigin(SkiaSharp.SKBitmap src, SkiaSharp.SKEncodedOrigin origin)
+        {
+            if (origin == SkiaSharp.SKEncodedOrigin.TopLeft)
+            {
+                return src;
+            }
+            int W = src.Width;
+            int H = src.Height;
+            bool swap = (int)origin >= 5; //LeftTop, RightTop, RightBottom and LeftBottom swap width and height
+            SkiaSharp.SKBitmap dst = new SkiaSharp.SKBitmap(src.Info.WithSize(swap ? H : W, swap ? W : H));
+            using (SkiaSharp.SKCanvas canvas = new SkiaSharp.SKCanvas(dst))
+            {
+                switch (origin)
+                {
+                    case SkiaSharp.SKEncodedOrigin.TopRight:
+                        canvas.Translate(W, 0);
+                        canvas.Scale(-1, 1);
+                        break;
+                    case SkiaSharp.SKEncodedOrigin.BottomRight:
+                        canvas.Translate(W, H);
+                        canvas.Scale(-1, -1);
+                        break;
+                    case SkiaSharp.SKEncodedOrigin.BottomLeft:
+                        canvas.Translate(0, H);
+                        canvas.Scale(1, -1);
+                        break;
+                    case SkiaSharp.SKEncodedOrigin.LeftTop:
+                        canvas.Scale(-1, 1);
+                        canvas.RotateDegrees(90);
+                        break;
+                    case SkiaSharp.SKEncodedOrigin.RightTop:
+                        canvas.Translate(H, 0);
+                        canvas.RotateDegrees(90);
+                        break;
+                    case SkiaSharp.SKEncodedOrigin.RightBottom:
+                        canvas.Translate(H, W);
+                        canvas.Scale(1, -1);
+                        canvas.RotateDegrees(90);
+                        break;
+                    case SkiaSharp.SKEncodedOrigin.LeftBottom:
+                        canvas.Translate(0, W);
+                        canvas.RotateDegrees(-90);
+                        break;
+                }
+                canvas.DrawBitmap(src, 0, 0);
+            }
+            return dst;
         }
         /// <summary>The text of an argument, its name matched without regard to case; null where it is missing or null. A number or true/false comes as its JSON text.</summary>
         private static string fmj(JsonElement arguments, string name)
