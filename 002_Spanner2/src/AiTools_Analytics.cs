@@ -61,7 +61,7 @@ namespace Spanner2
                 // Planogram scope IDs that do not resolve to any planogram in the document, so the report
                 // can tell the caller why a planogram (or all of them) is missing.
                 var missingPlanograms = reportRequest.PlanogramScope == null ? new List<string>() : reportRequest.PlanogramScope
-                    .Where(item => !int.TryParse(item, out var pid) || !doc.Planograms.Any(planogram => planogram.id == pid))
+                    .Where(item => item.ToUpperInvariant() != "ANY" && item.ToUpperInvariant() != "SELECTED" && (!int.TryParse(item, out var pid) || !doc.Planograms.Any(planogram => planogram.id == pid)))
                     .ToList();
                 // An empty planogram list stops the report here. When scope IDs failed to resolve,
                 // the reply lists the document's real IDs so the caller can retry with valid ones.
