@@ -968,13 +968,13 @@ public partial class AnimationObj : INotifyPropertyChanged
                     }
                 case "Un-Gray-Out":
                     {
-                        if (animationAction.durationFrames <= 0 || !this.Actions.Any(a => a.objectReference == animationAction.objectReference))
+                        if (animationAction.durationFrames <= 0 || !this.Actions.Any(a => a != animationAction && a.startFrame <= animationAction.startFrame && a.objectReference == animationAction.objectReference))
                         {
                             continue;
                         }
-                        // Uses the latest action by start frame that has the same objectReference.
+                        // Uses the latest other action by start frame, not after this one, that has the same objectReference.
                         // Its values are faded back from 1 - 1/d down to 0.
-                        AnimationActionObj precedingAction = this.Actions.Where(a => a.objectReference == animationAction.objectReference).OrderBy(a => a.startFrame).Last();
+                        AnimationActionObj precedingAction = this.Actions.Where(a => a != animationAction && a.startFrame <= animationAction.startFrame && a.objectReference == animationAction.objectReference).OrderBy(a => a.startFrame).Last();
                         if (!doc.ClassificationHeadings.Contains(precedingAction.objectReference) || string.IsNullOrEmpty(precedingAction.Parameters.String1))
                         {
                             continue;
@@ -1136,14 +1136,14 @@ public partial class AnimationObj : INotifyPropertyChanged
                     }
                 case "ClearCustomHighlight":
                     {
-                        if (!this.Actions.Any(a => a.objectReference == animationAction.objectReference))
+                        if (!this.Actions.Any(a => a != animationAction && a.startFrame <= animationAction.startFrame && a.objectReference == animationAction.objectReference))
                         {
                             continue;
                         }
-                        // Reverses the latest action by start frame with the same objectReference.
+                        // Reverses the latest other action by start frame, not after this one, with the same objectReference.
                         // Only a "CCH:"-prefixed reference or a classification heading is
                         // reversed.
-                        AnimationActionObj precedingAction = this.Actions.Where(a => a.objectReference == animationAction.objectReference).OrderBy(a => a.startFrame).Last();
+                        AnimationActionObj precedingAction = this.Actions.Where(a => a != animationAction && a.startFrame <= animationAction.startFrame && a.objectReference == animationAction.objectReference).OrderBy(a => a.startFrame).Last();
                         if (!string.IsNullOrEmpty(precedingAction.objectReference) && (precedingAction.objectReference.StartsWith("CCH:")
                                   || doc.ClassificationHeadings.Contains(precedingAction.objectReference)))
                         {
