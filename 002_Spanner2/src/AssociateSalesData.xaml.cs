@@ -99,10 +99,9 @@ namespace Spanner2
         {
             if (calcCount)
             {
-                // Counts come from the document's planograms, not from the edited rows in
-                // Planograms. So until the dialog is accepted, the numbers reflect the saved
-                // assignments.
-                var groundOutletCount = Doc.Planograms.GroupBy(pln => pln.SelectedOutlet)
+                // Counts come from the edited rows in Planograms, so the numbers reflect the
+                // current, not yet accepted, assignments.
+                var groundOutletCount = Planograms.GroupBy(pln => pln.String2)
                     .Select(fn => new { ou = fn.Key, cnt = fn.Count() }).ToList();
 
                 // GroupJoin keeps every outlet, so an outlet with no planograms gets a count of 0
@@ -116,7 +115,7 @@ namespace Spanner2
                     fn.ou.String3 = fn.pc.ToString();
                 });
 
-                var channelOutletCount = Doc.Planograms.GroupBy(pln => pln.SelectedChannel)
+                var channelOutletCount = Planograms.GroupBy(pln => pln.String3)
                     .Select(fn => new { ou = fn.Key, cnt = fn.Count() }).ToList();
 
                 Outlets.GroupJoin(channelOutletCount, ou => ou.String1, pc => pc.ou, (ou, pc) =>
@@ -174,9 +173,9 @@ namespace Spanner2
                     if (loop >= 0)
                     {
                         // Sales appear to be laid out per outlet as four time blocks of one value
-                        // per measure, so with 3 measures, outlet index 2 and timeIndex 1 this
-                        // gives 3*2*4 + 1*3 = 27.
-                        int indx = Doc.Measures.Count * loop * 4 + timeIndex * Doc.Measures.Count;
+                        // per measure, so with 3 measures, outlet index 2, timeIndex 1 and the
+                        // first measure this gives 3*2*4 + 1*3 + 0 = 27.
+                        int indx = Doc.Measures.Count * loop * 4 + timeIndex * Doc.Measures.Count + Doc.Measures.IndexOf(selectedMeasure);
 
                         double mTotal = Doc.Products.Sum(pr => { return pr.Sales[indx]; });
 
