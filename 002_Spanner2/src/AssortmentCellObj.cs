@@ -247,8 +247,8 @@ public class AssortmentCellObj
     public void MakeTotals()
     {
         // totals is built with one entry per routine index so that DisplayLine can read totals[i]
-        // next to objs[i]. A data type not handled in the switch adds no entry, which would shift
-        // every later index.
+        // next to objs[i]. A data type not handled in the switch adds a null entry, so every later
+        // index stays aligned.
         totals = new List<Object>();
 
         for (int i = 0; i < AssortmentProductList.routine.Count; i++)
@@ -273,6 +273,7 @@ public class AssortmentCellObj
                     totals.Add(sourceData.Sum(tpl => (Int64)tpl.Item2[i]));
                     break;
                 default:
+                    totals.Add(null);
                     break;
             }
         }
