@@ -215,6 +215,7 @@ namespace Spanner2
 
                             du.DoingDo(false);
                             Undos.Add(du);
+                            Redos.Clear();
                         }
 
                         // Reloads the box from the bay, which both formats an accepted value and
@@ -588,11 +589,14 @@ namespace Spanner2
                             Redos.Clear();
                             UpdateScreen();
 
-                            // The deleted bay is not left open to edit. Exit rolls back the whole
-                            // undo list, this delete included, so the bay is restored.
+                            // The deleted bay is not left open to edit. Every change so far, this
+                            // delete included, is committed to the document and the window closes.
                             if (doFunction == "BayDelete")
                             {
-                                ExitThis();
+                                foreach (DoingObj d in Undos)
+                                    EditBay.Planogram.Doc.AddUndo(d);
+
+                                this.Close();
                             }
                         }
                     }
