@@ -211,8 +211,10 @@ namespace Spanner2
                                 }
 
                                 // This runs after the switch, on the full table type, so "Point of
-                                // Sale" tables reach both the "Point" case and this block.
+                                // Sale" tables reach this block too, except the Obstructs column,
+                                // which the "Point" case has already handled.
                                 if (this.TableCell.Column.table.TableType == "Point of Sale"
+                                    && this.TableCell.Column.PropertyName != "Obstructs"
                                     && typeof(PointOfSaleObj).GetMethod(this.TableCell.Column.InputCommand) != null)
                                 {
                                     var pointOfSaleMethod = typeof(PointOfSaleObj).GetMethod(this.TableCell.Column.InputCommand);
