@@ -365,7 +365,7 @@ namespace Spanner2
                                 case 23: sidePoints.Item1.sideIndex = 3; break;
                                 case 41: sidePoints.Item1.sideIndex = 5; break;
                                 case 42: sidePoints.Item1.sideIndex = 3; break;
-                                case 43: sidePoints.Item1.sideIndex = 1; break;
+                                case 43: sidePoints.Item1.sideIndex = 2; break;
                                 case 51: sidePoints.Item1.sideIndex = 3; break;
                                 case 52: sidePoints.Item1.sideIndex = 2; break;
                                 case 53: sidePoints.Item1.sideIndex = 4; break;
@@ -466,15 +466,15 @@ namespace Spanner2
         }
 
         /// <summary>
-        /// Every numeric list must be single-space separated. An empty or malformed entry throws a
-        /// FormatException, so an empty triangle or image list cannot be loaded.
+        /// Every numeric list must be single-space separated. A malformed entry throws a
+        /// FormatException; an empty list loads as an empty list.
         /// </summary>
         public SideObj(string sideIndexString, string proportionsString, string texturesString, string traianglesString, string imagesString)
         {
             // A failed parse leaves sideIndex at 0.
             int.TryParse(sideIndexString, out sideIndex);
 
-            List<double> props = proportionsString.Split(" ").Select(fn => Convert.ToDouble(fn, CultureInfo.InvariantCulture)).ToList();
+            List<double> props = proportionsString.Split(" ", StringSplitOptions.RemoveEmptyEntries).Select(fn => Convert.ToDouble(fn, CultureInfo.InvariantCulture)).ToList();
             proportions = new Point3DCollection();
             // Values are read in threes; one or two left over are dropped.
             for (int t = 0; t < props.Count; t += 3)
@@ -485,7 +485,7 @@ namespace Spanner2
                 }
             }
 
-            List<double> texts = texturesString.Split(" ").Select(fn => Convert.ToDouble(fn, CultureInfo.InvariantCulture)).ToList();
+            List<double> texts = texturesString.Split(" ", StringSplitOptions.RemoveEmptyEntries).Select(fn => Convert.ToDouble(fn, CultureInfo.InvariantCulture)).ToList();
             textures = new PointCollection();
             // Read in pairs; an odd last value is dropped.
             for (int t = 0; t < texts.Count; t+=2)
@@ -499,10 +499,10 @@ namespace Spanner2
             triangles = new Int32Collection();
             // Triangle and image values are parsed with the current culture, matching how
             // SideStrings writes them.
-            Array.ForEach(traianglesString.Split(" "), (fn => triangles.Add( Convert.ToInt32(fn))));
+            Array.ForEach(traianglesString.Split(" ", StringSplitOptions.RemoveEmptyEntries), (fn => triangles.Add( Convert.ToInt32(fn))));
 
             imageIndices = new List<int>();
-            Array.ForEach(imagesString.Split(" "), (fn => imageIndices.Add(Convert.ToInt32(fn))));
+            Array.ForEach(imagesString.Split(" ", StringSplitOptions.RemoveEmptyEntries), (fn => imageIndices.Add(Convert.ToInt32(fn))));
         }
 
         public List<string> SideStrings()
