@@ -203,10 +203,13 @@ namespace Spanner2
                     else
                       cvs.SortDescriptions.Add(new SortDescription(header, ListSortDirection.Ascending));
                   }
+                  else
+                  {
+                    cvs.SortDescriptions.Clear();
+                    cvs.SortDescriptions.Add(new SortDescription(header, ListSortDirection.Ascending));
+                  }
 
-                  // When the sort count is not exactly one, as with no sort at all, the sorts stay
-                  // as they are and only the view is refreshed. The first header double click
-                  // therefore only sorts if the XAML already declares one sort description.
+                  // Refresh the view so the new sort is applied.
                   if (cvs.View is not null)
                     cvs.View.Refresh();
                 }
