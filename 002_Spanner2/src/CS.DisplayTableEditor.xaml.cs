@@ -399,8 +399,7 @@ namespace Spanner2 {
                                     break;
                             }
                             // A Tag other than the two known values leaves canEdit true and both
-                            // existing values at 0. Unlike the other handlers, this one does not
-                            // clear ReDoings.
+                            // existing values at 0.
                             if (canEdit)
                             {
                                 DoingObj newDoing = new DoingObj(EditDisplayTable.Planogram.Doc)
@@ -414,6 +413,7 @@ namespace Spanner2 {
                                 };
                                 newDoing.DoingDo(false);
                                 Doings.Add(newDoing);
+                                ReDoings.Clear();
                                 EditDisplayTable.CallPropertyChanged("ObjectDescription");
                             }
                         }

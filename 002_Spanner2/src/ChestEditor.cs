@@ -399,6 +399,7 @@ namespace Spanner2
                                 };
                                 doing.DoingDo(false);
                                 Doings.Add(doing);
+                                ReDoings.Clear();
                                 EditFitting.CallPropertyChanged("ObjectDescription");
                             }
                         }

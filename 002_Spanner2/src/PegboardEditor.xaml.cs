@@ -365,8 +365,7 @@ namespace Spanner2 {
                             // Are we changing the value?
                             if (isValid) {
                                 // A Doing is added even when the entered angle equals the current
-                                // one. Unlike the other edits, ReDoings is not cleared here, so an
-                                // earlier redo can still be applied after an angle change.
+                                // one.
                                 DoingObj doing = new(EditPegboard.Planogram.Doc) {
                                     doingAction = "Change Angle",
                                     referenceObject1 = currentAngle,
@@ -377,6 +376,7 @@ namespace Spanner2 {
                                 };
                                 doing.DoingDo(false);
                                 Doings.Add(doing);
+                                ReDoings.Clear();
                                 EditPegboard.CallPropertyChanged("ObjectDescription");
                             }
                         }

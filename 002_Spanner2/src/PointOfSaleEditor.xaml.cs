@@ -506,6 +506,7 @@ namespace Spanner2
                             };
                             updateValueDo.DoingDo(false); // Set up new value
                             Undos.Add(updateValueDo);
+                            Redos.Clear();
                         }
                         // This runs whether or not a change was recorded. It rewrites the box from
                         // the model, so rejected input reverts to the stored value and accepted
@@ -661,6 +662,7 @@ namespace Spanner2
                                 };
                                 ChangeAngleDo.DoingDo(false);
                                 Undos.Add(ChangeAngleDo);
+                                Redos.Clear();
                                 EditPOS.CallPropertyChanged("ObjectDescription");
                             }
                         }
