@@ -396,12 +396,12 @@ namespace Spanner2
                                             if (citmpsn >= 0)
                                             {
                                                 int xlhPstn = -1;
-                                                // For "»" entries, the part after the last space is
+                                                // For "»" entries, the letter after "»" is
                                                 // matched against the column letter at the end of
                                                 // String1.
-                                                if (settings[i].StartsWith("»") && ExcelHeaders.Any(xlh => xlh.String1.EndsWith(" " + settings[i].Split(" ").Last())))
+                                                if (settings[i].StartsWith("»") && ExcelHeaders.Any(xlh => xlh.String1.EndsWith(" " + settings[i].Substring(1))))
                                                 {
-                                                    xlhPstn = ExcelHeaders.IndexOf(ExcelHeaders.First(xlh => xlh.String1.EndsWith(" " + settings[i].Split(" ").Last())));
+                                                    xlhPstn = ExcelHeaders.IndexOf(ExcelHeaders.First(xlh => xlh.String1.EndsWith(" " + settings[i].Substring(1))));
                                                 }
                                                 else if (ExcelHeaders.Any(xlh => xlh.String2 == settings[i]))
                                                 {
@@ -427,6 +427,7 @@ namespace Spanner2
                                                 DataContext = this;
                                                 ShowDialog();
                                             }
+                                            else spreadsheet.Dispose();
                                         }
                                         else
                                         {
@@ -684,6 +685,7 @@ namespace Spanner2
             // Every exit path, including the catch, ends here, so the caller always gets a result
             // string.
             aiResult = string.Join("\n", actions);
+            try { if (spreadsheet != null) spreadsheet.Dispose(); } catch { }
         }
         public string? aiResult;
         /// <summary>
