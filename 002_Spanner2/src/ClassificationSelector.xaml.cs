@@ -290,6 +290,7 @@ public partial class ClassificationSelector : UserControl
                             break;
                         case "Clear":
                             so.Selections.Clear();
+                            so.Options.Where(optn => optn.Selected).ToList().ForEach(optn => optn.Selected = false);
                             ProductFilterChanged();
                             break;
                         case "Up": 

@@ -336,6 +336,7 @@ namespace Spanner2
                             break;
                             case "Clear":
                                 selectObj.Selections.Clear();
+                                selectObj.Options.Where(optn => optn.Selected == true).ToList().ForEach(optn => { optn.Selected = false; });
                                 PlanogramFilterChanged();
                             break;
                             case "Up":
