@@ -356,6 +356,7 @@ namespace Spanner2
                   };
                   dob.DoingDo(false);
                   this.Doings.Add(dob);
+                  this.ReDoings.Clear();
                   this.EditShelf.CallPropertyChanged("ObjectDescription");
                 }
               }
