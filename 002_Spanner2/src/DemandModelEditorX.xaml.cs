@@ -880,6 +880,7 @@ namespace Spanner2
                                     sct.Classification2 = newName;
                                 }
                             }
+                            MakeSegmentsCrossTabDataView();
                             foreach (var dc in DemandCurves.Where(dc => dc.Tag != null && dc.Tag == ds).ToList())
                             {
                                 // Scatter series are named just the group name. Fit line names are
@@ -1514,15 +1515,15 @@ namespace Spanner2
                 var initialError = CalculateError(errorSizeScope);
                 var previousParams1 = new double[0];
                 var previousParams2 = new double[0];
-                // This runs on the calling thread. The progress and text updates are pushed at
-                // Render priority to show between passes; cancel sets loopNo past the end.
+                // This runs on the calling thread. The progress update is pushed at Background
+                // priority so pending input is handled between passes; cancel sets loopNo past the end.
                 while (loopNo <= loopMax)
                 {
                     Application.Current.Dispatcher.Invoke(
                         () =>
                         {
                             NotifyPropertyChanged("LoopProgress");
-                        }, DispatcherPriority.Render);
+                        }, DispatcherPriority.Background);
                     Stopwatch sw = Stopwatch.StartNew();
                     var error = RefineSubGroupParameters(initialError, errorSizeScope);
                     var change = initialError - error;
