@@ -1019,11 +1019,11 @@ namespace Spanner2
                     foreach (var kvp in DemandSegments)
                     {
                         if (denoms[0] > 0.0)
-                            transfers[kvp][0] *= transfers[kvp][0] / denoms[0];
+                            transfers[kvp][0] /= denoms[0];
                         if (denoms[1] > 0.0)
-                            transfers[kvp][1] *= transfers[kvp][1] / denoms[1];
+                            transfers[kvp][1] /= denoms[1];
                         if (denoms[2] > 0.0)
-                            transfers[kvp][2] *= transfers[kvp][2] / denoms[2];
+                            transfers[kvp][2] /= denoms[2];
                     }
 
                     // A non-finite norm means this source contributes nothing at all.
