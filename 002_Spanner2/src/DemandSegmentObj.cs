@@ -289,13 +289,12 @@ namespace Spanner2
               double optimizeSales = listStep.Sum(pr => pr.Substitutes[substitutionIndex].totalDemand);
               if (result.Count == 0)
               {
-                // orderedProducts[result.Count] names the product by the count of points accepted
-                // so far, so once any prefix is skipped it no longer matches worstProduct.
-                result.Add(new System.Tuple<double, double, double, ProductObj>(minSales, maxSales, optimizeSales, orderedProducts[result.Count]));
+                // Item4 is the prefix's own last product, even when earlier prefixes were skipped.
+                result.Add(new System.Tuple<double, double, double, ProductObj>(minSales, maxSales, optimizeSales, worstProduct));
               }
               else
               {
-                result.Add(new System.Tuple<double, double, double, ProductObj>(minSales + result.Last().Item1, maxSales, optimizeSales, orderedProducts[result.Count]));
+                result.Add(new System.Tuple<double, double, double, ProductObj>(minSales + result.Last().Item1, maxSales, optimizeSales, worstProduct));
               }
             }
           }
