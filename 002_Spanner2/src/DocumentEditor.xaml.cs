@@ -1169,10 +1169,10 @@ namespace Spanner2
                       i++;
                     }
                     string nameString = namePrefix + " " + i.ToString();
-                    // New rows take an index one below the current minimum, so every unsaved row
-                    // has a unique negative index. For example, with minimum 0 the new row gets
-                    // -1, and the next one -2.
-                    string numberString = (ssss.Min(fn => Convert.ToInt32(fn.String3)) - 1).ToString();
+                    // New rows take an index one below the current minimum (or below 0 if that is
+                    // lower), so every unsaved row has a unique negative index. For example, with
+                    // minimum 0 the new row gets -1, and the next one -2.
+                    string numberString = (Math.Min(0, ssss.Min(fn => Convert.ToInt32(fn.String3))) - 1).ToString();
                     ssss.Insert(index + 1, tags[0] == "Classification" ? new ClassificationRowObj(nameString, nameString, numberString, null) : new StringStringStringObj(nameString, nameString, numberString));
                   }
                 break;
@@ -1699,7 +1699,7 @@ namespace Spanner2
         Substitutes.Add(new StringStringStringObj(
           SpannerLanguage.Substitute + " " + SpannerLanguage.Description + " " + i.ToString(),
           SpannerLanguage.Substitute + " " + SpannerLanguage.Description + " " + i.ToString(),
-          (Substitutes.Min(fn => Convert.ToInt32(fn.String3)) - 1).ToString() ));
+          (Substitutes.Select(fn => Convert.ToInt32(fn.String3)).Append(0).Min() - 1).ToString() ));
       }
       catch (Exception ex)
       {
