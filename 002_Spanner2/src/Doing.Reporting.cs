@@ -562,7 +562,8 @@ namespace Spanner2
         }
 
         /// <summary>
-        /// Runs every step of a paste in list order, with the same direction flag. It then re-lays
+        /// Runs every step of a paste in list order, or in reverse order for undo, with the same
+        /// direction flag. It then re-lays
         /// the fittings touched by dimension or configuration steps directly through the app.
         /// </summary>
         public void ReportPaste(bool asUndo)
@@ -570,7 +571,7 @@ namespace Spanner2
             if (referenceObject1 is List<DoingObj>)
             {
                 List<DoingObj> doings = referenceObject1 as List<DoingObj>;
-                doings.ForEach(d => d.DoingDo(asUndo));
+                (asUndo ? Enumerable.Reverse(doings) : doings).ToList().ForEach(d => d.DoingDo(asUndo));
                 // The highlight is recalculated only when one is active, since the pasted values
                 // may change what it marks.
                 if (doc.Highlight.Type != "None") {
