@@ -72,8 +72,8 @@ namespace Spanner2 {
                         }
                         break;
                     // Three spellings of the name are accepted for the same property. The shift of
-                    // positions further down only matches "TopOfFitting", so the spaced spellings
-                    // move the fitting without shifting its positions.
+                    // positions further down matches all three, so the positions move with the
+                    // fitting.
                     case "TopOfFitting":
                     case "Top Of Fitting":
                     case "Top of Fitting":
@@ -107,6 +107,8 @@ namespace Spanner2 {
                                 break;
                             case "Y":
                             case "TopOfFitting":
+                            case "Top Of Fitting":
+                            case "Top of Fitting":
                                 foreach (PositionObj posObj in fitting2.Positions) {
                                     posObj.Y += incre;
                                 }
