@@ -282,7 +282,8 @@ namespace Spanner2
             {
                 if (asUndo) { plnTpls = plnTpls.OrderBy(tpl => tpl.Item2).ToList(); }
                 else { plnTpls = plnTpls.OrderByDescending(tpl => tpl.Item2).ToList(); }
-                var doings = plnTpls.Select(tpl => new DoingObj(doc) { doingAction = "Delete Planogram", targetObject = tpl.Item1, index1 = tpl.Item2 }).ToList();
+                if (!(referenceObject1 is List<DoingObj>)) { referenceObject1 = plnTpls.Select(tpl => new DoingObj(doc) { doingAction = "Delete Planogram", targetObject = tpl.Item1, index1 = tpl.Item2 }).ToList(); }
+                var doings = plnTpls.Select(tpl => ((List<DoingObj>)referenceObject1).First(d => d.targetObject == tpl.Item1)).ToList();
                 doings.ForEach(d => d.DoingDo(asUndo));
             }
         }
