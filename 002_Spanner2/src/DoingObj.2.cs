@@ -319,7 +319,17 @@ namespace Spanner2
                 PlanogramObj plano = targetObject as PlanogramObj;
                 if (plano != null)
                 {
-                    dos.ForEach(dng => dng.DoingDo(asUndo));
+                    if (asUndo)
+                    {
+                        // undo each one in reverse order
+                        List<DoingObj> undoDos = dos.ToList();
+                        undoDos.Reverse();
+                        undoDos.ForEach(dng => dng.DoingDo(true));
+                    }
+                    else
+                    {
+                        dos.ForEach(dng => dng.DoingDo(false));
+                    }
                     plano.ReDraw();
                 }
             }
