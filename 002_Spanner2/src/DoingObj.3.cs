@@ -498,12 +498,11 @@ namespace Spanner2
                 if (tprp != null)
                 {
                   object v = tprp.GetValue(pr);
-                  if (v != null)
-                    if (v is string vlu)
+                  if (v == null || v is string)
                     {
                       // The target's old value is recorded before the join overwrites it. A
-                      // property whose value is null is not recorded, so undo leaves it as it was.
-                      valux.Add(new Tuple<ProductObj, string>(pr, vlu));
+                      // property whose value is null is recorded as null, so undo restores null.
+                      valux.Add(new Tuple<ProductObj, string>(pr, v as string));
                     }
                 }
                 else
@@ -588,7 +587,7 @@ namespace Spanner2
           {
             // The destination's current strings are stored in referenceObject3 before they are
             // overwritten, and undo restores them from there.
-            referenceObject3 = protillz = ProductPropertyStrings(pri2);
+            referenceObject3 = protillz = doc.Products.Select(pr => new Tuple<ProductObj, string>(pr, pri2.GetValue(pr) as string)).ToList();
           }
           else
           {
