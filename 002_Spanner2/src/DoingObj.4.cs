@@ -24,10 +24,10 @@ namespace Spanner2
                 if (referenceObject3 != null && referenceObject3 is List<Tuple<string, string, int, string, int>>)
                 {
                     List<Tuple<string, string, int, string, int>> riddenParts = (List<Tuple<string, string, int, string, int>>)referenceObject3;
-                    // Entries are reinserted in reverse of their capture order. Later positions go
-                    // back first, but each Insert still targets the index the entry held before
+                    // Entries are reinserted in ascending order of position. Earlier positions go
+                    // back first, and each Insert targets the index the entry held before
                     // deletion.
-                    riddenParts.Reverse();
+                    riddenParts = riddenParts.OrderBy(rp => rp.Item5).ToList();
                     foreach (Tuple<string, string, int, string, int> taken in riddenParts)
                     {
                         // The restored measure is found by code, so the entries bind to whichever
