@@ -273,7 +273,7 @@ namespace Spanner2
                 }
 
                 PlanogramObj pln = null;
-                foreach (var fit in fittings)
+                foreach (var fit in asUndo ? fittings.OrderBy(fn => fn.Item2).ToList() : fittings)
                 {
                     var fitting = fit.Item1 as PointOfSaleObj;
                     // Ends as the planogram of the last item. The clash step below uses it for
@@ -285,9 +285,9 @@ namespace Spanner2
                         && doc.App.SelectedDocument.SelectedPlanogram == pln;
                     if (asUndo)
                     {
-                        // Every item is inserted at this instance's index1, not at the index
-                        // stored in its own tuple.
-                        pln.PointsOfSale.Insert(index1, fitting);
+                        // Each item is inserted at the index stored in its own tuple, lowest
+                        // first, so every saved index stays valid as the list grows.
+                        pln.PointsOfSale.Insert(fit.Item2, fitting);
                         foreach (var drw in fitting.NonNullDrawings)
                         {
                             drw.AddToPlanogram();
