@@ -228,6 +228,8 @@ public static class ExcelWriter
                 if (write.Kind == Kind.Clear)
                 {
                     // Only the target cell is removed; its row stays even when it becomes empty.
+                    if (cell?.CellFormula != null && workbookPart.CalculationChainPart != null)
+                        workbookPart.DeletePart(workbookPart.CalculationChainPart);
                     cell?.Remove();
                     result.Cleared++;
                     continue;
@@ -239,6 +241,10 @@ public static class ExcelWriter
                 }
                 // A cell that already holds something gets it replaced entirely, formula and
                 // inline string included.
+                // The calculation chain would still list a formula that is removed, so it goes and
+                // Excel rebuilds it.
+                if (cell.CellFormula != null && workbookPart.CalculationChainPart != null)
+                    workbookPart.DeletePart(workbookPart.CalculationChainPart);
                 cell.CellFormula?.Remove();
                 cell.InlineString?.Remove();
                 switch (write.Kind)
@@ -316,12 +322,14 @@ public static class ExcelWriter
             : all.FirstOrDefault(s => s.Name?.Value == sheetName)
               ?? all.FirstOrDefault(s => string.Equals(s.Name?.Value, sheetName, StringComparison.OrdinalIgnoreCase));
         // A sheet entry pointing at a part that isn't a worksheet, such as a chart sheet, is
-        // passed over and a new sheet is added.
+        // passed over and a new sheet is added; when it was asked for by name, it is refused.
         if (sheet != null && workbookPart.GetPartById(sheet.Id?.Value!) is WorksheetPart existing)
         {
             result.SheetName = sheet.Name?.Value;
             return existing;
         }
+        if (sheet != null && sheetName != null)
+            throw new InvalidOperationException($"Sheet '{sheet.Name?.Value}' isn't a worksheet, so its cells can't be written.");
 
         var worksheetPart = workbookPart.AddNewPart<WorksheetPart>();
         worksheetPart.Worksheet = new Worksheet(new SheetData());
