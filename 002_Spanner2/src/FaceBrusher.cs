@@ -63,7 +63,7 @@ namespace Spanner2 {
                 case -1: // diamond insert, draw a round striped mask at the centre
                     // The bounds tests sit in the loop condition, so leaving the image ends the
                     // loop instead of skipping a row.
-                    for (int z = hf - (sd / 2) + 1; z < hf + (sd / 2) && z > 0 && z < hi; z++) {
+                    for (int z = Math.Max(0, hf - (sd / 2) + 1); z < hf + (sd / 2) && z >= 0 && z < hi; z++) {
                         int ty = z * sli;
                         for (int fn = wf - (sd / 2) + 1; fn < wf + (sd / 2) && fn >= 0 && fn < wi; fn++) {
                             int dimToCentre = (int)Math.Round(Math.Sqrt(((z - hf) * (z - hf)) + ((fn - wf) * (fn - wf))));
