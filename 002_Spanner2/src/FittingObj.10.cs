@@ -24,7 +24,7 @@ namespace Spanner2
                 {
                     X = X + leftWall,
                     Y = Y + floorHeight,
-                    Z = backWall,
+                    Z = Z + backWall,
                     Height = MaxMerchHeight == 0 ? Height - floorHeight : Math.Min(Height - floorHeight, MaxMerchHeight),
                     Width = Width - leftWall - rightWall,
                     Depth = Depth - backWall - frontWall,
@@ -220,15 +220,15 @@ namespace Spanner2
                     // divisor, whereas the threshold test counts only front linear facings.
                     case "Facings":
 
-                        // The second tier tests the raw Width without taking off the walls, unlike
-                        // the matching Spread Even tier.
+                        // The second tier takes off the walls, as the matching Spread Even tier
+                        // does.
                         if (Width - leftWall - rightWall - positionsWidthSum > ((edgeSeparation * 2 * Positions.Sum(fn => fn.LinearFacings))))
                         {
                             // there's enough room to allow the edgeSeperation between each facing of the fitting
                             spreadFacingsGap = (Width - leftWall - rightWall - positionsWidthSum) / Positions.Sum(fn => fn.LinearFacings + fn.SideCapLinearFacings);
                             totalGapWidth = X + leftWall + (spreadFacingsGap / 2);
                         }
-                        else if (Width - positionsWidthSum > (2 * edgeSeparation))
+                        else if (Width - leftWall - rightWall - positionsWidthSum > (2 * edgeSeparation))
                         {
                             // there's enough room to allow the edgeSeperation on both sides of the fitting
                             spreadFacingsGap = (Width - leftWall - rightWall - positionsWidthSum - (2 * edgeSeparation)) / Positions.Sum(fn => fn.LinearFacings + fn.SideCapLinearFacings);
@@ -526,7 +526,7 @@ namespace Spanner2
                     {
                         sideCapVerticalFacings = 0;
                     }
-                    else if (maxMerchHeight > position.FacingHeight(Position.FaceChestSide.CapFace) && position.FacingHeight(Position.FaceChestSide.CapFace) > 0)
+                    else if (internalSpacechecker.Height > position.FacingHeight(Position.FaceChestSide.CapFace) && position.FacingHeight(Position.FaceChestSide.CapFace) > 0)
                     {
                         if (position.MaxStack == 0)
                         {
