@@ -172,6 +172,7 @@ namespace Spanner2
                         for (int i = 0; obsts.Count() > 0 && i < 100; i++)
                         {
                             runningX = obsts.Min(obj => obj.X2);
+                            pX2 = runningX + wTotal;
                             position.Set_x(runningX);
                         }
                         // The step is the larger of the real width and the facings times
@@ -256,7 +257,8 @@ namespace Spanner2
                         for (int i = 0; obsts.Count() > 0 && i < 100; i++)
                         {
                             runningX = obsts.Max(obj => obj.X);
-                            position.Set_x(runningX);
+                            pX = runningX - wTotal;
+                            position.Set_x(pX);
                         }
                         runningX = runningX - Math.Max(wTotal, (position.LinearFacings + position.SideCapLinearFacings) * minimumFacingWidth) - minimumSeparation;
                         break;
@@ -400,6 +402,8 @@ namespace Spanner2
                 if (position.MaxCaps > 0 && this.merchandiseAngle == 9000 && (position.FacingWidth(1) <= position.Width && position.FacingDepth(1) <= position.Depth))
                 {
                     clash = false;
+                    h = position.FacingHeight(0);
+                    u = position.VerticalFacings;
                     long w = position.FacingWidth(1);
                     long d2 = position.FacingDepth(1);
                     long h2 = position.FacingHeight(1);
