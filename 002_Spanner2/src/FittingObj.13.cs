@@ -508,10 +508,10 @@ namespace Spanner2
                     break;
                 case "yHoleOffset":
                     if (long.TryParse(fieldValue, out long outyHO))
-                        if (FittingType == "Shelf" && outyHO < 0 && -outyHO < Height)
+                        if (FittingType == "Shelf" && outyHO < 0 && -outyHO * 100 < Height)
                         {
-                            Height += outyHO;
-                            riser = -outyHO;
+                            Height += outyHO * 100;
+                            riser = -outyHO * 100;
                         }
                         else
                             yHoleOffset = outyHO * 100;
