@@ -359,8 +359,9 @@ namespace Spanner2
             {
                 // The undo entry is built before flow changes, because SetFlow reads the current
                 // flow as the value to go back to. Merchandise then lays the positions out again.
-                Planogram.Doc.AddUndo(SetFlow(val));
-                flow = val;
+                DoingObj doing = SetFlow(val);
+                Planogram.Doc.AddUndo(doing);
+                flow = doing != null && doing.referenceObject2 is string stored ? stored : val;
                 Merchandise(true);
             }
             NotifyPropertyChanged("Flow");
@@ -433,7 +434,7 @@ namespace Spanner2
                 else if (nv > TopOfFitting | isDown)
                 { df = nv - TopOfFitting; }
                 else
-                { df = (nv + bay.NotchSeparation - Y); }
+                { df = (nv + bay.NotchSeparation - TopOfFitting); }
                 PhysicalObj minVertFacingObj = MinimumVerticalFacingsObject();
                 minVertFacingObj.Y += df;
                 List<PhysicalObj> clashes = Planogram.PhysicalObjectsClash(minVertFacingObj);
