@@ -94,10 +94,10 @@ namespace Spanner2
                         lightTriangles.Add(3);
                         lightTriangles.Add(1);
                     }
-                    // The arc is built only for radii over 1000 (one metre in model units).
-                    // Smaller non-zero radii get no curved part on this face, so the face simply
-                    // ends at the straight edge.
-                    if (leftCutRad > 1000)
+                    // The arc is built for any radius above zero.
+                    // Every non-zero radius gets a curved part on this face, so the face follows
+                    // the rounded corner.
+                    if (leftCutRad > 0)
                     {
                         // Nine steps of π/32 cover angles from 0 to π/4, so this face carries half
                         // of the quarter-round corner. Example: with radius 1200 at k = 8,
@@ -130,7 +130,7 @@ namespace Spanner2
                             }
                         }
                     }
-                    if (rightCutRad > 1000)
+                    if (rightCutRad > 0)
                     {
                         // This mirrors the left arc at the right end. Offsets move toward X +
                         // Width and in from the front edge, and U is counted back from 1.0.
@@ -198,7 +198,7 @@ namespace Spanner2
                     }
                     // This arc leaves the front-right corner over 0…π/4. offsetX pulls the point
                     // in from x = X + Width, and offsetZ moves toward the front edge.
-                    if (rightCutRad > 1000)
+                    if (rightCutRad > 0)
                     {
                         for (int k = 0; k < 9; k++)
                         {
@@ -224,7 +224,7 @@ namespace Spanner2
                     }
                     // This is the back-right corner's arc on this face. It is built from z =
                     // topCutRad toward z = 0, with the triangle order reversed to match.
-                    if (topCutRad > 1000)
+                    if (topCutRad > 0)
                     {
                         for (int k = 0; k < 9; k++)
                         {
@@ -297,8 +297,7 @@ namespace Spanner2
                         }
                     }
 
-                    // Here any radius above zero adds corner geometry, unlike the over-1000 test
-                    // used on the side faces.
+                    // Here any radius above zero adds corner geometry, as on the side faces.
                     if (leftCutRad > 0)
                     {
                         // From here on, every point is also added to the index list one by one, so
@@ -663,8 +662,8 @@ namespace Spanner2
                         lightTextures.Add(new System.Windows.Point(1.0, (double)topCutRad / (double)Depth));
                         lightTriangles.Add(lightPoints.Count - 1);
 
-                        lightPoints.Add(new Point3D((X + Width - topCutRad) / 1000.0, Y / 1000.0, (Depth - rightCutRad) / 1000.0));
-                        lightTextures.Add(new System.Windows.Point(1.0 - (double)topCutRad / (double)Width, 1.0 - (double)rightCutRad / (double)Depth));
+                        lightPoints.Add(new Point3D((X + Width - rightCutRad) / 1000.0, Y / 1000.0, (Depth - rightCutRad) / 1000.0));
+                        lightTextures.Add(new System.Windows.Point(1.0 - (double)rightCutRad / (double)Width, 1.0 - (double)rightCutRad / (double)Depth));
                         lightTriangles.Add(lightPoints.Count - 1);
 
                         // Count − 3 is (X + Width − topCutRad, topCutRad), the centre of the
@@ -720,8 +719,8 @@ namespace Spanner2
                         lightTriangles.Add(1);
                     }
                     // This arc leaves the back-left corner at z = bottomCutRad and moves toward z
-                    // = 0 while x moves inward. It is built only for radii over 1000.
-                    if (bottomCutRad > 1000)
+                    // = 0 while x moves inward. It is built for any radius above zero.
+                    if (bottomCutRad > 0)
                     {
                         for (int k = 0; k < 9; k++)
                         {
@@ -745,7 +744,7 @@ namespace Spanner2
                     }
                     // This is the front-left corner's half-arc on this face. It starts at z =
                     // Depth − leftCutRad and moves toward the front edge.
-                    if (leftCutRad > 1000)
+                    if (leftCutRad > 0)
                     {
                         for (int k = 0; k < 9; k++)
                         {
@@ -805,7 +804,7 @@ namespace Spanner2
                     }
                     // This arc starts at x = X + bottomCutRad and moves toward X, with z rising
                     // off the back edge by offsetZ. It covers 0 to π/4 like the other side faces.
-                    if (bottomCutRad > 1000)
+                    if (bottomCutRad > 0)
                     {
                         for (int k = 0; k < 9; k++)
                         {
@@ -830,7 +829,7 @@ namespace Spanner2
                         }
                     }
                     // This arc mirrors the back-left one at the X + Width end.
-                    if (topCutRad > 1000)
+                    if (topCutRad > 0)
                     {
                         for (int k = 0; k < 9; k++)
                         {
