@@ -153,7 +153,7 @@ public partial class FittingObj : PhysicalObj, INotifyPropertyChanged
         else
         {
             spreadEvenGapBetweenPositions = (Width - totalWidth) / Positions.Count;
-            objOffsetLR += spreadEvenGapBetweenPositions / 2;
+            objOffsetLR = X + spreadEvenGapBetweenPositions / 2;
         }
 
         foreach (var position in Positions)
