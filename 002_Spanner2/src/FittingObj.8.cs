@@ -243,7 +243,7 @@ namespace Spanner2
                                 // The right edge of the nearest obstruction to the left, or startX
                                 // when there is none, bounds the segment being re-spread.
                                 long clashLeftX = frontOfBarPOSCreatersClashCoords.Any(obs => obs.x2 < runningX) ? frontOfBarPOSCreatersClashCoords.Where(obs => obs.x2 < runningX).Max(obs => obs.x2) : startX; // state at which left clash edge set when initial -1 position being spread is set. 
-                                List<PositionObj> spreadFutureList = Enumerable.Range(0, posIndex).Select(en => positionsList[en]).ToList();
+                                List<PositionObj> spreadFutureList = Enumerable.Range(0, posIndex).Select(en => positionsList[en]).Where(pp => pp.X >= clashLeftX).ToList();
                                 if (spreadFutureList.Count > 0 && spreadFutureList.Last().X2 < clashX)
                                 {
                                     long overHang = clashX - spreadFutureList.Last().X2;
@@ -527,7 +527,7 @@ namespace Spanner2
                 if (position.LinearFacings > 1)
                 {
                     long testWidth = (position.LinearFacings - 1) * xHoleFacingSpacing * (position.NormalRow ? xHoleSeparation : x2HoleSeparation) + facingWidth;
-                    long maxWidth = (xHoleMax + 2 * xHoleStart - 1) * xHoleFacingSpacing * (position.NormalRow ? xHoleSeparation : x2HoleSeparation) + facingWidth;
+                    long maxWidth = (xHoleMax - 2 * xHoleStart - 1) * (position.NormalRow ? xHoleSeparation : x2HoleSeparation) + facingWidth;
                     if (testWidth > maxWidth)
                     {
                         // Too many facings are cut to what fits on the row, never below 1.
@@ -596,11 +596,11 @@ namespace Spanner2
                 }
 
                 // Rear facings fit the usable depth, capped by maxMerchDepth. Integer division
-                // gives 0 when a single facing plus separation won't fit.
+                // gives 0 when a single facing won't fit.
                 int backPositions = Convert.ToInt32(
-                    (maxMerchDepth == 0
+                    ((maxMerchDepth == 0
                         ? armAngle == 0 ? armDepth : Convert.ToInt64(armDepth * cosArmAngle)
-                        : Math.Min(maxMerchDepth, armAngle == 0 ? armDepth : Convert.ToInt64(armDepth * cosArmAngle)))
+                        : Math.Min(maxMerchDepth, armAngle == 0 ? armDepth : Convert.ToInt64(armDepth * cosArmAngle))) + backSeparation)
                     / (facingDepth + backSeparation));
                 if (position.MaxBack > 0 && position.MaxBack < backPositions)
                 {
@@ -672,7 +672,7 @@ namespace Spanner2
                 {
                     int xHoleFacingSpacing = (int)Math.Ceiling((double)(facingWidth + minimumSeparation) / xHoleSeparation);
                     long testWidth = (position.LinearFacings - 1) * xHoleFacingSpacing * xHoleSeparation + facingWidth;
-                    long maxWidth = (xHoles + 2 * xHoleStart - 1) * xHoleFacingSpacing * xHoleSeparation + facingWidth;
+                    long maxWidth = (xHoles - 2 * xHoleStart - 1) * xHoleSeparation + facingWidth;
                     if (testWidth > maxWidth)
                     {
                         position.LinearFacings = Math.Max(1, (xHoles - 2 * xHoleStart) / xHoleFacingSpacing);
@@ -710,7 +710,7 @@ namespace Spanner2
 
                 // First hole row whose hung product clears the row above by minimumSeparation.
                 int testPY = (int)Math.Ceiling((lastRowTopY + minimumSeparation + position.Product.HoleFromTop - yHoleOffset) / (double)yHoleSeparation);
-                int backPositions = Convert.ToInt32((maxMerchDepth == 0 ? armAngle == 0 ? armDepth : Convert.ToInt64(armDepth * cosArmAngle) : Math.Min(maxMerchDepth, armAngle == 0 ? armDepth : Convert.ToInt64(armDepth * cosArmAngle))) / (facingDepth + backSeparation));
+                int backPositions = Convert.ToInt32(((maxMerchDepth == 0 ? armAngle == 0 ? armDepth : Convert.ToInt64(armDepth * cosArmAngle) : Math.Min(maxMerchDepth, armAngle == 0 ? armDepth : Convert.ToInt64(armDepth * cosArmAngle))) + backSeparation) / (facingDepth + backSeparation));
                 if (position.MaxBack > 0 && position.MaxBack < backPositions)
                 {
                     backPositions = position.MaxBack;
