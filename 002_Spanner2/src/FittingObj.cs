@@ -246,7 +246,7 @@ namespace Spanner2
                 {
                     // manage maxMerchDepth first, if it is equal to Depth.
                     if (maxMerchDepth + zOffset == Depth)
-                        maxMerchDepth = Depth - zOffset;
+                        maxMerchDepth = Depth - value;
 
                     if (zOffset != value)
                     {
