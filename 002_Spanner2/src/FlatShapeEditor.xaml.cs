@@ -432,6 +432,10 @@ namespace Spanner2
                     dragEllipse = e.OriginalSource as Ellipse;
                     dragObsPoint = ((e.OriginalSource as Ellipse).DataContext as ObservablePoint);
                 }
+                else
+                {
+                    dragEllipse = null;
+                }
             }
             catch (Exception ex)
             {

@@ -458,6 +458,7 @@ public partial class TransparencyTextureEdit : Window, INotifyPropertyChanged
                         // DoDragDrop runs the whole drag loop and returns only after the drop or
                         // cancel.
                         DragDrop.DoDragDrop(el, dragData, DragDropEffects.Move);
+                        dragable = null;
                     }
                     else
                         DragVisible = "Collapsed";
