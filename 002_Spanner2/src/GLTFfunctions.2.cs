@@ -48,8 +48,8 @@ int nodesAdded, double denom, int maxImageDimension, int cutOutTransparency, int
 
             // Ordering by typeIndex is what makes the parent lookups work: bays (1) come before
             // fittings (2), fittings before positions (3), and point-of-sale objects (4) come
-            // last. If the order changes, fittingGLTFs[po.Fitting] throws a KeyNotFoundException
-            // for positions.
+            // last. If the order changes, positions get a bare node for their fitting instead of
+            // the fitting's meshed node.
             foreach (PhysicalObj pObj in planogram.PlanogramPhysicalObjects().OrderBy(fn => fn.typeIndex).ToList())
             {
                 if (pObj.typeIndex == 3) // Position
@@ -57,8 +57,17 @@ int nodesAdded, double denom, int maxImageDimension, int cutOutTransparency, int
                     PositionObj po = (PositionObj)pObj;
                     List<SharpGLTF.Schema2.Node> repeatedPositionNodes = new List<SharpGLTF.Schema2.Node>();
 
-                    // This throws if the position's fitting produced no mesh, because the fitting
-                    // is then never added to fittingGLTFs.
+                    // If the position's fitting produced no mesh, the fitting is never added to
+                    // fittingGLTFs, so a bare node is registered for it here.
+                    if (!fittingGLTFs.ContainsKey(po.Fitting))
+                    {
+                        if (po.Fitting.Bay() != null && bayGLTFs.ContainsKey(po.Fitting.Bay())) fittingGLTFs.Add(po.Fitting, bayGLTFs[po.Fitting.Bay()].CreateNode());
+                        else
+                        {
+                            fittingGLTFs.Add(po.Fitting, scene.CreateNode());
+                            ApplyRotations(po.Fitting, fittingGLTFs[po.Fitting], planogram.Rotations);
+                        }
+                    }
                     var poNode = fittingGLTFs[po.Fitting].CreateNode(po.ShortDescription);
                     // The position details are stored as node extras so a viewer can show them as
                     // a label, with a fixed font size of 0.2.
@@ -920,7 +929,7 @@ VertexTexture1>(ModelID(mdlWthMax3DPolys));
                                             else textures = SpannerFunctions.BMSOpacityBoundaryTextures(origCollageCode.bms);
 
                                             if (((PointOfSaleObj)pObj).glbTextures == null) ((PointOfSaleObj)pObj).glbTextures = new Dictionary<BitmapSource, List<Tuple<double, double>>>();
-                                            ((PointOfSaleObj)pObj).glbTextures.Add(origCollageCode.bms, textures);
+                                            if (textures is not null) ((PointOfSaleObj)pObj).glbTextures.Add(origCollageCode.bms, textures);
                                             ((PointOfSaleObj)pObj).CallPropertyChanged("HasGlbTextures");
                                         }
                                     }
