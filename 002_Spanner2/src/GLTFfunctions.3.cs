@@ -86,7 +86,7 @@ namespace Spanner2
                 else
                 {
                     // Adjustment is length moved ALONG the face, so must project on Y
-                    y = (1 - adjustment) * (bounds.Y + bounds.SizeY);
+                    y = bounds.Y + (1 - adjustment) * bounds.SizeY;
                 }
 
                 // Positions come out in the same order as the corners from CubeProportions, which
@@ -405,8 +405,7 @@ namespace Spanner2
                     matrix *= RotateAroundPoint(Vector3.UnitZ, 90, new Vector3(halfHeight, halfHeight, 0));
                     break;
                 case 12:
-                    // Cases 12 to 15 share this X turn. Cases 13 and 15 currently build identical
-                    // matrices.
+                    // Cases 12 to 15 share this X turn.
                     matrix *= RotateAroundPoint(Vector3.UnitX, 90, new Vector3(0, halfDepth, halfDepth));
                     break;
                 case 13:
@@ -419,7 +418,7 @@ namespace Spanner2
                     break;
                 case 15:
                     matrix *= RotateAroundPoint(Vector3.UnitX, 90, new Vector3(0, halfDepth, halfDepth));
-                    matrix *= RotateAroundPoint(Vector3.UnitZ, -90, new Vector3(halfWidth, halfWidth, 0));
+                    matrix *= RotateAroundPoint(Vector3.UnitZ, 90, new Vector3(halfDepth, halfDepth, 0));
                     break;
                 case 16:
                     matrix *= RotateAroundPoint(Vector3.UnitX, -90, new Vector3(0, halfHeight, halfHeight));
