@@ -213,7 +213,7 @@ namespace Spanner2
                         // A section is created only when the size is positive, placed at the X
                         // crossing value.
                         if (xAxisSize > 0)
-                        { MainWindow.SharedApp.SelectedGraph.Sections.Add(new RectangularSection { Yi = XCrossAtValue(), Yj = XCrossAtValue(), Stroke = SKSolidColorPaint(xAxisColour, xAxisSize) }); }
+                        { MainWindow.SharedApp.SelectedGraph.Sections.Add(new RectangularSection { Yi = XCrossAtValue(), Yj = XCrossAtValue(), Stroke = SKSolidColorPaint(xAxisColour, xAxisSize), Tag = "X" }); }
                     }
                     else
                     {
@@ -240,7 +240,7 @@ namespace Spanner2
                     if (rSection == null)
                     {
                         if (yAxisSize > 0)
-                        { MainWindow.SharedApp.SelectedGraph.Sections.Add(new RectangularSection { Xi = YCrossAtValue(), Xj = YCrossAtValue(), Stroke = SKSolidColorPaint(yAxisColour, yAxisSize) }); }
+                        { MainWindow.SharedApp.SelectedGraph.Sections.Add(new RectangularSection { Xi = YCrossAtValue(), Xj = YCrossAtValue(), Stroke = SKSolidColorPaint(yAxisColour, yAxisSize), Tag = "Y" }); }
                     }
                     else
                     {
