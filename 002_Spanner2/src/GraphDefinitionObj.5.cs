@@ -283,7 +283,7 @@ public partial class GraphDefinitionObj : INotifyPropertyChanged
 						// Sources are resolved once, before values are computed, for every item.
 						mdl.ResolveSource(document);
 					}
-					if (this.DataType == "Classification x Planogram")
+					if (this.DataType == "Classification x Planogram" && planograms != null)
 					{
 						if (planograms != null)
 						{
@@ -307,7 +307,7 @@ public partial class GraphDefinitionObj : INotifyPropertyChanged
 					}
 					else
 					{
-						if (this.DataType == "Planogram x Classification")
+						if (this.DataType == "Planogram x Classification" && groupedProducts != null)
 						{
 							if (groupedProducts != null)
 							{
