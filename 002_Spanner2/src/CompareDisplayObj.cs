@@ -580,7 +580,7 @@ namespace Spanner2
                         // For store and recall commands, the next token is a slot number and is
                         // not an operand. The number reuses salesIndices. A non-numeric token
                         // falls back to slot 0.
-                        int storeIndex = int.TryParse(parts[index], out int i) ? i : 0;
+                        int storeIndex = int.TryParse(parts[index], out int i) && i >= 0 && i < 4 ? i : 0;
                         salesIndices.Add(storeIndex);
                         this.properties.Add(null);
                     }
@@ -787,8 +787,8 @@ namespace Spanner2
         private double CalcValue(List<ProductObj> products)
         {
             double dres = double.NaN;
-            // Four store slots. A store, recall or storevalue slot number outside 0..3 throws
-            // IndexOutOfRangeException.
+            // Four store slots. A store, recall or storevalue slot number outside 0..3 is read
+            // as slot 0 by ResolveSource.
             double[] results= new double[4];
             for (int index = 0; index < commands.Count; index++)
             {

@@ -1039,8 +1039,10 @@ namespace Spanner2
             // A measure whose code equals NumberFormat takes over formatting in Formatter.
             formatMeasure = document.Measures.FirstOrDefault(m => m.Code == NumberFormat);
 
-            // Reset before resolving so a sales index from an earlier Code never survives.
+            // Reset before resolving so a sales index, property or method from an earlier Code never survives.
             salesIndex = -1;
+            property = null;
+            method = null;
             // A space marks a calculated expression; otherwise Code is a single field, either
             // "Type.Member" or a bare member name.
             if (Code.Contains(@" "))
@@ -1115,7 +1117,7 @@ namespace Spanner2
                     if (string.Equals(part, "store", StringComparison.OrdinalIgnoreCase) || string.Equals(part, "recall", StringComparison.OrdinalIgnoreCase) || part.EndsWith("storevalue", StringComparison.OrdinalIgnoreCase))
                     {
                         //must be an integer
-                        int storeIndex = (int.TryParse(parts[e], out storeIndex) ? storeIndex : 0);
+                        int storeIndex = (int.TryParse(parts[e], out storeIndex) && storeIndex >= 0 && storeIndex < stores.Length ? storeIndex : 0);
                         salesIndices.Add(storeIndex);
                         properties.Add(null); 
                         methods.Add(null);
@@ -1542,11 +1544,11 @@ namespace Spanner2
                         }
                         else if (string.Equals(parts[1], "ch", StringComparison.OrdinalIgnoreCase))
                         {
-                            displayIndex = document.SelectedPlanogram.SelectedChannelIndex > -1 ? document.SelectedPlanogram.SelectedOutletIndex : document.DefaultSelectedChannelIndex;
+                            displayIndex = document.SelectedPlanogram.SelectedChannelIndex > -1 ? document.SelectedPlanogram.SelectedChannelIndex : document.DefaultSelectedChannelIndex;
                         }
                         else if (string.Equals(parts[1], "cch", StringComparison.OrdinalIgnoreCase))
                         {
-                            displayIndex = document.ComparisonPlan.SelectedChannelIndex > -1 ? document.SelectedPlanogram.SelectedOutletIndex : document.DefaultSelectedChannelIndex;
+                            displayIndex = document.ComparisonPlan.SelectedChannelIndex > -1 ? document.ComparisonPlan.SelectedChannelIndex : document.DefaultSelectedChannelIndex;
                         }
                         else
                         {
