@@ -154,9 +154,7 @@ namespace Spanner2
             grayImages
                 .Where(gi => gi.Key.StartsWith("mock"))
                 .Select(gi => gi.Key).ToList().ForEach(mk => { grayImages.Remove(mk); });
-            colouredGrayImages
-                .Where(cgi => cgi.Key.StartsWith("mock"))
-                .Select(gi => gi.Key).ToList().ForEach(mk => { colouredGrayImages.Remove(mk); });
+            colouredGrayImages.Clear();
         }
 
         /// <summary>
