@@ -44,6 +44,8 @@ namespace Spanner2
 
                 foreach(var subTree in sitesDrives)
                 {
+                    subSiteDriveID = "root";
+                    subMeDriveID = "root";
                     // Splitting on backslash and dropping empty segments turns "\Docs\2024\" into
                     // ["Docs", "2024"], so leading, trailing or doubled separators are ignored.
                     var sitePaths = subTree.Item1.Split("\\").Where(s => s.Length > 0).ToList(); // path 1
