@@ -66,7 +66,7 @@ public partial class SalesDataInterfaceObj : INotifyPropertyChanged
                         {
                             // Each row header is itself a list of levels, so the depth is the
                             // longest row header on any imported sheet.
-                            var rlhCnt = this.dataSheets.Where(ds => ds.Import && ds.rowHeaders != null).Max(ds => ds.rowHeaders.Max(rh => rh.Count));
+                            var rlhCnt = this.dataSheets.Where(ds => ds.Import && ds.rowHeaders != null && ds.rowHeaders.Count > 0).Max(ds => ds.rowHeaders.Max(rh => rh.Count));
                             var ihdrs = Enumerable.Range(0, rlhCnt).Select(rhi => this.WhatDimensions(rhi, false)).ToList();
                             hdrIndx = ihdrs.IndexOf("Time");
                         }
@@ -78,11 +78,11 @@ public partial class SalesDataInterfaceObj : INotifyPropertyChanged
                             // Every distinct label starts out mapped to itself (String1 keeps the
                             // original, String2 is rewritten). Sheets too shallow to have the time
                             // level are left out.
-                            this.dataSheets.Where(ds => ds.Import && ds.columnHeaders.Count > hdrIndx).SelectMany(ds => ds.columnHeaders[hdrIndx]).Distinct().ToList().ForEach(s => this.timeSubstitutes.Add(new StringStringObj(s, s)));
+                            this.dataSheets.Where(ds => ds.Import && ds.columnHeaders != null && ds.columnHeaders.Count > hdrIndx).SelectMany(ds => ds.columnHeaders[hdrIndx]).Distinct().ToList().ForEach(s => this.timeSubstitutes.Add(new StringStringObj(s, s)));
                         }
                         else
                         {
-                            this.dataSheets.Where(ds => ds.Import).SelectMany(ds => ds.rowHeaders).Where(rh => rh.Count > hdrIndx).Select(rh => rh[hdrIndx]).Distinct().ToList().ForEach(s => this.timeSubstitutes.Add(new StringStringObj(s, s)));
+                            this.dataSheets.Where(ds => ds.Import && ds.rowHeaders != null).SelectMany(ds => ds.rowHeaders).Where(rh => rh.Count > hdrIndx).Select(rh => rh[hdrIndx]).Distinct().ToList().ForEach(s => this.timeSubstitutes.Add(new StringStringObj(s, s)));
                         }
                         // Commands run in the order they are listed, so rewrites must come before
                         // the group commands that read String2. A group command placed before a
@@ -118,7 +118,7 @@ public partial class SalesDataInterfaceObj : INotifyPropertyChanged
                                     {
                                         // Only positive finite numbers are read, in invariant
                                         // culture, as spreadsheet serial dates.
-                                        if (!string.IsNullOrEmpty(ts.String2) && double.TryParse(ts.String2, NumberStyles.Number, CultureInfo.InvariantCulture, out double val) && double.IsFinite(val) && val > 0.0)
+                                        if (!string.IsNullOrEmpty(ts.String2) && double.TryParse(ts.String2, NumberStyles.Number, CultureInfo.InvariantCulture, out double val) && double.IsFinite(val) && val > 0.0 && val <= DateTime.MaxValue.ToOADate())
                                         {
                                             // FromOADate counts from the OLE date epoch, so a
                                             // serial of 45000 becomes a date in 2023.
@@ -206,7 +206,7 @@ public partial class SalesDataInterfaceObj : INotifyPropertyChanged
                                             if (cIndxs.Count == 2 && cIndxs.All(ci => ci > 0) && cIndxs[1] > cIndxs[0])
                                             {
                                                 var hdrsEqIndx = new List<Tuple<int, string>>();
-                                                foreach (var ds in this.dataSheets.Where(ds => ds.Import && ds.columnHeaders.Count > hdrIndx))
+                                                foreach (var ds in this.dataSheets.Where(ds => ds.Import && ds.columnHeaders != null && ds.columnHeaders.Count > hdrIndx))
                                                 {
                                                     var indx = 1;
                                                     foreach (var hdr in ds.columnHeaders[hdrIndx]) hdrsEqIndx.Add(new Tuple<int, string>(indx++, hdr));
@@ -215,10 +215,10 @@ public partial class SalesDataInterfaceObj : INotifyPropertyChanged
                                                 // position, and only labels inside the range are
                                                 // kept.
                                                 hdrsEqIndx = hdrsEqIndx.GroupBy(ih => ih.Item2).Select(g => new Tuple<int, string>(g.Max(ih => ih.Item1), g.Key)).Where(ih => ih.Item1 >= cIndxs[0] && ih.Item1 <= cIndxs[1]).ToList();
-                                                // The range is matched against the rewritten labels,
-                                                // but the group stores the original labels that the
+                                                // The range is matched against the original labels,
+                                                // and the group stores the original labels that the
                                                 // import headers use.
-                                                List<string> tlsts = hdrsEqIndx.Join(this.timeSubstitutes, s => s.Item2, ts => ts.String2, (ih, ts) => ts.String1).ToList();
+                                                List<string> tlsts = hdrsEqIndx.Join(this.timeSubstitutes, s => s.Item2, ts => ts.String1, (ih, ts) => ts.String1).ToList();
                                                 if (tlsts.Count > 0) this.timeGroups.Add(new Tuple<string, List<string>>(tmHdr, tlsts));
                                             }
                                         }
