@@ -233,6 +233,7 @@ namespace Spanner2
             }
             catch (Exception ex)
             {
+                suspend = false;
                 SpannerApp.ProcessError(ex);
             }
         }
