@@ -282,7 +282,7 @@ namespace Spanner2
                                 // "other products" line is whatever remains of predicted sales
                                 // after that.
                                 lines.Add($"{SpannerLanguage.Merchandising} {SpannerLanguage.Impact} = {measure.SelectedNumberFormat.ValueString(prod.baseSales * (prod.merchandisingIndex - 1))}");
-                                lines.Add($"{SpannerLanguage.Other} {SpannerLanguage.Products} {SpannerLanguage.Merchandising} {SpannerLanguage.Impact} = {measure.SelectedNumberFormat.ValueString(prod.predictedSales - prod.baseSales * (prod.merchandisingIndex - 1))}");
+                                lines.Add($"{SpannerLanguage.Other} {SpannerLanguage.Products} {SpannerLanguage.Merchandising} {SpannerLanguage.Impact} = {measure.SelectedNumberFormat.ValueString(prod.predictedSales - prod.baseSales * prod.merchandisingIndex)}");
                                 lines.Add($"{SpannerLanguage.Predicted} {SpannerLanguage.Sales} = {measure.SelectedNumberFormat.ValueString(prod.predictedSales)}");
                             }
                         }
