@@ -227,7 +227,7 @@ namespace Spanner2
                 // The same items are shared with the displayed-object menu, which renames this
                 // header the other way; both handlers rename on open so the wording matches the
                 // target.
-                MenuItem.Header = MenuItem.Header.ToString()?.Replace("Selected Objects", "Selected Position");
+                MenuItem.Header = MenuItem.Header.ToString()?.Replace("Selected Objects", "Selected Position").Replace(" (disabled)", "");
                 // The bare header acts as a section title that is hidden for positions.
                 if (MenuItem.Header.ToString() == "Selected Position")
                 {
