@@ -502,12 +502,12 @@ namespace Spanner2
         /// Runs at application-idle priority after a digit key. It decides whether a lone digit was
         /// a facing count typed by hand or the start of a scan.
         /// </summary>
-        private void AddIfNotScanned()
+        private async void AddIfNotScanned()
         {
             long cutOff = Spanner2.Properties.Settings.Default.BarcodeScanner;
-            // Sleeping one cutoff period (ticks / 10,000 = milliseconds) blocks the UI thread.
-            // This lets any further scanner keys queue up before the buffer is checked.
-            Thread.Sleep(Convert.ToInt32(cutOff / 10000));
+            // Waiting one cutoff period (ticks / 10,000 = milliseconds) without blocking the UI
+            // thread lets any further scanner keys be recorded before the buffer is checked.
+            await System.Threading.Tasks.Task.Delay(Convert.ToInt32(cutOff / 10000));
             // A count of 2 means only the placeholder and this one digit are present. Otherwise, a
             // gap over ten cutoffs between the last two entries marks the last key as standalone,
             // not part of a scan.
