@@ -291,7 +291,7 @@ namespace Spanner2
                     case "Report":
                         if (SpannerApp.SelectedParentTable != null && SpannerApp.focusTable != null)
                         {
-                            MenuItem_Copy.Visibility = Visibility.Collapsed;
+                            MenuItem_Copy.Visibility = Visibility.Visible;
                             if (SpannerApp.focusTable == SpannerApp.SelectedParentTable)
                             {
                                 TextBlock_CopyDesc.Text = SpannerLanguage.Copy + " " + SpannerApp.SelectedParentTable.Name;
