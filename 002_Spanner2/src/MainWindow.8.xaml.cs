@@ -416,23 +416,23 @@ namespace Spanner2
 									}
 									break;
 								case "TopView":
-									menuItem.Visibility = TabItem_3DView.IsSelected && obj.typeIndex == PhysicalObj.TypeIndexFitting &&
+									menuItem.Visibility = TabItem_3DView.IsSelected && obj != null && obj.typeIndex == PhysicalObj.TypeIndexFitting &&
 										(((FittingObj)obj).FittingType == "Chest" || ((FittingObj)obj).FittingType == "Table") ? Visibility.Visible : Visibility.Collapsed;
 									break;
 								case "Temporary Position Image":
 									menuItem.Visibility = SpannerApp.SelectedDocument != null && SpannerApp.SelectedDocument.ShowImages &&
-										obj.typeIndex == PhysicalObj.TypeIndexPosition &&
+										obj != null && obj.typeIndex == PhysicalObj.TypeIndexPosition &&
 										obj.Planogram.Doc.Highlight.Type == "None" ? Visibility.Visible : Visibility.Collapsed;
 									break;
 								case "Copy Movement":
 									// Only a finite movement above zero can be copied. NaN,
 									// infinity and zero hide the item.
-									menuItem.Visibility = obj.typeIndex == PhysicalObj.TypeIndexPosition && double.IsFinite(((PositionObj)obj).Movement) && ((PositionObj)obj).Movement > 0 ? Visibility.Visible : Visibility.Collapsed;
+									menuItem.Visibility = obj != null && obj.typeIndex == PhysicalObj.TypeIndexPosition && double.IsFinite(((PositionObj)obj).Movement) && ((PositionObj)obj).Movement > 0 ? Visibility.Visible : Visibility.Collapsed;
 									break;
 								case "Paste Movement":
 									// Paste is offered only when the clipboard text parses as a
 									// finite number above zero, the same rule Copy Movement uses.
-									if (obj.typeIndex == PhysicalObj.TypeIndexPosition && Clipboard.ContainsText() &&
+									if (obj != null && obj.typeIndex == PhysicalObj.TypeIndexPosition && Clipboard.ContainsText() &&
 										Double.TryParse(Clipboard.GetText(), out double cp) && Double.IsFinite(cp) && cp > 0)
 									{
 										menuItem.Visibility = Visibility.Visible;
