@@ -201,12 +201,13 @@ namespace Spanner2
                                 }
                                 break;
                             // The Cut mode must be set before copying, because it is read when the
-                            // clipboard is filled or pasted. Copy does not reset the mode here.
+                            // clipboard is filled or pasted. Copy sets the mode back to Copy.
                             case "Cut":
                                 SpannerApp.clipboardMode = "Cut";
                                 SpannerApp.CopySelectedObjects();
                                 break;
                             case "Copy":
+                                SpannerApp.clipboardMode = "Copy";
                                 SpannerApp.CopySelectedObjects();
                                 break;
                             case "JoinLeft":
