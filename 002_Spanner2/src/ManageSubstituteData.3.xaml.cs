@@ -262,7 +262,7 @@ namespace Spanner2
                                                     additionalSubstitutes.Remove(tpl);
                                                 });
                                             }
-                                            else if (remove.Any(lst => lst[0] == "TOTALLOST"))
+                                            if (remove.Any(lst => lst[0] == "TOTALLOST"))
                                             {
                                                 List<Tuple<ProductObj, SubstitutionObj, double, double, double, double>> tlsttvdec
                                                     = substituteValueChanges.Where(tpl => tpl.Item1 == substitutionGap.Product).ToList();
