@@ -91,7 +91,7 @@ namespace Spanner2
                         // original total, so the lost share stays the same. Example: original
                         // total 100, lost 20, new total 150 gives lost 30. The guard on
                         // dTotalDemand avoids dividing by zero.
-                        if (dTotalDemand > 0) productSubstitute.Item1.Substitutes[selectedSubstituteIndex].LostDemand *= alreadyAdditionallyAdd.Item2.totalDemand / dTotalDemand;
+                        if (dTotalDemand > 0) productSubstitute.Item1.Substitutes[selectedSubstituteIndex].LostDemand = dLostDemand * alreadyAdditionallyAdd.Item2.totalDemand / dTotalDemand;
                     }
                     this.substituteValueChanges.Add(new Tuple<ProductObj, SubstitutionObj, double, double, double, double>(productSubstitute.Item1, productSubstitute.Item1.Substitutes[selectedSubstituteIndex], dTotalDemand, productSubstitute.Item1.Substitutes[selectedSubstituteIndex].totalDemand, dLostDemand, productSubstitute.Item1.Substitutes[selectedSubstituteIndex].lostDemand));  // Save changes after closing Manage Substitutes
 
@@ -140,7 +140,7 @@ namespace Spanner2
                     // Rescale only when both the original lost and total demand are positive.
                     // Otherwise the lost demand is rebuilt from the linked products' pooled lost
                     // fraction, which also avoids dividing by zero.
-                    if (dLostDemand > 0 && dTotalDemand > 0) subsToAdd.Product.Substitutes[selectedSubstituteIndex].LostDemand *= subsToAdd.Product.Substitutes[selectedSubstituteIndex].totalDemand / dTotalDemand;
+                    if (dLostDemand > 0 && dTotalDemand > 0) subsToAdd.Product.Substitutes[selectedSubstituteIndex].LostDemand = dLostDemand * subsToAdd.Product.Substitutes[selectedSubstituteIndex].totalDemand / dTotalDemand;
                     else
                     {
                         double sum = productSubstitute.Item2.Sum(pr => pr.Substitutes[selectedSubstituteIndex].totalDemand);  // New relations to other substitutes of this demand
