@@ -83,7 +83,7 @@ public partial class ManageSubstituteData : Window, INotifyPropertyChanged
 
             // Segments that start below x=1 are dropped. This removes the steep or infinite part
             // near zero, and also the j=1 segment built from x=0.
-            if (newXVal >= 1)
+            if (oldXVal >= 1)
             {
               FitLines.Add(new Tuple<double, double, double, double, string, string>(
                 newXVal / xMax, oldXVal / xMax, (1 - newYVal), (1 - oldYVal), grpColours[i].ToString(), groupNode.GroupDefinition.GroupName));

@@ -281,7 +281,7 @@ namespace Spanner2
                                                     yo /= nrm;
 
                                                     // add the fit lines
-                                                    if (x >= 1)
+                                                    if (xo >= 1)
                                                     {
                                                         // Both axes are scaled to 0..1. y is stored as 1 - y
                                                         // because screen coordinates grow downward.
