@@ -364,6 +364,12 @@ namespace Spanner2
             {
                 List<ProductGroupingRecord> pgrTakeRecords = [.. takeIndices.Select(i => ProductGrouping[i])];
 
+                // the target group's position comes from firstSibling, so it must stay in place
+                if (pgrTakeRecords.Contains(firstSibling))
+                {
+                    return;
+                }
+
                 List<List<ProductXRecord>> xOutCols = [];
                 List<List<ProductXRecord>> xOutRows = [];
 
