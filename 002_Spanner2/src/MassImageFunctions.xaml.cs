@@ -273,6 +273,10 @@ public partial class MassImageFunctions : Window, INotifyPropertyChanged
                     foreach (string fl in fls)
                     {
 
+                        if (StopIt)
+                        {
+                            break;
+                        }
                         BitmapSource src = ImageFromFile(fl);
 
                         if (src != null)
@@ -463,8 +467,8 @@ public partial class MassImageFunctions : Window, INotifyPropertyChanged
                             failedToRead.Add(fl);
                         }
                         // The progress bar is refreshed every fifth file, at Background priority,
-                        // to limit dispatcher traffic. This loop runs on the UI thread and never
-                        // checks StopIt.
+                        // to limit dispatcher traffic. The wait also lets a stop button click run,
+                        // and StopIt is checked at the start of each file.
                         if (++prog % 5 == 0)
                         {
                             ProgressBar_Progress.Dispatcher.Invoke(() =>
@@ -524,6 +528,10 @@ public partial class MassImageFunctions : Window, INotifyPropertyChanged
                     foreach (string fl in fls)
                     {
 
+                        if (StopIt)
+                        {
+                            break;
+                        }
                         BitmapSource src = ImageFromFile(fl);
                         if (src != null)
                         {
