@@ -386,9 +386,10 @@ namespace Spanner2
                                     doingReference = tag
                                 };
                                 doing.DoingDo(false);
-                                // Unlike the other edit handlers, the redo stack is not cleared
+                                // As in the other edit handlers, the redo stack is cleared
                                 // here.
                                 Doings.Add(doing);
+                                ReDoings.Clear();
                                 EditPallet.CallPropertyChanged(nameof(EditPallet.ObjectDescription));
                             }
                         }
