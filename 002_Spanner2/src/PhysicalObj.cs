@@ -567,7 +567,7 @@ namespace Spanner2
                     }
                     else
                     {
-                        if (this is BayObj && value != width &&
+                        if (this is BayObj && value != width && planogram != null &&
                             planogram.Bays.Contains((BayObj)this))
                         {
                             for (int i = planogram.Bays.IndexOf((BayObj)this) + 1;
@@ -594,6 +594,7 @@ namespace Spanner2
                     {
                         // Every fitting in this bay is set to the bay's width. The list is copied
                         // first because each fitting's Width setter can change the planogram.
+                        if (planogram != null)
                         foreach (FittingObj fitting in Planogram.Fittings.Where(
                             fn => fn.BayIndex == ((BayObj)this).BayIndex).ToList())
                         {
