@@ -357,9 +357,9 @@ namespace Spanner2
                         (obj1.Z < obj2.Z + obj2.Depth) &&
                         (obj2.Z < obj1.Z + obj1.Depth);
             }
-            // Normalises the order so that the angled-down object ends up in obj2 when the other
-            // one is level. The branch below relies on obj1 being the level object.
-            if (obj1.AngleDown != 0 && obj2.AngleRight == 0)
+            // Normalises the order so that the angled object ends up in obj2 when the other
+            // one is level. The branches below rely on obj1 being the level object.
+            if ((obj1.AngleDown != 0 && obj2.AngleRight == 0) || (obj1.AngleRight != 0 && obj2.AngleDown == 0 && obj2.AngleRight == 0))
             {
                 PhysicalObj temp = obj1;
                 obj1 = obj2;
@@ -430,7 +430,7 @@ namespace Spanner2
                         return false;
                     }
                     // fitting 3d drawing postion get behind
-                    if (obj2.encapsulate.Z2 <= -obj1.encapsulate.Z)
+                    if (obj2.encapsulate.Z2 <= obj1.encapsulate.Z)
                     {
                         return false;
                     }
