@@ -407,8 +407,8 @@ namespace Spanner2 {
                 }
                 else {
                     normalRow = false;
-                    horizontalMove = Math.Max(0, (int)Math.Round(gridHorizontal / pegboard.x2HoleSeparation));
-                    verticalMove = Math.Max(0, (int)Math.Round(gridVertical / pegboard.y2HoleSeparation));
+                    horizontalMove = Math.Max(0, (int)Math.Round((mouseHoleOffset - (0.5 * pegboard.x2HoleSeparation)) / pegboard.x2HoleSeparation));
+                    verticalMove = Math.Max(0, (int)Math.Round(gridVertical2 / pegboard.y2HoleSeparation));
                     x = pegboard.PegboardHoleX(horizontalMove, false) + (0.5 * pegboard.x2HoleSeparation);
                     y = pegboard.PegboardHoleY(verticalMove, false) + yAdjust - defaultHeight;
                 }
