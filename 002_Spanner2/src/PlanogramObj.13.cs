@@ -478,6 +478,12 @@ namespace Spanner2
                                         {
                                             movingBlock.UpdateMovingBlockFacePoints(face);
                                         }
+
+                                        if (!this.movingBlockInserted)
+                                        {
+                                            doc.App.AddExisting3D(this.movingBlockModel);
+                                            this.movingBlockInserted = true;
+                                        }
                                     }
                                 }
                                 else // not in a chest do not insert a moving block
