@@ -134,9 +134,9 @@ namespace Spanner2
                     if (ft.FittingType == "Curved Shelf" || ft.FittingType == "Table")
                     {
                         aut.Actions.Add(new StringStringStringObj("Change Dimension", "Front Left Radius", ft.FrontLeftRadius.ToString()));
-                        aut.Actions.Add(new StringStringStringObj("Change Dimension", "Front Left Radius", ft.FrontRightRadius.ToString()));
+                        aut.Actions.Add(new StringStringStringObj("Change Dimension", "Front Right Radius", ft.FrontRightRadius.ToString()));
                         aut.Actions.Add(new StringStringStringObj("Change Dimension", "Back Left Radius", ft.BackLeftRadius.ToString()));
-                        aut.Actions.Add(new StringStringStringObj("Change Dimension", "Back Left Radius", ft.BackRightRadius.ToString()));
+                        aut.Actions.Add(new StringStringStringObj("Change Dimension", "Back Right Radius", ft.BackRightRadius.ToString()));
                     }
                     if (ft.FittingType == "Table")
                         aut.Actions.Add(new StringStringStringObj("Change Dimension", "Leg Offset", ft.LegOffset.ToString()));
