@@ -35,7 +35,7 @@ public partial class PlanogramObj : INotifyPropertyChanged
         var groups = new List<Tuple<PhysicalObj, Model3DGroup, ModelUIElement3D, ThreeDModelObj>>();
 
         // Darkening based on position within fitting
-        var darkenedBitmaps = new Dictionary<PhysicalObj, Dictionary<int, BitmapSource>>();
+        var darkenedBitmaps = new Dictionary<PhysicalObj, Dictionary<(int, BitmapSource), BitmapSource>>();
 
         // Shelf backboards are common, and so any image darkening is just done once
         var darkenedShelfBitmaps = new Dictionary<string, BitmapSource>();
@@ -137,11 +137,11 @@ public partial class PlanogramObj : INotifyPropertyChanged
                                         if (ib.ImageSource is BitmapSource bms)
                                         {
                                             BitmapSource dark;
-                                            // Each darkened image is cached per object and depth
-                                            // index, so facings that share a depth are darkened
-                                            // only once.
-                                            if (darkenedBitmaps.ContainsKey(threeDModelObj.objectOf) && darkenedBitmaps[threeDModelObj.objectOf].ContainsKey(threeDModelObj.zIndex))
-                                                dark = darkenedBitmaps[threeDModelObj.objectOf][threeDModelObj.zIndex];
+                                            // Each darkened image is cached per object, depth
+                                            // index and source image, so facings that share a depth
+                                            // and image are darkened only once.
+                                            if (darkenedBitmaps.ContainsKey(threeDModelObj.objectOf) && darkenedBitmaps[threeDModelObj.objectOf].ContainsKey((threeDModelObj.zIndex, bms)))
+                                                dark = darkenedBitmaps[threeDModelObj.objectOf][(threeDModelObj.zIndex, bms)];
                                             else
                                             {
                                                 // Darkness grows with the gap between the back of
@@ -156,11 +156,11 @@ public partial class PlanogramObj : INotifyPropertyChanged
                                                 var adarken = System.Math.Sqrt(shading * System.Math.Max(0, System.Math.Min(1, doubled / positionObj.Fitting.encapsulate.Depth)));
                                                 dark = ImageManipulation.DarkenBitmapSource(bms, adarken);
                                                 if (darkenedBitmaps.ContainsKey(threeDModelObj.objectOf))
-                                                    darkenedBitmaps[threeDModelObj.objectOf].Add(threeDModelObj.zIndex, dark);
+                                                    darkenedBitmaps[threeDModelObj.objectOf].Add((threeDModelObj.zIndex, bms), dark);
                                                 else
                                                 {
-                                                    var darkenedBits = new Dictionary<int, BitmapSource>();
-                                                    darkenedBits.Add(threeDModelObj.zIndex, dark);
+                                                    var darkenedBits = new Dictionary<(int, BitmapSource), BitmapSource>();
+                                                    darkenedBits.Add((threeDModelObj.zIndex, bms), dark);
                                                     darkenedBitmaps.Add(threeDModelObj.objectOf, darkenedBits);
                                                 }
                                             }
@@ -232,6 +232,7 @@ public partial class PlanogramObj : INotifyPropertyChanged
         var angle = 0.0;
         var rotationAngle = 0.0;
         var rotationCentre = new Point3D(0, 0, 0);
+        var lastActiveIdx = -1;
 
         foreach (var rotation in Rotations)
         {
@@ -244,14 +245,15 @@ public partial class PlanogramObj : INotifyPropertyChanged
                 // rotation[2] holds hundredths of a degree, e.g. 4500 gives 45°.
                 angle = rotation[2] / 100.0;
 
-                if (bayIdx == 0)
+                if (lastActiveIdx < 0)
                     rotationCentre = new Point3D(rotation[0] / 1000.00, 0, 0);
                 else
                 {
-                    var preBay = Rotations[bayIdx - 1][0];
+                    var prevIdx = lastActiveIdx >= 0 ? lastActiveIdx : bayIdx - 1;
+                    var preBay = Rotations[prevIdx][0];
                     var bayWidth = rotation[0] - preBay;
-                    var postShiftMaxX = Rotations[bayIdx - 1][3];
-                    var postShiftMaxZ = Rotations[bayIdx - 1][4];
+                    var postShiftMaxX = Rotations[prevIdx][3];
+                    var postShiftMaxZ = Rotations[prevIdx][4];
 
                     // Each bay's pivot is the previous pivot moved along the previous bay's width,
                     // turned by the angle built up so far, plus that bay's X/Z shift. For example,
@@ -263,6 +265,7 @@ public partial class PlanogramObj : INotifyPropertyChanged
                 // The angle builds up over the bays, so later pivots follow the turned run of
                 // bays.
                 rotationAngle += angle;
+                lastActiveIdx = bayIdx;
 
                 foreach (var group in groups)
                 {
