@@ -473,7 +473,7 @@ namespace Spanner2
             {
                 doingAction = "Delete Position",
                 targetObject = position,
-                referenceObject1 = position.Fitting.Positions.Where(psn => psn.Fitting.Flow == "Manual").Select(psn => new Tuple<PositionObj, long>(psn, psn.X)),
+                referenceObject1 = position.Fitting.Positions.Where(psn => psn.Fitting.Flow == "Manual").Select(psn => new Tuple<PositionObj, long>(psn, psn.X)).ToList(),
             };
 
 
