@@ -86,11 +86,6 @@ namespace Spanner2
         public void ClonePointsofSale(List<PointOfSaleObj> pointsOfSale)
         {
             List<PointOfSaleObj> newSales = new List<PointOfSaleObj>();
-            // Collected from the originals before any copy exists, and only once for the whole
-            // batch. An empty input list gives an empty list here and an undo entry with no
-            // copies.
-            List<Tuple<PositionObj, List<Tuple<PropertyInfo, object>>>> details = pointsOfSale
-                    .SelectMany(ps => ps.Planogram.ReMerchandiseClashingFittings(ps)).ToList();
 
             foreach (PointOfSaleObj pointOfSale in pointsOfSale)
             {
@@ -107,6 +102,12 @@ namespace Spanner2
 
                 newSales.Add(newSale);
             }
+
+            // Collected from the copies once they all exist, and only once for the whole
+            // batch. An empty input list gives an empty list here and an undo entry with no
+            // copies.
+            List<Tuple<PositionObj, List<Tuple<PropertyInfo, object>>>> details = newSales
+                    .SelectMany(ps => ps.Planogram.ReMerchandiseClashingFittings(ps)).ToList();
 
             doc.AddUndo(new DoingObj(doc)
             {
@@ -681,7 +682,7 @@ namespace Spanner2
             {
                 // Left-pads with zeros to 13 characters. For example, "12345" becomes
                 // "0000000012345". Barcodes longer than 13 characters skip this match.
-                String upctmp = ("0000000000000".Substring(13 - barcode.Length)) + barcode;
+                String upctmp = ("0000000000000".Substring(barcode.Length)) + barcode;
                 product = doc.Products.FirstOrDefault(pr => pr.UPC13 == upctmp);
             }
 
@@ -700,7 +701,7 @@ namespace Spanner2
 
                     if (otherDocProduct == null && barcode.Length <= 13)
                     {
-                        String upctmp = ("0000000000000".Substring(13 - barcode.Length)) + barcode;
+                        String upctmp = ("0000000000000".Substring(barcode.Length)) + barcode;
                         otherDocProduct = doc.App.Documents.SelectMany(dc => dc.Products).FirstOrDefault(pr => pr.UPC13 == upctmp);
                     }
 
