@@ -101,9 +101,9 @@ namespace Spanner2 {
                 // Snaps the fitting's top to a notch at or above the highest merchandise top in
                 // the chosen bay. Example: top 120000, height 50000, offset 10000, separation
                 // 25000, base 0 gives multiple 7, top 185000 and Y 135000.
-                if (addAtY + fittingHeight - addAtBay.NotchOffset % addAtBay.NotchSeparation != 0) { // force y to notch 
+                if (addAtBay.NotchSeparation > 0) { // force y to notch 
                     var multiple = (addAtY + fittingHeight - addAtBay.NotchOffset) / addAtBay.NotchSeparation;
-                    multiple += 1;
+                    if ((addAtY + fittingHeight - addAtBay.NotchOffset) % addAtBay.NotchSeparation != 0) { multiple += 1; }
                     if (multiple < 1) { multiple = 1; }
                     // Raises the notch until the fitting's bottom is not below the bay's
                     // BaseHeight.
@@ -113,7 +113,7 @@ namespace Spanner2 {
                     // subtracted from the notch height.
                     return new Tuple<long, long, long, long>(addAtBay.X, addAtY - fittingHeight, addAtBay.Width, addAtBay.Depth);
                 }
-                return new Tuple<long, long, long, long>(addAtBay.X, addAtY + fittingHeight, addAtBay.Width, addAtBay.Depth);
+                return new Tuple<long, long, long, long>(addAtBay.X, Math.Max(addAtY, addAtBay.BaseHeight), addAtBay.Width, addAtBay.Depth);
             }
             // With no bays, fittings go at the origin with a fixed default size.
             return new Tuple<long, long, long, long>(0, 0, 1000000, 500000);
