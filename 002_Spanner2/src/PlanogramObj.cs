@@ -475,13 +475,14 @@ namespace Spanner2
                 // nothing.
                 if (saveFileDialog.ShowDialog() == true)
                 {
-                    // Exceptions from the dialog or the write are caught here, so nothing is
-                    // reported to the caller.
+                    // Exceptions from the dialog or the write are caught here and shown to the
+                    // user, so nothing is reported to the caller.
                     Facade().WriteOutFacadeFile(saveFileDialog.FileName);
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                System.Windows.MessageBox.Show(ex.Message, saveFileDialog.Title);
             }
         }
     }
