@@ -279,7 +279,7 @@ namespace Spanner2
                         {
                             X = X / 1000.0 + pp.X * Width / 1000.0,
                             Y = (Y + Height) / 1000.0 + (pp.Y * riser ) * cosAngleDown / 1000.0 - (pp.Z * Depth) * sinAngleDown / 1000.0,
-                            Z = (1000L + Depth) * pp.Z * cosAngleDown / 1000.0 + (pp.Y * Height) * sinAngleDown / 1000.0 + riserDepth,
+                            Z = (1000L + Depth) * pp.Z * cosAngleDown / 1000.0 + (pp.Y * riser) * sinAngleDown / 1000.0 + riserDepth,
                         });
                     }
 
@@ -340,8 +340,9 @@ namespace Spanner2
             {
                 face.FaceBrush = new ImageBrush(FaceBrusher.ChestTopFaceBitmapSource(this));
             }
-            // This is a separate if, not an else-if, so a chest top that got its image above can
-            // still fall into the generic bitmap branch below, which replaces the brush.
+            // This is an else-if, so a pegboard front or chest top that got its image above
+            // keeps that brush and does not fall into the generic bitmap branch below.
+            else
             if (face.objectOf.typeIndex == 2 && face.side == 4 && !string.IsNullOrEmpty(((FittingObj)face.objectOf).FittingType) 
             && ((FittingObj)face.objectOf).FittingType == "Table" && (((FittingObj)face.objectOf).BottomSideImage == null || !face.ShowImage))
             {
