@@ -82,9 +82,9 @@ namespace Spanner2
         }
 
         /// <summary>
-        /// Confirming hands each local change to the document's history in the order it was made,
-        /// so the document can undo them later. The changes were already applied and are not run
-        /// again here.
+        /// Confirming hands each local change that the document has not already recorded to the
+        /// document's history in the order it was made, so the document can undo them later. The
+        /// changes were already applied and are not run again here.
         /// </summary>
         private void GreenTick_Click(object sender, RoutedEventArgs e)
         {
@@ -92,7 +92,10 @@ namespace Spanner2
             {
                 foreach (DoingObj doUndo in this.Undos)
                 {
-                    this.EditPosition.Planogram.Doc.AddUndo(doUndo);
+                    if (!this.EditPosition.Planogram.Doc.Undos.Contains(doUndo))
+                    {
+                        this.EditPosition.Planogram.Doc.AddUndo(doUndo);
+                    }
                 }
                 this.Close();
             }
@@ -111,6 +114,7 @@ namespace Spanner2
             foreach (DoingObj doUndo in this.Undos.Reverse())
             {
                 doUndo.DoingDo(true);
+                this.EditPosition.Planogram.Doc.Undos.Remove(doUndo);
             }
             this.Close();
         }
@@ -173,6 +177,7 @@ namespace Spanner2
             {
                 DoingObj lastUndo = this.Undos.Last();
                 lastUndo.DoingDo(true);
+                this.EditPosition.Planogram.Doc.Undos.Remove(lastUndo);
                 this.Undos.Remove(lastUndo);
                 this.Redos.Add(lastUndo);
                 this.UpdateScreen();
@@ -499,15 +504,18 @@ namespace Spanner2
                                 // the local history only if the document recorded a new one.
                                 if (this.EditPosition.Fitting.Flow == "Split Column" || this.EditPosition.Fitting.Flow == "Brick" || this.EditPosition.Fitting.Flow == "Pinwheel")
                                 {
-                                    // willDo is assigned here but never checked, so the decrement
-                                    // is attempted whatever value it holds.
-                                    willDo = this.EditPosition.SideCapLinearFacings > 1 || this.EditPosition.Fitting.Flow == "Brick";
+                                    // The decrement is attempted only while the count stays within
+                                    // what the flow allows.
+                                    willDo = this.EditPosition.SideCapLinearFacings > (this.EditPosition.Fitting.Flow == "Brick" ? 0 : 1);
                                     DoingObj lastUndo = null;
                                     if (this.EditPosition.Planogram.Doc.Undos.Count > 0)
                                     {
                                         lastUndo = this.EditPosition.Planogram.Doc.Undos[0];
                                     }
-                                    this.EditPosition.ChangeSideCapLinearFacingsAddUndo(this.EditPosition.SideCapLinearFacings - 1);
+                                    if (willDo)
+                                    {
+                                        this.EditPosition.ChangeSideCapLinearFacingsAddUndo(this.EditPosition.SideCapLinearFacings - 1);
+                                    }
                                     if (this.EditPosition.Planogram.Doc.Undos.Count > 0)
                                     {
                                         if (lastUndo == null || this.EditPosition.Planogram.Doc.Undos[0] != lastUndo)
@@ -567,13 +575,13 @@ namespace Spanner2
                                 this.Redos.Clear();
                                 break;
                             case "R":
-                                // Brick normally steps by 2. The one exception is a position with
-                                // no side cap and exactly 2*linear-1 rear facings, which steps by
-                                // 1 to the even value 2*linear. Each step keeps the count within
+                                // Brick normally steps by 2. The exceptions are a position with
+                                // no side cap and exactly 2*linear-1 or 2*linear rear facings,
+                                // which steps by 1 to 2*linear or 2*linear+1. Each step keeps the count within
                                 // the values the Brick reduce and typed-value rules accept.
                                 if (this.EditPosition.Fitting.Flow == "Brick")
                                 {
-                                    if (this.EditPosition.SideCapLinearFacings <= 0 && this.EditPosition.RearFacings == this.EditPosition.LinearFacings * 2 - 1)
+                                    if (this.EditPosition.SideCapLinearFacings <= 0 && (this.EditPosition.RearFacings == this.EditPosition.LinearFacings * 2 - 1 || this.EditPosition.RearFacings == this.EditPosition.LinearFacings * 2))
                                     {
                                         doingFacings = this.EditPosition.RearFacingsDoing(this.EditPosition.RearFacings + 1);
                                         doingFacings.DoingDo(false);

@@ -85,6 +85,7 @@ namespace Spanner2
             foreach (DoingObj du  in Undos.Reverse())
             {
                 du.DoingDo(true);
+                EditPosition.Planogram.Doc.Undos.Remove(du);
             }
             this.Close();
         }
@@ -157,6 +158,7 @@ namespace Spanner2
             {
                 DoingObj du = Undos.Last();
                 du.DoingDo(true);
+                EditPosition.Planogram.Doc.Undos.Remove(du);
                 Undos.Remove(du);
                 Redos.Add(du);
 
