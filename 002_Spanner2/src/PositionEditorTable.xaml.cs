@@ -63,7 +63,10 @@ namespace Spanner2
             {
                 foreach (DoingObj du in Undos)
                 {
-                    EditPosition.Planogram.Doc.AddUndo(du);
+                    if (!EditPosition.Planogram.Doc.Undos.Contains(du))
+                    {
+                        EditPosition.Planogram.Doc.AddUndo(du);
+                    }
                 }
                 this.Close();
             }
