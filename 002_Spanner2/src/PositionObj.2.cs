@@ -211,7 +211,7 @@ namespace Spanner2
                 // Side cap stack along the angled depth, measured with the side cap depth and side
                 // cap rear count.
                 long sc_s = System.Convert.ToInt64((SideCapRearFacings - 1) * FacingDepth(2) / fitting.cosMerchandiseAngle
-                + FacingDepth(2) * fitting.cosMerchandiseAngle) + (RearFacings - 1) * fitting.BackSeparation;
+                + FacingDepth(2) * fitting.cosMerchandiseAngle) + (SideCapRearFacings - 1) * fitting.BackSeparation;
                 // Both stacks rest on the same angle, so the projected height term is added once
                 // to whichever stack is deeper.
                 return System.Math.Max(s_c, sc_s) + System.Convert.ToInt64(CalcHeight() * System.Math.Abs(fitting.sinMerchandiseAngle));
@@ -531,10 +531,10 @@ namespace Spanner2
                     // last one.
                     if (zCount * unitDepth + (zCount - 1) * fitting.BackSeparation < Depth)
                     {
-                        // The brackets take only the first term from Depth, so the separation term
-                        // is added to the leftover rather than subtracted.
-                        long  diff = (Depth - zCount * unitDepth + (zCount - 1) * fitting.BackSeparation) / zCount;
-                        return Z + (diff / 2 + (zCount - zIndex) * (unitDepth + diff));
+                        // The stacked depth and the separations are both taken from Depth to give
+                        // the leftover.
+                        long  diff = (Depth - zCount * unitDepth - (zCount - 1) * fitting.BackSeparation) / zCount;
+                        return Z + (diff / 2 + (zCount - zIndex) * (unitDepth + fitting.BackSeparation + diff));
                     }
                     else
                         return Z + (zCount - zIndex) * (unitDepth + fitting.BackSeparation);
@@ -607,7 +607,7 @@ namespace Spanner2
                     if (zIndex > zCount)
                         return this.Z + (zIndex - zCount - 1) * (unitDepth + fitting.BackSeparation);
                     else
-                        return this.Z + Depth - zIndex * unitDepth + (zIndex - 1) + fitting.BackSeparation;
+                        return this.Z + Depth - zIndex * unitDepth - (zIndex - 1) * fitting.BackSeparation;
                 default:
                     return Z + (zCount - zIndex) * (unitDepth + fitting.BackSeparation);
             }
@@ -644,10 +644,10 @@ namespace Spanner2
                     // When the row is narrower than the position, each facing is given an equal
                     // slot of Width / count and centred in it. For example width 500, 4 facings of
                     // 100 gives slot 125, cushion 25, and facing 2 at X + 12 + 100 + 25 = X + 137.
-                    if (horizontalSpanned * xCount - fitting.MinimumSeparation < this.Width)
+                    if (xCount > 0 && horizontalSpanned * xCount - fitting.MinimumSeparation < this.Width)
                     {
-                        // A zero facing count makes the division above throw; the guard cannot be
-                        // met when the count is 0 and Width is positive.
+                        // A zero facing count would make the division below throw, so the guard is
+                        // only met when the count is positive.
                         int count = facingTypeIndex == 0 ? this.linearFacings : sideCapLinearFacings;
                         cushion = this.Width / count - facingWidth;
                         return this.X + cushion / 2 + (xIndex - 1) * facingWidth + (xIndex - 1) * cushion;
@@ -934,10 +934,10 @@ namespace Spanner2
         {
             long         maxZ = this.Z + this.Depth;
             long        facingDepth = this.FacingDepth(facingTypeIndex);
-            // Facings fill backward from the front of the position. Separation is added back, so
-            // facings step by depth minus separation; for example depth 40 and separation 5 puts
-            // facing 3 at maxZ - 110.
-            return maxZ - facingDepth * zIndex + (zIndex - 1) * fitting.BackSeparation;
+            // Facings fill backward from the front of the position. Separation is subtracted, so
+            // facings step by depth plus separation; for example depth 40 and separation 5 puts
+            // facing 3 at maxZ - 130.
+            return maxZ - facingDepth * zIndex - (zIndex - 1) * fitting.BackSeparation;
         }
 
         /// <summary>
@@ -1059,10 +1059,10 @@ namespace Spanner2
                     return fitting.Depth - fitting.ZOffset;
                 long
                         facingDepth = this.FacingDepth(facingTypeIndex);
-                // cosAngleDown on this horizontal path refers to the object's own member, not the
-                // fitting's, so it has to hold 1 for the first facing depth to be unscaled.
+                // Depth is projected by cos of the fitting's merchandise angle, as in the row
+                // offset below.
                 double
-                        zDist = facingDepth * cosAngleDown + (zIndex - 1) * (facingDepth / cosAngleDown + fitting.BackSeparation);
+                        zDist = facingDepth * fitting.cosMerchandiseAngle + (zIndex - 1) * (facingDepth / fitting.cosMerchandiseAngle + fitting.BackSeparation);
                 if (yIndex == 1)
                     return System.Math.Max(0, fitting.Depth - fitting.ZOffset - System.Convert.ToInt64(zDist));
                 else
