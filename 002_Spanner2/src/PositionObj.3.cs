@@ -65,9 +65,9 @@ namespace Spanner2
                     // going to the even value.
                     pegboardTop = fitting.YOffset - Convert.ToInt64(fitting.sinArmAngle * (fitting.ArmDepth - fitting.ZOffset - FacingDepth(0)));
                 }
-                // Half a hole separation is taken off the face top. This moves the row boundaries
+                // Half a hole separation is added to the face top. This moves the row boundaries
                 // before the integer division below.
-                long faceTop = fitting.TopOfFitting - fitting.yHoleOffset - fitting.yHoleSeparation / 2;
+                long faceTop = fitting.TopOfFitting - fitting.yHoleOffset + fitting.yHoleSeparation / 2;
                 // holeY is the hook hole height measured relative to the pegboard top offset.
                 long holeY = Y + Height - product.HoleFromTop - pegboardTop;
                 
@@ -706,13 +706,13 @@ namespace Spanner2
                                 * product.Doc.App.SpannerMeasurementToDouble(FacingWidth(orientation, "Unit")) * product.Doc.App.SpannerMeasurementToDouble(FacingHeight(orientation, "Unit"));
                 if (sideCapLinearFacings > 0)
                 {
-                    totalArea += UnitLinFacings(sideCapOrientation, sideCapMerchStyle, sideCapLinearFacings) * UnitVFacings(sideCapOrientation, sideCapMerchStyle, sideCapLinearFacings)
+                    totalArea += UnitLinFacings(sideCapOrientation, sideCapMerchStyle, sideCapLinearFacings) * UnitVFacings(sideCapOrientation, sideCapMerchStyle, sideCapVerticalFacings)
                         * product.Doc.App.SpannerMeasurementToDouble(FacingWidth(sideCapOrientation, "Unit")) * product.Doc.App.SpannerMeasurementToDouble(FacingHeight(sideCapOrientation, "Unit"));
                 }
                 if (capVerticalFacings > 0)
                 {
-                    totalArea += UnitLinFacings(sideCapOrientation, sideCapMerchStyle, sideCapLinearFacings) * UnitVFacings(capOrientation, capMerchStyle, capLinearFacings)
-                        * product.Doc.App.SpannerMeasurementToDouble(FacingWidth(sideCapOrientation, "Unit")) * product.Doc.App.SpannerMeasurementToDouble(FacingHeight(sideCapOrientation, "Unit"));
+                    totalArea += UnitLinFacings(capOrientation, capMerchStyle, capLinearFacings) * UnitVFacings(capOrientation, capMerchStyle, capVerticalFacings)
+                        * product.Doc.App.SpannerMeasurementToDouble(FacingWidth(capOrientation, "Unit")) * product.Doc.App.SpannerMeasurementToDouble(FacingHeight(capOrientation, "Unit"));
                 }
                 return totalArea;
             }
@@ -762,8 +762,8 @@ namespace Spanner2
                 int capLINFacings = UnitLinFacings(capOrientation, capMerchStyle, capLinearFacings);
                 int sideCapLINFacings = UnitLinFacings(sideCapOrientation, sideCapMerchStyle, sideCapLinearFacings);
                 int viFacings = UnitVFacings(orientation, merchStyle, verticalFacings);
-                int capViFacings = UnitVFacings(capOrientation, capMerchStyle, capLinearFacings);
-                int sideCapViFacings = UnitVFacings(sideCapOrientation, sideCapMerchStyle, sideCapLinearFacings);
+                int capViFacings = UnitVFacings(capOrientation, capMerchStyle, capVerticalFacings);
+                int sideCapViFacings = UnitVFacings(sideCapOrientation, sideCapMerchStyle, sideCapVerticalFacings);
                 return lINFacings * viFacings + capLINFacings * capViFacings + sideCapLINFacings * sideCapViFacings;
             }
         }
@@ -1027,6 +1027,8 @@ namespace Spanner2
                         case 18:
                         case 21:
                         case 23:
+                        case 9:
+                        case 11:
                             {
                                 return product.TrayDeep * facingsCount;
                             }
@@ -1064,6 +1066,8 @@ namespace Spanner2
                         case 18:
                         case 21:
                         case 23:
+                        case 9:
+                        case 11:
                             {
                                 return product.CaseDeep * facingsCount;
                             }
@@ -1101,6 +1105,8 @@ namespace Spanner2
                         case 18:
                         case 21:
                         case 23:
+                        case 9:
+                        case 11:
                             {
                                 return product.OtherDeep * facingsCount;
                             }
@@ -1167,7 +1173,7 @@ namespace Spanner2
             DoingObj doing = new DoingObj(Planogram.Doc)
             {
                 doingAction = "Change Rear Facings",
-                referenceObject1 = verticalFacings,
+                referenceObject1 = rearFacings,
                 referenceObject2 = numberOfFacings,
                 positionsDetails = fitting.PositionsDetails(),
                 long1 = Z,
