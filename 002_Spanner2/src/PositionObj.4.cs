@@ -374,9 +374,8 @@ namespace Spanner2
                         return firstRearFacingsCount.ToString() + " + " + secondRearFacingsCount.ToString() + " = " + (firstRearFacingsCount + secondRearFacingsCount).ToString();
                     }
                 case "Pinwheel":
-                    // The total doubles only the main block, although the text shows the whole
-                    // bracket doubled.
-                    return "2 x (" + linearFacings.ToString() + " x " + rearFacings.ToString() + " + " + sideCapLinearFacings.ToString() + " x " + sideCapRearFacings.ToString() + ") = " + ((2 * linearFacings * rearFacings) + (sideCapLinearFacings * sideCapRearFacings)).ToString();
+                    // The total doubles the whole bracket, as the text shows.
+                    return "2 x (" + linearFacings.ToString() + " x " + rearFacings.ToString() + " + " + sideCapLinearFacings.ToString() + " x " + sideCapRearFacings.ToString() + ") = " + (2 * ((linearFacings * rearFacings) + (sideCapLinearFacings * sideCapRearFacings))).ToString();
                 default://Block
                     return linearFacings.ToString() + " x " + rearFacings.ToString() + " " + (sideCapLinearFacings <= 0 ? string.Empty : "+ " + sideCapLinearFacings.ToString() + " x " + sideCapRearFacings.ToString() + " ") + "= " + ((linearFacings * rearFacings) + (sideCapLinearFacings * sideCapRearFacings)).ToString();
             }
@@ -399,12 +398,11 @@ namespace Spanner2
                         return value * verticalFacings;
                     case "Row/Column":
                         // In Row/Column, the main and side cap layers alternate, with odd layers
-                        // main. Example: 5 vertical layers give 3 main layers (Math.Round uses
-                        // banker's rounding, but 2.5 rounds to 2 here... 5/2.0=2.5 gives 2) and 2
-                        // side cap layers. Check this rounding before relying on it.
-                        return (int)Math.Round(verticalFacings / 2.0) * value + ((int)(verticalFacings / 2)) * sideCapValue;
+                        // main. Example: 5 vertical layers give 3 main layers and 2 side cap
+                        // layers.
+                        return ((verticalFacings + 1) / 2) * value + ((int)(verticalFacings / 2)) * sideCapValue;
                     case "Pinwheel":
-                        return value * verticalFacings + sideCapValue * verticalFacings * 2;
+                        return (value + sideCapValue) * verticalFacings * 2;
                     case "Brick":
                         // Brick side caps add sideCapRearFacings units per layer, not scaled by
                         // merch style.
@@ -905,11 +903,11 @@ namespace Spanner2
                                 pegPositions.Add(topLeftPosition);
                                 pegPositions.AddRange(fitting.Positions.Where(p => !pegPositions.Contains(p) && Math.Abs(Math.Max(p.Y + p.Height - FittingY, FittingY - p.Y) - Math.Max(topLeftPosition.Y + topLeftPosition.Height - FittingY, FittingY - topLeftPosition.Y)) < 0.01));
                             }
-                            return pegPositions.IndexOf(this);
+                            return pegPositions.IndexOf(this) + 1;
                         case "Chest":
                             // Positions are grouped by track in track order, then kept in list
-                            // order within each track. This index is 0-based, unlike the others.
-                            return fitting.Positions.GroupBy(p => p.LinearModeTrack).Select(g => new { Track = g.Key, Items = g.ToList() }).OrderBy(p => p.Track).SelectMany(p => p.Items).ToList().IndexOf(this); ;
+                            // order within each track. This index is 1-based, like the others.
+                            return fitting.Positions.GroupBy(p => p.LinearModeTrack).Select(g => new { Track = g.Key, Items = g.ToList() }).OrderBy(p => p.Track).SelectMany(p => p.Items).ToList().IndexOf(this) + 1; ;
                         default://index along track
                             return fitting.Positions.OrderBy(p => p.LinearModePosition).ToList().IndexOf(this) + 1;
                     }
