@@ -436,13 +436,13 @@ namespace Spanner2
             double blArea = x >= fitting.X + fitting.BackLeftRadius || z >= fitting.BackLeftRadius ?
                 0 : MissingUnderFacingFragment(fitting.X + fitting.BackLeftRadius - Math.Min(x2, fitting.X + fitting.BackLeftRadius),
                 fitting.X + fitting.BackLeftRadius - x,
-                fitting.Depth - fitting.BackLeftRadius - Math.Min(z2, fitting.BackLeftRadius),
-                fitting.Depth - fitting.BackLeftRadius - z, fitting.BackLeftRadius);
+                fitting.BackLeftRadius - Math.Min(z2, fitting.BackLeftRadius),
+                fitting.BackLeftRadius - z, fitting.BackLeftRadius);
             double brArea = x2 <= fitting.X2 - fitting.BackRightRadius || z >= fitting.BackRightRadius ?
                 0 : MissingUnderFacingFragment(Math.Max(x, fitting.X2 - fitting.BackRightRadius) - (fitting.X2 - fitting.BackRightRadius),
                 x2 - (fitting.X2 - fitting.BackRightRadius),
-                fitting.Depth - fitting.BackRightRadius - Math.Min(z2, fitting.BackRightRadius),
-                fitting.Depth - fitting.BackRightRadius - z, fitting.BackRightRadius);
+                fitting.BackRightRadius - Math.Min(z2, fitting.BackRightRadius),
+                fitting.BackRightRadius - z, fitting.BackRightRadius);
 
             // Result is the covered fraction in 0..1; fullArea is zero when x equals x2 or z
             // equals z2, so a zero width or depth facing yields NaN here.
