@@ -70,7 +70,7 @@ namespace Spanner2
                         if (tbm != null)
                         {
                             (int scaleX, int scaleY) xy = MerchStyleTrisideIndexRepeatXY(mStyle, side.TriSideIndex);
-                            int imagePixels = tbm.PixelHeight * tbm.PixelWidth * xy.scaleX * xy.scaleY;
+                            long imagePixels = (long)tbm.PixelHeight * tbm.PixelWidth * xy.scaleX * xy.scaleY;
                             // Only oversized mocks are shrunk. The source is scaled so the
                             // repeated result is about LargeImagePixels. E.g. a 1000x1000 image
                             // tiled 4x3 is 12,000,000 pixels; with a limit of 1,000,000 the scale
