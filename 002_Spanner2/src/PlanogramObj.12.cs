@@ -394,10 +394,10 @@ namespace Spanner2 {
 
                 // The remainder in each grid approximates the distance to a hole; the grid whose
                 // squared distance is smaller wins, and a tie goes to the main grid.
-                double gridHorizontalSmall = gridHorizontal % pegboard.xHoleSeparation;
-                double gridHorizontalLarge = gridHorizontal % pegboard.x2HoleSeparation;
-                double gridVerticalSmall = gridVertical % pegboard.yHoleSeparation;
-                double gridVerticalLarge = gridVertical2 % pegboard.y2HoleSeparation;
+                double gridHorizontalSmall = Math.IEEERemainder(gridHorizontal, pegboard.xHoleSeparation);
+                double gridHorizontalLarge = Math.IEEERemainder(gridHorizontal, pegboard.x2HoleSeparation);
+                double gridVerticalSmall = Math.IEEERemainder(gridVertical, pegboard.yHoleSeparation);
+                double gridVerticalLarge = Math.IEEERemainder(gridVertical2, pegboard.y2HoleSeparation);
                 if(gridHorizontalSmall * gridHorizontalSmall + gridVerticalSmall * gridVerticalSmall <= gridHorizontalLarge * gridHorizontalLarge + gridVerticalLarge * gridVerticalLarge) {
                     normalRow = true;
                     horizontalMove = Math.Max(0, (int)Math.Round(gridHorizontal / pegboard.xHoleSeparation));

@@ -479,12 +479,11 @@ namespace Spanner2
             // Both remainders are measured from the same discretised distance from the top, so the
             // comparison below only depends on which hole grid this Y lines up with better.
             double distFromTop = this.PegboardHoleY();//discretized distance from top removes horizontal overall spread offset
-            // The % operator keeps the sign of the left operand, so when the position is above the
-            // first hole the remainders can be negative and the comparison behaves differently.
-            double overlapY0 = (fitting.TopOfFitting - fitting.yHoleOffset - distFromTop)
-                % fitting.yHoleSeparation;
-            double overlapY1 = (fitting.TopOfFitting - fitting.y2HoleOffset - distFromTop)
-                % fitting.yHoleSeparation;
+            // Each remainder is the distance to the nearest hole row of that grid, above or below.
+            double overlapY0 = System.Math.Abs(System.Math.IEEERemainder(fitting.TopOfFitting - fitting.yHoleOffset - distFromTop,
+                fitting.yHoleSeparation));
+            double overlapY1 = System.Math.Abs(System.Math.IEEERemainder(fitting.TopOfFitting - fitting.y2HoleOffset - distFromTop,
+                fitting.yHoleSeparation));
             // On a tie the primary row wins.
             return overlapY0 <= overlapY1;
         }

@@ -180,14 +180,14 @@ namespace Spanner2
             // The remainder measures how far the peg sits from the nearest hole row of this set.
             // It is only used to choose between hole sets on a multi pegboard. For example, with
             // separation 25 and off 60, down is Round(2.4) = 2 and rem is 10.
-            double rem = off % fitting.yHoleSeparation;
+            double rem = off - down * fitting.yHoleSeparation;
 
             // A multi pegboard has a second hole set starting at y2HoleOffset. The set whose
             // remainder is smaller in magnitude wins, and on a tie the first set is kept.
             if (fitting.FittingType == "Pegboard Multi")
             {
                 double off2 = fitting.TopOfFitting - fitting.y2HoleOffset - peg;
-                double rem2 = off2 % fitting.yHoleSeparation;
+                double rem2 = off2 - Math.Round(off2 / fitting.yHoleSeparation) * fitting.yHoleSeparation;
                 if (Math.Abs(rem2) < Math.Abs(rem))
                 {
                     return (int)Math.Round(off2 / fitting.yHoleSeparation);
