@@ -202,9 +202,9 @@ namespace Spanner2
         }
 
         /// <summary>
-        /// Returns 1 minus the ratio chosen below, not a minimum factor. If the fitting's minimum
-        /// facing width is at least the product dimension, it returns 1. Example: Width 100,
-        /// SqueezeWidth 30, MinimumFacingWidth 80 gives 80 &gt;= 70, so 1 - 0.8 = 0.2. With
+        /// Returns the smallest squeeze factor allowed by the fitting's minimum facing width. If
+        /// that minimum is at least the product dimension, it returns 1. Example: Width 100,
+        /// SqueezeWidth 30, MinimumFacingWidth 80 gives 80 &gt;= 70, so 0.8. With
         /// MinimumFacingWidth 50 it gives 1 - 0.3 = 0.7.
         /// </summary>
         public double MaxSqueezeFaction(int facingType)
@@ -265,7 +265,7 @@ namespace Spanner2
                     // and depth branches below do not.
                     if (fitting.MinimumFacingWidth >= product.Width - product.SqueezeWidth && product.Width > 0)
                     {
-                        return 1d - ((double)fitting.MinimumFacingWidth / product.Width);  //this is the fraction of the existing width that we could squeeze this facing to
+                        return (double)fitting.MinimumFacingWidth / product.Width;  //this is the fraction of the existing width that we could squeeze this facing to
                     }
                     return 1d - ((double)product.SqueezeWidth / product.Width);
 
@@ -284,7 +284,7 @@ namespace Spanner2
                     }
                     if (fitting.MinimumFacingWidth >= product.Height - product.SqueezeHeight)
                     {
-                        return 1d - ((double)fitting.MinimumFacingWidth / product.Height);  //this is the fraction of the existing width that we could squeeze this facing to
+                        return (double)fitting.MinimumFacingWidth / product.Height;  //this is the fraction of the existing width that we could squeeze this facing to
                     }
                     return 1d - ((double)product.SqueezeHeight / product.Height);
 
@@ -295,7 +295,7 @@ namespace Spanner2
                     }
                     if (fitting.MinimumFacingWidth >= product.Depth - product.SqueezeDepth)
                     {
-                        return 1d - ((double)fitting.MinimumFacingWidth / product.Depth);  //this is the fraction of the existing width that we could squeeze this facing to
+                        return (double)fitting.MinimumFacingWidth / product.Depth;  //this is the fraction of the existing width that we could squeeze this facing to
                     }
                     return 1d - ((double)product.SqueezeDepth / product.Depth);
 
@@ -535,8 +535,8 @@ namespace Spanner2
             set
             {
                 // Applies the same three branches as SqueezeFacing to caps, for drawings of facing
-                // type 1. The condition reads merchStyle, as the code stands.
-                if (merchStyle == "Unit" && value >= MinSqueezeTo(1) && value <= 1f && squeezeCap != value)
+                // type 1. The condition reads capMerchStyle.
+                if (capMerchStyle == "Unit" && value >= MinSqueezeTo(1) && value <= 1f && squeezeCap != value)
                 {
                     squeezeCap = value;
                     foreach (FrontOnDrawingObj d in frontOnDrawings.Where(fn => fn.facingType == 1))
@@ -545,7 +545,7 @@ namespace Spanner2
                         d.UpdateX();
                     }
                 }
-                else if (merchStyle == "Unit" && value < MinSqueezeTo(1) && squeezeCap != value)
+                else if (capMerchStyle == "Unit" && value < MinSqueezeTo(1) && squeezeCap != value)
                 {
                     squeezeCap = MinSqueezeTo(1);
                     foreach (FrontOnDrawingObj d in frontOnDrawings.Where(fn => fn.facingType == 1))
@@ -554,7 +554,7 @@ namespace Spanner2
                         d.UpdateX();
                     }
                 }
-                else if (merchStyle != "Unit" || value > 1f)
+                else if (capMerchStyle != "Unit" || value > 1f)
                 {
                     squeezeCap = 1f;
                     foreach (FrontOnDrawingObj d in frontOnDrawings.Where(fn => fn.facingType == 1))
@@ -572,8 +572,8 @@ namespace Spanner2
             set
             {
                 // Applies the same three branches as SqueezeFacing to side caps, for drawings of
-                // facing type 2. The condition reads merchStyle.
-                if (merchStyle == "Unit" && value >= MinSqueezeTo(2) && value <= 1f && squeezeSideCap != value)
+                // facing type 2. The condition reads sideCapMerchStyle.
+                if (sideCapMerchStyle == "Unit" && value >= MinSqueezeTo(2) && value <= 1f && squeezeSideCap != value)
                 {
                     squeezeSideCap = value;
                     foreach (FrontOnDrawingObj d in frontOnDrawings.Where(fn => fn.facingType == 2))
@@ -582,7 +582,7 @@ namespace Spanner2
                         d.UpdateX();
                     }
                 }
-                else if (merchStyle == "Unit" && value < MinSqueezeTo(2) && squeezeSideCap != value)
+                else if (sideCapMerchStyle == "Unit" && value < MinSqueezeTo(2) && squeezeSideCap != value)
                 {
                     squeezeSideCap = MinSqueezeTo(2);
                     foreach (FrontOnDrawingObj d in frontOnDrawings.Where(fn => fn.facingType == 2))
@@ -591,7 +591,7 @@ namespace Spanner2
                         d.UpdateX();
                     }
                 }
-                else if (merchStyle != "Unit" || value > 1f)
+                else if (sideCapMerchStyle != "Unit" || value > 1f)
                 {
                     squeezeSideCap = 1f;
                     foreach (FrontOnDrawingObj d in frontOnDrawings.Where(fn => fn.facingType == 2))
@@ -638,18 +638,18 @@ namespace Spanner2
                     {
                         return totalHeight;
                     }
-                    return System.Convert.ToInt64(totalHeight * fitting.cosMerchandiseAngle + FacingDepth() * System.Math.Abs(fitting.sinMerchandiseAngle));
+                    return System.Convert.ToInt64(totalHeight + FacingDepth() * System.Math.Abs(fitting.sinMerchandiseAngle));
                 }
                 else
                 {
-                    // FacingHeight for caps is already scaled by cos, and the sum is then scaled
-                    // again, as written.
+                    // FacingHeight for caps is already scaled by cos, so the sum is not scaled
+                    // again.
                     long capHeight = totalHeight + CapVerticalFacings * FacingHeight((int)FacingTypes.Cap);
                     if (fitting.MerchandiseAngle == 9000)
                     {
                         return capHeight;
                     }
-                    return System.Convert.ToInt64(capHeight * fitting.cosMerchandiseAngle + FacingDepth() * System.Math.Abs(fitting.sinMerchandiseAngle));
+                    return System.Convert.ToInt64(capHeight + FacingDepth() * System.Math.Abs(fitting.sinMerchandiseAngle));
                 }
             }
         }
@@ -1078,7 +1078,7 @@ namespace Spanner2
                     // The modulo divides by linearFacings. A count that divides evenly, or a short
                     // run, uses one separation fewer than the rear count. Past twice
                     // linearFacings, two fewer.
-                    if (rearFacings % linearFacings == 0)
+                    if (linearFacings == 0 || rearFacings % linearFacings == 0)
                     {
                         return calcUnit * rearFacings + (rearFacings - 1) * fitting.BackSeparation;
                     }
