@@ -320,9 +320,9 @@ namespace Spanner2
                         new Point3D(0,
                         showcaseFlipFBRYIDepth3 / 2000d,
                         showcaseFlipFBRYIDepth3 / 2000d)));
-                    result.Add(new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 0, 1), -90),
-                        new Point3D(showcaseFlipFBRYIWidth3 / 2000d,
-                        showcaseFlipFBRYIWidth3 / 2000d,
+                    result.Add(new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 0, 1), 90),
+                        new Point3D(showcaseFlipFBRYIDepth3 / 2000d,
+                        showcaseFlipFBRYIDepth3 / 2000d,
                         0)));
                     break;
                 case 16:
