@@ -97,12 +97,12 @@ namespace Spanner2
                 {
                     int cheadingIndex = 1;
                     // A command such as "heading index 3" has its spaces removed, giving
-                    // "headingindex3". Everything after the first ten characters is parsed as the
+                    // "headingindex3". Everything after the first twelve characters is parsed as the
                     // heading row, so this gives 3. If it does not parse, row 1 is kept.
                     if (customCommands.Any(c => c.Replace(" ", string.Empty).StartsWith("headingindex")))
                     {
                         string hIndex = customCommands.First(c => c.Replace(" ", string.Empty).StartsWith("headingindex")).Replace(" ", string.Empty);
-                        if (hIndex.Length > 10 && int.TryParse(hIndex.Substring(10), out i))
+                        if (hIndex.Length > 12 && int.TryParse(hIndex.Substring(12), out i))
                         {
                             cheadingIndex = i;
                         }
