@@ -17,6 +17,8 @@ namespace Spanner2
                     filePath = tempFilePath;
                 }
                 DocumentFormat.OpenXml.Packaging.SpreadsheetDocument document = SpreadsheetFromFilePath(filePath, true);
+                // A cancelled file dialog or a file that cannot be opened gives null; nothing is written.
+                if (document == null) { return; }
                 try
                 {
                     System.Collections.Generic.List<string> sheetNames = ExcelFunctions.SheetNames(document);
@@ -223,17 +225,21 @@ namespace Spanner2
                 }
                 catch
                 {
-                    // Any failure inside is swallowed. The document is still saved and disposed
-                    // afterwards, so edits made before the failure are kept.
+                    // Any failure inside skips the explicit save. The document is disposed (its
+                    // auto-save still keeps the edits made so far) and the failure is passed on to be
+                    // reported.
                     if (progressBar != null) { progressBar.Value = 0; }
+                    document.Dispose();
+                    throw;
                 }
                 document.Save();
                 document.Dispose();
                 if (progressBar != null) { progressBar.Value = 0; }
             }
-            catch
+            catch (System.Exception ex)
             {
                 if (progressBar != null) { progressBar.Value = 0; }
+                System.Windows.MessageBox.Show(ex.Message);
             }
         }
     }
