@@ -28,6 +28,7 @@ namespace Spanner2
                     if (int.TryParse(keyCode.Substring(14), out int classIndx) && (classIndx > -1 && classIndx < tempDocument.ClassificationHeadings.Count && dataTable.Columns.OfType<DataColumn>().Any(fn => fn.ColumnName == tempDocument.ClassificationHeadings[classIndx])))
                     {
                         dataColumnIndex = dataTable.Columns.IndexOf(dataTable.Columns.OfType<DataColumn>().First(fn => fn.ColumnName == tempDocument.ClassificationHeadings[classIndx]));
+                        r = products.Select(fn => new Tuple<ProductObj, string>(fn, KeyCodeValue(fn, keyCode))).Where(fn => !string.IsNullOrEmpty(fn.Item2)).GroupBy(fn => fn.Item2).Select(fn => fn.First()).ToList();
                     }
                     else
                     {
@@ -40,8 +41,8 @@ namespace Spanner2
                     // First throws if the table has no column named after the key, so the library
                     // must carry a column whose name equals the key property.
                     dataColumnIndex = dataTable.Columns.IndexOf(dataTable.Columns.OfType<DataColumn>().First(fn => fn.ColumnName == keyCode));
-                    // Only ID, UPC, Name and ImageOverride fill the product list; any other
-                    // property key, and any classification key, leaves it empty.
+                    // ID, UPC, Name and ImageOverride are read directly; any other property key
+                    // is read through KeyCodeValue.
                     switch (keyCode)
                     {
                         case "ID":
@@ -60,6 +61,9 @@ namespace Spanner2
                             break;
                         case "ImageOverride":
                             r = products.Where(fn => !string.IsNullOrEmpty(fn.ImageOverride)).GroupBy(fn => fn.ImageOverride).Select(fn => fn.First()).Select(fn => new Tuple<ProductObj, string>(fn, fn.ImageOverride)).ToList();
+                            break;
+                        default:
+                            r = products.Select(fn => new Tuple<ProductObj, string>(fn, KeyCodeValue(fn, keyCode))).Where(fn => !string.IsNullOrEmpty(fn.Item2)).GroupBy(fn => fn.Item2).Select(fn => fn.First()).ToList();
                             break;
                     }
                 }
