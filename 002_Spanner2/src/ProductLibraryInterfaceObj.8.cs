@@ -44,7 +44,7 @@ namespace Spanner2
             // Keeps only clipboard columns whose heading exactly matches a LibraryName. The match
             // is case-sensitive, unlike the key-column check above. If a library name has several
             // maps, only the first one is used.
-            var kvps = allItems.GroupJoin(fieldMaps, chi => chi.Item1, fm => fm.LibraryName, (chi, fm) => new { chi, fm }).Where(fn => fn.fm.Count() > 0).Select(fn => new { spnnr = fn.chi.Item1, libIndx = fn.chi.Item2, map = fn.fm.First().SpannerName, scale = fn.fm.First().ScaleBy });
+            var kvps = allItems.GroupJoin(fieldMaps, chi => chi.Item1, fm => fm.LibraryName, (chi, fm) => new { chi, fm }).Where(fn => fn.fm.Count() > 0).Select(fn => new { spnnr = fn.fm.First().SpannerName, libIndx = fn.chi.Item2, map = fn.chi.Item1, scale = fn.fm.First().ScaleBy });
 
             var propValues = typeof(ProductObj).GetProperties().Select(fn => new { name = fn.Name, typ = fn.PropertyType.FullName ?? string.Empty }).ToList();
             // If it is an import file add in its classification heading names
