@@ -242,9 +242,11 @@ namespace Spanner2
                                                     vals[columnIndices[k]] = sqliteDataReader.GetString(k);
                                                 break;
                                             case "Int32":
+                                                if (sqliteDataReader.IsDBNull(k)) break;
                                                 vals[columnIndices[k]] = sqliteDataReader.GetInt32(k);
                                                 break;
                                             case "Int64":
+                                                if (sqliteDataReader.IsDBNull(k)) break;
                                                 long lng = sqliteDataReader.GetInt64(k);
                                                 // Int64 properties become doubles in the chosen
                                                 // unit, matching the double column type set in
@@ -252,9 +254,11 @@ namespace Spanner2
                                                 vals[columnIndices[k]] = lng / measurementConversion; // db stores thousandths of a millimetre, returned in the unit of the measurement system
                                                 break;
                                             case "Double":
+                                                if (sqliteDataReader.IsDBNull(k)) break;
                                                 vals[columnIndices[k]] = sqliteDataReader.GetDouble(k);
                                                 break;
                                             case "Boolean":
+                                                if (sqliteDataReader.IsDBNull(k)) break;
                                                 vals[columnIndices[k]] = sqliteDataReader.GetBoolean(k);
                                                 break;
                                             default:
