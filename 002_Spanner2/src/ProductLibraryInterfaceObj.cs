@@ -118,7 +118,7 @@ namespace Spanner2
                                             // '#' if it is at most 8 ASCII letters or digits.
                                             // Otherwise it becomes null. A string that parses
                                             // as-is is kept unchanged.
-                                            try { _ = (System.Windows.Media.Color)ColorConverter.ConvertFromString(cString); } catch { if (cString.Length <= 8 && Array.TrueForAll(cString.Select(fn => ((int)fn)).ToArray(), fn => fn >= 48 && fn <= 57 || fn >= 65 && fn <= 90 || fn >= 97 && fn <= 122)) { try { _ = (System.Windows.Media.Color)ColorConverter.ConvertFromString("#" + cString); } catch { newValue = null; } } else { newValue = null; } }
+                                            try { _ = (System.Windows.Media.Color)ColorConverter.ConvertFromString(cString); } catch { if (cString.Length <= 8 && Array.TrueForAll(cString.Select(fn => ((int)fn)).ToArray(), fn => fn >= 48 && fn <= 57 || fn >= 65 && fn <= 90 || fn >= 97 && fn <= 122)) { try { _ = (System.Windows.Media.Color)ColorConverter.ConvertFromString("#" + cString); newValue = "#" + cString; } catch { newValue = null; } } else { newValue = null; } }
                                             break;
                                         }
                                         newValue = null;
