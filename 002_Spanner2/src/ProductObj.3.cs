@@ -312,9 +312,9 @@ namespace Spanner2
                     {
                         for (int i = 0; i < Doc.movementProtocol.Count; i++)
                         {
-                            // Unlike the Movement getter, there is no null check on
-                            // SelectedPlanogram here.
-                            if (Doc.movementProtocol[i].Item2 == "Outlet" && doc.SelectedPlanogram.SelectedOutletIndex > -1)
+                            // Unlike the Movement getter, a missing SelectedPlanogram falls
+                            // back to the document default index here.
+                            if (Doc.movementProtocol[i].Item2 == "Outlet" && doc.SelectedPlanogram != null && doc.SelectedPlanogram.SelectedOutletIndex > -1)
                             {
                                 double dbl = GetSalesValue(doc.SelectedPlanogram.SelectedOutletIndex, Doc.movementProtocol[i].Item3 - 1, Doc.movementProtocol[i].Item4 == "YA" ? 0 : 1, Doc.movementProtocol[i].Item1.index);
                                 movementEdits.Add((dbl, value, Doc.movementProtocol[i].Item1.index, doc.SelectedPlanogram.SelectedOutletIndex, Doc.movementProtocol[i].Item3 - 1, Doc.movementProtocol[i].Item4 == "YA" ? 0 : 1, this));
@@ -326,7 +326,7 @@ namespace Spanner2
                                 movementEdits.Add((dbl, value, Doc.movementProtocol[i].Item1.index, Doc.DefaultSelectedOutletIndex, Doc.movementProtocol[i].Item3 - 1, Doc.movementProtocol[i].Item4 == "YA" ? 0 : 1, this));
                                 break;
                             }
-                            else if (Doc.movementProtocol[i].Item2 == "Channel" && doc.SelectedPlanogram.SelectedChannelIndex > -1)
+                            else if (Doc.movementProtocol[i].Item2 == "Channel" && doc.SelectedPlanogram != null && doc.SelectedPlanogram.SelectedChannelIndex > -1)
                             {
                                 double dbl = GetSalesValue(doc.SelectedPlanogram.SelectedChannelIndex, Doc.movementProtocol[i].Item3 - 1, Doc.movementProtocol[i].Item4 == "YA" ? 0 : 1, Doc.movementProtocol[i].Item1.index);
                                 movementEdits.Add((dbl, value, Doc.movementProtocol[i].Item1.index, doc.SelectedPlanogram.SelectedChannelIndex, Doc.movementProtocol[i].Item3 - 1, Doc.movementProtocol[i].Item4 == "YA" ? 0 : 1, this));
