@@ -539,10 +539,9 @@ namespace Spanner2
                 {
                     return false;
                 }
-                // Each comparison position counts -1 and each selected position counts +1, so this
-                // is true when the two plans hold different numbers of positions. For example, 2
-                // comparison positions and 1 selected position sum to -1, which gives true.
-                return Enumerable.Sum(Positions.Where(psn => (psn.Planogram == doc.ComparisonPlan || psn.Planogram == doc.SelectedPlanogram) && psn.Fitting.ExcludeProductReport == false), psn => psn.Planogram == doc.ComparisonPlan ? -1 : 1) != 0;
+                // This is true when the product has reportable positions on only one of the two
+                // plans. For example, 2 comparison positions and 1 selected position give false.
+                return Positions.Any(psn => psn.Planogram == doc.ComparisonPlan && psn.Fitting.ExcludeProductReport == false) != Positions.Any(psn => psn.Planogram == doc.SelectedPlanogram && psn.Fitting.ExcludeProductReport == false);
             }
         }
         public int Planogram_ComparisonToSelectedListingsChange
