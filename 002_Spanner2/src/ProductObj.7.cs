@@ -26,7 +26,7 @@ namespace Spanner2
                 {
                     return new DoingObj(doc) { doingAction = "Delete Position",
                         targetObject = Positions.First(psn => psn.Planogram == planogram),
-                        referenceObject1 = Positions.First(psn => psn.Planogram == planogram).Fitting.Positions.Where(psn => psn.Fitting.Flow == "Manual").Select(psn => new Tuple<PositionObj,long>(psn, psn.X)),
+                        referenceObject1 = Positions.First(psn => psn.Planogram == planogram).Fitting.Positions.Where(psn => psn.Fitting.Flow == "Manual").Select(psn => new Tuple<PositionObj,long>(psn, psn.X)).ToList(),
                     };
                 }
                 else if (Positions.All(psn => psn.Fitting.Flow != "Manual"))
