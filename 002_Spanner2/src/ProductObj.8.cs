@@ -266,17 +266,17 @@ namespace Spanner2
                     break;
                 case "caseWide":
                     if (int.TryParse(fieldValue, out int cWide) == true)
-                        if (this.maxTrayStack != 1)
+                        if (this.maxCaseStack != 1)
                             caseWide = cWide;
                     break;
                 case "caseDeep":
                     if (int.TryParse(fieldValue, out int cDeep) == true)
-                        if (this.maxTrayStack != 1)
+                        if (this.maxCaseStack != 1)
                             caseDeep = cDeep;
                     break;
                 case "caseHigh":
                     if (int.TryParse(fieldValue, out int cHigh) == true)
-                        if (this.maxTrayStack != 1)
+                        if (this.maxCaseStack != 1)
                             caseHigh = cHigh;
                     break;
 
@@ -468,13 +468,13 @@ namespace Spanner2
             if (caseHigh > 0) psaStrings[58] = caseHigh.ToString();
             if (caseDeep > 0) psaStrings[59] = caseDeep.ToString();
             if (caseCount > 0) psaStrings[60] = caseCount.ToString();
+            // This writes "0" to fields 70 to 72 before they are filled from otherWidth,
+            // otherHeight and otherDepth below, so those fields leave as "0" only when unset.
+            new List<int>() { 62, 63, 64, 70, 71, 72, 78, 79, 80 }.ForEach(zf => psaStrings[zf] = "0");
+
             if (otherWidth > 0) psaStrings[70] = SpannerFunctions.PSADimension(otherWidth);
             if (otherHeight > 0) psaStrings[71] = SpannerFunctions.PSADimension(otherHeight);
             if (otherDepth > 0) psaStrings[72] = SpannerFunctions.PSADimension(otherDepth);
-
-            // This writes "0" to fields 70 to 72 after they were filled from otherWidth,
-            // otherHeight and otherDepth above, so those fields always leave as "0".
-            new List<int>() { 62, 63, 64, 70, 71, 72, 78, 79, 80 }.ForEach(zf => psaStrings[zf] = "0");
 
             new List<int>() { 86, 87, 88, 89, 93, 94, 95, 97, 98, 102, 103, 104, 105, 106, 107, 111, 112 }.ForEach(oi => psaStrings[oi] = "-1");
             new List<int>() { 224, 225, 226, 227, 228, 229 }.ForEach(fn => psaStrings[fn] = "1");
