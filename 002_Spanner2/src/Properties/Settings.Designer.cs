@@ -117,7 +117,7 @@ namespace Spanner2.Properties {
             "CALC:GET:D:A;GETTOT:D:B;GET:S:C;GETTOT:S:D;L2D:C;L2D:D;DBL:C;DBLDIV:D;DBLMUL:B;DBLDIV:A;RETURN:DBL|70||Y|||N2|1||#FFFFE8E8|#FFFFE8E8|#FF301010||||||4|&lt;SELECTEDPLANOGRAM&gt;|% [Area] [Space]|X &lt;OUTLET&gt;|% &lt;VALUE&gt;|" +
             "Planogram_SelectedCubicSpace|80||Y|Bar||Cubic|1||#FFE0FFF0|#FFE0FFF0|#FF000040||#FFC0C0F0||||4|&lt;SELECTEDPLANOGRAM&gt;|[Cubic]|[Space]||" +
             "Planogram_SelectedCubicSpace|70||Y|Bar|%Total|P1|1||#FFE0FFF0|#FFE0FFF0|#FF000040||#FFC0C0F0||||4|&lt;SELECTEDPLANOGRAM&gt;|[Share] [of]|[Cubic]|[Space]|" +
-            "CALC:GET:D:A;GETTOT:D:B;GET:S:C;GETTOT:S:D;L2D:C;L2D:D;DBL:C;DBLDIV:D;DBLMUL:B;DBLDIV:A;RETURN:DBL|70||Y|||N2|1||#FFE0FFF0|#FFE0FFF0|#FF000040||#FFC0C0F0||||4|&lt;SELECTEDPLANOGRAM&gt;|% [Cubic] [Space]|X &lt;OUTLET&gt;|% &lt;VALUE&gt;</string>\r\n" +
+            "CALC:GET:D:A;GETTOT:D:B;GET:V:C;GETTOT:V:D;L2D:C;L2D:D;DBL:C;DBLDIV:D;DBLMUL:B;DBLDIV:A;RETURN:DBL|70||Y|||N2|1||#FFE0FFF0|#FFE0FFF0|#FF000040||#FFC0C0F0||||4|&lt;SELECTEDPLANOGRAM&gt;|% [Cubic] [Space]|X &lt;OUTLET&gt;|% &lt;VALUE&gt;</string>\r\n" +
             "  <string>PRODSELPLANDETAILS|Selected Planogram Details|Product|4|250||0.5|Silver|1|-1|2|ProductFilter|ParentTable|14|" +
             "VALUE_CH_1_TY|80|-1|N|Bar||VALUE|1||#FFFFFFD0|#FFFFFFD0|#FF402000||#FFDFC2AB||||4|&lt;CHANNEL&gt;|&lt;VALUE&gt;|[Latest]|&lt;TIME1&gt;|" +
             "VALUE_CH_1_TY|70|-1|N|Bar|%Total|P1|1||#FFFFFFD0|#FFFFFFD0|#FF402000||#FFDFC2AB||||4|&lt;CHANNEL&gt;|% &lt;VALUE&gt;|[Latest]|&lt;TIME1&gt;|" +
