@@ -491,10 +491,17 @@ namespace Spanner2
     {
       set
       {
-        // The full length of the look vector is used as the radius, so changing the vertical angle
-        // also changes the horizontal proportion relative to the unchanged LookX/LookZ.
+        // The full length of the look vector is used as the radius; LookX/LookZ are rescaled to
+        // the cosine part so the horizontal bearing is kept.
         double hyp = Math.Sqrt(LookZ * LookZ + LookY * LookY + LookX * LookX);
         double vAngle = Math.PI * value / 180;
+        double hhyp = Math.Sqrt(LookZ * LookZ + LookX * LookX);
+        if (hhyp > 0)
+        {
+          double mul = hyp * Math.Cos(vAngle) / hhyp;
+          SetViewPortValue(LookX * mul, "LookX");
+          SetViewPortValue(LookZ * mul, "LookZ");
+        }
         // LookY is written through its property, whose setter already updates the camera; the
         // explicit SetViewPortValue after it writes the same value again.
         LookY = -hyp * Math.Sin(vAngle);
