@@ -122,12 +122,13 @@ namespace Spanner2
                             }
                             else
                             {
-                                // Rebuild the mapping and try once more. This second check no
-                                // longer accepts an Outlets mapping row as the outlet source.
+                                // Rebuild the mapping and try once more with the same sources
+                                // accepted as above.
                                 MapMeasureOutletTime();
                                 if (DataInterface.MeasureOutletTimeMapped() &&
                                     (MeasureOutletTime.Count > 0 || (!string.IsNullOrEmpty(DataInterface.FixedMeasure) && !string.IsNullOrEmpty(DataInterface.FixedTime))) &&
-                                    (MatchOutlets.Count > 0 || !string.IsNullOrEmpty(DataInterface.FixedOutlet))
+                                    (MatchOutlets.Count > 0 || !string.IsNullOrEmpty(DataInterface.FixedOutlet) ||
+                                    MeasureOutletTime.Any(mot => mot.Item1.Contains("Outlets") && mot.Item3.Any(i3 => !string.IsNullOrEmpty(i3.Item1) && i3.Item2.All(i2 => !string.IsNullOrEmpty(i2)))))
                                     )
                                 {
                                     MatchProducts();
