@@ -145,11 +145,10 @@ namespace Spanner2
 				}
 				foreach(Tuple<string, List<string>> tpl in MatchOutlets){
 					// Outlets always appear: an unmatched outlet with a name is shown as "ignore".
-					// A matched pair already present falls to the else branch and is added again
-					// as "ignore".
+					// A matched pair already present is not added again.
 					if(!string.IsNullOrEmpty(tpl.Item1) && (tpl.Item2.Count > 0) && (!string.IsNullOrEmpty(tpl.Item2[0])) && (!DetailsOutletsMatch.Any(dom => dom.String1 == tpl.Item1 && dom.String2 == tpl.Item2[0]))){
 						DetailsOutletsMatch.Add(new StringStringObj(tpl.Item1, tpl.Item2[0]));
-					} else if(!string.IsNullOrEmpty(tpl.Item1)){
+					} else if(!string.IsNullOrEmpty(tpl.Item1) && !((tpl.Item2.Count > 0) && (!string.IsNullOrEmpty(tpl.Item2[0])))){
 						DetailsOutletsMatch.Add(new StringStringObj(tpl.Item1, "ignore"));
 					}
 				}
@@ -165,17 +164,22 @@ namespace Spanner2
 						StackPanel sp_p = comboBox.Tag as StackPanel;
 						int cmborIndx = 0;
 						string dimension = DimensionFromItem(sso);
-						// The dimension comes from which drop-down holds the selected item; an
-						// item in none of them gives an empty string, which Contains matches in
-						// every entry, so the first group is used.
-						if(sp_p.DataContext is Tuple<string, List<string>> && MeasureOutletTime.Any(fn => fn.Item1.Contains(dimension))){
-							Tuple<string, string, ObservableCollection<Tuple<string, List<string>>>> dimTuple = MeasureOutletTime.First(fn => fn.Item1.Contains(dimension));
+						// The group used is the one whose rows include this combo's row.
+						if(sp_p.DataContext is Tuple<string, List<string>> && MeasureOutletTime.Any(fn => fn.Item3.Any(r => ReferenceEquals(r, sp_p.DataContext)))){
+							Tuple<string, string, ObservableCollection<Tuple<string, List<string>>>> dimTuple = MeasureOutletTime.First(fn => fn.Item3.Any(r => ReferenceEquals(r, sp_p.DataContext)));
 							DependencyObject ItemsControl_ItemContainer = ItemsControl_MeasureOutletTime.ItemContainerGenerator.ContainerFromItem(dimTuple);
 							if(sp_p.DataContext is Tuple<string, List<string>> tpl){
 								if(clearBox){
-									// Clearing only blanks the first slot, since cmborIndx is
-									// still 0 here.
-									tpl.Item2[cmborIndx] = string.Empty;
+									// Clearing blanks the slot of the combo that was cleared.
+									foreach(object o in sp_p.Children){
+										if(o is DependencyObject dob && VisualTreeHelper.GetChildrenCount(dob) > 0 && VisualTreeHelper.GetChild(dob, 0) == comboBox){
+											break;
+										}
+										cmborIndx++;
+									}
+									if(tpl.Item2.Count > cmborIndx){
+										tpl.Item2[cmborIndx] = string.Empty;
+									}
 									comboBox.SelectedIndex = -1;
 								} else{
 									// The template root must be a Grid whose first ItemsControl
@@ -285,6 +289,7 @@ namespace Spanner2
 					if(jb.DataContext is Tuple<string, string, ObservableCollection<Tuple<string, List<string>>>> dimension){
 						// Only fully selected rows are saved, and rows whose import name is the
 						// Ignore word are skipped.
+						DataInterface.savedMatches.Where(sm => sm.Item1 == dimension.Item1 && dimension.Item3.Any(fn => fn.Item1 == sm.Item2 && fn.Item1 != SpannerLanguage.Ignore && fn.Item2.All(sp => !string.IsNullOrEmpty(sp)))).ToList().ForEach(sm => DataInterface.savedMatches.Remove(sm));
 						foreach(Tuple<string, List<string>> tpl in dimension.Item3.Where(fn => fn.Item2.All(sp => !string.IsNullOrEmpty(sp))).Where(fn => fn.Item1 != SpannerLanguage.Ignore).ToList()){
 							DataInterface.savedMatches.Add(new (dimension.Item1, tpl.Item1, tpl.Item2));
 						}
