@@ -9,6 +9,7 @@ using System.Windows.Interop;
 using System.ComponentModel;
 using System.Windows.Controls.Primitives;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace Spanner2
 {
@@ -62,14 +63,14 @@ namespace Spanner2
         }
 
         /// <summary>
-        /// Runs on the UI thread. The 200 ms sleep blocks the window, and the text is compared
-        /// before and after it, so a change made meanwhile (for example by queued input) stops the
+        /// Runs on the UI thread. The 200 ms wait does not block the window, and the text is compared
+        /// before and after it, so a change made meanwhile (for example by further typing) stops the
         /// popup from opening.
         /// </summary>
-        private void ShowSpannerProductDrop(TextBox txtBox, MatchObj thisMatch)
+        private async void ShowSpannerProductDrop(TextBox txtBox, MatchObj thisMatch)
         {
             string initialTextBoxText = txtBox.Text;
-            Thread.Sleep(200);
+            await Task.Delay(200);
             if (initialTextBoxText == txtBox.Text)
             {
                 // Needs at least two characters in the box, or name criteria from an earlier
