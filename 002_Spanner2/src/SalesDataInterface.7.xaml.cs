@@ -475,7 +475,7 @@ namespace Spanner2
                                         if (VisualTreeHelper.GetChild(cpr, 0) is StackPanel spl)
                                         {
                                             System.Collections.Generic.List<TextBox> tbxNameLst = spl.Children.OfType<TextBox>().Where(tbx => tbx.Name == "TextBox_ImportProductName").ToList();
-                                            if (tbxNameLst.Count > 0) { tbxNameLst[0].Focus(); }
+                                            if (tbxNameLst.Count > 0) { tbxNameLst[0].Focus(); e.Handled = true; }
                                         }
                                     }
                                 }
