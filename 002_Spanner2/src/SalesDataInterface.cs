@@ -152,7 +152,7 @@ public partial class SalesDataInterface : Window
     private Tuple<string, string, string, string, int, List<int>> TimeExtPrefixDateSuffixYrScores(string external)
     {
         List<string> Seperators = new List<string> { "/", "-", " ", ".", "," };
-        List<string> MonthsE = Enumerable.Range(1, 12).Select(m => String.Format("{0:MMM}", new DateTime(2025, m, 1))).ToList();
+        List<string> MonthsE = Enumerable.Range(1, 12).Select(m => String.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:MMM}", new DateTime(2025, m, 1))).ToList();
         List<string> Months = Enumerable.Range(1, 12).Select(m => String.Format(System.Globalization.CultureInfo.CurrentUICulture, "{0:MMM}", new DateTime(2025, m, 1))).ToList();
         int DteStart = -1;
         // A later month match overwrites an earlier one. The current UI culture's names are
@@ -230,7 +230,7 @@ public partial class SalesDataInterface : Window
                 if (DtePrts.Contains(DteInts[DteInts.Count - 3].ToString()) && DtePrts.Contains(DteInts[DteInts.Count - 1].ToString()))
                 {
                     int pDSS = Array.IndexOf(DtePrts, DteInts[DteInts.Count - 3].ToString());
-                    int sDSS = Array.IndexOf(DtePrts, DteInts[DteInts.Count - 1].ToString());
+                    int sDSS = Math.Max(Array.LastIndexOf(DtePrts, DteInts[DteInts.Count - 1].ToString()), pDSS);
                     string Prefix = pDSS > 0 ? string.Join(" ", Enumerable.Range(0, pDSS).Select(i => DtePrts[i])) : string.Empty;
                     string DtePart = string.Join(" ", Enumerable.Range(pDSS, (sDSS - pDSS) + 1).Select(i => DtePrts[i]));
                     string Suffix = sDSS == DtePrts.Length - 1 ? string.Empty : string.Join(" ", Enumerable.Range(sDSS + 1, DtePrts.Length - sDSS - 1).Select(i => DtePrts[i]));
