@@ -388,7 +388,7 @@ foreach(var ih in importHeaders) {
 
 #region finalize importHeaders (final mapping options)
 
-if (CustomCommands.Any(cc => cc.String1.StartsWith("Time Match",StringComparison.OrdinalIgnoreCase))) {
+if (CustomCommands.Any(cc => !string.IsNullOrEmpty(cc.String1) && cc.String1.StartsWith("Time Match",StringComparison.OrdinalIgnoreCase))) {
   // Time Match commands run only when some time labels are still unmapped and fewer than 4 are
   // mapped.
   if (importHeaders.Where(ih => ih.Item1 == "Time").Count() > importHeaders.Where(ih => ih.Item1 == "Time" && ih.Item3.Any(sp => !string.IsNullOrEmpty(sp))).Count()) {
@@ -398,7 +398,7 @@ if (CustomCommands.Any(cc => cc.String1.StartsWith("Time Match",StringComparison
     // period digit (1 or 2) with L (latest) or P (previous), for example "1L".
     var tms = importHeaders.Where(ih => ih.Item1 == "Time" && ih.Item3.All(sp => string.IsNullOrEmpty(sp))).Select(ih => new Tuple<(string Item1,string Item2,List<string> Item3),StringStringStringObj>(ih,new StringStringStringObj(ih.Item2,ih.Item2,string.Empty))).ToList();
 
-    foreach(var timeMatchCommand in CustomCommands.Where(cc => cc.String1.StartsWith("Time Match",StringComparison.OrdinalIgnoreCase))) {
+    foreach(var timeMatchCommand in CustomCommands.Where(cc => !string.IsNullOrEmpty(cc.String1) && cc.String1.StartsWith("Time Match",StringComparison.OrdinalIgnoreCase))) {
       if (string.Equals(timeMatchCommand.String1,"Time Match Replace",StringComparison.OrdinalIgnoreCase) && !string.IsNullOrEmpty(timeMatchCommand.String2) && !string.IsNullOrEmpty(timeMatchCommand.String3)) {
 
         // Replace commands match on the original label but edit the rewritten one. Several
@@ -763,6 +763,9 @@ foreach(var addColumn in CustomCommands.Where(cc => !string.IsNullOrEmpty(cc.Str
     // list is padded to equal length first. Then one calculated column is added for each distinct
     // value of the other row, so each value, for example each outlet, gets its own calculated
     // column.
+    if (cImport.columnHeaders == null || cImport.columnHeaders.Count <= icolog || (zl.Count == 1 && cImport.columnHeaders.Count <= zl[0])) {
+      continue;
+    }
     if (zl.Count == 0) {
       cImport.columnHeaders[icolog].Add($"{SpannerLanguage.Calculate} {addColumn.String3}");
     } else if (zl.Count == 1) {

@@ -789,7 +789,7 @@ namespace Spanner2
 
                         // Commands containing "Aggregated" but not "Save" run after the save step.
                         // Matching uses Contains, yet only the exact names below do anything.
-                        foreach (StringStringStringObj aggregatedStep in CustomCommands.Where(n => n.String1.Contains("Aggregated") && !(n.String1.Contains("Save"))).ToList()) // start process
+                        foreach (StringStringStringObj aggregatedStep in CustomCommands.Where(n => n.String1 != null && n.String1.Contains("Aggregated") && !(n.String1.Contains("Save"))).ToList()) // start process
                         {
                             string tagV = aggregatedStep.String1;
                             switch (tagV)
