@@ -29,7 +29,7 @@ public partial class SalesDataInterfaceObj  : INotifyPropertyChanged
         var result = true;
 
         foreach (var fn in dimGroups)
-            if (!fn.headers.Any(hdr => hdr.matches.All(mtch => !string.IsNullOrEmpty(mtch) && (hdr.dimension != "Outlets" || !string.Equals(mtch, "ignore", StringComparison.OrdinalIgnoreCase)))))
+            if (!fn.headers.Any(hdr => hdr.matches.Count > 0 && hdr.matches.All(mtch => !string.IsNullOrEmpty(mtch) && (hdr.dimension != "Outlets" || !string.Equals(mtch, "ignore", StringComparison.OrdinalIgnoreCase)))))
                 result = false;
 
         return result;
