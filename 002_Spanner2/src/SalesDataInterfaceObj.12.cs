@@ -206,9 +206,9 @@ namespace Spanner2
                     }
                     else
                     {
-                        // Opened with write access, so a file locked by another program fails here
-                        // and is reported by the outer handler.
-                        SpreadsheetDocument dataDocument = SpreadsheetDocument.Open(FileNameX, true);
+                        // Opened read-only, since the workbook is only read; a file that cannot be
+                        // opened fails here and is reported by the outer handler.
+                        SpreadsheetDocument dataDocument = SpreadsheetDocument.Open(FileNameX, false);
 
                         try
                         {
@@ -287,10 +287,10 @@ namespace Spanner2
                                                 rData.Import = true;
                                             }
                                         }
+                                        dataSheets.Add(rData);
                                     }
-                                    // The result is added even when ImportSheet returned null, so
-                                    // dataSheets can hold null entries at this point.
-                                    dataSheets.Add(rData);
+                                    // Only non-null results are added, so dataSheets holds no null
+                                    // entries at this point.
                                     
                                     numImported++;
                                     // The sheet loop fills at most 90 percent of the progress bar.
