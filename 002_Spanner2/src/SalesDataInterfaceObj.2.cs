@@ -243,7 +243,7 @@ namespace Spanner2
             List<Tuple<int, int>> classificationColumnIndices = new List<Tuple<int, int>>();   //  tuples return a heading index and a column index		
             foreach (StringStringObj ssv in ClassificationColumns)
             {
-                if (!string.IsNullOrEmpty(ssv.String1) && clientAndCategory.ClassificationHeadings.Contains(ssv.String1) && !string.IsNullOrEmpty(ssv.String2))
+                if (!string.IsNullOrEmpty(ssv.String1) && clientAndCategory != null && clientAndCategory.ClassificationHeadings.Contains(ssv.String1) && !string.IsNullOrEmpty(ssv.String2))
                 {
                     // Only a column letter code of one to three letters, A to ZZZ, is accepted as
                     // a classification column position.
