@@ -135,7 +135,7 @@ namespace Spanner2
 								{
 									cis.Remove(cI);
 								}
-								else if (timeRowCol == 0 && cI[1] < 0)
+								else if (timeRowCol == 0 && cI[2] < 0)
 								{
 									cis.Remove(cI);
 								}
@@ -156,7 +156,7 @@ namespace Spanner2
 								{
 									cis.Remove(cI);
 								}
-								else if (timeRowCol > 0 && cI[1] < 0)
+								else if (timeRowCol > 0 && cI[2] < 0)
 								{
 									cis.Remove(cI);
 								}
@@ -222,7 +222,7 @@ namespace Spanner2
 											.Where(x => x.P.Count > 0)
 											.SelectMany(x => x.P)
 											.Select(x => x.Item1).ToList();
-										poins.Add(new Tuple<List<int>, int, int, int, int, string>(pris, indx2, outg[0], mog.Item2, outg[1], String.Empty));
+										poins.Add(new Tuple<List<int>, int, int, int, int, string>(pris, indx2, outg[0], mog.Item2, outg[2], String.Empty));
 									}
 								}
 						}
