@@ -127,7 +127,7 @@ namespace Spanner2
                 // The first pass pairs product code with import code, ignoring case. A code that
                 // appears several times on either side gives one pair for each combination.
                 List<MatchObj> lszzs = ((from pr in document.Products
-                                         join imp in ImportedProducts on pr.ID.ToLower() equals imp.ID.ToLower()
+                                         join imp in ImportedProducts on pr.ID.ToLower() equals imp.ID?.ToLower()
                                          select new MatchObj { Product = pr, ImportProduct = imp }).ToList());
 
 
@@ -152,7 +152,7 @@ namespace Spanner2
                     // The product UPC is compared with the import code, ignoring case. Every
                     // import with that code is paired with the product.
                     List<(ProductObj prod, List<ImportProductObj> imp)> ohzs = (from un in unmatchedSpanner
-                                                                         join imp in ImportedProducts on un.UPC.ToLower() equals imp.ID.ToLower()
+                                                                         join imp in ImportedProducts on un.UPC.ToLower() equals imp.ID?.ToLower()
                                                                          into YYYY
                                                                          where YYYY.Count() > 0
                                                                          select (prod: un, imp: YYYY.ToList())).ToList();
@@ -344,7 +344,7 @@ namespace Spanner2
                     // The import code is compared with the product UPC, ignoring case, and the
                     // import is paired with every product that shares that UPC.
                     List<(List<ProductObj> prod, ImportProductObj imp)> ohs = (from imp in unmatchedImports
-                                                                        join un in document.Products on imp.ID.ToLower() equals un.UPC.ToLower()
+                                                                        join un in document.Products on imp.ID?.ToLower() equals un.UPC.ToLower()
                                                                         into YYYY
                                                                         where YYYY.Count() > 0
                                                                         select (prod: YYYY.ToList(), imp: imp)).ToList();
