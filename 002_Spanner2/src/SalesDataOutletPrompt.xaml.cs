@@ -122,6 +122,11 @@ namespace Spanner2
                                 // The ComboBox Text binding is OneWay and the list does not
                                 // notify, so the new slot 0 value is pushed to the box explicitly.
                                 cBox.GetBindingExpression( ComboBox.TextProperty )?.UpdateTarget( );
+                                // The newest pick wins: any other row holding the same outlet is
+                                // blanked.
+                                CheckOutletMatchDuplicates( tpl );
+
+                                RefreshIcons( tpl );
                             }
 
                             GreeTickVisibility( );
