@@ -134,9 +134,9 @@ namespace Spanner2
             double contentHeight = (double)(y2-y)*visualExport.pageY/100;
             // Caps the line height so that at least three lines fit in the segment's content
             // height.
-            if (lineHeight/3 > contentHeight)
+            if (lineHeight*3 > contentHeight)
             {
-                lineHeight = contentHeight*3;
+                lineHeight = contentHeight/3;
             }
 
             // ySpent starts one line down, leaving room for the heading row.
