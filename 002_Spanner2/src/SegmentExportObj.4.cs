@@ -286,7 +286,7 @@ namespace Spanner2
             {
                 pt1 = new XPoint(x0 + fitting.Height * scalingFactor * fitting.sinAngleDown, y0 - scalingFactor * fitting.Y + fitting.Height * scalingFactor * fitting.cosAngleDown);
                 pt2 = new XPoint(x0+fitting.Height * scalingFactor * fitting.sinAngleDown + fitting.Depth * scalingFactor * fitting.cosAngleDown, y0 - fitting.Y * scalingFactor + fitting.Height * scalingFactor * fitting.cosAngleDown + fitting.Depth * scalingFactor * fitting.sinAngleDown);
-                pt3 = new XPoint(x0+fitting.Depth * scalingFactor * fitting.cosAngleDown, y0 + fitting.Y * scalingFactor + fitting.Depth * scalingFactor * fitting.sinAngleDown);
+                pt3 = new XPoint(x0+fitting.Depth * scalingFactor * fitting.cosAngleDown, y0 - fitting.Y * scalingFactor + fitting.Depth * scalingFactor * fitting.sinAngleDown);
                 pt4 = new XPoint(x0, y0 - scalingFactor * fitting.Y);
 
             }
@@ -380,8 +380,8 @@ namespace Spanner2
                     catch { } 
                 } 
             }
-            // The default outline is 6480 EMUs, while a given thickness is multiplied by 36000, so
-            // 1.5 becomes 54000.
+            // The default outline is 6480 EMUs, while a given thickness in points is multiplied by
+            // 12700, so 1.5 becomes 19050.
             int thickness = 36*180;
             if (Specifications.Any(sp => sp.String1 == "Thickness"))
             {
@@ -390,7 +390,7 @@ namespace Spanner2
                     double nbr;
                     if(double.TryParse(Specifications.First(sp => sp.String1 == "Thickness").String2, NumberStyles.Any, CultureInfo.InvariantCulture, out nbr))
                     {
-                        thickness = Convert.ToInt32(nbr * 36*1000);
+                        thickness = Convert.ToInt32(nbr * 12700);
                     }
                 }
             }
