@@ -143,7 +143,7 @@ namespace Spanner2
                 LineSpaceReduction = 20000,
                 FontScale = Convert.ToInt32(Math.Min(100000,
                     (int)(350000000 /
-                          Math.Sqrt(fontSize * fontSize * s.Length / area))))
+                          Math.Sqrt((double)fontSize * fontSize * s.Length / area))))
             };
 
             bodyProperties.Append(normalAutoFit);
