@@ -292,7 +292,7 @@ namespace Spanner2
                                 // The label comes from the position's drawing with a negative
                                 // facingType. These drawings are filtered out of drawing above but
                                 // carry the label.
-                                FrontOnDrawingObj fntObj = exp.Item1.frontOnDrawings.FirstOrDefault(fn => fn.facingType < 0);
+                                FrontOnDrawingObj fntObj = exp.Item1.frontOnDrawings.FirstOrDefault(fn => fn != null && fn.facingType < 0);
                                 double fntNam = fntObj == null ? 0 : fntObj.X + fntObj.Width / 2;
                                 // The label is placed only on the page whose range holds that
                                 // drawing's midpoint, so a position split across ranges is
