@@ -285,6 +285,7 @@ namespace Spanner2
                 }
                 if (CheckBox_PromptProductLibraryExport.IsChecked == true) Settings.Default.PromptProductLibraryExport = 1;
                 else Settings.Default.PromptProductLibraryExport = 0;
+                Settings.Default.Save();
                 if (Guid != Settings.Default.guid) Settings.Default.guid = Guid;
                 if (ASPSite != Settings.Default.aspSite) Settings.Default.aspSite = ASPSite;
             }
