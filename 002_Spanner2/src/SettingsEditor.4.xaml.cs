@@ -274,10 +274,9 @@ namespace Spanner2 {
 
                     if (csel.CheckList[15].Check)
                     {
-                        // The count here is the full list size while the lines below skip empty
-                        // preset strings. The header can therefore exceed the number of lines
-                        // written.
-                        settingsLines.Add("Points Of Sale:" + PresetPointsOfSale.Count);
+                        // The count here skips empty preset strings, as the lines below do, so
+                        // the header matches the number of lines written.
+                        settingsLines.Add("Points Of Sale:" + PresetPointsOfSale.Select(fn => fn.PresetString()).Where(fn => !string.IsNullOrEmpty(fn)).Count());
                         settingsLines.AddRange(PresetPointsOfSale.Select(fn => fn.PresetString()).Where(fn => !string.IsNullOrEmpty(fn)));
                     }
 
