@@ -428,8 +428,9 @@ public partial class ShelfEditor : Window
                         {
                             DoingObj doingObj = new DoingObj(EditShelf.Planogram.Doc) { doingAction = "Change Angle", referenceObject1 = referenceAngle, referenceObject2 = newAngleInt, referenceObject3 = referenceAngle2, targetObject = EditShelf, doingReference = referenceProperty };
                             doingObj.DoingDo(false);
-                            // Unlike the other edits, this one does not clear the redo list.
+                            // Like the other edits, this one clears the redo list.
                             Doings.Add(doingObj);
+                            ReDoings.Clear();
 
                             EditShelf.CallPropertyChanged("ObjectDescription");
                         }
