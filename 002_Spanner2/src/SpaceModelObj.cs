@@ -150,9 +150,9 @@ namespace Spanner2
 
         public SpaceModelObj Clone()
         {
-            // MeasureCode, TimeIndex and Incremental are not copied; the clone keeps the defaults
-            // for them.
-            var clone = new SpaceModelObj() { Name = Name };
+            // MeasureCode, TimeIndex and Incremental are copied along with the name.
+            var clone = new SpaceModelObj()
+            { Name = Name, MeasureCode = MeasureCode, TimeIndex = TimeIndex, Incremental = Incremental };
             foreach (var group in SpaceLawGroups)
             {
                 // LawType is assigned before the rules are added because it decides whether the
@@ -209,6 +209,7 @@ namespace Spanner2
         {
             // Precompute positions grouped by product once.
             var productGroups = planogram.Positions()
+                .Where(psn => psn.Product != null)
                 .GroupBy(psn => psn.Product)
                 .Select(g => new { Product = g.Key, Positions = g.ToList() })
                 .ToList();
