@@ -115,6 +115,7 @@ namespace Spanner2
                     if (Irreducible(segments[0])) return segments[0];
                     // A lone bracketed segment such as "(a+b)" is split again without its
                     // brackets.
+                    if (segments[0] == calcString) return null;
                     return CalculationSplit(segments[0]);
                 }
                 else if (segments.Count == 2)
@@ -129,10 +130,10 @@ namespace Spanner2
                 else
                 {
                     // we are looking for the combination operator; if there is a ternary :/?, then that's it
+                    // otherwise if there is comparator =/>/</ ≠/≥/≤, then that's it
                     // otherwise if there is a +/-, then that's it
                     // otherwise if there is x/, then that's it
                     // otherwise if there is a ^, then that's it
-                    // otherwise if there is comparator =/>/</ ≠/≥/≤, then that's it
                     int calcOpIndex = -1;
                     // IndexOf finds the first ':' and '?', not the last, despite the names.
                     // Ternary operators are split before any arithmetic, so they bind loosest.
@@ -140,17 +141,18 @@ namespace Spanner2
                     int lastQuestion = connectors.IndexOf('?');
                     if (lastColon > -1) calcOpIndex = lastColon;
                     else if (lastQuestion > -1) calcOpIndex = lastQuestion;
+                    else if (comparators.Any(fn => connectors.IndexOf(fn) > -1)) calcOpIndex = comparators.Select(fn => connectors.IndexOf(fn)).Where(fn => fn > -1).Max();
                     else
                     {
-                        int lastPlusMinus = connectors.IndexOf('+');
-                        int lastMinus = connectors.IndexOf('-');
-                        // Among + and - the later of the two first occurrences is used. "a-b+c-d"
-                        // splits at the '+', giving "a-b" and "c-d".
+                        int lastPlusMinus = connectors.LastIndexOf('+');
+                        int lastMinus = connectors.LastIndexOf('-');
+                        // Among + and - the last occurrence is used. "a-b+c-d"
+                        // splits at the final '-', giving "a-b+c" and "d".
                         if (lastPlusMinus > -1 || lastMinus > -1) calcOpIndex = Math.Max(lastPlusMinus, lastMinus);
                         else
                         {
-                            int lastProduct = connectors.IndexOf('*');
-                            int lastDivide = connectors.IndexOf('/');
+                            int lastProduct = connectors.LastIndexOf('*');
+                            int lastDivide = connectors.LastIndexOf('/');
                             if (lastProduct > -1 || lastDivide > -1) calcOpIndex = Math.Max(lastProduct, lastDivide);
                             else
                             {
@@ -158,9 +160,9 @@ namespace Spanner2
                                 if (lastCaret > -1) calcOpIndex = lastCaret;
                                 else
                                 {
-                                    // Comparators are tried only when no ternary, additive,
-                                    // multiplicative or '^' connector exists. Among them the
-                                    // latest first occurrence is the split point.
+                                    // Comparators are already chosen above whenever one exists,
+                                    // before any additive, multiplicative or '^' connector. Among
+                                    // them the latest first occurrence is the split point.
                                     if (comparators.Any(fn => connectors.IndexOf(fn) > -1)) calcOpIndex = comparators.Select(fn => connectors.IndexOf(fn)).Where(fn => fn > -1).Max();
                                 }
                             }
