@@ -1043,11 +1043,11 @@ namespace Spanner2 {
                             }
                             spl[0] = spl[0].Trim();
 
-                            // A "Level N" equality always uses All, even for "<>" or "!=". Only
-                            // property tests get None below.
+                            // A "Level N" test uses None for "<>" or "!=", and All otherwise, as
+                            // property tests do below.
                             if (spl[0].StartsWith("Level") && int.TryParse(spl[0].Substring(5).Trim(), out var level) && level > 0) {
                                 return new GroupRule {
-                                    Operator = GroupLogicOp.All,
+                                    Operator = equationNoBreadCrumbs.Contains("!=") || equationNoBreadCrumbs.Contains("<>") ? GroupLogicOp.None : GroupLogicOp.All,
                                     TestType = GroupTestType.Group,
                                     Index = level - 1,
                                     ExpectedValue = spl[1]
