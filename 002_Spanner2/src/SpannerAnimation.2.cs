@@ -35,9 +35,9 @@ public partial class SpannerAnimation : Window, INotifyPropertyChanged
             // least 1 high, so the bitmap never gets a zero height.
             var objHight = face.objectOf.typeIndex == 1 ? face.yIndex == 1 ? System.Math.Max(1d, (face.objectOf.Height - ((BayObj)face.objectOf).BaseHeight) / 1000d) : ((BayObj)face.objectOf).BaseHeight / 1000d
                                                         : face.yIndex == 1 ? System.Math.Max(1d, ((FittingObj)face.objectOf).Riser / 1000d) : face.objectOf.Height / 1000d;
-            // On the yIndex 1 face a bay's depth is its thickness, floored at 1 before scaling, so
-            // it can truncate to 0. A fitting's depth there is a fixed 4.
-            var objDepth = face.objectOf.typeIndex == 1 ? face.yIndex == 1 ? System.Math.Max(1L, ((BayObj)face.objectOf).Thickness) / 1000d : face.objectOf.Depth / 1000d
+            // On the yIndex 1 face a bay's depth is its thickness, floored at 1 after scaling, so
+            // it never truncates to 0. A fitting's depth there is a fixed 4.
+            var objDepth = face.objectOf.typeIndex == 1 ? face.yIndex == 1 ? System.Math.Max(1d, ((BayObj)face.objectOf).Thickness / 1000d) : face.objectOf.Depth / 1000d
                                                         : face.yIndex == 1 ? 4d : face.objectOf.Depth / 1000d;
 
             switch (face.side)
