@@ -358,6 +358,9 @@ namespace Spanner2
                                             break;
                                     }
                                 }
+                                facadeElement.Item2.UpdateFacePoints();
+                                facadeElement.Item2.UpdateFaceImageSources();
+                                facadeElement.Item2.UpdateFaceBrushes();
                             }
                         }
                     }
