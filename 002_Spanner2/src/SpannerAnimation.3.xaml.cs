@@ -64,6 +64,7 @@ namespace Spanner2
                                     // Units are sorted by Z + Z2, which orders them by the
                                     // midpoint of their Z range. Grid children added later paint
                                     // over earlier ones, so a higher midpoint is drawn on top.
+                                    g.Children.Clear();
                                     foreach (PointOfSaleObj pointOfSale in facade.Facades.Select(f => f.Item2)
                                                  .OrderBy(ps => ps.encapsulate.Z2 + ps.encapsulate.Z))
                                     {
@@ -164,7 +165,7 @@ namespace Spanner2
 
                                             Rectangle rect = new Rectangle()
                                                 { Height=height, Width=width2, Margin=new Thickness(x,y,0,0), VerticalAlignment=VerticalAlignment.Top, HorizontalAlignment=HorizontalAlignment.Left };
-                                            if (pointOfSale.PointOfSaleTopImage==null)
+                                            if (pointOfSale.PointOfSaleRightImage==null)
                                             {
                                                 rect.StrokeThickness = width * pointOfSale.BorderThickness / max;
                                                 try { rect.Stroke = new SolidColorBrush((Color)ColorConverter.ConvertFromString(pointOfSale.BorderColour)); } catch { }
@@ -172,7 +173,7 @@ namespace Spanner2
                                             }
                                             else
                                             {
-                                                rect.Fill = new ImageBrush(pointOfSale.PointOfSaleTopImage);
+                                                rect.Fill = new ImageBrush(pointOfSale.PointOfSaleRightImage);
                                             }
 
                                             g.Children.Add(rect);
@@ -205,9 +206,9 @@ namespace Spanner2
                                             double x = width * (pointOfSale.X - minx) / max;
                                             double width2 = width * pointOfSale.Width / max;
                                             double height = pointOfSale.cosAngleDown * width * pointOfSale.Height / max;
-                                            // The tilted face is raised by Depth * sinAngleDown
-                                            // from Y.
-                                            double y = width * ((pointOfSale.Y - pointOfSale.Depth * pointOfSale.sinAngleDown))/max;
+                                            // The tilted face's lower edge sits Depth * sinAngleDown
+                                            // below Y; its top is flipped from maxy.
+                                            double y = width * ((maxy - pointOfSale.Y + pointOfSale.Depth * pointOfSale.sinAngleDown))/max - height;
 
                                             Rectangle rect = new Rectangle()
                                                 { Height=height, Width=width2, Margin=new Thickness(x,y,0,0), VerticalAlignment=VerticalAlignment.Top, HorizontalAlignment=HorizontalAlignment.Left };
@@ -224,16 +225,16 @@ namespace Spanner2
 
                                             g.Children.Add(rect);
 
-                                            // Top / Bottom
+                                            // Top / Bottom: the top sits above the front, the bottom below it
                                             if (pointOfSale.AngleDown > 0)
-                                            {
-                                                y += height;
-                                                height = pointOfSale.sinAngleDown * width * pointOfSale.Depth / max;
-                                            }
-                                            else
                                             {
                                                 height = pointOfSale.sinAngleDown * width * pointOfSale.Depth / max;
                                                 y -= height;
+                                            }
+                                            else
+                                            {
+                                                y += height;
+                                                height = pointOfSale.sinAngleDown * width * pointOfSale.Depth / max;
                                             }
 
                                             // The top image belongs to a positive AngleDown and
