@@ -271,9 +271,10 @@ namespace Spanner2 {
                 FieldOfView = Ani.Frames[frameNo].fieldOfView;
                 // Only entries for frames after the last one processed and up to frameNo run, so
                 // skipping forward plays every skipped frame's removals and additions once.
-                // Removals run before additions so a model removed and re-added in the same span
-                // ends up present.
-                framesRemovals.Where(tpl => tpl.Item1 > prevFrame && tpl.Item1 <= frameNo).ToList().ForEach(tpl => {
+                // Frame by frame, removals run before additions, so a model removed and re-added
+                // in the same frame ends up present.
+                for (int f = prevFrame + 1; f <= frameNo; f++) {
+                framesRemovals.Where(tpl => tpl.Item1 == f).ToList().ForEach(tpl => {
                     if (ContainerUIElement3D_Animation.Children.Contains(tpl.Item2.ui3D)) {
                         ContainerUIElement3D_Animation.Children.Remove(tpl.Item2.ui3D);
                         if (frameExistingModels.Contains(tpl.Item2)) {
@@ -284,7 +285,7 @@ namespace Spanner2 {
                         framesRemovals.Remove(tpl);
                     }
                 });
-                framesAdditions.Where(tpl => tpl.Item1 > prevFrame && tpl.Item1 <= frameNo).ToList().ForEach(tpl => {
+                framesAdditions.Where(tpl => tpl.Item1 == f).ToList().ForEach(tpl => {
                     // A negative index means no fixed slot, so the model is appended at the end.
                     if (tpl.Item2.Item1 < 0) {
                         if (!ContainerUIElement3D_Animation.Children.Contains(tpl.Item2.Item2.ui3D)) {
@@ -355,6 +356,7 @@ namespace Spanner2 {
                     }
                     framesAdditions.Remove(tpl);
                 });
+                }
                 // Changes run for every frame in the span, in frame order, after models exist so
                 // they can act on the models just added.
                 for (int i = prevFrame + 1; i <= frameNo; i++) {
