@@ -192,6 +192,9 @@ namespace Spanner2
             if (gradient2 == gradient) // Parallel lines
                 return yIntercept == yIntercept2 && lineX1 > Math.Min(p1X, p2X) && lineX2 < Math.Max(p1X, p2X);
 
+            if (lineX1 == lineX2)
+                return (lineX1 > Math.Min(p1X, p2X) + 0.0001) && (lineX1 < Math.Max(p1X, p2X) - 0.0001);
+
             double intersectX = (yIntercept - yIntercept2) / (gradient2 - gradient);
 
             return (intersectX > Math.Min(p1X, p2X) + 0.0001) && (intersectX < Math.Max(p1X, p2X) - 0.0001);
@@ -204,11 +207,10 @@ namespace Spanner2
                 initialAngle += 2 * Math.PI;
             while (finalAngle < 0)
                 finalAngle += 2 * Math.PI;
-            // Differences above pi are reduced by pi, not taken from 2*pi. So headings that are
+            // Differences are taken modulo pi and then the shorter way round. So headings that are
             // opposite (difference pi) count as zero apart, and both directions of a line match.
-            if (Math.Abs(finalAngle - initialAngle) > Math.PI)
-                return Math.Abs(finalAngle - initialAngle) - Math.PI;
-            return Math.Abs(finalAngle - initialAngle);
+            double diff = Math.Abs(finalAngle - initialAngle) % Math.PI;
+            return Math.Min(diff, Math.PI - diff);
         }
         public static List<Tuple<int, int>> SimplyfyOpacityBoundaryPoints(System.Windows.Media.Imaging.BitmapSource bms, List<Tuple<int, int>> points)
         {
@@ -344,7 +346,7 @@ namespace Spanner2
             // Candidate offsets within a radius-5 diamond that have not been tried yet. Each is
             // kept only when the current pixel's opacity is at most zero and below the
             // candidate's, and the candidate's boundary magnitude exceeds 100.
-            var differntialOpacities = points.Where(pnt => !looked.Contains(pnt)).Select(pnt =>
+            var differntialOpacities = points.Select(off => new Tuple<int, int>(current.Item1 + off.Item1, current.Item2 + off.Item2)).Where(pnt => !looked.Contains(pnt)).Select(pnt =>
             new
             {
                 pnt,
@@ -406,7 +408,7 @@ namespace Spanner2
             // centre lies within pi counter-clockwise of the current position.
             double currentAngle = Math.Atan2(current.Item2 - pixelHeight / 2.0, current.Item1 - pixelWidth / 2.0);
             var variance = points.Select(tpl => new { pnt = tpl, angle = Math.Atan2(tpl.Item2 - pixelHeight / 2.0, tpl.Item1 - pixelWidth / 2.0) }).Where(fn =>
-            (fn.angle >= 0 && currentAngle >= 0 || fn.angle < 0 && currentAngle < 0) ? fn.angle>currentAngle && currentAngle + Math.PI > fn.angle : currentAngle<0? currentAngle + Math.PI > fn.angle : currentAngle - Math.PI < fn.angle).OrderBy(fn => Math.Pow(fn.pnt.Item1 - current.Item1, 2) + Math.Pow(fn.pnt.Item2 - current.Item2, 2)).ToList();
+            (fn.angle >= 0 && currentAngle >= 0 || fn.angle < 0 && currentAngle < 0) ? fn.angle>currentAngle && currentAngle + Math.PI > fn.angle : currentAngle<0? currentAngle + Math.PI > fn.angle : currentAngle - Math.PI > fn.angle).OrderBy(fn => Math.Pow(fn.pnt.Item1 - current.Item1, 2) + Math.Pow(fn.pnt.Item2 - current.Item2, 2)).ToList();
             if (variance.Count > 0)
             {
                 return variance.First().pnt;
