@@ -214,7 +214,7 @@ namespace Spanner2
                     folders.Add(d);
                     if (recurse) 
                     {
-                        folders.AddRange(SubFolders(d, true));
+                        folders.AddRange(SubFolders(d + "*", true));
                     }
                 }
             }
