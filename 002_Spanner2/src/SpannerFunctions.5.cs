@@ -326,10 +326,10 @@ namespace Spanner2
                     if (double.IsNaN(setMax))
                         sections = Math.Ceiling(largestValue / r) - Math.Floor(smallestValue / r);
                     else
-                        sections = (largestValue / r) - Math.Floor(smallestValue / r);
+                        sections = (setMax / r) - Math.Floor(smallestValue / r);
                 }
                 else if (double.IsNaN(setMax))
-                    sections = Math.Ceiling(largestValue / r) - (smallestValue / r);
+                    sections = Math.Ceiling(largestValue / r) - (setMin / r);
                 else sections = (setMax - setMin) / r;
 
                 // Fewer sections give a finer step. Under 2 divides by 10, exactly 2 by 5, and
