@@ -1007,6 +1007,27 @@ namespace Spanner2
         }
 
         /// <summary>
+        /// Removes spaces outside quoted text constants, keeping spaces within quotes.
+        /// </summary>
+        private static string RemoveUnquotedSpaces(string text)
+        {
+            var result = new StringBuilder();
+            bool inQuotes = false;
+            foreach (char ch in text)
+            {
+                if (ch == '\"')
+                {
+                    inQuotes = !inQuotes;
+                }
+                if (ch != ' ' || inQuotes)
+                {
+                    result.Append(ch);
+                }
+            }
+            return result.ToString();
+        }
+
+        /// <summary>
         /// Transforms an matrix notation command string into a nested tree format object, with 3 nodes per level (Left navigation, 
         /// Right navigation, and Operator).
         /// </summary>
@@ -1015,7 +1036,7 @@ namespace Spanner2
         {
             // Two character comparisons become single symbols so later splitting handles each
             // operator as one character; "==" becomes "=".
-            var calcList = calcString.Replace(" ", string.Empty).Replace("!=", "≠").Replace("==", "=").Replace(">=", "≥").Replace("<=", "≤").ToCharArray().ToList();
+            var calcList = RemoveUnquotedSpaces(calcString).Replace("!=", "≠").Replace("==", "=").Replace(">=", "≥").Replace("<=", "≤").ToCharArray().ToList();
             if (calcList.Count == 0)
             {
                 return null;
