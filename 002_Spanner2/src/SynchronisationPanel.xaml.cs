@@ -130,6 +130,7 @@ namespace Spanner2
           if ((jb.Tag != null) && (jb.Tag is int)) {
             int index = (int)jb.Tag;
             SyncItem(index);
+            stopMe = false;
           }
         }
       } catch (Exception ex) { MainWindow.SharedApp.ProcessError(ex); }
@@ -146,6 +147,7 @@ namespace Spanner2
         }
         SyncItem(i);
       }
+      stopMe = false;
       if (Auto) {
         // In automatic mode the window closes itself once every row has run or the run was
         // cancelled.
