@@ -252,9 +252,8 @@ namespace Spanner2
                             if (rectangle.Tag is string str)
                             {
                                 // Tags on the pictures are 1 to 6 and match SetImage's side
-                                // numbers. The rectangle tags are 0 to 5, so a load aimed at a
-                                // rectangle would be one side lower.
-                                indx = Convert.ToInt32(str);
+                                // numbers. The rectangle tags are 0 to 5, so one is added.
+                                indx = Convert.ToInt32(str) + 1;
                             }
                         }
                         else if (contextMenu.PlacementTarget is Image image)
@@ -291,7 +290,7 @@ namespace Spanner2
                         {
                             if (rectangle.Tag is string str)
                             {
-                                indx = Convert.ToInt32(str);
+                                indx = Convert.ToInt32(str) + 1;
                             }
                         }
                         else if (contextMenu.PlacementTarget is Image image)
