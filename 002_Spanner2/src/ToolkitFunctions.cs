@@ -480,7 +480,7 @@ namespace Spanner2
             int n = xes.Count;
             double sumX = 0, sumY = 0, sumXY = 0, sumXX = 0;
 
-            for (int i = 0; i < n; i++)
+            for (int i = 0; i < xes.Count; i++)
             {
                 if (double.IsFinite(xes[i]) && double.IsFinite(ys[i]))
                 {
@@ -489,6 +489,7 @@ namespace Spanner2
                     sumXY += xes[i] * ys[i];
                     sumXX += xes[i] * xes[i];
                 }
+                else n--;
             }
 
             double denominator = n * sumXX - sumX * sumX;
