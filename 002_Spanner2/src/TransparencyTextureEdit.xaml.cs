@@ -532,12 +532,12 @@ public partial class TransparencyTextureEdit : Window, INotifyPropertyChanged
             var shp = new ShapeObj()
             {
                 // We need to scale the heights 1/10000
-                ExampleHeight = imageCode.Contains("case", StringComparison.OrdinalIgnoreCase) ? product.CaseHeight :
-                            (imageCode.Contains("tray", StringComparison.OrdinalIgnoreCase) ? product.TrayHeight : product.Height) / 10000.0,
-                ExampleWidth = imageCode.Contains("case", StringComparison.OrdinalIgnoreCase) ? product.CaseWidth :
-                            (imageCode.Contains("tray", StringComparison.OrdinalIgnoreCase) ? product.TrayWidth : product.Width) / 10000.0,
-                ExampleDepth = imageCode.Contains("case", StringComparison.OrdinalIgnoreCase) ? product.CaseDepth :
-                            (imageCode.Contains("tray", StringComparison.OrdinalIgnoreCase) ? product.TrayDepth : product.Depth) / 10000.0,
+                ExampleHeight = (imageCode.Contains("case", StringComparison.OrdinalIgnoreCase) ? product.CaseHeight :
+                            (imageCode.Contains("tray", StringComparison.OrdinalIgnoreCase) ? product.TrayHeight : product.Height)) / 10000.0,
+                ExampleWidth = (imageCode.Contains("case", StringComparison.OrdinalIgnoreCase) ? product.CaseWidth :
+                            (imageCode.Contains("tray", StringComparison.OrdinalIgnoreCase) ? product.TrayWidth : product.Width)) / 10000.0,
+                ExampleDepth = (imageCode.Contains("case", StringComparison.OrdinalIgnoreCase) ? product.CaseDepth :
+                            (imageCode.Contains("tray", StringComparison.OrdinalIgnoreCase) ? product.TrayDepth : product.Depth)) / 10000.0,
                 Description = $"Front flat shape for {product.ID} {product.UPC} {product.Name}",
                 ID = $"{product.ID}_{imageCode}"
             };
@@ -1161,8 +1161,8 @@ public partial class TransparencyTextureEdit : Window, INotifyPropertyChanged
 
                     var minX = Math.Min(bms.PixelWidth - 1, Math.Max(0, (int)Math.Round((bms.PixelWidth - 1) * Points.Min(p => p.X))));
                     var maxX = Math.Min(bms.PixelWidth - 1, Math.Max(0, (int)Math.Round((bms.PixelWidth - 1) * Points.Max(p => p.X))));
-                    var maxY = Math.Min(bms.PixelHeight - 1, Math.Max(0, (int)Math.Round((bms.PixelHeight - 1) * (1.0f - Points.Max(p => p.Y)))));
-                    var minY = Math.Min(bms.PixelHeight - 1, Math.Max(0, (int)Math.Round((bms.PixelHeight - 1) * (1.0f - Points.Min(p => p.Y)))));
+                    var maxY = Math.Min(bms.PixelHeight - 1, Math.Max(0, (int)Math.Round((bms.PixelHeight - 1) * (1.0f - Points.Min(p => p.Y)))));
+                    var minY = Math.Min(bms.PixelHeight - 1, Math.Max(0, (int)Math.Round((bms.PixelHeight - 1) * (1.0f - Points.Max(p => p.Y)))));
 
                     // A triangle with no width or height in pixels gets no image.
                     if (maxX > minX && maxY > minY)
