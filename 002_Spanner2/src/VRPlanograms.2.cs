@@ -101,6 +101,7 @@ namespace Spanner2 {
                             // in 375 characters.
                             var eml = emSz.Select((x, n) => new { e = x.e, s = x.s, c = emSz.Where((x, n2) => n2 < n).Sum(x => x.s) + n + x.s }).ToList();
                             var t1 = string.Join(" ", eml.Where(fn => fn.c <= 375).Select(fn => fn.e));
+                            newvalue = t1;
                             if (!string.IsNullOrEmpty(t1)) {
                                 testvalue = ToolkitFunctions.En(t1, true, Spanner2.Properties.Settings.Default.guid);
                                 // The encoded list must also fit in 500 characters. A longer
