@@ -254,12 +254,11 @@ namespace Spanner2
                     // The fallbacks repeat the setter rules: only finite values above zero count
                     // as set.
                     double h = double.IsFinite(height) && height > 0 ? height : 5.0;
-                    double w = double.IsFinite(width) && width > 0 ? width : 5.0;
-                    double d = double.IsFinite(depth) && depth > 0 ? depth : 5.0;
+                    double w = double.IsFinite(width) && width > 0 ? width : 50.0;
+                    double d = double.IsFinite(depth) && depth > 0 ? depth : 70.0;
                     // Packs height, width and depth as three 4-byte floats (12 bytes), which
-                    // encode to exactly 16 base64 characters with no padding. Unlike the Height,
-                    // Width and Depth getters, an unset dimension falls back to 5.0 here, not 50
-                    // or 70.
+                    // encode to exactly 16 base64 characters with no padding. As in the Height,
+                    // Width and Depth getters, an unset dimension falls back to 5.0, 50 or 70.
                     return Convert.ToBase64String((new List<float>() { Convert.ToSingle(h), Convert.ToSingle(w), Convert.ToSingle(d) }).SelectMany(f => BitConverter.GetBytes(f)).ToArray()).Replace("/", "_").Replace("+", "-").Replace("=", String.Empty);
                 }
                 set
@@ -391,7 +390,7 @@ namespace Spanner2
                 VRViewObj c = new VRViewObj();
                 c.id = newID;
                 c.description = newDescription;
-                // Copying through Size also turns any unset dimension into 5.0.
+                // Copying through Size also turns any unset dimension into its default.
                 c.Size = Size;
                 c.password = password;
                 c.visibleTo = VisibleTo;
