@@ -109,14 +109,14 @@ namespace Spanner2
                     string s = Rotations.Length % 4 == 0 ? Rotations : Rotations + new string('=', 4 - (Rotations.Length % 4));
                     var bytes = Convert.FromBase64String(s.Replace("-", "+", StringComparison.Ordinal).Replace("_", "/", StringComparison.Ordinal));
                     double v = value;
-                    // These loops bring the angle into the range -360 to 360 inclusive before
-                    // scaling. For example, 725 becomes 5 and -400 becomes -40, while exactly 360
-                    // or -360 is kept as it is.
-                    while (v < -360)
+                    // These loops bring the angle into the range -180 to 180 inclusive before
+                    // scaling. For example, 725 becomes 5 and -400 becomes -40, while exactly 180
+                    // or -180 is kept as it is.
+                    while (v < -180)
                     {
                         v += 360;
                     }
-                    while (v > 360)
+                    while (v > 180)
                     {
                         v -= 360;
                     }
@@ -145,11 +145,11 @@ namespace Spanner2
                     string s = Rotations.Length % 4 == 0 ? Rotations : Rotations + new string('=', 4 - (Rotations.Length % 4));
                     var bytes = Convert.FromBase64String(s.Replace("-", "+", StringComparison.Ordinal).Replace("_", "/", StringComparison.Ordinal));
                     double v = value;
-                    while (v < -360)
+                    while (v < -180)
                     {
                         v += 360;
                     }
-                    while (v > 360)
+                    while (v > 180)
                     {
                         v -= 360;
                     }
@@ -176,11 +176,11 @@ namespace Spanner2
                     string s = Rotations.Length % 4 == 0 ? Rotations : Rotations + new string('=', 4 - (Rotations.Length % 4));
                     var bytes = Convert.FromBase64String(s.Replace("-", "+", StringComparison.Ordinal).Replace("_", "/", StringComparison.Ordinal));
                     double v = value;
-                    while (v < -360)
+                    while (v < -180)
                     {
                         v += 360;
                     }
-                    while (v > 360)
+                    while (v > 180)
                     {
                         v -= 360;
                     }
