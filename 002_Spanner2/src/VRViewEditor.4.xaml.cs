@@ -86,8 +86,8 @@ public partial class VRViewEditor : System.ComponentModel.INotifyPropertyChanged
 									{
 										if (double.TryParse(tbx.Text.Trim().Replace("°", string.Empty), out double newNum))
 										{
-											while (newNum > 360.0) newNum -= 360.0;
-											while (newNum < -360.0) newNum += 360.0;
+											while (newNum > 180.0) newNum -= 360.0;
+											while (newNum < -180.0) newNum += 360.0;
 
 											if (newNum != dbl)
 											{
@@ -97,7 +97,7 @@ public partial class VRViewEditor : System.ComponentModel.INotifyPropertyChanged
 												List<short> shrts = Enumerable.Range(0, byts.Length / 2).Select(i => BitConverter.ToInt16(byts, i * 2)).ToList();
 												// Rotations are stored as Int16 hundredths of a
 												// degree, so 12.34° is saved as 1234. After wrapping
-												// into -360..360 the largest value is 36000, which
+												// into -180..180 the largest value is 18000, which
 												// fits in a short. The last letter of the property
 												// name (X, Y or Z) picks the slot.
 												shrts["XYZ".IndexOf(bde.ResolvedSourcePropertyName.Last().ToString())] = Convert.ToInt16(newNum * 100.0);
@@ -337,8 +337,16 @@ public partial class VRViewEditor : System.ComponentModel.INotifyPropertyChanged
 				}
 			}
 		}
-		catch
+		catch (Exception ex)
 		{
+			System.Windows.Application.Current.Dispatcher.Invoke(() =>
+			{
+				foreach (string name in new[] { nameof(VRPlanograms.PrimitiveObj.Type), nameof(VRPlanograms.PrimitiveObj.Src), nameof(VRPlanograms.PrimitiveObj.X), nameof(VRPlanograms.PrimitiveObj.Y), nameof(VRPlanograms.PrimitiveObj.Z), nameof(VRPlanograms.PrimitiveObj.Height), nameof(VRPlanograms.PrimitiveObj.Width), nameof(VRPlanograms.PrimitiveObj.Depth), nameof(VRPlanograms.PrimitiveObj.RotateX), nameof(VRPlanograms.PrimitiveObj.RotateY), nameof(VRPlanograms.PrimitiveObj.RotateZ), nameof(VRPlanograms.PrimitiveObj.Radius), nameof(VRPlanograms.PrimitiveObj.Radius2), nameof(VRPlanograms.PrimitiveObj.RepeatX), nameof(VRPlanograms.PrimitiveObj.RepeatY), nameof(VRPlanograms.PrimitiveObj.Color9) })
+				{
+					primitive.CallPropertyChanged(name);
+				}
+			});
+			MainWindow.SharedApp.ProcessError(ex);
 		}
 		// Wait is cleared only if it is still set, and this runs even after an exception.
 		if (wait)
