@@ -593,10 +593,7 @@ namespace Spanner2
                             // delete included, is committed to the document and the window closes.
                             if (doFunction == "BayDelete")
                             {
-                                foreach (DoingObj d in Undos)
-                                    EditBay.Planogram.Doc.AddUndo(d);
-
-                                this.Close();
+                                GreenTick_Click(sender, e);
                             }
                         }
                     }

@@ -225,11 +225,13 @@ public static class ExcelWriter
                     // higher column and the new cell is inserted before it.
                     if (existingColumn > column) { following2 = existing; break; }
                 }
+                // The calculation chain would still list a formula that is removed or replaced, so
+                // it goes and Excel rebuilds it.
+                if (cell?.CellFormula != null && workbookPart.CalculationChainPart != null)
+                    workbookPart.DeletePart(workbookPart.CalculationChainPart);
                 if (write.Kind == Kind.Clear)
                 {
                     // Only the target cell is removed; its row stays even when it becomes empty.
-                    if (cell?.CellFormula != null && workbookPart.CalculationChainPart != null)
-                        workbookPart.DeletePart(workbookPart.CalculationChainPart);
                     cell?.Remove();
                     result.Cleared++;
                     continue;
@@ -241,10 +243,6 @@ public static class ExcelWriter
                 }
                 // A cell that already holds something gets it replaced entirely, formula and
                 // inline string included.
-                // The calculation chain would still list a formula that is removed, so it goes and
-                // Excel rebuilds it.
-                if (cell.CellFormula != null && workbookPart.CalculationChainPart != null)
-                    workbookPart.DeletePart(workbookPart.CalculationChainPart);
                 cell.CellFormula?.Remove();
                 cell.InlineString?.Remove();
                 switch (write.Kind)
