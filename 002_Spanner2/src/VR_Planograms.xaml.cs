@@ -78,7 +78,7 @@ namespace Spanner2
 					}).ToList();
 
 				// Bounds are divided by 1,000,000, the same scale used for primitive positions.
-				// primitives.First() throws on an empty list, and the outer catch then swallows
+				// primitives.First() throws on an empty list, and the outer catch then reports
 				// it.
 				PrimitiveGroupObj grp = new()
 				{
@@ -222,10 +222,11 @@ namespace Spanner2
 					}
 				}
 			}
-			catch
+			catch (Exception ex)
 			{
+				MainWindow.SharedApp.ProcessError(ex);
 			}
-			// Wait is cleared on every path, including after an exception is swallowed.
+			// Wait is cleared on every path, including after an exception is reported.
 			if (wait) { Wait = false; }
 		}
 
@@ -261,7 +262,7 @@ namespace Spanner2
 						y -= (double)(point.sinAngleDown * point.Depth / 1000000);
 						y -= (double)(point.Height) * (1 - point.cosAngleDown) / 2000000;
 						z -= (double)(point.Depth) * (1 - point.cosAngleDown) / 1000000;
-						z += (double)(point.Height) * (1 - point.sinAngleDown) / 2000000;
+						z += (double)(point.Height) * point.sinAngleDown / 2000000;
 					}
 					output.Add(new PrimitiveObj
 					{
@@ -521,8 +522,13 @@ namespace Spanner2
 					});
 				}
 			}
-			catch
+			catch (Exception ex)
 			{
+				Application.Current.Dispatcher.Invoke(() =>
+				{
+					pg.CallPropertyChanged(col);
+				});
+				MainWindow.SharedApp.ProcessError(ex);
 			}
 			if (wait) { Wait = false; }
 		}
