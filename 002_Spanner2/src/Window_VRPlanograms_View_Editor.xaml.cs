@@ -44,9 +44,9 @@ namespace Spanner2
                         vrPlanogramsView.PrimitiveGroups!.Add(primitiveGroup);
                 }
                 else
-                    await response.Content.ReadAsStringAsync();
+                    MainWindow.SharedApp.ProcessError(response.StatusCode + " " + await response.Content.ReadAsStringAsync());
             }
-            catch { }
+            catch (Exception ex) { MainWindow.SharedApp.ProcessError(ex); }
             // wait is cleared only if it is still set, so another operation that already reset it
             // is left alone.
             if (wait) Wait = false;
