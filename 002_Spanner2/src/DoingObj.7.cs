@@ -220,10 +220,11 @@ namespace Spanner2
                 case "Fitting Top":
                 case "Shelf Riser":
                 case "Fitting Bottom":
+                case "Fitting Back":
 
                     // The position in this array is the image dictionary key, so the order must
-                    // match AddImage's list. "Fitting Back" is not handled in this method.
-                    index = Array.IndexOf(new string[] { "Shelf Riser", "Fitting Front", "Fitting Right", "Fitting Top", "Fitting Bottom", "Fitting Left" }, doingReference);
+                    // match AddImage's list.
+                    index = Array.IndexOf(new string[] { "Shelf Riser", "Fitting Front", "Fitting Right", "Fitting Top", "Fitting Bottom", "Fitting Left", "Fitting Back" }, doingReference);
 
                     if (asUndo)
                     {
@@ -262,10 +263,11 @@ namespace Spanner2
                 case "Base Front":
                 case "Base Right":
                 case "Base Left":
+                case "Base Back":
 
-                    // Bay face keys: "Bay Back" is 0 up to "Base Left" at 5; the order must match
+                    // Bay face keys: "Bay Back" is 0 up to "Base Back" at 6; the order must match
                     // AddImage.
-                    index = Array.IndexOf(new string[] { "Bay Back", "Base Front", "Base Right", "Base Top", "Base Bottom", "Base Left" }, doingReference);
+                    index = Array.IndexOf(new string[] { "Bay Back", "Base Front", "Base Right", "Base Top", "Base Bottom", "Base Left", "Base Back" }, doingReference);
 
                     if (asUndo)
                     {
@@ -418,7 +420,7 @@ namespace Spanner2
                 case "Shelf Riser":
                 case "Fitting Bottom":
 
-                    // Same key order as DeleteImage, plus "Fitting Back" at key 6.
+                    // Same key order as DeleteImage, with "Fitting Back" at key 6.
                     index = Array.IndexOf(new string[] { "Shelf Riser", "Fitting Front", "Fitting Right", "Fitting Top", "Fitting Bottom", "Fitting Left", "Fitting Back" }, doingReference);
 
                     if (asUndo)
@@ -460,8 +462,9 @@ namespace Spanner2
                 case "Base Front":
                 case "Base Right":
                 case "Base Left":
+                case "Base Back":
 
-                    index = Array.IndexOf(new string[] { "Bay Back", "Base Front", "Base Right", "Base Top", "Base Bottom", "Base Left"}, doingReference);
+                    index = Array.IndexOf(new string[] { "Bay Back", "Base Front", "Base Right", "Base Top", "Base Bottom", "Base Left", "Base Back" }, doingReference);
 
                     if (asUndo)
                     {

@@ -2442,7 +2442,7 @@ namespace Spanner2
             {
                 return 0;
             }
-            else if (imageContext == "Back")
+            else if (imageContext.EndsWith("Back"))
             {
                 return 6;
             }

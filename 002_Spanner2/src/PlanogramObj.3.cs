@@ -583,7 +583,7 @@ namespace Spanner2
 							// The position of a name in these arrays is the key used in
 							// ImagesDictionary, so the order of the entries must not change.
 							string[] fittingImages = new string[] { "Shelf Riser", "Fitting Front", "Fitting Right", "Fitting Top", "Fitting Bottom", "Fitting Left", "Fitting Back" };
-							string[] bayImages = new string[] { "Bay Back", "Base Front", "Base Right", "Base Top", "Base Bottom", "Base Left" };
+							string[] bayImages = new string[] { "Bay Back", "Base Front", "Base Right", "Base Top", "Base Bottom", "Base Left", "Base Back" };
 							string[] positImages = new string[] { "Not Used", "Point_of_Sale Front", "Point_of_Sale Right", "Point_of_Sale Top", "Point_of_Sale Bottom", "Point_of_Sale Left", "Point_of_Sale Back" };
 							if (fittingImages.Contains(lastDoing.doingReference) || bayImages.Contains(lastDoing.doingReference) || positImages.Contains(lastDoing.doingReference))
 							{ //if undoing image deletion - try adding the old image if there is one

@@ -327,12 +327,12 @@ namespace Spanner2
         {
             if (imageDetails.TypeIndex == 1)
             {
-                string[] indexNames = new string[] { "Bay Back", "Base Front", "Base Right", "Base Top", "Base Bottom", "Base Left" };
+                string[] indexNames = new string[] { "Bay Back", "Base Front", "Base Right", "Base Top", "Base Bottom", "Base Left", "Base Back" };
                 if (imageDetails.keyIndex > -1 && imageDetails.keyIndex < indexNames.Length) { return indexNames[imageDetails.keyIndex]; }
             }
             else if (imageDetails.TypeIndex == 2)
             {
-                string[] indexNames = new string[] { "Shelf Riser", "Fitting Front", "Fitting Right", "Fitting Top", "Fitting Bottom", "Fitting Left" };
+                string[] indexNames = new string[] { "Shelf Riser", "Fitting Front", "Fitting Right", "Fitting Top", "Fitting Bottom", "Fitting Left", "Fitting Back" };
                 if (imageDetails.keyIndex > -1 && imageDetails.keyIndex < indexNames.Length) { return indexNames[imageDetails.keyIndex]; }
             }
             else if (imageDetails.TypeIndex == 4)
