@@ -303,8 +303,8 @@ namespace Spanner2
 
         /// <summary>
         /// SelectProduct wraps a document product with the dialog's per-row flags. Master marks the
-        /// merge target and Merge marks a product to fold into it. Each setter resets the other
-        /// flag.
+        /// merge target and Merge marks a product to fold into it. Setting either flag clears the
+        /// other.
         /// </summary>
         public class SelectProduct : INotifyPropertyChanged
             {
@@ -315,9 +315,9 @@ namespace Spanner2
                     PropertyChanged.Invoke(this, new PropertyChangedEventArgs(propertyName));
                 }
             private bool master;
-            public bool Master { get => master; set { master = value; if(merge) Merge = false; NotifyPropertyChanged("Master"); } }
+            public bool Master { get => master; set { master = value; if(value && merge) Merge = false; NotifyPropertyChanged("Master"); } }
             private bool merge;
-            public bool Merge { get => merge; set { merge = value; if(master) Master = false; NotifyPropertyChanged("Merge"); } }
+            public bool Merge { get => merge; set { merge = value; if(value && master) Master = false; NotifyPropertyChanged("Merge"); } }
             public ProductObj Product { get; set; }
             }
         }
