@@ -442,14 +442,14 @@ namespace Spanner2
                         
                         // Selected merchandising rules are appended to the system instructions
                         // only when any are set.
-                        var x = Settings.Default.AIMerchandisingRules.Count > 0 ? $"\n\nMerchandising Rules:\n{SpannerApp.AIMerchandisingRules[SpannerApp.SelectedAIRuleIndex].String2}" : string.Empty;
+                        var rulesText = Settings.Default.AIMerchandisingRules.Count > 0 ? $"\n\nMerchandising Rules:\n{SpannerApp.AIMerchandisingRules[SpannerApp.SelectedAIRuleIndex].String2}" : string.Empty;
                         // If the assembly has no version, the fixed fallback string is reported
                         // instead.
-                        var y = $"{SpannerApp.galteDexentMetadata.SystemInstructions}{x}\n\nThe user is running Spanner Version: {Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "2.4.1.3"}";
+                        var instructions = $"{SpannerApp.galteDexentMetadata.SystemInstructions}{rulesText}\n\nThe user is running Spanner Version: {Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "2.4.1.3"}";
 
                         await RespondAsync(new
                         {
-                            systemInstructions = y,
+                            systemInstructions = instructions,
                             tools = SpannerApp.galteDexentMetadata.Tools.Select(t => t.SchemaOnRequest
                                                                                     ? (object)new { t.Name, t.Toolset, t.Description, SchemaOnRequest = true }     // no schema
                                                                                     : new { t.Name, t.Toolset, t.Description, Parameters = t.InputSchema }),

@@ -268,7 +268,7 @@ namespace Spanner2
 				List<CoverageSegmentTotals> rows = CoverageRanging.SegmentTotals(model, doc, result, range2);
 				foreach (CoverageSegmentTotals row in rows)
 				{
-					lines.Add($"{fln(row.Name)}\t{row.Products}\t{row.InRange}\t{SubsAmount(row.AllSales)}\t{SubsAmount(row.InRangeSales)}\t{SubsAmount(row.PickedUp)}\t{SubsAmount(row.Lost)}\t{SubsAmount(row.RangeSales)}\t{Share(row.RangeSales, row.AllSales)}"
+					lines.Add($"{SegmentLabel(row.Name)}\t{row.Products}\t{row.InRange}\t{SubsAmount(row.AllSales)}\t{SubsAmount(row.InRangeSales)}\t{SubsAmount(row.PickedUp)}\t{SubsAmount(row.Lost)}\t{SubsAmount(row.RangeSales)}\t{Share(row.RangeSales, row.AllSales)}"
 					          + space?.RowText(p => model.Segments.Any(seg => seg.Name == row.Name && seg.Covers(p))));
 				}
 
@@ -291,8 +291,8 @@ namespace Spanner2
 			string Row(CoverageBalanceRow row, bool total)
 			{
 				return $"{(total ? "Total" : row.Name.Length == 0 ? "(no segment)" : row.Name)}\t{row.Products}\t{row.InRange}\t{SubsAmount(row.AllSales)}"
-				       + $"\t{Share(row.RangeSales, row.AllSales)}\t{Share(row.Gain, row.OutSales)}\t{flp(total && double.IsFinite(row.GainRatio) ? 1d : row.GainIndex)}"
-				       + $"\t{Share(row.Loss, row.InSales)}\t{flp(total && double.IsFinite(row.LossRatio) ? 1d : row.LossIndex)}\t{row.LeftOut}";
+				       + $"\t{Share(row.RangeSales, row.AllSales)}\t{Share(row.Gain, row.OutSales)}\t{IndexText(total && double.IsFinite(row.GainRatio) ? 1d : row.GainIndex)}"
+				       + $"\t{Share(row.Loss, row.InSales)}\t{IndexText(total && double.IsFinite(row.LossRatio) ? 1d : row.LossIndex)}\t{row.LeftOut}";
 			}
 
 			if (content == "Balance")
@@ -366,11 +366,11 @@ namespace Spanner2
 				          + (space != null ? "\tMerchandising index\tOther products' merchandising\tWith space model" : string.Empty));
 				foreach (ProductObj product in products.Take(limit))
 				{
-					lines.Add($"{product.ID}\t{product.Name}\t{fln(model.Segments.FirstOrDefault(seg => seg.Covers(product))?.Name)}\t{(range2.Contains(product) ? "Yes" : "No")}"
+					lines.Add($"{product.ID}\t{product.Name}\t{SegmentLabel(model.Segments.FirstOrDefault(seg => seg.Covers(product))?.Name)}\t{(range2.Contains(product) ? "Yes" : "No")}"
 					          + $"\t{SubsAmount(result.BaseSales[product])}"
 					          + $"\t{AiProductSubstitutes(doc, model, product, ref substituteIndex)}"
 					          + $"\t{(range2.Contains(product) ? SubsAmount(result.Predicted[product]) : string.Empty)}\t{SubsAmount(result.Incremental[product])}"
-					          + $"\t{flp(next.Index(product))}\t{aiRateOfSaleNote(product)}"
+					          + $"\t{IndexText(next.Index(product))}\t{aiRateOfSaleNote(product)}"
 					          + (space != null
 						             ? space.Predicted.ContainsKey(product)
 							               ? $"\t{space.Index[product].ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)}\t{SubsAmount(space.FromOthers[product])}\t{SubsAmount(space.Predicted[product])}"
@@ -396,7 +396,7 @@ namespace Spanner2
 			lines.Add("ID\tName\tSegment\tRate of sale\tPredicted\tRange loses\tAs share of its rate of sale\tBalance index\tRate of sale note");
 			foreach (CoverageCandidate candidate in removals2.Take(limit))
 			{
-				lines.Add($"{candidate.Product.ID}\t{candidate.Product.Name}\t{fln(candidate.Segment)}\t{SubsAmount(candidate.RateOfSale)}\t{SubsAmount(candidate.Predicted)}\t{SubsAmount(candidate.Change)}\t{Share(candidate.Change, candidate.RateOfSale)}\t{flp(next.Index(candidate.Product))}\t{aiRateOfSaleNote(candidate.Product)}");
+				lines.Add($"{candidate.Product.ID}\t{candidate.Product.Name}\t{SegmentLabel(candidate.Segment)}\t{SubsAmount(candidate.RateOfSale)}\t{SubsAmount(candidate.Predicted)}\t{SubsAmount(candidate.Change)}\t{Share(candidate.Change, candidate.RateOfSale)}\t{IndexText(next.Index(candidate.Product))}\t{aiRateOfSaleNote(candidate.Product)}");
 			}
 
 			// Removals is empty only when nothing is in range, which is what this message assumes.
@@ -409,7 +409,7 @@ namespace Spanner2
 			lines.Add("ID\tName\tSegment\tRate of sale\tRange gains\tAs share of its rate of sale\tBalance index\tRate of sale note");
 			foreach (CoverageCandidate candidate in additions2.Take(limit))
 			{
-				lines.Add($"{candidate.Product.ID}\t{candidate.Product.Name}\t{fln(candidate.Segment)}\t{SubsAmount(candidate.RateOfSale)}\t{SubsAmount(candidate.Change)}\t{Share(candidate.Change, candidate.RateOfSale)}\t{flp(next.Index(candidate.Product))}\t{aiRateOfSaleNote(candidate.Product)}");
+				lines.Add($"{candidate.Product.ID}\t{candidate.Product.Name}\t{SegmentLabel(candidate.Segment)}\t{SubsAmount(candidate.RateOfSale)}\t{SubsAmount(candidate.Change)}\t{Share(candidate.Change, candidate.RateOfSale)}\t{IndexText(next.Index(candidate.Product))}\t{aiRateOfSaleNote(candidate.Product)}");
 			}
 
 			// Additions may leave out products with no rate of sale, so an empty list is reported
@@ -447,10 +447,10 @@ namespace Spanner2
 		private static string AiProductClassification(DocumentObj doc, ProductObj product, List<int> columns) => string.Join(" / ", columns.Select(column => ClassValue(product, column)));
 
 		/// <summary>A segment's name for a row, "(no segment)" where there is none.</summary>
-		private static string fln(string? name) => string.IsNullOrEmpty(name) ? "(no segment)" : name;
+		private static string SegmentLabel(string? name) => string.IsNullOrEmpty(name) ? "(no segment)" : name;
 
 		/// <summary>An index with two decimals, empty where there is none.</summary>
-		private static string flp(double? index) => index.HasValue && double.IsFinite(index.Value) ? index.Value.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) : string.Empty;
+		private static string IndexText(double? index) => index.HasValue && double.IsFinite(index.Value) ? index.Value.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) : string.Empty;
 
 		/// <summary>
 		/// The share of a product's demand that the substitute data set at substituteIndex (the model's) says is lost when it

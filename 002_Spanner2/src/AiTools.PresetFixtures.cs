@@ -76,13 +76,13 @@ namespace Spanner2 {
 					var locations = new[] { "Middle X", "Middle Y", "Front", "Back", "Left", "Outside Left", "Right", "Outside Right",
 							"Above", "Top", "Bottom", "Below" };
 
-					// Compares the names through fla on both sides, so a planogram size given in
+					// Compares the names through SquashedName on both sides, so a planogram size given in
 					// another form still resolves to its listed name, which is the form that is
 					// stored.
-					string PlanSize(string s) => planSizes.FirstOrDefault(ps => fla(ps) == fla(s));
+					string PlanSize(string s) => planSizes.FirstOrDefault(ps => SquashedName(ps) == SquashedName(s));
 					string Location(string s) {
-						string squashed = fla(s);
-						var known = locations.FirstOrDefault(cc => fla(cc) == squashed);
+						string squashed = SquashedName(s);
+						var known = locations.FirstOrDefault(cc => SquashedName(cc) == squashed);
 						if (known != null) return known;
 						// Centre and middle spellings are taken as the middle positions: a bare
 						// "center", "centre" or "middle" with no axis is taken as Middle X, except
@@ -91,10 +91,10 @@ namespace Spanner2 {
 						if (squashed is "centery" or "centrey" or "middle") return "Middle Y";
 						// An axis with "=" or "+=" and a number, e.g. " x+= 100 " gives
 						// "X+=100mm". The number is written back with the invariant culture, so
-						// the stored text has one form whatever the culture. A value that fld
+						// the stored text has one form whatever the culture. A value that ReadMillimetres
 						// can't read gives null, the same as an unknown name.
 						var m = Regex.Match(s ?? string.Empty, @"^\s*([XYZxyz]\+?)\s*=\s*(.+)$");
-						return m.Success && fld(m.Groups[2].Value, out double mm) ? m.Groups[1].Value.ToUpperInvariant() + "=" + mm.ToString(CultureInfo.InvariantCulture) + "mm" : null;
+						return m.Success && ReadMillimetres(m.Groups[2].Value, out double mm) ? m.Groups[1].Value.ToUpperInvariant() + "=" + mm.ToString(CultureInfo.InvariantCulture) + "mm" : null;
 					}
 
 					//entries with a blank name are skipped
@@ -111,12 +111,12 @@ namespace Spanner2 {
 						//"Locate" and "Dimension" only apply to point of sale objects. Several values can be given, separated by | or semicolon. "Locate"
 						//takes a planogram position name or a single axis position or offset in mm, e.g. "Locate=Middle X" or "Locate=X+=100",
 						//and "Dimension" a size and a planogram size, e.g. "Dimension=Height=Plan Height"
-						if (CheckPointOfSale && (fla(TempString) == "locate" || fla(TempString) == "dimension")) {
+						if (CheckPointOfSale && (SquashedName(TempString) == "locate" || SquashedName(TempString) == "dimension")) {
 							// Each part is checked on its own, so one bad part is reported and the
 							// others are still saved. Empty parts from doubled or trailing
 							// separators are dropped.
 							foreach (string item in TempValue.Split(new[] { ';', '|' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)) {
-								if (fla(TempString) == "locate") {
+								if (SquashedName(TempString) == "locate") {
 									string Position = Location(item);
 									if (Position == null) {
 										ResponseList.Add($"Locate '{item}' not recognised; use {string.Join(", ", locations)}, or X=, X+=, Y=, Y+=, Z= or Z+= a number of mm");
@@ -156,22 +156,22 @@ namespace Spanner2 {
 							ResponseList.Add($"Dimension:{Name}={Size} validated");
 						}
 						//a size of an object, Height, Width or Depth, given directly with a planogram size value e.g. "Width=Plan Width", also validates as "Dimension"
-						else if (CheckPointOfSale && fla(TempString) is "height" or "width" or "depth" && PlanSize(TempValue) != null) {
+						else if (CheckPointOfSale && SquashedName(TempString) is "height" or "width" or "depth" && PlanSize(TempValue) != null) {
 							// Capitalises the squashed name, e.g. "width" gives "Width", to match
 							// the sizes written by the other Dimension forms.
-							string Size = char.ToUpperInvariant(fla(TempString)[0]) + fla(TempString)[1..];
+							string Size = char.ToUpperInvariant(SquashedName(TempString)[0]) + SquashedName(TempString)[1..];
 							NewValues.Add("Dimension=" + Size + "=" + PlanSize(TempValue));
 							ResponseList.Add($"Dimension:{Size}={PlanSize(TempValue)} validated");
 						}
 						//"XOffset" only applies to shelves, curved shelves, display tables and pallets, so it isn't written in other fixture presets
-						else if (fla(TempString) == "xoffset") {
+						else if (SquashedName(TempString) == "xoffset") {
 							// The type is tested by substrings of the PresetType text as given, so
 							// a type such as "Curved Shelf" matches through "helf" whatever its
 							// case or spacing.
 							if (FixtureType != typeof(FittingObj) || !request.PresetType.Contains("helf", StringComparison.OrdinalIgnoreCase) && !request.PresetType.Contains("able", StringComparison.OrdinalIgnoreCase) && !request.PresetType.Contains("allet", StringComparison.OrdinalIgnoreCase)) {
 								ResponseList.Add("XOffset only applies to shelves, curved shelves, display tables and pallets, so it wasn't saved");
 							}
-							else if (!fld(TempValue, out double XOffset)) {
+							else if (!ReadMillimetres(TempValue, out double XOffset)) {
 								ResponseList.Add($"Value format for pair {TempString}:{TempValue} not recognised; give a number of mm");
 							}
 							else {
@@ -206,7 +206,7 @@ namespace Spanner2 {
 							switch (WhatType) {
 							case "Int64":
 								//a measurement in mm, stored in thousandths; only the X, Y and Z positions can be negative
-								if (!fld(TempValue, out double TempNumber)) {
+								if (!ReadMillimetres(TempValue, out double TempNumber)) {
 									ResponseList.Add($"Value format for pair {TempString}:{TempValue} not recognised; give a number of mm");
 								}
 								else if (TempNumber < 0 && TempPropertyName != "X" && TempPropertyName != "Y" && TempPropertyName != "Z") {
@@ -222,7 +222,7 @@ namespace Spanner2 {
 							case "Int32":
 								// NumberStyles.Any lets through thousands separators, currency
 								// signs and parentheses, read with the invariant culture. In
-								// contrast, Int64 values go through fld.
+								// contrast, Int64 values go through ReadMillimetres.
 								if (!double.TryParse(TempValue, NumberStyles.Any, CultureInfo.InvariantCulture, out double TempNumberDegrees)) {
 									ResponseList.Add($"Value format for pair {TempString}:{TempValue} not recognised; give a number");
 								}
@@ -519,10 +519,10 @@ namespace Spanner2 {
 			return string.Join("\n", ResponseList);
 		}
 		/// <summary>A name squashed for matching: lower case, with spaces, hyphens, underscores and dots left out ("Middle X" gives "middlex").</summary>
-		private static string fla(string s) => new string((s ?? string.Empty).Where(c => !char.IsWhiteSpace(c) && c != '-' && c != '_' && c != '.').ToArray()).ToLowerInvariant();
+		private static string SquashedName(string s) => new string((s ?? string.Empty).Where(c => !char.IsWhiteSpace(c) && c != '-' && c != '_' && c != '.').ToArray()).ToLowerInvariant();
 
 		/// <summary>Reads a length in mm, written with the invariant culture and an optional "mm" after it.</summary>
-		private static bool fld(string s, out double mm)
+		private static bool ReadMillimetres(string s, out double mm)
 		{
 			string text = (s ?? string.Empty).Trim();
 			if (text.EndsWith("mm", StringComparison.OrdinalIgnoreCase))

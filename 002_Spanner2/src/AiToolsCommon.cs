@@ -310,11 +310,11 @@ namespace Spanner2
             try
             {
                 //Args FilePath (or <prompt> or a library path), Pages (1-based, e.g. "1,3,5-7", default "*" is all) and RequestType: "DataTypes" (the text, images and other data types in the document), "Text" (all the text, page breaks marked) or "Image" (render each part of the page range at up to 1568 pixels), bounded at 10 parts; any other RequestType is reported as unknown.
-                string FilePath = fmj(arguments, "FilePath");
+                string FilePath = ArgumentText(arguments, "FilePath");
                 // Missing Pages means every page and missing RequestType means DataTypes. FilePath
                 // has no default and is checked below.
-                string Pages = fmj(arguments, "Pages") ?? "*";
-                string RequestType = fmj(arguments, "RequestType") ?? "DataTypes";
+                string Pages = ArgumentText(arguments, "Pages") ?? "*";
+                string RequestType = ArgumentText(arguments, "RequestType") ?? "DataTypes";
 
                 string filePath = FilePath;
                 string requestType = RequestType.Trim();
@@ -624,7 +624,7 @@ namespace Spanner2
             return dst;
         }
         /// <summary>The text of an argument, its name matched without regard to case; null where it is missing or null. A number or true/false comes as its JSON text.</summary>
-        private static string fmj(JsonElement arguments, string name)
+        private static string ArgumentText(JsonElement arguments, string name)
         {
             if (arguments.ValueKind != JsonValueKind.Object)
                 return null;
