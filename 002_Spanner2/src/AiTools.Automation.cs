@@ -200,7 +200,7 @@ namespace Spanner2
 
 							// Spare space only shrinks by whole facing widths, so it never drops
 							// below zero once it started at zero or above.
-							shelfContext.spare -= (long)Math.Round((double)winner.possible.MinimumLinearSpacePerFacing); // decrement shelf space by width of facing added
+							shelfContext.spare -= (long)Math.Round(winner.possible.MinimumLinearSpacePerFacing); // decrement shelf space by width of facing added
 							// The tuple is replaced rather than changed in place, because tuples
 							// in a list are copies; the removed entry equals the one chosen, so
 							// the right element goes.

@@ -466,7 +466,7 @@ public static partial class AiTools
                     objs.Add(SpannerApp.SelectedDocument.SelectedPlanogram);
                 }
                 else //Get by given id codes
-                    objs.AddRange(request.idCodes.Select(id => (object)GetItemFromID(string.Empty, id)).Where(obj => obj != null && obj is not DocumentObj && obj is not ProductObj)); //Ignore documents & products
+                    objs.AddRange(request.idCodes.Select(id => GetItemFromID(string.Empty, id)).Where(obj => obj != null && obj is not DocumentObj && obj is not ProductObj)); //Ignore documents & products
 
                 if (objs.Count == 0)
                     return "Could not find planograms, bays, fittings, positions or point of sale objects.";

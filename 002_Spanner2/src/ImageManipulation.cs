@@ -2049,9 +2049,9 @@ namespace Spanner2
                     // Superimposed on white remains equal towards white both before and after this change
                     // average of 255 when coloured is supposed to equal 255 when proportionate.
                     // Bright bits are tougher than dark bits to make coloured.
-                    newPxls[yOfs + xOfs] = ProportionByte(bb, (byte)(brnB), proportion);
-                    newPxls[yOfs + xOfs + 1] = ProportionByte(gg, (byte)(brnG), proportion);
-                    newPxls[yOfs + xOfs + 2] = ProportionByte(rr, (byte)(brnR), proportion);
+                    newPxls[yOfs + xOfs] = ProportionByte(bb, brnB, proportion);
+                    newPxls[yOfs + xOfs + 1] = ProportionByte(gg, brnG, proportion);
+                    newPxls[yOfs + xOfs + 2] = ProportionByte(rr, brnR, proportion);
                     newPxls[yOfs + xOfs + 3] = oldPxls[yOfs + xOfs + 3];
                 }
             }
@@ -2114,11 +2114,11 @@ namespace Spanner2
         {
             int stride = grayImage.width * 4;
             byte[] newPxls = new byte[stride * grayImage.height];
-            int abcd = Math.Min(grayImage.multipliers.Length, grayImage.alphas.Length);
+            int pixelCount = Math.Min(grayImage.multipliers.Length, grayImage.alphas.Length);
             double r = colour.R;
             double g = colour.G;
             double b = colour.B;
-            for (int i = 0; i < abcd; i++)
+            for (int i = 0; i < pixelCount; i++)
             {
                 int bgrI = i * 4;
                 newPxls[bgrI] = (byte)(grayImage.multipliers[i] * b);
