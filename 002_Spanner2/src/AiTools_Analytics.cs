@@ -374,9 +374,7 @@ namespace Spanner2
                     lines.Add(rowData.Title + "\t" + string.Join("\t", rowData.Values.Select(item => $"{item}")));
                 }
 
-                var outputString = string.Join("\n", lines);
-
-                return outputString;
+                return string.Join("\n", lines);
             }
             catch (Exception exception)
             {
