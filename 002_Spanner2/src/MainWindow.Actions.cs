@@ -271,9 +271,9 @@ namespace Spanner2
                         case "Calculated Measure":
                             if (e.OriginalSource is MenuItem menus)
                             {
-                                if (menus.DataContext is CalculatedMeasureObj CMOj)
+                                if (menus.DataContext is CalculatedMeasureObj calculatedMeasure)
                                 {
-                                    SpannerApp.SelectedDocument.HighlightCalculatedMeasure(CMOj, "Planogram", null);
+                                    SpannerApp.SelectedDocument.HighlightCalculatedMeasure(calculatedMeasure, "Planogram", null);
                                 }
                             }
                             break;

@@ -819,15 +819,15 @@ namespace Spanner2
                         double incrementHorizontalOffset;
                         // The horizontal center of the object at scale 1: 48 is half of 96, which
                         // averages X and X2 in the same step.
-                        double yyoffset2 = 48d * (planBox.X + planBox.X2) / 25400;
-                        double ssoffset2 = ScrollViewer_FrontOnDrawings.HorizontalOffset + ScrollViewer_FrontOnDrawings.ViewportWidth / 2;
+                        double objectCentreX = 48d * (planBox.X + planBox.X2) / 25400;
+                        double viewCentreX = ScrollViewer_FrontOnDrawings.HorizontalOffset + ScrollViewer_FrontOnDrawings.ViewportWidth / 2;
                         // When zooming in and the object still fits in the viewport, the offset
                         // moves by how much the object's right edge (X2) or left edge (X) shifts.
                         // This depends on which side of the viewport center the object's scaled
                         // center lies.
                         if (e.NewValue > e.OldValue && newScale * 96 * planBox.Width / 25400 < ScrollViewer_FrontOnDrawings.ViewportWidth)
                         {
-                            if ((oldScale + newScale) * yyoffset2 / 2 > ssoffset2)
+                            if ((oldScale + newScale) * objectCentreX / 2 > viewCentreX)
                             {
                                 incrementHorizontalOffset = 96 * planBox.X2 * (newScale - oldScale) / 25400;
                             }
@@ -840,7 +840,7 @@ namespace Spanner2
                         {
                             // Otherwise the object center is kept at the same place on screen, by
                             // moving the offset by how much that center shifts.
-                            incrementHorizontalOffset = yyoffset2 * (newScale - oldScale);
+                            incrementHorizontalOffset = objectCentreX * (newScale - oldScale);
                         }
                         // The offset is clamped between 0 and the page width minus the viewport,
                         // so the view never scrolls past either edge.
@@ -851,11 +851,11 @@ namespace Spanner2
                         double incrementVerticalOffset;
                         // Plan Y grows upward and screen offsets grow downward, so the object's
                         // center Y is measured down from the top as Height64 minus the center.
-                        double yyoffset1 = 96d * (SelectedPlanogram.Height64 - (planBox.Y + planBox.Y2) / 2) / 25400;
-                        double ssoffset1 = ScrollViewer_FrontOnDrawings.VerticalOffset + ScrollViewer_FrontOnDrawings.ViewportHeight / 2;
+                        double objectCentreY = 96d * (SelectedPlanogram.Height64 - (planBox.Y + planBox.Y2) / 2) / 25400;
+                        double viewCentreY = ScrollViewer_FrontOnDrawings.VerticalOffset + ScrollViewer_FrontOnDrawings.ViewportHeight / 2;
                         if (e.NewValue > e.OldValue && newScale * 96 * planBox.Height / 25400 < ScrollViewer_FrontOnDrawings.ViewportHeight)
                         {
-                            if ((oldScale + newScale) * yyoffset1 / 2 > ssoffset1)
+                            if ((oldScale + newScale) * objectCentreY / 2 > viewCentreY)
                             {
                                 // Flipped vertically, the lower plan edge Y is the lower screen
                                 // edge and Y2 is the upper one. This mirrors the X and X2 choice
@@ -869,7 +869,7 @@ namespace Spanner2
                         }
                         else
                         {
-                            incrementVerticalOffset = yyoffset1 * (newScale - oldScale);
+                            incrementVerticalOffset = objectCentreY * (newScale - oldScale);
                         }
                         // The vertical offset is clamped between 0 and the page height minus the
                         // viewport, in the same way as the horizontal one.

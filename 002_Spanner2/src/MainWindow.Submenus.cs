@@ -462,13 +462,13 @@ namespace Spanner2
                                 // Converts the drag start from screen units to plan units: WPF
                                 // measures in 1/96 inch and 25400 units make an inch, so a start X
                                 // of 96 becomes 25400 units to the right of the plan's left edge.
-                                double SpannerStart1 = 25400 * dragStartPoint.X / 96 + SpannerApp.SelectedDocument.SelectedPlanogram.Left64;
+                                double spannerStartX = 25400 * dragStartPoint.X / 96 + SpannerApp.SelectedDocument.SelectedPlanogram.Left64;
                                 // The Y axis is flipped here: screen Y grows downward, while plan
                                 // height grows upward from the plan's top, so the start point is
                                 // subtracted from the top.
-                                double SpannerStart2 = SpannerApp.SelectedDocument.SelectedPlanogram.Top64 - 25400 * dragStartPoint.Y / 96;
-                                ProductData.SetData("SpannerStartX", SpannerStart1);
-                                ProductData.SetData("SpannerStartY", SpannerStart2);
+                                double spannerStartY = SpannerApp.SelectedDocument.SelectedPlanogram.Top64 - 25400 * dragStartPoint.Y / 96;
+                                ProductData.SetData("SpannerStartX", spannerStartX);
+                                ProductData.SetData("SpannerStartY", spannerStartY);
                                 ProductData.SetData("Product", sendGrid.DataContext);
                             }
                             else if (TabItem_3DView.IsSelected)
