@@ -517,36 +517,36 @@ namespace Spanner2
                         }
                         else if (e.ClickCount > 1 && offObj.ObjectOf.typeIndex == 2)
                         {
-                            FittingObj foo = (FittingObj)offObj.ObjectOf;
-                            if (foo != null)
+                            FittingObj fitting = (FittingObj)offObj.ObjectOf;
+                            if (fitting != null)
                             {
                                 // The fitting editor is chosen by FittingType. Both pegboard types
                                 // share one editor, and any type not listed here opens nothing.
-                                switch (foo.FittingType)
+                                switch (fitting.FittingType)
                                 {
                                     case "Curved Shelf":
-                                        CurvedShelfEditor csEdit = new(foo)
+                                        CurvedShelfEditor csEdit = new(fitting)
                                         {
                                             Owner = this
                                         };
                                         csEdit.ShowDialog();
                                         break;
                                     case "Shelf":
-                                        ShelfEditor sEdit = new(foo)
+                                        ShelfEditor sEdit = new(fitting)
                                         {
                                             Owner = this
                                         };
                                         sEdit.ShowDialog();
                                         break;
                                     case "Chest":
-                                        ChestEditor cEdit = new(foo)
+                                        ChestEditor cEdit = new(fitting)
                                         {
                                             Owner = this
                                         };
                                         cEdit.ShowDialog();
                                         break;
                                     case "Bar":
-                                        BarEditor barEdit = new(foo)
+                                        BarEditor barEdit = new(fitting)
                                         {
                                             Owner = this
                                         };
@@ -554,21 +554,21 @@ namespace Spanner2
                                         break;
                                     case "Pegboard":
                                     case "Pegboard Multi":
-                                        PegboardEditor pbEdit = new(foo)
+                                        PegboardEditor pbEdit = new(fitting)
                                         {
                                             Owner = this
                                         };
                                         pbEdit.ShowDialog();
                                         break;
                                     case "Table":
-                                        DisplayTableEditor dtEdit = new(foo)
+                                        DisplayTableEditor dtEdit = new(fitting)
                                         {
                                             Owner = this
                                         };
                                         dtEdit.ShowDialog();
                                         break;
                                     case "Pallet":
-                                        PalletEditor pEdit = new(foo)
+                                        PalletEditor pEdit = new(fitting)
                                         {
                                             Owner = this
                                         };
