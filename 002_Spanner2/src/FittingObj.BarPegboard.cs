@@ -336,10 +336,10 @@ namespace Spanner2
                         PhysicalObj frontFacingObj = new PhysicalObj
                         {
                             typeIndex = 3,
-                            X = (long)position.X,
-                            Width = (long)position.Width,
+                            X = position.X,
+                            Width = position.Width,
                             Depth = facingDepth,
-                            Height = (long)position.FacingHeight(),
+                            Height = position.FacingHeight(),
                             Y = position.BarFacingY(1),
                             Z = position.BarFacingZ(1)
                         };

@@ -384,7 +384,7 @@ namespace Spanner2
                 int bmpWidth = 0;
                 // A riser's bitmap is at least one pixel high, so a riser shorter than 1000 stored
                 // units still gets a bitmap.
-                long bmpActualHeight = face.yIndex == 1 ? (long)Math.Max(1L, riser / 1000L) : Height / 1000L;
+                long bmpActualHeight = face.yIndex == 1 ? Math.Max(1L, riser / 1000L) : Height / 1000L;
    
                 switch (face.side)
                 {

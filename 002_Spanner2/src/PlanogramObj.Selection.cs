@@ -104,7 +104,7 @@ namespace Spanner2
                     doingAction = "Delete " + objTypeLabel,
                     targetObject = obj,
                     index1 = objIndex,
-                    doingReference = (Doc as DocumentObj)!.App!.DescribeObject(obj),
+                    doingReference = Doc.App!.DescribeObject(obj),
                 };
                 // The delete is run through the document's do/undo record. The label, target and
                 // index stored here are what that record holds.
@@ -278,7 +278,7 @@ namespace Spanner2
             {
                 FrontOnDrawings.Remove(fOD);
             }
-            (Doc as DocumentObj)!.App.Remove3DSelectors(obj);
+            Doc.App.Remove3DSelectors(obj);
             if (SelectedObjects.Contains(obj)) SelectedObjects.Remove(obj);
             if (SelectedObject.Count > 0 && SelectedObject[0] == obj) 
             { 

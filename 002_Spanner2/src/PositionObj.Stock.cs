@@ -400,7 +400,7 @@ namespace Spanner2
                         // In Row/Column, the main and side cap layers alternate, with odd layers
                         // main. Example: 5 vertical layers give 3 main layers and 2 side cap
                         // layers.
-                        return ((verticalFacings + 1) / 2) * value + ((int)(verticalFacings / 2)) * sideCapValue;
+                        return ((verticalFacings + 1) / 2) * value + (verticalFacings / 2) * sideCapValue;
                     case "Pinwheel":
                         return (value + sideCapValue) * verticalFacings * 2;
                     case "Brick":
