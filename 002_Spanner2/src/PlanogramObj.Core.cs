@@ -90,8 +90,7 @@ namespace Spanner2
                 // Products whose Sales list is too short for indx throw here, and the catch then
                 // makes the whole total 0 rather than a partial sum. Non-finite entries such as
                 // NaN or infinity are skipped so that one missing figure does not spoil the total.
-                var output = prodObjs.Select(pr=>pr.Sales[indx]).Where(d=>double.IsFinite(d)).Sum();
-                return output;
+                return prodObjs.Select(pr=>pr.Sales[indx]).Where(d=>double.IsFinite(d)).Sum();
             }
             catch
             {
