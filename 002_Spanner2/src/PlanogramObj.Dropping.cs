@@ -496,26 +496,26 @@ namespace Spanner2
                         {
                             dataObject.SetData("Resizing", "Y+Vertical Height-Vertical");
 
-                            FrontOnDrawingObj frosw;
+                            FrontOnDrawingObj sideDrawing;
                             // Tilted sideways beyond the low band but not up or down: the side
                             // face is chosen by the sign of AngleRight.
                             if (pOS.AngleRight > 4500)
                             {
-                                frosw = pOS.frontOnDrawings[4];
+                                sideDrawing = pOS.frontOnDrawings[4];
                             }
                             else
                             {
-                                frosw = pOS.frontOnDrawings[3];
+                                sideDrawing = pOS.frontOnDrawings[3];
                             }
 
                             if (vert + 1000 < pOS.Height * (pOS.AngleDown == 0 ? 1 : pOS.cosAngleDown))
                             {
-                                Doc.App.ReSizeBottom = ((bottomOffset + frosw.Y + dragBy.Y) * PlanScale) - 4;
-                                Doc.App.ReSizeHeight = (frosw.Height - dragBy.Y) * PlanScale;
+                                Doc.App.ReSizeBottom = ((bottomOffset + sideDrawing.Y + dragBy.Y) * PlanScale) - 4;
+                                Doc.App.ReSizeHeight = (sideDrawing.Height - dragBy.Y) * PlanScale;
                             }
                             else
                             {
-                                Doc.App.ReSizeBottom = (bottomOffset + frosw.Y + frosw.Height) * PlanScale - 4;
+                                Doc.App.ReSizeBottom = (bottomOffset + sideDrawing.Y + sideDrawing.Height) * PlanScale - 4;
                                 Doc.App.ReSizeHeight = 0;
                             }
                         }
@@ -586,20 +586,20 @@ namespace Spanner2
                         }
                         else
                         {
-                            FrontOnDrawingObj frosw;
+                            FrontOnDrawingObj sideDrawing;
                             if (pOS.AngleRight > 4500)
                             {
-                                frosw = pOS.frontOnDrawings[4];
+                                sideDrawing = pOS.frontOnDrawings[4];
                             }
                             else
                             {
-                                frosw = pOS.frontOnDrawings[3];
+                                sideDrawing = pOS.frontOnDrawings[3];
                             }
 
                             dataObject.SetData("Resizing", "Height+Vertical");
                             if (vert > pOS.Height * (pOS.AngleDown == 0 ? -1 : -pOS.cosAngleDown))
                             {
-                                Doc.App.ReSizeHeight = (frosw.Height + dragBy.Y) * PlanScale;
+                                Doc.App.ReSizeHeight = (sideDrawing.Height + dragBy.Y) * PlanScale;
                             }
                             else
                             {
@@ -682,23 +682,23 @@ namespace Spanner2
                         else
                         {
                             dataObject.SetData("Resizing", "X+Horizontal Width-Horizontal");
-                            FrontOnDrawingObj frosw;
+                            FrontOnDrawingObj sideDrawing;
                             if (pOS.AngleDown > 4500)
                             {
-                                frosw = pOS.frontOnDrawings[2];
+                                sideDrawing = pOS.frontOnDrawings[2];
                             }
                             else
                             {
-                                frosw = pOS.frontOnDrawings[0];
+                                sideDrawing = pOS.frontOnDrawings[0];
                             }
                             if (horiz < pOS.Width * (pOS.AngleRight == 0 ? 1 : pOS.cosAngleRight))
                             {
-                                Doc.App.ReSizeLeft = ((LeftOffset + frosw.X - dragBy.X) * PlanScale) - 4;
-                                Doc.App.ReSizeWidth = (frosw.Width + dragBy.X) * PlanScale;
+                                Doc.App.ReSizeLeft = ((LeftOffset + sideDrawing.X - dragBy.X) * PlanScale) - 4;
+                                Doc.App.ReSizeWidth = (sideDrawing.Width + dragBy.X) * PlanScale;
                             }
                             else
                             {
-                                Doc.App.ReSizeLeft = (LeftOffset + frosw.X + frosw.Width) * PlanScale - 4;
+                                Doc.App.ReSizeLeft = (LeftOffset + sideDrawing.X + sideDrawing.Width) * PlanScale - 4;
                                 Doc.App.ReSizeWidth = 0;
                             }
                         }
@@ -769,18 +769,18 @@ namespace Spanner2
                         else
                         {
                             dataObject.SetData("Resizing", "Width+Horizontal");
-                            FrontOnDrawingObj frosw;
+                            FrontOnDrawingObj sideDrawing;
                             if (pOS.AngleDown > 4500)
                             {
-                                frosw = pOS.frontOnDrawings[2];
+                                sideDrawing = pOS.frontOnDrawings[2];
                             }
                             else
                             {
-                                frosw = pOS.frontOnDrawings[0];
+                                sideDrawing = pOS.frontOnDrawings[0];
                             }
                             if (horiz > pOS.Width * (pOS.AngleRight == 0 ? -1 : -pOS.cosAngleRight))
                             {
-                                Doc.App.ReSizeWidth = (frosw.Width - dragBy.X) * PlanScale;
+                                Doc.App.ReSizeWidth = (sideDrawing.Width - dragBy.X) * PlanScale;
                             }
                             else
                             {

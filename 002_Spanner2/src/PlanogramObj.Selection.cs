@@ -242,10 +242,10 @@ namespace Spanner2
                     // A left outer join of all products against the distinct products of the
                     // selected positions. A product is flagged for selection when it has at least
                     // one match, and unmatched products are flagged false.
-                    List<(ProductObj prod, bool shouldSelect)> squad = Doc!.Products.GroupJoin(selectedPositionsProducts,
+                    List<(ProductObj prod, bool shouldSelect)> productSelections = Doc!.Products.GroupJoin(selectedPositionsProducts,
                                                                         p1 => p1, p2 => p2, (p1, p2) => (p1, p2.Count() > 0)).ToList();
 
-                    foreach ((ProductObj prod, bool shouldSelect) in squad)
+                    foreach ((ProductObj prod, bool shouldSelect) in productSelections)
                     {
                         // The property is written only when its value changes, which avoids
                         // needless change notifications.
