@@ -382,7 +382,7 @@ namespace Spanner2
                     // The stored facings and positions are restored before LinearFacings is set
                     // back to index1, so the fitting returns to its layout from before the change.
                     RevertPositionsDetails();
-                    pos.LinearFacings = (int)index1;
+                    pos.LinearFacings = index1;
                 }
                 else
                 {
@@ -393,7 +393,7 @@ namespace Spanner2
                     {
                         positionsDetails = pos.Fitting.PositionsDetails();
                     }
-                    pos.LinearFacings = (int)index2;
+                    pos.LinearFacings = index2;
                 }
                 // done this way to avoid endless looping calls during undo operations
                 if (!(new StackTrace()).GetFrames().Any(frm => frm.GetMethod().Name == "PositionsMinimumFacings"))

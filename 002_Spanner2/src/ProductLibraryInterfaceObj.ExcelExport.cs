@@ -35,7 +35,7 @@ namespace Spanner2
                     }
                     if (!string.IsNullOrEmpty(sheetName) && (MainWindow.SharedApp.SelectedDocument != null))
                     {
-                        DocumentObj doc = (DocumentObj)MainWindow.SharedApp.SelectedDocument;
+                        DocumentObj doc = MainWindow.SharedApp.SelectedDocument;
                         DocumentFormat.OpenXml.Spreadsheet.SheetData? sheetData = ExcelFunctions.SpreadsheetSheetData(document, sheetName);
                         if (sheetData != null)
                         {

@@ -374,7 +374,7 @@ namespace Spanner2
             List<string> hiddenColumnNames = new List<string>();
             if (Application.Current.Windows.OfType<ProductLibrary>().Count() > 0)
             {
-                ProductLibrary pl = (ProductLibrary)Application.Current.Windows.OfType<ProductLibrary>().First();
+                ProductLibrary pl = Application.Current.Windows.OfType<ProductLibrary>().First();
                 if (pl.ProductView != null)
                 {
                     if (pl.ProductView.Table != null)

@@ -576,7 +576,7 @@ namespace Spanner2
 
         public Tuple<string, int, int, int, byte[]> ImageIDUPCNameOverRideBitmapSourceElements(string imageKey)
         {
-            Tuple<int, int, int, byte[]> t = SpannerFunctions.BitmapSourceElements((BitmapSource)Images[imageKey]);
+            Tuple<int, int, int, byte[]> t = SpannerFunctions.BitmapSourceElements(Images[imageKey]);
             // Fields are pipe-joined, with any pipe inside a value escaped as "<pipe>" so the key
             // can be split back. This throws if ID, UPC, Name or ImageOverride is null.
             return new Tuple<string, int, int, int, byte[]>(ID.Replace("|", "<pipe>") + "|" + UPC.Replace("|", "<pipe>") + "|" + Name.Replace("|", "<pipe>") + "|" + ImageOverride.Replace("|", "<pipe>") + "|" + imageKey, t.Item1, t.Item2, t.Item3, t.Item4);
