@@ -141,7 +141,7 @@ namespace Spanner2
             // Planogram scope only narrows to the selected planogram's positions when one is
             // selected; otherwise every product in the document is used.
             var useProducts = highlight.Scope == "Planogram" && planogram != null
-                ? (IEnumerable<ProductObj>)planogram.Positions().Select(psn => psn.Product)
+                ? planogram.Positions().Select(psn => psn.Product)
                 : doc.Products;
 
             var result = Work(model, useProducts);

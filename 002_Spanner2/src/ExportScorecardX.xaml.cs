@@ -218,8 +218,8 @@ namespace Spanner2
                 if (info != null)
                 {
                     // With fewer than ten headings, the remaining slots get -1, meaning none.
-                    if (i >= tpls.Count) { info.SetValue(this, (int)-1); }
-                    else { info.SetValue(this, (int)tpls[i].Item1); }
+                    if (i >= tpls.Count) { info.SetValue(this, -1); }
+                    else { info.SetValue(this, tpls[i].Item1); }
                 }
             }
         }

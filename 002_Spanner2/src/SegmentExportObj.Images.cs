@@ -357,7 +357,7 @@ namespace Spanner2
             }
             DocumentFormat.OpenXml.Presentation.Picture picture = new DocumentFormat.OpenXml.Presentation.Picture();
             picture.NonVisualPictureProperties = new DocumentFormat.OpenXml.Presentation.NonVisualPictureProperties(
-                new DocumentFormat.OpenXml.Presentation.NonVisualDrawingProperties() { Name = "Picture", Id = (UInt32)(uint)slide.CommonSlideData.ShapeTree.ChildElements.Count - 1 },
+                new DocumentFormat.OpenXml.Presentation.NonVisualDrawingProperties() { Name = "Picture", Id = (uint)slide.CommonSlideData.ShapeTree.ChildElements.Count - 1 },
                 new DocumentFormat.OpenXml.Presentation.NonVisualPictureDrawingProperties(new DocumentFormat.OpenXml.Drawing.PictureLocks() { NoChangeAspect = true }),
                 new ApplicationNonVisualDrawingProperties());
             DocumentFormat.OpenXml.Presentation.BlipFill blipFill = new DocumentFormat.OpenXml.Presentation.BlipFill();

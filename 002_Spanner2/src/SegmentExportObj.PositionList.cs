@@ -108,17 +108,17 @@ namespace Spanner2
                 {
                     // Item4 converts the width percent into page units using pageX. Every row and
                     // heading advances x by this value.
-                    positionProperties.Add(new Tuple<PropertyInfo, string, string, double>(null, "MainImage", SpannerLanguage.Image, fontSizeSpecification * (double)visualExport.pageX / 100));
+                    positionProperties.Add(new Tuple<PropertyInfo, string, string, double>(null, "MainImage", SpannerLanguage.Image, fontSizeSpecification * visualExport.pageX / 100));
                     XSpent += fontSizeSpecification;
                 }
                 else if (spec.String1 == "Barcode" && XSpent + fontSizeSpecification <= lineWidth)
                 {
-                    positionProperties.Add(new Tuple<PropertyInfo, string, string, double>(null, "Barcode", formatting, fontSizeSpecification * (double)visualExport.pageX / 100));
+                    positionProperties.Add(new Tuple<PropertyInfo, string, string, double>(null, "Barcode", formatting, fontSizeSpecification * visualExport.pageX / 100));
                     XSpent += fontSizeSpecification;
                 }
                 else if (propertyInfo != null &&XSpent + fontSizeSpecification <= lineWidth)
                 {
-                    positionProperties.Add(new Tuple<PropertyInfo, string, string, double>(propertyInfo, type, formatting, fontSizeSpecification * (double)visualExport.pageX / 100));
+                    positionProperties.Add(new Tuple<PropertyInfo, string, string, double>(propertyInfo, type, formatting, fontSizeSpecification * visualExport.pageX / 100));
                     XSpent += fontSizeSpecification;
                 }
                 else if (propertyInfo == null && planBaysTuple != null && planBaysTuple.Item1 != null && 
@@ -126,7 +126,7 @@ namespace Spanner2
                 {
                     positionProperties.Add(new Tuple<PropertyInfo, string, string, double>
                         (null, "Classification " + planBaysTuple.Item1.Doc.ClassificationHeadings.IndexOf(spec.String1).ToString(), 
-                        spec.String1, fontSizeSpecification * (double)visualExport.pageX / 100));
+                        spec.String1, fontSizeSpecification * visualExport.pageX / 100));
                     XSpent += fontSizeSpecification;
                 }
             }
@@ -191,8 +191,8 @@ namespace Spanner2
 
                 if (positions.Count > 0)
                 {
-                    double xPos = (x * (double)visualExport.pageX / 100);
-                    double yPos = (y * (double)visualExport.pageY / 100);
+                    double xPos = (x * visualExport.pageX / 100);
+                    double yPos = (y * visualExport.pageY / 100);
 
                     if (slide == null)
                     {
