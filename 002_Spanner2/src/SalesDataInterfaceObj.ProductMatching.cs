@@ -126,12 +126,12 @@ namespace Spanner2
 
                 // The first pass pairs product code with import code, ignoring case. A code that
                 // appears several times on either side gives one pair for each combination.
-                List<MatchObj> lszzs = ((from pr in document.Products
+                List<MatchObj> codeMatches = ((from pr in document.Products
                                          join imp in ImportedProducts on pr.ID.ToLower() equals imp.ID?.ToLower()
                                          select new MatchObj { Product = pr, ImportProduct = imp }).ToList());
 
 
-                (matches).AddRange(lszzs);
+                (matches).AddRange(codeMatches);
 
                 // There are two modes. This one is driven by document products and ends with every
                 // product listed. The else branch is driven by imports and ends with every import

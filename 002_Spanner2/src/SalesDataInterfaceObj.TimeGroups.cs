@@ -235,14 +235,14 @@ public partial class SalesDataInterfaceObj : INotifyPropertyChanged
                                             // The order is by the <--yyyyMMdd--> text, which is
                                             // chronological. Labels without the markers are never
                                             // grouped here.
-                                            var séries = this.timeSubstitutes.Where(ts => !string.IsNullOrEmpty(ts.String2) && ts.String2.StartsWith("<--") && ts.String2.EndsWith("-->")).OrderBy(ts => ts.String2).ToList();
-                                            if (séries.Count > 0)
+                                            var series = this.timeSubstitutes.Where(ts => !string.IsNullOrEmpty(ts.String2) && ts.String2.StartsWith("<--") && ts.String2.EndsWith("-->")).OrderBy(ts => ts.String2).ToList();
+                                            if (series.Count > 0)
                                             {
                                                 List<string> tlsts;
                                                 // When the count exceeds what is available, every
                                                 // dated period is taken instead of failing.
-                                                if (séries.Count > count) tlsts = séries.Take(count).Select(ss => ss.String1).ToList();
-                                                else tlsts = séries.Select(ss => ss.String1).ToList();
+                                                if (series.Count > count) tlsts = series.Take(count).Select(ss => ss.String1).ToList();
+                                                else tlsts = series.Select(ss => ss.String1).ToList();
                                                 this.timeGroups.Add(new Tuple<string, List<string>>(tmHdr, tlsts));
                                             }
                                         }
@@ -254,14 +254,14 @@ public partial class SalesDataInterfaceObj : INotifyPropertyChanged
                                         var tmHdr = groupedHeaders[(cc.String3.Substring(0, 1) == "1" ? 0 : 2) + (cc.String3.Substring(1, 1) == "P" ? 0 : 1)];
                                         if (!this.timeGroups.Any(tg => tg.Item1 == tmHdr) && int.TryParse(cc.String2, out int count) && count > 0)
                                         {
-                                            var séries = this.timeSubstitutes.Where(ts => !string.IsNullOrEmpty(ts.String2) && ts.String2.StartsWith("<--") && ts.String2.EndsWith("-->")).OrderBy(ts => ts.String2).ToList();
-                                            if (séries.Count > 0)
+                                            var series = this.timeSubstitutes.Where(ts => !string.IsNullOrEmpty(ts.String2) && ts.String2.StartsWith("<--") && ts.String2.EndsWith("-->")).OrderBy(ts => ts.String2).ToList();
+                                            if (series.Count > 0)
                                             {
                                                 List<string> tlsts;
                                                 // The same selection as "Time Group First", but
                                                 // taken from the latest end.
-                                                if (séries.Count > count) tlsts = séries.TakeLast(count).Select(ss => ss.String1).ToList();
-                                                else tlsts = séries.Select(ss => ss.String1).ToList();
+                                                if (series.Count > count) tlsts = series.TakeLast(count).Select(ss => ss.String1).ToList();
+                                                else tlsts = series.Select(ss => ss.String1).ToList();
                                                 this.timeGroups.Add(new Tuple<string, List<string>>(tmHdr, tlsts));
                                             }
                                         }
@@ -277,17 +277,17 @@ public partial class SalesDataInterfaceObj : INotifyPropertyChanged
                                         var cnts = cc.String2.Split(" ");
                                         if (!this.timeGroups.Any(tg => tg.Item1 == tmHdr) && cnts.Length == 2 && int.TryParse(cnts[0], out int cntsk) && cntsk >= 0 && int.TryParse(cnts[1], out int cntk) && cntk > 0)
                                         {
-                                            var séries = this.timeSubstitutes.Where(ts => !string.IsNullOrEmpty(ts.String2) && ts.String2.StartsWith("<--") && ts.String2.EndsWith("-->")).OrderBy(ts => ts.String2).ToList();
+                                            var series = this.timeSubstitutes.Where(ts => !string.IsNullOrEmpty(ts.String2) && ts.String2.StartsWith("<--") && ts.String2.EndsWith("-->")).OrderBy(ts => ts.String2).ToList();
                                             // Skipping every date or more leaves nothing, so no
                                             // group is added.
-                                            if (séries.Count > cntsk)
+                                            if (series.Count > cntsk)
                                             {
-                                                séries = séries.TakeLast(séries.Count - cntsk).ToList();
-                                                if (séries.Count > 0)
+                                                series = series.TakeLast(series.Count - cntsk).ToList();
+                                                if (series.Count > 0)
                                                 {
                                                     List<string> tlsts;
-                                                    if (séries.Count > cntk) tlsts = séries.Take(cntk).Select(ss => ss.String1).ToList();
-                                                    else tlsts = séries.Select(ss => ss.String1).ToList();
+                                                    if (series.Count > cntk) tlsts = series.Take(cntk).Select(ss => ss.String1).ToList();
+                                                    else tlsts = series.Select(ss => ss.String1).ToList();
                                                     this.timeGroups.Add(new Tuple<string, List<string>>(tmHdr, tlsts));
                                                 }
                                             }
