@@ -552,7 +552,7 @@ namespace Spanner2
 		/// <summary>
 		/// The current product-popup filter terms, or null for no filter.
 		/// </summary>
-		private string[]? tdpf = null;
+		private string[]? productFilterTerms = null;
 
 		public ImportSubstituteData(string filePath)
 		{
@@ -1159,9 +1159,9 @@ namespace Spanner2
 
 		private void CollectionViewSource_Products_Filter(object sender, FilterEventArgs e)
 		{
-			// tdpf null means no filter. Otherwise every term must occur in Name, or every term in
+			// productFilterTerms null means no filter. Otherwise every term must occur in Name, or every term in
 			// ID, or every term in UPC. Terms are never mixed across fields.
-			e.Accepted = tdpf == null || tdpf.All(s => ((ProductObj)e.Item).Name.Contains(s, StringComparison.OrdinalIgnoreCase)) || tdpf.All(s => ((ProductObj)e.Item).ID.Contains(s, StringComparison.OrdinalIgnoreCase)) || tdpf.All(s => ((ProductObj)e.Item).UPC.Contains(s, StringComparison.OrdinalIgnoreCase));
+			e.Accepted = productFilterTerms == null || productFilterTerms.All(s => ((ProductObj)e.Item).Name.Contains(s, StringComparison.OrdinalIgnoreCase)) || productFilterTerms.All(s => ((ProductObj)e.Item).ID.Contains(s, StringComparison.OrdinalIgnoreCase)) || productFilterTerms.All(s => ((ProductObj)e.Item).UPC.Contains(s, StringComparison.OrdinalIgnoreCase));
 		}
 		private void TextBox_TDProduct_TextChanged(object sender, TextChangedEventArgs e)
 		{
@@ -1181,7 +1181,7 @@ namespace Spanner2
 							// Each space-separated word must appear in the same field, ignoring
 							// case, for a product to pass the filter. See
 							// CollectionViewSource_Products_Filter.
-							tdpf = textBox.Text.Split(" ").Where(s => !string.IsNullOrEmpty(s)).ToArray();
+							productFilterTerms = textBox.Text.Split(" ").Where(s => !string.IsNullOrEmpty(s)).ToArray();
 							RefreshTSProducts();
 							if (!Popup_TSProducts.IsOpen)
 							{
@@ -1272,11 +1272,11 @@ namespace Spanner2
 								// filters the list.
 								if (sm.Product == null || textbox.Text != sm.Product.Name)
 								{
-									tdpf = textbox.Text.Split(" ").Where(s => !string.IsNullOrEmpty(s)).ToArray();
+									productFilterTerms = textbox.Text.Split(" ").Where(s => !string.IsNullOrEmpty(s)).ToArray();
 								}
 								else
 								{
-									tdpf = null;
+									productFilterTerms = null;
 								}
 							}
 							RefreshTSProducts();
@@ -1307,11 +1307,11 @@ namespace Spanner2
 							{
 								if (sm.Product == null || textbox.Text != sm.Product.Name)
 								{
-									tdpf = textbox.Text.Split(" ").Where(s => !string.IsNullOrEmpty(s)).ToArray();
+									productFilterTerms = textbox.Text.Split(" ").Where(s => !string.IsNullOrEmpty(s)).ToArray();
 								}
 								else
 								{
-									tdpf = null;
+									productFilterTerms = null;
 								}
 							}
 							RefreshTSProducts();
@@ -1331,7 +1331,7 @@ namespace Spanner2
 		{
 			try
 			{
-				tdpf = null;
+				productFilterTerms = null;
 				if (Popup_TSProducts.IsOpen)
 				{
 					Popup_TSProducts.IsOpen = false;
