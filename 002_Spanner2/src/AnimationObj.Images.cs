@@ -130,10 +130,10 @@ namespace Spanner2 {
             string indx = "A:" + doc.Animations.IndexOf(this).ToString() + ":";
             // Entries with a null image are dropped here, because ImageTuples can add a null Floor
             // or Ceiling.
-            List <Tuple<string, BitmapSource>> mpnd =  ImageTuples().Where (tpl=>tpl.Item2 != null).Select(tpl => new Tuple<string, BitmapSource>( indx + tpl.Item1, tpl.Item2)).ToList();
-            mpnd.AddRange(FacadesImages(indx));
-            mpnd.AddRange(BlocksImages(indx));
-            return mpnd;
+            List <Tuple<string, BitmapSource>> images =  ImageTuples().Where (tpl=>tpl.Item2 != null).Select(tpl => new Tuple<string, BitmapSource>( indx + tpl.Item1, tpl.Item2)).ToList();
+            images.AddRange(FacadesImages(indx));
+            images.AddRange(BlocksImages(indx));
+            return images;
         }
 
         /// <summary>
@@ -141,14 +141,14 @@ namespace Spanner2 {
         /// "A:0:2@5". Null images are skipped.
         /// </summary>
         public List<Tuple<string, BitmapSource>> BlocksImages(string preFix) {
-            List<Tuple<string, BitmapSource>> mpnd = new List<Tuple<string, BitmapSource>>();
+            List<Tuple<string, BitmapSource>> images = new List<Tuple<string, BitmapSource>>();
             for (int indx = 0; indx < Blocks.Count; indx++) {
                 string indx2 = preFix + indx.ToString() + "@";
                 foreach (KeyValuePair<int, BitmapSource> i in Blocks[indx].Images.Where(fn => fn.Value != null)) {
-                    mpnd.Add(new Tuple<string, BitmapSource>(indx2 + i.Key.ToString(), i.Value));
+                    images.Add(new Tuple<string, BitmapSource>(indx2 + i.Key.ToString(), i.Value));
                 }
             }
-            return mpnd;
+            return images;
         }
         /// <summary>
         /// Facade image keys have the form prefix + facade group index + "#" + facade index + "#" +
@@ -156,39 +156,39 @@ namespace Spanner2 {
         /// block keys.
         /// </summary>
         public List<Tuple<string, BitmapSource>> FacadesImages(string preFix) {
-            List<Tuple<string, BitmapSource>> mpnd = new List<Tuple<string, BitmapSource>>();
+            List<Tuple<string, BitmapSource>> images = new List<Tuple<string, BitmapSource>>();
             for (int indx = 0; indx < Facades.Count; indx++) {
                 for (int indx2=0; indx2 < Facades[indx].Facades.Count; indx2++) {
                     string indx3 = preFix + indx.ToString() + "#" + indx2.ToString() + "#";
                     foreach (KeyValuePair<int, BitmapSource> i in Facades[indx].Facades[indx2].Item2.Images.Where(fn => fn.Value != null)) {
-                        mpnd.Add(new Tuple<string, BitmapSource>(indx3 + i.Key.ToString(), i.Value));
+                        images.Add(new Tuple<string, BitmapSource>(indx3 + i.Key.ToString(), i.Value));
                     }
                 }
             }
-            return mpnd;
+            return images;
         }
         /// <summary>
         /// Walls are listed only when their backing field is set. Floor and Ceiling are listed only
         /// when they are not a built-in resource, since those can be rebuilt from their number.
         /// </summary>
         public List<Tuple<string, BitmapSource>> ImageTuples() {
-            List<Tuple<string, BitmapSource>> mpnd = new List<Tuple<string, BitmapSource>>();
+            List<Tuple<string, BitmapSource>> images = new List<Tuple<string, BitmapSource>>();
             if (leftWall != null) {
-                mpnd.Add(new Tuple<string, BitmapSource>("LeftWall", LeftWall));
+                images.Add(new Tuple<string, BitmapSource>("LeftWall", LeftWall));
             }
             if (rightWall != null) {
-                mpnd.Add(new Tuple<string, BitmapSource>("RightWall", RightWall));
+                images.Add(new Tuple<string, BitmapSource>("RightWall", RightWall));
             }
             if (backWall != null) {
-                mpnd.Add(new Tuple<string, BitmapSource>("BackWall", BackWall));
+                images.Add(new Tuple<string, BitmapSource>("BackWall", BackWall));
             }
             if (!usingFloorResource) {
-                mpnd.Add(new Tuple<string, BitmapSource>("Floor", Floor));
+                images.Add(new Tuple<string, BitmapSource>("Floor", Floor));
             }
             if (!usingCeilingResource) {
-                mpnd.Add(new Tuple<string, BitmapSource>("Ceiling", Ceiling));
+                images.Add(new Tuple<string, BitmapSource>("Ceiling", Ceiling));
             }
-            return mpnd;
+            return images;
         }
     }
 

@@ -101,7 +101,7 @@ namespace Spanner2
                                 // and a post model match when they sit on the same face at the
                                 // same indices. Two models with the same key on one object would
                                 // both match and give duplicate pairs in the join.
-                                List<(string id, ThreeDModelObj mdl)> prettlse = animationObjects.Where(tpl => (object)tpl.Item1 == preFoln).SelectMany(tpl => tpl.Item3).Select(mdl => (mdl.facingType + "." + mdl.xIndex + "." + mdl.yIndex + "." + mdl.zIndex, mdl)).ToList();
+                                List<(string id, ThreeDModelObj mdl)> preModels = animationObjects.Where(tpl => (object)tpl.Item1 == preFoln).SelectMany(tpl => tpl.Item3).Select(mdl => (mdl.facingType + "." + mdl.xIndex + "." + mdl.yIndex + "." + mdl.zIndex, mdl)).ToList();
                                 // This adds the post object's models to animationObjects when they
                                 // are not there yet. The list is therefore changed for the caller
                                 // and grows by at most one entry per index.
@@ -110,17 +110,17 @@ namespace Spanner2
                                     Tuple<PhysicalObj, List<List<ThreeDFaceObj>>, List<ThreeDModelObj>> aitm = ObjectModels(postFoln);
                                     animationObjects.Add(aitm);
                                 }
-                                List<(string id, ThreeDModelObj mdl)> postlse = animationObjects.Where(tpl => (object)tpl.Item1 == postFoln).SelectMany(tpl => tpl.Item3).Select(mdl => (mdl.facingType + "." + mdl.xIndex + "." + mdl.yIndex + "." + mdl.zIndex, mdl)).ToList();
-                                List<((string id, ThreeDModelObj mdl) pre, (string id, ThreeDModelObj mdl) post)> xcvb = prettlse.Join(postlse, pre => pre.id, post => post.id, (pre, post) => (pre, post)).ToList();
+                                List<(string id, ThreeDModelObj mdl)> postModels = animationObjects.Where(tpl => (object)tpl.Item1 == postFoln).SelectMany(tpl => tpl.Item3).Select(mdl => (mdl.facingType + "." + mdl.xIndex + "." + mdl.yIndex + "." + mdl.zIndex, mdl)).ToList();
+                                List<((string id, ThreeDModelObj mdl) pre, (string id, ThreeDModelObj mdl) post)> matchedModels = preModels.Join(postModels, pre => pre.id, post => post.id, (pre, post) => (pre, post)).ToList();
                                 // These are models with no matching key in the post plan. They
                                 // fade out and are removed once the transition is over.
-                                List<ThreeDModelObj> tcha = prettlse.GroupJoin(postlse, pre => pre.id, post => post.id, (pre, post) => (pre, post: post.Count() > 0)).Where(fn => !fn.post).Select(fn => fn.pre.mdl).ToList();
+                                List<ThreeDModelObj> fadingOutModels = preModels.GroupJoin(postModels, pre => pre.id, post => post.id, (pre, post) => (pre, post: post.Count() > 0)).Where(fn => !fn.post).Select(fn => fn.pre.mdl).ToList();
                                 // These are models with no matching key in the pre plan. They are
                                 // inserted at the first frame and fade in.
-                                List<ThreeDModelObj> templl = postlse.GroupJoin(prettlse, post => post.id, pre => pre.id, (post, pre) => (post, pre: pre.Count() > 0)).Where(fn => !fn.pre).Select(fn => fn.post.mdl).ToList();
+                                List<ThreeDModelObj> newModels = postModels.GroupJoin(preModels, post => post.id, pre => pre.id, (post, pre) => (post, pre: pre.Count() > 0)).Where(fn => !fn.pre).Select(fn => fn.post.mdl).ToList();
                                 PositionObj preFln = (PositionObj)preFoln;
                                 PositionObj postFln = (PositionObj)postFoln;
-                                foreach (ThreeDModelObj item in tcha)
+                                foreach (ThreeDModelObj item in fadingOutModels)
                                 {
                                     // Opacity runs over dur - 1 frames, from 1 at j = 0 down to
                                     // 1/(dur - 1) on the last step. For dur = 5 that gives 1,
@@ -154,7 +154,7 @@ namespace Spanner2
                                 }
                                 // Models are handled in sortingZ order, so they are inserted into
                                 // Frames[start] in that order.
-                                foreach(ThreeDModelObj item in templl.OrderBy(mdl => mdl.sortingZ))
+                                foreach(ThreeDModelObj item in newModels.OrderBy(mdl => mdl.sortingZ))
                                 {
                                     // A front-facing model (facingType < 0) is skipped entirely
                                     // when the position shows a front image on a face with
@@ -188,7 +188,7 @@ namespace Spanner2
                                         preFln.FacingZ(item.facingType, item.yIndex, item.zIndex) / 1000d,
                                         postFln.FacingZ(item.facingType, item.yIndex, item.zIndex) / 1000d);
                                 };
-                                foreach (var joinModel in xcvb.OrderBy(jm => jm.post.mdl.sortingZ))
+                                foreach (var joinModel in matchedModels.OrderBy(jm => jm.post.mdl.sortingZ))
                                 {
                                     if (joinModel.post.mdl.ui3D.Model is Model3DGroup postGroup && postGroup.Transform is Transform3DGroup toTransform)
                                     {
@@ -216,9 +216,9 @@ namespace Spanner2
                                                     // the post model appears only at Frames[start +
                                                     // dur]. Otherwise the pre model is swapped out at
                                                     // once and the post model makes the move.
-                                                    bool disappearingModel = templl.Where(m => m.facingType == joinModel.pre.mdl.facingType).Count() > 0
-                                                        && (joinModel.pre.mdl.xIndex < templl.Where(m => m.facingType == joinModel.pre.mdl.facingType).Min(m => m.xIndex)
-                                                        || joinModel.pre.mdl.yIndex < templl.Where(m => m.facingType == joinModel.pre.mdl.facingType).Min(m => m.yIndex));
+                                                    bool disappearingModel = newModels.Where(m => m.facingType == joinModel.pre.mdl.facingType).Count() > 0
+                                                        && (joinModel.pre.mdl.xIndex < newModels.Where(m => m.facingType == joinModel.pre.mdl.facingType).Min(m => m.xIndex)
+                                                        || joinModel.pre.mdl.yIndex < newModels.Where(m => m.facingType == joinModel.pre.mdl.facingType).Min(m => m.yIndex));
                                                     if (disappearingModel)
                                                     {
                                                         Frames[start + dur].toRemove.Add(joinModel.pre.mdl);
@@ -313,22 +313,22 @@ namespace Spanner2
                     // 0.1 to z.
                     if ((frac1 * postY + frac2 * preY + 0.5 * frac3 * axisXLength * direction) < 0)
                     {
-                        double dfgh = (frac1 * postY + frac2 * preY + 0.5 * frac3 * axisXLength * direction);
+                        double overshoot = (frac1 * postY + frac2 * preY + 0.5 * frac3 * axisXLength * direction);
                         Frames[start + i].toChange.Add(new Model3DChangeObj()
                         {
                             change = "translate z",
                             threeDModel = threeDModel,
-                            d1 = frac1 * postZ + frac2 * preZ + System.Math.Pow(frac3, 0.5) * axisLength / 2 - dfgh/4
+                            d1 = frac1 * postZ + frac2 * preZ + System.Math.Pow(frac3, 0.5) * axisLength / 2 - overshoot/4
                         });
                     }
                     else if ((frac1 * postY + frac2 * preY + 0.5 * frac3 * axisXLength * direction) > (ceilingHeight / 1000d) - height)
                     {
-                        double dfgh = (frac1 * postY + frac2 * preY + 0.5 * frac3 * axisXLength * direction) - (ceilingHeight / 1000d) + height;
+                        double overshoot = (frac1 * postY + frac2 * preY + 0.5 * frac3 * axisXLength * direction) - (ceilingHeight / 1000d) + height;
                         Frames[start + i].toChange.Add(new Model3DChangeObj()
                         {
                             change = "translate z",
                             threeDModel = threeDModel,
-                            d1 = frac1 * postZ + frac2 * preZ + System.Math.Pow(frac3, 0.5) * axisLength / 2 + dfgh/4
+                            d1 = frac1 * postZ + frac2 * preZ + System.Math.Pow(frac3, 0.5) * axisLength / 2 + overshoot/4
                         });
                     }
                     else
