@@ -176,35 +176,35 @@ namespace Spanner2
     {
       try
       {
-        List<DoingObj> dongs = new List<DoingObj>();
+        List<DoingObj> doings = new List<DoingObj>();
         if (int.TryParse(TextBox_Time1.Text, out int time1) && time1 > 0 && time1 < 1000 && time1 != Doc.Time1)
         {
-          dongs.Add(new DoingObj(Doc) { doingAction = "Change Time 1", targetObject = Doc, index1 = Doc.Time1, index2 = time1 });
+          doings.Add(new DoingObj(Doc) { doingAction = "Change Time 1", targetObject = Doc, index1 = Doc.Time1, index2 = time1 });
         }
         if (int.TryParse(TextBox_Time2.Text, out int time2) && time2 > 0 && time2 < 1000 && time2 != Doc.Time2)
         {
-          dongs.Add(new DoingObj(Doc) { doingAction = "Change Time 2", targetObject = Doc, index1 = Doc.Time2, index2 = time2 });
+          doings.Add(new DoingObj(Doc) { doingAction = "Change Time 2", targetObject = Doc, index1 = Doc.Time2, index2 = time2 });
         }
         {
           if (TextBox_Comments.Text != Doc.Comments) 
           { 
-            dongs.Add(new DoingObj(Doc) { doingAction = "Change Document Comments", targetObject = Doc, referenceObject1 = Doc.Comments, referenceObject2 = TextBox_Comments.Text }); 
+            doings.Add(new DoingObj(Doc) { doingAction = "Change Document Comments", targetObject = Doc, referenceObject1 = Doc.Comments, referenceObject2 = TextBox_Comments.Text }); 
           }
           if (TextBox_Previous.Text.Length > 0 && TextBox_Previous.Text != Doc.Previous) 
           { 
-            dongs.Add(new DoingObj(Doc) { doingAction = "Change Previous Description", targetObject = Doc, referenceObject1 = Doc.Previous, referenceObject2 = TextBox_Previous.Text }); 
+            doings.Add(new DoingObj(Doc) { doingAction = "Change Previous Description", targetObject = Doc, referenceObject1 = Doc.Previous, referenceObject2 = TextBox_Previous.Text }); 
           }
           if (TextBox_Latest.Text.Length > 0 && TextBox_Latest.Text != Doc.Latest) 
           { 
-            dongs.Add(new DoingObj(Doc) { doingAction = "Change Latest Description", targetObject = Doc, referenceObject1 = Doc.Latest, referenceObject2 = TextBox_Latest.Text }); 
+            doings.Add(new DoingObj(Doc) { doingAction = "Change Latest Description", targetObject = Doc, referenceObject1 = Doc.Latest, referenceObject2 = TextBox_Latest.Text }); 
           }
           if (ComboBox_DefaultOutlet.SelectedIndex != Doc.DefaultSelectedOutletIndex) 
           { 
-            dongs.Add(new DoingObj(Doc) { doingAction = "Change Default Selected Outlet", targetObject = Doc, index1 = Doc.DefaultSelectedOutletIndex, index2 = ComboBox_DefaultOutlet.SelectedIndex }); 
+            doings.Add(new DoingObj(Doc) { doingAction = "Change Default Selected Outlet", targetObject = Doc, index1 = Doc.DefaultSelectedOutletIndex, index2 = ComboBox_DefaultOutlet.SelectedIndex }); 
           }
           if (ComboBox_DefaultChannel.SelectedIndex != Doc.DefaultSelectedChannelIndex) 
           { 
-            dongs.Add(new DoingObj(Doc) { doingAction = "Change Default Selected Channel", targetObject = Doc, index1 = Doc.DefaultSelectedChannelIndex, index2 = ComboBox_DefaultChannel.SelectedIndex }); 
+            doings.Add(new DoingObj(Doc) { doingAction = "Change Default Selected Channel", targetObject = Doc, index1 = Doc.DefaultSelectedChannelIndex, index2 = ComboBox_DefaultChannel.SelectedIndex }); 
           }
           {
             // Clear Sales Data?
@@ -229,7 +229,7 @@ namespace Spanner2
                   var sales = Doc.Products.SelectMany(pr => dataIndices.Select(di => new Tuple<ProductObj, int, double, double>(pr, di, pr.Sales[di], 0))).Where(tpl => !(double.IsFinite(tpl.Item3) && tpl.Item3 == 0)).ToList();
                   if (sales.Count > 0)
                   {
-                    dongs.Add(new DoingObj(Doc)
+                    doings.Add(new DoingObj(Doc)
                     {
                       doingAction = "Clear Sales Data",
                       referenceObject1 = new List<string>(),
@@ -254,7 +254,7 @@ namespace Spanner2
                 List<ProductObj> products = Doc.Products.Where(pr => pr.Substitutes.Count > sbi && (pr.Substitutes[sbi].LostDemand > 0 || pr.Substitutes[sbi].TotalDemand > 0 || pr.Substitutes[sbi].Substitutes.Count > 0)).ToList();
                 if (products.Count > 0)
                 {
-                  dongs.Add(new DoingObj(Doc) 
+                  doings.Add(new DoingObj(Doc) 
                   {
                     doingAction = "Clear Substitute Data",
                     referenceObject1 = products.Select(pr => new Tuple<ProductObj, SubstitutionObj, SubstitutionObj>(pr, pr.Substitutes[sbi], new SubstitutionObj())).ToList(),
@@ -277,7 +277,7 @@ namespace Spanner2
             foreach (int oui in outletIndicesToDelete)
             {
               int offset = oui * outletDataPointsCount;
-              dongs.Add(new DoingObj(Doc) 
+              doings.Add(new DoingObj(Doc) 
               {
                 doingAction = "Delete Outlet",
                 targetObject = Doc,
@@ -292,7 +292,7 @@ namespace Spanner2
             }
             foreach (int sbi in substituteIndicesToDelete)
             {
-              dongs.Add(new DoingObj(Doc) 
+              doings.Add(new DoingObj(Doc) 
               {
                 doingAction = "Delete Substitute Data",
                 targetObject = Doc,
@@ -307,12 +307,12 @@ namespace Spanner2
             var tuplessb = Substitutes.Where(sb => Convert.ToInt32(sb.String3) < 0).Select(sb => new Tuple<int, int, string>(Convert.ToInt32(sb.String3), Substitutes.IndexOf(sb), sb.String1)).OrderBy(tpl => tpl.Item2).ToList();
             foreach (var tpl in tupleszo)
             {
-              dongs.Add(new DoingObj(Doc) { doingAction = "Add Outlet", targetObject = Doc, index1 = tpl.Item2, doingReference = tpl.Item3 });
+              doings.Add(new DoingObj(Doc) { doingAction = "Add Outlet", targetObject = Doc, index1 = tpl.Item2, doingReference = tpl.Item3 });
               outletIndices.Insert(tpl.Item2, tpl.Item1);
             }
             foreach (var tpl in tuplessb)
             {
-              dongs.Add(new DoingObj(Doc) { doingAction = "Add Substitute Data", targetObject = Doc, index1 = tpl.Item2, doingReference = tpl.Item3 });
+              doings.Add(new DoingObj(Doc) { doingAction = "Add Substitute Data", targetObject = Doc, index1 = tpl.Item2, doingReference = tpl.Item3 });
               substituteIndicies.Insert(tpl.Item2, tpl.Item1);
             }
             // Do outlet movement ups
@@ -323,7 +323,7 @@ namespace Spanner2
               while (Convert.ToInt32(Outlets[i].String3) != outletIndices[i])
               {
                 int currentIndex = outletIndices.IndexOf(Convert.ToInt32(Outlets[i].String3));
-                dongs.Add(new DoingObj(Doc) { doingAction = "Move Outlet Up", targetObject = Doc, index1 = currentIndex, index2 = currentIndex - 1 });
+                doings.Add(new DoingObj(Doc) { doingAction = "Move Outlet Up", targetObject = Doc, index1 = currentIndex, index2 = currentIndex - 1 });
                 outletIndices.RemoveAt(currentIndex);
                 outletIndices.Insert(currentIndex - 1, Convert.ToInt32(Outlets[i].String3));
               }
@@ -334,7 +334,7 @@ namespace Spanner2
               while (Convert.ToInt32(Substitutes[i].String3) != substituteIndicies[i])
               {
                 int currentIndex = substituteIndicies.IndexOf(Convert.ToInt32(Substitutes[i].String3));
-                dongs.Add(new DoingObj(Doc) { doingAction = "Move Substitutes Up", targetObject = Doc, index1 = currentIndex, index2 = currentIndex - 1 });
+                doings.Add(new DoingObj(Doc) { doingAction = "Move Substitutes Up", targetObject = Doc, index1 = currentIndex, index2 = currentIndex - 1 });
                 substituteIndicies.RemoveAt(currentIndex);
                 substituteIndicies.Insert(currentIndex - 1, Convert.ToInt32(Substitutes[i].String3));
               }
@@ -344,14 +344,14 @@ namespace Spanner2
             {
               if (Outlets[oui].String1 != Outlets[oui].String2 && Convert.ToInt32(Outlets[oui].String3) >= 0)
               {
-                dongs.Add(new DoingObj(Doc) { doingAction = "Rename Outlet", targetObject = Doc, index1 = oui, referenceObject1 = Outlets[oui].String2, referenceObject2 = Outlets[oui].String1 });
+                doings.Add(new DoingObj(Doc) { doingAction = "Rename Outlet", targetObject = Doc, index1 = oui, referenceObject1 = Outlets[oui].String2, referenceObject2 = Outlets[oui].String1 });
               }
             }
             for (int sbi = 0; sbi < Substitutes.Count; sbi++)
             {
               if (Substitutes[sbi].String1 != Substitutes[sbi].String2 && Convert.ToInt32(Substitutes[sbi].String3) >= 0)
               {
-                dongs.Add(new DoingObj(Doc) { doingAction = "Rename Substitutes", targetObject = Doc, index1 = sbi, referenceObject1 = Substitutes[sbi].String2, referenceObject2 = Substitutes[sbi].String1 });
+                doings.Add(new DoingObj(Doc) { doingAction = "Rename Substitutes", targetObject = Doc, index1 = sbi, referenceObject1 = Substitutes[sbi].String2, referenceObject2 = Substitutes[sbi].String1 });
               }
             }
 
@@ -361,7 +361,7 @@ namespace Spanner2
             var classificationDeletions = classIndices.Where(cli => !Classifications.Any(sss => sss.String3 == cli.ToString())).OrderByDescending(i => i).ToList();
             foreach (int cli in classificationDeletions)
             {
-              dongs.Add(new DoingObj(Doc)
+              doings.Add(new DoingObj(Doc)
               {
                 doingAction = "Delete Classification",
                 targetObject = Doc,
@@ -373,7 +373,7 @@ namespace Spanner2
             }
             foreach (var tpl in Classifications.Where(cl => Convert.ToInt32(cl.String3) < 0).Select(cl => new Tuple<int, int, string>(Convert.ToInt32(cl.String3), Classifications.IndexOf(cl), cl.String1)).OrderBy(tpl => tpl.Item2).ToList())
             {
-              dongs.Add(new DoingObj(Doc) 
+              doings.Add(new DoingObj(Doc) 
               {
                 doingAction = "Add Classification", targetObject = Doc,
                 index1 = tpl.Item2,
@@ -386,7 +386,7 @@ namespace Spanner2
               while (Classifications[i].String3 != classIndices[i].ToString())
               {
                 int currentIndex = classIndices.IndexOf(Convert.ToInt32(Classifications[i].String3));
-                dongs.Add(new DoingObj(Doc)
+                doings.Add(new DoingObj(Doc)
                 {
                   doingAction = "Move Classification Up",
                   targetObject = Doc,
@@ -401,7 +401,7 @@ namespace Spanner2
             {
               if (Classifications[i].String1 != Classifications[i].String2 && Convert.ToInt32(Classifications[i].String3) >= 0)
               {
-                dongs.Add(new DoingObj(Doc) { doingAction = "Rename Classification", targetObject = Doc, index1 = i, referenceObject1 = Classifications[i].String2, referenceObject2 = Classifications[i].String1 });
+                doings.Add(new DoingObj(Doc) { doingAction = "Rename Classification", targetObject = Doc, index1 = i, referenceObject1 = Classifications[i].String2, referenceObject2 = Classifications[i].String1 });
               }
             }
             List<string> classificationCalculations = ClassificationCalculationStrings();
@@ -409,7 +409,7 @@ namespace Spanner2
             // an edit. When they differ, the whole list is replaced in one action.
             if (!(new HashSet<string>(classificationCalculations)).SetEquals(Doc.CalculatedClassificationStrings()))
             {
-              dongs.Add(new DoingObj(Doc) { doingAction = "Edit Calculated Classifications", targetObject = Doc, referenceObject2 = classificationCalculations });
+              doings.Add(new DoingObj(Doc) { doingAction = "Edit Calculated Classifications", targetObject = Doc, referenceObject2 = classificationCalculations });
             }
 
 
@@ -421,14 +421,14 @@ namespace Spanner2
             var measureDeletions = Enumerable.Range(0, Doc.Measures.Count).Where(i => !Measures.Any(msr => msr.index == i)).OrderByDescending(i => i).ToList();
             foreach (int msi in measureDeletions)
             {
-              dongs.Add(new DoingObj(Doc) { doingAction = "Delete Measure", targetObject = Doc.Measures[msi], index1 = msi });
+              doings.Add(new DoingObj(Doc) { doingAction = "Delete Measure", targetObject = Doc.Measures[msi], index1 = msi });
               measureIndices.Remove(msi);
             }
 
             // Do Additions, in order
             foreach (var tpl in Measures.Where(msr => msr.index < 0).Select(msr => new Tuple<int, int, string>(msr.index, Measures.IndexOf(msr), msr.SettingsString())).OrderBy(tpl => tpl.Item2).ToList())
             {
-              dongs.Add(new DoingObj(Doc) { doingAction = "Add Measure", targetObject = Doc, index1 = tpl.Item2, referenceObject1 = tpl.Item3 });
+              doings.Add(new DoingObj(Doc) { doingAction = "Add Measure", targetObject = Doc, index1 = tpl.Item2, referenceObject1 = tpl.Item3 });
               measureIndices.Insert(tpl.Item2, tpl.Item1);
             }
 
@@ -438,7 +438,7 @@ namespace Spanner2
               while (Measures[i].index != measureIndices[i])
               {
                 int currentIndex = measureIndices.IndexOf(Measures[i].index);
-                dongs.Add(new DoingObj(Doc) { doingAction = "Move Measure Up", targetObject = Doc, index1 = currentIndex, index2 = currentIndex - 1 });
+                doings.Add(new DoingObj(Doc) { doingAction = "Move Measure Up", targetObject = Doc, index1 = currentIndex, index2 = currentIndex - 1 });
                 measureIndices.RemoveAt(currentIndex);
                 measureIndices.Insert(currentIndex - 1, Measures[i].index);
               }
@@ -452,7 +452,7 @@ namespace Spanner2
               // moves above are queued before this edit.
               if (Measures[i].index > -1 && Measures[i].SettingsString() != Doc.Measures[Measures[i].index].SettingsString())
               {
-                dongs.Add(new DoingObj(Doc) { doingAction = "Edit Measure", targetObject = Doc, index1 = i, referenceObject1 = Doc.Measures[Measures[i].index].SettingsString(), referenceObject2 = Measures[i].SettingsString() });
+                doings.Add(new DoingObj(Doc) { doingAction = "Edit Measure", targetObject = Doc, index1 = i, referenceObject1 = Doc.Measures[Measures[i].index].SettingsString(), referenceObject2 = Measures[i].SettingsString() });
               }
             }
 
@@ -460,7 +460,7 @@ namespace Spanner2
             if (CalculatedMeasures.Count != Doc.CalculatedMeasures.Count ||
                 Enumerable.Range(0, CalculatedMeasures.Count).Any(fn => CalculatedMeasures[fn].SettingsString() != Doc.CalculatedMeasures[fn].SettingsString()))
             {
-              dongs.Add(new DoingObj(Doc) { doingAction = "Edit Calculated Measures", targetObject = Doc, referenceObject1 = Doc.CalculatedMeasures.Select(cm => cm.SettingsString()).ToList(), referenceObject2 = CalculatedMeasures.Select(cm => cm.SettingsString()).ToList() });
+              doings.Add(new DoingObj(Doc) { doingAction = "Edit Calculated Measures", targetObject = Doc, referenceObject1 = Doc.CalculatedMeasures.Select(cm => cm.SettingsString()).ToList(), referenceObject2 = CalculatedMeasures.Select(cm => cm.SettingsString()).ToList() });
             }
 
             // Movement changes
@@ -500,7 +500,7 @@ namespace Spanner2
                 }
               }
               List<Tuple<string, string, int, string>> docTuples = Doc.movementProtocol.Select(mp => new Tuple<string, string, int, string>(mp.Item1.Code, mp.Item2, mp.Item3, mp.Item4)).ToList();
-              dongs.Add(new DoingObj(Doc) { doingAction = "Edit Movement Protocol", targetObject = Doc, referenceObject1 = docTuples, referenceObject2 = tuples });
+              doings.Add(new DoingObj(Doc) { doingAction = "Edit Movement Protocol", targetObject = Doc, referenceObject1 = docTuples, referenceObject2 = tuples });
             }
 
             // The text is compared first, so untouched fields never reach the parse. A changed
@@ -511,7 +511,7 @@ namespace Spanner2
               {
                 if (caseRule != Doc.CaseRule)
                 {
-                  dongs.Add(new DoingObj(Doc) { doingAction = "Edit Document Minimum Cases", targetObject = Doc, referenceObject1 = Doc.CaseRule, referenceObject2 = caseRule });
+                  doings.Add(new DoingObj(Doc) { doingAction = "Edit Document Minimum Cases", targetObject = Doc, referenceObject1 = Doc.CaseRule, referenceObject2 = caseRule });
                 }
               }
             }
@@ -521,7 +521,7 @@ namespace Spanner2
               {
                 if (minimunDaysCover != Doc.MinimumDaysCover)
                 {
-                  dongs.Add(new DoingObj(Doc) { doingAction = "Edit Document Minimum Days Cover", targetObject = Doc, referenceObject1 = Doc.MinimumDaysCover, referenceObject2 = minimunDaysCover });
+                  doings.Add(new DoingObj(Doc) { doingAction = "Edit Document Minimum Days Cover", targetObject = Doc, referenceObject1 = Doc.MinimumDaysCover, referenceObject2 = minimunDaysCover });
                 }
               }
             }
@@ -531,7 +531,7 @@ namespace Spanner2
               {
                 if (desiredDaysCover != Doc.DesiredDaysCover)
                 {
-                  dongs.Add(new DoingObj(Doc) { doingAction = "Edit Document Desired Days Cover", targetObject = Doc, referenceObject1 = Doc.DesiredDaysCover, referenceObject2 = desiredDaysCover });
+                  doings.Add(new DoingObj(Doc) { doingAction = "Edit Document Desired Days Cover", targetObject = Doc, referenceObject1 = Doc.DesiredDaysCover, referenceObject2 = desiredDaysCover });
                 }
               }
             }
@@ -539,7 +539,7 @@ namespace Spanner2
             // Substitution range scope?
             if (ComboBox_SubstitutionRangeScope.SelectedIndex >= 0 && ComboBox_SubstitutionRangeScope.SelectedIndex != (int)Doc.SubstitutionRangeScope)
             {
-              dongs.Add(new DoingObj(Doc)
+              doings.Add(new DoingObj(Doc)
               {
                 doingAction = "Change Substitution Range Scope",
                 targetObject = Doc,
@@ -557,7 +557,7 @@ namespace Spanner2
               {
                 if (substitutionShare != Doc.SubstitutionShare)
                 {
-                  dongs.Add(new DoingObj(Doc) { doingAction = "Edit Document Substitution Share", targetObject = Doc, referenceObject1 = Doc.SubstitutionShare, referenceObject2 = substitutionShare });
+                  doings.Add(new DoingObj(Doc) { doingAction = "Edit Document Substitution Share", targetObject = Doc, referenceObject1 = Doc.SubstitutionShare, referenceObject2 = substitutionShare });
                 }
               }
             }
@@ -565,12 +565,12 @@ namespace Spanner2
             {
               if (Doc.SpaceModel == null || SpaceModel.String2 != Doc.SpaceModel.SettingsString())
               {
-                dongs.Add(new DoingObj(Doc) { targetObject = Doc, doingAction = (Doc.SpaceModel == null ? "Add" : "Change") + " Space Model", referenceObject1 = (Doc.SpaceModel == null ? string.Empty : Doc.SpaceModel.SettingsString()), referenceObject2 = SpaceModel.String2 });
+                doings.Add(new DoingObj(Doc) { targetObject = Doc, doingAction = (Doc.SpaceModel == null ? "Add" : "Change") + " Space Model", referenceObject1 = (Doc.SpaceModel == null ? string.Empty : Doc.SpaceModel.SettingsString()), referenceObject2 = SpaceModel.String2 });
               }
             }
             else if (string.IsNullOrEmpty(SpaceModel.String1) && Doc.SpaceModel != null)
             {
-              dongs.Add(new DoingObj(Doc) { targetObject = Doc, doingAction = "Remove Space Model", referenceObject1 = Doc.SpaceModel.SettingsString(), referenceObject2 = string.Empty });
+              doings.Add(new DoingObj(Doc) { targetObject = Doc, doingAction = "Remove Space Model", referenceObject1 = Doc.SpaceModel.SettingsString(), referenceObject2 = string.Empty });
             }
 
             // The demand or coverage models are editable in the list box, so scrap the existing
@@ -585,13 +585,13 @@ namespace Spanner2
                   var dem = CoverageDemandModel.FromSettingsString(DemandModel.String2);
                   if (dem != null)
                   {
-                    dongs.Add(new DoingObj(Doc) { targetObject = Doc, doingAction = (Doc.CoverageModel == null ? "Add" : "Change") + " Coverage Demand Model", referenceObject1 = Doc.CoverageModel, referenceObject2 = dem });
+                    doings.Add(new DoingObj(Doc) { targetObject = Doc, doingAction = (Doc.CoverageModel == null ? "Add" : "Change") + " Coverage Demand Model", referenceObject1 = Doc.CoverageModel, referenceObject2 = dem });
                   }
                 }
               }
               else if (string.IsNullOrEmpty(DemandModel.String1) && Doc.CoverageModel != null)
               {
-                dongs.Add(new DoingObj(Doc) { targetObject = Doc, doingAction = "Delete Coverage Demand Model", referenceObject1 = Doc.CoverageModel, referenceObject2 = null });
+                doings.Add(new DoingObj(Doc) { targetObject = Doc, doingAction = "Delete Coverage Demand Model", referenceObject1 = Doc.CoverageModel, referenceObject2 = null });
               }
             }
             else
@@ -600,17 +600,17 @@ namespace Spanner2
               {
                 if (Doc.DemandModel == null || DemandModel.String2 != Doc.DemandModel.SettingsString)
                 {
-                  dongs.Add(new DoingObj(Doc) { targetObject = Doc, doingAction = (Doc.DemandModel == null ? "Add" : "Change") + " Demand Model", referenceObject1 = Doc.DemandModel, referenceObject2 = new DemandModelObj(DemandModel.String2) });
+                  doings.Add(new DoingObj(Doc) { targetObject = Doc, doingAction = (Doc.DemandModel == null ? "Add" : "Change") + " Demand Model", referenceObject1 = Doc.DemandModel, referenceObject2 = new DemandModelObj(DemandModel.String2) });
                 }
               }
               else if (string.IsNullOrEmpty(DemandModel.String1) && Doc.DemandModel != null)
               {
-                dongs.Add(new DoingObj(Doc) { targetObject = Doc, doingAction = "Delete Demand Model", referenceObject1 = Doc.DemandModel, referenceObject2 = null });
+                doings.Add(new DoingObj(Doc) { targetObject = Doc, doingAction = "Delete Demand Model", referenceObject1 = Doc.DemandModel, referenceObject2 = null });
               }
             }
 
             // Does it have any Planograms that should be updated?
-            if (dongs.Any(dng => dng.doingAction == "Edit Document Minimum Cases" || dng.doingAction == "Edit Document Minimum Days Cover" || dng.doingAction == "Edit Document Desired Days Cover"))
+            if (doings.Any(dng => dng.doingAction == "Edit Document Minimum Cases" || dng.doingAction == "Edit Document Minimum Days Cover" || dng.doingAction == "Edit Document Desired Days Cover"))
             {
               // All three boxes are parsed again, because only the changed ones were validated
               // above. If any box is invalid, no planograms are updated.
@@ -648,7 +648,7 @@ namespace Spanner2
                         }
                         if (planogramUpdates.Count > 0)
                         {
-                          dongs.Add(new DoingObj(Doc) 
+                          doings.Add(new DoingObj(Doc) 
                           { 
                             targetObject = pln, 
                             doingAction = "Change Planogram Details",
@@ -666,20 +666,20 @@ namespace Spanner2
 
 
             // Do One or More Dongs?
-            if (dongs.Count == 1)
+            if (doings.Count == 1)
             {
-              Doc.AddAndDo(dongs[0]);
+              Doc.AddAndDo(doings[0]);
             }
-            else if (dongs.Count > 1)
+            else if (doings.Count > 1)
             {
-              DoingObj dencompass = new DoingObj(Doc) { doingAction = "Document Edit", targetObject = Doc, referenceObject1 = dongs };
-              Doc.AddAndDo(dencompass);
+              DoingObj multiDoing = new DoingObj(Doc) { doingAction = "Document Edit", targetObject = Doc, referenceObject1 = doings };
+              Doc.AddAndDo(multiDoing);
             }
             
             // Calculated measures are recompiled against the document before Calculate, and
             // labelling is reloaded, because any applied change may alter measures or headings
             // they reference.
-            if (dongs.Count > 0)
+            if (doings.Count > 0)
             {
               foreach (var cm in Doc.CalculatedMeasures)
               {
