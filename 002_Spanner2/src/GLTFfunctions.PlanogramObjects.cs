@@ -699,9 +699,9 @@ VertexTexture1>(ModelID(mdlWthMax3DPolys));
                             matB = new MaterialBuilder().WithChannelImage(KnownChannel.BaseColor, ins);
                         }
 
-                        var hmpF = ApplyMaterialStyle(matB, materialStyle);
+                        var styledMaterial = ApplyMaterialStyle(matB, materialStyle);
 
-                        var primitives = mBuilder.UsePrimitive(hmpF, 3);
+                        var primitives = mBuilder.UsePrimitive(styledMaterial, 3);
 
                         for (int s = 0; s < geometries.Count; s++)
                         {
@@ -847,8 +847,8 @@ VertexTexture1>(ModelID(mdlWthMax3DPolys));
                                 matB = new MaterialBuilder().WithChannelImage(KnownChannel.BaseColor, memoryIm);
                             }
 
-                            var hmpF = ApplyMaterialStyle(matB, materialStyle);
-                            var primitives = mBuilder.UsePrimitive(hmpF, 3);
+                            var styledMaterial = ApplyMaterialStyle(matB, materialStyle);
+                            var primitives = mBuilder.UsePrimitive(styledMaterial, 3);
 
                             foreach (GeometryModel3D child in mFaces)
                             {

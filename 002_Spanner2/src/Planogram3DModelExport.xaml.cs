@@ -212,13 +212,13 @@ namespace Spanner2
                         // Movement entries marked "Outlet" use the selected outlet. All others use
                         // the selected channel. An index of -1 means nothing is selected, and the
                         // entry is skipped.
-                        int otui = (mov.Item2 == "Outlet" ? ExportPlanogram.SelectedOutletIndex : ExportPlanogram.SelectedChannelIndex);
-                        if (otui > -1)
+                        int outletOrChannelIndex = (mov.Item2 == "Outlet" ? ExportPlanogram.SelectedOutletIndex : ExportPlanogram.SelectedChannelIndex);
+                        if (outletOrChannelIndex > -1)
                         {
                             // "LY" and "YA" read year index 0 and map to the previous period "P".
                             // Anything else reads index 1 and maps to the latest period "L".
                             int yi = (mov.Item4 == "LY" || mov.Item4 == "YA" ? 0 : 1);
-                            if (Doc.Products.Any(pr => pr.GetSalesValue(otui, mov.Item3, yi, mov.Item1.index) > 0))
+                            if (Doc.Products.Any(pr => pr.GetSalesValue(outletOrChannelIndex, mov.Item3, yi, mov.Item1.index) > 0))
                             {
                                 string measureTimeString;
                                 // A time index of 1 maps to the second time option. Any other
@@ -232,9 +232,9 @@ namespace Spanner2
                                     measureTimeString = (mov.Item4 == "LY" || mov.Item4 == "YA" ? "1P" : "1L");
                                 }
 
-                                // The row uses Doc.Outlets[otui], so a channel index is read as a
+                                // The row uses Doc.Outlets[outletOrChannelIndex], so a channel index is read as a
                                 // position in the outlet list.
-                                ExportData.Add(new StringStringStringObj(Doc.Outlets[otui], mov.Item1.Code, measureTimeString));
+                                ExportData.Add(new StringStringStringObj(Doc.Outlets[outletOrChannelIndex], mov.Item1.Code, measureTimeString));
                                 // Only the first movement entry that has sales adds a row.
                                 break;
                             }
