@@ -109,8 +109,7 @@ namespace Spanner2
             {
                 return new List<string>();
             }
-            var frameFiles = Directory.GetFiles(dr).Select(s => new Tuple<string, string>(s, Path.GetFileName(s))).Where(tpl => tpl.Item2.StartsWith("frame")).OrderBy(tpl => tpl.Item2).Select(tpl => tpl.Item1).ToList();
-            return frameFiles;
+            return Directory.GetFiles(dr).Select(s => new Tuple<string, string>(s, Path.GetFileName(s))).Where(tpl => tpl.Item2.StartsWith("frame")).OrderBy(tpl => tpl.Item2).Select(tpl => tpl.Item1).ToList();
         }
 
         private void TextBox_ImageFrames_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)

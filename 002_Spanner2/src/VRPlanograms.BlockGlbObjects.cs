@@ -373,8 +373,7 @@ namespace Spanner2
                     using (var stream = new MemoryStream(imageData))
                     {
                         var decoder = BitmapDecoder.Create(stream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
-                        BitmapFrame bitmapFrame = decoder.Frames[0];
-                        return bitmapFrame;
+                        return decoder.Frames[0];
                     }
                 }
                 catch

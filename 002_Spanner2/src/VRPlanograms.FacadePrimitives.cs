@@ -327,7 +327,7 @@ namespace Spanner2
 							int nshun = Math.Max(16, (Math.Abs(nsunrun - nserun) < Math.Abs(nsunrun / 2 - nserun)) ? nsunrun : nsunrun / 2);
 							// The border width in texture pixels scales with the face width.
 							// Example: nswun 256, X 1000, brd 100 gives 25.
-							int nswared = Math.Max(0, Convert.ToInt32(Math.Floor(nswun * (double)brd / (double)X)));
+							int nswared = Math.Max(0, Convert.ToInt32(Math.Floor(nswun * brd / X)));
 
 							bmpsrc = FaceBrusher.FaceBitmapSource(colpri, colsec, nswared, nswun, nshun);
 						}
