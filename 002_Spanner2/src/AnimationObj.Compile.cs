@@ -1275,18 +1275,18 @@ public partial class AnimationObj : INotifyPropertyChanged
             frm.toInsert.Clear();
             foreach (FrameInsertObj frameInsert in raw)
             {
-                if (frameInsert.threeDModel.objectOf.typeIndex == 1)
+                if (frameInsert.threeDModel.objectOf.typeIndex == PhysicalObj.TypeIndexBay)
                 {
                     // TypeIndex 1 always goes to the front of the list.
                     frameInsert.index = 0;
                     allModels.Insert(0, frameInsert.threeDModel);
                     frm.toInsert.Add(frameInsert);
                 }
-                else if (frameInsert.threeDModel.objectOf.typeIndex == 2)
+                else if (frameInsert.threeDModel.objectOf.typeIndex == PhysicalObj.TypeIndexFitting)
                 {
                     // TypeIndex 2 goes at the index of the last typeIndex 1 model, or at 0 when
                     // there is none.
-                    ThreeDModelObj fmr = allModels.LastOrDefault(mdl => mdl.objectOf.typeIndex == 1);
+                    ThreeDModelObj fmr = allModels.LastOrDefault(mdl => mdl.objectOf.typeIndex == PhysicalObj.TypeIndexBay);
                     int findex = fmr == null ? 0 : allModels.IndexOf(fmr);
                     frameInsert.index = findex;
                     allModels.Insert(findex, frameInsert.threeDModel);

@@ -139,7 +139,7 @@ namespace Spanner2
                         var sc = preObj.Depth / (double)postObj.Depth;
                         // This branch keys on preObj.typeIndex, while the colour branch below keys
                         // on postObj.typeIndex.
-                        if (preObj.typeIndex == 1) // Shelf where depth consists of first part of mesh
+                        if (preObj.typeIndex == PhysicalObj.TypeIndexBay) // Shelf where depth consists of first part of mesh
                         {
                             // Only models with yIndex 0 take the depth scale for this type.
                             foreach (var mdl in sAnObj.Item3.Where(m => m.yIndex == 0))
@@ -178,7 +178,7 @@ namespace Spanner2
                             Color borderColour = SpannerFunctions.HSL2Color(bh, bs, bl);
                             // For this type the face group with yIndex 1 counts as the front. All
                             // others use yIndex 0.
-                            if (postObj.typeIndex == 1) // change top of face - which in this case is the front
+                            if (postObj.typeIndex == PhysicalObj.TypeIndexBay) // change top of face - which in this case is the front
                             {
                                 foreach (var faceGrp in sAnObj.Item2.Where(fn => fn.Any(f2 => f2.yIndex == 1)))
                                 {

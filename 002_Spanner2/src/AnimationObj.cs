@@ -24,15 +24,15 @@ namespace Spanner2
             {
                 if (prePlanPositions.Count > 0)
                 {
-                    if (prePlanPositions.All(obj => obj.typeIndex == 3))
+                    if (prePlanPositions.All(obj => obj.typeIndex == PhysicalObj.TypeIndexPosition))
                     {
-                        if (postPlanPositions.All(obj => obj.typeIndex == 3))
+                        if (postPlanPositions.All(obj => obj.typeIndex == PhysicalObj.TypeIndexPosition))
                         {
                             for (int i = 0; i < prePlanPositions.Count; i++)
                             {
                                 PhysicalObj preFoln = prePlanPositions[i];
                                 PhysicalObj postFoln = postPlanPositions[i];
-                                if (preFoln.typeIndex == 3)
+                                if (preFoln.typeIndex == PhysicalObj.TypeIndexPosition)
                                 {
                                     // tempDbl sets the sign and scale of the sideways bulge in
                                     // PositionModelMovement, repeating every 8 positions.
@@ -67,7 +67,7 @@ namespace Spanner2
                                             break;
                                     }
                                 }
-                                if (postFoln.typeIndex == 3)
+                                if (postFoln.typeIndex == PhysicalObj.TypeIndexPosition)
                                 {
                                     switch (i % 8)
                                     {
@@ -286,8 +286,8 @@ namespace Spanner2
                     double frac1 = System.Convert.ToDouble(i+1) / System.Convert.ToDouble(dur);
                     double frac2 = 1 - frac1;
                     double frac3 = System.Math.Sin(frac1 * System.Math.PI);
-                    double height = threeDModel.objectOf.typeIndex == 3 ? ((PositionObj)threeDModel.objectOf).FacingHeight()/1000d : 0;
-                    double direction = threeDModel.objectOf.typeIndex == 3 ? ((PositionObj)threeDModel.objectOf).tempDbl : 1;
+                    double height = threeDModel.objectOf.typeIndex == PhysicalObj.TypeIndexPosition ? ((PositionObj)threeDModel.objectOf).FacingHeight()/1000d : 0;
+                    double direction = threeDModel.objectOf.typeIndex == PhysicalObj.TypeIndexPosition ? ((PositionObj)threeDModel.objectOf).tempDbl : 1;
                     // x bows sideways by the full y-travel times frac3, so the path curves instead
                     // of running straight.
                     Frames[start + i].toChange.Add(new Model3DChangeObj()

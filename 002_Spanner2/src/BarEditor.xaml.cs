@@ -954,22 +954,22 @@ namespace Spanner2
             var item = (Tuple<PhysicalObj, PhysicalObj>)e.Item;
             if (item != null)
             {
-                if ((item.Item1.typeIndex == 2) && ((FittingObj)item.Item1 == EditBar))
+                if ((item.Item1.typeIndex == PhysicalObj.TypeIndexFitting) && ((FittingObj)item.Item1 == EditBar))
                 {
                     e.Accepted = true;
                     return;
                 }
-                else if ((item.Item2.typeIndex == 2) && ((FittingObj)item.Item2 == EditBar))
+                else if ((item.Item2.typeIndex == PhysicalObj.TypeIndexFitting) && ((FittingObj)item.Item2 == EditBar))
                 {
                     e.Accepted = true;
                     return;
                 }
-                else if ((item.Item1.typeIndex == 3) && ((PositionObj)item.Item1).Fitting == EditBar)
+                else if ((item.Item1.typeIndex == PhysicalObj.TypeIndexPosition) && ((PositionObj)item.Item1).Fitting == EditBar)
                 {
                     e.Accepted = true;
                     return;
                 }
-                else if ((item.Item2.typeIndex == 3) && ((PositionObj)item.Item2).Fitting == EditBar)
+                else if ((item.Item2.typeIndex == PhysicalObj.TypeIndexPosition) && ((PositionObj)item.Item2).Fitting == EditBar)
                 {
                     e.Accepted = true;
                     return;

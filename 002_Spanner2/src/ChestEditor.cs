@@ -915,19 +915,19 @@ namespace Spanner2
             Tuple<PhysicalObj, PhysicalObj> tpl = (Tuple<PhysicalObj, PhysicalObj>)(e.Item);
             if (tpl != null)
             {
-                if (tpl.Item1.typeIndex == 2 && (FittingObj)tpl.Item1 == EditFitting)
+                if (tpl.Item1.typeIndex == PhysicalObj.TypeIndexFitting && (FittingObj)tpl.Item1 == EditFitting)
                 {
                     e.Accepted = true;
                 }
-                else if (tpl.Item2.typeIndex == 2 && (FittingObj)tpl.Item2 == EditFitting)
+                else if (tpl.Item2.typeIndex == PhysicalObj.TypeIndexFitting && (FittingObj)tpl.Item2 == EditFitting)
                 {
                     e.Accepted = true;
                 }
-                else if (tpl.Item1.typeIndex == 3 && ((PositionObj)tpl.Item1).Fitting == EditFitting)
+                else if (tpl.Item1.typeIndex == PhysicalObj.TypeIndexPosition && ((PositionObj)tpl.Item1).Fitting == EditFitting)
                 {
                     e.Accepted = true;
                 }
-                else if (tpl.Item2.typeIndex == 3 && ((PositionObj)tpl.Item2).Fitting == EditFitting)
+                else if (tpl.Item2.typeIndex == PhysicalObj.TypeIndexPosition && ((PositionObj)tpl.Item2).Fitting == EditFitting)
                 {
                     e.Accepted = true;
                 }

@@ -800,23 +800,23 @@ namespace Spanner2
     {
       if (e.Item is Tuple<PhysicalObj, PhysicalObj> tp)
       {
-        if (tp.Item1.typeIndex == 2 && (FittingObj)tp.Item1 == this.EditShelf)
+        if (tp.Item1.typeIndex == PhysicalObj.TypeIndexFitting && (FittingObj)tp.Item1 == this.EditShelf)
         {
           e.Accepted = true;
         }
         else
-        if (tp.Item2.typeIndex == 2 && (FittingObj)tp.Item2 == this.EditShelf)
+        if (tp.Item2.typeIndex == PhysicalObj.TypeIndexFitting && (FittingObj)tp.Item2 == this.EditShelf)
         {
           e.Accepted = true;
         }
         else
-        if (tp.Item1.typeIndex == 3 && ((PositionObj)tp.Item1).Fitting == this.EditShelf)
+        if (tp.Item1.typeIndex == PhysicalObj.TypeIndexPosition && ((PositionObj)tp.Item1).Fitting == this.EditShelf)
         {
           e.Accepted = true;
         }
         else
         {
-          if (tp.Item2.typeIndex == 3 && ((PositionObj)tp.Item2).Fitting == this.EditShelf)
+          if (tp.Item2.typeIndex == PhysicalObj.TypeIndexPosition && ((PositionObj)tp.Item2).Fitting == this.EditShelf)
           {
             e.Accepted = true;
           }

@@ -52,7 +52,7 @@ int nodesAdded, double denom, int maxImageDimension, int cutOutTransparency, int
             // the fitting's meshed node.
             foreach (PhysicalObj pObj in planogram.PlanogramPhysicalObjects().OrderBy(fn => fn.typeIndex).ToList())
             {
-                if (pObj.typeIndex == 3) // Position
+                if (pObj.typeIndex == PhysicalObj.TypeIndexPosition) // Position
                 {
                     PositionObj po = (PositionObj)pObj;
                     List<SharpGLTF.Schema2.Node> repeatedPositionNodes = new List<SharpGLTF.Schema2.Node>();
@@ -781,7 +781,7 @@ VertexTexture1>(ModelID(mdlWthMax3DPolys));
 
                             // For a fitting with no downward angle, Bay() is called only so that
                             // its rotation gets initialised before ApplyRotations runs.
-                            if (pObj.typeIndex == 2 && pObj.AngleDown == 0) ((FittingObj)pObj).Bay(); // initialise AngleRotation if necessary
+                            if (pObj.typeIndex == PhysicalObj.TypeIndexFitting && pObj.AngleDown == 0) ((FittingObj)pObj).Bay(); // initialise AngleRotation if necessary
 
                             var origCollage = mFaces.Select(kid => (BitmapSource)((System.Windows.Media.ImageBrush)(((DiffuseMaterial)(kid.Material)).Brush)).ImageSource)
                                 .Select(b => new { bms = b, key = ImageManipulation.RepeatableImageCode(b) })
@@ -1090,7 +1090,7 @@ VertexTexture1>(ModelID(mdlWthMax3DPolys));
                                 // Otherwise they become root nodes with the planogram rotations
                                 // applied. Later meshes for the same object are added under its
                                 // first node.
-                                if (pObj.typeIndex == 2)
+                                if (pObj.typeIndex == PhysicalObj.TypeIndexFitting)
                                 {
                                     FittingObj fn = (FittingObj)pObj;
                                     if (fn.Bay() == null || !(bayGLTFs.ContainsKey(fn.Bay())))
@@ -1125,7 +1125,7 @@ VertexTexture1>(ModelID(mdlWthMax3DPolys));
                                         fontSize = 0.2,
                                     });
                                 }
-                                else if (pObj.typeIndex == 1)
+                                else if (pObj.typeIndex == PhysicalObj.TypeIndexBay)
                                 {
                                     BayObj bayObj = (BayObj)pObj;
                                     if (bayGLTFs.ContainsKey(bayObj)) fsx = bayGLTFs[bayObj].CreateNode().WithMesh(meshes.First());

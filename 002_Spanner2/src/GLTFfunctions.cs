@@ -12,17 +12,17 @@ namespace Spanner2
         /// </summary>
         public static string ModelID(ThreeDModelObj threeDModel)
         {
-            if (threeDModel.objectOf.typeIndex == 1) //BAY
+            if (threeDModel.objectOf.typeIndex == PhysicalObj.TypeIndexBay) //BAY
             {
                 return "BAY_" + ((BayObj)threeDModel.objectOf).BayIndex + "_" + threeDModel.yIndex;
             }
-            else if (threeDModel.objectOf.typeIndex == 2) //FITTING
+            else if (threeDModel.objectOf.typeIndex == PhysicalObj.TypeIndexFitting) //FITTING
             {
                 // The index is the fitting's position in its planogram's Fittings list, so
                 // reordering that list changes the identifier. A fitting not in the list gives -1.
                 return "FITTING_" + ((FittingObj)threeDModel.objectOf).Planogram.Fittings.IndexOf(((FittingObj)threeDModel.objectOf)) + "_" + threeDModel.yIndex;
             }
-            else if (threeDModel.objectOf.typeIndex == 3) //POSITION
+            else if (threeDModel.objectOf.typeIndex == PhysicalObj.TypeIndexPosition) //POSITION
             {
                 var segments = new System.Collections.Generic.List<string>
                 {

@@ -854,19 +854,19 @@ namespace Spanner2
             {
                 // typeIndex 2 marks a FittingObj and 3 a PositionObj, which is what makes these
                 // casts valid.
-                if (item.Item1.typeIndex == 2 && (FittingObj)item.Item1 == EditPallet)
+                if (item.Item1.typeIndex == PhysicalObj.TypeIndexFitting && (FittingObj)item.Item1 == EditPallet)
                 {
                     e.Accepted = true;
                 }
-                else if (item.Item2.typeIndex == 2 && (FittingObj)item.Item2 == EditPallet)
+                else if (item.Item2.typeIndex == PhysicalObj.TypeIndexFitting && (FittingObj)item.Item2 == EditPallet)
                 {
                     e.Accepted = true;
                 }
-                else if (item.Item1.typeIndex == 3 && ((PositionObj)item.Item1).Fitting == EditPallet)
+                else if (item.Item1.typeIndex == PhysicalObj.TypeIndexPosition && ((PositionObj)item.Item1).Fitting == EditPallet)
                 {
                     e.Accepted = true;
                 }
-                else if (item.Item2.typeIndex == 3 && ((PositionObj)item.Item2).Fitting == EditPallet)
+                else if (item.Item2.typeIndex == PhysicalObj.TypeIndexPosition && ((PositionObj)item.Item2).Fitting == EditPallet)
                 {
                     e.Accepted = true;
                 }

@@ -33,11 +33,11 @@ public partial class SpannerAnimation : Window, INotifyPropertyChanged
             // face takes the height above the base, and the other faces take the base height. For
             // a fitting, the yIndex 1 face takes the riser. The Max keeps the yIndex 1 face at
             // least 1 high, so the bitmap never gets a zero height.
-            var objHight = face.objectOf.typeIndex == 1 ? face.yIndex == 1 ? System.Math.Max(1d, (face.objectOf.Height - ((BayObj)face.objectOf).BaseHeight) / 1000d) : ((BayObj)face.objectOf).BaseHeight / 1000d
+            var objHight = face.objectOf.typeIndex == PhysicalObj.TypeIndexBay ? face.yIndex == 1 ? System.Math.Max(1d, (face.objectOf.Height - ((BayObj)face.objectOf).BaseHeight) / 1000d) : ((BayObj)face.objectOf).BaseHeight / 1000d
                                                         : face.yIndex == 1 ? System.Math.Max(1d, ((FittingObj)face.objectOf).Riser / 1000d) : face.objectOf.Height / 1000d;
             // On the yIndex 1 face a bay's depth is its thickness, floored at 1 after scaling, so
             // it never truncates to 0. A fitting's depth there is a fixed 4.
-            var objDepth = face.objectOf.typeIndex == 1 ? face.yIndex == 1 ? System.Math.Max(1d, ((BayObj)face.objectOf).Thickness / 1000d) : face.objectOf.Depth / 1000d
+            var objDepth = face.objectOf.typeIndex == PhysicalObj.TypeIndexBay ? face.yIndex == 1 ? System.Math.Max(1d, ((BayObj)face.objectOf).Thickness / 1000d) : face.objectOf.Depth / 1000d
                                                         : face.yIndex == 1 ? 4d : face.objectOf.Depth / 1000d;
 
             switch (face.side)
@@ -108,7 +108,7 @@ public partial class SpannerAnimation : Window, INotifyPropertyChanged
     {
         // The cast to PositionObj assumes every typeIndex 3 object is one. The Model3DGroup check
         // has to come before GeometriesAndFaces, which casts ui3D.Model.
-        var threeDModels = frameExistingModels.Where(mdl => mdl.objectOf.typeIndex == 3 //product
+        var threeDModels = frameExistingModels.Where(mdl => mdl.objectOf.typeIndex == PhysicalObj.TypeIndexPosition //product
                                                             && mdl.ui3D.Model is Model3DGroup && ((PositionObj)mdl.objectOf).Product.Classifications[classIndx] == classValue);
 
         return GeometriesAndFaces(threeDModels);
@@ -129,7 +129,7 @@ public partial class SpannerAnimation : Window, INotifyPropertyChanged
         var notThese = classes.Split("|").Select(s => s.Replace("<pipe>", "|")).ToList();
         // A product whose classification is missing from notThese is included, and that covers a
         // null classification.
-        var threeDModels = frameExistingModels.Where(mdl => mdl.objectOf.typeIndex == 3 //product
+        var threeDModels = frameExistingModels.Where(mdl => mdl.objectOf.typeIndex == PhysicalObj.TypeIndexPosition //product
                                                             && mdl.ui3D.Model is Model3DGroup && !notThese.Contains(((PositionObj)mdl.objectOf).Product.Classifications[classIndx]));
         return GeometriesAndFaces(threeDModels);
     }

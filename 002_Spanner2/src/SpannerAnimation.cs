@@ -311,7 +311,7 @@ namespace Spanner2 {
                     }
                     PlanogramRotations(tpl.Item2.Item2);
                     if (Ani.Frames[tpl.Item1].highlightOn) {
-                        if (tpl.Item2.Item2.objectOf.typeIndex == 3) {
+                        if (tpl.Item2.Item2.objectOf.typeIndex == PhysicalObj.TypeIndexPosition) {
                             var hls = Ani.Actions.Where(a => a.Action == "CustomHighlight" && a.startFrame + a.durationFrames <= tpl.Item1 && !String.IsNullOrEmpty(a.objectReference)).OrderBy(a => a.startFrame).ToList();
                             if (hls.Count > 0) {
                                 // The newest finished CustomHighlight action wins. Its reference
@@ -379,7 +379,7 @@ namespace Spanner2 {
                 long xMin = threeDModel.objectOf.Planogram.Rotations.Min(r => r[0]);
                 // Fittings use their own MidX; positions (typeIndex 3) use the MidX of their
                 // fitting so a product turns with its shelf.
-                if (threeDModel.objectOf.typeIndex != 3 && threeDModel.objectOf.MidX > xMin || threeDModel.objectOf.typeIndex == 3 && (threeDModel.objectOf as PositionObj).Fitting.MidX > xMin) {
+                if (threeDModel.objectOf.typeIndex != PhysicalObj.TypeIndexPosition && threeDModel.objectOf.MidX > xMin || threeDModel.objectOf.typeIndex == PhysicalObj.TypeIndexPosition && (threeDModel.objectOf as PositionObj).Fitting.MidX > xMin) {
                     double angle = 0;
                     double total = 0;
                     Point3D origin = new Point3D(0, 0, 0);
@@ -407,7 +407,7 @@ namespace Spanner2 {
                                 total += angle;
                             // Transforms are only added for corners the model lies past, in order,
                             // so each rotation builds on the ones before it.
-                            if (threeDModel.objectOf.typeIndex != 3 && threeDModel.objectOf.MidX > rot[0] || threeDModel.objectOf.typeIndex == 3 && (threeDModel.objectOf as PositionObj).Fitting.MidX > rot[0]) {
+                            if (threeDModel.objectOf.typeIndex != PhysicalObj.TypeIndexPosition && threeDModel.objectOf.MidX > rot[0] || threeDModel.objectOf.typeIndex == PhysicalObj.TypeIndexPosition && (threeDModel.objectOf as PositionObj).Fitting.MidX > rot[0]) {
                                 var model3DGroup = threeDModel.ui3D.Model as Model3DGroup;
                                 if (model3DGroup != null) {
                                     Transform3DGroup transformGroup;
