@@ -423,7 +423,7 @@ namespace Spanner2
                     {
                         // Metadata is fetched once and kept for later requests; a failure is
                         // reported in the reply and not kept.
-                        if (SpannerApp.galteDexentMetadata == null)
+                        if (SpannerApp.aiServiceMetadata == null)
                         {
                             try
                             {
@@ -445,12 +445,12 @@ namespace Spanner2
                         var rulesText = Settings.Default.AIMerchandisingRules.Count > 0 ? $"\n\nMerchandising Rules:\n{SpannerApp.AIMerchandisingRules[SpannerApp.SelectedAIRuleIndex].String2}" : string.Empty;
                         // If the assembly has no version, the fixed fallback string is reported
                         // instead.
-                        var instructions = $"{SpannerApp.galteDexentMetadata.SystemInstructions}{rulesText}\n\nThe user is running Spanner Version: {Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "2.4.1.3"}";
+                        var instructions = $"{SpannerApp.aiServiceMetadata.SystemInstructions}{rulesText}\n\nThe user is running Spanner Version: {Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "2.4.1.3"}";
 
                         await RespondAsync(new
                         {
                             systemInstructions = instructions,
-                            tools = SpannerApp.galteDexentMetadata.Tools.Select(t => t.SchemaOnRequest
+                            tools = SpannerApp.aiServiceMetadata.Tools.Select(t => t.SchemaOnRequest
                                                                                     ? (object)new { t.Name, t.Toolset, t.Description, SchemaOnRequest = true }     // no schema
                                                                                     : new { t.Name, t.Toolset, t.Description, Parameters = t.InputSchema }),
                             activeDocumentId = SpannerApp.SelectedDocument == null ? null : new AiDataTransferModels.DocumentContext(),
@@ -515,20 +515,20 @@ namespace Spanner2
 
                         // When metadata is loaded, only tools it lists may be run by reflection;
                         // without metadata any public AiTools method matching by name can be run.
-                        var method2Take = SpannerApp.galteDexentMetadata?.Tools == null || SpannerApp.galteDexentMetadata.Tools.Any(t => string.Equals(t.Name, command, StringComparison.OrdinalIgnoreCase))
+                        var method2Take = SpannerApp.aiServiceMetadata?.Tools == null || SpannerApp.aiServiceMetadata.Tools.Any(t => string.Equals(t.Name, command, StringComparison.OrdinalIgnoreCase))
                                           ? (typeof(AiTools).GetMethod(command) ?? typeof(AiTools).GetMethods().FirstOrDefault(m => string.Equals(m.Name, command, StringComparison.OrdinalIgnoreCase)))
                                             : null;
                         // Commands with no method are answered from the metadata's static output,
                         // if that tool has any.
                         if(method2Take == null)
                         {
-                            if (SpannerApp.galteDexentMetadata == null)
+                            if (SpannerApp.aiServiceMetadata == null)
                             {
                                 // Loaded here so static-output tools still work when no SYSTEM
                                 // request has come first; a failure leaves the "not found" reply.
                                 try { await GetSetAPIMetaData(); } catch { }
                             }
-                            var toolDef2Take = SpannerApp.galteDexentMetadata?.Tools?.FirstOrDefault(t => !string.IsNullOrEmpty(t.StaticOutput) && string.Equals(t.Name, command, StringComparison.OrdinalIgnoreCase));
+                            var toolDef2Take = SpannerApp.aiServiceMetadata?.Tools?.FirstOrDefault(t => !string.IsNullOrEmpty(t.StaticOutput) && string.Equals(t.Name, command, StringComparison.OrdinalIgnoreCase));
                             // GetGuide output is worked out from the static text and the
                             // parameters; other static tools return their text as it is.
                             var res2Take = toolDef2Take == null
@@ -560,7 +560,7 @@ namespace Spanner2
                                 // GetToolSchema needs the metadata, so it is loaded before the
                                 // tool runs.
                                 case "GetToolSchema":
-                                    if (SpannerApp.galteDexentMetadata == null)
+                                    if (SpannerApp.aiServiceMetadata == null)
                                     { 
                                     try { await GetSetAPIMetaData(); } catch { } 
                                         }
@@ -1882,8 +1882,8 @@ new MessageData
                         PropertyNameCaseInsensitive = true
                     };
 
-                    SpannerApp.galteDexentMetadata =
-                        JsonSerializer.Deserialize<AiDataTransferModels.GalteDexentMetadata>(
+                    SpannerApp.aiServiceMetadata =
+                        JsonSerializer.Deserialize<AiDataTransferModels.AiServiceMetadata>(
                             responseJson,
                             options);
                     

@@ -368,7 +368,7 @@ namespace Spanner2
         /// <returns>The JSON Schemas, or what's missing</returns>
         public static string GetToolSchema(JsonElement arguments)
         {
-            List<AiDataTransferModels.SpannerToolDefinition>? catalogue = AiDataTransferModels.SpannerApp.galteDexentMetadata?.Tools;
+            List<AiDataTransferModels.SpannerToolDefinition>? catalogue = AiDataTransferModels.SpannerApp.aiServiceMetadata?.Tools;
             if(catalogue == null)
                 return "Tool metadata not loaded: call get_spanner_tools first.";
 

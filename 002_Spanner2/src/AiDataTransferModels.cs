@@ -256,7 +256,7 @@ namespace Spanner2
             public bool WebSearch { get; set; } = Properties.Settings.Default.AiWebSearch;
         }
 
-        public class GalteDexentMetadata
+        public class AiServiceMetadata
         {
             [JsonPropertyName("systemInstructions")]
             public string SystemInstructions { get; set; } = string.Empty;

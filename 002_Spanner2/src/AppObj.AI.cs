@@ -49,7 +49,7 @@ namespace Spanner2 {
         public CancellationTokenSource clearChats;
 
         /// <summary>The AI service's instructions and tools, fetched once.</summary>
-        public AiDataTransferModels.GalteDexentMetadata galteDexentMetadata;
+        public AiDataTransferModels.AiServiceMetadata aiServiceMetadata;
 
         /// <summary>The paired MCP clients, by their process id: the session key and the process's start time.</summary>
         public ConcurrentDictionary<int, (string sessionKey, DateTime sessionStartTime)> mcpSessions = new ConcurrentDictionary<int, (string sessionKey, DateTime sessionStartTime)>();
