@@ -194,20 +194,18 @@ namespace Spanner2
                                     {
                                         if (joinModel.pre.mdl.ui3D.Model is Model3DGroup preGroup && preGroup.Transform is Transform3DGroup fromTransform)
                                         {
-                                            // The variable names are crossed over. The toTranslate
-                                            // variable is read from the pre model and supplies the
-                                            // start offsets, and the fromTranslate variable is
-                                            // read from the post model and supplies the end
-                                            // offsets. Pairs without a Model3DGroup carrying a
+                                            // The pre model's translation supplies the start
+                                            // offsets and the post model's the end offsets.
+                                            // Pairs without a Model3DGroup carrying a
                                             // TranslateTransform3D are skipped, so they get no
                                             // insert, removal or movement.
-                                            TranslateTransform3D toTranslateTransform3D = fromTransform.Children.OfType<TranslateTransform3D>()
+                                            TranslateTransform3D startTranslate = fromTransform.Children.OfType<TranslateTransform3D>()
                                                 .FirstOrDefault();
-                                            TranslateTransform3D fromTranslateTransform3D = toTransform.Children.OfType<TranslateTransform3D>()
+                                            TranslateTransform3D endTranslate = toTransform.Children.OfType<TranslateTransform3D>()
                                                 .FirstOrDefault();
-                                            if (toTranslateTransform3D is TranslateTransform3D)
+                                            if (startTranslate is TranslateTransform3D)
                                             {
-                                                if (fromTranslateTransform3D is TranslateTransform3D)
+                                                if (endTranslate is TranslateTransform3D)
                                                 {
                                                     // A matched pre model counts as disappearing when
                                                     // some new models share its facing and it lies below
@@ -245,12 +243,12 @@ namespace Spanner2
                                                             Frames[start].Insert(joinModel.post.mdl);
                                                         };
                                                     };
-                                                    double startX = toTranslateTransform3D.OffsetX;
-                                                    double startY = toTranslateTransform3D.OffsetY;
-                                                    double startZ = toTranslateTransform3D.OffsetZ;
-                                                    double endX = fromTranslateTransform3D.OffsetX;
-                                                    double endY = fromTranslateTransform3D.OffsetY;
-                                                    double endZ = fromTranslateTransform3D.OffsetZ;
+                                                    double startX = startTranslate.OffsetX;
+                                                    double startY = startTranslate.OffsetY;
+                                                    double startZ = startTranslate.OffsetZ;
+                                                    double endX = endTranslate.OffsetX;
+                                                    double endY = endTranslate.OffsetY;
+                                                    double endZ = endTranslate.OffsetZ;
                                                     PositionModelMovement(disappearingModel ? joinModel.pre.mdl : joinModel.post.mdl, start, dur-1, startX, endX, startY, endY, startZ, endZ);
                                                 }
                                             }
