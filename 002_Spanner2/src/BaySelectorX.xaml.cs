@@ -8,7 +8,7 @@ using System.Windows.Controls;
 namespace Spanner2
 {
     /// <summary>
-    /// Interaction logic for BaySelector.xaml
+    /// Interaction logic for BaySelectorX.xaml
     /// </summary>
     public partial class BaySelectorX : Window
     {
