@@ -912,22 +912,22 @@ namespace Spanner2 {
             Tuple<PhysicalObj, PhysicalObj> t = (Tuple<PhysicalObj, PhysicalObj>)e.Item;
             if (t != null)
             {
-                if (t.Item1.typeIndex == 2 && t.Item1 as FittingObj == EditDisplayTable)
+                if (t.Item1.typeIndex == PhysicalObj.TypeIndexFitting && t.Item1 as FittingObj == EditDisplayTable)
                 {
                     e.Accepted = true;
                     return;
                 }
-                if (t.Item2.typeIndex == 2 && t.Item2 as FittingObj == EditDisplayTable)
+                if (t.Item2.typeIndex == PhysicalObj.TypeIndexFitting && t.Item2 as FittingObj == EditDisplayTable)
                 {
                     e.Accepted = true;
                     return;
                 }
-                if (t.Item1.typeIndex == 3 && (t.Item1 as PositionObj).Fitting == EditDisplayTable)
+                if (t.Item1.typeIndex == PhysicalObj.TypeIndexPosition && (t.Item1 as PositionObj).Fitting == EditDisplayTable)
                 {
                     e.Accepted = true;
                     return;
                 }
-                if (t.Item2.typeIndex == 3 && (t.Item2 as PositionObj).Fitting == EditDisplayTable)
+                if (t.Item2.typeIndex == PhysicalObj.TypeIndexPosition && (t.Item2 as PositionObj).Fitting == EditDisplayTable)
                 {
                     e.Accepted = true;
                     return;

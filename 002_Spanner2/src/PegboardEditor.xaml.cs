@@ -804,13 +804,13 @@ namespace Spanner2 {
             if (currentClash != null) {
                 // typeIndex 2 is taken as a fitting and 3 as a position, and the casts rely on
                 // that. A clash is listed when it involves this fitting or any position on it.
-                if (currentClash.Item1.typeIndex == 2 && (FittingObj)currentClash.Item1 == EditPegboard) {
+                if (currentClash.Item1.typeIndex == PhysicalObj.TypeIndexFitting && (FittingObj)currentClash.Item1 == EditPegboard) {
                     e.Accepted = true;
-                } else if (currentClash.Item2.typeIndex == 2 && (FittingObj)currentClash.Item2 == EditPegboard) {
+                } else if (currentClash.Item2.typeIndex == PhysicalObj.TypeIndexFitting && (FittingObj)currentClash.Item2 == EditPegboard) {
                     e.Accepted = true;
-                } else if (currentClash.Item1.typeIndex == 3 && ((PositionObj)currentClash.Item1).Fitting == EditPegboard) {
+                } else if (currentClash.Item1.typeIndex == PhysicalObj.TypeIndexPosition && ((PositionObj)currentClash.Item1).Fitting == EditPegboard) {
                     e.Accepted = true;
-                } else if (currentClash.Item2.typeIndex == 3 && ((PositionObj)currentClash.Item2).Fitting == EditPegboard) {
+                } else if (currentClash.Item2.typeIndex == PhysicalObj.TypeIndexPosition && ((PositionObj)currentClash.Item2).Fitting == EditPegboard) {
                     e.Accepted = true;
                 } else { e.Accepted = false; }
             } else { e.Accepted = false; }

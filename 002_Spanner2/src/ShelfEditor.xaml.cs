@@ -913,19 +913,19 @@ public partial class ShelfEditor : Window
         if (tuple != null)
         {
             // Can belong to fitting
-            if (tuple.Item1.typeIndex == 2 && (FittingObj)tuple.Item1 == EditShelf)
+            if (tuple.Item1.typeIndex == PhysicalObj.TypeIndexFitting && (FittingObj)tuple.Item1 == EditShelf)
             {
                 e.Accepted = true;
             }
-            else if (tuple.Item2.typeIndex == 2 && (FittingObj)tuple.Item2 == EditShelf)
+            else if (tuple.Item2.typeIndex == PhysicalObj.TypeIndexFitting && (FittingObj)tuple.Item2 == EditShelf)
             {
                 e.Accepted = true;
             }
-            else if (tuple.Item1.typeIndex == 3 && ((PositionObj)tuple.Item1).Fitting == EditShelf)
+            else if (tuple.Item1.typeIndex == PhysicalObj.TypeIndexPosition && ((PositionObj)tuple.Item1).Fitting == EditShelf)
             {
                 e.Accepted = true;
             }
-            else if (tuple.Item2.typeIndex == 3 && ((PositionObj)tuple.Item2).Fitting == EditShelf)
+            else if (tuple.Item2.typeIndex == PhysicalObj.TypeIndexPosition && ((PositionObj)tuple.Item2).Fitting == EditShelf)
             {
                 e.Accepted = true;
             }
