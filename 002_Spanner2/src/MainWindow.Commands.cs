@@ -59,7 +59,7 @@ namespace Spanner2
                                 // typeIndex values as used here: 1 bay, 2 fitting, 3 position, 4
                                 // point of sale. The casts in the cases below depend on this
                                 // mapping.
-                                if (selected != null && selected.typeIndex == 3)
+                                if (selected != null && selected.typeIndex == PhysicalObj.TypeIndexPosition)
                                 {
                                     ScrollToProductInList((selected as PositionObj).Product);
                                 }
@@ -76,47 +76,47 @@ namespace Spanner2
                             case "EditObject":
                                 if (selected != null)
                                 {
-                                    if (selected.typeIndex == 1)
+                                    if (selected.typeIndex == PhysicalObj.TypeIndexBay)
                                     {
                                         BayEditor bayEditor = new((BayObj)selected) { Owner = this };
                                         bayEditor.ShowDialog();
                                     }
-                                    else if (selected.typeIndex == 2 && (selected as FittingObj).FittingType == "Shelf")
+                                    else if (selected.typeIndex == PhysicalObj.TypeIndexFitting && (selected as FittingObj).FittingType == "Shelf")
                                     {
                                         ShelfEditor shelfEditor = new((FittingObj)selected) { Owner = this };
                                         shelfEditor.ShowDialog();
                                     }
-                                    else if (selected.typeIndex == 2 && (selected as FittingObj).FittingType == "Curved Shelf")
+                                    else if (selected.typeIndex == PhysicalObj.TypeIndexFitting && (selected as FittingObj).FittingType == "Curved Shelf")
                                     {
                                         CurvedShelfEditor curvedShelfEditor = new((FittingObj)selected) { Owner = this };
                                         curvedShelfEditor.ShowDialog();
                                     }
-                                    else if (selected.typeIndex == 2 && (selected as FittingObj).FittingType == "Chest")
+                                    else if (selected.typeIndex == PhysicalObj.TypeIndexFitting && (selected as FittingObj).FittingType == "Chest")
                                     {
                                         ChestEditor chestEditor = new((FittingObj)selected) { Owner = this };
                                         chestEditor.ShowDialog();
                                     }
-                                    else if (selected.typeIndex == 2 && (selected as FittingObj).FittingType == "Table")
+                                    else if (selected.typeIndex == PhysicalObj.TypeIndexFitting && (selected as FittingObj).FittingType == "Table")
                                     {
                                         DisplayTableEditor displayTableEditor = new((FittingObj)selected) { Owner = this };
                                         displayTableEditor.ShowDialog();
                                     }
-                                    else if (selected.typeIndex == 2 && (selected as FittingObj).FittingType == "Pallet")
+                                    else if (selected.typeIndex == PhysicalObj.TypeIndexFitting && (selected as FittingObj).FittingType == "Pallet")
                                     {
                                         PalletEditor palletEditor = new((FittingObj)selected) { Owner = this };
                                         palletEditor.ShowDialog();
                                     }
-                                    else if (selected.typeIndex == 2 && (selected as FittingObj).FittingType == "Bar")
+                                    else if (selected.typeIndex == PhysicalObj.TypeIndexFitting && (selected as FittingObj).FittingType == "Bar")
                                     {
                                         BarEditor barEditor = new((FittingObj)selected) { Owner = this };
                                         barEditor.ShowDialog();
                                     }
-                                    else if (selected.typeIndex == 2 && (selected as FittingObj).FittingType.StartsWith("Pegboard"))
+                                    else if (selected.typeIndex == PhysicalObj.TypeIndexFitting && (selected as FittingObj).FittingType.StartsWith("Pegboard"))
                                     {
                                         PegboardEditor pegboardEditor = new((FittingObj)selected) { Owner = this };
                                         pegboardEditor.ShowDialog();
                                     }
-                                    else if (selected.typeIndex == 3)
+                                    else if (selected.typeIndex == PhysicalObj.TypeIndexPosition)
                                     {
                                         PositionObj positionObj = (PositionObj)selected;
                                         if (positionObj.Fitting.FittingType == "Shelf" || positionObj.Fitting.FittingType == "Curved Shelf")
@@ -195,7 +195,7 @@ namespace Spanner2
                                 }
                                 break;
                             case "Copy Dimensions":
-                                if (selected != null && selected.typeIndex == 3)
+                                if (selected != null && selected.typeIndex == PhysicalObj.TypeIndexPosition)
                                 {
                                     ((PositionObj)selected).Product.CopyDimensions();
                                 }
@@ -228,7 +228,7 @@ namespace Spanner2
                             case "Paste Dimensions":
                                 // Dimensions are pasted only when the clipboard holds type 7, as
                                 // set by a dimensions copy.
-                                if (selected != null && selected.typeIndex == 3 && selected.Planogram.Doc.App.ClipboardTypeIndex == 7)
+                                if (selected != null && selected.typeIndex == PhysicalObj.TypeIndexPosition && selected.Planogram.Doc.App.ClipboardTypeIndex == 7)
                                 {
                                     ((PositionObj)selected).Product.PasteDimensions();
                                 }
@@ -258,14 +258,14 @@ namespace Spanner2
                                 if (ProdMenuItem != null)
                                 {
                                     ProductObj? product = ProdMenuItem.Tag as ProductObj;
-                                    if (product != null && selected != null && selected.typeIndex == 3)
+                                    if (product != null && selected != null && selected.typeIndex == PhysicalObj.TypeIndexPosition)
                                     {
                                         SelectedPlanogram.ChangePositionProduct((PositionObj)selected, product);
                                     }
                                 }
                                 break;
                             case "SplitFittings":
-                                if (selected != null && selected.typeIndex == 2)
+                                if (selected != null && selected.typeIndex == PhysicalObj.TypeIndexFitting)
                                 {
                                     ((FittingObj)selected).SplitFitting();
                                 }
@@ -283,13 +283,13 @@ namespace Spanner2
                                 // Only a finite, positive movement is copied to the system
                                 // clipboard as text. Zero, negative, NaN and infinite values leave
                                 // the clipboard unchanged.
-                                if (selected != null && selected.typeIndex == 3 && double.IsFinite(((PositionObj)selected).Movement) && ((PositionObj)selected).Movement > 0.0)
+                                if (selected != null && selected.typeIndex == PhysicalObj.TypeIndexPosition && double.IsFinite(((PositionObj)selected).Movement) && ((PositionObj)selected).Movement > 0.0)
                                 {
                                     Clipboard.SetText(((PositionObj)selected).Movement.ToString());
                                 }
                                 break;
                             case "Paste Movement":
-                                if (selected != null && selected.typeIndex == 3)
+                                if (selected != null && selected.typeIndex == PhysicalObj.TypeIndexPosition)
                                 {
                                     ((PositionObj)selected).Product.PasteMovement();
                                 }

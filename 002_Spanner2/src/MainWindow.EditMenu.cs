@@ -29,13 +29,13 @@ namespace Spanner2
                         // so two bays and three fittings read as "5 Bays".
                         switch (SpannerApp.SelectedDocument.SelectedPlanogram.SelectedObjects[0].typeIndex)
                         {
-                            case 1:
+                            case PhysicalObj.TypeIndexBay:
                                 TextBlock_MenuDeleteSelectedObjects.Text = SpannerApp.SelectedDocument.SelectedPlanogram.SelectedObjects.Count.ToString() + " " + SpannerApp.LanguageSubstitution("Bays");
                                 break;
-                            case 2:
+                            case PhysicalObj.TypeIndexFitting:
                                 TextBlock_MenuDeleteSelectedObjects.Text = SpannerApp.SelectedDocument.SelectedPlanogram.SelectedObjects.Count.ToString() + " " + SpannerApp.LanguageSubstitution("Fittings");
                                 break;
-                            case 3:
+                            case PhysicalObj.TypeIndexPosition:
                                 TextBlock_MenuDeleteSelectedObjects.Text = SpannerApp.SelectedDocument.SelectedPlanogram.SelectedObjects.Count.ToString() + " " + SpannerApp.LanguageSubstitution("Positions");
                                 break;
                             case 4:
@@ -192,7 +192,7 @@ namespace Spanner2
                             // OfType filters out non-fittings before All. The check therefore
                             // tests only the fittings in the selection, and it passes vacuously if
                             // none are present.
-                            if (SelectedPlanogramNotNull && SelectedObject != null && SelectedObject.typeIndex == 2 && SelectedPlanogram.SelectedObjects.OfType<FittingObj>().All(ft => ft.FittingType == "Shelf"))
+                            if (SelectedPlanogramNotNull && SelectedObject != null && SelectedObject.typeIndex == PhysicalObj.TypeIndexFitting && SelectedPlanogram.SelectedObjects.OfType<FittingObj>().All(ft => ft.FittingType == "Shelf"))
                             {
                                 mI2.Visibility = System.Windows.Visibility.Visible;
                             }
@@ -218,7 +218,7 @@ namespace Spanner2
                 // Repeat is offered only when the selection is not a position (typeIndex 3), the
                 // document has undo history, and the planogram has at least one other object of
                 // the same type to apply it to.
-                if (SelectedObject != null && SelectedObject.typeIndex != 3 && SelectedPlanogramNotNull && SpannerApp.SelectedDocument != null && SpannerApp.SelectedDocument.Undos.Count > 0 &&
+                if (SelectedObject != null && SelectedObject.typeIndex != PhysicalObj.TypeIndexPosition && SelectedPlanogramNotNull && SpannerApp.SelectedDocument != null && SpannerApp.SelectedDocument.Undos.Count > 0 &&
                     SelectedPlanogram.PlanogramPhysicalObjects().Where(obj => obj.typeIndex == SelectedObject.typeIndex && obj != SelectedObject).Count() > 0)
                 {
                     // The candidate action is always the undo entry at index 0. Its target must be
@@ -345,8 +345,8 @@ namespace Spanner2
 
                 // The casts rely on typeIndex 3 always being a PositionObj. A null Fitting would
                 // throw here and end in ProcessError, leaving the rest of the menu unrefreshed.
-                if (SelectedObject != null && SelectedObject.typeIndex == 3 && ((PositionObj)SelectedObject).Fitting.FittingType == "Table" &&
-                    SelectedPlanogram != null && SelectedPlanogram.SelectedObjects.Where(obj => obj.typeIndex == 3 && ((PositionObj)obj).Fitting == ((PositionObj)SelectedObject).Fitting).Count() > 1)
+                if (SelectedObject != null && SelectedObject.typeIndex == PhysicalObj.TypeIndexPosition && ((PositionObj)SelectedObject).Fitting.FittingType == "Table" &&
+                    SelectedPlanogram != null && SelectedPlanogram.SelectedObjects.Where(obj => obj.typeIndex == PhysicalObj.TypeIndexPosition && ((PositionObj)obj).Fitting == ((PositionObj)SelectedObject).Fitting).Count() > 1)
                 {
                     MenuItem_DistributePositions.Visibility = Visibility.Visible;
                 }

@@ -365,7 +365,7 @@ public partial class MainWindow : Window
             if (jellyButton is not null) {
                 string? action = jellyButton.Tag as string;
                 // A typeIndex of 2 is relied on to mean a FittingObj, which the cast requires.
-                if (action is not null && SelectedObject is not null && SelectedObject.typeIndex == 2) {
+                if (action is not null && SelectedObject is not null && SelectedObject.typeIndex == PhysicalObj.TypeIndexFitting) {
                     ((FittingObj)SelectedObject).CompressManualChest(action);
                 }
             }
@@ -446,7 +446,7 @@ public partial class MainWindow : Window
     private void ComboBox_RadiusChangeIndex_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         try {
-            if (SelectedObject is not null && SelectedObject.typeIndex == 2) {
+            if (SelectedObject is not null && SelectedObject.typeIndex == PhysicalObj.TypeIndexFitting) {
                 ComboBox? cb = sender as ComboBox;
                 if (cb is not null) {
                     if (SelectedPlanogramNotNull) {
@@ -613,7 +613,7 @@ public partial class MainWindow : Window
     private void JellyButton_EdgeZOffsetCurvedShelf_Click(object sender, RoutedEventArgs e)
     {
         try {
-            if (SelectedPlanogramNotNull && SelectedObject is not null && SelectedObject.typeIndex == 2) {
+            if (SelectedPlanogramNotNull && SelectedObject is not null && SelectedObject.typeIndex == PhysicalObj.TypeIndexFitting) {
                 ((FittingObj)SelectedObject).SetCurvedShelfEdgeAndZoffsetFromRadii();
             }
         } catch (Exception ex) {
@@ -626,7 +626,7 @@ public partial class MainWindow : Window
     {
         try {
             if (sender is TextBox textBox) {
-                if (SelectedObject is not null && SelectedObject.typeIndex == 2) {
+                if (SelectedObject is not null && SelectedObject.typeIndex == PhysicalObj.TypeIndexFitting) {
                     FittingObj? bay = (FittingObj?)SelectedObject;
                     double dv = double.NaN;
                     // This first accepts text like "75%". If that fails, it retries with only the
@@ -679,7 +679,7 @@ public partial class MainWindow : Window
         try {
             ComboBox? cb = sender as ComboBox;
             if (cb is not null) {
-                if (SelectedObject is not null && SelectedObject.typeIndex == 2) {
+                if (SelectedObject is not null && SelectedObject.typeIndex == PhysicalObj.TypeIndexFitting) {
                     // Any index outside 0..3, including -1 when nothing is selected, falls back to
                     // "Legs".
                     string newValue = "Legs";

@@ -787,7 +787,7 @@ public partial class MainWindow : Window
                     case "ImageString":
                         // Runs only for a selected object whose typeIndex is not 3 and that has at
                         // least one image.
-                        if (SelectedObject != null && SelectedObject.typeIndex != 3 && SelectedObject.ImagesDictionary().Count > 0)
+                        if (SelectedObject != null && SelectedObject.typeIndex != PhysicalObj.TypeIndexPosition && SelectedObject.ImagesDictionary().Count > 0)
                         {
                             SelectedObject.MakeImageCode();
                         }

@@ -63,7 +63,7 @@ namespace Spanner2
                                                 SpannerApp.SelectedDocument.SelectedPlanogram.SelectedObject.Count > 0)
                                             {
                                                 PhysicalObj selectedPhysObj = SpannerApp.SelectedDocument.SelectedPlanogram.SelectedObject[0];
-                                                if (selectedPhysObj.typeIndex == 1)
+                                                if (selectedPhysObj.typeIndex == PhysicalObj.TypeIndexBay)
                                                 {
                                                     BayObj selectedBayObj = selectedPhysObj as BayObj;
                                                     int imageIndex = -1;
@@ -93,7 +93,7 @@ namespace Spanner2
                                                         menuItem.Visibility = Visibility.Collapsed;
                                                     }
                                                 }
-                                                else if (selectedPhysObj.typeIndex == 2)
+                                                else if (selectedPhysObj.typeIndex == PhysicalObj.TypeIndexFitting)
                                                 {
                                                     FittingObj selectedFittingObj = selectedPhysObj as FittingObj;
                                                     int imageIndex = -1;

@@ -578,7 +578,7 @@ namespace Spanner2
                             {
                                 switch (objctIndexType)
                                 {
-                                    case 3:
+                                    case PhysicalObj.TypeIndexPosition:
                                         switch (e.Key)
                                         {
                                             // Delete and Backspace fall through untouched here, so
@@ -696,7 +696,7 @@ namespace Spanner2
                                         }
                                         break;
 
-                                    case 2:
+                                    case PhysicalObj.TypeIndexFitting:
                                         switch (e.Key)
                                         {
                                             case System.Windows.Input.Key.Delete:
@@ -773,7 +773,7 @@ namespace Spanner2
                                 // on the planogram when that is a position. Otherwise it is the
                                 // first selected product in the list, or the clicked product
                                 // itself.
-                                if (SpannerApp.SelectedDocument.SelectedPlanogram != null && SpannerApp.SelectedDocument.SelectedPlanogram.SelectedObjects.Count > 0 && SpannerApp.SelectedDocument.SelectedPlanogram.SelectedObjects.First().typeIndex == 3)
+                                if (SpannerApp.SelectedDocument.SelectedPlanogram != null && SpannerApp.SelectedDocument.SelectedPlanogram.SelectedObjects.Count > 0 && SpannerApp.SelectedDocument.SelectedPlanogram.SelectedObjects.First().typeIndex == PhysicalObj.TypeIndexPosition)
                                 {
                                     firstProduct = ((PositionObj)SpannerApp.SelectedDocument.SelectedPlanogram.SelectedObject.First()).Product;
                                 }

@@ -268,7 +268,7 @@ namespace Spanner2
                                     case "ImageString":
                                         // Type 3 is skipped, and the image item shows only for a
                                         // selected object that has at least one image.
-                                        if (SelectedPlanogramNotNull && SelectedPlanogram.SelectedObject.Count > 0 && SelectedPlanogram.SelectedObject[0].typeIndex != 3)
+                                        if (SelectedPlanogramNotNull && SelectedPlanogram.SelectedObject.Count > 0 && SelectedPlanogram.SelectedObject[0].typeIndex != PhysicalObj.TypeIndexPosition)
                                         {
                                             var MyImages = SelectedPlanogram.SelectedObject[0].ImagesDictionary();
                                             MyMenuItem.Visibility = MyImages.Count > 0 ? Visibility.Visible : Visibility.Collapsed;

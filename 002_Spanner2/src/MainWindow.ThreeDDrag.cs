@@ -92,7 +92,7 @@ namespace Spanner2
                         else if (Math.Abs(SpannerApp.SelectedDocument.SelectedPlanogram.AngleX) < 45
                                  && SpannerApp.SelectedDocument.SelectedPlanogram.AngleY >= 45 &&
                                  SelectedPlanogram.FieldOfView > 0 && SelectedPlanogram.FieldOfView < 150
-                                 && SelectedObject.typeIndex == 3
+                                 && SelectedObject.typeIndex == PhysicalObj.TypeIndexPosition
                                  && ((PositionObj)SelectedObject).Fitting.FittingType == "Chest")
                         {
                             DataObject data = new DataObject();
@@ -105,7 +105,7 @@ namespace Spanner2
                             // 2500), used to show where the drag will land.
                             PhysicalObj movingBlock = new PhysicalObj
                             {
-                                typeIndex = 2,
+                                typeIndex = PhysicalObj.TypeIndexFitting,
                                 Height = Math.Max(1000, SelectedObject.Height / 100),
                                 Width = SelectedObject.Width,
                                 Depth = SelectedObject.Depth
@@ -144,7 +144,7 @@ namespace Spanner2
                         else if (Math.Abs(SpannerApp.SelectedDocument.SelectedPlanogram.AngleX) < 80
                                  && SpannerApp.SelectedDocument.SelectedPlanogram.AngleY > -45 &&
                                  SelectedPlanogram.FieldOfView > 0 && SelectedPlanogram.FieldOfView < 160
-                                 && SelectedObject.typeIndex == 3
+                                 && SelectedObject.typeIndex == PhysicalObj.TypeIndexPosition
                                  && ((PositionObj)SelectedObject).Fitting.FittingType == "Table")
                         {
                             DataObject data = new DataObject();
@@ -162,7 +162,7 @@ namespace Spanner2
                             data.SetData("DragStartZ", startZ);
                             PhysicalObj movingBlock = new PhysicalObj
                             {
-                                typeIndex = 2,
+                                typeIndex = PhysicalObj.TypeIndexFitting,
                                 Height = Math.Max(1000, SelectedObject.Height / 100),
                                 Width = SelectedObject.Width,
                                 Depth = SelectedObject.Depth

@@ -501,13 +501,13 @@ namespace Spanner2
                     // Selection always happens first, and a double-click then opens an editor
                     // based on typeIndex: 1 is a bay, 2 is a fitting, 3 is a position and opens
                     // its product, and 4 is point of sale.
-                    if (e.ClickCount > 1 && offObj.ObjectOf.typeIndex == 3)
+                    if (e.ClickCount > 1 && offObj.ObjectOf.typeIndex == PhysicalObj.TypeIndexPosition)
                     {
                         SpannerApp.SelectedDocument.EditProduct(((PositionObj)offObj.ObjectOf).Product);
                     }
                     else
                     {
-                        if (e.ClickCount > 1 && offObj.ObjectOf.typeIndex == 1)
+                        if (e.ClickCount > 1 && offObj.ObjectOf.typeIndex == PhysicalObj.TypeIndexBay)
                         {
                             BayEditor bEdit = new((BayObj)offObj.ObjectOf)
                             {
@@ -515,7 +515,7 @@ namespace Spanner2
                             };
                             bEdit.ShowDialog();
                         }
-                        else if (e.ClickCount > 1 && offObj.ObjectOf.typeIndex == 2)
+                        else if (e.ClickCount > 1 && offObj.ObjectOf.typeIndex == PhysicalObj.TypeIndexFitting)
                         {
                             FittingObj fitting = (FittingObj)offObj.ObjectOf;
                             if (fitting != null)
@@ -590,7 +590,7 @@ namespace Spanner2
                     // its fitting. This relies on the item template's root being a Grid that holds
                     // an Expander. A container is only found for items that have been generated,
                     // so a fitting that is scrolled out of a virtualised list may not expand.
-                    if (offObj.ObjectOf.typeIndex == 3 && TabItem_Equipment.IsSelected)
+                    if (offObj.ObjectOf.typeIndex == PhysicalObj.TypeIndexPosition && TabItem_Equipment.IsSelected)
                     {
                         DependencyObject container = ItemsControl_Equipment_Fittings.ItemContainerGenerator.ContainerFromItem(((PositionObj)offObj.ObjectOf).Fitting);
                         if (container != null)

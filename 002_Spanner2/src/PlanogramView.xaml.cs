@@ -459,7 +459,7 @@ namespace Spanner2
                     // index: 1 is a bay, 2 is a fitting, 3 is a position and 4 is a point of sale.
                     if (e.ClickCount > 1)
                     {
-                        if (f.ObjectOf.typeIndex == 3)
+                        if (f.ObjectOf.typeIndex == PhysicalObj.TypeIndexPosition)
                         {
                             PositionObj po = (PositionObj)f.ObjectOf;
                             // The position editor is chosen by the type of fitting the position
@@ -506,13 +506,13 @@ namespace Spanner2
                             }
 
                         }
-                        else if (f.ObjectOf.typeIndex == 1)
+                        else if (f.ObjectOf.typeIndex == PhysicalObj.TypeIndexBay)
                         {
                             BayEditor be = new BayEditor((BayObj)f.ObjectOf);
                             be.Owner = this;
                             be.ShowDialog();
                         }
-                        else if (f.ObjectOf.typeIndex == 2)
+                        else if (f.ObjectOf.typeIndex == PhysicalObj.TypeIndexFitting)
                         {
                             FittingObj fo = (FittingObj)(f.ObjectOf);
                             if (fo != null)
@@ -943,7 +943,7 @@ namespace Spanner2
                         {
                             switch (SelectedObjectType)
                             {
-                                case 2:  // fitting object
+                                case PhysicalObj.TypeIndexFitting:  // fitting object
                                     {
                                         switch (e.Key)
                                         {
@@ -984,7 +984,7 @@ namespace Spanner2
                                         }
                                         break;
                                     }
-                                case 3:  // position object
+                                case PhysicalObj.TypeIndexPosition:  // position object
                                     {
                                         // The values 34 to 43 are Key.D0 to Key.D9 in the WPF Key
                                         // enum, so the top-row digits set facings 0 to 9. For
