@@ -42,7 +42,7 @@ namespace Spanner2
         public BayObj(PlanogramObj planogram)
         {
             id = MainWindow.SharedApp.bayID++;
-            typeIndex = 1;
+            typeIndex = TypeIndexBay;
             frontOnDrawings = new List<FrontOnDrawingObj> { null, null, null, null, null };
             threeDFaces = new List<List<ThreeDFaceObj>>();
             threeDModels = new List<ThreeDModelObj>();

@@ -331,11 +331,11 @@ namespace Spanner2
                     if (backPositions > position.MaxBack && position.MaxBack > 0) backPositions = position.MaxBack;
                     // Foreign objects in the merchandise space mean each added rear facing has to
                     // be clash-tested.
-                    if (merchandisableBarSpaceObjectClashingPosObj.Any(fn => fn.typeIndex != 3 || ((PositionObj)fn).Fitting != this))
+                    if (merchandisableBarSpaceObjectClashingPosObj.Any(fn => fn.typeIndex != TypeIndexPosition || ((PositionObj)fn).Fitting != this))
                     {
                         PhysicalObj frontFacingObj = new PhysicalObj
                         {
-                            typeIndex = 3,
+                            typeIndex = TypeIndexPosition,
                             X = position.X,
                             Width = position.Width,
                             Depth = facingDepth,
@@ -348,14 +348,14 @@ namespace Spanner2
                         // Clashes that already exist at the front are a baseline and don't stop
                         // the depth fill. Only new clashes further back do.
                         List<PhysicalObj> frontFacingClashingObjects = Planogram.PhysicalObjectsClash(frontFacingObj)
-                            .Where(co => co != position && co != this && (co.typeIndex != 3 || ((PositionObj)co).Fitting != this)).ToList();
+                            .Where(co => co != position && co != this && (co.typeIndex != TypeIndexPosition || ((PositionObj)co).Fitting != this)).ToList();
                         bool backStopHit = false;
                         int backFacingDepthSpreader = 1;
                         while (backFacingDepthSpreader < backPositions && !backStopHit)
                         {
                             frontFacingObj.Z = position.BarFacingZ(backFacingDepthSpreader + 1);
                             frontFacingObj.Y = position.BarFacingY(backFacingDepthSpreader + 1);
-                            if (Planogram.PhysicalObjectsClash(frontFacingObj).Where(co => co != position && co != this && (co.typeIndex != 3 || ((PositionObj)co).Fitting != this)).ToList().Any(co => !frontFacingClashingObjects.Contains(co)))
+                            if (Planogram.PhysicalObjectsClash(frontFacingObj).Where(co => co != position && co != this && (co.typeIndex != TypeIndexPosition || ((PositionObj)co).Fitting != this)).ToList().Any(co => !frontFacingClashingObjects.Contains(co)))
                             {
                                 backStopHit = true;
                             }

@@ -382,7 +382,7 @@ namespace Spanner2
         public FittingObj(PlanogramObj planogram)
         {
             id = MainWindow.SharedApp.fittingID++;
-            typeIndex = 2;
+            typeIndex = TypeIndexFitting;
             frontOnDrawings = new List<FrontOnDrawingObj> { null, null, null, null, null };
             threeDFaces = new List<List<ThreeDFaceObj>>();
             threeDModels = new List<ThreeDModelObj>();
@@ -448,7 +448,7 @@ namespace Spanner2
                 if (!moveFitting & isDown)
                 {
                     // Check if actual clashes are facings that can be removed
-                    if (actualClashes.All(obj => obj.typeIndex == 3 && ((PositionObj)obj).VerticalFacings > 0))
+                    if (actualClashes.All(obj => obj.typeIndex == TypeIndexPosition && ((PositionObj)obj).VerticalFacings > 0))
                     {
                         if (!actualClashes.Select(obj => ((PositionObj)obj).SingleVerticalFacingObject()).ToList().Any(obj => Planogram.PhysicalObjectsClash(obj, minVertFacingObj)))
                         {

@@ -329,13 +329,13 @@ namespace Spanner2
             // A pegboard front uses the generated pegboard image in place of a colour bitmap. This
             // needs CreatePegboardImage to have run, which InitialiseFrontOnDrawings does for
             // pegboards.
-            if (face.objectOf.typeIndex == 2 && face.side == 1 && ((FittingObj)face.objectOf).pegboardImage != null && !string.IsNullOrEmpty(((FittingObj)face.objectOf).FittingType)
+            if (face.objectOf.typeIndex == TypeIndexFitting && face.side == 1 && ((FittingObj)face.objectOf).pegboardImage != null && !string.IsNullOrEmpty(((FittingObj)face.objectOf).FittingType)
             && ((FittingObj)face.objectOf).FittingType.StartsWith("Pegboard"))
             {
                 face.FaceBrush = new ImageBrush(pegboardImage);
             }
             else
-            if (face.objectOf.typeIndex == 2 && face.side == 3 && !string.IsNullOrEmpty(((FittingObj)face.objectOf).FittingType)
+            if (face.objectOf.typeIndex == TypeIndexFitting && face.side == 3 && !string.IsNullOrEmpty(((FittingObj)face.objectOf).FittingType)
             && ((FittingObj)face.objectOf).FittingType == "Chest")
             {
                 face.FaceBrush = new ImageBrush(FaceBrusher.ChestTopFaceBitmapSource(this));
@@ -343,7 +343,7 @@ namespace Spanner2
             // This is an else-if, so a pegboard front or chest top that got its image above
             // keeps that brush and does not fall into the generic bitmap branch below.
             else
-            if (face.objectOf.typeIndex == 2 && face.side == 4 && !string.IsNullOrEmpty(((FittingObj)face.objectOf).FittingType) 
+            if (face.objectOf.typeIndex == TypeIndexFitting && face.side == 4 && !string.IsNullOrEmpty(((FittingObj)face.objectOf).FittingType) 
             && ((FittingObj)face.objectOf).FittingType == "Table" && (((FittingObj)face.objectOf).BottomSideImage == null || !face.ShowImage))
             {
                 // A table's underside gets a plain colour when it has no image or images are

@@ -559,7 +559,7 @@ namespace Spanner2
 
                     // Reset up the square again
                     if (merchandiseAngle != 9000 || AngleDown != 0 || physicalObjects.Any(fn =>
-                    fn.typeIndex != 3 || ((PositionObj)fn).Fitting != this // it's not empty
+                    fn.typeIndex != TypeIndexPosition || ((PositionObj)fn).Fitting != this // it's not empty
                     ))
                     {
 
@@ -567,7 +567,7 @@ namespace Spanner2
                         // the merchandise angle, and grown one facing at a time.
                         PhysicalObj encapsulateOnlyTopFirstFacings = new PhysicalObj()
                         {
-                            typeIndex = 3,
+                            typeIndex = TypeIndexPosition,
                             X = position.X,
                             Width = position.Width,
                             AngleDown = AngleDown + 9000 - merchandiseAngle,
@@ -581,7 +581,7 @@ namespace Spanner2
                         // rear probe ignores it; only new clashes stop rear growth. The side-cap
                         // and vertical probes have no such exclusion.
                         List<PhysicalObj> frontFacingClashingObjects = Planogram.PhysicalObjectsClash(encapsulateOnlyTopFirstFacings).Where(co =>
-                        co != position && co != this && (co.typeIndex != 3 || ((PositionObj)co).Fitting != this)).ToList();
+                        co != position && co != this && (co.typeIndex != TypeIndexPosition || ((PositionObj)co).Fitting != this)).ToList();
 
                         bool stacked = false;
 
@@ -593,7 +593,7 @@ namespace Spanner2
                             // not just the added facing.
                             encapsulateOnlyTopFirstFacings.Depth = position.ChestFacingsDepth(Position.FaceChestSide.Front, calcRFs + 1);
 
-                            if (Planogram.PhysicalObjectsClash(encapsulateOnlyTopFirstFacings).ToList().Where(co => co != position && co != this && (co.typeIndex != 3 || ((PositionObj)co).Fitting != this)).ToList().Where(co => !(frontFacingClashingObjects.Contains(co))).Any())
+                            if (Planogram.PhysicalObjectsClash(encapsulateOnlyTopFirstFacings).ToList().Where(co => co != position && co != this && (co.typeIndex != TypeIndexPosition || ((PositionObj)co).Fitting != this)).ToList().Where(co => !(frontFacingClashingObjects.Contains(co))).Any())
                             {
                                 // if it does, break
                                 stacked = true;
@@ -620,7 +620,7 @@ namespace Spanner2
                             encapsulateOnlyTopFirstFacings.Z = position.ChestFacingZ(Position.FaceChestSide.CapFace, calcSRFs + 1, calcSRFs + 1);
                             encapsulateOnlyTopFirstFacings.Depth = position.ChestFacingsDepth(Position.FaceChestSide.CapFace, calcSRFs + 1);
 
-                            if (Planogram.PhysicalObjectsClash(encapsulateOnlyTopFirstFacings).ToList().Where(co => co != position && co != this && (co.typeIndex != 3 || ((PositionObj)co).Fitting != this)).ToList().Any())
+                            if (Planogram.PhysicalObjectsClash(encapsulateOnlyTopFirstFacings).ToList().Where(co => co != position && co != this && (co.typeIndex != TypeIndexPosition || ((PositionObj)co).Fitting != this)).ToList().Any())
                             {
                                 // if it does, break
                                 stacked = true;
@@ -656,7 +656,7 @@ namespace Spanner2
                             // check if adding 1 to the Vertical Facing clashes with anything, 
                             encapsulateOnlyTopFirstFacings.Y = position.ChestFacingY(Position.FaceChestSide.Front, calcVFs + 1);
 
-                            if (Planogram.PhysicalObjectsClash(encapsulateOnlyTopFirstFacings).ToList().Where(co => co != position && co != this && (co.typeIndex != 3 || ((PositionObj)co).Fitting != this)).ToList().Any())
+                            if (Planogram.PhysicalObjectsClash(encapsulateOnlyTopFirstFacings).ToList().Where(co => co != position && co != this && (co.typeIndex != TypeIndexPosition || ((PositionObj)co).Fitting != this)).ToList().Any())
                             {
                                 // if it does, break
                                 stacked = true;
@@ -687,7 +687,7 @@ namespace Spanner2
                             // check if adding 1 to the Vertical Facing clashes with anything, 
                             encapsulateOnlyTopFirstFacings.Y = position.ChestFacingY(Position.FaceChestSide.CapFace, calcSVFs + 1);
 
-                            if (Planogram.PhysicalObjectsClash(encapsulateOnlyTopFirstFacings).ToList().Where(co => co != position && co != this && (co.typeIndex != 3 || ((PositionObj)co).Fitting != this)).ToList().Any())
+                            if (Planogram.PhysicalObjectsClash(encapsulateOnlyTopFirstFacings).ToList().Where(co => co != position && co != this && (co.typeIndex != TypeIndexPosition || ((PositionObj)co).Fitting != this)).ToList().Any())
                             {
                                 // if it does, break
                                 stacked = true;

@@ -465,7 +465,7 @@ namespace Spanner2
                     // Counts are taken straight from the limits only when the shelf is square and
                     // level and nothing but this fitting's own positions is in the space.
                     // Otherwise each added facing is probed for clashes.
-                    if (merchandiseAngle == 9000 && AngleDown == 0 && !result.Any((fn) => !(fn.typeIndex == 3 && ((PositionObj)fn).Fitting == this)))
+                    if (merchandiseAngle == 9000 && AngleDown == 0 && !result.Any((fn) => !(fn.typeIndex == TypeIndexPosition && ((PositionObj)fn).Fitting == this)))
                     {
                         position.RearFacings = maxBack;
                         position.SideCapRearFacings = rearCap;
@@ -480,7 +480,7 @@ namespace Spanner2
                         // facings.
                         PhysicalObj po = new()
                         {
-                            typeIndex = 3,
+                            typeIndex = TypeIndexPosition,
                             X = position.X,
                             Width = position.Width,
                             AngleDown = AngleDown + 9000 - merchandiseAngle,
@@ -493,7 +493,7 @@ namespace Spanner2
 
                         // Objects already touching the front facing are recorded, so that only new
                         // clashes stop rear growth.
-                        List<PhysicalObj> frontFacingClashingObjects = Planogram.PhysicalObjectsClash(po).Where(co => co != position && co != this && !(co.typeIndex == 3 && ((PositionObj)co).Fitting == this)).ToList();
+                        List<PhysicalObj> frontFacingClashingObjects = Planogram.PhysicalObjectsClash(po).Where(co => co != position && co != this && !(co.typeIndex == TypeIndexPosition && ((PositionObj)co).Fitting == this)).ToList();
                         bool skipAll = false;
 
                         while (rearStack < maxBack && !skipAll)
@@ -502,7 +502,7 @@ namespace Spanner2
                             po.Y = position.ShelfFacingYBack(0, 1, rearStack + 1);
                             // A rear slot stops growth only if it hits something that was not
                             // already touching the front facing.
-                            if (Planogram.PhysicalObjectsClash(po).Where(co => co != position && co != this && !(co.typeIndex == 3 && ((PositionObj)co).Fitting == this)).ToList().Where(co => !frontFacingClashingObjects.Contains(co)).Any())
+                            if (Planogram.PhysicalObjectsClash(po).Where(co => co != position && co != this && !(co.typeIndex == TypeIndexPosition && ((PositionObj)co).Fitting == this)).ToList().Where(co => !frontFacingClashingObjects.Contains(co)).Any())
                                 skipAll = true; // if the space behind is newly occupied, stop increasing rear facings
                             else
                                 rearStack++;
@@ -519,7 +519,7 @@ namespace Spanner2
                             po.Z = position.ShelfFacingZ(2, 1, rearCaps + 1);
                             po.Y = position.ShelfFacingYBack(2, 1, rearCaps + 1);
                             // Side-cap rear growth stops at any clash, not only new ones.
-                            if (Planogram.PhysicalObjectsClash(po).Where(co => co != position && co != this && !(co.typeIndex == 3 && ((PositionObj)co).Fitting == this)).Any())
+                            if (Planogram.PhysicalObjectsClash(po).Where(co => co != position && co != this && !(co.typeIndex == TypeIndexPosition && ((PositionObj)co).Fitting == this)).Any())
                                 skipAll = true; // if the space is occupied, stop increasing rear caps
                             else
                                 rearCaps++;
@@ -551,7 +551,7 @@ namespace Spanner2
                                 po.Z = position.ShelfFacingZ(0, vStack + 1, index);
                                 po.Y = position.ShelfFacingYBack(0, vStack + 1, index);
 
-                                List<PhysicalObj> clashingObjects = Planogram.PhysicalObjectsClash(po).Where(co => co != position && co != this && !(co.typeIndex == 3 && ((PositionObj)co).Fitting == this)).ToList();
+                                List<PhysicalObj> clashingObjects = Planogram.PhysicalObjectsClash(po).Where(co => co != position && co != this && !(co.typeIndex == TypeIndexPosition && ((PositionObj)co).Fitting == this)).ToList();
                                 if (clashingObjects.Count > 0)
                                 {
                                     position.VerticalFacingsLimit = $"{SpannerLanguage.Vertical} {SpannerLanguage.Facing} {vStack + 1} {SpannerLanguage.Clashes} {SpannerLanguage.with}: " +
@@ -578,7 +578,7 @@ namespace Spanner2
                             {
                                 po.Z = position.ShelfFacingZ(2, vCaps + 1, index);
                                 po.Y = position.ShelfFacingYBack(2, vCaps + 1, index);
-                                if (Planogram.PhysicalObjectsClash(po).Where(co => co != position && co != this && !(co.typeIndex == 3 && ((PositionObj)co).Fitting == this)).Any())
+                                if (Planogram.PhysicalObjectsClash(po).Where(co => co != position && co != this && !(co.typeIndex == TypeIndexPosition && ((PositionObj)co).Fitting == this)).Any())
                                 {
                                     skipAll = true; // if the space is occupied, stop increasing vertical caps
                                 }
@@ -642,11 +642,11 @@ namespace Spanner2
 
                         // Cap levels are probed only when foreign objects share the space. The
                         // first clash stops stacking, and zero levels clears the cap counts.
-                        if (result.Any((fn) => !(fn.typeIndex == 3 && ((PositionObj)fn).Fitting == this)))
+                        if (result.Any((fn) => !(fn.typeIndex == TypeIndexPosition && ((PositionObj)fn).Fitting == this)))
                         {
                             PhysicalObj po = new()
                             {
-                                typeIndex = 3,
+                                typeIndex = TypeIndexPosition,
                                 X = position.X,
                                 Width = position.FacingWidth(1) * vCapBonusHorizontal,
                                 AngleDown = AngleDown + 9000 - merchandiseAngle,
@@ -662,7 +662,7 @@ namespace Spanner2
                             {
                                 po.Y = position.ShelfFacingYBack(1, ctr + 1, vCapBonusRear);
                                 po.Z = position.ShelfFacingZ(1, ctr + 1, vCapBonusRear);
-                                if (Planogram.PhysicalObjectsClash(po).Where(co => co != position && co != this && !(co.typeIndex == 3 && ((PositionObj)co).Fitting == this)).Any())
+                                if (Planogram.PhysicalObjectsClash(po).Where(co => co != position && co != this && !(co.typeIndex == TypeIndexPosition && ((PositionObj)co).Fitting == this)).Any())
                                     found = true;
                                 else
                                     ctr++;

@@ -188,7 +188,7 @@ namespace Spanner2
                 }
             }
 
-            PhysicalObj po = new PhysicalObj() { AngleDown = AngleDown, X = X, Width = Width, Height = objH, typeIndex = 2, Depth = Depth, Y = objY };
+            PhysicalObj po = new PhysicalObj() { AngleDown = AngleDown, X = X, Width = Width, Height = objH, typeIndex = TypeIndexFitting, Depth = Depth, Y = objY };
 
             if (AngleDown <= 0)
                 po.Z = 0;
@@ -204,7 +204,7 @@ namespace Spanner2
             // This throws when the fitting has no positions, so callers must ensure there is at
             // least one.
             long maxHeight = Positions.Max(psn => psn.Height);
-            PhysicalObj po = new PhysicalObj() { X = X, Width = Width, typeIndex = 2, Z = 0, Depth = Depth + (long)(cosArmAngle * armDepth) };
+            PhysicalObj po = new PhysicalObj() { X = X, Width = Width, typeIndex = TypeIndexFitting, Z = 0, Depth = Depth + (long)(cosArmAngle * armDepth) };
             if(armAngle== 0)
             {
                 po.Height = maxHeight;
@@ -224,7 +224,7 @@ namespace Spanner2
 
         public PhysicalObj MerchandisableShelfSpaceObject()
         {
-            PhysicalObj po = new PhysicalObj() { AngleDown = AngleDown, X = X, Width = Width, Height = MaxMerchHeight, typeIndex = 2 };
+            PhysicalObj po = new PhysicalObj() { AngleDown = AngleDown, X = X, Width = Width, Height = MaxMerchHeight, typeIndex = TypeIndexFitting };
             // Positions taller than MaxMerchHeight extend the space, so it always covers existing
             // stock.
             if (Positions.Any(psn => psn.Height > po.Height))

@@ -112,11 +112,11 @@ namespace Spanner2
         {
             get
             {
-                if (typeIndex == 1)
+                if (typeIndex == TypeIndexBay)
                 {
                     return SpannerLanguage.Bay + " " + ((BayObj)this).BayIndex.ToString();
                 }
-                else if (typeIndex == 2)
+                else if (typeIndex == TypeIndexFitting)
                 {
                     if (planogram != null)
                     {
@@ -127,7 +127,7 @@ namespace Spanner2
                     }
                     else { return SpannerLanguage.Fitting; }
                 }
-                else if (typeIndex == 3)
+                else if (typeIndex == TypeIndexPosition)
                 {
                     return label;
                 }
@@ -142,15 +142,15 @@ namespace Spanner2
         {
             get
             {
-                if (typeIndex == 1)
+                if (typeIndex == TypeIndexBay)
                 {
                     return SpannerLanguage.Bay;
                 }
-                else if (typeIndex == 2)
+                else if (typeIndex == TypeIndexFitting)
                 {
                     return ((FittingObj)this).FittingType;
                 }
-                else if (typeIndex == 3)
+                else if (typeIndex == TypeIndexPosition)
                 {
                     return SpannerLanguage.Position;
                 }
@@ -164,11 +164,11 @@ namespace Spanner2
 
         public void ImageContextPropertyChanged(string imageContext)
         {
-            if (typeIndex == 1)
+            if (typeIndex == TypeIndexBay)
             {
                 ((BayObj)this).ImageContextPropertyChanged(imageContext);
             }
-            else if (typeIndex == 2)
+            else if (typeIndex == TypeIndexFitting)
             {
                 ((FittingObj)this).ImageContextPropertyChanged(imageContext);
             }
@@ -179,11 +179,11 @@ namespace Spanner2
         }
         public void ImageContextPropertyChanged(int indx)
         {
-            if (typeIndex == 1)
+            if (typeIndex == TypeIndexBay)
             {
                 ((BayObj)this).ImageContextPropertyChanged(indx);
             }
-            else if (typeIndex == 2)
+            else if (typeIndex == TypeIndexFitting)
             {
                 ((FittingObj)this).ImageContextPropertyChanged(indx);
             }
@@ -198,7 +198,7 @@ namespace Spanner2
             get
             {
                 // A position has no planogram field of its own. It is reached through its fitting.
-                if (typeIndex == 3) { return ((PositionObj)this).Fitting.planogram; }
+                if (typeIndex == TypeIndexPosition) { return ((PositionObj)this).Fitting.planogram; }
                 else { return planogram; }
             }
             set
@@ -223,7 +223,7 @@ namespace Spanner2
                     fn.Label = value;
                     fn.UpdateZ();
                 }
-                if (typeIndex == 3)
+                if (typeIndex == TypeIndexPosition)
                 {
                     // A position rebuilds a label face's brush only when the size or text differs
                     // from what the brush was last drawn with, because rebuilding is the costly
@@ -479,7 +479,7 @@ namespace Spanner2
                 // changed, which includes a rejected value leaving it the same.
                 if (height != oldHeight)
                 {
-                    if (typeIndex == 1)
+                    if (typeIndex == TypeIndexBay)
                     {
                         // Bays update only the drawing and faces on side 1, the bay body. The base
                         // has its own height.
@@ -490,7 +490,7 @@ namespace Spanner2
                         ((BayObj)this).CallPropertyChanged("BaseIconHeight");
                         ((BayObj)this).CallPropertyChanged("BayIconWidth");
                     }
-                    else if (typeIndex == 2)
+                    else if (typeIndex == TypeIndexFitting)
                     {
                         UpdateDrawings();
                         UpdateFacePoints();
@@ -590,7 +590,7 @@ namespace Spanner2
                         // mean another object now defines it.
                         planogram.Right64 = planogram.GetRightmost();
                     }
-                    if (typeIndex == 1)
+                    if (typeIndex == TypeIndexBay)
                     {
                         // Every fitting in this bay is set to the bay's width. The list is copied
                         // first because each fitting's Width setter can change the planogram.
@@ -611,7 +611,7 @@ namespace Spanner2
                         }
                         // Table and chest drawings are positioned from their width, so their X is
                         // refreshed as well.
-                        if (typeIndex == 2)
+                        if (typeIndex == TypeIndexFitting)
                         {
                             if (((FittingObj)this).FittingType == "Table" ||
                                 ((FittingObj)this).FittingType == "Chest")
@@ -628,11 +628,11 @@ namespace Spanner2
                         }
                         // Position faces (3) are maintained by PositionObj itself and are skipped
                         // here.
-                        if (typeIndex != 3)
+                        if (typeIndex != TypeIndexPosition)
                         {
                             UpdateFacePoints();
                         }
-                        if (typeIndex != 3)
+                        if (typeIndex != TypeIndexPosition)
                         {
                             UpdateFaceBrushes();
                         }
@@ -648,7 +648,7 @@ namespace Spanner2
                             planogram.FormatPointOfSaleResize();
                         }
                     }
-                    else if (typeIndex == 2)
+                    else if (typeIndex == TypeIndexFitting)
                     {
                         if (!string.IsNullOrEmpty(((FittingObj)this).FittingType) &&
                                ((FittingObj)this).FittingType.StartsWith("Pegboard"))
@@ -669,7 +669,7 @@ namespace Spanner2
                 // selectors and notifications still refresh.
                 if (value > 0)
                 {
-                    if (planogram != null && typeIndex == 1)
+                    if (planogram != null && typeIndex == TypeIndexBay)
                     {
                         // When a bay's depth changes, a fitting follows only if it lies fully
                         // within the bay's horizontal span and had the same depth as the bay. This
@@ -687,7 +687,7 @@ namespace Spanner2
                             }
                         }
                     }
-                    if (planogram != null && typeIndex == 2)
+                    if (planogram != null && typeIndex == TypeIndexFitting)
                     {
                         if (depth != value)
                         {
@@ -710,7 +710,7 @@ namespace Spanner2
                         {
                             Front = FrontZ();
                         }
-                        if (planogram != null && typeIndex == 2)
+                        if (planogram != null && typeIndex == TypeIndexFitting)
                         {
                             ((FittingObj)this).Merchandise(true);
                         }
@@ -732,18 +732,18 @@ namespace Spanner2
                                 frontOnDrawing.UpdateX();
                             }
                         }
-                        if (typeIndex != 3 && frontOnDrawings != null)
+                        if (typeIndex != TypeIndexPosition && frontOnDrawings != null)
                         {
                             foreach (FrontOnDrawingObj frontOnDrawing in NonNullDrawings)
                             {
                                 frontOnDrawing.UpdateZ();
                             }
                         }
-                        if (typeIndex != 3)
+                        if (typeIndex != TypeIndexPosition)
                         {
                             UpdateFacePoints();
                         }
-                        if (typeIndex != 3)
+                        if (typeIndex != TypeIndexPosition)
                         {
                             UpdateFaceBrushes();
                         }
@@ -759,7 +759,7 @@ namespace Spanner2
                             planogram.FormatPointOfSaleResize();
                         }
                     }
-                    else if (typeIndex == 2)
+                    else if (typeIndex == TypeIndexFitting)
                     {
                         ((FittingObj)this).SetLabel();
                     }
@@ -774,7 +774,7 @@ namespace Spanner2
             {
                 // A position's border always comes from its product. The stored field is not used
                 // when reading.
-                if (typeIndex == 3)
+                if (typeIndex == TypeIndexPosition)
                 {
                     return ((PositionObj)this).Product.BorderThickness;
                 }
@@ -808,7 +808,7 @@ namespace Spanner2
                     // loading before dimensions are known. A position also stores a value equal to
                     // its product's border, since its getter reads the product anyway.
                     if (planogram == null ||
-                        (typeIndex == 3 && value == ((PositionObj)this).Product.BorderThickness))
+                        (typeIndex == TypeIndexPosition && value == ((PositionObj)this).Product.BorderThickness))
                     {
                         borderThickness = value;
                     }
@@ -823,7 +823,7 @@ namespace Spanner2
                             planogram.FormatPointOfSaleResize();
                         }
                     }
-                    else if (typeIndex == 2)
+                    else if (typeIndex == TypeIndexFitting)
                     {
                         if (!string.IsNullOrEmpty(((FittingObj)this).FittingType) &&
                                ((FittingObj)this).FittingType.StartsWith("Pegboard"))
@@ -903,7 +903,7 @@ namespace Spanner2
                 {
                     switch (typeIndex)
                     {
-                        case 1:
+                        case TypeIndexBay:
                             // Fittings move with their bay only if they occupied exactly the bay's
                             // old span (same left edge and same right edge). The move is skipped
                             // while the plan is in "MoveBay" editing.
@@ -918,7 +918,7 @@ namespace Spanner2
                                 }
                             }
                             break;
-                        case 2:
+                        case TypeIndexFitting:
 
                             // Products move with their fitting by the same distance.
                             foreach (PositionObj position in ((FittingObj)this).Positions)
@@ -926,7 +926,7 @@ namespace Spanner2
                                 position.X += (x - oldValue);
                             }
                             break;
-                        case 3:
+                        case TypeIndexPosition:
                             // On a table a position's X is reported relative to the fitting's left
                             // edge, so that derived value is refreshed.
                             if (((PositionObj)this).Fitting.FittingType == "Table")
@@ -941,7 +941,7 @@ namespace Spanner2
                     }
 
                     planogram.UpdateSelectors(this);
-                    if (typeIndex != 3)
+                    if (typeIndex != TypeIndexPosition)
                     {
                         UpdateFacePoints();
                     }
@@ -956,7 +956,7 @@ namespace Spanner2
                     }
                 }
                 NotifyPropertyChanged();
-                if (planogram != null && typeIndex == 2)
+                if (planogram != null && typeIndex == TypeIndexFitting)
                 {
                     ((FittingObj)this).CallPropertyChanged("XDESC");
                     ((FittingObj)this).CallPropertyChanged("GapAbove");
@@ -994,13 +994,13 @@ namespace Spanner2
                 {
                     UpdateDrawings("Y");
                     planogram.UpdateSelectors(this);
-                    if (typeIndex != 3)
+                    if (typeIndex != TypeIndexPosition)
                     {
                         UpdateFacePoints();
                     }
                     // A table resting at or below y 0 shows no legs, so its leg drawings (sides 0
                     // and 2) are removed from the planogram.
-                    if (typeIndex == 2 &&
+                    if (typeIndex == TypeIndexFitting &&
                         ((FittingObj)this).FittingType == "Table")
                     {
                         if (y <= 0)
@@ -1050,7 +1050,7 @@ namespace Spanner2
                             planogram.FormatPointOfSaleResize();
                         }
                     }
-                    else if (typeIndex == 2)
+                    else if (typeIndex == TypeIndexFitting)
                     {
                         // Products move vertically with their fitting. This runs even when Y did
                         // not change, in which case the offset is zero.
@@ -1062,7 +1062,7 @@ namespace Spanner2
                 }
 
                 NotifyPropertyChanged();
-                if (planogram != null && typeIndex == 2)
+                if (planogram != null && typeIndex == TypeIndexFitting)
                 {
                     ((FittingObj)this).CallPropertyChanged("TopOfFitting");
                     ((FittingObj)this).CallPropertyChanged("NotchIndex");
@@ -1088,7 +1088,7 @@ namespace Spanner2
                 }
                 else
                 {
-                    if (typeIndex == 2 &&
+                    if (typeIndex == TypeIndexFitting &&
                         angleDown < 0)
                     {
                         return Convert.ToInt64(y + height - (sinAngleDown * depth / 2) - (cosAngleDown * height / 2));
@@ -1110,7 +1110,7 @@ namespace Spanner2
                 if (oldValue != value && planogram != null)
                 {
                     UpdateDrawings("Z");
-                    if (typeIndex != 3)
+                    if (typeIndex != TypeIndexPosition)
                     {
                         UpdateFacePoints();
                     }
@@ -1126,7 +1126,7 @@ namespace Spanner2
                             planogram.FormatPointOfSaleResize();
                         }
                     }
-                    else if (typeIndex == 2)
+                    else if (typeIndex == TypeIndexFitting)
                     {
                         // Only table positions move forward and back with the fitting. On other
                         // fittings Z is left alone.
@@ -1138,7 +1138,7 @@ namespace Spanner2
                             }
                         }
                     }
-                    else if (typeIndex == 3)
+                    else if (typeIndex == TypeIndexPosition)
                     {
                         // On a table a position's Z is reported relative to the fitting's front,
                         // so that derived value is refreshed.
@@ -1200,8 +1200,8 @@ namespace Spanner2
                 // fittings (2) accept -4500..4500 (±45°), and point-of-sale items (4) accept
                 // -9000..9000. Bays (1) and values out of range are ignored, but AngleDownDesc is
                 // still notified.
-                if (typeIndex == 3 ||
-                    (typeIndex == 2 && value >= -4500 && value <= 4500) ||
+                if (typeIndex == TypeIndexPosition ||
+                    (typeIndex == TypeIndexFitting && value >= -4500 && value <= 4500) ||
                     (typeIndex == 4 && value >= -9000 && value <= 9000))
                 {
                     angleDown = value;
@@ -1224,7 +1224,7 @@ namespace Spanner2
                                 fn => fn.ObjectOf == this &&
                                 (fn.side == 0 || fn.side == 2)));
                         }
-                        if (typeIndex != 3)
+                        if (typeIndex != TypeIndexPosition)
                         {
                             frontOnDrawings[0] = null;
                             frontOnDrawings[2] = null;
@@ -1296,7 +1296,7 @@ namespace Spanner2
                         UpdateDrawings("Height");
                         UpdateDrawings("Y");
                         UpdateFacePoints();
-                        if (typeIndex == 2)
+                        if (typeIndex == TypeIndexFitting)
                         {
                             foreach (PositionObj position in ((FittingObj)this).Positions)
                             {
@@ -1366,15 +1366,15 @@ namespace Spanner2
                 }
                 else
                 {
-                    if (typeIndex == 1)
+                    if (typeIndex == TypeIndexBay)
                     {
                         return SpannerLanguage.Bay + " " + ((BayObj)this).BayIndex.ToString();
                     }
-                    else if (typeIndex == 2)
+                    else if (typeIndex == TypeIndexFitting)
                     {
                         return ((FittingObj)this).FittingType + " " + ((FittingObj)this).FittingIndex.ToString();
                     }
-                    else if (typeIndex == 3)
+                    else if (typeIndex == TypeIndexPosition)
                     {
                         return ((PositionObj)this).Product.Name;
                     }
@@ -1430,7 +1430,7 @@ namespace Spanner2
                     referenceObject2 = newValue,
                     referenceObject3 = angleRight,
                     targetObject = this,
-                    doingReference = typeIndex == 2 ? "Slope" : "Angle Down"
+                    doingReference = typeIndex == TypeIndexFitting ? "Slope" : "Angle Down"
                 };
                 AngleDown = newValue;
                 // The setter can refuse the value (out of range, or the wrong kind of object). The
@@ -1578,7 +1578,7 @@ namespace Spanner2
                         UpdateDrawings("X");
 
                         UpdateFacePoints();
-                        if (typeIndex == 2)
+                        if (typeIndex == TypeIndexFitting)
                         {
                             ((FittingObj)this).Merchandise(true);
                         }
@@ -1643,9 +1643,9 @@ namespace Spanner2
                 // A position's label colour is fixed by the app's label display mode (1 and 3
                 // black, 2 white), a fitting's by its label display mode. Only other modes use
                 // the stored colour.
-                if (typeIndex == 3 || typeIndex == 2)
+                if (typeIndex == TypeIndexPosition || typeIndex == TypeIndexFitting)
                 {
-                    switch (typeIndex == 3 ? planogram.Doc.App.PositionLabelDisplayIndex : planogram.Doc.App.FittingBackgroundDisplayIndex)
+                    switch (typeIndex == TypeIndexPosition ? planogram.Doc.App.PositionLabelDisplayIndex : planogram.Doc.App.FittingBackgroundDisplayIndex)
                     {
                         case 1:
                             return "Black";
@@ -1706,14 +1706,14 @@ namespace Spanner2
                 {
                     switch (typeIndex)
                     {
-                        case 1:
+                        case TypeIndexBay:
                             if (frontOnDrawings[1] != null)
                             {
                                 frontOnDrawings[1].Colour = value;
                             }
                             ((BayObj)this).UpdateFaceBrushes(1);
                             break;
-                        case 2:
+                        case TypeIndexFitting:
                             foreach (FrontOnDrawingObj frontOnDrawing in NonNullDrawings)
                             {
                                 // A chest's front drawing is given half the alpha of the chosen
@@ -1754,7 +1754,7 @@ namespace Spanner2
                             }
 
                             break;
-                        case 3:
+                        case TypeIndexPosition:
 
                             ((PositionObj)this).MakeSideBrushes();
                             foreach (FrontOnDrawingObj frontOnDrawing in NonNullDrawings)
@@ -1821,14 +1821,14 @@ namespace Spanner2
                 {
                     switch (typeIndex)
                     {
-                        case 1:
+                        case TypeIndexBay:
                             if (frontOnDrawings[1] != null)
                             {
                                 frontOnDrawings[1].BorderColour = value;
                             }
                             ((BayObj)this).UpdateFaceBrushes(1);
                             break;
-                        case 2:
+                        case TypeIndexFitting:
                             foreach (FrontOnDrawingObj frontOnDrawing in NonNullDrawings)
                             {
                                 frontOnDrawing.BorderColour = value;
@@ -1840,7 +1840,7 @@ namespace Spanner2
                                 ((FittingObj)this).CreatePegboardImage();
                             }
                             break;
-                        case 3:
+                        case TypeIndexPosition:
                             ((PositionObj)this).MakeSideBrushes();
 
                             foreach (FrontOnDrawingObj frontOnDrawing in NonNullDrawings)
@@ -1933,7 +1933,7 @@ namespace Spanner2
             }
             else if (angleRight == 0)
             {
-                if (typeIndex == 2)
+                if (typeIndex == TypeIndexFitting)
                 {
                     if (angleDown > 0)
                     {
@@ -2077,15 +2077,15 @@ namespace Spanner2
             {
                 UpdateSelectorFacePoints(face);
             }
-            else if (typeIndex == 1)
+            else if (typeIndex == TypeIndexBay)
             {
                 ((BayObj)this).UpdateFacePoints(face);
             }
-            else if (typeIndex == 2)
+            else if (typeIndex == TypeIndexFitting)
             {
                 ((FittingObj)this).UpdateFacePoints(face);
             }
-            else if (typeIndex == 3)
+            else if (typeIndex == TypeIndexPosition)
             {
                 ((PositionObj)this).UpdateFacePoints(face);
             }
@@ -2127,16 +2127,16 @@ namespace Spanner2
                         switch (frontOnDrawing.side)
                         {
                             case 0:
-                                imageIndex = typeIndex == 1 ? 1 : 4;
+                                imageIndex = typeIndex == TypeIndexBay ? 1 : 4;
                                 break;
                             case 1:
-                                imageIndex = typeIndex == 1 ? 0 : 1;
+                                imageIndex = typeIndex == TypeIndexBay ? 0 : 1;
                                 break;
                             case 2:
                                 imageIndex = 3;
                                 break;
                             case 3:
-                                imageIndex = typeIndex == 2 ? 0 : 5;
+                                imageIndex = typeIndex == TypeIndexFitting ? 0 : 5;
                                 break;
                             case 4:
                                 imageIndex = 2;
@@ -2221,19 +2221,19 @@ namespace Spanner2
         /// </summary>
         public string DictionaryIndexDescription(int index)
         {
-            if (typeIndex == 3)
+            if (typeIndex == TypeIndexPosition)
             {
                 return string.Empty;
             }
             else
             {
                 string preamble;
-                if (typeIndex == 1)
+                if (typeIndex == TypeIndexBay)
                 {
                     preamble = index == 0 ?
                         SpannerLanguage.Bay + " " : SpannerLanguage.Base + " ";
                 }
-                else if (typeIndex == 2)
+                else if (typeIndex == TypeIndexFitting)
                 {
                     preamble = planogram.Doc.App.LanguageSubstitution(
                     ((FittingObj)this).FittingType) + " ";
@@ -2244,11 +2244,11 @@ namespace Spanner2
                 switch (index)
                 {
                     case 0:
-                        if (typeIndex == 1)
+                        if (typeIndex == TypeIndexBay)
                         {
                             ending = SpannerLanguage.Backboard;
                         }
-                        else if (typeIndex == 2)
+                        else if (typeIndex == TypeIndexFitting)
                         {
                             ending = SpannerLanguage.Riser;
                         }
@@ -2284,11 +2284,11 @@ namespace Spanner2
         }
         public Dictionary<int, BitmapSource> ImagesDictionary()
         {
-            if (typeIndex == 1)
+            if (typeIndex == TypeIndexBay)
             {
                 return ((BayObj)this).Images;
             }
-            else if (typeIndex == 2)
+            else if (typeIndex == TypeIndexFitting)
             {
                 return ((FittingObj)this).Images;
             }
@@ -2301,15 +2301,15 @@ namespace Spanner2
 
         public void Initialise3DDrawings()
         {
-            if (typeIndex == 1)
+            if (typeIndex == TypeIndexBay)
             {
                 ((BayObj)this).Initialise3DDrawings();
             }
-            else if (typeIndex == 2)
+            else if (typeIndex == TypeIndexFitting)
             {
                 ((FittingObj)this).Initialise3DDrawings();
             }
-            else if (typeIndex == 3)
+            else if (typeIndex == TypeIndexPosition)
             {
                 ((PositionObj)this).Update3DModels(true, false);
             }
@@ -2320,11 +2320,11 @@ namespace Spanner2
         }
         public void UpdateFaceImageSources()
         {
-            if (typeIndex == 1)
+            if (typeIndex == TypeIndexBay)
             {
                 ((BayObj)this).UpdateFaceImageSources();
             }
-            else if (typeIndex == 2)
+            else if (typeIndex == TypeIndexFitting)
             {
                 ((FittingObj)this).UpdateFaceImageSources();
             }
@@ -2335,7 +2335,7 @@ namespace Spanner2
         }
         public void UpdateFaceBrush(ThreeDFaceObj face)
         {
-            if (typeIndex == 1)
+            if (typeIndex == TypeIndexBay)
             {
                 // Faces that show an image get an image fill, and the rest get a colour brush.
                 if (face.ShowImage)
@@ -2347,7 +2347,7 @@ namespace Spanner2
                     ((BayObj)this).UpdateFaceBrush(face);
                 }
             }
-            else if (typeIndex == 2)
+            else if (typeIndex == TypeIndexFitting)
             {
                 if (face.ShowImage)
                 {
@@ -2358,7 +2358,7 @@ namespace Spanner2
                     ((FittingObj)this).UpdateFaceBrush(face);
                 }
             }
-            else if (typeIndex == 3)
+            else if (typeIndex == TypeIndexPosition)
             {
                 ((PositionObj)this).UpdateFaceBrush(face);
             }
@@ -2382,16 +2382,16 @@ namespace Spanner2
                 {
                     foreach (ThreeDFaceObj face in list)
                     {
-                        if (typeIndex == 1)
+                        if (typeIndex == TypeIndexBay)
                         {
 
                             ((BayObj)this).UpdateFaceBrush(face);
                         }
-                        else if (typeIndex == 2)
+                        else if (typeIndex == TypeIndexFitting)
                         {
                             ((FittingObj)this).UpdateFaceBrush(face);
                         }
-                        else if (typeIndex == 3)
+                        else if (typeIndex == TypeIndexPosition)
                         {
                             ((PositionObj)this).UpdateFaceBrush(face);
                         }
@@ -2603,7 +2603,7 @@ namespace Spanner2
             // Square objects, and positions on fittings merchandised straight out (9000), use the
             // axis-aligned case.
             if (angleDown == 0 && angleRight == 0 &&
-                (typeIndex != 3 ||
+                (typeIndex != TypeIndexPosition ||
                 ((PositionObj)this).Fitting.MerchandiseAngle == 9000))
             {
                 foreach (Point3D p3d in face.proportions)
@@ -2674,7 +2674,7 @@ namespace Spanner2
                     });
                 }
             }
-            else if (typeIndex == 2 && angleDown < 0)
+            else if (typeIndex == TypeIndexFitting && angleDown < 0)
             {
                 foreach (Point3D p3d in face.proportions)
                 {
@@ -2693,7 +2693,7 @@ namespace Spanner2
                     });
                 }
             }
-            else if (angleRight == 0 && typeIndex == 3 &&
+            else if (angleRight == 0 && typeIndex == TypeIndexPosition &&
                 ((PositionObj)this).Fitting.MerchandiseAngle != 9000)
             {
                 PositionObj pos = ((PositionObj)this);
@@ -2899,7 +2899,7 @@ namespace Spanner2
             }
             else if (angleDown == -9000)
             {
-                if (typeIndex == 2)
+                if (typeIndex == TypeIndexFitting)
                 {
                     // A fitting tilted fully down uses a frame that starts at 0, the same as
                     // SideViewLines and FrontZ for fittings.
@@ -3019,7 +3019,7 @@ namespace Spanner2
             {
                 // Tilted fittings are outlined from a horizontal origin of 0 rather than z,
                 // consistent with FrontZ.
-                if (typeIndex == 2)
+                if (typeIndex == TypeIndexFitting)
                 {
                     if (angleDown > 0)
                     {

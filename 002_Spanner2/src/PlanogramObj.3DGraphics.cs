@@ -25,10 +25,10 @@ public partial class PlanogramObj : INotifyPropertyChanged
         {
             switch (SelectedObject[0].typeIndex)
             {
-                case 2:
+                case PhysicalObj.TypeIndexFitting:
                     DragFitting3D(dataObject, viewPortXY, viewPortSize);
                     break;
-                case 3:
+                case PhysicalObj.TypeIndexPosition:
                     DragPosition3D(dataObject, viewPortXY, viewPortSize);
                     break;
                 case 4:

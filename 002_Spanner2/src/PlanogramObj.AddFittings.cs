@@ -239,11 +239,11 @@ namespace Spanner2 {
             // under that bay.
             if (SelectedObject.Count > 0 && SelectedObject[0].typeIndex < 4) {
                 BayObj? baySelected = null;
-                if (SelectedObject[0].typeIndex == 1) {
+                if (SelectedObject[0].typeIndex == PhysicalObj.TypeIndexBay) {
                     baySelected = (BayObj)SelectedObject[0];
-                } else if (SelectedObject[0].typeIndex == 2) {
+                } else if (SelectedObject[0].typeIndex == PhysicalObj.TypeIndexFitting) {
                     baySelected = ((FittingObj)SelectedObject[0]).Bay();
-                } else if (SelectedObject[0].typeIndex == 3) {
+                } else if (SelectedObject[0].typeIndex == PhysicalObj.TypeIndexPosition) {
                     baySelected = ((PositionObj)SelectedObject[0]).Fitting.Bay();
                 }
                 if (baySelected != null) {

@@ -760,13 +760,13 @@ namespace Spanner2
             // to this planogram, then the fitting with the most free width.
             if (Fittings.Count > 0 && product.HasDimensions)
             {
-                if (SelectedObject.Any(fn => fn.typeIndex == 2))
+                if (SelectedObject.Any(fn => fn.typeIndex == PhysicalObj.TypeIndexFitting))
                 {
-                    AddPosition(product, (FittingObj)SelectedObject.First(fn => fn.typeIndex == 2));
+                    AddPosition(product, (FittingObj)SelectedObject.First(fn => fn.typeIndex == PhysicalObj.TypeIndexFitting));
                 }
-                else if (SelectedObjects.Any(fn => fn.typeIndex == 3))
+                else if (SelectedObjects.Any(fn => fn.typeIndex == PhysicalObj.TypeIndexPosition))
                 {
-                    AddPosition(product, ((PositionObj)SelectedObjects.First(fn => fn.typeIndex == 3)).Fitting);
+                    AddPosition(product, ((PositionObj)SelectedObjects.First(fn => fn.typeIndex == PhysicalObj.TypeIndexPosition)).Fitting);
                 }
                 else if (doc.Undos.Where(u => u.doingAction.StartsWith("Add ") && u.targetObject is FittingObj
                 && ((FittingObj)u.targetObject).Planogram == this).Count() > 0)
@@ -798,13 +798,13 @@ namespace Spanner2
             {
                 if (products.Any(pr => pr.HasDimensions))
                 {
-                    if (SelectedObject.Any(fn => fn.typeIndex == 2))
+                    if (SelectedObject.Any(fn => fn.typeIndex == PhysicalObj.TypeIndexFitting))
                     {
-                        AddPositions(products, (FittingObj)(SelectedObject.First(fn => fn.typeIndex == 2)));
+                        AddPositions(products, (FittingObj)(SelectedObject.First(fn => fn.typeIndex == PhysicalObj.TypeIndexFitting)));
                     }
-                    else if (SelectedObjects.Any(fn => fn.typeIndex == 2))
+                    else if (SelectedObjects.Any(fn => fn.typeIndex == PhysicalObj.TypeIndexFitting))
                     {
-                        AddPositions(products, ((FittingObj)SelectedObjects.First(fn => fn.typeIndex == 2)));
+                        AddPositions(products, ((FittingObj)SelectedObjects.First(fn => fn.typeIndex == PhysicalObj.TypeIndexFitting)));
                     }
                     else
                     {

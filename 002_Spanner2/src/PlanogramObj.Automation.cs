@@ -198,7 +198,7 @@ namespace Spanner2
         {
             if (SelectedObjects.Count > 0)
             {
-                if (SelectedObjects[0].typeIndex == 1)
+                if (SelectedObjects[0].typeIndex == PhysicalObj.TypeIndexBay)
                 {
                     // Only BayObj items are collected, so any other objects mixed into the
                     // selection are skipped.
@@ -237,16 +237,16 @@ namespace Spanner2
                     List<FrontOnDrawingObj> imageframes = allPositions.SelectMany((obj) => { return obj.NonNullDrawings; }).ToList();
                     ExportHiResPositions(imageframes);
                 }
-                else if (SelectedObjects[0].typeIndex == 2)
+                else if (SelectedObjects[0].typeIndex == PhysicalObj.TypeIndexFitting)
                 {
                     // Only objects with type index 2 are cast to FittingObj, which keeps the cast
                     // to fittings. Pictures are taken from every position on those fittings.
-                    List<FrontOnDrawingObj> imageframes = SelectedObjects.Where((obj) => { return obj.typeIndex == 2; }).SelectMany((obj) => { return ((FittingObj)obj).Positions; }).SelectMany((psn) => { return psn.NonNullDrawings; }).ToList();
+                    List<FrontOnDrawingObj> imageframes = SelectedObjects.Where((obj) => { return obj.typeIndex == PhysicalObj.TypeIndexFitting; }).SelectMany((obj) => { return ((FittingObj)obj).Positions; }).SelectMany((psn) => { return psn.NonNullDrawings; }).ToList();
                     ExportHiResPositions(imageframes);
                 }
-                else if (SelectedObjects[0].typeIndex == 3)
+                else if (SelectedObjects[0].typeIndex == PhysicalObj.TypeIndexPosition)
                 {
-                    List<FrontOnDrawingObj> imageframes = SelectedObjects.Where((obj) => { return obj.typeIndex == 3; }).SelectMany((obj) => { return obj.NonNullDrawings; }).ToList();
+                    List<FrontOnDrawingObj> imageframes = SelectedObjects.Where((obj) => { return obj.typeIndex == PhysicalObj.TypeIndexPosition; }).SelectMany((obj) => { return obj.NonNullDrawings; }).ToList();
                     ExportHiResPositions(imageframes);
                 }
             }
@@ -257,7 +257,7 @@ namespace Spanner2
         /// </summary>
         public void ExportHiResPositions()
         {
-            List<FrontOnDrawingObj> imageframes = FrontOnDrawings.Where((fod) => { return fod.ObjectOf.typeIndex == 3; }).ToList();
+            List<FrontOnDrawingObj> imageframes = FrontOnDrawings.Where((fod) => { return fod.ObjectOf.typeIndex == PhysicalObj.TypeIndexPosition; }).ToList();
             ExportHiResPositions(imageframes);
         }
     }

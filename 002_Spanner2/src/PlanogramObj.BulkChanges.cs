@@ -154,7 +154,7 @@ namespace Spanner2
                             // typeIndex 3 is treated as a position, and the cast relies on that;
                             // the swap applies only when the fill image is one of the product's
                             // own images.
-                            if (!hiRes && fod.ObjectOf.typeIndex == 3 &&
+                            if (!hiRes && fod.ObjectOf.typeIndex == PhysicalObj.TypeIndexPosition &&
                                 ((PositionObj)fod.ObjectOf).Product.Images.Any(kvp => kvp.Value == fod.FillImageSource))
                             {
                                 ProductObj product = ((PositionObj)fod.ObjectOf).Product;
@@ -461,13 +461,13 @@ namespace Spanner2
             {
                 switch (ph.typeIndex)
                 {
-                    case 1:
+                    case PhysicalObj.TypeIndexBay:
                         if (!Bays.Contains((BayObj)ph) && SelectedObjects.Contains(ph)) DeSelectObject(ph, false);
                         break;
-                    case 2:
+                    case PhysicalObj.TypeIndexFitting:
                         if (!Fittings.Contains((FittingObj)ph) && SelectedObjects.Contains(ph)) DeSelectObject(ph, false);
                         break;
-                    case 3:
+                    case PhysicalObj.TypeIndexPosition:
                         if (!((PositionObj)ph).Fitting.Positions.Contains((PositionObj)ph) && SelectedObjects.Contains(ph)) DeSelectObject(ph, false);
                         break;
                     case 4:

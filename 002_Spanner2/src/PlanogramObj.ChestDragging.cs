@@ -21,7 +21,7 @@ namespace Spanner2
                 RemoveInsert();
             }
 
-            if (doc.App.SelectedDocument == doc && doc.SelectedPlanogram == this && SelectedObjects.Count > 0 && SelectedObjects[0].typeIndex == 3)
+            if (doc.App.SelectedDocument == doc && doc.SelectedPlanogram == this && SelectedObjects.Count > 0 && SelectedObjects[0].typeIndex == PhysicalObj.TypeIndexPosition)
             {
                 object startPointData = dataObject.GetData("DragStartPoint");
                 
@@ -136,7 +136,7 @@ namespace Spanner2
                                         {
                                             movingBlock = new PhysicalObj
                                             {
-                                                typeIndex = 2,
+                                                typeIndex = PhysicalObj.TypeIndexFitting,
                                                 Height = movingBlockX,
                                                 Width = position.Fitting.Width * 2
                                             };
@@ -312,7 +312,7 @@ namespace Spanner2
                                         {
                                             movingBlock = new PhysicalObj
                                             {
-                                                typeIndex = 2,
+                                                typeIndex = PhysicalObj.TypeIndexFitting,
                                                 Height = movingBlockX,
                                                 Width = position.Fitting.Width * 2
                                             };

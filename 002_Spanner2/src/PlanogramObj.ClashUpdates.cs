@@ -19,10 +19,10 @@ namespace Spanner2 {
 			//	Make a list of all clashing objects - do this as list not an observable
 			var newClashes = clashindices.Where(ci => PhysicalObjectsClash(physicalObjects[ci.Item1], physicalObjects[ci.Item2])).Select(ci => new Tuple<PhysicalObj, PhysicalObj>(physicalObjects[ci.Item1], physicalObjects[ci.Item2])).ToList();
 			//	Remove from clashes any positions clashing with their fittings
-			var noneZeroOverlap = newClashes.Where(tpl => tpl.Item1.typeIndex == 3 && tpl.Item2.typeIndex == 2 && ((PositionObj)tpl.Item1).Fitting == (FittingObj)tpl.Item2).ToList();
+			var noneZeroOverlap = newClashes.Where(tpl => tpl.Item1.typeIndex == PhysicalObj.TypeIndexPosition && tpl.Item2.typeIndex == PhysicalObj.TypeIndexFitting && ((PositionObj)tpl.Item1).Fitting == (FittingObj)tpl.Item2).ToList();
 			// A position can appear before or after its fitting in the pair, so both orders are
 			// checked before these overlaps are taken out of the clash list.
-			noneZeroOverlap.AddRange(newClashes.Where(tpl => tpl.Item2.typeIndex == 3 && tpl.Item1.typeIndex == 2 && ((PositionObj)tpl.Item2).Fitting == (FittingObj)tpl.Item1));
+			noneZeroOverlap.AddRange(newClashes.Where(tpl => tpl.Item2.typeIndex == PhysicalObj.TypeIndexPosition && tpl.Item1.typeIndex == PhysicalObj.TypeIndexFitting && ((PositionObj)tpl.Item2).Fitting == (FittingObj)tpl.Item1));
 			// Tuple equality compares both items, so Contains and Remove find the matching pair
 			// even though it is a separate list entry.
 			noneZeroOverlap.ForEach(tpl => { if (newClashes.Contains(tpl)) { newClashes.Remove(tpl); } });
@@ -118,21 +118,21 @@ namespace Spanner2 {
 				// Type codes: 1 bay, 2 fitting, 3 position, 4 point of sale. Each object is paired
 				// with its index in its owning list.
 				switch (selob.typeIndex) {
-				case 1:
+				case PhysicalObj.TypeIndexBay:
 					description = "Bays";
 					var bays = SelectedObjects.OfType<BayObj>();
 					foreach (var bay in bays) {
 						physicalobjectlist.Add(new Tuple<PhysicalObj, int>(bay, bay.Planogram.Bays.IndexOf(bay)));
 					}
 					break;
-				case 2:
+				case PhysicalObj.TypeIndexFitting:
 					description = "Fittings";
 					var fittings = SelectedObjects.OfType<FittingObj>();
 					foreach (var fitting in fittings) {
 						physicalobjectlist.Add(new Tuple<PhysicalObj, int>(fitting, fitting.Planogram.Fittings.IndexOf(fitting)));
 					}
 					break;
-				case 3:
+				case PhysicalObj.TypeIndexPosition:
 					description = "Positions";
 					var positions = SelectedObjects.OfType<PositionObj>();
 					foreach (var position in positions) {

@@ -115,7 +115,7 @@ namespace Spanner2
             switch (cmd)
             {
                 case "BayClone":
-                    if (SelectedObjects.Count > 0 && SelectedObjects[0].typeIndex == 1)
+                    if (SelectedObjects.Count > 0 && SelectedObjects[0].typeIndex == PhysicalObj.TypeIndexBay)
                     {
                         CloneBay((BayObj)SelectedObjects[0]);
                     }
@@ -223,11 +223,11 @@ namespace Spanner2
         {
             switch (obj.typeIndex)
             {
-                case 1:
+                case PhysicalObj.TypeIndexBay:
                     return ((BayObj)obj).Planogram.Bays.Contains((BayObj)obj);
-                case 2:
+                case PhysicalObj.TypeIndexFitting:
                     return ((FittingObj)obj).Planogram.Fittings.Contains((FittingObj)obj);
-                case 3:
+                case PhysicalObj.TypeIndexPosition:
                     // A position counts as on the plan only if it is in its fitting and that
                     // fitting is itself on the plan.
                     return ((PositionObj)obj).Fitting.Positions.Contains((PositionObj)obj) && ((PositionObj)obj).Fitting.Planogram.Fittings.Contains(((PositionObj)obj).Fitting);
@@ -255,13 +255,13 @@ namespace Spanner2
         {
             switch (obj.typeIndex)
             {
-                case 1:
+                case PhysicalObj.TypeIndexBay:
                     CloneBay((BayObj)obj);
                     break;
-                case 2:
+                case PhysicalObj.TypeIndexFitting:
                     CloneFitting((FittingObj)obj);
                     break;
-                case 3:
+                case PhysicalObj.TypeIndexPosition:
                     ClonePosition((PositionObj)obj);
                     break;
                 case 4:

@@ -18,10 +18,10 @@ namespace Spanner2 {
 
             // Acts only while this planogram is selected in the selected document and the first
             // selected object is a fitting (typeIndex 2); otherwise the preview is left alone.
-            if (doc.App.SelectedDocument == doc && doc.SelectedPlanogram == this && doc.SelectedPlanogram.SelectedObject.Count > 0 && doc.SelectedPlanogram.SelectedObject[0].typeIndex == 2) {
+            if (doc.App.SelectedDocument == doc && doc.SelectedPlanogram == this && doc.SelectedPlanogram.SelectedObject.Count > 0 && doc.SelectedPlanogram.SelectedObject[0].typeIndex == PhysicalObj.TypeIndexFitting) {
                 object startPoint = dataObject.GetData("SpannerStartXY");
                 if (startPoint is Point spannerStart) {
-                    if (SelectedObject.Count > 0 && SelectedObject[0].typeIndex == 2) {     // fitting
+                    if (SelectedObject.Count > 0 && SelectedObject[0].typeIndex == PhysicalObj.TypeIndexFitting) {     // fitting
 
                         FittingObj draggedFitting = (FittingObj)SelectedObject[0];
                         long diffTollerance = 40000;   // max column x distance from mouse for alignment
@@ -295,7 +295,7 @@ namespace Spanner2 {
                     // Clashes with other items are tolerated only when every one of them is a
                     // position stacked more than one facing high; any other kind of clash rejects
                     // the drop.
-                    if (notIgnored.All(sc => sc.typeIndex == 3 && (sc as PositionObj).VerticalFacings > 1)) {    // Single item facing on shelf
+                    if (notIgnored.All(sc => sc.typeIndex == PhysicalObj.TypeIndexPosition && (sc as PositionObj).VerticalFacings > 1)) {    // Single item facing on shelf
 
                         // A stacked position is tested again using only its single-facing object,
                         // so the drop stays valid only if it avoids that single facing.
@@ -458,7 +458,7 @@ namespace Spanner2 {
                     (double, double, double, double, int, int, bool) spannerLocations;
                     // When a placed position is being moved, the target is its original corner
                     // plus the mouse delta, with the top edge passed as the Y.
-                    if (startPointX is double && startPointY is double && SelectedObject.Count > 0 && SelectedObject[0].typeIndex == 3) { // position
+                    if (startPointX is double && startPointY is double && SelectedObject.Count > 0 && SelectedObject[0].typeIndex == PhysicalObj.TypeIndexPosition) { // position
                         double sp_x = (double)startPointX;
                         double sp_y = (double)startPointY;
                         spannerLocations = PositionManualPegboardLocation(targetFitting, SelectedObject[0].X + spannerX - sp_x, SelectedObject[0].Y + spannerY - sp_y + SelectedObject[0].Height, SelectedObject[0]);
@@ -498,7 +498,7 @@ namespace Spanner2 {
                     (int targetIndex, double position, double depthPos, double depth) targetInfo = DragPositionTargetLocation(targetFitting, spannerX, spannerY);
 
                     doc.App.DragRectangleLeft = PlanScale * 96 * (spannerX - left64) / 25400;
-                    if (SelectedObject.Count > 0 && SelectedObject[0].typeIndex == 3) { // position
+                    if (SelectedObject.Count > 0 && SelectedObject[0].typeIndex == PhysicalObj.TypeIndexPosition) { // position
                         doc.App.DragRectangleHeight = PlanScale * 96 * SelectedObject[0].Height / 25400; 
                         doc.App.DragRectangleWidth = PlanScale * 96 * SelectedObject[0].Width / 25400;
                     }

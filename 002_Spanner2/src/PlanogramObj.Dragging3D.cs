@@ -109,7 +109,7 @@ namespace Spanner2
                                             // temporary PositionObj with its new placement
                                             // dimensions is built only to size the block.
                                             Tuple<long, long, long> dimensions = discreetProduct.NewPlacementDimensions();                                            
-                                            var newPositon = new PositionObj(newTargetFitting, discreetProduct) { typeIndex = 3, Height = dimensions.Item1, Width = dimensions.Item2, Depth = dimensions.Item3 };
+                                            var newPositon = new PositionObj(newTargetFitting, discreetProduct) { typeIndex = PhysicalObj.TypeIndexPosition, Height = dimensions.Item1, Width = dimensions.Item2, Depth = dimensions.Item3 };
                                             foreach (var face in movingBlockFaces)
                                             {
                                                 face.UpdateMovingBlockSize(newPositon);
@@ -149,7 +149,7 @@ namespace Spanner2
                             // drag started to that placement's current spot. The Y passed is its
                             // top, Y + Height, so the placement keeps its grip on the peg it held
                             // at the start.
-                            if (startLocation is Point && SelectedObject.Count > 0 && SelectedObject[0].typeIndex == 3)
+                            if (startLocation is Point && SelectedObject.Count > 0 && SelectedObject[0].typeIndex == PhysicalObj.TypeIndexPosition)
                             {
                                 Point dragStartLocation = (Point)startLocation;
                                 double offsetX = thisLocation.X - dragStartLocation.X;
@@ -245,7 +245,7 @@ namespace Spanner2
                                         PhysicalObj newMovingBlock = null;
                                         if (movingBlock == null)
                                         {
-                                            newMovingBlock = new PhysicalObj() { typeIndex = 3, Height = newHeight, Width = newWidth, Depth = newDepth };
+                                            newMovingBlock = new PhysicalObj() { typeIndex = PhysicalObj.TypeIndexPosition, Height = newHeight, Width = newWidth, Depth = newDepth };
                                             dataObject.SetData("MovingBlock", newMovingBlock);
                                         }
                                         else

@@ -261,7 +261,7 @@ namespace Spanner2
                             {
                                 // Every selected object has to have typeIndex 3. A mixed selection
                                 // is ignored.
-                                if (this.SelectedObjects.All(obj => obj.typeIndex == 3))
+                                if (this.SelectedObjects.All(obj => obj.typeIndex == PhysicalObj.TypeIndexPosition))
                                 {
 
                                     DoingObj moveToDo = new(doc)
@@ -280,7 +280,7 @@ namespace Spanner2
                             }
                             else if (SelectedObjects.Count == 1)
                             {
-                                if (SelectedObjects[0].typeIndex == 3)
+                                if (SelectedObjects[0].typeIndex == PhysicalObj.TypeIndexPosition)
                                 {
                                     DoingObj moveToDo = new(doc)
                                     {

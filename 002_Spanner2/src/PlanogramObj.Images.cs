@@ -27,7 +27,7 @@ namespace Spanner2
       {
         // Nothing is exported unless at least one drawing has typeIndex 3. Once that holds, every
         // drawing in the list is rendered, not only those.
-        if (positionDrawings.Any(fod => fod.ObjectOf.typeIndex == 3))
+        if (positionDrawings.Any(fod => fod.ObjectOf.typeIndex == PhysicalObj.TypeIndexPosition))
         {
           List<int> resolutions = [1, 2, 5, 10];
           ComboChoice comboChoice = new(SpannerLanguage.Select + " " + SpannerLanguage.Export + " " + SpannerLanguage.Resolution, resolutions.Select(i => i.ToString() + " Pixel" + (i > 1 ? "s" : string.Empty) + "/mm").ToList());

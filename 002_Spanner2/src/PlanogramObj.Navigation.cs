@@ -98,9 +98,9 @@ namespace Spanner2
         {
             // Type index 3 is treated as a slot here, because the selected object is cast to
             // PositionObj.
-            if (SelectedObject.Count > 0 && SelectedObject[0].typeIndex == 3)
+            if (SelectedObject.Count > 0 && SelectedObject[0].typeIndex == PhysicalObj.TypeIndexPosition)
             {
-                var SelectedPositions = SelectedObjects.Where(obj => obj.typeIndex == 3 && ((PositionObj)obj).Fitting == ((PositionObj)SelectedObject[0]).Fitting).OrderBy(psn => psn.X).ToList();
+                var SelectedPositions = SelectedObjects.Where(obj => obj.typeIndex == PhysicalObj.TypeIndexPosition && ((PositionObj)obj).Fitting == ((PositionObj)SelectedObject[0]).Fitting).OrderBy(psn => psn.X).ToList();
                 if (SelectedPositions.Count > 1)
                 {
                     FittingObj fitting = ((PositionObj)SelectedObject[0]).Fitting;
@@ -188,7 +188,7 @@ namespace Spanner2
                 {
                     switch (selectedObject0.typeIndex)
                     {
-                        case 2:
+                        case PhysicalObj.TypeIndexFitting:
                             var FittingsAbove = Fittings.Where(ft => ft.MidY > ((FittingObj)selectedObject0).MidY);
                             // The selection changes only when a candidate exists, so at an edge
                             // the current selection stays.
@@ -198,7 +198,7 @@ namespace Spanner2
                                 SelectObject(FittingsAbove.OrderBy(ft => Math.Abs(ft.MidX - ((FittingObj)selectedObject0).MidX) + Math.Abs(ft.MidY - ((FittingObj)selectedObject0).MidY)).First());
                             }
                             break;
-                        case 3:
+                        case PhysicalObj.TypeIndexPosition:
                             // Candidates come from every shelf, not only the current one.
                             var PositionsAbove = Fittings.SelectMany(ft => ft.Positions).Where(psn => psn.MidY > ((PositionObj)selectedObject0).MidY);
                             if (PositionsAbove.Count() > 0)
@@ -221,7 +221,7 @@ namespace Spanner2
                 {
                     switch (selectedObject0.typeIndex)
                     {
-                        case 2:
+                        case PhysicalObj.TypeIndexFitting:
                             var FittingsBelow = Fittings.Where(ft => ft.MidY < ((FittingObj)selectedObject0).MidY);
                             if (FittingsBelow.Count() > 0)
                             {
@@ -229,7 +229,7 @@ namespace Spanner2
                                 SelectObject(FittingsBelow.OrderBy(ft => Math.Abs(ft.MidX - ((FittingObj)selectedObject0).MidX) + Math.Abs(ft.MidY - ((FittingObj)selectedObject0).MidY)).First());
                             }
                             break;
-                        case 3:
+                        case PhysicalObj.TypeIndexPosition:
                             var PositionsBelow = Fittings.SelectMany(ft => ft.Positions).Where(psn => psn.MidY < ((PositionObj)selectedObject0).MidY);
                             if (PositionsBelow.Count() > 0)
                             {
@@ -251,14 +251,14 @@ namespace Spanner2
                 {
                     switch (selectedObject0.typeIndex)
                     {
-                        case 1:
+                        case PhysicalObj.TypeIndexBay:
                             if (Bays.IndexOf((BayObj)selectedObject0) < Bays.Count - 1)
                             {
                                 DeSelectAll();
                                 SelectObject(Bays[Bays.IndexOf((BayObj)selectedObject0)+1]);
                             }
                             break;
-                        case 2:
+                        case PhysicalObj.TypeIndexFitting:
                             var FittingsRight = Fittings.Where(ft => ft.MidX > ((FittingObj)selectedObject0).MidX);
                             if (FittingsRight.Count() > 0)
                             {
@@ -266,7 +266,7 @@ namespace Spanner2
                                 SelectObject(FittingsRight.OrderBy(ft => Math.Abs(ft.MidX - ((FittingObj)selectedObject0).MidX) + Math.Abs(ft.MidY - ((FittingObj)selectedObject0).MidY)).First());
                             }
                             break;
-                        case 3:
+                        case PhysicalObj.TypeIndexPosition:
                             var PositionsRight = Fittings.SelectMany(ft => ft.Positions).Where(psn => psn.MidX > ((PositionObj)selectedObject0).MidX);
                             if (PositionsRight.Count() > 0)
                             {
@@ -288,14 +288,14 @@ namespace Spanner2
                 {
                     switch (selectedObject0.typeIndex)
                     {
-                        case 1:
+                        case PhysicalObj.TypeIndexBay:
                             if (Bays.IndexOf((BayObj)selectedObject0) > 0)
                             {
                                 DeSelectAll();
                                 SelectObject(Bays[Bays.IndexOf((BayObj)selectedObject0)-1]);
                             }
                             break;
-                        case 2:
+                        case PhysicalObj.TypeIndexFitting:
                             var FittingsLeft = Fittings.Where(ft => ft.MidX < ((FittingObj)selectedObject0).MidX);
                             if (FittingsLeft.Count() > 0)
                             {
@@ -303,7 +303,7 @@ namespace Spanner2
                                 SelectObject(FittingsLeft.OrderBy(ft => Math.Abs(ft.MidX - ((FittingObj)selectedObject0).MidX) + Math.Abs(ft.MidY - ((FittingObj)selectedObject0).MidY)).First());
                             }
                             break;
-                        case 3:
+                        case PhysicalObj.TypeIndexPosition:
                             var PositionsLeft = Fittings.SelectMany(ft => ft.Positions).Where(psn => psn.MidX < ((PositionObj)selectedObject0).MidX);
                             if (PositionsLeft.Count() > 0)
                             {
@@ -334,7 +334,7 @@ namespace Spanner2
             // can be reselected afterwards.
             var selectedToKeep = SelectedObjects.ToList();
             // A single selected slot sets its facings directly, without the batch action below.
-            if(SelectedObjects.Count == 1 && SelectedObjects[0].typeIndex == 3)
+            if(SelectedObjects.Count == 1 && SelectedObjects[0].typeIndex == PhysicalObj.TypeIndexPosition)
             {
                 ((PositionObj)SelectedObjects[0]).SetFacings(numberOfFacings, true);
             }

@@ -102,7 +102,7 @@ public partial class PlanogramObj : INotifyPropertyChanged
             }
 
             // Need to transfer any transforms to the new geometries
-            if (threeDModelObj.objectOf.typeIndex == 3 && model3DGroup.Transform != null)
+            if (threeDModelObj.objectOf.typeIndex == PhysicalObj.TypeIndexPosition && model3DGroup.Transform != null)
             {
                 if (model3DGroup.Transform is Transform3DGroup compoundTransform)
                 {
@@ -192,7 +192,7 @@ public partial class PlanogramObj : INotifyPropertyChanged
                 {
                     switch ((objectType, faceType))
                     {
-                        case (2, >= 3 and <= 4):
+                        case (PhysicalObj.TypeIndexFitting, >= 3 and <= 4):
                             // Shelf undersides (face 3) are darkened only when the fitting has a
                             // gap above. Shelf fronts (face 4) are always darkened.
                             if ((((FittingObj)gmf3D.Item2.objectOf).GapAbove != string.Empty) || faceType != 3)
@@ -216,7 +216,7 @@ public partial class PlanogramObj : INotifyPropertyChanged
                             }
                             break;
 
-                        case (1, 1):
+                        case (PhysicalObj.TypeIndexBay, 1):
                             // Back boards
                             if (gmf3D.Item2.yIndex == 1)
                                 gmf3D.Item1.Material = new DiffuseMaterial(new ImageBrush(BackboardShading((BayObj)gmf3D.Item2.objectOf, imageSource, shading)));
@@ -272,7 +272,7 @@ public partial class PlanogramObj : INotifyPropertyChanged
                     // Positions are tested by their fitting's MidX, so a product turns with its
                     // fitting and not by its own centre. Every object beyond this bay's X gets the
                     // transform, so later bays pick up all earlier rotations and shifts.
-                    if ((group.Item1.typeIndex != 3 && group.Item1.MidX > rotation[0]) || (group.Item1.typeIndex == 3 && ((PositionObj)group.Item1).Fitting.MidX > rotation[0]))
+                    if ((group.Item1.typeIndex != PhysicalObj.TypeIndexPosition && group.Item1.MidX > rotation[0]) || (group.Item1.typeIndex == PhysicalObj.TypeIndexPosition && ((PositionObj)group.Item1).Fitting.MidX > rotation[0]))
                     {
                         var group3D = group.Item2;
                         Transform3DGroup compoundTransformCopy;
@@ -434,7 +434,7 @@ public partial class PlanogramObj : INotifyPropertyChanged
         var positionDets = new List<Tuple<PositionObj, List<Tuple<System.Reflection.PropertyInfo, object>>>>();
 
         PhysicalObj asso = null;   // associated shelf space object
-        if (obj.typeIndex == 2) asso = ((FittingObj)obj).MerchandisableShelfSpaceObject();
+        if (obj.typeIndex == PhysicalObj.TypeIndexFitting) asso = ((FittingObj)obj).MerchandisableShelfSpaceObject();
 
         var reMerchandiseFittings = new List<FittingObj>();
 

@@ -32,7 +32,7 @@ namespace Spanner2
                 int objIndex;
                 switch (obj.typeIndex)
                 {
-                    case 1:
+                    case PhysicalObj.TypeIndexBay:
                         objTypeLabel = "Bay";
                         objIndex = (obj as BayObj)!.Planogram!.Bays.IndexOf((obj as BayObj)!);
                         if (Bays.Count > 1)
@@ -44,7 +44,7 @@ namespace Spanner2
                             else makeSelected = Bays[objIndex + 1];
                         }
                         break;
-                    case 2:
+                    case PhysicalObj.TypeIndexFitting:
                         objTypeLabel = (obj as FittingObj).FittingType;
                         objIndex = (obj as FittingObj)!.Planogram!.Fittings.IndexOf((obj as FittingObj)!);
 
@@ -70,7 +70,7 @@ namespace Spanner2
                             }
                         }
                         break;
-                    case 3:
+                    case PhysicalObj.TypeIndexPosition:
                         objTypeLabel = "Position";
                         objIndex = (obj as PositionObj)!.Fitting!.Positions.IndexOf((obj as PositionObj)!);
                         if ((obj as PositionObj)!.Fitting!.Positions.Count > 1)
@@ -142,15 +142,15 @@ namespace Spanner2
 
                 switch (obj.typeIndex)
                 {
-                    case 1:
+                    case PhysicalObj.TypeIndexBay:
                         // An object is in range when it touches the box at all, not only when it
                         // lies fully inside it.
                         newSelection.AddRange(Bays.Where(b => b.Y + b.Height >= lowY && b.Y <= hiY && b.encapsulate!.X2 >= leftX && b.encapsulate!.X <= rightX));
                         break;
-                    case 2:
+                    case PhysicalObj.TypeIndexFitting:
                         newSelection.AddRange(Fittings.Where(ft => ft.Y + ft.Height >= lowY && ft.Y <= hiY && ft.encapsulate!.X2 >= leftX && ft.encapsulate!.X <= rightX));
                         break;
-                    case 3:
+                    case PhysicalObj.TypeIndexPosition:
                         // Positions are matched by their vertical centre only. A tall position
                         // whose MidY falls outside the box is left out even if its edges overlap
                         // the box.
@@ -209,13 +209,13 @@ namespace Spanner2
                 int currentTypeIndex = SelectedObject[0].typeIndex;
                 switch (currentTypeIndex)
                 {
-                    case 1: // Bays
+                    case PhysicalObj.TypeIndexBay: // Bays
                         foreach (BayObj b in Bays.Where(b => !SelectedObjects.Contains(b))) { SelectObject(b); }
                         break;
-                    case 2: // Fittings
+                    case PhysicalObj.TypeIndexFitting: // Fittings
                         foreach (FittingObj ft in Fittings.Where(ft => !SelectedObjects.Contains(ft))) { SelectObject(ft); }
                         break;
-                    case 3: // Positions
+                    case PhysicalObj.TypeIndexPosition: // Positions
                         // Covers positions on every fitting, not just the fitting of the primary
                         // position.
                         foreach (PositionObj psn in (from ft in Fittings from psn in ft.Positions where !SelectedObjects.Contains(psn) select psn)) { SelectObject(psn); }
@@ -235,7 +235,7 @@ namespace Spanner2
             // left untouched.
             if (SelectedObjects.Count > 0)
             {
-                if (SelectedObjects.Any(obj => obj.typeIndex == 3))
+                if (SelectedObjects.Any(obj => obj.typeIndex == PhysicalObj.TypeIndexPosition))
                 {
                     List<ProductObj?> selectedPositionsProducts = SelectedObjects.OfType<PositionObj>().Select(psn => psn.Product).Distinct().ToList();
 

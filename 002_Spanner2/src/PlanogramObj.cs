@@ -46,7 +46,7 @@ namespace Spanner2
                 // selected objects of another kind.
                 switch (SelectedObjects[0].typeIndex)
                 {
-                    case 1:
+                    case PhysicalObj.TypeIndexBay:
                         // Bays
                         var bayData = SelectedObjects
                             .OfType<BayObj>()
@@ -69,7 +69,7 @@ namespace Spanner2
                             bayData.Sum(fn => fn.c.Sum(psn => psn.LinearFacings)) + " " + (bayData.Sum(fn => fn.c.Sum(psn => psn.LinearFacings)) == 1 ? SpannerLanguage.Facing : SpannerLanguage.Facings) + ", " +
                             doc.App.SpannerMeasurementToPhysicalMeasurement(bayData.Sum(fn => fn.c.Sum(psn => psn.Width))) + " " + SpannerLanguage.Used + ", " +
                             doc.App.SpannerMeasurementToPhysicalMeasurement(bayData.Sum(fn => fn.x.Sum(f2 => f2.AvailableSpace))) + " " + SpannerLanguage.Available;
-                    case 2:
+                    case PhysicalObj.TypeIndexFitting:
                         // Fittings
                         var ftngData = SelectedObjects
                             .OfType<FittingObj>()
@@ -86,7 +86,7 @@ namespace Spanner2
                             ftngData.Sum(fn => fn.b) + " " + (ftngData.Sum(fn => fn.b) == 1 ? SpannerLanguage.Facing : SpannerLanguage.Facings) + "\r\n" +
                             doc.App.SpannerMeasurementToPhysicalMeasurement(ftngData.Sum(fn => fn.c)) + " " + SpannerLanguage.Used + ", " +
                             doc.App.SpannerMeasurementToPhysicalMeasurement(ftngData.Sum(fn => fn.d)) + " " + SpannerLanguage.Available;
-                    case 3:
+                    case PhysicalObj.TypeIndexPosition:
                         // Positions
                         var posnData = SelectedObjects
                             .OfType<PositionObj>()

@@ -33,7 +33,7 @@ namespace Spanner2
             squeezeSideCap = 1;
 
             // Hardcoded
-            typeIndex = 3;
+            typeIndex = TypeIndexPosition;
 
             Colour = product.Colour;
             BorderColour = product.BorderColour;

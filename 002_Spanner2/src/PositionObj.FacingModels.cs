@@ -333,7 +333,7 @@ namespace Spanner2
                 Width = Width,
                 Y = Y,
                 Depth = Depth,
-                typeIndex = 3,
+                typeIndex = TypeIndexPosition,
                 Z = Z
             };
 
