@@ -104,7 +104,7 @@ namespace Spanner2
                 // A facingType of -1 marks a label: a fitting (typeIndex 2) gets the fitting
                 // label, anything else the position label, and all other facings draw as
                 // rectangles.
-                if (fod.facingType == -1 && fod.ObjectOf.typeIndex == 2)
+                if (fod.facingType == -1 && fod.ObjectOf.typeIndex == PhysicalObj.TypeIndexFitting)
                     return MainWindow.SharedApp.fittingLabelTemplate;
                 else if (fod.facingType == -1)
                     return MainWindow.SharedApp.positionLabelTemplate;
@@ -125,9 +125,9 @@ namespace Spanner2
                 // assume each index matches that concrete type.
                 switch (param.typeIndex)
                 {
-                    case 1:
+                    case PhysicalObj.TypeIndexBay:
                         return element.FindResource("BayEditTemplate") as DataTemplate;
-                    case 2:
+                    case PhysicalObj.TypeIndexFitting:
                         var fitting = (FittingObj)param;
                         switch (fitting.FittingType)
                         {
@@ -149,7 +149,7 @@ namespace Spanner2
                             default:
                                 return element.FindResource("BlankTemplate") as DataTemplate;
                         }
-                    case 3:
+                    case PhysicalObj.TypeIndexPosition:
                         var fitting2 = ((PositionObj)param).Fitting;
                         switch (fitting2.FittingType ) 
                         {
@@ -235,7 +235,7 @@ namespace Spanner2
             if (MainWindow.SharedApp.SelectedDocument != null &&
                 MainWindow.SharedApp.SelectedDocument.SelectedPlanogram != null &&
                 MainWindow.SharedApp.SelectedDocument.SelectedPlanogram.SelectedObject.Count > 0 &&
-                MainWindow.SharedApp.SelectedDocument.SelectedPlanogram.SelectedObject[0].typeIndex == 3)
+                MainWindow.SharedApp.SelectedDocument.SelectedPlanogram.SelectedObject[0].typeIndex == PhysicalObj.TypeIndexPosition)
             {
                 var position = MainWindow.SharedApp.SelectedDocument.SelectedPlanogram.SelectedObject[0] as PositionObj;
                 if (position != null)

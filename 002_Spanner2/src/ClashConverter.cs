@@ -13,7 +13,7 @@ public class ClashConverter : System.Windows.Data.IValueConverter
         if (value != null && value is PhysicalObj)
         {
             PhysicalObj obj1 = (PhysicalObj)value;
-            if (obj1.typeIndex == 2)
+            if (obj1.typeIndex == PhysicalObj.TypeIndexFitting)
             {
                 // Only the first selected object counts, so a shelf that is selected but not first
                 // in the selection shows its own description.
@@ -26,13 +26,13 @@ public class ClashConverter : System.Windows.Data.IValueConverter
                     return obj1.ObjectDescription;
                 }
             }
-            else if (obj1.typeIndex == 1)
+            else if (obj1.typeIndex == PhysicalObj.TypeIndexBay)
             {
                 // The cast assumes every object with typeIndex 1 is a BayObj; any other type
                 // throws here.
                 return SpannerLanguage.Bay + " " + ((BayObj)obj1).BayIndex;
             }
-            else if (obj1.typeIndex == 3)
+            else if (obj1.typeIndex == PhysicalObj.TypeIndexPosition)
             {
                 // Likewise typeIndex 3 must be a PositionObj with a non-null Product.
                 return ((PositionObj)obj1).Product.Name;

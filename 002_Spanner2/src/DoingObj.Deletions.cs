@@ -505,11 +505,11 @@ namespace Spanner2
                 // with typeIndex 2.
                 if (pln != null && !asUndo && positionsDetails == null)
                 {
-                    positionsDetails = fittings.Select(fn => fn.Item1).Distinct().Where(ft => ft.typeIndex == 2).Select(ft => ft as FittingObj).SelectMany(ft => ft.PositionsDetails()).ToList();
+                    positionsDetails = fittings.Select(fn => fn.Item1).Distinct().Where(ft => ft.typeIndex == PhysicalObj.TypeIndexFitting).Select(ft => ft as FittingObj).SelectMany(ft => ft.PositionsDetails()).ToList();
                 }
                 // Affected fittings are queued for re-merchandising by the document, not
                 // merchandised here.
-                doc.awaitingRemerch.AddRange(fittings.Select(fn => fn.Item1).Distinct().Where(ft => ft.typeIndex == 2).Select(ft => ft as FittingObj).ToList());
+                doc.awaitingRemerch.AddRange(fittings.Select(fn => fn.Item1).Distinct().Where(ft => ft.typeIndex == PhysicalObj.TypeIndexFitting).Select(ft => ft as FittingObj).ToList());
             }
         }
 
@@ -718,7 +718,7 @@ namespace Spanner2
                     DoingObj doingObj1 = new DoingObj(fit.Item1.Planogram.Doc) { doingAction = "Delete Bay", targetObject = fit.Item1, index1 = fit.Item2 };
                     // On undo, each bay step gets back the fittings its deletion saved. Only items
                     // with typeIndex 1 are looked up.
-                    if (asUndo && referenceObject2 is Dictionary<BayObj, List<FittingObj>> && fit.Item1.typeIndex == 1)
+                    if (asUndo && referenceObject2 is Dictionary<BayObj, List<FittingObj>> && fit.Item1.typeIndex == PhysicalObj.TypeIndexBay)
                     {
                         var fittingDict = referenceObject2 as Dictionary<BayObj, List<FittingObj>>;
                         if (fittingDict.ContainsKey(fit.Item1 as BayObj))

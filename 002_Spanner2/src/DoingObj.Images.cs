@@ -357,12 +357,12 @@ namespace Spanner2
             // point of sale; other values only redraw.
             int typeIndex = (targetObject as PhysicalObj).typeIndex;
 
-            if (typeIndex == 1)
+            if (typeIndex == PhysicalObj.TypeIndexBay)
             {
                 (targetObject as BayObj).UpdateFaceImageSources();
                 (targetObject as BayObj).ImageContextPropertyChanged(doingReference);
             }
-            else if (typeIndex == 2)
+            else if (typeIndex == PhysicalObj.TypeIndexFitting)
             {
                 (targetObject as FittingObj).UpdateFaceImageSources();
                 (targetObject as FittingObj).ImageContextPropertyChanged(doingReference);
@@ -578,12 +578,12 @@ namespace Spanner2
 
             int typeIndex = (targetObject as PhysicalObj).typeIndex;
 
-            if(typeIndex == 1)
+            if(typeIndex == PhysicalObj.TypeIndexBay)
             {
                 (targetObject as BayObj).UpdateFaceImageSources();
                 (targetObject as BayObj).ImageContextPropertyChanged(doingReference);
             }
-            else if(typeIndex == 2)
+            else if(typeIndex == PhysicalObj.TypeIndexFitting)
             {
                 (targetObject as FittingObj).UpdateFaceImageSources();
                 (targetObject as FittingObj).ImageContextPropertyChanged(doingReference);

@@ -415,7 +415,7 @@ namespace Spanner2
                             // The first selected object is removed and reinserted at index 0 when
                             // its typeIndex is 3, which leaves the list content the same, and the
                             // planogram is redrawn.
-                            positions.Select((Tuple<PositionObj, FittingObj> tpl) => tpl.Item2.Planogram).Distinct().ToList().ForEach((pln) => { if (pln.SelectedObject.Count > 0 && pln.SelectedObject[0].typeIndex == 3) { PhysicalObj ft = pln.SelectedObject[0]; pln.SelectedObject.RemoveAt(0); pln.SelectedObject.Insert(0, ft); }; pln.ReDraw(); });
+                            positions.Select((Tuple<PositionObj, FittingObj> tpl) => tpl.Item2.Planogram).Distinct().ToList().ForEach((pln) => { if (pln.SelectedObject.Count > 0 && pln.SelectedObject[0].typeIndex == PhysicalObj.TypeIndexPosition) { PhysicalObj ft = pln.SelectedObject[0]; pln.SelectedObject.RemoveAt(0); pln.SelectedObject.Insert(0, ft); }; pln.ReDraw(); });
                         }
                     }
                 }

@@ -352,7 +352,7 @@ namespace Spanner2
             if (fod.FillImageSource != null)
             {
                 // typeIndex 3 marks a position, so the cast below holds.
-                if (fod.ObjectOf.typeIndex == 3)
+                if (fod.ObjectOf.typeIndex == PhysicalObj.TypeIndexPosition)
                 {
                     PositionObj psn = (PositionObj)fod.ObjectOf;
                     ProductObj pr = psn.Product;
@@ -430,11 +430,11 @@ namespace Spanner2
         {
             switch (obj.typeIndex)
             {
-                case 1: return "B." + ((BayObj)obj).BayIndex.ToString();
-                case 2: return "F." + ((FittingObj)obj).Planogram.Fittings.IndexOf((FittingObj)obj).ToString();
+                case PhysicalObj.TypeIndexBay: return "B." + ((BayObj)obj).BayIndex.ToString();
+                case PhysicalObj.TypeIndexFitting: return "F." + ((FittingObj)obj).Planogram.Fittings.IndexOf((FittingObj)obj).ToString();
                 // A position id also contains its fitting's id. For example, the third position on
                 // fitting 5 becomes "P.2.F.5".
-                case 3: return "P." + (((PositionObj)obj).Fitting.Positions.IndexOf((PositionObj)obj)).ToString() + "." + PhysicalObjectID(((PositionObj)obj).Fitting);
+                case PhysicalObj.TypeIndexPosition: return "P." + (((PositionObj)obj).Fitting.Positions.IndexOf((PositionObj)obj)).ToString() + "." + PhysicalObjectID(((PositionObj)obj).Fitting);
                 case 4: return "S." + ((PointOfSaleObj)obj).Planogram.PointsOfSale.IndexOf((PointOfSaleObj)obj).ToString();
                 default: return string.Empty;
             }
@@ -444,9 +444,9 @@ namespace Spanner2
         {
             switch (obj.typeIndex)
             {
-                case 1: return "Bay";
-                case 2: return "Fitting";
-                case 3: return "Position";
+                case PhysicalObj.TypeIndexBay: return "Bay";
+                case PhysicalObj.TypeIndexFitting: return "Fitting";
+                case PhysicalObj.TypeIndexPosition: return "Position";
                 case 4: return "Point of Sale";
                 default: return string.Empty;
             }

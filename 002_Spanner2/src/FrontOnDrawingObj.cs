@@ -251,9 +251,9 @@ namespace Spanner2
             int layer;
             switch (obj.typeIndex)
             {
-                case 1: layer = side == 0 ? 1 : 0; break;
-                case 2: layer = 2; break;
-                case 3: layer = 3; break;
+                case PhysicalObj.TypeIndexBay: layer = side == 0 ? 1 : 0; break;
+                case PhysicalObj.TypeIndexFitting: layer = 2; break;
+                case PhysicalObj.TypeIndexPosition: layer = 3; break;
                 case 4: layer = 4; break;
                 default: layer = 4; break;
             }

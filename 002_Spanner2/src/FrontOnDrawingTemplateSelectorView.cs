@@ -19,7 +19,7 @@ namespace Spanner2
 
                 // Order matters: the fitting test must come before the plain facingType check,
                 // because both match facingType -1.
-                if (ff.facingType == -1 && ff.ObjectOf.typeIndex == 2) // fitting ff
+                if (ff.facingType == -1 && ff.ObjectOf.typeIndex == PhysicalObj.TypeIndexFitting) // fitting ff
                 {
                     return E.FindResource("FittingFrontOnLabelTemplate") as DataTemplate;
                 }

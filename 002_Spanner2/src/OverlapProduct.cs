@@ -18,7 +18,7 @@ namespace Spanner2
         {
             if (product == null || product.Positions == null) { return false; }
             return product.Positions.Any(psn => psn.Planogram != null && psn.encapsulate != null
-                && psn.Planogram.PhysicalObjectsClash(psn).Any(obj => obj != psn && obj.typeIndex == 3));
+                && psn.Planogram.PhysicalObjectsClash(psn).Any(obj => obj != psn && obj.typeIndex == PhysicalObj.TypeIndexPosition));
         }
     }
 }

@@ -156,9 +156,9 @@ namespace Spanner2
                     // type never shows an image and always gets a coloured box.
                     switch (fnn.ObjectOf.typeIndex)
                     {
-                        case 1: displayTest = displayBays; break;
-                        case 2: displayTest = displayFittings; break;
-                        case 3: displayTest = displayPositions; break;
+                        case PhysicalObj.TypeIndexBay: displayTest = displayBays; break;
+                        case PhysicalObj.TypeIndexFitting: displayTest = displayFittings; break;
+                        case PhysicalObj.TypeIndexPosition: displayTest = displayPositions; break;
                         case 4: displayTest = displayPointOfSales; break;
                     }
                 }
@@ -176,7 +176,7 @@ namespace Spanner2
                     }
                     // Orientation modulo 4 is the number of quarter turns applied to position
                     // images. A value of 0 leaves the image as it is.
-                    if (source != null && fnn.ObjectOf.typeIndex == 3 && ((PositionObj)(fnn.ObjectOf)).Orientation % 4 != 0)
+                    if (source != null && fnn.ObjectOf.typeIndex == PhysicalObj.TypeIndexPosition && ((PositionObj)(fnn.ObjectOf)).Orientation % 4 != 0)
                     {
                         switch (((PositionObj)(fnn.ObjectOf)).Orientation % 4)
                         {
@@ -212,7 +212,7 @@ namespace Spanner2
             string labels = Specifications.Any(sp => sp.String1 == "PositionLabels" && !string.IsNullOrEmpty(sp.String2)) ? Specifications.First(sp => sp.String1 == "PositionLabels" && !string.IsNullOrEmpty(sp.String2)).String2 : "IfNoImage";
             if (labels != "Never")
             {
-                foreach (FrontOnDrawingObj fn in planogram.FrontOnDrawings.Where(fn => fn.facingType == -1 && fn.ObjectOf.typeIndex == 3))
+                foreach (FrontOnDrawingObj fn in planogram.FrontOnDrawings.Where(fn => fn.facingType == -1 && fn.ObjectOf.typeIndex == PhysicalObj.TypeIndexPosition))
                 {
                     if (displayPositions && labels != "Always")
                     {

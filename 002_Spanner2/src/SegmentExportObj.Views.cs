@@ -349,13 +349,13 @@ namespace Spanner2
 				{
 					switch (fn.ObjectOf.typeIndex)
 					{
-						case 1:
+						case PhysicalObj.TypeIndexBay:
 							drawImage = noDrawBayImages;
 							break;
-						case 2:
+						case PhysicalObj.TypeIndexFitting:
 							drawImage = noDrawFittingImages;
 							break;
-						case 3:
+						case PhysicalObj.TypeIndexPosition:
 							drawImage = noDrawPositionImages;
 							break;
 						case 4:
@@ -381,7 +381,7 @@ namespace Spanner2
 					}
 					// Position orientation modulo 4 picks a quarter-turn rotation of the product
 					// image.
-					if (bitmapSource != null && fn.ObjectOf.typeIndex == 3 && ((PositionObj)fn.ObjectOf).Orientation % 4 != 0)
+					if (bitmapSource != null && fn.ObjectOf.typeIndex == PhysicalObj.TypeIndexPosition && ((PositionObj)fn.ObjectOf).Orientation % 4 != 0)
 					{
 						switch (((PositionObj)fn.ObjectOf).Orientation % 4)
 						{
@@ -423,7 +423,7 @@ namespace Spanner2
 			string position = Specifications.Any(sp => sp.String1 == "PositionLabels" && !string.IsNullOrEmpty(sp.String2)) ? Specifications.First(sp => sp.String1 == "PositionLabels" && !string.IsNullOrEmpty(sp.String2)).String2 : "IfNoImage";
 			if (position != "Never")
 			{
-				foreach (FrontOnDrawingObj fn in planogram.FrontOnDrawings.Where(fn => fn.facingType == -1 && fn.ObjectOf.typeIndex == 3))
+				foreach (FrontOnDrawingObj fn in planogram.FrontOnDrawings.Where(fn => fn.facingType == -1 && fn.ObjectOf.typeIndex == PhysicalObj.TypeIndexPosition))
 				{
 					if (noDrawPositionImages && position != "Always")
 					{

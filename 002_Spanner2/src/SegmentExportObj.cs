@@ -87,17 +87,17 @@ namespace Spanner2
                 {
                     // typeIndex 1 to 4 mark bays, fittings, positions and points of sale. The same
                     // codes choose the image toggle at 144.
-                    frontOnDisplay = frontOnDisplay.Where(eo => eo.Item1.ObjectOf.typeIndex != 1).ToList();
+                    frontOnDisplay = frontOnDisplay.Where(eo => eo.Item1.ObjectOf.typeIndex != PhysicalObj.TypeIndexBay).ToList();
                 }
 
                 if (Specifications.Any(sp => !string.IsNullOrEmpty(sp.String1) && (sp.String1.ToLower().Replace(" ", string.Empty) == "nofittings")))
                 {
-                    frontOnDisplay = frontOnDisplay.Where(eo => eo.Item1.ObjectOf.typeIndex != 2).ToList();
+                    frontOnDisplay = frontOnDisplay.Where(eo => eo.Item1.ObjectOf.typeIndex != PhysicalObj.TypeIndexFitting).ToList();
                 }
 
                 if (Specifications.Any(sp => !string.IsNullOrEmpty(sp.String1) && (sp.String1.ToLower().Replace(" ", string.Empty) == "nopositions")))
                 {
-                    frontOnDisplay = frontOnDisplay.Where(eo => eo.Item1.ObjectOf.typeIndex != 3).ToList();
+                    frontOnDisplay = frontOnDisplay.Where(eo => eo.Item1.ObjectOf.typeIndex != PhysicalObj.TypeIndexPosition).ToList();
                 }
 
                 if (Specifications.Any(sp => !string.IsNullOrEmpty(sp.String1) && (sp.String1.ToLower().Replace(" ", string.Empty) == "nopointofsale" || sp.String1.ToLower().Replace(" ", string.Empty) == "nopointsofsale")))
@@ -176,9 +176,9 @@ namespace Spanner2
                                 {
                                     switch (ea.Item1.ObjectOf.typeIndex)
                                     {
-                                        case 1: includeFill = bayImages; break;
-                                        case 2: includeFill = fittingImages; break;
-                                        case 3: includeFill = posImages; break;
+                                        case PhysicalObj.TypeIndexBay: includeFill = bayImages; break;
+                                        case PhysicalObj.TypeIndexFitting: includeFill = fittingImages; break;
+                                        case PhysicalObj.TypeIndexPosition: includeFill = posImages; break;
                                         case 4: includeFill = posOfSaleImages; break;
                                     }
                                 }
@@ -200,7 +200,7 @@ namespace Spanner2
                                         // Orientation is taken modulo 4, so only quarter turns
                                         // rotate the image. The same cropping fractions are then
                                         // applied to the rotated bitmap.
-                                        if (ea.Item1.ObjectOf.typeIndex == 3 && (((PositionObj)ea.Item1.ObjectOf).Orientation % 4 != 0))
+                                        if (ea.Item1.ObjectOf.typeIndex == PhysicalObj.TypeIndexPosition && (((PositionObj)ea.Item1.ObjectOf).Orientation % 4 != 0))
                                         {
                                             switch(((PositionObj)ea.Item1.ObjectOf).Orientation % 4)
                                             {
@@ -277,7 +277,7 @@ namespace Spanner2
                         {
                             // A position's drawings are merged into one box spanning their
                             // combined clipped extent and height, so each position gets one label.
-                            foreach (Tuple<PhysicalObj, double, double, double, double> exp in frontOnDisplay.Where(exp => exp.Item1.ObjectOf.typeIndex == 3).GroupBy(exp => exp.Item1.ObjectOf).Select(fn => new Tuple<PhysicalObj, double, double, double, double>(fn.Key, fn.Min(exp => exp.Item2), fn.Max(exp => exp.Item3), fn.Min(exp => exp.Item1.Y), fn.Max(exp => exp.Item1.Y + exp.Item1.Height))).ToList())
+                            foreach (Tuple<PhysicalObj, double, double, double, double> exp in frontOnDisplay.Where(exp => exp.Item1.ObjectOf.typeIndex == PhysicalObj.TypeIndexPosition).GroupBy(exp => exp.Item1.ObjectOf).Select(fn => new Tuple<PhysicalObj, double, double, double, double>(fn.Key, fn.Min(exp => exp.Item2), fn.Max(exp => exp.Item3), fn.Min(exp => exp.Item1.Y), fn.Max(exp => exp.Item1.Y + exp.Item1.Height))).ToList())
                             {
                                 double labelx = originalX1 + exp.Item2 * scale;
                                 double labelWidth = (exp.Item3 - exp.Item2) * scale;

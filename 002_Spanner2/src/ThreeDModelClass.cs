@@ -27,12 +27,12 @@ namespace Spanner2
 
             switch (objectOf.typeIndex)
             {
-                case 1:
+                case PhysicalObj.TypeIndexBay:
                     {
                         sortingZ = (objectOf as BayObj).Thickness / 1000.0;
                         break;
                     }
-                case 2:
+                case PhysicalObj.TypeIndexFitting:
                     {
                         if (yIndex == 1)
                         {
@@ -94,7 +94,7 @@ namespace Spanner2
             {
                 if (faceGeometry is not null)
                 {
-                    if (objectOf.typeIndex == 3)
+                    if (objectOf.typeIndex == PhysicalObj.TypeIndexPosition)
                     {
                         showImage = value;
                         (objectOf as PositionObj).UpdateFaceBrush(this);
@@ -105,7 +105,7 @@ namespace Spanner2
                         {
                             // The front of a pegboard fitting shows its pegboard picture whenever
                             // no face image is shown, and the flag stays false.
-                            if (side == 1 && objectOf.typeIndex == 2 && !string.IsNullOrEmpty((objectOf as FittingObj).FittingType) && (objectOf as FittingObj).FittingType.StartsWith("Pegboard") && (objectOf as FittingObj).pegboardImage is not null)
+                            if (side == 1 && objectOf.typeIndex == PhysicalObj.TypeIndexFitting && !string.IsNullOrEmpty((objectOf as FittingObj).FittingType) && (objectOf as FittingObj).FittingType.StartsWith("Pegboard") && (objectOf as FittingObj).pegboardImage is not null)
                             {
                                 faceGeometry.Material = new DiffuseMaterial(new ImageBrush((objectOf as FittingObj).pegboardImage));
                                 showImage = false;
@@ -156,7 +156,7 @@ namespace Spanner2
                 faceBrush = value;
                 if (faceGeometry is not null)
                 {
-                    if (objectOf.typeIndex == 3)
+                    if (objectOf.typeIndex == PhysicalObj.TypeIndexPosition)
                     {
                         // Positions check the document-wide image setting instead of this face's
                         // own flag.
@@ -181,7 +181,7 @@ namespace Spanner2
                 long depth;
                 // The selector face of a position in a chest fitting is labelled across the
                 // object's depth rather than its height.
-                if (facingType == -1 && objectOf.typeIndex == 3 && (objectOf as PositionObj).Fitting.FittingType == "Chest") depth = objectOf.Depth;
+                if (facingType == -1 && objectOf.typeIndex == PhysicalObj.TypeIndexPosition && (objectOf as PositionObj).Fitting.FittingType == "Chest") depth = objectOf.Depth;
                 else depth = objectOf.Height;
                 double maxWidth;
                 double charHeight = 48;
@@ -193,7 +193,7 @@ namespace Spanner2
                 else if (depth > 0) maxWidth = 0.8 * charHeight * System.Math.Sqrt(2.0 * objectOf.Label.Length * objectOf.Width / depth);
                 else maxWidth = objectOf.Width / 1000.0;
                 Brush txtColour;
-                if (objectOf.typeIndex == 3)
+                if (objectOf.typeIndex == PhysicalObj.TypeIndexPosition)
                 {
                     if ((objectOf as PositionObj).highlight.LabelColour == "Black") txtColour = Brushes.Black;
                     else txtColour = Brushes.White;
@@ -285,7 +285,7 @@ namespace Spanner2
                 // must exist before a selector face is given an image.
                 if (side == -1) faceGeometry.Material = new DiffuseMaterial(new SolidColorBrush(Color.FromArgb(192, 255, 215, 0))); //gold
                 else if (side == -2) faceGeometry.Material = new DiffuseMaterial(new SolidColorBrush(Color.FromArgb(208, 0, 0, 128))); //navy
-                else if (faceGeometry is not null && value is not null && objectOf.typeIndex == 3 && objectOf.Planogram.Doc.ShowImages) faceGeometry.Material = new DiffuseMaterial(faceImage);
+                else if (faceGeometry is not null && value is not null && objectOf.typeIndex == PhysicalObj.TypeIndexPosition && objectOf.Planogram.Doc.ShowImages) faceGeometry.Material = new DiffuseMaterial(faceImage);
                 else if (faceGeometry is not null && value is not null && showImage) faceGeometry.Material = new DiffuseMaterial(faceImage);
                 else if (faceBrush is not null) faceGeometry.Material = new DiffuseMaterial(faceBrush);
                 else faceGeometry.Material = new DiffuseMaterial(Brushes.SlateGray);
@@ -541,8 +541,8 @@ namespace Spanner2
         public void UpdateMovingBlockSize(PhysicalObj obj)
         {
             if (obj.typeIndex == 4) (obj as PointOfSaleObj).UpdateFacePoints(this);
-            else if (obj.typeIndex == 2) (obj as FittingObj).UpdateFacePoints(this);
-            else if (obj.typeIndex == 3) (obj as PositionObj).UpdatePegDragFacePoints(this);
+            else if (obj.typeIndex == PhysicalObj.TypeIndexFitting) (obj as FittingObj).UpdateFacePoints(this);
+            else if (obj.typeIndex == PhysicalObj.TypeIndexPosition) (obj as PositionObj).UpdatePegDragFacePoints(this);
         }
         public ThreeDFaceObj Clone()
         {
