@@ -33,7 +33,7 @@ public sealed class BridgeTests : IAsyncLifetime
         }
         string bin = AppContext.BaseDirectory.TrimEnd('/');
         string config = Path.GetFileName(Path.GetDirectoryName(bin))!;
-        string bridge = Path.GetFullPath(Path.Combine(bin, "../../../../../001_part/src/bin", config, "net10.0/Spanner.McpBridge.dll"));
+        string bridge = Path.GetFullPath(Path.Combine(bin, "../../../../../SpannerMcp/bin", config, "net10.0/Spanner.McpBridge.dll"));
         var transport = new StdioClientTransport(new StdioClientTransportOptions
         {
             Command = "dotnet",
