@@ -78,7 +78,7 @@ namespace Spanner2
                 {
                     switch (TypeIndex)
                     {
-                        case 1: switch (keyIndex)
+                        case PhysicalObj.TypeIndexBay: switch (keyIndex)
                             {
                                 case 0: return SpannerLanguage.Backboard;
                                 case 1: return SpannerLanguage.Base + " " + SpannerLanguage.Front;
@@ -90,7 +90,7 @@ namespace Spanner2
                                 default: break;
                             }
                             break;
-                        case 2: switch (keyIndex)
+                        case PhysicalObj.TypeIndexFitting: switch (keyIndex)
                             {
                                 case 0: return SpannerLanguage.Riser;
                                 case 1: return SpannerLanguage.Front;
@@ -325,12 +325,12 @@ namespace Spanner2
         /// </summary>
         private string ImageContext(ImageDetails imageDetails)
         {
-            if (imageDetails.TypeIndex == 1)
+            if (imageDetails.TypeIndex == PhysicalObj.TypeIndexBay)
             {
                 string[] indexNames = new string[] { "Bay Back", "Base Front", "Base Right", "Base Top", "Base Bottom", "Base Left", "Base Back" };
                 if (imageDetails.keyIndex > -1 && imageDetails.keyIndex < indexNames.Length) { return indexNames[imageDetails.keyIndex]; }
             }
-            else if (imageDetails.TypeIndex == 2)
+            else if (imageDetails.TypeIndex == PhysicalObj.TypeIndexFitting)
             {
                 string[] indexNames = new string[] { "Shelf Riser", "Fitting Front", "Fitting Right", "Fitting Top", "Fitting Bottom", "Fitting Left", "Fitting Back" };
                 if (imageDetails.keyIndex > -1 && imageDetails.keyIndex < indexNames.Length) { return indexNames[imageDetails.keyIndex]; }
