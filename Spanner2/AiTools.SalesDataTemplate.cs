@@ -388,9 +388,9 @@ namespace Spanner2
                                         // any index-based selection stays the same.
                                         if (SpannerApp.SalesDataInterfaces.Any(x => x.Name == sdi.Name))
                                         {
-                                            int bupin = SpannerApp.SalesDataInterfaces.IndexOf(SpannerApp.SalesDataInterfaces.First(x => x.Name == sdi.Name));
-                                            SpannerApp.SalesDataInterfaces.RemoveAt(bupin);
-                                            SpannerApp.SalesDataInterfaces.Insert(bupin, sdi);
+                                            int interfaceIndex = SpannerApp.SalesDataInterfaces.IndexOf(SpannerApp.SalesDataInterfaces.First(x => x.Name == sdi.Name));
+                                            SpannerApp.SalesDataInterfaces.RemoveAt(interfaceIndex);
+                                            SpannerApp.SalesDataInterfaces.Insert(interfaceIndex, sdi);
                                             // Saved settings strings begin with the name, with "|"
                                             // written as "<pipe>" since "|" separates fields. The
                                             // name is matched with the separator after it, so an
@@ -399,9 +399,9 @@ namespace Spanner2
                                             if (Spanner2.Properties.Settings.Default.SalesDataInterfaces.OfType<string>().Any(s => s.StartsWith(sdi.Name.Replace("|", "<pipe>") + "|")))
                                             {
                                                 string oldsetstring = Spanner2.Properties.Settings.Default.SalesDataInterfaces.OfType<string>().First(s => s.StartsWith(sdi.Name.Replace("|", "<pipe>") + "|"));
-                                                bupin = Spanner2.Properties.Settings.Default.SalesDataInterfaces.IndexOf(oldsetstring);
-                                                Spanner2.Properties.Settings.Default.SalesDataInterfaces.RemoveAt(bupin);
-                                                Spanner2.Properties.Settings.Default.SalesDataInterfaces.Insert(bupin, sdi.SettingsString());
+                                                interfaceIndex = Spanner2.Properties.Settings.Default.SalesDataInterfaces.IndexOf(oldsetstring);
+                                                Spanner2.Properties.Settings.Default.SalesDataInterfaces.RemoveAt(interfaceIndex);
+                                                Spanner2.Properties.Settings.Default.SalesDataInterfaces.Insert(interfaceIndex, sdi.SettingsString());
                                             }
                                             else
                                                 Spanner2.Properties.Settings.Default.SalesDataInterfaces.Add(sdi.SettingsString());
@@ -424,15 +424,15 @@ namespace Spanner2
                                     continue;
                                 if (SpannerApp.SalesDataInterfaces.Any(x => x.Name == sdi.Name))
                                 {
-                                    int bupin = SpannerApp.SalesDataInterfaces.IndexOf(SpannerApp.SalesDataInterfaces.First(x => x.Name == sdi.Name));
-                                    SpannerApp.SalesDataInterfaces.RemoveAt(bupin);
-                                    SpannerApp.SalesDataInterfaces.Insert(bupin, sdi);
+                                    int interfaceIndex = SpannerApp.SalesDataInterfaces.IndexOf(SpannerApp.SalesDataInterfaces.First(x => x.Name == sdi.Name));
+                                    SpannerApp.SalesDataInterfaces.RemoveAt(interfaceIndex);
+                                    SpannerApp.SalesDataInterfaces.Insert(interfaceIndex, sdi);
                                     if (Spanner2.Properties.Settings.Default.SalesDataInterfaces.OfType<string>().Any(s => s.StartsWith(sdi.Name.Replace("|", "<pipe>") + "|")))
                                     {
                                         string oldsetstring = Spanner2.Properties.Settings.Default.SalesDataInterfaces.OfType<string>().First(s => s.StartsWith(sdi.Name.Replace("|", "<pipe>") + "|"));
-                                        bupin = Spanner2.Properties.Settings.Default.SalesDataInterfaces.IndexOf(oldsetstring);
-                                        Spanner2.Properties.Settings.Default.SalesDataInterfaces.RemoveAt(bupin);
-                                        Spanner2.Properties.Settings.Default.SalesDataInterfaces.Insert(bupin, sdi.SettingsString());
+                                        interfaceIndex = Spanner2.Properties.Settings.Default.SalesDataInterfaces.IndexOf(oldsetstring);
+                                        Spanner2.Properties.Settings.Default.SalesDataInterfaces.RemoveAt(interfaceIndex);
+                                        Spanner2.Properties.Settings.Default.SalesDataInterfaces.Insert(interfaceIndex, sdi.SettingsString());
                                     }
                                     else
                                         Spanner2.Properties.Settings.Default.SalesDataInterfaces.Add(sdi.SettingsString());

@@ -735,12 +735,12 @@ namespace Spanner2
             InternalMatchOptions = SMopts;
             List<string> IIopts = new List<string> { "UPC " + SpannerLanguage.Code, SpannerLanguage.Product + " " + SpannerLanguage.Name, SpannerLanguage.Image + " " + SpannerLanguage.Override + " " + SpannerLanguage.Code, SpannerLanguage.Matches };
             InternalImportOptions = IIopts;
-            for (int docttchss = 0; docttchss < document.ClassificationHeadings.Count; docttchss++)
+            for (int headingIndex = 0; headingIndex < document.ClassificationHeadings.Count; headingIndex++)
             {
                 // Classification match options use the heading index as their key, and
                 // RunUpdateString reads an all-digit key as a classification index.
-                InternalMatchOptions.Add(new StringStringObj(docttchss.ToString(), document.ClassificationHeadings[docttchss]));
-                InternalImportOptions.Add(document.ClassificationHeadings[docttchss]);
+                InternalMatchOptions.Add(new StringStringObj(headingIndex.ToString(), document.ClassificationHeadings[headingIndex]));
+                InternalImportOptions.Add(document.ClassificationHeadings[headingIndex]);
             }
         }
         private void ImportSheet()

@@ -448,15 +448,15 @@ namespace Spanner2
       if (referenceObject1 is List<string> props)
       {
         PropertyInfo tprp = typeof(ProductObj).GetProperty(doingReference);
-        int indowa = -1;
+        int classificationIndex = -1;
         if (tprp == null)
-          indowa = doc.ClassificationHeadings.IndexOf(doingReference);
+          classificationIndex = doc.ClassificationHeadings.IndexOf(doingReference);
         // The target is resolved as a product property first, then a classification heading, then
         // a numeric classification index.
-        if (tprp == null && indowa == -1 && !int.TryParse(doingReference, out indowa))
-          indowa = -1;
+        if (tprp == null && classificationIndex == -1 && !int.TryParse(doingReference, out classificationIndex))
+          classificationIndex = -1;
 
-        if (tprp != null || indowa > -1)
+        if (tprp != null || classificationIndex > -1)
         {
           List<string> strs = referenceObject1 as List<string>;// All of these props then either concatenated with or written to the doing reference...
           List<Tuple<bool, PropertyInfo, int>> pis = new List<Tuple<bool, PropertyInfo, int>>(); // true = property info, else classification index...
@@ -483,8 +483,8 @@ namespace Spanner2
                   if (tprp != null)
                     tprp.SetValue(pr, val);
                   else
-                    if (indowa > -1 && indowa < doc.ClassificationHeadings.Count)
-                    pr.Classifications[indowa] = val;
+                    if (classificationIndex > -1 && classificationIndex < doc.ClassificationHeadings.Count)
+                    pr.Classifications[classificationIndex] = val;
                 }
               }
             }
@@ -506,8 +506,8 @@ namespace Spanner2
                     }
                 }
                 else
-                    if (indowa > -1 && indowa < doc.ClassificationHeadings.Count)
-                  valux.Add(new Tuple<ProductObj, string>(pr, pr.Classifications[indowa]));
+                    if (classificationIndex > -1 && classificationIndex < doc.ClassificationHeadings.Count)
+                  valux.Add(new Tuple<ProductObj, string>(pr, pr.Classifications[classificationIndex]));
 
                 foreach ((bool wpr, PropertyInfo pri, int index) in pis)
                   if (wpr && pri != null)
@@ -529,8 +529,8 @@ namespace Spanner2
                   tprp.SetValue(pr, concatenated);
                 }
                 else
-                 if (indowa > -1 && indowa < doc.ClassificationHeadings.Count)
-                  pr.Classifications[indowa] = concatenated;
+                 if (classificationIndex > -1 && classificationIndex < doc.ClassificationHeadings.Count)
+                  pr.Classifications[classificationIndex] = concatenated;
               }
               referenceObject2 = valux;
             }
@@ -567,37 +567,37 @@ namespace Spanner2
       {
         if (asUndo)
         {
-          if (referenceObject3 is List<Tuple<ProductObj, string>> protillz)
+          if (referenceObject3 is List<Tuple<ProductObj, string>> productStrings)
           {
             if (referenceObject2 is PropertyInfo pri)
             {
-              SetProductPropertyStrings(protillz, pri);
+              SetProductPropertyStrings(productStrings, pri);
             }
             else
             {
               int indx = (int)referenceObject2;
-              SetProductClassificationStrings(protillz, indx);
+              SetProductClassificationStrings(productStrings, indx);
             }
           }
         }
         else
         {
-          List<Tuple<ProductObj, string>> protillz;
+          List<Tuple<ProductObj, string>> productStrings;
           if (referenceObject2 is PropertyInfo pri2)
           {
             // The destination's current strings are stored in referenceObject3 before they are
             // overwritten, and undo restores them from there.
-            referenceObject3 = protillz = doc.Products.Select(pr => new Tuple<ProductObj, string>(pr, pri2.GetValue(pr) as string)).ToList();
+            referenceObject3 = productStrings = doc.Products.Select(pr => new Tuple<ProductObj, string>(pr, pri2.GetValue(pr) as string)).ToList();
           }
           else
           {
             int indx2 = (int)referenceObject2;
-            referenceObject3 = protillz = ProductClassificationStrings(indx2);
+            referenceObject3 = productStrings = ProductClassificationStrings(indx2);
           }
 
           if (referenceObject1 is PropertyInfo pri1)
           {
-            protillz = ProductPropertyStrings(pri1);
+            productStrings = ProductPropertyStrings(pri1);
           }
           else
             if (referenceObject1 is CalculatedMeasureObj calcme)
@@ -606,23 +606,23 @@ namespace Spanner2
             // within that filtered list.
             int cmi = doc.CalculatedMeasures.Where(cm => cm.Type.StartsWith("Product")).ToList().IndexOf(calcme);
             if (cmi >= 0)
-              protillz = doc.Products.Select(pr => new Tuple<ProductObj, string>(pr, (string)pr.Calculations[cmi])).ToList();
+              productStrings = doc.Products.Select(pr => new Tuple<ProductObj, string>(pr, (string)pr.Calculations[cmi])).ToList();
             else
-              protillz = new List<Tuple<ProductObj, string>>();
+              productStrings = new List<Tuple<ProductObj, string>>();
           }
           else
           {
             int indx1 = (int)referenceObject1;
-            protillz = ProductClassificationStrings(indx1);
+            productStrings = ProductClassificationStrings(indx1);
           }
           if (referenceObject2 is PropertyInfo pri3)
           {
-            SetProductPropertyStrings(protillz, pri3);
+            SetProductPropertyStrings(productStrings, pri3);
           }
           else
           {
             int indx3 = (int)referenceObject2;
-            SetProductClassificationStrings(protillz, indx3);
+            SetProductClassificationStrings(productStrings, indx3);
           }
         }
       }

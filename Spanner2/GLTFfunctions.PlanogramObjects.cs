@@ -658,7 +658,7 @@ VertexTexture1>(ModelID(mdlWthMax3DPolys));
 
                         // The transparency measured here decides between PNG with a mask and JPG.
                         // One image at 1% or more transparent is enough for PNG.
-                        var wgtCusTr = origCollage.Select(bms => ImageManipulation.TransparencyProportion(bms.scale))
+                        var transparencies = origCollage.Select(bms => ImageManipulation.TransparencyProportion(bms.scale))
                             .ToList();
 
 
@@ -674,7 +674,7 @@ VertexTexture1>(ModelID(mdlWthMax3DPolys));
                         // areas, so a JPG with no alpha is enough.
                         if (cutOutTransparency != 1) // Apply alpha channel if appropriate
                         {
-                            if (wgtCusTr.Any(t => t >= 0.01)) imageAsBytes = ImageManipulation.ConvertBitmapSourceToPngBytes(combo);
+                            if (transparencies.Any(t => t >= 0.01)) imageAsBytes = ImageManipulation.ConvertBitmapSourceToPngBytes(combo);
                             else imageAsBytes = ImageManipulation.ConvertBitmapSourceToJpgBytes(combo);
                         }
                         else imageAsBytes = ImageManipulation.ConvertBitmapSourceToJpgBytes(combo);
@@ -688,7 +688,7 @@ VertexTexture1>(ModelID(mdlWthMax3DPolys));
 
                         MemoryImage ins = new MemoryImage(imageAsBytes);
                         SharpGLTF.Materials.MaterialBuilder matB;
-                        if (cutOutTransparency != 1 && !wgtCusTr.All(t => t < 0.01))
+                        if (cutOutTransparency != 1 && !transparencies.All(t => t < 0.01))
                         {
                             // MASK with a cutoff of 0.5 renders pixels fully shown or fully
                             // hidden, which avoids sorting problems with blended transparency.
@@ -814,7 +814,7 @@ VertexTexture1>(ModelID(mdlWthMax3DPolys));
                                             modelsCondensed.Add(gm3d, imageCode);
                                         }
                                     }
-                                    goto CkosngEM;
+                                    goto PackCollage;
                                 }
                             }
                             foreach (GeometryModel3D kid in mFaces)
@@ -824,7 +824,7 @@ VertexTexture1>(ModelID(mdlWthMax3DPolys));
                                 modelsCondensed.Add(kid, imageCode);
                             }
 
-                        CkosngEM: var wgtCusTr = origCollage.Select(bms => ImageManipulation.TransparencyProportion(bms.scale))
+                        PackCollage: var transparencies = origCollage.Select(bms => ImageManipulation.TransparencyProportion(bms.scale))
                                 .ToList();
 
                             var collages = CalculatePOTPacking(origCollage.Select(fn => fn.scale).ToList());
@@ -833,12 +833,12 @@ VertexTexture1>(ModelID(mdlWthMax3DPolys));
                             BitmapSource combo = mFaces == null || mFaces.Count == 0 ? null : ImageManipulation.CombineBitmapsSafe(collages.Item2, collages.Item3, origCollage.Select(fn => fn.scale).ToList(), collages.Item1);
                             MeshBuilder<VertexPosition, VertexTexture1> mBuilder = new MeshBuilder<VertexPosition, VertexTexture1>(ModelID(f));
 
-                            byte[] imageAsBytes = combo == null ? null : ((cutOutTransparency != 1 && wgtCusTr.Any(t => t >= 0.01)) ? ImageManipulation.ConvertBitmapSourceToPngBytes(combo) : ImageManipulation.ConvertBitmapSourceToJpgBytes(combo));
+                            byte[] imageAsBytes = combo == null ? null : ((cutOutTransparency != 1 && transparencies.Any(t => t >= 0.01)) ? ImageManipulation.ConvertBitmapSourceToPngBytes(combo) : ImageManipulation.ConvertBitmapSourceToJpgBytes(combo));
                             MemoryImage ins = imageAsBytes is not null ? new MemoryImage(imageAsBytes) : default;
                             MemoryImage memoryIm = ins;
                             SharpGLTF.Materials.MaterialBuilder matB;
 
-                            if (cutOutTransparency != 1 && !wgtCusTr.All(t => t < 0.01))
+                            if (cutOutTransparency != 1 && !transparencies.All(t => t < 0.01))
                             {
                                 matB = new MaterialBuilder().WithChannelImage(KnownChannel.BaseColor, memoryIm).WithAlpha(SharpGLTF.Materials.AlphaMode.MASK, 0.5f);
                             }

@@ -161,9 +161,9 @@ namespace Spanner2 {
                 Button btn = sender as Button;
                 if (btn.Tag != null && btn.Tag is string) {
                     if ((string)btn.Tag == "Add" && btn.DataContext is SalesDataInterfaceObj) {
-                        SalesDataInterfaceObj csometyhing = (SalesDataInterfaceObj)btn.DataContext;
-                        csometyhing.savedMatches.Add(("Measures", SpannerLanguage.Value + " " + SpannerLanguage.Sales, new List<string> { "VALUE" }));
-                        csometyhing.CallPropertyChanged("SavedMatches");
+                        SalesDataInterfaceObj salesDataInterface = (SalesDataInterfaceObj)btn.DataContext;
+                        salesDataInterface.savedMatches.Add(("Measures", SpannerLanguage.Value + " " + SpannerLanguage.Sales, new List<string> { "VALUE" }));
+                        salesDataInterface.CallPropertyChanged("SavedMatches");
                     } else if (btn.DataContext is StringStringStringObj && btn.Parent is StackPanel) {
                         StackPanel sp = btn.Parent as StackPanel;
                         StringStringStringObj ss = btn.DataContext as StringStringStringObj;
@@ -232,9 +232,9 @@ namespace Spanner2 {
                                     // matches are identical, the first one is always the one
                                     // edited.
                                     if (parent2111 != null && (parent2111 as ItemsControl) is ItemsControl && tryFind.SavedMatches.Any(fn => fn.String1 == sss.String1 && fn.String2 == sss.String2 && fn.String3 == sss.String3)) {
-                                        List<StringStringStringObj> ugh = tryFind.SavedMatches;
-                                        StringStringStringObj ggggggg = ugh.First(fn => fn.String1 == sss.String1 && fn.String2 == sss.String2 && fn.String3 == sss.String3);
-                                        int index = ugh.IndexOf(ggggggg);
+                                        List<StringStringStringObj> matchList = tryFind.SavedMatches;
+                                        StringStringStringObj savedMatch = matchList.First(fn => fn.String1 == sss.String1 && fn.String2 == sss.String2 && fn.String3 == sss.String3);
+                                        int index = matchList.IndexOf(savedMatch);
                                         if (index > -1) {
                                             switch (loc) {
                                                 case "Dimensions":
