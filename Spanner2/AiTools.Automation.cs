@@ -81,15 +81,15 @@ namespace Spanner2
 					if (desiredDaysCover != null)
 					{
 						// Move 'till days cover is reached, within whole linear units
-						foreach (var fittingplanogram in shelf.Positions.ToList())
+						foreach (var position in shelf.Positions.ToList())
 						{
 							// MinimumFacings is asked for the same cover rule the request chose,
 							// true for desired cover and false for minimum cover; a change is made
 							// only when the result differs from the current facings, so unchanged
 							// positions add nothing to undo.
-							if (fittingplanogram.MinimumFacings((bool)desiredDaysCover) != fittingplanogram.LinearFacings)
+							if (position.MinimumFacings((bool)desiredDaysCover) != position.LinearFacings)
 							{
-								var doingL = fittingplanogram.MinimumFacingsDoing((bool)desiredDaysCover);
+								var doingL = position.MinimumFacingsDoing((bool)desiredDaysCover);
 								// DoingDo(false) applies the change without recording its own undo
 								// entry; the collected doings are added as one undo step per
 								// document further down.
@@ -113,9 +113,9 @@ namespace Spanner2
 						{
 							// Even shares
 							double even = Convert.ToDouble(shelf.Positions.Count);
-							foreach (var fittingplanogram in shelf.Positions)
+							foreach (var position in shelf.Positions)
 							{
-								shares.Add((fittingplanogram, 1.0 / even));
+								shares.Add((position, 1.0 / even));
 							}
 						}
 						else

@@ -786,11 +786,11 @@ namespace Spanner2
                                                             var newValue = ExtractJsonElement(editProp.Value);
                                                             if (newValue is double)
                                                             {
-                                                                double adoubleX = (double)newValue;
+                                                                double doubleValue = (double)newValue;
                                                                 // X, Y and Z are in mm and scaled by 1000 into
                                                                 // internal units. Only double values are used, so
                                                                 // integer-typed values are skipped.
-                                                                Int64 newProperty = Convert.ToInt64(adoubleX * 1000.0);
+                                                                Int64 newProperty = Convert.ToInt64(doubleValue * 1000.0);
                                                                 switch (editProp.Key)
                                                                 {
                                                                     case "X":

@@ -71,9 +71,9 @@ namespace Spanner2
                      ret.Add("No data on template execution");
                   else
                      ret.Add(fClassificationImport.aiResult);
-                  DoingObj roster = LatestUndo(latestBefore);
-                  if (roster != null && !ReferenceEquals(latestBefore, roster))
-                     roster.callID = CallID;
+                  DoingObj latestUndo = LatestUndo(latestBefore);
+                  if (latestUndo != null && !ReferenceEquals(latestBefore, latestUndo))
+                     latestUndo.callID = CallID;
                }
             }
             if (fReq.save)
@@ -235,9 +235,9 @@ namespace Spanner2
             if (lib == null)
                return libError;
             ret.AddRange(SpannerApp.SelectedDocument.ProductLibraryGetProducts(lib, fRequest.IDs).Select(pr => pr.ID + " / " + pr.Name));
-            DoingObj roster = LatestUndo(fDoingObj);
-            if (roster != null && !ReferenceEquals(fDoingObj, roster))
-               roster.callID = callID;
+            DoingObj latestUndo = LatestUndo(fDoingObj);
+            if (latestUndo != null && !ReferenceEquals(fDoingObj, latestUndo))
+               latestUndo.callID = callID;
          }
          catch (Exception ex)
          {

@@ -110,7 +110,7 @@ namespace Spanner2
         /// </summary>
         static long ShelfSpareSpace(FittingObj shelf)
         {
-            int orderable = shelf.Positions.Sum(p => p.LinearFacings);
+            int totalFacings = shelf.Positions.Sum(p => p.LinearFacings);
             // Each facing takes at least the shelf's minimum facing width, so narrow products
             // still use that much. Side caps add their own facings on top.
             long occupied = shelf.Positions.Sum(p => p.LinearFacings * Math.Max(shelf.MinimumFacingWidth, p.FacingWidth(0))
@@ -118,7 +118,7 @@ namespace Spanner2
             // Gaps fall only between facings, so n facings need n - 1 separations, and an empty
             // shelf needs none rather than -1. For example, 5 facings at a 2,000 separation use
             // 8,000.
-            long separations = shelf.MinimumSeparation > 0 ? Math.Max(0, orderable - 1) * shelf.MinimumSeparation : 0L;
+            long separations = shelf.MinimumSeparation > 0 ? Math.Max(0, totalFacings - 1) * shelf.MinimumSeparation : 0L;
             long pos = 0L;
             if (shelf.Planogram != null && shelf.Planogram.PointsOfSale.Count > 0)
             {

@@ -26,7 +26,7 @@ public static partial class AiTools
         // extra column on the next read.
         string Escape(string s) => s.Replace("|", "<pipe>");
 
-        StringCollection todo = setting switch
+        StringCollection settingList = setting switch
         {
             "imagesearchmethods" => Properties.Settings.Default.ImageSearchMethods,
             "defaultclassifications" => Properties.Settings.Default.Classifications,
@@ -53,7 +53,7 @@ public static partial class AiTools
             "Selected\tName\tContent",
             "Name\tContent"
         };
-        List<string> before = todo.OfType<string>().ToList();
+        List<string> before = settingList.OfType<string>().ToList();
         DocumentObj? doc = AiDataTransferModels.SpannerApp?.SelectedDocument;
         List<string> properties = Properties.Settings.Default.Classifications.OfType<string>()
                                   .Concat(doc?.ClassificationHeadings ?? Enumerable.Empty<string>()).ToList();
@@ -115,7 +115,7 @@ public static partial class AiTools
                                 string code = vals[0].ToUpperInvariant();
                                 // Looks up the stored row by code to carry its extra columns
                                 // forward.
-                                string? existing = todo.OfType<string>().FirstOrDefault(s => string.Equals(ListKey(setting, s), code, StringComparison.OrdinalIgnoreCase));
+                                string? existing = settingList.OfType<string>().FirstOrDefault(s => string.Equals(ListKey(setting, s), code, StringComparison.OrdinalIgnoreCase));
                                 // Columns past the seventh aren't editable here but survive the
                                 // rewrite.
                                 IEnumerable<string> kept = existing is null ? Enumerable.Empty<string>() : existing.Split("|").Skip(7);   // whatever was appended after the seven columns
@@ -138,7 +138,7 @@ public static partial class AiTools
                         {
                             // Unlike measures, this key lookup is case-sensitive; the code pattern
                             // already fixes its case.
-                            string? existing = todo.OfType<string>().FirstOrDefault(s => ListKey(setting, s) == cols[0]);
+                            string? existing = settingList.OfType<string>().FirstOrDefault(s => ListKey(setting, s) == cols[0]);
                             IEnumerable<string> kept = existing is null ? Enumerable.Empty<string>() : existing.Split("|").Skip(5);   // whatever was appended after the five columns
                             value = string.Join("|", new[] { cols[0], Escape(cols[3]), Escape(cols[1]), source, cols[4] }.Concat(kept));
                         }
@@ -232,8 +232,8 @@ public static partial class AiTools
         refusal ??= added.Count > 0 || moved ? AiPermissionRefusal(AiTools.AiPermission.WriteSettings, "adding to or reordering the " + title, string.Empty) : null;
         if (refusal is not null) return refusal;
         // Nothing is written until every check and permission has passed.
-        todo.Clear();
-        todo.AddRange(final.ToArray());
+        settingList.Clear();
+        settingList.AddRange(final.ToArray());
         string usedFor;
         switch (setting)
         {
