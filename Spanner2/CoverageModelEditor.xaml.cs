@@ -951,7 +951,7 @@ namespace Spanner2
             // The selected segment is recorded by name before Build, because the model and all its
             // rows are replaced by the result.
             string selected = this.SelectedSegment?.Name;
-            Cursor watch = this.Cursor;
+            Cursor previousCursor = this.Cursor;
 
             // The previous cursor is put back in finally, whether the build succeeds, gives an
             // error or throws.
@@ -985,7 +985,7 @@ namespace Spanner2
             }
             finally
             {
-                this.Cursor = watch;
+                this.Cursor = previousCursor;
             }
         }
 

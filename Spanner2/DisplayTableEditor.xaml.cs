@@ -664,30 +664,30 @@ namespace Spanner2 {
                             {
                                 // The Tag of the rectangle that opened the menu holds the image
                                 // key that says which face is being edited.
-                                if (rectangle.Tag is string pinchedKey)
+                                if (rectangle.Tag is string imageKey)
                                 {
                                     switch (which)
                                     {
                                         case "Save":
-                                            BitmapSource saveBms = CurrentImage(pinchedKey);
+                                            BitmapSource saveBms = CurrentImage(imageKey);
                                             if (saveBms != null)
                                             {
                                                 EditDisplayTable.Planogram.Doc.App.SaveImage(saveBms);
                                             }
                                             break;
                                         case "Edit":
-                                            BitmapSource editBms = CurrentImage(pinchedKey);
+                                            BitmapSource editBms = CurrentImage(imageKey);
                                             if (editBms != null)
                                             {
                                                 // The edited image is stored only when the editor
                                                 // returns true. Cancelling leaves the face as it
                                                 // was.
-                                                ImageEditor imageEditor = new ImageEditor(editBms, null, pinchedKey);
+                                                ImageEditor imageEditor = new ImageEditor(editBms, null, imageKey);
                                                 imageEditor.Owner = this;
                                                 imageEditor.ShowDialog();
                                                 if (imageEditor.DialogResult == true)
                                                 {
-                                                    AddImage(pinchedKey, imageEditor.EditImage);
+                                                    AddImage(imageKey, imageEditor.EditImage);
                                                 }
                                             }
                                             break;
@@ -695,18 +695,18 @@ namespace Spanner2 {
                                             BitmapSource openBms = EditDisplayTable.Planogram.Doc.App.OpenImage();
                                             if (openBms != null)
                                             {
-                                                AddImage(pinchedKey, openBms);
+                                                AddImage(imageKey, openBms);
                                             }
                                             break;
                                         case "Paste":
                                             BitmapSource pasteBms = System.Windows.Clipboard.GetImage();
                                             if (pasteBms != null)
                                             {
-                                                AddImage(pinchedKey, pasteBms);
+                                                AddImage(imageKey, pasteBms);
                                             }
                                             break;
                                         case "Copy":
-                                            BitmapSource copyBms = CurrentImage(pinchedKey);
+                                            BitmapSource copyBms = CurrentImage(imageKey);
                                             if (copyBms != null)
                                             {
                                                 System.Windows.Clipboard.SetImage(copyBms);
@@ -717,7 +717,7 @@ namespace Spanner2 {
                                             {
                                                 doingAction = "Delete Image",
                                                 targetObject = EditDisplayTable,
-                                                doingReference = pinchedKey
+                                                doingReference = imageKey
                                             };
                                             newDoing.DoingDo(false);
                                             Doings.Add(newDoing);
@@ -737,7 +737,7 @@ namespace Spanner2 {
                                                     // current count.
                                                     if (EditDisplayTable.Planogram.Doc.ImageResources.Count > iTag)
                                                     {
-                                                        AddImage(pinchedKey, EditDisplayTable.Planogram.Doc.ImageResources[iTag]);
+                                                        AddImage(imageKey, EditDisplayTable.Planogram.Doc.ImageResources[iTag]);
                                                     }
                                                 }
                                             }
@@ -808,11 +808,11 @@ namespace Spanner2 {
                 {
                     if (menu.PlacementTarget is Rectangle rect)
                     {
-                        if (rect.Tag is string pinchedKey)
+                        if (rect.Tag is string imageKey)
                         {
-                            if (typeArray.Contains(pinchedKey))
+                            if (typeArray.Contains(imageKey))
                             {
-                                int k = Array.IndexOf(typeArray, pinchedKey);
+                                int k = Array.IndexOf(typeArray, imageKey);
                                 // Save, Copy, Edit and Delete are shown only when the face has an
                                 // image. Paste is shown only when the clipboard holds an image.
                                 foreach (MenuItem item in menu.Items.OfType<MenuItem>())

@@ -135,8 +135,8 @@ namespace Spanner2
         /// </summary>
         public void UpdateSubstitionTransferData(bool asUndo)
         {
-            string lastword = doingAction.Split(" ")[0];
-            if (lastword == "Add" && referenceObject1 is List<Tuple<ProductObj, SubstitutionObj>> list && index1 >= 0)
+            string firstWord = doingAction.Split(" ")[0];
+            if (firstWord == "Add" && referenceObject1 is List<Tuple<ProductObj, SubstitutionObj>> list && index1 >= 0)
             {
                 if (asUndo)
                 {
@@ -261,7 +261,7 @@ namespace Spanner2
             {
                 // With "Add", the whole unmatched-row list for the new column is inserted at
                 // index1, padding with empty lists first, just as the product columns are padded.
-                if (lastword == "Add")
+                if (firstWord == "Add")
                 {
                     if (asUndo)
                     {
@@ -298,7 +298,7 @@ namespace Spanner2
                             // Deep copy kept for undo before an overwrite or merge changes the
                             // rows in place.
                             referenceObject4 = doc.unmatchedSubstitutes[index1].Select(lst => lst.ToList()).ToList();
-                            if (lastword == "Overwrite")
+                            if (firstWord == "Overwrite")
                             {
                                 doc.unmatchedSubstitutes[index1] = [];
                             }
