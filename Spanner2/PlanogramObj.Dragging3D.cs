@@ -201,9 +201,9 @@ namespace Spanner2
                             Int64 newHeight = 0;
                             Int64 newWidth = 0;
                             Int64 newDepth = 0;
-                            // For a table, newAlove is the depth used to inset the drop from the
+                            // For a table, insetDepth is the depth used to inset the drop from the
                             // back edge. It is always set to the item's depth.
-                            Int64 newAlove = 0;
+                            Int64 insetDepth = 0;
 
                             dynamic action = dataObject.GetData("Action");
                             ProductObj discreetProduct = null;
@@ -218,14 +218,14 @@ namespace Spanner2
                                 newHeight = newDimensions.Item1;
                                 newWidth = newDimensions.Item2;
                                 newDepth = newDimensions.Item3;
-                                newAlove = newDimensions.Item3;
+                                insetDepth = newDimensions.Item3;
                             }
                             else if (SelectedObject.Count > 0 && SelectedObject[0] is PositionObj)
                             {
                                 newHeight = SelectedObject[0].Height;
                                 newWidth = SelectedObject[0].Width;
                                 newDepth = SelectedObject[0].Depth;
-                                newAlove = SelectedObject[0].Depth;
+                                insetDepth = SelectedObject[0].Depth;
                             }
                             // Nothing can be previewed on a table without a positive size. The
                             // fallthrough then removes the moving block.
@@ -284,7 +284,7 @@ namespace Spanner2
                                         double minX = newTargetFitting.Positions.Count > 0 ? Math.Min(newTargetFitting.Positions.Min(psn => psn.X), newTargetFitting.X) : newTargetFitting.X;
                                         double maxX = newTargetFitting.Positions.Count > 0 ? Math.Max(newTargetFitting.Positions.Max(psn => psn.X2), newTargetFitting.X2) : newTargetFitting.X2;
                                         double minZ = newTargetFitting.Positions.Count > 0 ? Math.Min(newTargetFitting.Positions.Min(psn => psn.Z), newTargetFitting.Z) : newTargetFitting.Z;
-                                        double maxZ = newTargetFitting.Positions.Count > 0 ? Math.Max(newTargetFitting.Positions.Max(psn => psn.Z), newTargetFitting.Z + newTargetFitting.Depth - newAlove / 2) : newTargetFitting.Z + newTargetFitting.Depth - newAlove / 2;
+                                        double maxZ = newTargetFitting.Positions.Count > 0 ? Math.Max(newTargetFitting.Positions.Max(psn => psn.Z), newTargetFitting.Z + newTargetFitting.Depth - insetDepth / 2) : newTargetFitting.Z + newTargetFitting.Depth - insetDepth / 2;
 
                                         // The top is solved as a plane only when it shows more
                                         // than 10 pixels of depth on screen. A top seen nearly
@@ -359,9 +359,9 @@ namespace Spanner2
                                             dataObject.SetData("SpannerX", Convert.ToInt64(x2 - newWidth / 2.0));
 
                                             double z2 = newTargetFitting.Z + newTargetFitting.Depth / 2.0 + yProportion * newTargetFitting.Depth;
-                                            if (z2 < minZ + newAlove / 2.0)
+                                            if (z2 < minZ + insetDepth / 2.0)
                                             {
-                                                z2 = minZ + newAlove / 2.0;
+                                                z2 = minZ + insetDepth / 2.0;
                                             }
                                             if (z2 > maxZ)
                                             {
@@ -369,16 +369,16 @@ namespace Spanner2
                                             }
                                             // SpannerZ is the item's front edge, its centre less
                                             // half its depth.
-                                            dataObject.SetData("SpannerZ", Convert.ToInt64(z2) - newAlove / 2);
+                                            dataObject.SetData("SpannerZ", Convert.ToInt64(z2) - insetDepth / 2);
 
-                                            TranslateMovingBlockXYZ(x2 / 1000 - newWidth / 2000.0, (newTargetFitting.TopOfFitting + newTargetFitting.YOffset) / 1000.0, z2 / 1000 - newAlove / 2000.0);
+                                            TranslateMovingBlockXYZ(x2 / 1000 - newWidth / 2000.0, (newTargetFitting.TopOfFitting + newTargetFitting.YOffset) / 1000.0, z2 / 1000 - insetDepth / 2000.0);
                                         }
                                         else
                                         {
                                             // For an edge-on top, the drop is pushed to the back,
                                             // one item depth from the rear edge. X is interpolated
                                             // along the projected back edge from b1 to b2.
-                                            dataObject.SetData("SpannerZ", newTargetFitting.Z + newTargetFitting.Depth - newAlove);
+                                            dataObject.SetData("SpannerZ", newTargetFitting.Z + newTargetFitting.Depth - insetDepth);
                                             double xProportion = (viewPortXY.X - b1.X) / (b2.X - b1.X);
                                             double x2 = newTargetFitting.X * (1 - xProportion) + newTargetFitting.X2 * xProportion;
                                             if (x2 < minX)
@@ -390,7 +390,7 @@ namespace Spanner2
                                                 x2 = maxX;
                                             }
                                             dataObject.SetData("SpannerX", Convert.ToInt64(x2));
-                                            TranslateMovingBlockXYZ(x2 / 1000, (newTargetFitting.TopOfFitting + newTargetFitting.YOffset) / 1000.0, (newTargetFitting.Z + newTargetFitting.Depth - newAlove) / 1000.0);
+                                            TranslateMovingBlockXYZ(x2 / 1000, (newTargetFitting.TopOfFitting + newTargetFitting.YOffset) / 1000.0, (newTargetFitting.Z + newTargetFitting.Depth - insetDepth) / 1000.0);
                                         }
 
                                         if (!movingBlockInserted)

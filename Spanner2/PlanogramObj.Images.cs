@@ -379,12 +379,12 @@ namespace Spanner2
 
     public void ShowPlanogramsRotations()
     {
-      RotationsView htdrView = new(this)
+      RotationsView rotationsView = new(this)
       {
         Owner = doc.App.Main
       };
       // The dialog is modal and owned by the main window.
-      htdrView.ShowDialog();
+      rotationsView.ShowDialog();
     }
   }
 }

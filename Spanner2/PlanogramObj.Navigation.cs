@@ -117,7 +117,7 @@ namespace Spanner2
                         // changes.
                         if (spacing >= fitting.MinimumSeparation)
                         {
-                            List<Tuple<PhysicalObj, long, long>> duckedUp = new List<Tuple<PhysicalObj, long, long>>();
+                            List<Tuple<PhysicalObj, long, long>> movedPositions = new List<Tuple<PhysicalObj, long, long>>();
                             long nextLeft = SelectedPositions.First().X2 + spacing;
                             // The loop skips the first and last slots, since they define the span.
                             for (int ix = 1; ix < SelectedPositions.Count - 1; ix++)
@@ -126,15 +126,15 @@ namespace Spanner2
                                 {
                                     // Each entry stores the slot, its old X and its new X, so undo
                                     // can restore the old X.
-                                    duckedUp.Add(new Tuple<PhysicalObj, long, long>(SelectedPositions[ix], SelectedPositions[ix].X, nextLeft));
+                                    movedPositions.Add(new Tuple<PhysicalObj, long, long>(SelectedPositions[ix], SelectedPositions[ix].X, nextLeft));
                                 }
                                 nextLeft = nextLeft + SelectedPositions[ix].Width + spacing;
                             }
-                            if (duckedUp.Count > 0)
+                            if (movedPositions.Count > 0)
                             {
                                 // The shelf's slot details are captured before the action runs, so
                                 // they reflect the layout before distribution.
-                                doc.AddAndDo(new DoingObj(doc) { doingAction = "Distribute Positions", referenceObject1 = duckedUp, positionsDetails = fitting.PositionsDetails() });
+                                doc.AddAndDo(new DoingObj(doc) { doingAction = "Distribute Positions", referenceObject1 = movedPositions, positionsDetails = fitting.PositionsDetails() });
                             }
                         }
                     }

@@ -232,12 +232,12 @@ namespace Spanner2
             }
             else
             {
-                var fedge = facingType == 0 ? MerchStyle : (facingType == 1 ? CapMerchStyle : SideCapMerchStyle);
-                var faceMerchStyleIndex = MerchStyleIndex(fedge);
+                var faceMerchStyle = facingType == 0 ? MerchStyle : (facingType == 1 ? CapMerchStyle : SideCapMerchStyle);
+                var faceMerchStyleIndex = MerchStyleIndex(faceMerchStyle);
 
                 ShapeObj shp = null;
 
-                switch (fedge) //"Unit", "Tray", "Case", "Other"
+                switch (faceMerchStyle) //"Unit", "Tray", "Case", "Other"
                 {
                     case "Unit":
                         shp = product.Shape;
@@ -279,7 +279,7 @@ namespace Spanner2
                     var result = new ThreeDModelObj
                     {
                         facingType = facingType,
-                        merch = fedge,
+                        merch = faceMerchStyle,
                         objectOf = this,
                         ui3D = ui3D,
                         xIndex = xIndex,

@@ -642,10 +642,10 @@ namespace Spanner2
                             // The facade list is rebuilt sorted by the first character of each
                             // element's name, then by the new Z. This keeps the list order
                             // following depth after the reflection.
-                            var backTheBihind = facadeObj.Facades.ToList();
+                            var unsortedFacades = facadeObj.Facades.ToList();
                             facadeObj.Facades.Clear();
                             foreach (var order in 
-                                backTheBihind.OrderBy(tpl => tpl.Item1.Substring(0, 1)).ThenBy(tpl => tpl.Item2.Z))
+                                unsortedFacades.OrderBy(tpl => tpl.Item1.Substring(0, 1)).ThenBy(tpl => tpl.Item2.Z))
                             {
                                 facadeObj.Facades.Add(order);
                             }
