@@ -309,8 +309,8 @@ namespace Spanner2
 
         public void OpenConnecting()
         {
-            ConnectingX dock = new ConnectingX();
-            dock.Show();
+            ConnectingX connectingWindow = new ConnectingX();
+            connectingWindow.Show();
         }
         public void CloseConnecting()
         {

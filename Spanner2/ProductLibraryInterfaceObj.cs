@@ -301,24 +301,24 @@ namespace Spanner2
                             }
                             break;
                         case "System.Boolean":                            
-                            if (dn is bool dln)
+                            if (dn is bool dnB)
                             {
                                 cell.DataType = new EnumValue<CellValues>(CellValues.Boolean);
-                                cell.CellValue = new CellValue(dln ? "1" : "0");
+                                cell.CellValue = new CellValue(dnB ? "1" : "0");
                             }
                             break;
                         case "System.Int32":                            
-                            if (dn is int dlnnn)
+                            if (dn is int dnI)
                             {
                                 cell.DataType = new EnumValue<CellValues>(CellValues.Number);
-                                cell.CellValue = new CellValue(dlnnn.ToString());
+                                cell.CellValue = new CellValue(dnI.ToString());
                             }
                             break;
                         case "System.Double":                            
-                            if (dn is double dlnn)
+                            if (dn is double dnD)
                             {
                                 cell.DataType = new EnumValue<CellValues>(CellValues.Number);
-                                cell.CellValue = new CellValue(dlnn.ToString(CultureInfo.InvariantCulture));
+                                cell.CellValue = new CellValue(dnD.ToString(CultureInfo.InvariantCulture));
                             }
                             break;
                         default:

@@ -304,29 +304,29 @@ namespace Spanner2 {
                 Button? btn = sender as Button;
                 if (btn?.Tag is string && btn.DataContext is ProductLibraryInterfaceObj) {
                     string param = (string)btn.Tag;
-                    ProductLibraryInterfaceObj cspn = (ProductLibraryInterfaceObj)btn.DataContext;
+                    ProductLibraryInterfaceObj productLibraryInterface = (ProductLibraryInterfaceObj)btn.DataContext;
 
-                    int currhere = this.ProductLibraryInterfaces.IndexOf(cspn);
+                    int currhere = this.ProductLibraryInterfaces.IndexOf(productLibraryInterface);
                     if (param == "Up") {
                         if (currhere > 0) {
-                            this.ProductLibraryInterfaces.Remove(cspn);
+                            this.ProductLibraryInterfaces.Remove(productLibraryInterface);
                             // After the removal the list is one item shorter, so inserting at the
                             // old index minus one places the item before its former predecessor.
                             // For example, an item at 2 is removed and reinserted at 1.
-                            this.ProductLibraryInterfaces.Insert(currhere - 1, cspn);
+                            this.ProductLibraryInterfaces.Insert(currhere - 1, productLibraryInterface);
                         }
                     } else if (param == "Down") {
                         if (currhere < this.ProductLibraryInterfaces.Count - 1) {
-                            this.ProductLibraryInterfaces.Remove(cspn);
+                            this.ProductLibraryInterfaces.Remove(productLibraryInterface);
                             // After the removal, the item that followed has shifted into the old
                             // index. Inserting at old index plus one places the item after it. For
                             // example, an item at 1 is removed and reinserted at 2 in the
                             // shortened list.
-                            this.ProductLibraryInterfaces.Insert(currhere + 1, cspn);
+                            this.ProductLibraryInterfaces.Insert(currhere + 1, productLibraryInterface);
                         }
                     } else if (param == "Delete") {
                         if (currhere > -1) {
-                            this.ProductLibraryInterfaces.Remove(cspn);
+                            this.ProductLibraryInterfaces.Remove(productLibraryInterface);
                         }
                     }
                 }
@@ -381,17 +381,17 @@ namespace Spanner2 {
                                         // The index is that of the item container, not a search by
                                         // text, so edits stay correct when several names are
                                         // equal.
-                                        int indie = ic.ItemContainerGenerator.IndexFromContainer(parent21);
-                                        if (indie > -1 && ic.DataContext as SalesDataInterfaceObj is SalesDataInterfaceObj) {
+                                        int sheetIndex = ic.ItemContainerGenerator.IndexFromContainer(parent21);
+                                        if (sheetIndex > -1 && ic.DataContext as SalesDataInterfaceObj is SalesDataInterfaceObj) {
                                             SalesDataInterfaceObj cs = ic.DataContext as SalesDataInterfaceObj;
                                             // Uses the same rule as adding and deleting:
                                             // SheetNames if it has entries, otherwise
                                             // IgnoreSheetNames. The index must be valid for the
                                             // list being edited.
                                             if (cs.SheetNames.Count > 0) {
-                                                cs.SheetNames[indie] = btn.Text;
+                                                cs.SheetNames[sheetIndex] = btn.Text;
                                             } else if (cs.IgnoreSheetNames.Count > 0) {
-                                                cs.IgnoreSheetNames[indie] = btn.Text;
+                                                cs.IgnoreSheetNames[sheetIndex] = btn.Text;
                                             }
                                         }
                                     }
@@ -411,27 +411,27 @@ namespace Spanner2 {
             if (sender is Button) {
                 Button? btn = sender as Button;
                 if (btn?.Tag is string && btn.DataContext is SalesDataInterfaceObj) {
-                    SalesDataInterfaceObj cspn = btn.DataContext as SalesDataInterfaceObj;
+                    SalesDataInterfaceObj salesDataInterface = btn.DataContext as SalesDataInterfaceObj;
                     string param = (string)btn.Tag;
 
-                    int currhere = this.SalesDataInterfaces.IndexOf(cspn);
+                    int currhere = this.SalesDataInterfaces.IndexOf(salesDataInterface);
                     if (param == "Up") {
                         if (currhere > 0) {
-                            this.SalesDataInterfaces.Remove(cspn);
+                            this.SalesDataInterfaces.Remove(salesDataInterface);
                             // Inserting at the old index minus one, after the removal, puts the
                             // item directly before its former predecessor.
-                            this.SalesDataInterfaces.Insert(currhere - 1, cspn);
+                            this.SalesDataInterfaces.Insert(currhere - 1, salesDataInterface);
                         }
                     } else if (param == "Down") {
                         if (currhere < this.SalesDataInterfaces.Count - 1) {
-                            this.SalesDataInterfaces.Remove(cspn);
+                            this.SalesDataInterfaces.Remove(salesDataInterface);
                             // Inserting at the old index plus one, after the removal, puts the
                             // item directly after its former successor.
-                            this.SalesDataInterfaces.Insert(currhere + 1, cspn);
+                            this.SalesDataInterfaces.Insert(currhere + 1, salesDataInterface);
                         }
                     } else if (param == "Delete") {
                         if (currhere > -1) {
-                            this.SalesDataInterfaces.Remove(cspn);
+                            this.SalesDataInterfaces.Remove(salesDataInterface);
                         }
                     }
                 }
