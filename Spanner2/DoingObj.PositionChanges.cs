@@ -28,9 +28,9 @@ namespace Spanner2
      {
       foreach (Tuple<PositionObj,string,int> tpl in positionsOrientation.Where(t=>t.Item1==position))
       {
-       // Item3 above zero marks a saved orientation entry. Item3 of -1 marks a saved merch-style
+       // Item3 of zero or above marks a saved orientation entry. Item3 of -1 marks a saved merch-style
        // entry. So one position can carry both kinds of entry.
-       if (tpl.Item3>0) tpl.Item1.Orientation=tpl.Item3;
+       if (tpl.Item3>=0) tpl.Item1.Orientation=tpl.Item3;
        else tpl.Item1.MerchStyle=tpl.Item2;
       }
      }
