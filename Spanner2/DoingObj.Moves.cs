@@ -395,7 +395,7 @@ namespace Spanner2
                                     foreach (Tuple<PositionObj, FittingObj, int> tpl in originalPositons.OrderBy((Tuple<PositionObj, FittingObj, int> t) => t.Item3))
                                     {
                                         tpl.Item1.Fitting = tpl.Item2;
-                                        if (tpl.Item1.Fitting.Positions.Contains(tpl.Item1)) tpl.Item1.Fitting.Positions.Remove(tpl.Item1);
+                                        if (newFitting.Positions.Contains(tpl.Item1)) newFitting.Positions.Remove(tpl.Item1);
                                         if (!tpl.Item2.Positions.Contains(tpl.Item1))
                                         {
                                             // A recorded index outside 0 to Count appends the
