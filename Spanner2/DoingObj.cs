@@ -148,9 +148,9 @@ namespace Spanner2 {
     public void DoingDo(bool asUndo) {
       try {
         // Cleared before the action runs so that AfterDoing re-merchandises only the layouts this
-        // replay queues. A nested replay also clears the list, which drops anything its parent
-        // queued before it started.
-        doc.awaitingRemerch.Clear();
+        // replay queues. A nested replay leaves the list as it is, so its parent's AfterDoing
+        // re-merchandises what every child queued.
+        if (!ReportPasting()) doc.awaitingRemerch.Clear();
         switch (doingAction) {
           case "Add Animation":
           case "Clone Animation":
