@@ -977,9 +977,9 @@ namespace Spanner2 {
           var value1 = asUndo ? referenceObject2 : referenceObject3;
           try {
             // Converts to the underlying type of a nullable property using the invariant culture.
-            // A null value with a value-type target, or a failed conversion, throws and is
-            // swallowed, so the property is left unchanged.
-            var value2= Convert.ChangeType(value1, Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType, System.Globalization.CultureInfo.InvariantCulture);
+            // A null value is set as it is, so a nullable property goes back to null. A failed
+            // conversion throws and is swallowed, so the property is left unchanged.
+            var value2= value1 == null ? null : Convert.ChangeType(value1, Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType, System.Globalization.CultureInfo.InvariantCulture);
             property.SetValue(targetObject, value2);
           } catch { //Ignored
             }
