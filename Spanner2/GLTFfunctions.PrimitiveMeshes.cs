@@ -551,7 +551,7 @@ namespace Spanner2
             AddPrimitivePlane(
                 builder,
                 Matrix4x4.CreateRotationY(
-                    halfPi
+                    -halfPi
                 ) * Matrix4x4.CreateTranslation(
                     -w,
                     0,
@@ -566,7 +566,7 @@ namespace Spanner2
             AddPrimitivePlane(
                 builder,
                 Matrix4x4.CreateRotationY(
-                    -halfPi
+                    halfPi
                 ) * Matrix4x4.CreateTranslation(
                     w,
                     0,
