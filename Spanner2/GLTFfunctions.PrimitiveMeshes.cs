@@ -209,13 +209,13 @@ namespace Spanner2
                 // agree with the outward normals n0 and n1.
                 builder.AddTriangle(
                     p0t,
-                    p0b,
-                    p1b
+                    p1b,
+                    p0b
                 );
                 builder.AddTriangle(
                     p0t,
-                    p1b,
-                    p1t
+                    p1t,
+                    p1b
                 );
 
                 // Cap vertices repeat the rim positions but with the axial normal, so the caps
