@@ -400,13 +400,13 @@ namespace Spanner2
 
                     builder.AddTriangle(
                         p00,
-                        p01,
-                        p11
+                        p11,
+                        p01
                     );
                     builder.AddTriangle(
                         p00,
-                        p11,
-                        p10
+                        p10,
+                        p11
                     );
                 }
             }
