@@ -1119,8 +1119,8 @@ namespace Spanner2
             else return bitmapSource;
         }
         /// <summary>
-        /// Reading the rows bottom-up without reversing pixels within a row gives a vertical flip.
-        /// The DPI resets to 96.
+        /// Reading the rows bottom-up and the pixels within each row right to left turns the image
+        /// half a turn. The DPI resets to 96.
         /// </summary>
         public static BitmapSource Rotate180(BitmapSource bitmapSource)
         {
@@ -1131,7 +1131,7 @@ namespace Spanner2
                 int stride = (bitmapSource.PixelWidth * 32 + 31) / 32 * 4;
                 byte[] bytes = new byte[bitmapSource.PixelHeight * stride];
                 bitmapSource.CopyPixels(bytes, stride, 0);
-                int[] topLineIndices = Enumerable.Range(0, stride).ToArray();
+                int[] topLineIndices = Enumerable.Range(0, stride).Select(fn => stride - 4 - (fn / 4 * 4) + (fn % 4)).ToArray();
                 int pH = bitmapSource.PixelHeight;
                 byte[] b = Enumerable.Range(1, pH).SelectMany(f1 => topLineIndices.Select(f2 => bytes[((pH - f1) * stride) + f2])).ToArray();
                 return BitmapSource.Create(bitmapSource.PixelWidth, pH, 96, 96, PixelFormats.Bgra32, null, b, stride);
