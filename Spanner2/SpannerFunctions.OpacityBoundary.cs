@@ -82,23 +82,24 @@ namespace Spanner2
                     List<(int x, int y, double mag, double angle, Tuple<int, int> pnt)> candidates = (from n in Enumerable.Range(0, 0) select (x: 0, y: 0, mag: 0.0, angle: 0.0, pnt: new Tuple<int, int>(0,0))).ToList();
 
                     // Near the four axis angles (within 0.005 rad) a half-plane in image
-                    // coordinates is used instead of the line. Angle 0 points up, so only points
-                    // with a smaller y are kept.
+                    // coordinates is used instead of the line, keeping the same side as the line
+                    // does next to that angle. Angle 0 points up, so only points with a smaller x
+                    // are kept.
                     if (Math.Abs(angle) < 0.005)
                     {
-                        candidates = (from fn in plots where fn.y < focusPoint.y select fn).ToList();
+                        candidates = (from fn in plots where fn.x < focusPoint.x select fn).ToList();
                     }
                     else if (Math.Abs(angle - (Math.PI / 2.0)) < 0.005)
                     {
-                        candidates = (from fn in plots where fn.x > focusPoint.x select fn).ToList();
+                        candidates = (from fn in plots where fn.y < focusPoint.y select fn).ToList();
                     }
                     else if (Math.Abs(angle - Math.PI) < 0.005)
                     {
-                        candidates = (from fn in plots where fn.y > focusPoint.y select fn).ToList();
+                        candidates = (from fn in plots where fn.x > focusPoint.x select fn).ToList();
                     }
                     else if (Math.Abs(angle - (Math.PI * 3.0 / 2.0)) < 0.005)
                     {
-                        candidates = (from fn in plots where fn.x < focusPoint.x select fn).ToList();
+                        candidates = (from fn in plots where fn.y > focusPoint.y select fn).ToList();
                     }
                     else
                     {
