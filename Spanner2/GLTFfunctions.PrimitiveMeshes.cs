@@ -209,13 +209,13 @@ namespace Spanner2
                 // agree with the outward normals n0 and n1.
                 builder.AddTriangle(
                     p0t,
-                    p0b,
-                    p1b
+                    p1b,
+                    p0b
                 );
                 builder.AddTriangle(
                     p0t,
-                    p1b,
-                    p1t
+                    p1t,
+                    p1b
                 );
 
                 // Cap vertices repeat the rim positions but with the axial normal, so the caps
@@ -400,13 +400,13 @@ namespace Spanner2
 
                     builder.AddTriangle(
                         p00,
-                        p01,
-                        p11
+                        p11,
+                        p01
                     );
                     builder.AddTriangle(
                         p00,
-                        p11,
-                        p10
+                        p10,
+                        p11
                     );
                 }
             }
@@ -551,7 +551,7 @@ namespace Spanner2
             AddPrimitivePlane(
                 builder,
                 Matrix4x4.CreateRotationY(
-                    halfPi
+                    -halfPi
                 ) * Matrix4x4.CreateTranslation(
                     -w,
                     0,
@@ -566,7 +566,7 @@ namespace Spanner2
             AddPrimitivePlane(
                 builder,
                 Matrix4x4.CreateRotationY(
-                    -halfPi
+                    halfPi
                 ) * Matrix4x4.CreateTranslation(
                     w,
                     0,
