@@ -560,10 +560,10 @@ namespace Spanner2
 
                 string[] parts = parameter.Split(" ").Where(s => !string.IsNullOrEmpty(s)).ToArray();
                 // Parsing starts at 0 when the first token is an operand: a numeric product
-                // property or a four-part sales name (exactly four underscores removed). Otherwise
+                // property or a four-part sales name (exactly three underscores removed). Otherwise
                 // it starts at 1, so the first token is taken as a command. Operands then sit at
                 // every second token, each preceded by its command.
-                int index = productProps.Any(kvp => kvp.Key == parts[0]) || ((parts[0].Length - parts[0].Replace("_", string.Empty).Length == 4)) ? 0 : 1;
+                int index = productProps.Any(kvp => kvp.Key == parts[0]) || ((parts[0].Length - parts[0].Replace("_", string.Empty).Length == 3)) ? 0 : 1;
                 commands = new List<string?>();
                 properties = new List<PropertyInfo?>();
                 salesIndices = new List<int>();
