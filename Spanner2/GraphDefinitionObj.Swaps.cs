@@ -168,8 +168,9 @@ namespace Spanner2
             yStep = xStepTemp;
             yMax = xMaxTemp;
 
-            // Reverses the sort direction after the swap. A bare "descending" is left unchanged.
-            if (!string.IsNullOrEmpty(sort) && !string.Equals("descending", sort, StringComparison.OrdinalIgnoreCase))
+            // Reverses the sort direction after the swap. A bare "descending" or "ascending" is
+            // left unchanged.
+            if (!string.IsNullOrEmpty(sort) && !string.Equals("descending", sort, StringComparison.OrdinalIgnoreCase) && !string.Equals("ascending", sort, StringComparison.OrdinalIgnoreCase))
             {
                 if (sort.EndsWith(" descending", StringComparison.OrdinalIgnoreCase))
                 {
