@@ -399,8 +399,8 @@ namespace Spanner2
                         bool filterMe = cd.FilterMe;
                         bool change = false;
                         // The prompt to apply the toggle to all tables only appears when there is
-                        // more than one table. Answering yes flips each table's own flag, so
-                        // tables that were already different stay different.
+                        // more than one table. Answering yes sets every table's flag to the
+                        // opposite of this table's, so all tables end up on or off together.
                         if (SpannerApp.SelectedDocument.ComparisonDisplay.Count > 1)
                         {
                             change = MessageBox.Show(string.Join(" ", SpannerLanguage.Set, SpannerLanguage.Each, SpannerLanguage.Comparison, SpannerLanguage.Filter, SpannerLanguage.to, filterMe ? SpannerLanguage.Off : SpannerLanguage.On), SpannerLanguage.All + " " + (filterMe ? SpannerLanguage.Off : SpannerLanguage.On), MessageBoxButton.YesNo) == MessageBoxResult.Yes;
@@ -409,7 +409,7 @@ namespace Spanner2
                         {
                             foreach (CompareDisplayObj cd1 in SpannerApp.SelectedDocument.ComparisonDisplay)
                             {
-                                cd1.FilterMe = !cd1.FilterMe;
+                                cd1.FilterMe = !filterMe;
                                 cd1.Refresh(SpannerApp.SelectedDocument.ComparisonPlan, SelectedPlanogram!);
                             }
                         }
