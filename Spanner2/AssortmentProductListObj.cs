@@ -25,8 +25,8 @@ namespace Spanner2
         /// <summary>
         /// One compiled column. sourceType says where the value comes from: "Sales" (index1 is
         /// the flat sales index), "Property", "Method" (index1 is how many plan lists it takes),
-        /// "Double" or "Int32" (a constant), "+", "-", "*", "/" (index1 is the column it works
-        /// on) or "CONVERT" (index1 is the column converted to dataType).
+        /// "Double" or "Int32" (a constant), "+", "-", "*", "/" (index1 and index2 are the
+        /// columns it works on) or "CONVERT" (index1 is the column converted to dataType).
         /// </summary>
         public class RoutineObj
         {
@@ -39,6 +39,7 @@ namespace Spanner2
             public string stringFormat;
             public double width;
             public int index1;
+            public int index2;
             public double dbl;
             public int i;
             public MethodInfo methodInfo;
@@ -157,18 +158,20 @@ namespace Spanner2
                 r.index1 = idx;
                 return r;
             }
-            // Arithmetic on an earlier column.
+            // Arithmetic on two earlier columns of one type: ID1 op ID2.
             foreach (string op in new[] { "+", "-", "*", "/" })
             {
                 int at = code.IndexOf(op, 1, StringComparison.Ordinal);
                 if (at > 0)
                 {
                     int idx = earlier.FindIndex(e => e.ID == code.Substring(0, at).Trim());
-                    if (idx >= 0)
+                    int idx2 = earlier.FindIndex(e => e.ID == code.Substring(at + 1).Trim());
+                    if (idx >= 0 && idx2 >= 0 && earlier[idx2].dataType == earlier[idx].dataType)
                     {
                         r.sourceType = op;
                         r.dataType = earlier[idx].dataType;
                         r.index1 = idx;
+                        r.index2 = idx2;
                         return r;
                     }
                 }

@@ -345,22 +345,22 @@ namespace Spanner2
                     {
                         case "Boolean":
                             {
-                                tpl.Item2.Add((bool)tpl.Item2[r.index1] || (bool)tpl.Item2[r.index1]);
+                                tpl.Item2.Add((bool)tpl.Item2[r.index1] || (bool)tpl.Item2[r.index2]);
                                 break;
                             }
                         case "Double":
                             {
-                                tpl.Item2.Add((double)tpl.Item2[r.index1] + (double)tpl.Item2[r.index1]);
+                                tpl.Item2.Add((double)tpl.Item2[r.index1] + (double)tpl.Item2[r.index2]);
                                 break;
                             }
                         case "Int32":
                             {
-                                tpl.Item2.Add((int)tpl.Item2[r.index1] + (int)tpl.Item2[r.index1]);
+                                tpl.Item2.Add((int)tpl.Item2[r.index1] + (int)tpl.Item2[r.index2]);
                                 break;
                             }
                         case "Int64":
                             {
-                                tpl.Item2.Add((long)tpl.Item2[r.index1] + (long)tpl.Item2[r.index1]);
+                                tpl.Item2.Add((long)tpl.Item2[r.index1] + (long)tpl.Item2[r.index2]);
                                 break;
                             }
                     }
@@ -370,22 +370,22 @@ namespace Spanner2
                     {
                         case "Boolean":
                             {
-                                tpl.Item2.Add((bool)tpl.Item2[r.index1] ^ (bool)tpl.Item2[r.index1]);
+                                tpl.Item2.Add((bool)tpl.Item2[r.index1] ^ (bool)tpl.Item2[r.index2]);
                                 break;
                             }
                         case "Double":
                             {
-                                tpl.Item2.Add((double)tpl.Item2[r.index1] - (double)tpl.Item2[r.index1]);
+                                tpl.Item2.Add((double)tpl.Item2[r.index1] - (double)tpl.Item2[r.index2]);
                                 break;
                             }
                         case "Int32":
                             {
-                                tpl.Item2.Add((int)tpl.Item2[r.index1] - (int)tpl.Item2[r.index1]);
+                                tpl.Item2.Add((int)tpl.Item2[r.index1] - (int)tpl.Item2[r.index2]);
                                 break;
                             }
                         case "Int64":
                             {
-                                tpl.Item2.Add((long)tpl.Item2[r.index1] - (long)tpl.Item2[r.index1]);
+                                tpl.Item2.Add((long)tpl.Item2[r.index1] - (long)tpl.Item2[r.index2]);
                                 break;
                             }
                     }
@@ -395,22 +395,22 @@ namespace Spanner2
                     {
                         case "Boolean":
                             {
-                                tpl.Item2.Add((bool)tpl.Item2[r.index1] && (bool)tpl.Item2[r.index1]);
+                                tpl.Item2.Add((bool)tpl.Item2[r.index1] && (bool)tpl.Item2[r.index2]);
                                 break;
                             }
                         case "Double":
                             {
-                                tpl.Item2.Add((double)tpl.Item2[r.index1] * (double)tpl.Item2[r.index1]);
+                                tpl.Item2.Add((double)tpl.Item2[r.index1] * (double)tpl.Item2[r.index2]);
                                 break;
                             }
                         case "Int32":
                             {
-                                tpl.Item2.Add((int)tpl.Item2[r.index1] * (int)tpl.Item2[r.index1]);
+                                tpl.Item2.Add((int)tpl.Item2[r.index1] * (int)tpl.Item2[r.index2]);
                                 break;
                             }
                         case "Int64":
                             {
-                                tpl.Item2.Add((long)tpl.Item2[r.index1] * (long)tpl.Item2[r.index1]);
+                                tpl.Item2.Add((long)tpl.Item2[r.index1] * (long)tpl.Item2[r.index2]);
                                 break;
                             }
                     }
@@ -420,22 +420,22 @@ namespace Spanner2
                     {
                         case "Boolean":
                             {
-                                tpl.Item2.Add((bool)tpl.Item2[r.index1] ^ (bool)tpl.Item2[r.index1]);
+                                tpl.Item2.Add((bool)tpl.Item2[r.index1] ^ (bool)tpl.Item2[r.index2]);
                                 break;
                             }
                         case "Double":
                             {
-                                tpl.Item2.Add((double)tpl.Item2[r.index1] / (double)tpl.Item2[r.index1]);
+                                tpl.Item2.Add((double)tpl.Item2[r.index1] / (double)tpl.Item2[r.index2]);
                                 break;
                             }
                         case "Int32":
                             {
-                                tpl.Item2.Add((int)tpl.Item2[r.index1] / (int)tpl.Item2[r.index1]);
+                                tpl.Item2.Add((int)tpl.Item2[r.index1] / (int)tpl.Item2[r.index2]);
                                 break;
                             }
                         case "Int64":
                             {
-                                tpl.Item2.Add((long)tpl.Item2[r.index1] / (long)tpl.Item2[r.index1]);
+                                tpl.Item2.Add((long)tpl.Item2[r.index1] / (long)tpl.Item2[r.index2]);
                                 break;
                             }
                     }
