@@ -76,7 +76,6 @@ namespace Spanner2
         /// </summary>
         public void ExecuteSwapRowColumn()
         {
-            Clipboard.SetText(SettingsString().Replace("|", "\r\n"));
             // Switch all the items individually
 
             foreach (GraphItemObj item in Items)
@@ -168,8 +167,9 @@ namespace Spanner2
             yStep = xStepTemp;
             yMax = xMaxTemp;
 
-            // Reverses the sort direction after the swap. A bare "descending" is left unchanged.
-            if (!string.IsNullOrEmpty(sort) && !string.Equals("descending", sort, StringComparison.OrdinalIgnoreCase))
+            // Reverses the sort direction after the swap. A bare "descending" or "ascending" is
+            // left unchanged.
+            if (!string.IsNullOrEmpty(sort) && !string.Equals("descending", sort, StringComparison.OrdinalIgnoreCase) && !string.Equals("ascending", sort, StringComparison.OrdinalIgnoreCase))
             {
                 if (sort.EndsWith(" descending", StringComparison.OrdinalIgnoreCase))
                 {
