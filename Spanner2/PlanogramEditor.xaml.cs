@@ -240,6 +240,7 @@ namespace Spanner2
                                 {
                                     if (decimal.TryParse(t.Text.Replace("°", string.Empty), out decimal d))
                                     {
+                                        d = d % 360;
                                         while (d > 180) d = d - 360;
                                         while (d < -180) d = d + 360;
                                         d = Math.Round(d * 100, MidpointRounding.ToZero);
