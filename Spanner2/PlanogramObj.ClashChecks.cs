@@ -707,10 +707,10 @@ namespace Spanner2
                             }
 
                             // For example, a vertical drag of 10 with "/CosDown" at a cosine of
-                            // 0.5 gives 20, multiplied by the sign. The '*' branch does not apply
-                            // the sign. An unknown factor name leaves ends at 0, so division gives
+                            // 0.5 gives 20, multiplied by the sign. The '*' branch applies the sign
+                            // too. An unknown factor name leaves ends at 0, so division gives
                             // infinity and Convert.ToInt64 throws.
-                            long val = dvOrMultiple ? sign * (Convert.ToInt64(spanner / ends)) : Convert.ToInt64(spanner * ends);
+                            long val = dvOrMultiple ? sign * (Convert.ToInt64(spanner / ends)) : sign * Convert.ToInt64(spanner * ends);
                             clippedValues.Add(val);
                         }
                         else
