@@ -356,7 +356,7 @@ namespace Spanner2
         {
             try
             {
-                if (e.Key == Key.Enter)
+                if (e.Key == Key.Escape)
                 {
                     ExitThis();
                 }
