@@ -629,9 +629,9 @@ namespace Spanner2
                                 else if (block.AngleRight != 0)
                                 {
                                     var addX = Convert.ToInt64(block.Depth * block.sinAngleRight);
-                                    var addZ = Convert.ToInt64(block.Width * block.sinAngleRight);
-                                    block.Set_x(block.X + addX);
-                                    block.Set_z(block.Z + addZ);
+                                    var addZ = Convert.ToInt64(block.Depth * block.cosAngleRight);
+                                    block.Set_x(block.X - addX);
+                                    block.Set_z(maxZ - block.Z - addZ);
                                     block.AngleRight = -block.AngleRight;
                                 }
                                 
