@@ -85,9 +85,9 @@ namespace Spanner2
         {
             try
             {
-                // Enter leaves through the same path as the close button, reverting all local
+                // Escape leaves through the same path as the close button, reverting all local
                 // changes.
-                if (e.Key == Key.Enter)
+                if (e.Key == Key.Escape)
                 {
                     ExitThis();
                 }

@@ -84,8 +84,9 @@ public partial class VRViewEditor : System.ComponentModel.INotifyPropertyChanged
 									}
 									else if (bde.ResolvedSourcePropertyName.StartsWith("Rotate"))
 									{
-										if (double.TryParse(tbx.Text.Trim().Replace("°", string.Empty), out double newNum))
+										if (double.TryParse(tbx.Text.Trim().Replace("°", string.Empty), out double newNum) && double.IsFinite(newNum))
 										{
+											newNum %= 360.0;
 											while (newNum > 180.0) newNum -= 360.0;
 											while (newNum < -180.0) newNum += 360.0;
 
