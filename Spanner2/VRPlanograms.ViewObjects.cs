@@ -382,7 +382,7 @@ namespace Spanner2
 
             /// <summary>
             /// Makes a new view with a new ID and description and with created and edited set to
-            /// now. Walls and Blocks are not copied and IsMine stays false. Size goes through the
+            /// now. IsMine stays false. Size goes through the
             /// encoded string, so each dimension is narrowed to float precision.
             /// </summary>
             public VRViewObj Clone(String newID, String newDescription)
@@ -404,6 +404,10 @@ namespace Spanner2
                 {
                     c.Ceilings.Add(e.Clone());
                 }
+                foreach (ViewElement e in Walls)
+                {
+                    c.Walls.Add(e.Clone());
+                }
                 foreach (PrimitiveObj p in Primitives)
                 {
                     c.Primitives.Add(p.Clone());
@@ -411,6 +415,10 @@ namespace Spanner2
                 foreach (ViewElement e in Groups)
                 {
                     c.Groups.Add(e.Clone());
+                }
+                foreach (ViewElement e in Blocks)
+                {
+                    c.Blocks.Add(e.Clone());
                 }
                 foreach (ViewElement e in Glbs)
                 {
