@@ -754,6 +754,18 @@ namespace Spanner2
             // Must run first: it sets the Sales offsets and rateOfSaleRatio that SetupInRangeCount
             // and PredictedSales read.
             SetupEstimationMapSales(document, selectedOutletIndex, selectedChannelIndex);
+            // Without its three measures the model has no sales to read, so every product's
+            // predicted and incremental sales are set to zero, as with no outlet or channel.
+            if (rateOfSaleMeasure == null || distributionMeasure == null || demandMeasure == null)
+            {
+                document.Products.ToList().ForEach(pr =>
+                {
+                    pr.incrementalSales = 0;
+                    pr.predictedSales = 0;
+                });
+
+                return;
+            }
             // Need to ensure Products is up to date ahead of time
             SetupInRangeCount(document, inRange);
 
@@ -1096,7 +1108,8 @@ namespace Spanner2
         /// <summary>
         /// Works out subgroup indexes, caches the three measures, the rate of sale ratio and the
         /// Sales offsets, and rebuilds estimationMap. When a measure is missing or no product has
-        /// usable data, it returns early and keeps the previous offsets and map.
+        /// usable data, it returns early with the map cleared; a missing measure also keeps the
+        /// previous offsets, so PredictSales then sets no sales from them.
         /// </summary>
         public void SetupEstimationMapSales(DocumentObj document, int selectedOutletIndex, int selectedChannelIndex, int selectedSubstituteIndex = -1)
         {
@@ -1110,6 +1123,7 @@ namespace Spanner2
                 }
             }
 
+            estimationMap = null;
             rateOfSaleMeasure = document.Measures.FirstOrDefault(m => m.Code == RateOfSaleMeasureCode);
             distributionMeasure = document.Measures.FirstOrDefault(m => m.Code == DistributionMeasureCode);
             demandMeasure = document.Measures.FirstOrDefault(m => m.Code == DemandMeasureCode);
