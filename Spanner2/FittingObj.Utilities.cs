@@ -434,10 +434,10 @@ namespace Spanner2
                     psaStrings[56] = "0";
                     break;
             }
-            // These fields are always written as -1, which overrides anything set above, including
-            // the right-to-left flag in field 56.
+            // These fields are written as -1 unless set above, as the flow direction flag in field
+            // 56 is for Right to Left and Left to Right.
             List<int> psaNegative1s = new List<int> { 33, 49, 50, 51, 52, 56, 57, 58, 60, 61, 65, 66, 67, 68, 69, 70, 74, 75 };
-            psaNegative1s.ForEach(i => psaStrings[i] = "-1");
+            psaNegative1s.ForEach(i => { if (psaStrings[i] == String.Empty) psaStrings[i] = "-1"; });
             return string.Join(",", psaStrings);
         }
 
