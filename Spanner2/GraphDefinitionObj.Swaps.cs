@@ -76,6 +76,7 @@ namespace Spanner2
         /// </summary>
         public void ExecuteSwapRowColumn()
         {
+            Clipboard.SetText(SettingsString().Replace("|", "\r\n"));
             // Switch all the items individually
 
             foreach (GraphItemObj item in Items)
