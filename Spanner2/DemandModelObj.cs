@@ -758,12 +758,7 @@ namespace Spanner2
             // predicted and incremental sales are set to zero, as with no outlet or channel.
             if (rateOfSaleMeasure == null || distributionMeasure == null || demandMeasure == null)
             {
-                document.Products.ToList().ForEach(pr =>
-                {
-                    pr.incrementalSales = 0;
-                    pr.predictedSales = 0;
-                });
-
+                PredictSales(document, inRange, -1, -1);
                 return;
             }
             // Need to ensure Products is up to date ahead of time

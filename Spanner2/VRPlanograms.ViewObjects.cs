@@ -382,8 +382,8 @@ namespace Spanner2
 
             /// <summary>
             /// Makes a new view with a new ID and description and with created and edited set to
-            /// now. IsMine stays false. Size goes through the
-            /// encoded string, so each dimension is narrowed to float precision.
+            /// now. IsMine stays false. Size goes through the encoded string, so each dimension is
+            /// narrowed to float precision.
             /// </summary>
             public VRViewObj Clone(String newID, String newDescription)
             {
