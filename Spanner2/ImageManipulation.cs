@@ -282,8 +282,8 @@ namespace Spanner2
         }
         /// <summary>
         /// Direction codes are 2 = right, 3 = top, 4 = bottom and 5 = left. Any other code returns
-        /// an unchanged copy. The darkness value, capped at 1, is passed straight in as the colour
-        /// multiplier.
+        /// an unchanged copy. The darkness, capped at 1, is how far the darkest edge is dimmed, as in
+        /// DarkenBitmapSource: darkness 0.25 leaves that edge at 0.75 and the opposite edge unchanged.
         /// </summary>
         public static BitmapSource GradientDarkenBitmapSource(BitmapSource bitmapSource, double darkness, int from)
         {
@@ -319,9 +319,9 @@ namespace Spanner2
         {
             for (int x = 0; x < w; x++)
             {
-                // The multiplier falls from mult at column 0 toward 0 at the last column. With
+                // The multiplier falls from 1 at column 0 toward 1 - mult at the last column. With
                 // mult 1 and width 4, the columns get 1, 0.75, 0.5 and 0.25.
-                double m = mult * (1.0 - (((double)x) / ((double)w)));
+                double m = 1.0 - mult * (((double)x) / ((double)w));
                 for (int y = 0; y < h; y++)
                 {
                     int index = (y * stride) + (x * 4);
@@ -340,9 +340,9 @@ namespace Spanner2
         {
             for (int x = 0; x < w; x++)
             {
-                // The multiplier rises from 0 at column 0 toward mult at the right edge, which is
-                // the reverse of DarkRight.
-                double m = (mult * (double)x) / ((double)w);
+                // The multiplier rises from 1 - mult at column 0 toward 1 at the right edge, which
+                // is the reverse of DarkRight.
+                double m = 1.0 - mult * (1.0 - (((double)x) / ((double)w)));
                 for (int y = 0; y < h; y++)
                 {
                     int index = (y * stride) + (x * 4);
@@ -360,8 +360,8 @@ namespace Spanner2
             for (int y = 0; y < h; y++)
             {
                 int Yofs = y * stride;
-                // Row 0 gets the full mult, falling toward 0 at the bottom row.
-                double m = mult * (1.0 - (((double)y) / ((double)h)));
+                // Row 0 gets multiplier 1, falling toward 1 - mult at the bottom row.
+                double m = 1.0 - mult * (((double)y) / ((double)h));
                 for (int x = 0; x < w; x++)
                 {
                     int index = Yofs + (x * 4);
@@ -379,8 +379,8 @@ namespace Spanner2
             for (int y = 0; y < h; y++)
             {
                 int Yofs = y * stride;
-                // Row 0 gets multiplier 0, rising toward mult at the bottom row.
-                double m = (mult * (double)y) / ((double)h);
+                // Row 0 gets multiplier 1 - mult, rising toward 1 at the bottom row.
+                double m = 1.0 - mult * (1.0 - (((double)y) / ((double)h)));
                 for (int x = 0; x < w; x++)
                 {
                     int index = Yofs + (x * 4);
