@@ -454,8 +454,10 @@ namespace Spanner2
                         {
                             System.Collections.Generic.List<string> iStrings = [];
 
-                            // When not matching to the store's products, rows get no fields and
-                            // are copied as empty lines.
+                            // Rows driven from the store's products always have a product; rows
+                            // driven from the spreadsheet always have an imported product, and
+                            // the product's fields are left empty when none is matched so the
+                            // columns stay in line.
                             if (DataInterface.MatchToSpanner)
                             {
                                 iStrings.Add(matchObj.Product.ID);
@@ -473,6 +475,19 @@ namespace Spanner2
                                     {
                                         iStrings.Add(matchObj.ImportProduct.Sales[excelSalesDataIndex].ToString());
                                     }
+                                }
+                            }
+                            else
+                            {
+                                iStrings.Add(matchObj.Product?.ID ?? string.Empty);
+                                iStrings.Add(matchObj.Product?.UPC ?? string.Empty);
+                                iStrings.Add(matchObj.Product?.Name ?? string.Empty);
+                                iStrings.Add(matchObj.ImportProduct.ID);
+                                iStrings.Add(matchObj.ImportProduct.Name);
+
+                                if (excelSalesDataIndex >= 0 && excelSalesDataIndex < matchObj.ImportProduct.Sales.Count)
+                                {
+                                    iStrings.Add(matchObj.ImportProduct.Sales[excelSalesDataIndex].ToString());
                                 }
                             }
 
