@@ -515,13 +515,12 @@ namespace Spanner2
                                     if (yearFromIndices.Count == yearToIndices.Count && durationFromIndices.Count == durationToIndices.Count)
                                     {
                                         var measureCount = doc.Measures.Count;
-                                        // Flat metric index is outlet * measureCount * 2 +
-                                        // duration * measureCount + measure. The year does not
-                                        // enter the formula, so a "*" year yields each index
-                                        // twice. For example, with 5 measures, outlet 3, duration
-                                        // 1 and measure 2: 30 + 5 + 2 = 37.
-                                        var fromVals = outletIndicesFrom.SelectMany(ol => durationFromIndices.SelectMany(d => yearFromIndices.Select(yr => ol * measureCount * 2 + d * measureCount + measureFromIndex))).ToList();
-                                        var toVals = outletIndicesTo.SelectMany(ol => durationToIndices.SelectMany(d => yearToIndices.Select(yr => ol * measureCount * 2 + d * measureCount + measureToIndex))).ToList();
+                                        // Flat metric index is outlet * measureCount * 4 +
+                                        // duration * measureCount * 2 + year * measureCount +
+                                        // measure. For example, with 5 measures, outlet 3,
+                                        // duration 1, year 1 and measure 2: 60 + 10 + 5 + 2 = 77.
+                                        var fromVals = outletIndicesFrom.SelectMany(ol => durationFromIndices.SelectMany(d => yearFromIndices.Select(yr => ol * measureCount * 4 + d * measureCount * 2 + yr * measureCount + measureFromIndex))).ToList();
+                                        var toVals = outletIndicesTo.SelectMany(ol => durationToIndices.SelectMany(d => yearToIndices.Select(yr => ol * measureCount * 4 + d * measureCount * 2 + yr * measureCount + measureToIndex))).ToList();
                                         if (fromVals.Count == toVals.Count && fromVals.All(x99 => 0 <= x99) && toVals.All(x99 => 0 <= x99))
                                         {
                                             // Each matching transformCopy command overwrites this,
