@@ -545,9 +545,10 @@ namespace Spanner2
                     var doubleRef = doing.referenceObject4 as List<Tuple<ProductObj, string>>;
                     if (doubleRef != null)
                     {
-                        // Pairs are grouped by their string item, and each group key is looked up
-                        // as a library ID. Empty keys are skipped.
-                        foreach (var libUpdate in doubleRef.Where(k => k.Item2 != string.Empty).GroupBy(k => k.Item2).Select(k => new { filepath = k.Key, updates = k.ToList() }).ToList())
+                        // Pairs with an empty match are skipped. The rest are grouped by the ID of
+                        // the library named by the product's Library, and each group key is looked
+                        // up as a library ID.
+                        foreach (var libUpdate in doubleRef.Where(k => k.Item2 != string.Empty).GroupBy(k => doc.App.ProductLibraries.FirstOrDefault(l => l.Name == k.Item1.Library)?.LibraryID).Select(k => new { filepath = k.Key, updates = k.ToList() }).ToList())
                         {
                             var prodLib = doc.App.ProductLibraries.FirstOrDefault(k => k.LibraryID == libUpdate.filepath);
                             if (prodLib != null && !string.IsNullOrEmpty(prodLib.FilePath))
