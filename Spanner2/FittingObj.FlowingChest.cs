@@ -552,7 +552,7 @@ namespace Spanner2
                     // ignored when there is no side cap.
                     int calcVFs = 1;
                     int calcSVFs = 1;
-                    int calcRFs = position.SideCapLinearFacings != 0 ? 1 : 0;
+                    int calcRFs = 1;
                     int calcSRFs = position.SideCapLinearFacings != 0 ? 1 : 0;
 
 
