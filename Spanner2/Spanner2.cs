@@ -70,11 +70,13 @@ namespace Spanner2 {
                 if (value >= 0) {
                     lostDemand = value;
                 }
-                // Mirrors the TotalDemand setter. The percentage is only refreshed when 0 < value
-                // < totalDemand, so a lost demand of zero or one at or above the total leaves the
-                // old percentage in place.
+                // As in the TotalDemand setter, the percentage is refreshed when 0 < value <
+                // totalDemand. Any other accepted value, zero or one at or above the total, clears
+                // it, so the PercentLostDemand getter falls back to the live ratio.
                 if (totalDemand > 0 && totalDemand > value && value > 0) {
                     percentLostDemand = value / totalDemand;
+                } else if (value >= 0) {
+                    percentLostDemand = 0;
                 }
                 NotifyPropertyChanged();
             }
