@@ -657,7 +657,7 @@ namespace Spanner2
                             // The Y offset is measured from the bottom, matching the planogram's
                             // upward Y axis. It is the parent height minus the scaled drawing
                             // height minus the top offset.
-                            dataObj.SetData("GridOffsetY", mainWin.Grid_FrontOnDrawingsParent.ActualHeight - Grid_FrontOnDrawings.ActualHeight * Planogram.PlanScale - offsetFrom2dItemsControl.Y);
+                            dataObj.SetData("GridOffsetY", mainWin.Grid_FrontOnDrawingsParent.ActualHeight - mainWin.Grid_FrontOnDrawings.ActualHeight * Planogram.PlanScale - offsetFrom2dItemsControl.Y);
                         }
                         else
                         {
