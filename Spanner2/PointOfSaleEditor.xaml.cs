@@ -761,17 +761,17 @@ namespace Spanner2
         {
         }
 
-        private void TextBox_Text_KeyDown(object sender, KeyEventArgs e)
+        private void TextBox_Text_KeyUp(object sender, KeyEventArgs e)
         {
             try
             {
                 if (sender is TextBox tb)
                 {
-                    // Text is compared on every key press, so keys that leave the text unchanged,
-                    // such as arrows, add no undo entry.
+                    // Text is compared on every key release, after the key has changed it, so keys
+                    // that leave the text unchanged, such as arrows, add no undo entry.
                     if (tb.Text != EditPOS.Txt) // Needed because of no auto lostfocus
                     {
-                        DoingObj doChangeText = new DoingObj(EditPOS.Planogram.Doc) { doingAction = "Change Point_of_Sale Text", referenceObject1 = EditPOS.Txt, referenceObject2 = tb.Text };
+                        DoingObj doChangeText = new DoingObj(EditPOS.Planogram.Doc) { doingAction = "Change Point_of_Sale Text", targetObject = EditPOS, referenceObject1 = EditPOS.Txt, referenceObject2 = tb.Text };
 
                         // The text is set here directly rather than through DoingDo. The entry is
                         // pushed only after the model already holds the new text.
