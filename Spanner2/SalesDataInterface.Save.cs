@@ -458,11 +458,11 @@ namespace Spanner2
                             // driven from the spreadsheet always have an imported product, and
                             // the product's fields are left empty when none is matched so the
                             // columns stay in line.
-                            if (DataInterface.MatchToSpanner)
+                            if (DataInterface.MatchToSpanner || matchObj.ImportProduct != null)
                             {
-                                iStrings.Add(matchObj.Product.ID);
-                                iStrings.Add(matchObj.Product.UPC);
-                                iStrings.Add(matchObj.Product.Name);
+                                iStrings.Add(matchObj.Product?.ID ?? string.Empty);
+                                iStrings.Add(matchObj.Product?.UPC ?? string.Empty);
+                                iStrings.Add(matchObj.Product?.Name ?? string.Empty);
 
                                 if (matchObj.ImportProduct != null)
                                 {
@@ -475,19 +475,6 @@ namespace Spanner2
                                     {
                                         iStrings.Add(matchObj.ImportProduct.Sales[excelSalesDataIndex].ToString());
                                     }
-                                }
-                            }
-                            else
-                            {
-                                iStrings.Add(matchObj.Product?.ID ?? string.Empty);
-                                iStrings.Add(matchObj.Product?.UPC ?? string.Empty);
-                                iStrings.Add(matchObj.Product?.Name ?? string.Empty);
-                                iStrings.Add(matchObj.ImportProduct.ID);
-                                iStrings.Add(matchObj.ImportProduct.Name);
-
-                                if (excelSalesDataIndex >= 0 && excelSalesDataIndex < matchObj.ImportProduct.Sales.Count)
-                                {
-                                    iStrings.Add(matchObj.ImportProduct.Sales[excelSalesDataIndex].ToString());
                                 }
                             }
 
